@@ -1,0 +1,12 @@
+namespace GojoSatoruMod.Components
+{
+    public interface IJujutsuAmmoPackRefill
+    {
+        void RefillFromAmmoPack();
+    }
+
+    public interface IJujutsuPin
+    {
+        void Reanchor();
+    }
+}

@@ -1,0 +1,4 @@
+namespace GojoSatoruMod.Content
+{
+    public enum JujutsuStockFamily { None, Secondary, Utility, Special }
+}

@@ -1,0 +1,4 @@
+namespace GojoSatoruMod.Guide
+{
+    internal enum GuideGesture { Tap, Hold, Release, Twice, Again, Dead }
+}

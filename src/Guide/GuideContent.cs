@@ -1,0 +1,4 @@
+namespace GojoSatoruMod.Guide
+{
+    internal enum GuideLink { None, Then, Plus, Or }
+}
