@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using GojoSatoruMod.Content;
 using GojoSatoruMod.Guide;
 using RoR2;
 using RoR2.ContentManagement;

@@ -8,6 +8,8 @@ using GojoSatoruMod.Content;
 using GojoSatoruMod.Guide;
 using GojoSatoruMod.Visuals;
 
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
+
 namespace GojoSatoruMod
 {
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
@@ -106,6 +108,10 @@ namespace GojoSatoruMod
             Step("content self check", () => StartCoroutine(ContentSelfCheck.RunAfterDelay()));
             Step("Mahoraga's logbook page", MahoragaLogbook.Initialize);
             Step("lobby expansion row", JujutsuExpansion.Initialize);
+            Step("Gojo's assets", GojoAssets.Initialize);
+            Step("Gojo's text", GojoLanguage.Register);
+            Step("Gojo's sounds", () => StartCoroutine(GojoAssets.LoadAttackSounds()));
+            Step("Gojo", GojoSurvivor.Initialize);
             Step("Mahoraga", MahoragaSummon.Initialize);
             Step("Mahoraga's ring", MahoragaItem.Initialize);
             Step("Mahoraga's shrine", MahoragaShrine.Initialize);

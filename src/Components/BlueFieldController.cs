@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GojoSatoruMod.Content;
-using GojoSatoruMod.Orchestration;
 using GojoSatoruMod.States;
 using GojoSatoruMod.Visuals;
 using R2API.Networking;
@@ -348,7 +347,7 @@ namespace GojoSatoruMod.Components
             JujutsuImpact.Detonate(at, colour, span, weight, true, true);
             if (ground != null)
             {
-                JujutsuImpact.Surface(floor, Vector3.up, span * 0.7f, surging: false);
+                JujutsuImpact.Surface(floor, Vector3.up, span * 0.7f, transmit: false);
             }
             GojoShape shut = GojoFx.Shape("GojoBlueCollapseRing", at, Quaternion.identity,
                 colour, JujutsuFxLayer.Core, 0.6f, null);
@@ -413,7 +412,7 @@ namespace GojoSatoruMod.Components
             JujutsuSfxAssets.PlayHeavyWhoosh(fieldPosition, 1f);
             Plugin.Log?.LogInfo($"hollow purple: from blue field={fieldRadius:0.0}m "
                 + $"sphere={radius:0.0}m at={fieldPosition} damagePct={HollowPurpleDamage * Mathf.Max(1f, redDamageMultiplier):0}");
-            GojoAssets.PlayAttackSound(GojoAssets.PurpleSound, fieldPosition, 1f, 60f, "Gojo", loop: true);
+            GojoAssets.PlayAttackSound(GojoAssets.PurpleSound, fieldPosition, 1f, 60f, "Gojo");
             // The field is consumed by releasing red: it does not keep burning underneath the sweep.
             StopField(burst: false);
             return true;
@@ -433,7 +432,7 @@ namespace GojoSatoruMod.Components
             JujutsuImpact.Detonate(at, colour, radius, weight, true, true);
             if (ground != null)
             {
-                JujutsuImpact.Surface(floor, Vector3.up, radius, surging: false);
+                JujutsuImpact.Surface(floor, Vector3.up, radius, transmit: false);
             }
             GojoShape shell = GojoFx.Shape("GojoBluePurpleShell", at, Quaternion.identity, colour, JujutsuFxLayer.Core, 1.15f, null);
             GojoShape skirt = ground != null

@@ -145,8 +145,8 @@ namespace GojoSatoruMod.Components
             JujutsuFxShake.Domain(center, Radius);
 
             registryRoom = DomainRegistry.Open(this, body,
-                () => center, () => CurrentRadius, shelters: true, obstructs: true,
-                shellColour: GojoAssets.DomainGlow);
+                () => center, () => CurrentRadius, shelters: true, walls: true,
+                colour: GojoAssets.DomainGlow);
 
             visual = RuntimeVisuals.CreateDomain(center, CurrentRadius, ceiling,
                 GojoAssets.DomainGlow, GojoAssets.DomainVoid, drawnRank);
@@ -371,11 +371,11 @@ namespace GojoSatoruMod.Components
                     victim,
                     damage,
                     Vector3.zero,
-                    isCrit: false,
+                    crit: false,
                     procCoefficient: 0.05f,
                     damageType: DamageTypeCombo.GenericSpecial,
-                    damageColor: DamageColorIndex.DeathMark,
-                    fireAndForget: true);
+                    damageColorIndex: DamageColorIndex.DeathMark,
+                    domain: true);
             }
         }
 

@@ -130,7 +130,7 @@ namespace GojoSatoruMod.Components
             Vector2 anchor,
             float width,
             float height,
-            float inset)
+            float inset = 0f)
         {
             GameObject gameObject = new GameObject(name, typeof(RectTransform));
             RectTransform rect = (RectTransform)gameObject.transform;
@@ -231,6 +231,8 @@ namespace GojoSatoruMod.Components
                 image.color = target;
             }
         }
+
+        internal static void Tint(Image image, Color colour) => Tint(image, colour, colour.a);
 
         internal static void Tint(TextMeshProUGUI text, Color colour)
         {

@@ -41,7 +41,7 @@ namespace GojoSatoruMod.Components
                 return;
             JujutsuCharacter visual = JujutsuCharacters.For(owner);
             GojoAssets.PlayAttackSound(visual?.SpawnLine?.Invoke(), body.corePosition, 0.85f,
-                owner: owner, localBroadcast: true);
+                ownerName: owner, spokenLine: true);
         }
     }
 }

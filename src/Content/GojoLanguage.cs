@@ -1,3 +1,4 @@
+using GojoSatoruMod.Components;
 namespace GojoSatoruMod.Content;
 /// <summary>Registers Gojo's tooltip text and logs the numbers it resolves to.</summary>
 internal static class GojoLanguage

@@ -26,6 +26,25 @@ namespace GojoSatoruMod.Content
             internal const float HealthPerStack = 0.5f;
             internal const float DamagePerStack = 0.35f;
 
+        internal static void Initialize()
+        {
+            Def = ScriptableObject.CreateInstance<ItemDef>();
+            Def.name = ItemName;
+            Def.nameToken = "CODEX_MAHORAGA_ITEM_NAME";
+            Def.pickupToken = "CODEX_MAHORAGA_ITEM_PICKUP";
+            Def.descriptionToken = "CODEX_MAHORAGA_ITEM_DESCRIPTION";
+            Def.loreToken = "CODEX_MAHORAGA_ITEM_LORE";
+            // Set before the tier catalog exists, so through the plain tier rather than its def.
+            Def.deprecatedTier = ItemTier.Boss;
+            Def.pickupIconSprite = MahoragaAssets.RingIcon;
+            Def.requiredExpansion = JujutsuExpansion.Def;
+            // Only the shrine gives it, and nothing copies it: a copy would call a second Mahoraga.
+            Def.tags = new[] { ItemTag.WorldUnique, ItemTag.CannotCopy };
+            JujutsuContentPack.Items.Add(Def);
+            On.RoR2.CharacterBody.OnInventoryChanged += Attach;
+            Plugin.Log.LogInfo("ring: registered item=" + ItemName + " tier=Boss respawn=" + RespawnDelay.ToString("0") + "s");
+        }
+
         private static void Attach(On.RoR2.CharacterBody.orig_OnInventoryChanged original, CharacterBody self)
         {
             original(self);

@@ -439,7 +439,7 @@ namespace GojoSatoruMod.Content
             return hi > lo ? hi - lo : 0f;
         }
 
-        internal static CharacterMaster Summon(CharacterBody owner, bool permanent = false, int rings = 0)
+        internal static CharacterMaster Summon(CharacterBody owner, bool stayPut = false, int stack = 0)
         {
             if (!NetworkServer.active || !owner || !MasterPrefab)
             {
@@ -480,14 +480,14 @@ namespace GojoSatoruMod.Content
                         performer.Bind(owner.master);
                     }
 
-                    MahoragaStature.Endow(called, false, rings);
+                    MahoragaStature.Endow(called, false, stack);
                 }
             };
 
             var mahoraga = summon.Perform();
             if (mahoraga)
             {
-                if (!permanent)
+                if (!stayPut)
                 {
                     mahoraga.gameObject.AddComponent<ShikigamiLifetime>().Configure(Lifetime);
                 }
@@ -495,7 +495,7 @@ namespace GojoSatoruMod.Content
                 Plugin.Log.LogInfo(
                     "summon: owner=" + owner.GetDisplayName() + " " +
                     "pos=" + spot + " " +
-                    (permanent ? "lifetime=permanent" : "lifetime=" + Lifetime.ToString("0") + "s"));
+                    (stayPut ? "lifetime=permanent" : "lifetime=" + Lifetime.ToString("0") + "s"));
             }
 
             return mahoraga;

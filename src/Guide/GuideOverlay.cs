@@ -804,7 +804,7 @@ namespace GojoSatoruMod.Guide
 
             string survivor = character.Key;
             GuideMemory.Tour tour = GuideMemory.TourOf(survivor);
-            if (tour == GuideMemory.Tour.None)
+            if (tour == GuideMemory.Tour.New)
             {
                 StartTour(after);
                 return;
@@ -1754,7 +1754,7 @@ namespace GojoSatoruMod.Guide
             }
 
             GuideTargetState state = JujutsuGuideTargets.Resolve(hud, layer, target, out Rect measured);
-            if (state == GuideTargetState.None)
+            if (state == GuideTargetState.Missing)
             {
                 return -1;
             }
@@ -1983,7 +1983,7 @@ namespace GojoSatoruMod.Guide
             int real = 0;
             for (int i = 0; i < slotCount; i++)
             {
-                if (slots[i].State != GuideTargetState.None)
+                if (slots[i].State != GuideTargetState.Missing)
                 {
                     real++;
                 }
@@ -1998,7 +1998,7 @@ namespace GojoSatoruMod.Guide
             // The targets themselves are obstacles too, after the HUD's own.
             for (int i = 0; i < slotCount; i++)
             {
-                if (slots[i].State != GuideTargetState.None)
+                if (slots[i].State != GuideTargetState.Missing)
                 {
                     list[at++] = ToBox(slots[i].Rect);
                 }
@@ -2073,7 +2073,7 @@ namespace GojoSatoruMod.Guide
 
             Shown entry = shown[item];
             var inputs = new GuideLayout.CardIn { Height = entry.Height * scale };
-            if (entry.Slot >= 0 && slots[entry.Slot].State != GuideTargetState.None)
+            if (entry.Slot >= 0 && slots[entry.Slot].State != GuideTargetState.Missing)
             {
                 Slot slot = slots[entry.Slot];
                 inputs.HasTarget = true;
@@ -2158,7 +2158,7 @@ namespace GojoSatoruMod.Guide
                 entry.OnScreen = true;
 
                 int slot = entry.Slot;
-                bool tracked = slot >= 0 && slots[slot].State != GuideTargetState.None;
+                bool tracked = slot >= 0 && slots[slot].State != GuideTargetState.Missing;
                 if (tracked)
                 {
                     slots[slot].Tracked = true;
@@ -2233,7 +2233,7 @@ namespace GojoSatoruMod.Guide
                 framesShown = session.MapSeen < MapFramesFor;
                 for (int i = 0; i < slotCount; i++)
                 {
-                    slots[i].Tracked = framesShown && slots[i].State != GuideTargetState.None;
+                    slots[i].Tracked = framesShown && slots[i].State != GuideTargetState.Missing;
                 }
             }
 
@@ -2297,7 +2297,7 @@ namespace GojoSatoruMod.Guide
                 int at = index - requestObstacles;
                 for (int i = 0; i < slotCount && name == null; i++)
                 {
-                    if (slots[i].State != GuideTargetState.None && at-- == 0)
+                    if (slots[i].State != GuideTargetState.Missing && at-- == 0)
                     {
                         name = "target:" + slots[i].Target.Name;
                     }

@@ -689,8 +689,8 @@ namespace GojoSatoruMod.Guide
 
             // No icon is shown at all: use a one-icon footprint at the start of the row, measured in the row's own space.
             Rect footprint = row.rect;
-            float icon = Mathf.Min(display.iconWidth > 0f ? display.iconWidth : footprint.height, footprint.height > 0f ? footprint.height : display.iconWidth);
-            return MeasureLocal(row, new Rect(footprint.xMin, footprint.yMin, icon, icon), layer, out inLayer) ? GuideTargetState.Ghost : GuideTargetState.Missing;
+            float iconSize = Mathf.Min(display.iconWidth > 0f ? display.iconWidth : footprint.height, footprint.height > 0f ? footprint.height : display.iconWidth);
+            return MeasureLocal(row, new Rect(footprint.xMin, footprint.yMin, iconSize, iconSize), layer, out inLayer) ? GuideTargetState.Ghost : GuideTargetState.Missing;
         }
 
         private static BuffDef BuffOf(GuideTarget target)

@@ -451,7 +451,7 @@ namespace GojoSatoruMod.States
                 Mathf.Lerp(6f, 14f, unit),
                 Mathf.Clamp(span * 3f, 6f, 36f), 0.13f);
             Visuals.JujutsuFxHitStop.Hold(caster, 0.06f);
-            Visuals.JujutsuImpact.Surface(floor, Vector3.up, span * 0.8f);
+            Visuals.JujutsuImpact.Surface(floor, Vector3.up, span * 0.8f, false);
             Visuals.JujutsuFxSequence.Run(intensity)
                 .While(blastFrame)
 

@@ -80,7 +80,7 @@ namespace GojoSatoruMod.States
 
             if (result.hitCount > 0)
             {
-                JujutsuImpact.Surface(center, Vector3.up,
+                Visuals.JujutsuImpact.Surface(center, Vector3.up,
                     Mathf.Max(1f, radius * 0.6f), true);
             }
 

@@ -189,7 +189,7 @@ public sealed class HollowPurpleProjectileState : BaseState, IPurpleCastPose
         JujutsuFxSequence.Run(.45f)
             .While(t =>
             {
-                GojoFx.Ribbon(wake, from, to, width * Mathf.Lerp(1f, .1f, JujutsuEase.OutCubic(t)));
+                GojoFx.Ribbon(wake, from, to, width * Mathf.Lerp(1f, .1f, JujutsuEase.OutCubic(t)), 0f, 8);
                 wake.Envelope(JujutsuEase.Snap(t, .2f));
             })
             .Then(() => wake.Dismiss());
@@ -269,9 +269,9 @@ public sealed class HollowPurpleProjectileState : BaseState, IPurpleCastPose
         JujutsuGroundField ground = GojoFx.Ground(OrbPosition, span);
         Vector3 floor = ground != null ? ground.GroundUnder(OrbPosition, .12f) : OrbPosition;
 
-        JujutsuImpact.Detonate(OrbPosition, colour, span, power, peel: true, includeSpike: true);
+        JujutsuImpact.Detonate(OrbPosition, colour, span, power, drawShapes: true, drawRing: true);
         if (ground != null)
-            JujutsuImpact.Surface(floor, Vector3.up, span, angle: false);
+            JujutsuImpact.Surface(floor, Vector3.up, span, transmit: false);
 
         // The expanding wall, the ground skirt and the contracting hole.
         GojoShape wall = GojoFx.Shape("GojoPurpleBlastWall", OrbPosition,

@@ -284,9 +284,9 @@ namespace GojoSatoruMod.States
                     redVisual = RuntimeVisuals.CreateOrb(
                         redHand,
                         GojoAssets.Red,
-                        startRadius: 0.38f,
-                        targetRadius: 0f,
-                        technique: GojoTechniqueStyle.Red,
+                        radius: 0.38f,
+                        trailTime: 0f,
+                        style: GojoTechniqueStyle.Red,
                         look: GojoEffectVisual.HeldLook(GojoTechniqueStyle.Red));
                 }
                 if (!blueVisual)
@@ -294,9 +294,9 @@ namespace GojoSatoruMod.States
                     blueVisual = RuntimeVisuals.CreateOrb(
                         blueHand,
                         GojoAssets.Blue,
-                        startRadius: 0.38f,
-                        targetRadius: 0f,
-                        technique: GojoTechniqueStyle.Blue,
+                        radius: 0.38f,
+                        trailTime: 0f,
+                        style: GojoTechniqueStyle.Blue,
                         look: GojoEffectVisual.HeldLook(GojoTechniqueStyle.Blue));
                 }
 
@@ -497,9 +497,9 @@ namespace GojoSatoruMod.States
                 orbVisual = RuntimeVisuals.CreateOrb(
                     mergePoint,
                     GojoAssets.Purple,
-                    startRadius: 0.75f,
-                    targetRadius: 0.85f,
-                    technique: GojoTechniqueStyle.Purple,
+                    radius: 0.75f,
+                    trailTime: 0.85f,
+                    style: GojoTechniqueStyle.Purple,
                     look: GojoEffectVisual.HeldLook(GojoTechniqueStyle.Purple));
                 orbVisual?.TriggerPulse(0.35f);
 
@@ -524,7 +524,7 @@ namespace GojoSatoruMod.States
                 JujutsuFxLayer.Body, 0.55f);
             GojoFlare kiss = GojoFx.Flare(
                 "GojoPurpleMergeFlare", mergePoint, colour, 0.55f, 90f,
-                GojoFxLook.Soft, radial: false);
+                GojoFxLook.Soft, solid: false);
 
             Action<Single> whileClosing = t =>
             {
@@ -533,14 +533,14 @@ namespace GojoSatoruMod.States
                     // Drawing together, then the relief of having joined.
                     Single drawIn = JujutsuEase.OutQuint(JujutsuEase.Window(t, 0f, 0.45f));
                     Single settle = JujutsuEase.OutElastic(
-                        JujutsuEase.Window(t, 0.45f, 1f), amplitude: 2.5f);
+                        JujutsuEase.Window(t, 0.45f, 1f), rings: 2.5f);
 
                     Single diameter = span * Mathf.Lerp(1.6f, 0.22f, drawIn)
                         * Mathf.Lerp(1f, 0.85f, settle);
 
                     GojoFx.FaceCamera(closing, mergePoint);
                     GojoFx.Ring(closing, diameter, span * 0.14f, segments: 52,
-                        seed: seed, rotation: null, rotationRate: 0f);
+                        seed: seed, ground: null, centreY: 0f);
                     closing.Envelope(JujutsuEase.Snap(t, 0.4f));
                 }
 

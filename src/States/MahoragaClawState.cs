@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using EntityStates;
 using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
-using GojoSatoruMod.SkillDefs;
 using GojoSatoruMod.Visuals;
 using RoR2;
 using UnityEngine;
@@ -56,7 +55,7 @@ namespace GojoSatoruMod.States
             var enemy = CurrentEnemy();
             flier = enemy && enemy.isFlying;
             var animator = GojoModelAnimator.Find(characterBody);
-            if (animator != null) animator.TriggerPunch((step & 1) != 0, duration, step, swing.HitFraction, combo: true);
+            if (animator != null) animator.TriggerPunch((step & 1) != 0, duration, step, swing.HitFraction, containerSway: true);
             JujutsuSfxAssets.PlayLightWhoosh(characterBody.corePosition, 0.5f);
             Load();
         }
@@ -66,7 +65,7 @@ namespace GojoSatoruMod.States
             float window = Mathf.Max(0.06f, duration * swing.HitFraction);
             float reach = swing.Reach * 0.4f;
             float rise = swing.Rise + Span(0.35f);
-            var hand = MahoragaFx.Glare("MahoragaClawLoad", InFront(reach, rise), MahoragaFx.Steel, Span(0.3f), window + 0.05f, roll: 90f);
+            var hand = MahoragaFx.Glare("MahoragaClawLoad", InFront(reach, rise), MahoragaFx.Steel, Span(0.3f), window + 0.05f, spin: 90f);
             if (hand == null) return;
             float size = Span(0.55f);
             JujutsuFxSequence.Run(window).While(t =>
@@ -246,7 +245,7 @@ namespace GojoSatoruMod.States
             float window = Mathf.Max(0.08f, Duration * HitFraction);
             Color ink = MahoragaAssets.Brass;
             var ring = MahoragaFx.Shape("MahoragaCounterDraw", characterBody.corePosition, Quaternion.identity, ink, JujutsuFxLayer.Body, window + 0.06f, JujutsuFxTextures.Streak);
-            var core = MahoragaFx.Glare("MahoragaCounterCore", characterBody.corePosition, ink, Span(0.4f), window + 0.06f, roll: -60f);
+            var core = MahoragaFx.Glare("MahoragaCounterCore", characterBody.corePosition, ink, Span(0.4f), window + 0.06f, spin: -60f);
             float radius = 11f;
             int seed = MahoragaFx.Seed(characterBody.corePosition);
             JujutsuFxSequence.Run(window, characterBody.transform).While(t =>

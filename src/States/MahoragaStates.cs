@@ -1,7 +1,6 @@
 using EntityStates;
 using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
-using GojoSatoruMod.SkillDefs;
 using GojoSatoruMod.Visuals;
 using R2API.Networking.Interfaces;
 using RoR2;

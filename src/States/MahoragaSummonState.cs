@@ -99,7 +99,7 @@ namespace GojoSatoruMod.States
                 {
                     JujutsuFxShake.Tier(feet, 0.45f);
                     JujutsuFxLights.Borrow(feet + Vector3.up * 1.2f,
-                        Color.Lerp(brass, Color.white, 0.4f), 9f, radius * 5f);
+                        Color.Lerp(brass, Color.white, 0.4f), 9f, radius * 5f, 0.22f);
                     JujutsuMotes.Burst(feet, Vector3.up, brass, radius, JujutsuMoteKind.Spark, 24);
                     JujutsuMotes.Burst(feet, Vector3.up, brass, radius, JujutsuMoteKind.Dust, 0);
                 });

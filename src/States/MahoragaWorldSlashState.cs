@@ -160,7 +160,7 @@ namespace GojoSatoruMod.States
                 landed++;
                 var before = victim.combinedHealth;
                 GojoDamageUtility.ApplyDamage(gameObject, victim, power, Facing() * Force, crit, 1f,
-                    CutFor(victim));
+                    CutFor(victim), DamageColorIndex.Default);
                 ReportRefusal(victim, before);
             }
             Toll("world-cutting slash");
@@ -306,8 +306,8 @@ namespace GojoSatoruMod.States
         static void Lamps(Vector3 near, Vector3 mid, float weight)
         {
             var flash = Color.Lerp(MahoragaFx.Cut, Color.white, 0.4f);
-            JujutsuFxLights.Borrow(near, flash, Mathf.Lerp(9f, 16f, weight), 26f);
-            JujutsuFxLights.Borrow(mid, flash, Mathf.Lerp(7f, 13f, weight), 30f);
+            JujutsuFxLights.Borrow(near, flash, Mathf.Lerp(9f, 16f, weight), 26f, 0.22f);
+            JujutsuFxLights.Borrow(mid, flash, Mathf.Lerp(7f, 13f, weight), 30f, 0.22f);
         }
 
         // a glare flares at each point as the wound reaches it rather than all at
@@ -356,7 +356,7 @@ namespace GojoSatoruMod.States
             for (var i = 0; i < 3; i++)
             {
                 var where = near + forward * (Length * (0.18f + WindowShare * i));
-                JujutsuFxScorch.Mark(where, MahoragaFx.Cut, Width * 2.2f, 14f, growable: true);
+                JujutsuFxScorch.Mark(where, MahoragaFx.Cut, Width * 2.2f, 14f, dark: true);
                 Scuff(where, Vector3.up, Width * 2f);
             }
         }

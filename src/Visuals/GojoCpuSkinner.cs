@@ -411,7 +411,7 @@ namespace GojoSatoruMod.Visuals
 
             if (boneName == "Bip001 Pelvis")
             {
-                if (pose == GojoCpuPose.Rest || pose == GojoCpuPose.Lobby)
+                if (pose == GojoCpuPose.Idle || pose == GojoCpuPose.Lobby)
                 {
                     pitch += Mathf.Sin(clock * 1.1f) * 1.2f;
                     roll += Mathf.Sin(clock * 0.7f) * (pose == GojoCpuPose.Lobby ? 2.2f : 0.9f);
@@ -433,7 +433,7 @@ namespace GojoSatoruMod.Visuals
             else if (boneName == "Bip001 Spine" || boneName == "Bip001 Spine1" || boneName == "Bip001 Spine2")
             {
                 float weight = boneName.EndsWith("2") ? 1f : (boneName.EndsWith("1") ? 0.7f : 0.4f);
-                if (pose == GojoCpuPose.Rest || pose == GojoCpuPose.Lobby)
+                if (pose == GojoCpuPose.Idle || pose == GojoCpuPose.Lobby)
                 {
                     pitch += Mathf.Sin(clock * 1.1f) * 1.35f * weight;
                     roll += Mathf.Sin(clock * 0.72f) * (pose == GojoCpuPose.Lobby ? 2.4f : 0.7f) * weight;
@@ -472,7 +472,7 @@ namespace GojoSatoruMod.Visuals
                     pitch += (-2f + Mathf.Sin(clock * 1.1f) * 2f) * weight;
                     roll += Mathf.Sin(clock * 0.65f) * 5f * weight;
                 }
-                else if (pose == GojoCpuPose.Rest)
+                else if (pose == GojoCpuPose.Idle)
                 {
                     pitch += Mathf.Sin(clock * 0.8f) * 1.15f * weight;
                     roll += Mathf.Sin(clock * 0.47f) * 1.8f * weight;
@@ -492,7 +492,7 @@ namespace GojoSatoruMod.Visuals
                 // bring the arms together.
                 float shrug = side * 4f;
                 roll += shrug;
-                if (pose == GojoCpuPose.Rest || pose == GojoCpuPose.Lobby)
+                if (pose == GojoCpuPose.Idle || pose == GojoCpuPose.Lobby)
                 {
                     yaw += side * Mathf.Sin(clock * 1.1f) * 1.1f;
                 }

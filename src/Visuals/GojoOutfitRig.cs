@@ -3,7 +3,6 @@ using R2API;
 using RoR2;
 using RoR2.CharacterAI;
 using UnityEngine;
-using GojoSatoruMod.Skills;
 
 namespace GojoSatoruMod.Visuals
 {

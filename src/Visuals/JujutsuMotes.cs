@@ -201,7 +201,7 @@ namespace GojoSatoruMod.Visuals
                 UnityEngine.Object.Destroy(go);
                 return null;
             }
-            GojoSatoruMod.Content.JujutsuFxBudget.Register(go, GojoSatoruMod.Content.JujutsuFxBudget.Kind.Motes);
+            GojoSatoruMod.Visuals.JujutsuFxBudget.Register(go, GojoSatoruMod.Visuals.JujutsuFxBudget.Kind.Motes);
             return system;
         }
 

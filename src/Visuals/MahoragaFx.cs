@@ -47,7 +47,7 @@ namespace GojoSatoruMod.Visuals
         internal static Piece Shape(string name, Vector3 position, Quaternion rotation,
             Color colour, JujutsuFxLayer layer, float life, Texture2D texture = null)
         {
-            if (Resting() || JujutsuFxBudget.Available(JujutsuFxBudget.Kind.Mesh) < 1) return null;
+            if (Resting() || JujutsuFxBudget.Available(JujutsuFxBudget.Kind.Mesh, 1) < 1) return null;
             try
             {
                 var body = JujutsuFxMesh.Object(name, out Mesh mesh, out MeshRenderer renderer);
@@ -74,7 +74,7 @@ namespace GojoSatoruMod.Visuals
         internal static Piece Glare(string name, Vector3 position, Color colour,
             float size, float life, float spin = 0)
         {
-            if (Resting() || JujutsuFxBudget.Available(JujutsuFxBudget.Kind.Mesh) < 1) return null;
+            if (Resting() || JujutsuFxBudget.Available(JujutsuFxBudget.Kind.Mesh, 1) < 1) return null;
             try
             {
                 var tint = colour; tint.a = 1f;

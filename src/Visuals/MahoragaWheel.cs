@@ -1,5 +1,6 @@
 using System;
 using GojoSatoruMod.Content;
+using RoR2;
 using UI = UnityEngine.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;

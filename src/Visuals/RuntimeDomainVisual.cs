@@ -97,7 +97,7 @@ namespace GojoSatoruMod.Visuals
                     Color c = Color.Lerp(shellColour, Color.black, Mathf.Clamp01(i * 0.18f + shellBlack));
                     c.a = shellAlpha * drawAlpha;
                     shellSkins[i] = Track(GojoEffectVisual.BuildSkin("matDomainShell" + i, c,
-                        i == 0 ? JujutsuFxLayer.Haze : JujutsuFxLayer.Surface, JujutsuFxTextures.Grain));
+                        i == 0 ? JujutsuFxLayer.Haze : JujutsuFxLayer.Body, JujutsuFxTextures.Grain));
                     renderer.sharedMaterial = shellSkins[i].Material;
                 }
             }
@@ -123,7 +123,7 @@ namespace GojoSatoruMod.Visuals
                 Color c = Color.Lerp(colour, Color.white, 0.35f);
                 c.a = 0.9f * drawAlpha;
                 fallSkins[i] = Track(GojoEffectVisual.BuildSkin("matDomainFall" + i, c,
-                    i == 0 ? JujutsuFxLayer.Base : (i == 1 ? JujutsuFxLayer.Haze : JujutsuFxLayer.Surface),
+                    i == 0 ? JujutsuFxLayer.Core : (i == 1 ? JujutsuFxLayer.Haze : JujutsuFxLayer.Body),
                     JujutsuFxTextures.Streak, GojoEffectVisual.LookFor(colour)));
             }
             falls = new LineRenderer[fallCount];

@@ -79,7 +79,7 @@ namespace GojoSatoruMod.Visuals
                 Color faint = color;
                 faint.a = 0.95f;
                 ringSkins[i] = Track(GojoEffectVisual.BuildSkin("matGojo" + style.ToString() + "BurstRing" + i,
-                    faint, i == 0 ? JujutsuFxLayer.Core : i == 1 ? JujutsuFxLayer.Glow : JujutsuFxLayer.Heat,
+                    faint, i == 0 ? JujutsuFxLayer.Core : i == 1 ? JujutsuFxLayer.Body : JujutsuFxLayer.Haze,
                     null, GojoFxLook.Family));
 
             }
@@ -115,7 +115,7 @@ namespace GojoSatoruMod.Visuals
                 Color faint = color;
                 faint.a = 0.95f;
                 pathSkins[i] = Track(GojoEffectVisual.BuildSkin("matGojo" + style.ToString() + "EnergyPath" + i,
-                    faint, i == 0 ? JujutsuFxLayer.Core : i == 1 ? JujutsuFxLayer.Glow : JujutsuFxLayer.Heat,
+                    faint, i == 0 ? JujutsuFxLayer.Core : i == 1 ? JujutsuFxLayer.Body : JujutsuFxLayer.Haze,
                     JujutsuFxTextures.Streak, GojoFxLook.Family));
 
             }
@@ -146,7 +146,7 @@ namespace GojoSatoruMod.Visuals
                 Color tint = color;
                 tint.a = 1f;
                 flares[i] = GojoEffectVisual.BuildFlare(transform, style.ToString() + "BurstCore" + i,
-                    tint, i == 0 ? JujutsuFxLayer.Core : i == 1 ? JujutsuFxLayer.Glow : JujutsuFxLayer.Heat,
+                    tint, i == 0 ? JujutsuFxLayer.Core : i == 1 ? JujutsuFxLayer.Body : JujutsuFxLayer.Haze,
                     i % 2 == 0 ? 55f + i * 20f : -70f, out flareSkins[i], GojoFxLook.Family);
                 if (flareSkins[i].Material)
                 {

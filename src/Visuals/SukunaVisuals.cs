@@ -120,7 +120,7 @@ namespace GojoSatoruMod.Visuals
         /// </summary>
         internal static void Flare(Vector3 position, Color colour, float size, float life, float spin = 70f)
         {
-            if (flareFailureLogged || JujutsuFxBudget.Available(JujutsuFxBudget.Kind.Mesh) < 1)
+            if (flareFailureLogged || JujutsuFxBudget.Available(JujutsuFxBudget.Kind.Mesh, 1) < 1)
             {
                 return;
             }
@@ -142,7 +142,7 @@ namespace GojoSatoruMod.Visuals
                 Material material = renderer ? renderer.sharedMaterial : null;
                 Transform shape = quad.transform;
                 UnityEngine.Object.Destroy(quad, duration);
-                JujutsuFxBudget.Register(quad);
+                JujutsuFxBudget.Register(quad, JujutsuFxBudget.Kind.Mesh);
 
                 // Eases out to its full size, then snaps.
                 JujutsuFxSequence.Run(duration).While(t =>
@@ -484,7 +484,7 @@ namespace GojoSatoruMod.Visuals
                 : JujutsuFxMaterials.CreateLineMaterial("mat" + name, tint, glow, JujutsuFxTextures.Streak);
             renderer.sharedMaterial = material;
 
-            JujutsuFxBudget.Register(board);
+            JujutsuFxBudget.Register(board, JujutsuFxBudget.Kind.Mesh);
             into.Add(new SukunaCutStrand
             {
                 Item = board.transform,
@@ -560,7 +560,7 @@ namespace GojoSatoruMod.Visuals
                 return;
             }
             JujutsuFxLights.TryAddMinor(gameObject, color,
-                intensity: 2.2f, range: Mathf.Min(16f, Mathf.Max(3f, length * 0.3f)), width: length);
+                intensity: 2.2f, range: Mathf.Min(16f, Mathf.Max(3f, length * 0.3f)), effectRadius: length);
         }
 
         private void Place(Vector3 start, Vector3 end)
@@ -677,7 +677,7 @@ namespace GojoSatoruMod.Visuals
             SukunaVisuals.CutSparks(center, slashAxis, tint, initialWidth, halfLength * 2f);
 
             JujutsuFxLights.TryAddMinor(gameObject, color, intensity: 2.4f,
-                range: Mathf.Min(18f, Mathf.Max(3f, halfLength)), width: halfLength * 2f);
+                range: Mathf.Min(18f, Mathf.Max(3f, halfLength)), effectRadius: halfLength * 2f);
         }
 
         private void LateUpdate()

@@ -87,7 +87,7 @@ namespace GojoSatoruMod.Visuals
                     shellSkins[i] = MakeSkin(
                         "matGojoDomainWall" + i,
                         c,
-                        i == 0 ? JujutsuFxLayer.Glow : JujutsuFxLayer.SoftGlow,
+                        i == 0 ? JujutsuFxLayer.Body : JujutsuFxLayer.Haze,
                         JujutsuFxTextures.Grain);
                     renderer.sharedMaterial = shellSkins[i].Material;
                 }
@@ -102,7 +102,7 @@ namespace GojoSatoruMod.Visuals
             groundSkin = MakeSkin(
                 "matGojoDomainGround",
                      c,
-                seal ? JujutsuFxLayer.Overlay : JujutsuFxLayer.Glow,
+                seal ? JujutsuFxLayer.Core : JujutsuFxLayer.Body,
                 null);
             ground = MakeMeshChild("DomainGroundRing", groundSkin.Material, true, out groundMesh);
         }

@@ -47,7 +47,7 @@ namespace GojoSatoruMod.Guide
         // Coefficients read as percent.
         internal static string Damage(float coefficient) { return Number(coefficient * 100f) + "%"; }
         internal static string Share(float fraction) { return Number(fraction * 100f) + "%"; }
-        internal static string Number(float value) { return GojoSatoruMod.Content.StatText.Number(value); }
+        internal static string Number(float value) { return GojoSatoruMod.Components.StatText.Number(value); }
         internal static string Energy(float value) { return Number(value) + " energy"; }
         internal static string PerSecond(float value) { return Number(value) + " a second"; }
         internal static string Degrees(float value)

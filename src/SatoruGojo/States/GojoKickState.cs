@@ -53,7 +53,7 @@ namespace GojoSatoruMod.States
         {
             base.FixedUpdate();
 
-            GojoStateUtils.SlowMovementDuringAttack(characterMotor, isAuthority, movenessCoef: 0.5f);
+            GojoStateUtils.SlowMovementDuringAttack(characterMotor, isAuthority, retainedFraction: 0.5f);
             GojoStateUtils.GlideIntoBlow(
                 characterMotor, isAuthority, aimDirection, TurnDistance,
                 fixedAge, duration, HitFrame, (bool)flight && flight.IsFlightActive);

@@ -85,16 +85,16 @@ namespace GojoSatoruMod.Visuals
         {
             Color skirtTint = colour;
             skirtTint.a = 0.9f;
-            skirtSkin = MakeSkin("matGojoRepulseSkirt", skirtTint, JujutsuFxLayer.Body);
-            skirt = MakeMeshChild("RepulseSkirt", skirtSkin.Material, conform: true, out skirtMesh);
+            skirtSkin = MakeSkin("matGojoRepulseSkirt", skirtTint, JujutsuFxLayer.Body, null);
+            skirt = MakeMeshChild("RepulseSkirt", skirtSkin.Material, upright: true, out skirtMesh);
         }
 
         void BuildCone()
         {
             Color coneTint = colour;
             coneTint.a = ShowstopperWeight;
-            coneSkin = MakeSkin("matGojoRepulseCone", coneTint, JujutsuFxLayer.Core);
-            cone = MakeMeshChild("RepulseCone", coneSkin.Material, conform: false, out coneMesh);
+            coneSkin = MakeSkin("matGojoRepulseCone", coneTint, JujutsuFxLayer.Core, null);
+            cone = MakeMeshChild("RepulseCone", coneSkin.Material, upright: false, out coneMesh);
             JujutsuFxMesh.Cone(coneMesh, 1f, 1f, new Color(1f, 1f, 1f, 0.95f), new Color(1f, 1f, 1f, 0f),
                 Mathf.Clamp(Mathf.RoundToInt(radius * 1.5f) + 12, 12, 48), 0.3f, GetInstanceID());
         }
@@ -123,7 +123,7 @@ namespace GojoSatoruMod.Visuals
             float level = weight;
 
             JujutsuFxShake.Directional(at, aim, level);
-            JujutsuImpact.Surface(floor, Vector3.up, span * 0.6f, rupture: false);
+            JujutsuImpact.Surface(floor, Vector3.up, span * 0.6f, transmit: false);
 
             if (level >= ShowstopperWeight)
                 Showstopper(at, span, level, tint);
@@ -147,7 +147,7 @@ namespace GojoSatoruMod.Visuals
                             JujutsuMoteKind.Smoke, 0);
                     if (level >= 0.72f)
                         JujutsuFxScorch.Mark(floor, tint, span * ShowstopperWeight,
-                            Mathf.Lerp(8f, 22f, level), flattened: true);
+                            Mathf.Lerp(8f, 22f, level), dark: true);
                 });
         }
 
@@ -163,7 +163,7 @@ namespace GojoSatoruMod.Visuals
 
             CharacterBody struck = NearestBody(at, Mathf.Min(span * 0.5f, 8f));
             if (struck)
-                JujutsuFxHitStop.Hold(struck, 0.09f, allies: false);
+                JujutsuFxHitStop.Hold(struck, 0.09f, freezeMotion: false);
         }
 
         float SkirtLiftAt(float angle)

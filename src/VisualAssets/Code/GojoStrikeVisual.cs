@@ -64,7 +64,7 @@ namespace GojoSatoruMod.Visuals
             float level = WeightFor(size * 1.6f);
 
             JujutsuImpact.Strike(at, facing, new Color(0.95f, 0.96f, 1f, 1f), span, level, true, true);
-            JujutsuImpact.Surface(at, Vector3.up, span, rupture: false);
+            JujutsuImpact.Surface(at, Vector3.up, span, transmit: false);
         }
 
         // A crack that widens into the middle of its arc and closes again at both tips.

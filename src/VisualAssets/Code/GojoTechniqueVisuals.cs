@@ -51,8 +51,8 @@ namespace GojoSatoruMod.Visuals
             {
                 Color flareTint = tint;
                 flareTint.a = 1f;
-                JujutsuFxLayer layer = i == 0 ? JujutsuFxLayer.Aura :
-                    i == 1 ? JujutsuFxLayer.Core : JujutsuFxLayer.Bloom;
+                JujutsuFxLayer layer = i == 0 ? JujutsuFxLayer.Body :
+                    i == 1 ? JujutsuFxLayer.Core : JujutsuFxLayer.Haze;
                 flares[i] = GojoEffectVisual.BuildFlare(transform, "TechniqueHalo_" + i, flareTint, layer,
                     i % 2 == 0 ? 31f : -44f, out skins[i]);
                 if (flares[i])
@@ -86,8 +86,8 @@ namespace GojoSatoruMod.Visuals
                 trail.endColor = new Color(1f, 1f, 1f, 0f);
                 Color trailTintColor = tint;
                 trailTintColor.a = 1f;
-                JujutsuFxLayer layer = i == 0 ? JujutsuFxLayer.Aura :
-                    i == 1 ? JujutsuFxLayer.Core : JujutsuFxLayer.Bloom;
+                JujutsuFxLayer layer = i == 0 ? JujutsuFxLayer.Body :
+                    i == 1 ? JujutsuFxLayer.Core : JujutsuFxLayer.Haze;
                 GojoEffectVisual.Skin skin = GojoEffectVisual.BuildSkin("matTechniqueTrail" + i,
                     trailTintColor, layer, JujutsuFxTextures.Streak);
                 if (skin.Material)

@@ -563,7 +563,7 @@ namespace GojoSatoruMod.Visuals
                     else if (sukunaMixamoDriver && sprinting && !backward &&
                              Mathf.Abs(turnRate) > TurnLeanRate)
                     {
-                        pose = turnRate > 0f ? GojoCpuPose.SprintTurnL : GojoCpuPose.SprintTurnR;
+                        pose = turnRate > 0f ? GojoCpuPose.RunTurnLeft : GojoCpuPose.RunTurnRight;
                         poseTime = phase;
                         poseStrength = movementFraction;
                         PoseLocomotion(phase, movementFraction, sprintBlend);
@@ -651,7 +651,7 @@ namespace GojoSatoruMod.Visuals
                 {
                     float strike = Mathf.Sin(attackPhase * Mathf.PI);
                     bool punchRight = combatAnimation == CombatAnimation.RightPunch;
-                    pose = punchRight ? GojoCpuPose.RightPunch : GojoCpuPose.LeftPunch;
+                    pose = punchRight ? GojoCpuPose.PunchRight : GojoCpuPose.PunchLeft;
                     poseTime = attackPhase;
                     poseStrength = 1f;
                     ApplyPunchPose(punchRight, attackPhase, strike);

@@ -107,7 +107,7 @@ namespace GojoSatoruMod.Visuals
             {
                 Color stack = color;
                 stack.a = 1f;
-                JujutsuFxLayer fxLayer = layer == 0 ? JujutsuFxLayer.Field : layer == 1 ? JujutsuFxLayer.Energy : JujutsuFxLayer.Accent;
+                JujutsuFxLayer fxLayer = layer == 0 ? JujutsuFxLayer.Core : layer == 1 ? JujutsuFxLayer.Body : JujutsuFxLayer.Haze;
                 float spinDegrees = layer % 2 == 0 ? 26f + layer * 11f : -37f - layer * 9f;
                 flares[layer] = GojoEffectVisual.BuildFlare(transform, "OrbFlare" + layer, stack, fxLayer, spinDegrees, out skins[layer], look);
                 if (flares[layer])
@@ -196,7 +196,7 @@ namespace GojoSatoruMod.Visuals
                 trail.endColor = new Color(1f, 1f, 1f, 0f);
                 Color c = color;
                 c.a = 1f;
-                GojoEffectVisual.Skin skin = GojoEffectVisual.BuildSkin("matGojoOrbWake" + i, c, i == 0 ? JujutsuFxLayer.Field : i == 1 ? JujutsuFxLayer.Energy : JujutsuFxLayer.Accent, JujutsuFxTextures.Streak, look);
+                GojoEffectVisual.Skin skin = GojoEffectVisual.BuildSkin("matGojoOrbWake" + i, c, i == 0 ? JujutsuFxLayer.Core : i == 1 ? JujutsuFxLayer.Body : JujutsuFxLayer.Haze, JujutsuFxTextures.Streak, look);
                 trail.sharedMaterial = skin.Material;
                 JujutsuFxMaterials.Claim(wake, skin.Material);
                 trails[i] = trail;
@@ -375,7 +375,7 @@ namespace GojoSatoruMod.Visuals
 
             marks++;
             JujutsuFxScorch.Mark(hit.point, color, Mathf.Clamp(radius * 1.6f, 2f, 12f), CorridorSpacing, true);
-            JujutsuImpact.Surface(hit.point, hit.normal, radius);
+            JujutsuImpact.Surface(hit.point, hit.normal, radius, false);
             JujutsuMotes.Burst(hit.point, Vector3.up, color, radius, JujutsuMoteKind.Dust);
         }
 

@@ -100,7 +100,7 @@ namespace GojoSatoruMod.States
                 // Out of power with nothing left in reserve – nothing to pay with, so it cannot be declared.
                 chantStarved = isAuthority && !GojoChant.CanAffordLine(characterBody, GojoTechnique.Red);
             }
-            if (chanting) chant = GojoChant.Orb(animated: true);
+            if (chanting) chant = GojoChant.Orb(red: true);
 
             Ray aimRay = GetAimRay();
             aimDirection = aimRay.direction.normalized;
@@ -148,7 +148,7 @@ namespace GojoSatoruMod.States
                 if (isAuthority && !spokeCallout)
                     spokeCallout = GojoStateUtils.TrySpeakOrbCallout(characterBody, true, sourceHeld, fixedAge, chant);
 
-                if (chanting && chant == null) chant = GojoChant.Orb(animated: true);
+                if (chanting && chant == null) chant = GojoChant.Orb(red: true);
                 if (chant != null)
                 {
                     if (isAuthority && !chantRanDry)
@@ -223,7 +223,7 @@ namespace GojoSatoruMod.States
         private void BuildOrbVisuals()
         {
             float standOff = 5f;
-            orbFlare = GojoFx.Flare("GojoRedOrbFlare", orbPosition, GojoAssets.Red, standOff, 95f, GojoFxLook.Orb, withRing: false);
+            orbFlare = GojoFx.Flare("GojoRedOrbFlare", orbPosition, GojoAssets.Red, standOff, 95f, GojoFxLook.Orb, solid: false);
             DriveOrbVisuals(0f);
         }
 
@@ -260,7 +260,7 @@ namespace GojoSatoruMod.States
             // No attribution prefab: the blue it drags is credited where Gojo threw from, not where the orb hangs.
             GojoDamageUtility.RedSphere(gameObject, GetTeam(), orbPosition, aimDirection,
                 Mathf.Lerp(BaseHoldDamageRadius, MaximumHoldDamageRadius, charge), damageStat * JujutsuConfig.RedDamage.Value * Mathf.Lerp(0.12f, HoldTickInterval, charge),
-                RollCrit(), 0.15f, force: Mathf.Lerp(0.25f, 0.6f, charge), riteId: "Reversal Red");
+                RollCrit(), 0.15f, forceMultiplier: Mathf.Lerp(0.25f, 0.6f, charge), label: "Reversal Red");
         }
 
         private void UpdateControlledOrb()
@@ -314,7 +314,7 @@ namespace GojoSatoruMod.States
             swarmFlares = new GojoFlare[count];
             float standOff = 5f;
             for (int i = 0; i < count; i++)
-                swarmFlares[i] = GojoFx.Flare("GojoRedSwarmHold" + i, orbPosition, GojoAssets.Red, standOff, 110f, GojoFxLook.Orb, withRing: true);
+                swarmFlares[i] = GojoFx.Flare("GojoRedSwarmHold" + i, orbPosition, GojoAssets.Red, standOff, 110f, GojoFxLook.Orb, solid: true);
             DriveSwarmVisuals(0f);
         }
 
@@ -358,7 +358,7 @@ namespace GojoSatoruMod.States
                 if (chant == null || chant.Reached == 0)
                 {
                     spokeCallout = true;
-                    GojoStateUtils.SpeakOrbCallout(characterBody, allyAudible: true);
+                    GojoStateUtils.SpeakOrbCallout(characterBody, red: true);
                 }
             }
             // Cut and not unwound – see GojoChant.Cut for how the reveal is left hearing nothing then.

@@ -1,0 +1,123 @@
+// Stand-in for Risk of Rain 2's smaller body parts: SetStateOnHurt (stuns, freezes, hit stuns), FootstepHandler (step sounds), TemporaryVisualEffect.
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public class SetStateOnHurt : NetworkBehaviour, IOnTakeDamageServerReceiver
+    {
+        public EntityStateMachine targetStateMachine;
+        public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
+        public bool canBeStunned = true;
+        public bool canBeFrozen = true;
+        public bool canBeHitStunned = true;
+        public float hitThreshold = 0.1f;
+        public EntityStates.SerializableEntityStateType hurtState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.StunState));
+        private CharacterBody body;
+
+        protected virtual void Awake()
+        {
+            body = GetComponent<CharacterBody>();
+            if (!targetStateMachine) targetStateMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
+        }
+
+        public static void SetStunOnObject(GameObject target, float duration)
+        {
+            SetStateOnHurt hurt = target ? target.GetComponent<SetStateOnHurt>() : null;
+            if (hurt && hurt.canBeStunned) hurt.SetStun(duration);
+        }
+
+        public void SetStun(float duration)
+        {
+            if (!canBeStunned || !targetStateMachine) return;
+            EntityStates.StunState stun = new EntityStates.StunState { stunDuration = duration };
+            targetStateMachine.SetInterruptState(stun, EntityStates.InterruptPriority.Pain);
+            foreach (EntityStateMachine machine in idleStateMachine)
+                if (machine) machine.SetNextState(new EntityStates.Idle());
+        }
+
+        public void SetFrozen(float duration)
+        {
+            if (canBeFrozen) SetStun(duration);
+        }
+
+        public void OnTakeDamageServer(DamageReport damageReport)
+        {
+            if (damageReport == null || damageReport.damageInfo == null || !body || !body.healthComponent || !body.healthComponent.alive) return;
+            DamageInfo info = damageReport.damageInfo;
+            if ((info.damageType.damageType & DamageType.Stun1s) != 0) SetStun(1f);
+            else if ((info.damageType.damageType & DamageType.Freeze2s) != 0) SetFrozen(2f);
+            else if (canBeHitStunned && damageReport.damageDealt > body.healthComponent.fullCombinedHealth * hitThreshold && targetStateMachine
+                && targetStateMachine.CanInterruptState(EntityStates.InterruptPriority.Pain))
+                targetStateMachine.SetNextState(new EntityStates.StunState { stunDuration = 0.3f });
+        }
+    }
+
+    public class FootstepHandler : MonoBehaviour
+    {
+        public string baseFootstepString = "";
+        public string sprintFootstepOverrideString = "";
+        public string baseFootliftString = "";
+        public string sprintFootliftOverrideString = "";
+        public bool enableFootstepDust;
+        public GameObject footstepDustPrefab;
+        private CharacterBody body;
+
+        protected virtual void Start() { body = GetComponentInParent<CharacterBody>(); }
+
+        public void Footstep(string childName)
+        {
+            string sound = body && body.isSprinting && !string.IsNullOrEmpty(sprintFootstepOverrideString) ? sprintFootstepOverrideString : baseFootstepString;
+            if (!string.IsNullOrEmpty(sound)) Util.PlaySound(sound, body ? body.gameObject : gameObject);
+        }
+
+        public void Footlift(string childName)
+        {
+            string sound = body && body.isSprinting && !string.IsNullOrEmpty(sprintFootliftOverrideString) ? sprintFootliftOverrideString : baseFootliftString;
+            if (!string.IsNullOrEmpty(sound)) Util.PlaySound(sound, body ? body.gameObject : gameObject);
+        }
+    }
+
+    public class TemporaryVisualEffect : MonoBehaviour
+    {
+        public enum VisualState { Enter, Exit }
+
+        public float radius = 1f;
+        public Transform parentTransform;
+        public Transform visualTransform;
+        public HealthComponent healthComponent;
+        public VisualState visualState;
+        public MonoBehaviour[] enterComponents = new MonoBehaviour[0];
+        public MonoBehaviour[] exitComponents = new MonoBehaviour[0];
+
+        protected virtual void Update()
+        {
+            if (parentTransform) transform.position = parentTransform.position;
+            if (visualState == VisualState.Exit || !healthComponent || !healthComponent.alive) Destroy(gameObject);
+        }
+    }
+}
+
+namespace EntityStates
+{
+    public class StunState : BaseState
+    {
+        public float stunDuration = 1f;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            if (characterMotor) characterMotor.moveDirection = Vector3.zero;
+            if (rigidbodyMotor) rigidbodyMotor.moveVector = Vector3.zero;
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (characterMotor) characterMotor.moveDirection = Vector3.zero;
+            if (fixedAge >= stunDuration && isAuthority) outer.SetNextStateToMain();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
+    }
+}

@@ -1,0 +1,374 @@
+// Stand-in for Risk of Rain 2's body neighbours: HoldoutZoneController, FogDamageController/IZone, MapZone, TeleportHelper, plus RoR2.Orbs (Orb, OrbManager) and RoR2.Navigation (flat NodeGraph).
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public interface IZone
+    {
+        bool IsInBounds(Vector3 position);
+    }
+
+    public class ShieldTankExplosionPrefab : MonoBehaviour { }
+
+    public class HoldoutZoneController : NetworkBehaviour
+    {
+        public delegate void CalcRadiusDelegate(ref float radius);
+        public delegate void CalcChargeRateDelegate(ref float rate);
+        public delegate void CalcAccumulatedChargeDelegate(ref float charge);
+        public delegate void CalcColorDelegate(ref Color color);
+
+        public float baseRadius = 20f;
+        public float baseChargeDuration = 90f;
+        public float minimumRadius = 1f;
+        public float dischargeRate;
+        public TeamIndex chargingTeam = TeamIndex.Player;
+        public bool applyFocusConvergence;
+        public bool applyHealingNova;
+        public string inBoundsObjectiveToken = "";
+        public string outOfBoundsObjectiveToken = "";
+        public event CalcRadiusDelegate calcRadius;
+        public event CalcChargeRateDelegate calcChargeRate;
+        public event CalcAccumulatedChargeDelegate calcAccumulatedCharge;
+        public event CalcColorDelegate calcColor;
+        public event Action<HoldoutZoneController> onCharged;
+
+        public float charge { get; set; }
+        public float currentRadius { get; private set; }
+        public bool isAnyoneCharging { get; private set; }
+        public int displayChargePercent => Mathf.FloorToInt(charge * 100f);
+
+        protected virtual void Awake() { currentRadius = baseRadius; }
+
+        protected virtual void OnEnable() => On.RoR2.HoldoutZoneController.RunOnEnable(s => s.OnEnableOwn(), this);
+
+        private void OnEnableOwn()
+        {
+            InstanceTracker.Add(this);
+        }
+
+        protected virtual void OnDisable() { InstanceTracker.Remove(this); }
+
+        public int CountPlayersInRadius(Vector3 origin, float chargingRadiusSqr, TeamIndex teamIndex)
+        {
+            int count = 0;
+            foreach (TeamComponent member in TeamComponent.GetTeamMembers(teamIndex))
+            {
+                CharacterBody body = member ? member.body : null;
+                if (!body || !body.healthComponent || !body.healthComponent.alive || !body.isPlayerControlled) continue;
+                if ((body.corePosition - origin).sqrMagnitude <= chargingRadiusSqr) count++;
+            }
+            return count;
+        }
+
+        public bool IsBodyInChargingRadius(CharacterBody body)
+            => body && (body.corePosition - transform.position).sqrMagnitude <= currentRadius * currentRadius;
+
+        protected virtual void FixedUpdate()
+        {
+            if (!NetworkServer.active) return;
+            float radius = baseRadius;
+            calcRadius?.Invoke(ref radius);
+            currentRadius = Mathf.Max(minimumRadius, radius);
+            int inside = CountPlayersInRadius(transform.position, currentRadius * currentRadius, chargingTeam);
+            isAnyoneCharging = inside > 0;
+            float rate = isAnyoneCharging ? 1f / Mathf.Max(0.01f, baseChargeDuration) : -dischargeRate;
+            calcChargeRate?.Invoke(ref rate);
+            if (charge >= 1f) return;
+            float next = Mathf.Clamp01(charge + rate * Time.fixedDeltaTime);
+            calcAccumulatedCharge?.Invoke(ref next);
+            charge = Mathf.Clamp01(next);
+            if (charge >= 1f) onCharged?.Invoke(this);
+        }
+    }
+
+    public class FogDamageController : NetworkBehaviour
+    {
+        public TeamFilter teamFilter;
+        public bool invertTeamFilter;
+        public float tickPeriodSeconds = 1f;
+        public float healthFractionPerSecond = 0.025f;
+        public float healthFractionRampCoefficientPerSecond;
+        public BuffDef dangerBuffDef;
+        public float dangerBuffDuration = 0.6f;
+        public readonly List<IZone> safeZones = new List<IZone>();
+        private readonly List<IZone> initialZones = new List<IZone>();
+        private readonly Dictionary<CharacterBody, float> exposure = new Dictionary<CharacterBody, float>();
+        private float tickTimer;
+
+        protected virtual void Start() => On.RoR2.FogDamageController.RunStart(s => s.StartOwn(), this);
+
+        private void StartOwn()
+        {
+            if (!teamFilter) teamFilter = GetComponent<TeamFilter>();
+            foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
+                if (behaviour is IZone zone && !safeZones.Contains(zone)) { safeZones.Add(zone); initialZones.Add(zone); }
+        }
+
+        public void AddSafeZone(IZone zone) { if (zone != null && !safeZones.Contains(zone)) safeZones.Add(zone); }
+        public void RemoveSafeZone(IZone zone) { safeZones.Remove(zone); }
+
+        public bool IsSafe(Vector3 position)
+        {
+            foreach (IZone zone in safeZones) if (zone != null && zone.IsInBounds(position)) return true;
+            return false;
+        }
+
+        public IEnumerable<CharacterBody> GetAffectedBodies()
+        {
+            TeamIndex filterTeam = teamFilter ? teamFilter.teamIndex : TeamIndex.None;
+            for (TeamIndex team = 0; team < TeamIndex.Count; team++)
+            {
+                bool matches = team == filterTeam;
+                if (invertTeamFilter == matches) continue;
+                foreach (TeamComponent member in TeamComponent.GetTeamMembers(team))
+                    if (member && member.body) yield return member.body;
+            }
+        }
+
+        protected virtual void FixedUpdate()
+        {
+            if (!NetworkServer.active) return;
+            tickTimer -= Time.fixedDeltaTime;
+            if (tickTimer > 0f) return;
+            tickTimer += tickPeriodSeconds;
+            List<CharacterBody> bodies = new List<CharacterBody>(GetAffectedBodies());
+            foreach (CharacterBody body in bodies)
+            {
+                if (!body || !body.healthComponent || !body.healthComponent.alive) continue;
+                if (IsSafe(body.corePosition)) { exposure.Remove(body); continue; }
+                exposure.TryGetValue(body, out float exposed);
+                exposed += tickPeriodSeconds;
+                exposure[body] = exposed;
+                float fraction = (healthFractionPerSecond + healthFractionRampCoefficientPerSecond * exposed) * tickPeriodSeconds;
+                if (dangerBuffDef) body.AddTimedBuff(dangerBuffDef, dangerBuffDuration);
+                body.healthComponent.TakeDamage(new DamageInfo
+                {
+                    damage = body.healthComponent.fullCombinedHealth * fraction,
+                    position = body.corePosition,
+                    damageType = DamageType.BypassArmor | DamageType.BypassBlock | DamageType.DoT,
+                    procCoefficient = 0f,
+                    damageColorIndex = DamageColorIndex.Void,
+                });
+            }
+        }
+    }
+
+    public class MapZone : MonoBehaviour
+    {
+        public enum TriggerType { TriggerExit, TriggerEnter }
+        public enum ZoneType { OutOfBounds, KickOutPlayers }
+
+        public TriggerType triggerType;
+        public ZoneType zoneType;
+        public Transform explicitDestination;
+
+        public void TeleportBody(CharacterBody characterBody) => On.RoR2.MapZone.RunTeleportBody((s, b) => s.TeleportBodyOwn(b), this, characterBody);
+
+        private void TeleportBodyOwn(CharacterBody characterBody)
+        {
+            if (!characterBody) return;
+            Vector3 destination = explicitDestination ? explicitDestination.position : new Vector3(characterBody.corePosition.x, 1f, characterBody.corePosition.z);
+            TeleportHelper.TeleportBody(characterBody, destination);
+            if (characterBody.healthComponent && zoneType == ZoneType.OutOfBounds && !characterBody.isPlayerControlled)
+                characterBody.healthComponent.Suicide(gameObject, gameObject, DamageType.OutOfBounds);
+        }
+
+        protected virtual void FixedUpdate()
+        {
+            if (triggerType != TriggerType.TriggerEnter) return;
+            Collider zone = GetComponent<Collider>();
+            if (!zone) return;
+            foreach (CharacterBody body in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
+            {
+                if (!body || !body.healthComponent || !body.healthComponent.alive) continue;
+                if ((zone.ClosestPoint(body.corePosition) - body.corePosition).sqrMagnitude < 1e-6f) TeleportBody(body);
+            }
+        }
+    }
+
+    public static class TeleportHelper
+    {
+        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
+        {
+            if (!body) return;
+            Vector3 offset = body.transform.position - body.footPosition;
+            TeleportGameObject(body.gameObject, targetFootPosition + offset);
+        }
+
+        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition, bool forceOutOfVehicle) => TeleportBody(body, targetFootPosition);
+
+        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition)
+        {
+            if (!gameObject) return;
+            Vector3 delta = newPosition - gameObject.transform.position;
+            OnTeleport(gameObject, newPosition, delta, gameObject.transform.rotation, false);
+        }
+
+        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition, Quaternion newRotation, bool useRotation)
+        {
+            if (!gameObject) return;
+            Vector3 delta = newPosition - gameObject.transform.position;
+            OnTeleport(gameObject, newPosition, delta, newRotation, useRotation);
+        }
+
+        public static void OnTeleport(GameObject gameObject, Vector3 newPosition, Vector3 delta, Quaternion newRotation, bool useRotation)
+            => On.RoR2.TeleportHelper.RunOnTeleport_GameObject_Vector3_Vector3_Quaternion_bool(OnTeleportOwn, gameObject, newPosition, delta, newRotation, useRotation);
+
+        private static void OnTeleportOwn(GameObject gameObject, Vector3 newPosition, Vector3 delta, Quaternion newRotation, bool useRotation)
+        {
+            if (!gameObject) return;
+            CharacterMotor motor = gameObject.GetComponent<CharacterMotor>();
+            if (motor && motor.Motor)
+            {
+                motor.Motor.SetPosition(newPosition);
+                if (useRotation) motor.Motor.SetRotation(newRotation);
+                motor.velocity = Vector3.zero;
+            }
+            else
+            {
+                gameObject.transform.position = newPosition;
+                if (useRotation) gameObject.transform.rotation = newRotation;
+            }
+            Rigidbody rigidbody = gameObject.GetComponent<Rigidbody>();
+            if (rigidbody) rigidbody.position = newPosition;
+        }
+    }
+}
+
+namespace RoR2.Orbs
+{
+    public abstract class Orb
+    {
+        public Vector3 origin;
+        public HurtBox target;
+        public float duration;
+        public float timeUntilArrival;
+        public float distanceToTarget => target ? Vector3.Distance(origin, target.transform.position) : 0f;
+
+        public virtual void Begin() { }
+        public virtual void OnArrival() { }
+    }
+
+    public class OrbManager : MonoBehaviour
+    {
+        private static OrbManager _instance;
+        public static OrbManager instance
+        {
+            get
+            {
+                if (!_instance)
+                {
+                    GameObject holder = new GameObject("OrbManager");
+                    DontDestroyOnLoad(holder);
+                    _instance = holder.AddComponent<OrbManager>();
+                }
+                return _instance;
+            }
+        }
+
+        private readonly List<Orb> travelling = new List<Orb>();
+
+        protected virtual void Awake() { _instance = this; }
+
+        public void AddOrb(Orb orb)
+        {
+            if (orb == null) return;
+            orb.Begin();
+            orb.timeUntilArrival = orb.duration;
+            if (orb.timeUntilArrival <= 0f) orb.OnArrival();
+            else travelling.Add(orb);
+        }
+
+        protected virtual void FixedUpdate()
+        {
+            for (int i = travelling.Count - 1; i >= 0; i--)
+            {
+                Orb orb = travelling[i];
+                orb.timeUntilArrival -= Time.fixedDeltaTime;
+                if (orb.timeUntilArrival > 0f) continue;
+                travelling.RemoveAt(i);
+                orb.OnArrival();
+            }
+        }
+    }
+}
+
+namespace RoR2.Navigation
+{
+    [Flags]
+    public enum HullMask { None = 0, Human = 1, Golem = 2, BeetleQueen = 4 }
+
+    public class NodeGraph : ScriptableObject
+    {
+        public struct NodeIndex : IEquatable<NodeIndex>
+        {
+            public int nodeIndex;
+            public NodeIndex(int nodeIndex) { this.nodeIndex = nodeIndex; }
+            public static readonly NodeIndex invalid = new NodeIndex(-1);
+            public bool Equals(NodeIndex other) => nodeIndex == other.nodeIndex;
+            public override bool Equals(object obj) => obj is NodeIndex other && Equals(other);
+            public override int GetHashCode() => nodeIndex;
+            public static bool operator ==(NodeIndex a, NodeIndex b) => a.nodeIndex == b.nodeIndex;
+            public static bool operator !=(NodeIndex a, NodeIndex b) => a.nodeIndex != b.nodeIndex;
+        }
+
+        [Serializable]
+        public struct Node
+        {
+            public Vector3 position;
+            public HullMask forbiddenHulls;
+        }
+
+        public Node[] nodes = Array.Empty<Node>();
+
+        public static NodeGraph CreateFlatGrid(Vector3 center, float halfSize, float spacing)
+        {
+            NodeGraph graph = CreateInstance<NodeGraph>();
+            graph.name = "FlatGroundNodes";
+            List<Node> made = new List<Node>();
+            int steps = Mathf.Max(1, Mathf.FloorToInt(halfSize * 2f / Mathf.Max(0.5f, spacing)));
+            for (int x = 0; x <= steps; x++)
+                for (int z = 0; z <= steps; z++)
+                    made.Add(new Node { position = new Vector3(center.x - halfSize + x * spacing, 0f, center.z - halfSize + z * spacing) });
+            graph.nodes = made.ToArray();
+            return graph;
+        }
+
+        public int GetNodeCount() => nodes.Length;
+
+        public bool GetNodePosition(NodeIndex nodeIndex, out Vector3 position)
+        {
+            if (nodeIndex.nodeIndex >= 0 && nodeIndex.nodeIndex < nodes.Length) { position = nodes[nodeIndex.nodeIndex].position; return true; }
+            position = Vector3.zero;
+            return false;
+        }
+
+        public List<NodeIndex> FindNodesInRange(Vector3 position, float minRange, float maxRange, HullMask hullMask)
+        {
+            List<NodeIndex> found = new List<NodeIndex>();
+            float minSqr = minRange * minRange, maxSqr = maxRange * maxRange;
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                if ((nodes[i].forbiddenHulls & hullMask) != 0) continue;
+                float d = (nodes[i].position - position).sqrMagnitude;
+                if (d >= minSqr && d <= maxSqr) found.Add(new NodeIndex(i));
+            }
+            return found;
+        }
+
+        public NodeIndex FindClosestNode(Vector3 position, HullClassification hullClassification, float maxDistance = float.PositiveInfinity)
+        {
+            int best = -1;
+            float bestSqr = maxDistance * maxDistance;
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                float d = (nodes[i].position - position).sqrMagnitude;
+                if (d <= bestSqr) { bestSqr = d; best = i; }
+            }
+            return new NodeIndex(best);
+        }
+    }
+}

@@ -1,0 +1,254 @@
+// Stand-in for Risk of Rain 2's application and players: RoR2Application, UserProfile, LocalUser(Manager), NetworkUser, PlayerCharacterMasterController, PingerController, PauseManager, MusicController.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using RoR2.UI;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public class RoR2Application : MonoBehaviour
+    {
+        public static RoR2Application instance { get; private set; }
+        public static bool loadFinished { get; private set; }
+        public static event Action onLoad;
+        public static event Action onStart;
+        public static event Action onUpdate;
+        public static event Action onFixedUpdate;
+        public static event Action onLateUpdate;
+        public static bool isInSinglePlayer => !isInMultiPlayer;
+        public static bool isInMultiPlayer { get; set; }
+        public static bool isInLocalMultiPlayer => false;
+        public static bool isDedicatedServer => false;
+        public static bool cvCheatsEnabled;
+        public const string messageForModders = "stand-in";
+        public static string GetBuildId() => "1.3.9-standin";
+
+        private void Awake()
+        {
+            if (instance && instance != this) { Destroy(gameObject); return; }
+            instance = this;
+            DontDestroyOnLoad(gameObject);
+        }
+        private void Start() { onStart?.Invoke(); }
+        private void Update() => onUpdate?.Invoke();
+        private void FixedUpdate() => onFixedUpdate?.Invoke();
+        private void LateUpdate() => onLateUpdate?.Invoke();
+
+        // The driver calls this once content is in: loadFinished turns true, then onLoad fires.
+        public static void FinishLoad()
+        {
+            loadFinished = true;
+            Delegate[] handlers = onLoad?.GetInvocationList() ?? new Delegate[0];
+            foreach (Delegate d in handlers)
+            {
+                try { ((Action)d)(); }
+                catch (Exception e) { Debug.LogError("[RoR2Application] onLoad handler threw: " + e); }
+            }
+        }
+    }
+
+    public class UserProfile
+    {
+        public static event Action<UserProfile, UnlockableDef> onUnlockableGranted;
+        public static event Action<UserProfile> onLoadoutChangedGlobal;
+        public string fileName;
+        public string name;
+        public bool loggedIn;
+        public bool saveRequested;
+        public readonly HashSet<string> unlockables = new HashSet<string>();
+        public readonly HashSet<PickupIndex> discoveredPickups = new HashSet<PickupIndex>();
+        public readonly HashSet<string> achievements = new HashSet<string>();
+        public readonly Dictionary<string, ulong> stats = new Dictionary<string, ulong>();
+        public SurvivorDef survivorPreference;
+
+        public UserProfile(string name, string fileName) { this.name = name; this.fileName = fileName; }
+
+        public void OnLogin() => On.RoR2.UserProfile.RunOnLogin(s => s.OnLoginOwn(), this);
+        private void OnLoginOwn() { loggedIn = true; }
+        public void OnLogout() { loggedIn = false; }
+
+        public bool HasUnlockable(UnlockableDef def) => def && unlockables.Contains(def.cachedName);
+        public bool HasUnlockable(string name) => name != null && unlockables.Contains(name);
+        public void GrantUnlockable(UnlockableDef def)
+        {
+            if (!def || unlockables.Contains(def.cachedName)) return;
+            unlockables.Add(def.cachedName);
+            onUnlockableGranted?.Invoke(this, def);
+            RequestEventualSave();
+        }
+        public void RevokeUnlockable(UnlockableDef def) { if (def) unlockables.Remove(def.cachedName); }
+        public bool HasDiscoveredPickup(PickupIndex pickup) => discoveredPickups.Contains(pickup);
+        public void DiscoverPickup(PickupIndex pickup) { if (pickup.isValid) discoveredPickups.Add(pickup); }
+        public bool HasAchievement(string name) => achievements.Contains(name);
+        public void AddAchievement(string name, bool isExternal) => achievements.Add(name);
+        public void RequestEventualSave() => saveRequested = true;
+    }
+
+    public class LocalUser
+    {
+        public int id;
+        public UserProfile userProfile;
+        public NetworkUser currentNetworkUser;
+        public MPEventSystem eventSystem;
+        public CameraRigController cameraRigController;
+        public Rewired.Player inputPlayer;
+        public bool isUIFocused => eventSystem && eventSystem.isCursorVisible;
+        public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
+        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
+        public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
+        public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
+        public PlayerCharacterMasterController cachedMasterController => cachedMaster ? cachedMaster.playerCharacterMasterController : null;
+    }
+
+    public static class LocalUserManager
+    {
+        private static readonly List<LocalUser> users = new List<LocalUser>();
+        public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = new ReadOnlyCollection<LocalUser>(users);
+        public static event Action<LocalUser> onUserSignIn;
+        public static event Action<LocalUser> onUserSignOut;
+        public static bool isAnyUserSignedIn => users.Count > 0;
+        public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
+        public static LocalUser FindLocalUser(int id) { foreach (LocalUser u in users) if (u.id == id) return u; return null; }
+
+        public static LocalUser AddUser(UserProfile profile, Rewired.Player player)
+        {
+            var user = new LocalUser { id = users.Count + 1, userProfile = profile, inputPlayer = player };
+            users.Add(user);
+            profile.OnLogin();
+            onUserSignIn?.Invoke(user);
+            return user;
+        }
+    }
+
+    public class NetworkUser : NetworkBehaviour
+    {
+        private static readonly List<NetworkUser> instances = new List<NetworkUser>();
+        private static readonly List<NetworkUser> localPlayers = new List<NetworkUser>();
+        public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = new ReadOnlyCollection<NetworkUser>(instances);
+        public static readonly ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList = new ReadOnlyCollection<NetworkUser>(localPlayers);
+        public static event Action<NetworkUser> onPostNetworkUserStart;
+        public static event Action<NetworkUser> onNetworkUserDiscovered;
+
+        public LocalUser localUser;
+        public string userName = "Player";
+        public BodyIndex bodyIndexPreference = BodyIndex.None;
+        public GameObject masterObject;
+        public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
+        public PlayerCharacterMasterController masterController => master ? master.playerCharacterMasterController : null;
+        public bool isParticipating => masterObject;
+
+        private void OnEnable() { if (!instances.Contains(this)) instances.Add(this); if (localUser != null && !localPlayers.Contains(this)) localPlayers.Add(this); }
+        private void Start() { onNetworkUserDiscovered?.Invoke(this); onPostNetworkUserStart?.Invoke(this); }
+        private void OnDisable() { instances.Remove(this); localPlayers.Remove(this); }
+
+        public void SetLocalUser(LocalUser user)
+        {
+            localUser = user;
+            if (user != null) { user.currentNetworkUser = this; if (user.userProfile != null) userName = user.userProfile.name; if (!localPlayers.Contains(this) && isActiveAndEnabled) localPlayers.Add(this); }
+        }
+        public CharacterBody GetCurrentBody() { CharacterMaster m = master; return m ? m.GetBody() : null; }
+        public string GetNetworkPlayerName() => userName;
+        public void SetSurvivorPreferenceClient(SurvivorDef def) { if (def && def.bodyPrefab) bodyIndexPreference = BodyCatalog.FindBodyIndex(def.bodyPrefab); }
+        public SurvivorDef GetSurvivorPreference() => SurvivorCatalog.FindSurvivorDefFromBody(BodyCatalog.GetBodyPrefab(bodyIndexPreference));
+    }
+
+    public class PlayerCharacterMasterController : NetworkBehaviour
+    {
+        private static readonly List<PlayerCharacterMasterController> list = new List<PlayerCharacterMasterController>();
+        public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = new ReadOnlyCollection<PlayerCharacterMasterController>(list);
+        public static event Action<PlayerCharacterMasterController> onPlayerAdded;
+        public static event Action<PlayerCharacterMasterController> onPlayerRemoved;
+
+        public GameObject networkUserObject;
+        public NetworkUser networkUser => networkUserObject ? networkUserObject.GetComponent<NetworkUser>() : null;
+        private CharacterMaster _master;
+        public CharacterMaster master => _master ? _master : (_master = GetComponent<CharacterMaster>());
+        public CharacterBody body => master ? master.GetBody() : null;
+        public PingerController pingerController;
+
+        private void Awake()
+        {
+            _master = GetComponent<CharacterMaster>();
+            pingerController = GetComponent<PingerController>() ?? gameObject.AddComponent<PingerController>();
+        }
+        private void OnEnable() { if (!list.Contains(this)) { list.Add(this); onPlayerAdded?.Invoke(this); } }
+        private void OnDisable() { if (list.Remove(this)) onPlayerRemoved?.Invoke(this); }
+
+        // The ping button (middle mouse): pings the enemy body nearest the aim ray, or the ground point it meets.
+        private void Update()
+        {
+            if (!Input.GetMouseButtonDown(2) || !pingerController) return;
+            CharacterBody me = body;
+            if (!me) return;
+            Ray aim = me.inputBank ? me.inputBank.GetAimRay() : new Ray(me.corePosition, me.transform.forward);
+            GameObject best = null;
+            float bestScore = float.MaxValue;
+            foreach (CharacterBody other in CharacterBody.readOnlyInstancesList)
+            {
+                if (!other || other == me || (other.healthComponent && !other.healthComponent.alive)) continue;
+                Vector3 to = other.corePosition - aim.origin;
+                float along = Vector3.Dot(to, aim.direction);
+                if (along <= 0f || along > 1000f) continue;
+                float off = (to - aim.direction * along).magnitude;
+                if (off > 2f + other.radius) continue;
+                if (along < bestScore) { bestScore = along; best = other.gameObject; }
+            }
+            Vector3 point = best ? best.transform.position
+                : Physics.Raycast(aim, out RaycastHit hit, 1000f) ? hit.point : aim.origin + aim.direction * 30f;
+            pingerController.Ping(best, point);
+        }
+
+        public void LinkToNetworkUserServer(NetworkUser user)
+        {
+            networkUserObject = user ? user.gameObject : null;
+            if (user) user.masterObject = gameObject;
+        }
+
+        public string GetDisplayName() => networkUser ? networkUser.userName : "";
+    }
+
+    public class PingerController : NetworkBehaviour
+    {
+        public struct PingInfo
+        {
+            public bool active;
+            public Vector3 origin;
+            public Vector3 normal;
+            public NetworkInstanceId targetNetworkIdentity;
+            public GameObject targetGameObject;
+        }
+
+        public PingInfo currentPing;
+        public float pingStock = 3f;
+
+        public void SetCurrentPing(PingInfo ping) => currentPing = ping;
+        public void Ping(GameObject target, Vector3 point)
+        {
+            currentPing = new PingInfo { active = true, origin = point, normal = Vector3.up, targetGameObject = target };
+        }
+        public void ClearPing() => currentPing = default;
+    }
+
+    public static class PauseManager
+    {
+        public static bool isPaused { get; set; }
+        public static event Action onPauseStartGlobal;
+        public static event Action onPauseEndGlobal;
+        public static void SetPaused(bool paused)
+        {
+            if (paused == isPaused) return;
+            isPaused = paused;
+            if (paused) onPauseStartGlobal?.Invoke(); else onPauseEndGlobal?.Invoke();
+        }
+    }
+
+    public class MusicController : MonoBehaviour
+    {
+        public static MusicController Instance { get; private set; }
+        public readonly List<string> postedEvents = new List<string>();
+        private void Awake() { Instance = this; }
+        private void OnDestroy() { if (Instance == this) Instance = null; }
+    }
+}

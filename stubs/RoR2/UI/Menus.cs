@@ -1,0 +1,287 @@
+// Stand-in for Risk of Rain 2's menus: character select (skill strips), loadout panel, logbook pages, main menu, survivor mannequins and the HUD overlay namespace.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using RoR2.Skills;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace RoR2.UI
+{
+    public class CharacterSelectController : MonoBehaviour
+    {
+        public RectTransform skillStripContainer;
+        public RectTransform loadoutPanelContainer;
+        public TextMeshProUGUI survivorName;
+        public TextMeshProUGUI survivorDescription;
+        public SurvivorDef currentSurvivorDef { get; private set; }
+        public readonly List<RectTransform> skillStrips = new List<RectTransform>();
+        public LocalUser localUser => LocalUserManager.GetFirstLocalUser();
+
+        public void Awake() => On.RoR2.UI.CharacterSelectController.RunAwake(s => s.AwakeOwn(), this);
+        private void AwakeOwn() { }
+
+        // Shows a survivor: its name and description, and one strip per skill family slot.
+        public void SelectSurvivor(SurvivorDef def)
+        {
+            currentSurvivorDef = def;
+            NetworkUser user = localUser?.currentNetworkUser;
+            if (user) user.SetSurvivorPreferenceClient(def);
+            if (survivorName) survivorName.text = def ? Language.GetString(def.displayNameToken) : "";
+            if (survivorDescription) survivorDescription.text = def ? Language.GetString(def.descriptionToken) : "";
+            RebuildStrips();
+        }
+
+        public void RebuildStrips()
+        {
+            foreach (RectTransform s in skillStrips) if (s) Destroy(s.gameObject);
+            skillStrips.Clear();
+            if (!skillStripContainer || !currentSurvivorDef || !currentSurvivorDef.bodyPrefab) return;
+            foreach (GenericSkill skill in currentSurvivorDef.bodyPrefab.GetComponents<GenericSkill>())
+            {
+                SkillDef def = skill.skillFamily != null && skill.skillFamily.variants != null && skill.skillFamily.variants.Length > 0
+                    ? skill.skillFamily.variants[0].skillDef : skill.skillDef;
+                if (!def) continue;
+                skillStrips.Add(BuildStrip(def.skillNameToken, def.skillDescriptionToken, def.icon));
+            }
+        }
+
+        private RectTransform BuildStrip(string nameToken, string descriptionToken, Sprite icon)
+        {
+            RectTransform strip = UiBuild.Rect("SkillStrip", skillStripContainer, new Vector2(0f, 96f));
+            RectTransform inner = UiBuild.Rect("Inner", strip, Vector2.zero, true);
+            Image iconImage = UiBuild.Rect("Icon", inner, new Vector2(80f, 80f)).gameObject.AddComponent<Image>();
+            iconImage.sprite = icon;
+            RectTransform panel = UiBuild.Rect("SkillDescriptionPanel", inner, Vector2.zero, true);
+            UiBuild.Text("SkillName", panel, Language.GetString(nameToken), 24f);
+            UiBuild.Text("SkillDescription", panel, Language.GetString(descriptionToken), 18f);
+            return strip;
+        }
+    }
+
+    public class LoadoutPanelController : MonoBehaviour
+    {
+        public readonly List<RectTransform> rows = new List<RectTransform>();
+        public BodyIndex displayedBodyIndex = BodyIndex.None;
+
+        public void SetDisplayData(BodyIndex body) { displayedBodyIndex = body; Rebuild(); }
+
+        public void Rebuild() => On.RoR2.UI.LoadoutPanelController.RunRebuild(s => s.RebuildOwn(), this);
+
+        // One row per skill slot, one HGButton per variant, laid out horizontally.
+        private void RebuildOwn()
+        {
+            foreach (RectTransform r in rows) if (r) DestroyImmediate(r.gameObject);
+            rows.Clear();
+            GameObject prefab = BodyCatalog.GetBodyPrefab(displayedBodyIndex);
+            if (!prefab) return;
+            RectTransform rect = transform as RectTransform;
+            foreach (GenericSkill skill in prefab.GetComponents<GenericSkill>())
+            {
+                if (skill.skillFamily == null || skill.skillFamily.variants == null) continue;
+                RectTransform row = UiBuild.Rect("Row", rect, new Vector2(0f, 64f));
+                UiBuild.Text("SlotLabel", row, skill.skillName ?? skill.skillFamily.name, 18f);
+                RectTransform buttons = UiBuild.Rect("ButtonContainer", row, new Vector2(0f, 64f));
+                buttons.gameObject.AddComponent<HorizontalLayoutGroup>();
+                foreach (SkillFamily.Variant v in skill.skillFamily.variants)
+                {
+                    RectTransform b = UiBuild.Rect("LoadoutButton", buttons, new Vector2(64f, 64f));
+                    b.gameObject.AddComponent<Image>().sprite = v.skillDef ? v.skillDef.icon : null;
+                    b.gameObject.AddComponent<HGButton>();
+                }
+                rows.Add(row);
+            }
+        }
+    }
+
+    // Small helpers for the stand-in's own menu hierarchies.
+    internal static class UiBuild
+    {
+        public static RectTransform Rect(string name, Transform parent, Vector2 size, bool stretch = false)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            var rect = (RectTransform)go.transform;
+            if (parent) rect.SetParent(parent, false);
+            if (stretch) { rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.sizeDelta = Vector2.zero; }
+            else rect.sizeDelta = size;
+            return rect;
+        }
+
+        public static HGTextMeshProUGUI Text(string name, Transform parent, string text, float size)
+        {
+            RectTransform rect = Rect(name, parent, Vector2.zero, true);
+            var t = rect.gameObject.AddComponent<HGTextMeshProUGUI>();
+            t.text = text;
+            t.fontSize = size;
+            t.color = Color.white;
+            return t;
+        }
+    }
+}
+
+namespace RoR2.UI.LogBook
+{
+    public enum EntryStatus { None, Unimplemented, Locked, Unencountered, Available, New }
+
+    public class Entry
+    {
+        public string nameToken;
+        public string categoryTypeName;
+        public Color color = Color.white;
+        public Texture iconTexture;
+        public Texture bgTexture;
+        public object extraData;
+        public GameObject modelPrefab;
+        public UnityEngine.AddressableAssets.AssetReferenceGameObject modelPrefabAddress;
+        public Func<UserProfile, Entry, EntryStatus> getStatusImplementation = (p, e) => EntryStatus.Available;
+        public EntryStatus GetStatus(UserProfile profile) => getStatusImplementation(profile, this);
+        public string GetDisplayName(UserProfile profile) => Language.GetString(nameToken);
+    }
+
+    public class LogBookPage : MonoBehaviour
+    {
+        public ModelPanel modelPanel;
+        public TextMeshProUGUI nameText;
+        public TextMeshProUGUI bodyText;
+        public Entry currentEntry;
+
+        public void SetEntry(UserProfile userProfile, Entry entry) => On.RoR2.UI.LogBook.LogBookPage.RunSetEntry((s, p, e) => s.SetEntryOwn(p, e), this, userProfile, entry);
+
+        private void SetEntryOwn(UserProfile userProfile, Entry entry)
+        {
+            currentEntry = entry;
+            if (nameText) nameText.text = entry != null ? entry.GetDisplayName(userProfile) : "";
+            if (modelPanel) modelPanel.modelPrefab = entry?.modelPrefab;
+        }
+    }
+
+    public class LogBookController : MonoBehaviour
+    {
+        // Body entries: one per body with a logbook unlockable in its DeathRewards, like the game's monster tab.
+        public static List<Entry> BuildMonsterEntries()
+        {
+            var list = new List<Entry>();
+            foreach (GameObject prefab in BodyCatalog.allBodyPrefabs)
+            {
+                DeathRewards rewards = prefab ? prefab.GetComponent<DeathRewards>() : null;
+                if (!rewards || !rewards.logUnlockableDef) continue;
+                CharacterBody body = prefab.GetComponent<CharacterBody>();
+                list.Add(new Entry
+                {
+                    nameToken = body ? body.baseNameToken : prefab.name,
+                    categoryTypeName = "Monsters",
+                    extraData = body ? (object)body.bodyIndex : null,
+                    modelPrefab = prefab.GetComponent<ModelLocator>() && prefab.GetComponent<ModelLocator>().modelTransform
+                        ? prefab.GetComponent<ModelLocator>().modelTransform.gameObject : prefab,
+                });
+            }
+            return list;
+        }
+    }
+}
+
+namespace RoR2.UI.MainMenu
+{
+    public class BaseMainMenuScreen : MonoBehaviour
+    {
+        public Transform desiredCameraTransform;
+    }
+
+    public class MainMenuController : MonoBehaviour
+    {
+        public static MainMenuController instance { get; private set; }
+        public BaseMainMenuScreen titleMenuScreen;
+        public BaseMainMenuScreen currentMenuScreen;
+        public CameraRigController cameraTransform;
+
+        private void Awake() { instance = this; }
+        public void Start() => On.RoR2.UI.MainMenu.MainMenuController.RunStart(s => s.StartOwn(), this);
+        private void StartOwn() { currentMenuScreen = titleMenuScreen; }
+        private void OnDestroy() { if (instance == this) instance = null; }
+    }
+}
+
+namespace RoR2.SurvivorMannequins
+{
+    public class SurvivorMannequinSlotController : MonoBehaviour
+    {
+        public NetworkUser networkUser;
+        public SurvivorDef currentSurvivorDef;
+        public Transform mannequinInstanceTransform;
+
+        public void SetSurvivor(SurvivorDef def)
+        {
+            if (mannequinInstanceTransform) Destroy(mannequinInstanceTransform.gameObject);
+            currentSurvivorDef = def;
+            if (def && def.displayPrefab)
+            {
+                GameObject display = Instantiate(def.displayPrefab, transform.position, transform.rotation);
+                display.transform.SetParent(transform, true);
+                mannequinInstanceTransform = display.transform;
+            }
+        }
+    }
+
+    public class SurvivorMannequinDioramaController : MonoBehaviour
+    {
+        public SurvivorMannequinSlotController[] slots = new SurvivorMannequinSlotController[0];
+    }
+}
+
+namespace RoR2.HudOverlay
+{
+    public class OverlayCreationParams
+    {
+        public GameObject prefab;
+        public string childLocatorEntry;
+    }
+
+    public class OverlayController
+    {
+        public OverlayCreationParams creationParams;
+        public readonly List<GameObject> instancesList = new List<GameObject>();
+        public event Action<OverlayController, GameObject> onInstanceAdded;
+        public event Action<OverlayController, GameObject> onInstanceRemove;
+        internal void Added(GameObject go) { instancesList.Add(go); onInstanceAdded?.Invoke(this, go); }
+    }
+
+    public static class HudOverlayManager
+    {
+        private static readonly Dictionary<GameObject, List<OverlayController>> byTarget = new Dictionary<GameObject, List<OverlayController>>();
+        public static OverlayController AddOverlay(GameObject target, OverlayCreationParams creationParams)
+        {
+            var controller = new OverlayController { creationParams = creationParams };
+            if (!byTarget.TryGetValue(target, out var list)) byTarget[target] = list = new List<OverlayController>();
+            list.Add(controller);
+            foreach (RoR2.UI.HUD hud in RoR2.UI.HUD.readOnlyInstanceList)
+            {
+                if (!hud || hud.targetBodyObject != target || !creationParams.prefab || !hud.mainContainer) continue;
+                GameObject go = UnityEngine.Object.Instantiate(creationParams.prefab, hud.mainContainer.transform);
+                controller.Added(go);
+            }
+            return controller;
+        }
+        public static void RemoveOverlay(OverlayController controller)
+        {
+            foreach (var list in byTarget.Values) list.Remove(controller);
+            foreach (GameObject go in controller.instancesList) if (go) UnityEngine.Object.Destroy(go);
+            controller.instancesList.Clear();
+        }
+    }
+}
+
+namespace UnityEngine.AddressableAssets
+{
+    public class AssetReference
+    {
+        public AssetReference(string guid) { AssetGUID = guid; }
+        public string AssetGUID { get; }
+        public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(AssetGUID);
+    }
+
+    public class AssetReferenceGameObject : AssetReference
+    {
+        public AssetReferenceGameObject(string guid) : base(guid) { }
+    }
+}

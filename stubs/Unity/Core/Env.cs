@@ -1,0 +1,299 @@
+// Stand-in for Unity's Time, Input (state set by StandIn.Engine), Application, Debug, Screen, Cursor, PlayerPrefs (in memory), SystemInfo.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        internal static float timeV, deltaV, unscaledTimeV, unscaledDeltaV, fixedTimeV, realtimeStart = 0f, levelLoadTime;
+        internal static bool inFixed;
+        internal static int frameCountV;
+        internal static double realOffset;
+        public static float time => inFixed ? fixedTimeV : timeV;
+        public static double timeAsDouble => time;
+        public static float deltaTime => inFixed ? fixedDeltaTime : deltaV;
+        public static float smoothDeltaTime => deltaTime;
+        public static float unscaledTime => unscaledTimeV;
+        public static double unscaledTimeAsDouble => unscaledTimeV;
+        public static float unscaledDeltaTime => inFixed ? fixedUnscaledDeltaTime : unscaledDeltaV;
+        public static float fixedTime => fixedTimeV;
+        public static double fixedTimeAsDouble => fixedTimeV;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedUnscaledDeltaTime => timeScale > 0f ? fixedDeltaTime / timeScale : fixedDeltaTime;
+        public static float fixedUnscaledTime => fixedTimeV;
+        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount => frameCountV;
+        public static int renderedFrameCount => frameCountV;
+        public static float realtimeSinceStartup => unscaledTimeV;
+        public static double realtimeSinceStartupAsDouble => unscaledTimeV;
+        public static float timeSinceLevelLoad => timeV - levelLoadTime;
+        public static bool inFixedTimeStep => inFixed;
+        public static int captureFramerate { get; set; }
+    }
+
+    public static class Input
+    {
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>(), prev = new HashSet<KeyCode>();
+        internal static string typed = "", pendingTyped = "";
+        internal static Vector2 scroll, pendingScroll, mouseDelta;
+        static readonly Dictionary<string, KeyCode> names = BuildNames();
+        static Dictionary<string, KeyCode> BuildNames()
+        {
+            var d = new Dictionary<string, KeyCode>(StringComparer.OrdinalIgnoreCase);
+            for (char c = 'a'; c <= 'z'; c++) d[c.ToString()] = (KeyCode)c;
+            for (int i = 0; i <= 9; i++) { d[i.ToString()] = KeyCode.Alpha0 + i; d[$"[{i}]"] = KeyCode.Keypad0 + i; }
+            for (int i = 1; i <= 15; i++) d["f" + i] = KeyCode.F1 + i - 1;
+            for (int i = 0; i <= 6; i++) d["mouse " + i] = KeyCode.Mouse0 + i;
+            foreach (var kv in new (string, KeyCode)[] {
+                ("space", KeyCode.Space), ("return", KeyCode.Return), ("enter", KeyCode.KeypadEnter), ("escape", KeyCode.Escape), ("tab", KeyCode.Tab), ("backspace", KeyCode.Backspace),
+                ("delete", KeyCode.Delete), ("insert", KeyCode.Insert), ("home", KeyCode.Home), ("end", KeyCode.End), ("page up", KeyCode.PageUp), ("page down", KeyCode.PageDown),
+                ("up", KeyCode.UpArrow), ("down", KeyCode.DownArrow), ("left", KeyCode.LeftArrow), ("right", KeyCode.RightArrow),
+                ("left shift", KeyCode.LeftShift), ("right shift", KeyCode.RightShift), ("left ctrl", KeyCode.LeftControl), ("right ctrl", KeyCode.RightControl),
+                ("left alt", KeyCode.LeftAlt), ("right alt", KeyCode.RightAlt), ("left cmd", KeyCode.LeftCommand), ("right cmd", KeyCode.RightCommand),
+                ("caps lock", KeyCode.CapsLock), ("`", KeyCode.BackQuote), ("-", KeyCode.Minus), ("=", KeyCode.Equals), ("[", KeyCode.LeftBracket), ("]", KeyCode.RightBracket),
+                ("\\", KeyCode.Backslash), (";", KeyCode.Semicolon), ("'", KeyCode.Quote), (",", KeyCode.Comma), (".", KeyCode.Period), ("/", KeyCode.Slash) })
+                d[kv.Item1] = kv.Item2;
+            return d;
+        }
+        internal static KeyCode Parse(string name)
+        {
+            if (name == null) throw new ArgumentException("Input Key named: null is unknown");
+            if (names.TryGetValue(name.Trim(), out var k)) return k;
+            if (Enum.TryParse(name.Replace(" ", ""), true, out k)) return k;
+            throw new ArgumentException($"Input Key named: {name} is unknown");
+        }
+        internal static void SetKey(KeyCode k, bool isDown)
+        {
+            if (isDown) { held.Add(k); if (k >= KeyCode.Space && k <= KeyCode.Tilde) pendingTyped += (char)k; else if (k == KeyCode.Return) pendingTyped += "\n"; else if (k == KeyCode.Backspace) pendingTyped += "\b"; }
+            else held.Remove(k);
+        }
+        internal static void BeginFrame()
+        {
+            down.Clear(); up.Clear();
+            foreach (var k in held) if (!prev.Contains(k)) down.Add(k);
+            foreach (var k in prev) if (!held.Contains(k)) up.Add(k);
+            prev.Clear(); prev.UnionWith(held);
+            scroll = pendingScroll; pendingScroll = Vector2.zero;
+            typed = pendingTyped; pendingTyped = "";
+        }
+        internal static void ResetAll() { held.Clear(); down.Clear(); up.Clear(); prev.Clear(); typed = pendingTyped = ""; scroll = pendingScroll = mouseDelta = Vector2.zero; mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); }
+
+        public static bool GetKey(KeyCode k) => held.Contains(k);
+        public static bool GetKeyDown(KeyCode k) => down.Contains(k);
+        public static bool GetKeyUp(KeyCode k) => up.Contains(k);
+        public static bool GetKey(string name) => GetKey(Parse(name));
+        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
+        public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
+        public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
+        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
+        public static bool GetButton(string name) => ButtonKeys(name).Any(GetKey);
+        public static bool GetButtonDown(string name) => ButtonKeys(name).Any(GetKeyDown);
+        public static bool GetButtonUp(string name) => ButtonKeys(name).Any(GetKeyUp);
+        static KeyCode[] ButtonKeys(string name)
+        {
+            switch (name)
+            {
+                case "Fire1": return new[] { KeyCode.Mouse0, KeyCode.LeftControl };
+                case "Fire2": return new[] { KeyCode.Mouse1, KeyCode.LeftAlt };
+                case "Fire3": return new[] { KeyCode.Mouse2, KeyCode.LeftShift };
+                case "Jump": return new[] { KeyCode.Space };
+                case "Submit": return new[] { KeyCode.Return, KeyCode.KeypadEnter, KeyCode.Space };
+                case "Cancel": return new[] { KeyCode.Escape };
+                default: return new KeyCode[0];
+            }
+        }
+        public static float GetAxisRaw(string axis)
+        {
+            switch (axis)
+            {
+                case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
+                case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
+                case "Mouse X": return mouseDelta.x;
+                case "Mouse Y": return mouseDelta.y;
+                case "Mouse ScrollWheel": return scroll.y;
+                default: return 0f;
+            }
+        }
+        public static float GetAxis(string axis) => GetAxisRaw(axis);
+        public static bool anyKey => held.Count > 0;
+        public static bool anyKeyDown => down.Count > 0;
+        public static string inputString => typed;
+        public static Vector3 mousePosition { get; set; } = new Vector3(960f, 540f, 0f);
+        public static Vector2 mouseScrollDelta => scroll;
+        public static bool mousePresent => true;
+        public static bool touchSupported => false;
+        public static int touchCount => 0;
+        public static string compositionString => "";
+        public static bool imeIsSelected => false;
+        public static IMECompositionMode imeCompositionMode { get; set; }
+        public static Vector2 compositionCursorPos { get; set; }
+        public static void ResetInputAxes() { held.Clear(); down.Clear(); up.Clear(); }
+        public static string[] GetJoystickNames() => new string[0];
+    }
+    public enum IMECompositionMode { Auto, On, Off }
+
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum SystemLanguage { English = 10, Unknown = 43 }
+    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Application
+    {
+        public static event Action onBeforeRender;
+        public static event Action quitting;
+        public static event Func<bool> wantsToQuit;
+        public static event Action<bool> focusChanged;
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        internal static void RaiseLog(string msg, string trace, LogType t) { logMessageReceived?.Invoke(msg, trace, t); logMessageReceivedThreaded?.Invoke(msg, trace, t); }
+        internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isFocused { get; set; } = true;
+        public static bool isBatchMode => true;
+        public static bool runInBackground { get; set; } = true;
+        public static int targetFrameRate { get; set; } = 60;
+        public static string productName { get; set; } = "Risk of Rain 2";
+        public static string companyName { get; set; } = "Hopoo Games";
+        public static string version { get; set; } = "1.3.9";
+        public static string unityVersion => "2021.3.33f1";
+        public static string identifier => "com.hopoogames.riskofrain2";
+        public static string dataPath { get; set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Risk of Rain 2_Data");
+        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
+        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ror2-standin");
+        public static string temporaryCachePath => System.IO.Path.GetTempPath();
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static SystemLanguage systemLanguage => SystemLanguage.English;
+        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
+        public static bool isQuitting { get; private set; }
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode)
+        {
+            if (isQuitting) return;
+            if (wantsToQuit != null && wantsToQuit.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
+            isQuitting = true; StandIn.Engine.Broadcast("OnApplicationQuit"); quitting?.Invoke();
+        }
+        public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
+        internal static void ResetQuit() => isQuitting = false;
+        internal static void SetFocus(bool f) { isFocused = f; focusChanged?.Invoke(f); }
+    }
+
+    public interface ILogHandler { void LogFormat(LogType logType, Object context, string format, params object[] args); void LogException(Exception exception, Object context); }
+    public interface ILogger : ILogHandler { bool logEnabled { get; set; } void Log(object message); }
+    internal sealed class ConsoleLogger : ILogger
+    {
+        public bool logEnabled { get; set; } = true;
+        public void Log(object message) => Debug.Log(message);
+        public void LogFormat(LogType t, Object ctx, string f, params object[] a) => Debug.Write(t, string.Format(f, a));
+        public void LogException(Exception e, Object ctx) => Debug.LogException(e, ctx);
+    }
+
+    public static class Debug
+    {
+        public static bool isDebugBuild => false;
+        public static ILogger unityLogger { get; } = new ConsoleLogger();
+        public static bool developerConsoleVisible { get; set; }
+        public static Action<LogType, string> Sink;
+        internal static void Write(LogType t, string msg)
+        {
+            var prefix = t == LogType.Log ? "" : t == LogType.Warning ? "[Warning] " : t == LogType.Exception ? "[Exception] " : "[Error] ";
+            if (Sink != null) Sink(t, msg); else Console.Out.WriteLine(prefix + msg);
+            Application.RaiseLog(msg, "", t);
+        }
+        static string S(object o) => o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "Null";
+        public static void Log(object message) => Write(LogType.Log, S(message));
+        public static void Log(object message, Object context) => Write(LogType.Log, S(message));
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
+        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
+        public static void LogWarning(object message) => Write(LogType.Warning, S(message));
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, S(message));
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
+        public static void LogError(object message) => Write(LogType.Error, S(message));
+        public static void LogError(object message, Object context) => Write(LogType.Error, S(message));
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
+        public static void LogException(Exception exception) { StandIn.Engine.RecordException(exception); Write(LogType.Exception, exception?.ToString()); }
+        public static void LogException(Exception exception, Object context) => LogException(exception);
+        public static void LogAssertion(object message) => Write(LogType.Assert, S(message));
+        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
+        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, S(message)); }
+        public static void DrawLine(Vector3 start, Vector3 end) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
+        public static void DrawRay(Vector3 start, Vector3 dir) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
+        public static void Break() { }
+    }
+
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    [Serializable]
+    public struct Resolution { public int width, height; public int refreshRate; public override string ToString() => $"{width} x {height} @ {refreshRate}Hz"; }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; } = true;
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+        public static Resolution[] resolutions => new[] { currentResolution };
+        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+        public static Rect safeArea => new Rect(0, 0, width, height);
+        public static int sleepTimeout { get; set; }
+        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
+        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorMode { Auto, ForceSoftware }
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
+    }
+
+    public static class PlayerPrefs
+    {
+        static readonly Dictionary<string, object> store = new Dictionary<string, object>();
+        public static void SetInt(string key, int value) => store[key] = value;
+        public static void SetFloat(string key, float value) => store[key] = value;
+        public static void SetString(string key, string value) => store[key] = value;
+        public static int GetInt(string key, int defaultValue = 0) => store.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
+        public static float GetFloat(string key, float defaultValue = 0f) => store.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
+        public static string GetString(string key, string defaultValue = "") => store.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
+        public static bool HasKey(string key) => store.ContainsKey(key);
+        public static void DeleteKey(string key) => store.Remove(key);
+        public static void DeleteAll() => store.Clear();
+        public static void Save() { }
+    }
+
+    public enum DeviceType { Unknown, Handheld, Console, Desktop }
+    public enum OperatingSystemFamily { Other, MacOSX, Windows, Linux }
+    public static class SystemInfo
+    {
+        public static string deviceName => Environment.MachineName;
+        public static string deviceModel => "StandIn";
+        public static string deviceUniqueIdentifier => "standin-device";
+        public static DeviceType deviceType => DeviceType.Desktop;
+        public static string operatingSystem => Environment.OSVersion.ToString();
+        public static OperatingSystemFamily operatingSystemFamily => OperatingSystemFamily.Linux;
+        public static int processorCount => Environment.ProcessorCount;
+        public static string processorType => "StandIn CPU";
+        public static int systemMemorySize => 16384;
+        public static int graphicsMemorySize => 4096;
+        public static string graphicsDeviceName => "StandIn GPU";
+        public static string graphicsDeviceVendor => "StandIn";
+        public static string graphicsDeviceVersion => "StandIn 1.0";
+        public static int graphicsShaderLevel => 50;
+        public static bool supportsComputeShaders => false;
+        public static bool supportsInstancing => true;
+        public static int maxTextureSize => 16384;
+    }
+}

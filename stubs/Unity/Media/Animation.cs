@@ -1,0 +1,315 @@
+// Stand-in for Unity's Animator, AnimationClip, Avatar, RuntimeAnimatorController and HumanBodyBones: parameters, layers and bone lookup as plain data.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum HumanBodyBones
+    {
+        Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
+        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, LeftToes, RightToes,
+        LeftEye, RightEye, Jaw,
+        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
+        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
+        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
+        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
+        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
+        RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
+        UpperChest, LastBone,
+    }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+
+    public sealed class AnimatorControllerParameter
+    {
+        public string name = "";
+        public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
+        public float defaultFloat;
+        public int defaultInt;
+        public bool defaultBool;
+        public int nameHash => Animator.StringToHash(name);
+    }
+
+    public struct AnimatorStateInfo
+    {
+        internal int m_Name, m_Path, m_Tag;
+        internal float m_Length, m_Time, m_Speed;
+        internal bool m_Loop;
+        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_Name || h == m_Path; }
+        public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
+        public int fullPathHash => m_Path;
+        public int shortNameHash => m_Name;
+        public int nameHash => m_Path;
+        public int tagHash => m_Tag;
+        public float normalizedTime => m_Length > 0f ? m_Time / m_Length : 0f;
+        public float length => m_Length;
+        public float speed => m_Speed;
+        public float speedMultiplier => 1f;
+        public bool loop => m_Loop;
+    }
+
+    public struct AnimatorClipInfo
+    {
+        public AnimationClip clip { get; internal set; }
+        public float weight { get; internal set; }
+    }
+
+    public class AnimationEvent
+    {
+        public float time;
+        public string functionName = "";
+        public string stringParameter = "";
+        public float floatParameter;
+        public int intParameter;
+        public Object objectReferenceParameter;
+    }
+
+    public sealed class AnimationClip : Motion
+    {
+        private readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
+        private readonly Dictionary<string, AnimationCurve> curves = new Dictionary<string, AnimationCurve>();
+        private float m_Length = 1f;
+        public float frameRate = 60f;
+        public WrapMode wrapMode;
+        public bool legacy;
+        public Bounds localBounds;
+        public AnimationClip() { name = ""; }
+        public float length { get => curves.Count > 0 ? curves.Values.Max(c => c.length > 0 ? c[c.length - 1].time : 0f) : m_Length; set => m_Length = value; }
+        public bool isLooping => wrapMode == WrapMode.Loop;
+        public bool humanMotion { get; set; }
+        public bool empty => curves.Count == 0;
+        public AnimationEvent[] events { get => m_Events.ToArray(); set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); } }
+        public void AddEvent(AnimationEvent evt) { m_Events.Add(evt); }
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            string key = relativePath + "|" + type?.Name + "|" + propertyName;
+            if (curve == null) curves.Remove(key); else curves[key] = curve;
+        }
+        public void ClearCurves() => curves.Clear();
+        public void SampleAnimation(GameObject go, float time)
+        {
+            foreach (var pair in curves)
+            {
+                var parts = pair.Key.Split('|');
+                var target = string.IsNullOrEmpty(parts[0]) ? go.transform : go.transform.Find(parts[0]);
+                if (!target || parts[1] != nameof(Transform)) continue;
+                float v = pair.Value.Evaluate(time);
+                var p = target.localPosition; var s = target.localScale;
+                switch (parts[2])
+                {
+                    case "localPosition.x": case "m_LocalPosition.x": p.x = v; target.localPosition = p; break;
+                    case "localPosition.y": case "m_LocalPosition.y": p.y = v; target.localPosition = p; break;
+                    case "localPosition.z": case "m_LocalPosition.z": p.z = v; target.localPosition = p; break;
+                    case "localScale.x": case "m_LocalScale.x": s.x = v; target.localScale = s; break;
+                    case "localScale.y": case "m_LocalScale.y": s.y = v; target.localScale = s; break;
+                    case "localScale.z": case "m_LocalScale.z": s.z = v; target.localScale = s; break;
+                }
+            }
+        }
+    }
+
+    public class Motion : Object
+    {
+        public float averageDuration => 0f;
+        public bool isHumanMotion => false;
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+        public AnimationClip[] animationClips = new AnimationClip[0];
+        // Stand-in data: the controller's layer, state and parameter names, set by whoever builds the prefab.
+        public string[] layerNames = { "Base Layer" };
+        public string[] stateNames = new string[0];
+        public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
+        public RuntimeAnimatorController() { name = ""; }
+    }
+
+    public sealed class Avatar : Object
+    {
+        // Stand-in data: which transform name each humanoid bone has.
+        public readonly Dictionary<HumanBodyBones, string> boneNames = new Dictionary<HumanBodyBones, string>();
+        public bool isHuman { get; set; } = true;
+        public bool isValid { get; set; } = true;
+        public Avatar() { name = ""; }
+    }
+
+    public sealed class Animator : Behaviour
+    {
+        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
+        private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+        private readonly HashSet<int> triggers = new HashSet<int>();
+        private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
+        private readonly Dictionary<int, (string state, float time)> layerStates = new Dictionary<int, (string, float)>();
+        private readonly Dictionary<HumanBodyBones, Transform> boneCache = new Dictionary<HumanBodyBones, Transform>();
+        private Avatar boneCacheFor;
+
+        public float speed = 1f;
+        public RuntimeAnimatorController runtimeAnimatorController;
+        public Avatar avatar;
+        public bool applyRootMotion;
+        public AnimatorCullingMode cullingMode;
+        public AnimatorUpdateMode updateMode;
+        public bool keepAnimatorControllerStateOnDisable;
+        public bool logWarnings = true;
+        public bool fireEvents = true;
+        public bool stabilizeFeet;
+        public float feetPivotActive;
+        public Vector3 rootPosition, bodyPosition;
+        public Quaternion rootRotation = Quaternion.identity, bodyRotation = Quaternion.identity;
+        public Vector3 deltaPosition => Vector3.zero;
+        public Quaternion deltaRotation => Quaternion.identity;
+        public Vector3 velocity => Vector3.zero;
+        public Vector3 angularVelocity => Vector3.zero;
+        public float humanScale => 1f;
+        public bool hasRootMotion => false;
+        public bool hasTransformHierarchy => true;
+        public bool isInitialized => runtimeAnimatorController;
+        public bool isOptimizable => false;
+        public float playbackTime { get; set; }
+
+        public bool isHuman => avatar && avatar.isHuman;
+        public int layerCount => runtimeAnimatorController ? runtimeAnimatorController.layerNames.Length : 0;
+        public int parameterCount => parameters.Length;
+        public AnimatorControllerParameter[] parameters => runtimeAnimatorController ? runtimeAnimatorController.parameters : new AnimatorControllerParameter[0];
+
+        public static int StringToHash(string name)
+        {
+            unchecked
+            {
+                uint hash = 2166136261;
+                foreach (char c in name ?? "") { hash ^= c; hash *= 16777619; }
+                return (int)hash;
+            }
+        }
+
+        public string GetLayerName(int layerIndex) => runtimeAnimatorController && layerIndex >= 0 && layerIndex < layerCount ? runtimeAnimatorController.layerNames[layerIndex] : "";
+        public int GetLayerIndex(string layerName) => runtimeAnimatorController ? Array.IndexOf(runtimeAnimatorController.layerNames, layerName) : -1;
+        public float GetLayerWeight(int layerIndex) => layerWeights.TryGetValue(layerIndex, out var w) ? w : (layerIndex == 0 ? 1f : 0f);
+        public void SetLayerWeight(int layerIndex, float weight) { layerWeights[layerIndex] = weight; }
+
+        public float GetFloat(string name) => GetFloat(StringToHash(name));
+        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
+        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
+        public void SetFloat(int id, float value) { floats[id] = value; }
+        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
+        public void SetFloat(int id, float value, float dampTime, float deltaTime)
+        {
+            float current = GetFloat(id);
+            floats[id] = dampTime <= 0f ? value : Mathf.Lerp(current, value, Mathf.Clamp01(deltaTime / dampTime));
+        }
+        public bool GetBool(string name) => GetBool(StringToHash(name));
+        public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
+        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+        public void SetBool(int id, bool value) { bools[id] = value; }
+        public int GetInteger(string name) => GetInteger(StringToHash(name));
+        public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
+        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
+        public void SetInteger(int id, int value) { ints[id] = value; }
+        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
+        public void SetTrigger(int id) { triggers.Add(id); }
+        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
+        public void ResetTrigger(int id) { triggers.Remove(id); }
+        public bool IsParameterControlledByCurve(string name) => false;
+        public bool IsParameterControlledByCurve(int id) => false;
+
+        public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
+        public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
+        public void Play(string stateName, int layer, float normalizedTime)
+        {
+            int index = layer < 0 ? 0 : layer;
+            float length = ClipLength(stateName);
+            layerStates[index] = (stateName, float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * length);
+        }
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StateName(stateNameHash), layer, normalizedTime);
+        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity)
+        {
+            layerStates[layer < 0 ? 0 : layer] = (stateName, float.IsNegativeInfinity(fixedTime) ? 0f : fixedTime);
+        }
+        public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName, -1, 0f);
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => Play(stateName, layer, 0f);
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset) => Play(stateName, layer, normalizedTimeOffset);
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => PlayInFixedTime(stateName, -1, 0f);
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) => PlayInFixedTime(stateName, layer, 0f);
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset) => PlayInFixedTime(stateName, layer, fixedTimeOffset);
+
+        private string StateName(int hash)
+        {
+            if (runtimeAnimatorController)
+                foreach (var s in runtimeAnimatorController.stateNames) if (StringToHash(s) == hash) return s;
+            return "#" + hash;
+        }
+        private float ClipLength(string stateName)
+        {
+            if (!runtimeAnimatorController) return 1f;
+            var clip = runtimeAnimatorController.animationClips.FirstOrDefault(c => c && c.name == stateName);
+            return clip ? clip.length : 1f;
+        }
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            layerStates.TryGetValue(layerIndex, out var state);
+            string n = state.state ?? "";
+            float len = ClipLength(n);
+            return new AnimatorStateInfo
+            {
+                m_Name = StringToHash(n), m_Path = StringToHash(GetLayerName(layerIndex) + "." + n), m_Length = len, m_Time = state.time, m_Speed = speed,
+            };
+        }
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
+        public bool IsInTransition(int layerIndex) => false;
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
+        {
+            layerStates.TryGetValue(layerIndex, out var state);
+            var clip = runtimeAnimatorController ? runtimeAnimatorController.animationClips.FirstOrDefault(c => c && c.name == state.state) : null;
+            return clip ? new[] { new AnimatorClipInfo { clip = clip, weight = 1f } } : new AnimatorClipInfo[0];
+        }
+        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => GetCurrentAnimatorClipInfo(layerIndex).Length;
+        public bool HasState(int layerIndex, int stateID) => runtimeAnimatorController && runtimeAnimatorController.stateNames.Any(s => StringToHash(s) == stateID);
+
+        public void Update(float deltaTime)
+        {
+            foreach (var key in layerStates.Keys.ToList())
+            {
+                var s = layerStates[key];
+                layerStates[key] = (s.state, s.time + deltaTime * speed);
+            }
+            triggers.Clear();
+        }
+        public void Rebind()
+        {
+            layerStates.Clear();
+            boneCache.Clear();
+        }
+
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+        {
+            if (!isHuman || humanBoneId < 0 || humanBoneId >= HumanBodyBones.LastBone) return null;
+            if (!ReferenceEquals(boneCacheFor, avatar)) { boneCache.Clear(); boneCacheFor = avatar; }
+            if (boneCache.TryGetValue(humanBoneId, out var cached) && cached) return cached;
+            Transform found = null;
+            var all = GetComponentsInChildren<Transform>(true);
+            if (avatar.boneNames.TryGetValue(humanBoneId, out var mapped))
+                found = all.FirstOrDefault(t => t.name == mapped);
+            if (!found)
+            {
+                string wanted = humanBoneId.ToString().ToLowerInvariant();
+                found = all.FirstOrDefault(t => Simplify(t.name) == wanted)
+                    ?? (humanBoneId == HumanBodyBones.Hips ? all.FirstOrDefault(t => Simplify(t.name) == "pelvis") : null);
+            }
+            if (found) boneCache[humanBoneId] = found;
+            return found;
+        }
+
+        private static string Simplify(string boneName)
+        {
+            string n = boneName ?? "";
+            int colon = n.LastIndexOf(':');
+            if (colon >= 0) n = n.Substring(colon + 1);
+            return n.Replace(" ", "").Replace("_", "").ToLowerInvariant();
+        }
+    }
+}

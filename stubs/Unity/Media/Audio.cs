@@ -1,0 +1,139 @@
+// Stand-in for Unity's AudioSource, AudioClip and AudioListener: real sample buffers, playback state timed against the unscaled clock, no sound output.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+
+    public sealed class AudioClip : Object
+    {
+        public delegate void PCMReaderCallback(float[] data);
+        public delegate void PCMSetPositionCallback(int position);
+
+        private float[] data;
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
+        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
+        public bool preloadAudioData => true;
+        public bool loadInBackground => false;
+        public bool ambisonic => false;
+
+        private AudioClip() { }
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
+        {
+            if (channels <= 0) throw new ArgumentException("Number of channels passed to AudioClip.Create must be greater than 0.");
+            if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0.");
+            if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0.");
+            var clip = new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[(long)lengthSamples * channels] };
+            if (pcmreadercallback != null) { pcmsetpositioncallback?.Invoke(0); pcmreadercallback(clip.data); }
+            return clip;
+        }
+
+        public bool SetData(float[] source, int offsetSamples)
+        {
+            if (source == null || offsetSamples < 0 || offsetSamples >= samples) return false;
+            long start = (long)offsetSamples * channels;
+            for (long i = 0; i < source.Length; i++) data[(start + i) % data.Length] = source[i];
+            return true;
+        }
+        public bool GetData(float[] dest, int offsetSamples)
+        {
+            if (dest == null || offsetSamples < 0 || offsetSamples >= samples) return false;
+            long start = (long)offsetSamples * channels;
+            for (long i = 0; i < dest.Length; i++) dest[i] = data[(start + i) % data.Length];
+            return true;
+        }
+        public bool LoadAudioData() => true;
+        public bool UnloadAudioData() => true;
+    }
+
+    public sealed class AudioListener : Behaviour
+    {
+        public static float volume { get; set; } = 1f;
+        public static bool pause { get; set; }
+        public static void GetOutputData(float[] samples, int channel) { Array.Clear(samples, 0, samples.Length); }
+    }
+
+    public sealed class AudioSource : Behaviour
+    {
+        // Stand-in record of what was played, for the driver and tests.
+        public static readonly List<string> played = new List<string>();
+
+        private bool playing, paused;
+        private double startTime, pausedAt;
+        public AudioClip clip;
+        public float volume = 1f;
+        public float pitch = 1f;
+        public bool loop;
+        public bool mute;
+        public bool playOnAwake = true;
+        public float spatialBlend;
+        public float panStereo;
+        public float spread;
+        public float dopplerLevel = 1f;
+        public float reverbZoneMix = 1f;
+        public int priority = 128;
+        public float minDistance = 1f;
+        public float maxDistance = 500f;
+        public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
+        public bool bypassEffects, bypassListenerEffects, bypassReverbZones, ignoreListenerVolume, ignoreListenerPause, spatialize;
+        public Object outputAudioMixerGroup;
+
+        private double Now => Time.realtimeSinceStartup;
+        private double Elapsed => ((paused ? pausedAt : Now) - startTime) * Mathf.Abs(pitch);
+
+        public bool isPlaying
+        {
+            get
+            {
+                if (!playing || paused) return false;
+                if (clip == null) return false;
+                if (!loop && Elapsed >= clip.length) { playing = false; return false; }
+                return true;
+            }
+        }
+        public float time
+        {
+            get => clip == null || !playing ? 0f : (float)(loop && clip.length > 0f ? Elapsed % clip.length : Math.Min(Elapsed, clip.length));
+            set => startTime = (paused ? pausedAt : Now) - value / Math.Max(0.0001f, Mathf.Abs(pitch));
+        }
+        public int timeSamples
+        {
+            get => clip == null ? 0 : (int)(time * clip.frequency);
+            set { if (clip != null) time = (float)value / clip.frequency; }
+        }
+
+        public void Play()
+        {
+            playing = true; paused = false; startTime = Now;
+            if (clip != null) played.Add(clip.name);
+        }
+        public void Play(ulong delay) => PlayDelayed(delay / 44100f);
+        public void PlayDelayed(float delay) { Play(); startTime = Now + delay; }
+        public void PlayScheduled(double time) => Play();
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) played.Add(clip.name); }
+        public void Stop() { playing = false; paused = false; }
+        public void Pause() { if (playing && !paused) { paused = true; pausedAt = Now; } }
+        public void UnPause() { if (paused) { startTime += Now - pausedAt; paused = false; } }
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { if (clip != null) played.Add(clip.name); }
+        public void GetOutputData(float[] samples, int channel)
+        {
+            Array.Clear(samples, 0, samples.Length);
+            if (clip == null || !isPlaying) return;
+            var buffer = new float[samples.Length * clip.channels];
+            clip.GetData(buffer, Math.Min(clip.samples - 1, timeSamples));
+            for (int i = 0; i < samples.Length; i++) samples[i] = buffer[i * clip.channels + Math.Min(channel, clip.channels - 1)] * volume;
+        }
+    }
+}

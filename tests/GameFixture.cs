@@ -1,0 +1,68 @@
+// The game once per test run: BepInEx loads the mod from this folder, the content loads, and the console's output is kept.
+using System;
+using System.IO;
+using System.Linq;
+using RoR2;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JujutsuKaisenCore.Tests
+{
+    [CollectionDefinition("game")]
+    public sealed class GameCollection : ICollectionFixture<GameFixture> { }
+
+    public sealed class GameFixture
+    {
+        public static readonly StringWriter Output = new StringWriter();
+        public static string GameRoot { get; } = Path.Combine(Path.GetTempPath(), "jjk-tests-" + Environment.ProcessId);
+
+        public GameFixture()
+        {
+            if (Host.Started) return;
+            System.Console.SetOut(Output);
+            if (Directory.Exists(GameRoot)) Directory.Delete(GameRoot, true);
+            Directory.CreateDirectory(GameRoot);
+            Host.Start(Path.Combine(AppContext.BaseDirectory, "GojoSatoruMod.dll"), GameRoot);
+        }
+    }
+
+    /// <summary>Base of the tests: plays typed commands as the example does and reads what the game printed.</summary>
+    [Collection("game")]
+    public abstract class GameTest
+    {
+        private int mark;
+
+        protected GameTest(GameFixture fixture)
+        {
+            mark = GameFixture.Output.GetStringBuilder().Length;
+        }
+
+        protected static string Everything => GameFixture.Output.ToString();
+
+        /// <summary>What the game printed since the test began (or since the last Mark).</summary>
+        protected string Printed => GameFixture.Output.ToString().Substring(mark);
+
+        protected void Mark() => mark = GameFixture.Output.GetStringBuilder().Length;
+
+        protected static void Play(params string[] lines)
+        {
+            foreach (string line in lines)
+                Assert.True(Host.Play(line));
+        }
+
+        /// <summary>A new run on the flat stage with Gojo, enemies cleared, standing at the origin.</summary>
+        protected static CharacterBody NewRun(string survivor = "Gojo")
+        {
+            Play("run " + survivor);
+            return Game.PlayerBody;
+        }
+
+        protected static CharacterBody Spawn(string body, float x, float y, float z) =>
+            Game.Spawn(body, new Vector3(x, y, z), TeamIndex.Monster);
+
+        protected static T On<T>(CharacterBody body) where T : Component => body ? body.GetComponent<T>() : null;
+    }
+}
