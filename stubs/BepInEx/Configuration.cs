@@ -1,6 +1,5 @@
 // Stand-in for BepInEx.Configuration: config files in the .cfg format, entries, descriptions, acceptable values and value converters.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -211,7 +210,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
+    public class ConfigFile
     {
         internal static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
 
@@ -237,24 +236,6 @@ namespace BepInEx.Configuration
 
         public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public int Count { get { lock (ioLock) return Entries.Count; } }
-        public ICollection<ConfigDefinition> Keys { get { lock (ioLock) return Entries.Keys.ToList(); } }
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (ioLock) return Entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) { lock (ioLock) return Entries.ContainsKey(key); }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (ioLock)
-            {
-                entry = Entries.TryGetValue(configDefinition, out var found) ? found as ConfigEntry<T> : null;
-                return entry != null;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -287,21 +268,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description ?? ""));
-
-        public bool Remove(ConfigDefinition key)
-        {
-            lock (ioLock)
-            {
-                bool removed = Entries.Remove(key);
-                if (removed && SaveOnConfigSet) Save();
-                return removed;
-            }
-        }
-
-        public void Clear()
-        {
-            lock (ioLock) Entries.Clear();
-        }
 
         public void Reload()
         {
@@ -381,12 +347,6 @@ namespace BepInEx.Configuration
             if (SaveOnConfigSet && !loading) Save();
         }
 
-        public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator()
-        {
-            lock (ioLock) return Entries.ToList().GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class TypeConverter
@@ -468,8 +428,6 @@ namespace BepInEx.Configuration
             var converter = GetConverter(valueType) ?? throw new InvalidOperationException("Cannot convert to type " + valueType.Name);
             return converter.ConvertToObject(value, valueType);
         }
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
 
         private static string Escape(string text)
         {

@@ -36,7 +36,7 @@ namespace R2API.Networking
             return true;
         }
 
-        public static bool IsRegistered(Type messageType)
+        internal static bool IsRegistered(Type messageType)
         {
             lock (factories) return messageType != null && types.ContainsKey(CodeOf(messageType));
         }

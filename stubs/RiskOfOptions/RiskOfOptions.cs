@@ -161,8 +161,6 @@ namespace RiskOfOptions.Options
             set => ConfigEntry.BoxedValue = Accept(value);
         }
 
-        public bool Disabled => Config.checkIfDisabled != null && Config.checkIfDisabled();
-
         protected virtual object Accept(object value) =>
             value is string text && ConfigEntry.SettingType != typeof(string)
                 ? TomlTypeConverter.ConvertToValue(text, ConfigEntry.SettingType)

@@ -22,8 +22,10 @@ namespace StandIn
         public static Action<GameObject, PrimitiveType> OnPrimitiveCreated;
         public static Action<GameObject, GameObject> OnInstantiated;
 
-        internal static void Register(MonoBehaviour mb) { if (mb.registered) return; mb.registered = true; live.Add(mb); }
-        internal static void Unregister(MonoBehaviour mb) { if (!mb.registered) return; mb.registered = false; live.Remove(mb); }
+        static List<MonoBehaviour> ordered = new List<MonoBehaviour>();
+        static bool orderDirty;
+        internal static void Register(MonoBehaviour mb) { if (mb.registered) return; mb.registered = true; live.Add(mb); orderDirty = true; }
+        internal static void Unregister(MonoBehaviour mb) { if (!mb.registered) return; mb.registered = false; live.Remove(mb); orderDirty = true; }
         internal static void QueueDestroy(Object o, float delay) => destroyQueue.Add((o, Time.time + delay));
         internal static void RecordException(Exception e) { lock (Exceptions) Exceptions.Add(e); }
 
@@ -83,7 +85,16 @@ namespace StandIn
                 return o;
             }
         }
-        static List<MonoBehaviour> Snapshot() => live.Select((m, i) => (m, i)).OrderBy(x => Order(x.m)).ThenBy(x => x.i).Select(x => x.m).ToList();
+        // The live behaviours in execution order (DefaultExecutionOrder, then creation); rebuilt only when the set changes, never mutated once handed out.
+        static List<MonoBehaviour> Snapshot()
+        {
+            if (orderDirty)
+            {
+                ordered = live.Select((m, i) => (m, i)).OrderBy(x => Order(x.m)).ThenBy(x => x.i).Select(x => x.m).ToList();
+                orderDirty = false;
+            }
+            return ordered;
+        }
         static bool Active(MonoBehaviour mb) => !mb.destroyed && mb.awoken && mb.enabledValue && mb.gameObjectValue != null && !mb.gameObjectValue.destroyed && mb.gameObjectValue.activeInHierarchy;
         static void Call(List<MonoBehaviour> list, string message)
         {
@@ -187,6 +198,7 @@ namespace StandIn
                 if (everything || (!root.dontDestroyOnLoad && root != prefabRoot)) Object.DestroyNow(root);
             if (everything) { foreach (var o in Object.AllLive().OfType<GameObject>().Where(g => g.transform != null && g.transform.parent == null).ToList()) Object.DestroyNow(o); prefabRoot = null; Physics.ResetAll(); UnityEngine.SceneManagement.SceneManager.ResetAll(); }
             live.RemoveAll(m => m.destroyed);
+            orderDirty = true;
             destroyQueue.Clear();
             Input.ResetAll();
             Time.timeV = Time.deltaV = Time.unscaledTimeV = Time.unscaledDeltaV = Time.fixedTimeV = 0f; Time.frameCountV = 0; Time.timeScale = 1f; Time.inFixed = false;

@@ -137,6 +137,8 @@ namespace StandIn
             stage.stageOrder = 1;
             stage.nameToken = "MAP_GOLEMPLAINS_TITLE";
             Language.SetToken("MAP_GOLEMPLAINS_TITLE", "Titanic Plains");
+            Language.SetToken("CHEST1_NAME", "Chest");
+            Language.SetToken("CHEST1_CONTEXT", "Open chest");
             pack.sceneDefs.Add(stage);
             var title = ScriptableObject.CreateInstance<SceneDef>();
             title.name = "title";
@@ -182,6 +184,9 @@ namespace StandIn
             EndRun();
 
             SceneManager.LoadScene(StageScene ? StageScene.cachedName : "golemplains");
+            // A new run starts every team at level 1.
+            if (TeamManager.instance) Object.DestroyImmediate(TeamManager.instance.gameObject);
+            TeamManager.EnsureInstance();
 
             var runObject = new GameObject("ClassicRun", typeof(NetworkIdentity));
             Object.DontDestroyOnLoad(runObject);
@@ -405,6 +410,18 @@ namespace StandIn
                     if (count > 0) buffs.Add(count > 1 ? def.name + "x" + count : def.name);
                 }
                 sb.Append(" buffs=[").Append(string.Join(",", buffs)).Append(']');
+                if (body.inventory)
+                {
+                    var items = new List<string>();
+                    for (int i = 0; i < ItemCatalog.itemCount; i++)
+                    {
+                        int count = body.inventory.GetItemCount((ItemIndex)i);
+                        if (count > 0) items.Add(ItemCatalog.GetItemDef((ItemIndex)i).name + (count > 1 ? "x" + count : ""));
+                    }
+                    EquipmentDef eq = EquipmentCatalog.GetEquipmentDef(body.inventory.currentEquipmentIndex);
+                    if (eq) items.Add("equipment:" + eq.name);
+                    if (items.Count > 0) sb.Append(" items=[").Append(string.Join(",", items)).Append(']');
+                }
                 foreach (EntityStateMachine esm in body.GetComponents<EntityStateMachine>())
                     sb.Append(' ').Append(esm.customName).Append('=').Append(esm.state != null ? esm.state.GetType().Name : "none");
                 SkillLocator skills = body.skillLocator;

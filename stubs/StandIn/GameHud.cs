@@ -192,6 +192,7 @@ namespace StandIn
         private static void Dump(Transform t, int depth, StringBuilder sb)
         {
             if (!t || !t.gameObject.activeSelf) return;
+            if (depth > 0 && !(t is RectTransform)) return; // 3D objects under the UI (model panels) are not UI
             sb.Append(' ', depth * 2).Append(t.name);
             foreach (Component c in t.GetComponents<Component>())
             {

@@ -1,4 +1,4 @@
-// Stand-in for the game host's own loop: boots the plugin and the game, then plays typed commands (run, spawn, key, mouse, aim, wait, console, status, screen, quit).
+// Stand-in for the game host's own loop: boots the plugin and the game, then plays typed commands (run, spawn, key, mouse, aim, wait, console, status, screen, menu, quit...).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -82,11 +82,29 @@ namespace StandIn
                     case "screen":
                         Console.Out.WriteLine(Game.Screen());
                         break;
+                    case "menu":
+                        Game.ShowMainMenu();
+                        Engine.Frames(2);
+                        break;
+                    case "select":
+                        Need(words, 2, "select <survivor>");
+                        Game.ShowCharacterSelect(words[1]);
+                        Engine.Frames(2);
+                        break;
+                    case "logbook":
+                        Need(words, 2, "logbook <BodyName>");
+                        Game.ShowLogbook(words[1]);
+                        Engine.Frames(2);
+                        break;
+                    case "login":
+                        Game.Relogin();
+                        Engine.Frames(1);
+                        break;
                     case "options":
                         Console.Out.WriteLine(RiskOfOptions.ModSettingsManager.Describe());
                         break;
                     default:
-                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, key, mouse, scroll, aim, wait, console, status, screen, options, quit");
+                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, key, mouse, scroll, aim, wait, console, status, screen, menu, select, logbook, login, options, quit");
                         break;
                 }
             }

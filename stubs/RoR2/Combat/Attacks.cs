@@ -146,6 +146,8 @@ namespace RoR2
             sniperTargets.Remove(this);
         }
 
+        protected virtual void OnDestroy() => OnDisable();
+
         public static HurtBox FindEntityObject(Collider collider) => collider ? collider.GetComponentInParent<HurtBox>() : null;
     }
 

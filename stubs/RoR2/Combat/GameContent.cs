@@ -42,8 +42,9 @@ namespace RoR2
 
         private static void Build()
         {
-            if (built) return;
+            if (built && holder && bodies.TrueForAll(b => b)) return;
             built = true;
+            prefabs.Clear(); bodies.Clear(); masters.Clear(); networked.Clear(); skillDefs.Clear(); skillFamilies.Clear();
             LayerIndex.Touch();
             Physics.gravity = new Vector3(0f, -30f, 0f);
             holder = StandIn.Engine.PrefabRoot;

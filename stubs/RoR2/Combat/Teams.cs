@@ -113,6 +113,16 @@ namespace RoR2
         private readonly ulong[] teamExperience = new ulong[(int)TeamIndex.Count];
         private readonly uint[] teamLevels = { 1, 1, 1, 1, 1 };
 
+        static TeamManager()
+        {
+            Run.onRunStartGlobal += run => { if (_instance) _instance.ResetTeams(); };
+        }
+
+        private void ResetTeams()
+        {
+            for (int i = 0; i < teamExperience.Length; i++) { teamExperience[i] = 0; teamLevels[i] = 1; }
+        }
+
         public static bool IsTeamEnemy(TeamIndex teamA, TeamIndex teamB) => teamA != teamB;
 
         public static ulong GetExperienceForLevel(uint level)
@@ -145,7 +155,13 @@ namespace RoR2
         private void OnDestroy() { if (_instance == this) _instance = null; }
 
         public ulong GetTeamExperience(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? teamExperience[(int)teamIndex] : 0;
-        public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? teamLevels[(int)teamIndex] : 1;
+        public uint GetTeamLevel(TeamIndex teamIndex)
+        {
+            if (teamIndex < 0 || teamIndex >= TeamIndex.Count) return 1;
+            uint level = teamLevels[(int)teamIndex];
+            if (teamIndex != TeamIndex.Player && Run.instance) level = (uint)Mathf.Max(level, Run.instance.ambientLevelFloor);
+            return level;
+        }
         public ulong GetTeamCurrentLevelExperience(TeamIndex teamIndex) => GetExperienceForLevel(GetTeamLevel(teamIndex));
         public ulong GetTeamNextLevelExperience(TeamIndex teamIndex) => GetExperienceForLevel(GetTeamLevel(teamIndex) + 1);
 

@@ -84,9 +84,9 @@ namespace RoR2
         private void Awake() { interactor = GetComponent<Interactor>(); inputBank = GetComponent<InputBankTest>(); }
         private void FixedUpdate()
         {
-            if (!interactor || !inputBank) return;
+            if (!interactor || !inputBank || !inputBank.interact.justPressed) return;
             currentInteractable = interactor.FindBestInteractableObject(inputBank.GetAimRay(), 10f, transform.position, interactor.maxInteractionDistance);
-            if (inputBank.interact.justPressed && currentInteractable) interactor.AttemptInteraction(currentInteractable);
+            if (currentInteractable) interactor.AttemptInteraction(currentInteractable);
         }
     }
 

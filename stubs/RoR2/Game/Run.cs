@@ -214,16 +214,40 @@ namespace RoR2
     {
         public static event Action<SceneDirector> onPrePopulateSceneServer;
         public static event Action<SceneDirector> onPostPopulateSceneServer;
-        public int interactableCredit;
+        public int interactableCredit = 50;
         public int monsterCredit;
         public bool populated;
+        public Vector3[] chestSpots = { new Vector3(20f, 0f, 20f), new Vector3(-20f, 0f, 20f) };
+        public readonly List<GameObject> spawnedInteractables = new List<GameObject>();
         private void Start() { PopulateScene(); }
+
+        // Spends the interactable credit on small chests (25 credits each) at the stage's chest spots.
         public void PopulateScene()
         {
             if (populated || !NetworkServer.active) return;
             populated = true;
             onPrePopulateSceneServer?.Invoke(this);
+            int credit = interactableCredit;
+            foreach (Vector3 spot in chestSpots)
+            {
+                if (credit < 25) break;
+                credit -= 25;
+                spawnedInteractables.Add(SpawnChest(spot));
+            }
             onPostPopulateSceneServer?.Invoke(this);
+        }
+
+        public static GameObject SpawnChest(Vector3 position)
+        {
+            var go = new GameObject("Chest1");
+            go.transform.position = position;
+            PurchaseInteraction purchase = go.AddComponent<PurchaseInteraction>();
+            purchase.displayNameToken = "CHEST1_NAME";
+            purchase.contextToken = "CHEST1_CONTEXT";
+            purchase.cost = Run.instance ? Mathf.RoundToInt(25f * Mathf.Pow(Run.instance.difficultyCoefficient, 1.25f)) : 25;
+            go.AddComponent<ChestBehavior>();
+            go.AddComponent<GenericDisplayNameProvider>().displayToken = "CHEST1_NAME";
+            return go;
         }
     }
 

@@ -193,7 +193,10 @@ namespace UnityEngine
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new Matrix4x4();
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) { float s = 0; for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j]; r[i, j] = s; }
+            r.m00 = a.m00 * b.m00 + a.m01 * b.m10 + a.m02 * b.m20 + a.m03 * b.m30; r.m01 = a.m00 * b.m01 + a.m01 * b.m11 + a.m02 * b.m21 + a.m03 * b.m31; r.m02 = a.m00 * b.m02 + a.m01 * b.m12 + a.m02 * b.m22 + a.m03 * b.m32; r.m03 = a.m00 * b.m03 + a.m01 * b.m13 + a.m02 * b.m23 + a.m03 * b.m33;
+            r.m10 = a.m10 * b.m00 + a.m11 * b.m10 + a.m12 * b.m20 + a.m13 * b.m30; r.m11 = a.m10 * b.m01 + a.m11 * b.m11 + a.m12 * b.m21 + a.m13 * b.m31; r.m12 = a.m10 * b.m02 + a.m11 * b.m12 + a.m12 * b.m22 + a.m13 * b.m32; r.m13 = a.m10 * b.m03 + a.m11 * b.m13 + a.m12 * b.m23 + a.m13 * b.m33;
+            r.m20 = a.m20 * b.m00 + a.m21 * b.m10 + a.m22 * b.m20 + a.m23 * b.m30; r.m21 = a.m20 * b.m01 + a.m21 * b.m11 + a.m22 * b.m21 + a.m23 * b.m31; r.m22 = a.m20 * b.m02 + a.m21 * b.m12 + a.m22 * b.m22 + a.m23 * b.m32; r.m23 = a.m20 * b.m03 + a.m21 * b.m13 + a.m22 * b.m23 + a.m23 * b.m33;
+            r.m30 = a.m30 * b.m00 + a.m31 * b.m10 + a.m32 * b.m20 + a.m33 * b.m30; r.m31 = a.m30 * b.m01 + a.m31 * b.m11 + a.m32 * b.m21 + a.m33 * b.m31; r.m32 = a.m30 * b.m02 + a.m31 * b.m12 + a.m32 * b.m22 + a.m33 * b.m32; r.m33 = a.m30 * b.m03 + a.m31 * b.m13 + a.m32 * b.m23 + a.m33 * b.m33;
             return r;
         }
         public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
@@ -247,24 +250,27 @@ namespace UnityEngine
         {
             get
             {
-                float det = 0; for (int c = 0; c < 4; c++) det += this[0, c] * Cofactor(0, c); return det;
+                float s0 = m00 * m11 - m10 * m01, s1 = m00 * m12 - m10 * m02, s2 = m00 * m13 - m10 * m03, s3 = m01 * m12 - m11 * m02, s4 = m01 * m13 - m11 * m03, s5 = m02 * m13 - m12 * m03;
+                float c5 = m22 * m33 - m32 * m23, c4 = m21 * m33 - m31 * m23, c3 = m21 * m32 - m31 * m22, c2 = m20 * m33 - m30 * m23, c1 = m20 * m32 - m30 * m22, c0 = m20 * m31 - m30 * m21;
+                return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
             }
         }
-        float Minor3(int r, int c)
-        {
-            var a = new float[9]; int k = 0;
-            for (int i = 0; i < 4; i++) { if (i == r) continue; for (int j = 0; j < 4; j++) { if (j == c) continue; a[k++] = this[i, j]; } }
-            return a[0] * (a[4] * a[8] - a[5] * a[7]) - a[1] * (a[3] * a[8] - a[5] * a[6]) + a[2] * (a[3] * a[7] - a[4] * a[6]);
-        }
-        float Cofactor(int r, int c) => ((r + c) % 2 == 0 ? 1f : -1f) * Minor3(r, c);
         public Matrix4x4 inverse
         {
             get
             {
-                float det = determinant;
+                // rows r, columns c: a[r][c] = this[r, c]
+                float a00 = m00, a01 = m01, a02 = m02, a03 = m03, a10 = m10, a11 = m11, a12 = m12, a13 = m13, a20 = m20, a21 = m21, a22 = m22, a23 = m23, a30 = m30, a31 = m31, a32 = m32, a33 = m33;
+                float s0 = a00 * a11 - a10 * a01, s1 = a00 * a12 - a10 * a02, s2 = a00 * a13 - a10 * a03, s3 = a01 * a12 - a11 * a02, s4 = a01 * a13 - a11 * a03, s5 = a02 * a13 - a12 * a03;
+                float c5 = a22 * a33 - a32 * a23, c4 = a21 * a33 - a31 * a23, c3 = a21 * a32 - a31 * a22, c2 = a20 * a33 - a30 * a23, c1 = a20 * a32 - a30 * a22, c0 = a20 * a31 - a30 * a21;
+                float det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
                 if (Math.Abs(det) < 1e-20f) return zero;
+                float i = 1f / det;
                 var r = new Matrix4x4();
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[j, i] = Cofactor(i, j) / det;
+                r.m00 = (a11 * c5 - a12 * c4 + a13 * c3) * i; r.m01 = (-a01 * c5 + a02 * c4 - a03 * c3) * i; r.m02 = (a31 * s5 - a32 * s4 + a33 * s3) * i; r.m03 = (-a21 * s5 + a22 * s4 - a23 * s3) * i;
+                r.m10 = (-a10 * c5 + a12 * c2 - a13 * c1) * i; r.m11 = (a00 * c5 - a02 * c2 + a03 * c1) * i; r.m12 = (-a30 * s5 + a32 * s2 - a33 * s1) * i; r.m13 = (a20 * s5 - a22 * s2 + a23 * s1) * i;
+                r.m20 = (a10 * c4 - a11 * c2 + a13 * c0) * i; r.m21 = (-a00 * c4 + a01 * c2 - a03 * c0) * i; r.m22 = (a30 * s4 - a31 * s2 + a33 * s0) * i; r.m23 = (-a20 * s4 + a21 * s2 - a23 * s0) * i;
+                r.m30 = (-a10 * c3 + a11 * c1 - a12 * c0) * i; r.m31 = (a00 * c3 - a01 * c1 + a02 * c0) * i; r.m32 = (-a30 * s3 + a31 * s1 - a32 * s0) * i; r.m33 = (a20 * s3 - a21 * s1 + a22 * s0) * i;
                 return r;
             }
         }

@@ -18,6 +18,8 @@ namespace UnityEngine
     {
         static int nextId = 1;
         static readonly Dictionary<int, Object> all = new Dictionary<int, Object>();
+        static readonly Dictionary<int, Component> allComponents = new Dictionary<int, Component>();
+        static readonly Dictionary<int, GameObject> allGameObjects = new Dictionary<int, GameObject>();
         [NonSerialized] internal int instanceId;
         [NonSerialized] internal bool destroyed;
         [NonSerialized] internal bool destroyQueued;
@@ -35,6 +37,8 @@ namespace UnityEngine
             {
                 instanceId = nextId++;
                 all[instanceId] = this;
+                if (this is Component c) allComponents[instanceId] = c;
+                else if (this is GameObject g) allGameObjects[instanceId] = g;
             }
             if (this is MonoBehaviour mb) { if (mb.coroutines == null) mb.coroutines = new List<Coroutine>(); if (mb.invokes == null) mb.invokes = new List<MonoBehaviour.InvokeEntry>(); }
             if (this is Transform tr && tr.children == null) tr.children = new List<Transform>();
@@ -86,7 +90,7 @@ namespace UnityEngine
         }
         internal virtual void OnObjectDestroyed() { }
         // Live objects are held here (as the engine holds scene objects and loaded assets) until destroyed.
-        internal void MarkDestroyed() { destroyed = true; lock (all) all.Remove(instanceId); }
+        internal void MarkDestroyed() { destroyed = true; lock (all) { all.Remove(instanceId); allComponents.Remove(instanceId); allGameObjects.Remove(instanceId); } }
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -109,13 +113,23 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
             var res = new List<Object>();
-            foreach (var o in AllLive())
+            if (typeof(GameObject).IsAssignableFrom(type))
             {
-                if (!type.IsInstanceOfType(o)) continue;
-                if (o is GameObject g) { if (!g.InScene || (!includeInactive && !g.activeInHierarchy)) continue; }
-                else if (o is Component c) { if (c.gameObject == null || !c.gameObject.InScene || (!includeInactive && (!c.gameObject.activeInHierarchy || (c is Behaviour b && !b.enabled)))) continue; }
-                else continue;
-                res.Add(o);
+                GameObject[] gos;
+                lock (all) gos = allGameObjects.Values.ToArray();
+                foreach (var g in gos) if (!g.destroyed && g.InScene && (includeInactive || g.activeInHierarchy)) res.Add(g);
+                return res.ToArray();
+            }
+            IEnumerable<Component> pool;
+            if (!includeInactive && typeof(MonoBehaviour).IsAssignableFrom(type)) pool = StandIn.Engine.Behaviours.ToArray();
+            else if (typeof(Component).IsAssignableFrom(type) || type.IsInterface || type == typeof(Object) || type == typeof(object)) { lock (all) pool = allComponents.Values.ToArray(); }
+            else return res.ToArray();
+            foreach (var c in pool)
+            {
+                if (c.destroyed || !type.IsInstanceOfType(c)) continue;
+                var g = c.gameObjectValue;
+                if (g == null || g.destroyed || !g.InScene || (!includeInactive && !g.activeInHierarchy)) continue;
+                res.Add(c);
             }
             return res.ToArray();
         }

@@ -40,7 +40,7 @@ namespace UnityEngine
         }
         public Quaternion rotation
         {
-            get => parentValue == null ? localRotationValue : parentValue.rotation * localRotationValue;
+            get { var q = localRotationValue; for (var t = parentValue; t != null; t = t.parentValue) q = t.localRotationValue * q; return q; }
             set => localRotation = parentValue == null ? value : Quaternion.Inverse(parentValue.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -56,16 +56,36 @@ namespace UnityEngine
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
         public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
 
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+        // Each level applies its own local scale, rotation and position (exactly what the TRS matrices do), without building matrices.
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            for (var t = this; t != null; t = t.parentValue) p = t.localPositionValue + t.localRotationValue * Vector3.Scale(t.localScaleValue, p);
+            return p;
+        }
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            if (parentValue != null) p = parentValue.InverseTransformPoint(p);
+            return InvScale(Quaternion.Inverse(localRotationValue) * (p - localPositionValue), localScaleValue);
+        }
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
+        public Vector3 TransformVector(Vector3 v)
+        {
+            for (var t = this; t != null; t = t.parentValue) v = t.localRotationValue * Vector3.Scale(t.localScaleValue, v);
+            return v;
+        }
+        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            if (parentValue != null) v = parentValue.InverseTransformVector(v);
+            return InvScale(Quaternion.Inverse(localRotationValue) * v, localScaleValue);
+        }
+        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
+        static Vector3 InvScale(Vector3 v, Vector3 s) => new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
 
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);
         public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
