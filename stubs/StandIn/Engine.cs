@@ -24,7 +24,7 @@ namespace StandIn
 
         static List<MonoBehaviour> ordered = new List<MonoBehaviour>();
         static bool orderDirty;
-        internal static void Register(MonoBehaviour mb) { if (mb.registered) return; mb.registered = true; live.Add(mb); orderDirty = true; }
+        internal static void Register(MonoBehaviour mb) { if (mb.registered) return; mb.registered = true; mb.execOrder = Order(mb); live.Add(mb); orderDirty = true; }
         internal static void Unregister(MonoBehaviour mb) { if (!mb.registered) return; mb.registered = false; live.Remove(mb); orderDirty = true; }
         internal static void QueueDestroy(Object o, float delay) => destroyQueue.Add((o, Time.time + delay));
         internal static void RecordException(Exception e) { lock (Exceptions) Exceptions.Add(e); }
@@ -90,7 +90,7 @@ namespace StandIn
         {
             if (orderDirty)
             {
-                ordered = live.Select((m, i) => (m, i)).OrderBy(x => Order(x.m)).ThenBy(x => x.i).Select(x => x.m).ToList();
+                ordered = live.Any(m => m.execOrder != 0) ? live.OrderBy(m => m.execOrder).ToList() : new List<MonoBehaviour>(live);
                 orderDirty = false;
             }
             return ordered;

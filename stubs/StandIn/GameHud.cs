@@ -311,6 +311,14 @@ namespace StandIn
             root.SetActive(true);
             SurvivorDef def = FindSurvivor(survivorName);
             controller.SelectSurvivor(def);
+            // The lobby's 3D stand: one mannequin slot showing the survivor's display prefab.
+            var diorama = new GameObject("SurvivorMannequinDiorama");
+            var slotObject = new GameObject("MannequinSlot0");
+            slotObject.transform.SetParent(diorama.transform, false);
+            var slot = slotObject.AddComponent<RoR2.SurvivorMannequins.SurvivorMannequinSlotController>();
+            diorama.AddComponent<RoR2.SurvivorMannequins.SurvivorMannequinDioramaController>().slots = new[] { slot };
+            slot.networkUser = LocalNetworkUser;
+            slot.SetSurvivor(def);
             panel.SetDisplayData(def && def.bodyPrefab ? BodyCatalog.FindBodyIndex(def.bodyPrefab) : BodyIndex.None);
             return controller;
         }

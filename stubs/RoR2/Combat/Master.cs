@@ -203,6 +203,9 @@ namespace RoR2
             if (!killer) return;
             if (killer.master) killer.master.GiveMoney(goldReward);
             if (expReward > 0) ExperienceManager.EnsureInstance().AwardExperience(transform.position, killer, expReward);
+            // The monster's logbook page: a roll (percent; the override when set, else 1%) grants it to the players.
+            if (logUnlockableDef && Run.instance && Util.CheckRoll(useLogbookDropChanceOverride ? logbookDropChanceOverride : 1f))
+                Run.instance.GrantUnlockToAllParticipatingPlayers(logUnlockableDef);
         }
     }
 

@@ -14,7 +14,6 @@ namespace RoR2.UI
         private static readonly List<HUD> instancesList = new List<HUD>();
         public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = new ReadOnlyCollection<HUD>(instancesList);
         public static event Action<HUD> onHudTargetChangedGlobal;
-        public static event Action<HUD, CharacterBody> onHudBodyChangedGlobal;
 
         public GameObject mainContainer;
         public GameObject mainUIPanel;
@@ -35,7 +34,6 @@ namespace RoR2.UI
 
         private GameObject _targetBodyObject;
         private CharacterMaster _targetMaster;
-        private CharacterBody lastBody;
 
         public GameObject targetBodyObject
         {
@@ -47,8 +45,6 @@ namespace RoR2.UI
             get => _targetMaster;
             set { if (_targetMaster == value) return; _targetMaster = value; onHudTargetChangedGlobal?.Invoke(this); }
         }
-
-        public bool combatHealthBarViewer => true;
 
         public void Awake() => On.RoR2.UI.HUD.RunAwake(s => s.AwakeOwn(), this);
 
@@ -72,7 +68,7 @@ namespace RoR2.UI
             }
         }
 
-        public static Transform FindDeep(Transform root, string name)
+        private static Transform FindDeep(Transform root, string name)
         {
             if (!root) return null;
             if (root.name == name) return root;
@@ -93,7 +89,6 @@ namespace RoR2.UI
             CharacterBody body = targetMaster ? targetMaster.GetBody() : null;
             if (!body && targetBodyObject) body = targetBodyObject.GetComponent<CharacterBody>();
             targetBodyObject = body ? body.gameObject : (targetMaster ? null : targetBodyObject);
-            if (body != lastBody) { lastBody = body; onHudBodyChangedGlobal?.Invoke(this, body); }
 
             SkillLocator locator = body ? body.skillLocator : null;
             for (int i = 0; i < skillIcons.Length; i++)

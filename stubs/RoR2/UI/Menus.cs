@@ -219,6 +219,9 @@ namespace RoR2.SurvivorMannequins
                 GameObject display = Instantiate(def.displayPrefab, transform.position, transform.rotation);
                 display.transform.SetParent(transform, true);
                 mannequinInstanceTransform = display.transform;
+                // The lobby dresses the mannequin in the user's chosen skin (the first one here).
+                ModelSkinController skins = display.GetComponentInChildren<ModelSkinController>();
+                if (skins) skins.ApplySkin(0);
             }
         }
     }

@@ -10,6 +10,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool awoken, started, onDestroyRun, registered;
+        [NonSerialized] internal int execOrder;
         [NonSerialized] internal List<Coroutine> coroutines = new List<Coroutine>();
         [NonSerialized] internal List<InvokeEntry> invokes = new List<InvokeEntry>();
         public bool useGUILayout { get; set; } = true;
