@@ -102,7 +102,20 @@ namespace RoR2
                 hitBoxes = new[] { "Headbutt" },
             });
 
+            // A flier: its motor has no gravity, so it holds the height it is placed at.
+            Token("VULTURE_BODY_NAME", "Alloy Vulture");
+            GameObject vulture = BodyPrefab(new BodySpec
+            {
+                name = "VultureBody", token = "VULTURE_BODY", color = new Color(0.55f, 0.55f, 0.6f), player = false,
+                health = 140f, damage = 15f, armor = 0f, speed = 10f, expReward = 30, goldReward = 15,
+                skills = new[] { Skill("VultureBodyPeck", "VULTURE_PRIMARY_NAME", typeof(EntityStates.BeetleMonster.HeadbuttState), "Body", 2f, false) },
+                children = new[] { "Head", "Chest", "Pelvis" },
+                hitBoxes = new[] { "Headbutt" },
+            });
+            vulture.GetComponent<CharacterMotor>().gravityScale = 0f;
+
             MasterPrefab("CommandoMonsterMaster", commando, 30f);
+            MasterPrefab("VultureMaster", vulture, 3.5f);
             MasterPrefab("MercMonsterMaster", merc, 4f);
             MasterPrefab("BeetleMaster", beetle, 3.5f);
             DisplayPrefab("CommandoDisplay", commando);

@@ -221,7 +221,7 @@ namespace RoR2.SurvivorMannequins
                 mannequinInstanceTransform = display.transform;
                 // The lobby dresses the mannequin in the user's chosen skin (the first one here).
                 ModelSkinController skins = display.GetComponentInChildren<ModelSkinController>();
-                if (skins) skins.ApplySkin(0);
+                if (skins) StartCoroutine(skins.ApplySkinAsync(0, RoR2.ContentManagement.AsyncReferenceHandleUnloadType.AtWill));
             }
         }
     }
