@@ -13,7 +13,7 @@ namespace Example
             "  --clean      delete the game root first, so the config starts from its defaults\n" +
             "commands: run <survivor> | spawn <Body> x y z | key <KeyCode> down|up|tap | mouse <0-2> down|up|tap |\n" +
             "          scroll <amount> | aim x y z | wait <seconds> | console <line> | status | screen |\n" +
-            "          menu | select <survivor> | logbook <BodyName> | login | options | quit   (# starts a comment)";
+            "          menu | select <survivor> | logbook <BodyName> | login | options | sound | quit   (# starts a comment)";
 
         public static int Main(string[] args)
         {

@@ -308,6 +308,16 @@ namespace StandIn
             controller.loadoutPanelContainer = loadout;
             controller.survivorName = Txt("SurvivorName", info, "", 36f);
             LoadoutPanelController panel = loadout.gameObject.AddComponent<LoadoutPanelController>();
+            // The lobby's rule book: one row per expansion's "enabled" choice, with its icon and name.
+            RectTransform rules = Node("RuleBookPanel", root.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(400f, 0f), Vector2.zero);
+            rules.gameObject.AddComponent<VerticalLayoutGroup>();
+            foreach (RoR2.ExpansionManagement.ExpansionDef expansion in RoR2.ExpansionManagement.ExpansionCatalog.expansionDefs)
+            {
+                if (expansion.enabledChoice == null) continue;
+                RectTransform row = Node("RuleChoice (" + expansion.enabledChoice.globalName + ")", rules, Vector2.zero, Vector2.zero, new Vector2(0.5f, 0.5f), new Vector2(400f, 48f), Vector2.zero);
+                Img(row, Color.white).sprite = expansion.iconSprite;
+                Txt("Name", row, Language.GetString(expansion.nameToken), 20f);
+            }
             root.SetActive(true);
             SurvivorDef def = FindSurvivor(survivorName);
             controller.SelectSurvivor(def);

@@ -1,4 +1,4 @@
-// Stand-in for the game host's own loop: boots the plugin and the game, then plays typed commands (run, spawn, key, mouse, aim, wait, console, status, screen, menu, quit...).
+// Stand-in for the game host's own loop: boots the plugin and the game, then plays typed commands (run, spawn, key, mouse, aim, wait, console, status, screen, menu, sound, quit...).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -103,8 +103,11 @@ namespace StandIn
                     case "options":
                         Console.Out.WriteLine(RiskOfOptions.ModSettingsManager.Describe());
                         break;
+                    case "sound":
+                        Console.Out.WriteLine(SoundDevice.Now);
+                        break;
                     default:
-                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, key, mouse, scroll, aim, wait, console, status, screen, menu, select, logbook, login, options, quit");
+                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, key, mouse, scroll, aim, wait, console, status, screen, menu, select, logbook, login, options, sound, quit");
                         break;
                 }
             }

@@ -30,8 +30,11 @@ namespace RoR2
         public void SetStun(float duration)
         {
             if (!canBeStunned || !targetStateMachine) return;
-            EntityStates.StunState stun = new EntityStates.StunState { stunDuration = duration };
-            targetStateMachine.SetInterruptState(stun, EntityStates.InterruptPriority.Pain);
+            if (targetStateMachine.state is EntityStates.StunState current)
+            {
+                if (current.timeRemaining < duration) current.ExtendStun(duration - current.timeRemaining);
+            }
+            else targetStateMachine.SetInterruptState(new EntityStates.StunState { stunDuration = duration }, EntityStates.InterruptPriority.Pain);
             foreach (EntityStateMachine machine in idleStateMachine)
                 if (machine) machine.SetNextState(new EntityStates.Idle());
         }
@@ -103,6 +106,8 @@ namespace EntityStates
     public class StunState : BaseState
     {
         public float stunDuration = 1f;
+        public float timeRemaining => Mathf.Max(0f, stunDuration - fixedAge);
+        public void ExtendStun(float seconds) { stunDuration += seconds; }
 
         public override void OnEnter()
         {

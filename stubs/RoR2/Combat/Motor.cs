@@ -96,9 +96,9 @@ namespace RoR2
             if (body) body.OnJumped();
         }
 
+        // As the game's motor: grounding is re-read by the next simulation step, not at once.
         public void ForceUnground(float time = 0.1f)
         {
-            isGrounded = false;
             groundSnapGrace = Mathf.Max(groundSnapGrace, time);
             if (Motor) Motor.ForceUnground(time);
         }

@@ -221,14 +221,14 @@ namespace RoR2
             d.velocity = velocity;
         }
 
-        // Falls under gravity; on the ground it becomes a pickup.
+        // Falls under gravity through bodies and triggers; on the world's ground it becomes a pickup.
         private void FixedUpdate()
         {
             if (landed) return;
             float dt = Time.fixedDeltaTime;
             velocity += Physics.gravity * dt;
             Vector3 next = transform.position + velocity * dt;
-            if (next.y <= 0f || (velocity.y < 0f && Physics.Raycast(transform.position, Vector3.down, out RaycastHit hit, Mathf.Max(0.05f, -velocity.y * dt))))
+            if (next.y <= 0f || (velocity.y < 0f && Physics.Raycast(transform.position, Vector3.down, out RaycastHit hit, Mathf.Max(0.05f, -velocity.y * dt), LayerIndex.world.mask, QueryTriggerInteraction.Ignore)))
             {
                 landed = true;
                 Vector3 ground = new Vector3(next.x, Mathf.Max(0f, next.y), next.z);

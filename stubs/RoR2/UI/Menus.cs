@@ -89,6 +89,8 @@ namespace RoR2.UI
                     RectTransform b = UiBuild.Rect("LoadoutButton", buttons, new Vector2(64f, 64f));
                     b.gameObject.AddComponent<Image>().sprite = v.skillDef ? v.skillDef.icon : null;
                     b.gameObject.AddComponent<HGButton>();
+                    LayoutElement size = b.gameObject.AddComponent<LayoutElement>();
+                    size.minWidth = size.preferredWidth = size.minHeight = size.preferredHeight = 64f;
                 }
                 rows.Add(row);
             }
