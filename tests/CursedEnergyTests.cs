@@ -96,11 +96,17 @@ namespace JujutsuKaisenCore.Tests
             finally { UnityEngine.Object.DestroyImmediate(allyMaster); }
         }
 
-        // Job 12: a client's report of its own bar replaces the server's view (clamped to the bar).
+        // Job 12: a client reports its own bar to the server, and the report replaces the server's view (clamped to the bar).
         [Fact]
         public void ClientReportSetsTheServersBar()
         {
             CharacterBody gojo = NewRun();
+            Mod.Verbose(true);
+            UnityEngine.Networking.NetworkServer.active = false;
+            try { Play("wait 0.3"); }
+            finally { UnityEngine.Networking.NetworkServer.active = true; Mod.Verbose(false); }
+            Assert.Contains("energy: first report netId=" + gojo.netId + " value=100.0", Printed);
+
             new CursedEnergyMessage(gojo.netId, 42f).Send(NetworkDestination.Server);
             Assert.Equal(42f, Mod.Energy(gojo), 2);
             new CursedEnergyMessage(gojo.netId, 500f).Send(NetworkDestination.Server);

@@ -209,7 +209,7 @@ namespace JujutsuKaisenCore.Tests
             CharacterBody[] around = { Dummy(-10f, 6f), Dummy(-10f, -6f), Dummy(0f, -12f) };
             try
             {
-                Play("aim 1 0 0", "key B down", "wait 0.1", "key B up", "wait 0.1", "key Z down", "wait 0.6", "key Z up", "wait 3");
+                Play("aim 1 0 0", "key B down", "wait 0.1", "key B up", "wait 0.1", "key Z down", "wait 0.5", "key Z up", "wait 3");
                 Assert.All(around, dummy => Assert.True(Lost(dummy) > 0f, "a sphere sought " + dummy.transform.position));
             }
             finally

@@ -67,9 +67,9 @@ namespace JujutsuKaisenCore.Tests
         public void SoundsAreDecodedAndHandedToTheSoundDevice()
         {
             // MP3 through NLayer, WAV through the mod's own reader, at the plugin's start.
-            Assert.Contains("sound: decoded owner=Gojo file=red.mp3 dur=0.50s ch=1 rate=32000Hz", Everything);
+            Assert.Contains("sound: decoded owner=Gojo file=red.mp3 dur=0.50s ch=1 rate=32000Hz samples=16128 gain=20 % srcPeak=0.193", Everything);
             Assert.Contains("sound: decoded owner=Gojo file=gojo-domain-theme.mp3 dur=30.02s ch=1 rate=32000Hz", Everything);
-            Assert.Contains("sound: decoded owner=Gojo file=red-chant1.wav dur=0.40s ch=1 rate=16000Hz", Everything);
+            Assert.Contains("sound: decoded owner=Gojo file=red-chant1.wav dur=0.40s ch=1 rate=16000Hz samples=6400 gain=55 % srcPeak=0.366", Everything);
 
             // Gojo's spawn line (an MP3 voice line at 32 kHz) is spoken once he stands in the stage.
             SoundDevice.Tally start = SoundDevice.Now;
@@ -79,7 +79,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.Equal(start.Written + 1, spawned.Written);
             Assert.Equal(16128, spawned.Frames - start.Frames);
             Assert.Equal(32000, spawned.Rate);
-            Assert.True(spawned.Peak > 0, spawned.ToString());
+            Assert.True(spawned.LastPeak > 1000, spawned.ToString());
 
             // Domain Expansion: its cast sound, then the game's music pauses and the theme goes to the device whole (30 s).
             int posted = AkSoundEngine.postedEvents.Count;
@@ -103,6 +103,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.Equal(domain.Written + 2, chant.Written);
             Assert.Equal(2 * 6400, chant.Frames - domain.Frames);
             Assert.Equal(16000, chant.Rate);
+            Assert.True(chant.LastPeak > 1000, chant.ToString());
         }
     }
 
@@ -117,11 +118,11 @@ namespace JujutsuKaisenCore.Tests
         {
             ("mixamorig:Hips", -1, 0f, 0f, 1.0f), ("mixamorig:Spine", 0, 0f, 0f, 0.1f), ("mixamorig:Spine1", 1, 0f, 0f, 0.12f),
             ("mixamorig:Spine2", 2, 0f, 0f, 0.12f), ("mixamorig:Neck", 3, 0f, 0f, 0.15f), ("mixamorig:Head", 4, 0f, 0f, 0.1f),
-            ("mixamorig:LeftShoulder", 3, 0.08f, 0f, 0.12f), ("mixamorig:LeftArm", 6, 0.12f, 0f, 0f), ("mixamorig:LeftForeArm", 7, 0.26f, 0f, 0f),
-            ("mixamorig:LeftHand", 8, 0.25f, 0f, 0f), ("mixamorig:RightShoulder", 3, -0.08f, 0f, 0.12f), ("mixamorig:RightArm", 10, -0.12f, 0f, 0f),
-            ("mixamorig:RightForeArm", 11, -0.26f, 0f, 0f), ("mixamorig:RightHand", 12, -0.25f, 0f, 0f), ("mixamorig:LeftUpLeg", 0, 0.1f, 0f, -0.05f),
+            ("mixamorig:LeftShoulder", 3, -0.08f, 0f, 0.12f), ("mixamorig:LeftArm", 6, -0.12f, 0f, 0f), ("mixamorig:LeftForeArm", 7, -0.26f, 0f, 0f),
+            ("mixamorig:LeftHand", 8, -0.25f, 0f, 0f), ("mixamorig:RightShoulder", 3, 0.08f, 0f, 0.12f), ("mixamorig:RightArm", 10, 0.12f, 0f, 0f),
+            ("mixamorig:RightForeArm", 11, 0.26f, 0f, 0f), ("mixamorig:RightHand", 12, 0.25f, 0f, 0f), ("mixamorig:LeftUpLeg", 0, -0.1f, 0f, -0.05f),
             ("mixamorig:LeftLeg", 14, 0f, 0f, -0.42f), ("mixamorig:LeftFoot", 15, 0f, 0f, -0.42f), ("mixamorig:LeftToeBase", 16, 0f, -0.12f, -0.08f),
-            ("mixamorig:RightUpLeg", 0, -0.1f, 0f, -0.05f), ("mixamorig:RightLeg", 18, 0f, 0f, -0.42f), ("mixamorig:RightFoot", 19, 0f, 0f, -0.42f),
+            ("mixamorig:RightUpLeg", 0, 0.1f, 0f, -0.05f), ("mixamorig:RightLeg", 18, 0f, 0f, -0.42f), ("mixamorig:RightFoot", 19, 0f, 0f, -0.42f),
             ("mixamorig:RightToeBase", 20, 0f, -0.12f, -0.08f)
         };
 
@@ -246,10 +247,10 @@ namespace JujutsuKaisenCore.Tests
                 for (int g = 0; g < 2; g++)
                 {
                     bits.Put(11, 12); bits.Put(9, 9); bits.Put(gain, 8); bits.Put(0, 4); bits.Put(0, 1);  // part2_3 bits, big_values, gain
-                    bits.Put(1, 5); bits.Put(1, 5); bits.Put(1, 5); bits.Put(15, 4); bits.Put(7, 3); // tables, regions
+                    bits.Put(1, 5); bits.Put(1, 5); bits.Put(1, 5); bits.Put(7, 4); bits.Put(0, 3);  // tables 1, regions 0 and 1 counts
                     bits.Put(0, 3);                                                  // preflag, scalefac_scale, count1 table
                 }
-                for (int g = 0; g < 2; g++)
+                for (int g = 0; g < 2; g++)                                          // main data: the 11 Huffman bits of each granule
                 {
                     for (int p = 0; p < 8; p++) bits.Put(1, 1);
                     bits.Put(1, 2); bits.Put(0, 1);

@@ -13,7 +13,7 @@ typedef struct { WaveFormat format; WaveHeader *volatile header; volatile int st
 
 enum { Done = 1, Prepared = 2 };
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static int32_t opened, written, stopped, open_now, peak, last_rate, last_channels;
+static int32_t opened, written, stopped, open_now, peak, last_peak, last_rate, last_channels;
 static int64_t frames;
 
 static void *hold(void *arg)
@@ -60,6 +60,7 @@ uint32_t waveOutWrite(Device *device, WaveHeader *header, uint32_t size)
     written++;
     frames += device->format.blockAlign ? header->length / device->format.blockAlign : 0;
     if (loudest > peak) peak = loudest;
+    last_peak = loudest;
     pthread_mutex_unlock(&lock);
     header->flags &= ~(uint32_t)Done;
     device->stop = 0;
@@ -100,12 +101,12 @@ uint32_t waveOutClose(Device *device)
     return 0;
 }
 
-/* The tally: devices opened, buffers written, buffers stopped before their end, frames written, loudest 16-bit sample,
-   devices open now, last rate and channels. */
-void standin_sound_tally(int32_t *out_opened, int32_t *out_written, int32_t *out_stopped, int64_t *out_frames, int32_t *out_peak, int32_t *out_open, int32_t *out_rate, int32_t *out_channels)
+/* The tally: devices opened, buffers written, buffers stopped before their end, frames written, loudest 16-bit sample (of all,
+   and of the last buffer), devices open now, last rate and channels. */
+void standin_sound_tally(int32_t *out_opened, int32_t *out_written, int32_t *out_stopped, int64_t *out_frames, int32_t *out_peak, int32_t *out_last_peak, int32_t *out_open, int32_t *out_rate, int32_t *out_channels)
 {
     pthread_mutex_lock(&lock);
-    *out_opened = opened; *out_written = written; *out_stopped = stopped; *out_frames = frames; *out_peak = peak;
+    *out_opened = opened; *out_written = written; *out_stopped = stopped; *out_frames = frames; *out_peak = peak; *out_last_peak = last_peak;
     *out_open = open_now; *out_rate = last_rate; *out_channels = last_channels;
     pthread_mutex_unlock(&lock);
 }

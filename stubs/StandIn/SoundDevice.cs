@@ -8,15 +8,15 @@ namespace StandIn
     {
         public struct Tally
         {
-            public int Opened, Written, Stopped, Peak, OpenNow, Rate, Channels;
+            public int Opened, Written, Stopped, Peak, LastPeak, OpenNow, Rate, Channels;
             public long Frames;
             public override string ToString() =>
-                "sound device: opened=" + Opened + " buffers=" + Written + " stopped=" + Stopped + " frames=" + Frames + " peak=" + Peak +
+                "sound device: opened=" + Opened + " buffers=" + Written + " stopped=" + Stopped + " frames=" + Frames + " peak=" + Peak + " lastPeak=" + LastPeak +
                 " open=" + OpenNow + " lastRate=" + Rate + "Hz channels=" + Channels;
         }
 
         [DllImport("winmm.dll", EntryPoint = "standin_sound_tally")]
-        private static extern void Read(out int opened, out int written, out int stopped, out long frames, out int peak, out int openNow, out int rate, out int channels);
+        private static extern void Read(out int opened, out int written, out int stopped, out long frames, out int peak, out int lastPeak, out int openNow, out int rate, out int channels);
 
         // The device's tally so far; all zero when the stand-in library is not there (on Windows the real device plays).
         public static Tally Now
@@ -24,7 +24,7 @@ namespace StandIn
             get
             {
                 var tally = new Tally();
-                try { Read(out tally.Opened, out tally.Written, out tally.Stopped, out tally.Frames, out tally.Peak, out tally.OpenNow, out tally.Rate, out tally.Channels); }
+                try { Read(out tally.Opened, out tally.Written, out tally.Stopped, out tally.Frames, out tally.Peak, out tally.LastPeak, out tally.OpenNow, out tally.Rate, out tally.Channels); }
                 catch (DllNotFoundException) { }
                 catch (EntryPointNotFoundException) { }
                 return tally;
