@@ -156,7 +156,7 @@ namespace RoR2
 
         public void ModifyDamageInfo(HurtBox.DamageModifier modifier)
         {
-            if (modifier == HurtBox.DamageModifier.Weak) { damageColorIndex = DamageColorIndex.WeakPoint; crit = crit; }
+            if (modifier == HurtBox.DamageModifier.Weak) damageColorIndex = DamageColorIndex.WeakPoint;
         }
     }
 
