@@ -449,14 +449,6 @@ namespace RoR2
         public void ClearTimedBuffs(BuffIndex buffIndex) => ClearTimedBuffs(BuffDef.Find(buffIndex));
 
         public IEnumerable<BuffDef> activeBuffs => buffCounts.Keys;
-        public BuffIndex[] activeBuffsList { get { List<BuffIndex> list = new List<BuffIndex>(); foreach (BuffDef def in buffCounts.Keys) list.Add(def.buffIndex); return list.ToArray(); } }
-
-        public float GetTimedBuffRemaining(BuffDef buffDef)
-        {
-            float best = 0f;
-            foreach (TimedBuff t in timedBuffs) if (t.def == buffDef) best = Mathf.Max(best, t.timer);
-            return best;
-        }
 
         // Combat bookkeeping.
         public bool RollCrit() => Util.CheckRoll(crit, _master);
