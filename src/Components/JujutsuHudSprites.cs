@@ -123,18 +123,7 @@ namespace GojoSatoruMod.Components
             Sprite cached;
             if (made.TryGetValue(name, out cached) && cached != null) return cached;
 
-            Texture2D texture = new Texture2D(width, height, TextureFormat.RGBA32, false)
-            {
-                name = name,
-                wrapMode = TextureWrapMode.Clamp,
-                filterMode = FilterMode.Bilinear,
-                hideFlags = HideFlags.HideAndDontSave,
-            };
-            Color32[] pixels = new Color32[width * height];
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++) pixels[y * width + x] = shade(x, y);
-            texture.SetPixels32(pixels);
-            texture.Apply(false, true);
+            Texture2D texture = Guide.GuideSprites.Texture(name, width, height, shade);
             Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, width, height), new Vector2(0.5f, 0.5f), 100f,
                 0u, SpriteMeshType.FullRect, Vector4.zero);
             sprite.name = name;

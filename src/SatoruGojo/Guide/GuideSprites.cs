@@ -222,7 +222,7 @@ namespace GojoSatoruMod.Guide
             return Mathf.Sqrt(nearestX * nearestX + nearestY * nearestY);
         }
 
-        private static Texture2D Texture(string name, int width, int height, Func<int, int, Color> shade)
+        internal static Texture2D Texture(string name, int width, int height, Func<int, int, Color> shade)
         {
             Texture2D texture = new Texture2D(width, height, TextureFormat.RGBA32, false)
             {
