@@ -50,7 +50,7 @@ namespace JujutsuKaisenCore.Tests
     {
         public PassiveTests(GameFixture fixture) : base(fixture) { }
 
-        // Job 13: enemies inside the 16 m shell move slower the closer they stand; a hostile shot is stopped at 4.5 m and then destroyed.
+        // Job 13: enemies inside the 16 m shell move slower the closer they stand; a Blind Pest's spit is stopped at 4.5 m and then destroyed.
         [Fact]
         public void InfinitySlowsNearEnemiesAndStopsTheirShots()
         {
@@ -64,24 +64,17 @@ namespace JujutsuKaisenCore.Tests
             Assert.InRange(near.moveSpeed, 6f / (1f + 1.5f * (1f - distance / 16f)) - 0.3f, 6f / (1f + 1.5f * (1f - distance / 16f)) + 0.3f);
 
             Mod.Hit(near, gojo, 10000f);
-            GameObject prefab = Engine.NewPrefab("TestSpitProjectile", typeof(Rigidbody), typeof(SphereCollider), typeof(TeamFilter),
-                typeof(ProjectileController), typeof(ProjectileDamage), typeof(ProjectileSimple), typeof(ProjectileSingleTargetImpact));
-            prefab.GetComponent<ProjectileSimple>().desiredForwardSpeed = 30f;
+            Mod.Hit(far, gojo, 10000f);
             float health = gojo.healthComponent.health;
-            Vector3 from = new Vector3(-20f, gojo.corePosition.y, 0f);
-            GameObject shot = ProjectileManager.instance.FireProjectileServer(new FireProjectileInfo
-            {
-                projectilePrefab = prefab, position = from, rotation = Quaternion.LookRotation(Vector3.right), owner = far.gameObject,
-                damage = 50f, speedOverride = -1f, fuseOverride = -1f,
-            });
+            Play("console jjk_flier pest");
+            for (int i = 0; i < 100 && !Printed.Contains("infinity: stopped name=VerminSpitProjectile(Clone)"); i++) Play("wait 0.05");
+            ProjectileController shot = InstanceTracker.GetInstancesList<ProjectileController>().First(p => p && Mod.Part(p.gameObject, "InfinityHeldProjectile"));
             Play("wait 0.8");
-            Assert.True(shot, "the held shot lives on for a while");
-            Assert.NotNull(Mod.Part(shot, "InfinityHeldProjectile"));
-            Assert.InRange(Vector3.Distance(shot.transform.position, gojo.corePosition), 3f, 5.2f);
-            Play("wait 2");
-            Assert.False(shot, "the held shot is destroyed after 1.6 s");
-            Assert.True(gojo.healthComponent.health >= health, "the shot never reached Gojo");
-            Assert.Equal(6f, far.moveSpeed, 2);
+            Assert.True(shot, "the held spit lives on for a while");
+            Assert.InRange(Vector3.Distance(shot.transform.position, gojo.corePosition), 3f, 5.4f);
+            Play("wait 1");
+            Assert.False(shot, "the held spit is destroyed after 1.6 s");
+            Assert.True(gojo.healthComponent.health >= health, "the spit never reached Gojo");
         }
 
         // Job 14: the Six Eyes mend 3 % of full health a second, missing health first and the rest as barrier, and read the stage

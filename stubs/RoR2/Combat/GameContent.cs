@@ -114,6 +114,42 @@ namespace RoR2
             });
             vulture.GetComponent<CharacterMotor>().gravityScale = 0f;
 
+            // The game's other fliers, built the same way: the Blind Pest's spit and the Greater Wisp's cannon are projectiles,
+            // the Lesser Wisp's embers and the Lunar Wisp's guns are bullets.
+            void Projectile(string name, float speed)
+            {
+                GameObject projectile = Prefab(name);
+                projectile.AddComponent<NetworkIdentity>();
+                projectile.AddComponent<Rigidbody>();
+                projectile.AddComponent<SphereCollider>().radius = 0.5f;
+                projectile.AddComponent<RoR2.Projectile.ProjectileController>();
+                projectile.AddComponent<RoR2.Projectile.ProjectileNetworkTransform>();
+                projectile.AddComponent<RoR2.Projectile.ProjectileDamage>();
+                projectile.AddComponent<RoR2.Projectile.ProjectileSimple>().desiredForwardSpeed = speed;
+                projectile.AddComponent<RoR2.Projectile.ProjectileSingleTargetImpact>().destroyOnWorld = true;
+            }
+            void Flier(string name, string displayName, Color color, float health, float damage, float speed, Type attack)
+            {
+                string token = name.ToUpperInvariant() + "_BODY";
+                Token(token + "_NAME", displayName);
+                GameObject flier = BodyPrefab(new BodySpec
+                {
+                    name = name + "Body", token = token, color = color, player = false,
+                    health = health, damage = damage, armor = 0f, speed = speed, expReward = (uint)(health / 4f), goldReward = (uint)(health / 8f),
+                    skills = new[] { Skill(name + "BodyPrimary", name.ToUpperInvariant() + "_PRIMARY_NAME", attack, "Weapon", 2f, false) },
+                    children = new[] { "Head", "Chest", "Pelvis" },
+                    hitBoxes = new string[0],
+                });
+                flier.GetComponent<CharacterMotor>().gravityScale = 0f;
+                MasterPrefab(name + "Master", flier, 40f);
+            }
+            Projectile("VerminSpitProjectile", 40f);
+            Projectile("WispCannon", 30f);
+            Flier("FlyingVermin", "Blind Pest", new Color(0.55f, 0.7f, 0.35f), 80f, 10f, 9f, typeof(EntityStates.FlyingVermin.Weapon.Spit));
+            Flier("Wisp", "Lesser Wisp", new Color(0.9f, 0.5f, 0.2f), 35f, 3.5f, 8f, typeof(EntityStates.Commando.CommandoWeapon.FirePistol2));
+            Flier("GreaterWisp", "Greater Wisp", new Color(0.8f, 0.3f, 0.2f), 750f, 15f, 5f, typeof(EntityStates.GreaterWispMonster.FireCannons));
+            Flier("LunarWisp", "Lunar Chimera", new Color(0.4f, 0.5f, 0.9f), 1500f, 10f, 6f, typeof(EntityStates.Commando.CommandoWeapon.FirePistol2));
+
             MasterPrefab("CommandoMonsterMaster", commando, 30f);
             MasterPrefab("VultureMaster", vulture, 3.5f);
             MasterPrefab("MercMonsterMaster", merc, 4f);

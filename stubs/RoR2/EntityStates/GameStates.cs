@@ -1,4 +1,4 @@
-// Stand-in for the game's own skill states used by the built-in Commando, Mercenary and Beetle: plain bullets, melee overlaps, a dash, a blast.
+// Stand-in for the game's own skill states used by the built-in Commando, Mercenary, Beetle and fliers: plain bullets, melee overlaps, a dash, a blast, a fired projectile.
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
@@ -390,5 +390,52 @@ namespace EntityStates.Merc
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
+    }
+}
+
+namespace EntityStates
+{
+    public class GenericProjectileBaseState : BaseState
+    {
+        public GameObject projectilePrefab;
+        public float baseDuration = 1f;
+        public float damageCoefficient = 1f;
+        public float force = 100f;
+        private float duration;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            duration = baseDuration / Mathf.Max(0.1f, attackSpeedStat);
+            Ray aimRay = GetAimRay();
+            StartAimMode(aimRay, 2f);
+            if (isAuthority)
+                ProjectileManager.instance.FireProjectile(projectilePrefab, aimRay.origin, Util.QuaternionSafeLookRotation(aimRay.direction), gameObject,
+                    damageCoefficient * damageStat, force, RollCrit());
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= duration && isAuthority) outer.SetNextStateToMain();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
+    }
+}
+
+namespace EntityStates.FlyingVermin.Weapon
+{
+    public class Spit : GenericProjectileBaseState
+    {
+        public Spit() { projectilePrefab = StandInContent.Find("VerminSpitProjectile"); damageCoefficient = 1.5f; }
+    }
+}
+
+namespace EntityStates.GreaterWispMonster
+{
+    public class FireCannons : GenericProjectileBaseState
+    {
+        public FireCannons() { projectilePrefab = StandInContent.Find("WispCannon"); damageCoefficient = 3f; baseDuration = 1.5f; force = 400f; }
     }
 }
