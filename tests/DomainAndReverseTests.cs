@@ -58,30 +58,28 @@ namespace JujutsuKaisenCore.Tests
         }
 
         [Fact]
-        public void StandingDomainSheltersFromFogAndHastensAHoldoutZone()
+        public void StandingDomainHastensTheTeleportersHoldoutCharge()
         {
-            CharacterBody gojo = GojoSkillTests.Start();
-            Dummy(8f, 0f);
-            GameObject fogObject = new GameObject("VoidFogTest");
-            fogObject.AddComponent<TeamFilter>().teamIndex = TeamIndex.Player;
-            fogObject.AddComponent<FogDamageController>().healthFractionPerSecond = 0.05f;
-            HoldoutZoneController zone = new GameObject("HoldoutZoneTest").AddComponent<HoldoutZoneController>();
-            try
-            {
-                Play("wait 1");
-                Assert.True(Lost(gojo) > 0f, "the fog bites outside a domain");
-                float rateOutside = Charging(zone);
-                Play("aim 1 0 0", "key T down", "wait 0.1", "key T up", "wait 4");
-                float health = gojo.healthComponent.health;
-                float rateInside = Charging(zone);
-                Assert.True(gojo.healthComponent.health >= health, "sheltered inside the room");
-                Assert.True(rateInside > rateOutside * 1.25f, "charged " + rateOutside + " then " + rateInside);
-            }
-            finally
-            {
-                Object.Destroy(fogObject);
-                Object.Destroy(zone.gameObject);
-            }
+            GojoSkillTests.Start();
+            Dummy(4f, -46f);
+            Play("aim 0 0 -1", "key W down", "wait 5.2", "key W up", "key E tap", "wait 1");
+            HoldoutZoneController zone = InstanceTracker.GetInstancesList<HoldoutZoneController>().Single();
+            float before = Charging(zone);
+            Play("key T tap", "wait 4");
+            float during = Charging(zone);
+            Assert.True(before > 0f && during > before * 1.25f, "charged " + before + " then " + during);
+        }
+
+        [Fact]
+        public void StandingDomainSheltersFromTheVoidFieldsFog()
+        {
+            CharacterBody gojo = NewRun("Gojo arena");
+            Play("aim 1 0 0", "key W down", "wait 2.5", "key W up", "wait 2");
+            Assert.True(Lost(gojo) > 0f, "the fog bites outside the cell");
+            Play("key T tap", "wait 4");
+            float health = gojo.healthComponent.health;
+            Play("wait 2");
+            Assert.True(gojo.healthComponent.health >= health, "sheltered inside the room");
         }
 
         // The last music event the mod posted paused the game's music.

@@ -140,6 +140,11 @@ namespace StandIn
             Language.SetToken("CHEST1_NAME", "Chest");
             Language.SetToken("CHEST1_CONTEXT", "Open chest");
             pack.sceneDefs.Add(stage);
+            var arena = ScriptableObject.CreateInstance<SceneDef>();
+            arena.name = arena.cachedName = "arena";
+            arena.nameToken = "MAP_ARENA_TITLE";
+            Language.SetToken("MAP_ARENA_TITLE", "Void Fields");
+            pack.sceneDefs.Add(arena);
             var title = ScriptableObject.CreateInstance<SceneDef>();
             title.name = "title";
             title.cachedName = "title";
@@ -175,7 +180,8 @@ namespace StandIn
 
         // ---- run ----
 
-        public static CharacterBody StartRun(string survivorName)
+        // On the flat stage (with its teleporter) or, with arena, on the Void Fields (fog and a safe cell).
+        public static CharacterBody StartRun(string survivorName, bool arena = false)
         {
             LoadContent();
             SurvivorDef survivor = FindSurvivor(survivorName);
@@ -183,6 +189,7 @@ namespace StandIn
                 + string.Join(", ", SurvivorCatalog.allSurvivorDefs.Select(s => s.cachedName)));
             EndRun();
 
+            StageScene = SceneCatalog.FindSceneDef(arena ? "arena" : "golemplains");
             SceneManager.LoadScene(StageScene ? StageScene.cachedName : "golemplains");
             // A new run starts every team at level 1.
             if (TeamManager.instance) Object.DestroyImmediate(TeamManager.instance.gameObject);
@@ -201,6 +208,7 @@ namespace StandIn
             BuildNodes(info);
             sceneObject.AddComponent<DirectorCore>();
             sceneObject.AddComponent<SceneDirector>();
+            if (arena) BuildArena(); else PlaceTeleporter(new Vector3(0f, 0f, -40f));
             var stageObject = new GameObject("Stage", typeof(NetworkIdentity));
             Stage stage = stageObject.AddComponent<Stage>();
             stage.sceneDef = StageScene;
@@ -292,6 +300,27 @@ namespace StandIn
             info.airNodes = RoR2.Navigation.NodeGraph.CreateFlatGrid(Vector3.zero, 100f, 10f);
             foreach (RoR2.Navigation.NodeGraph.Node[] nodes in new[] { info.airNodes.nodes })
                 for (int i = 0; i < nodes.Length; i++) nodes[i].position += Vector3.up * 15f;
+        }
+
+        // The teleporter, its holdout zone off until the interact key starts it.
+        private static void PlaceTeleporter(Vector3 spot)
+        {
+            var teleporter = new GameObject("Teleporter1");
+            teleporter.SetActive(false);
+            teleporter.transform.position = spot;
+            HoldoutZoneController zone = teleporter.AddComponent<HoldoutZoneController>();
+            zone.enabled = false;
+            teleporter.AddComponent<TeleporterInteraction>().holdoutZoneController = zone;
+            teleporter.SetActive(true);
+        }
+
+        // The Void Fields: fog that hurts the players everywhere but in the active cell around the start.
+        private static void BuildArena()
+        {
+            SphereZone cell = new GameObject("ArenaCell").AddComponent<SphereZone>();
+            var fog = new GameObject("ArenaFog");
+            fog.AddComponent<TeamFilter>().teamIndex = TeamIndex.Player;
+            fog.AddComponent<FogDamageController>().AddSafeZone(cell);
         }
 
         // ---- spawns ----
@@ -440,6 +469,9 @@ namespace StandIn
                 }
                 sb.Append('\n');
             }
+            foreach (HoldoutZoneController zone in Object.FindObjectsOfType<HoldoutZoneController>())
+                sb.Append(zone.name).Append(" pos=").Append(F(zone.transform.position.x)).Append(',').Append(F(zone.transform.position.y)).Append(',').Append(F(zone.transform.position.z))
+                  .Append(" charge=").Append(F(zone.charge * 100f)).Append(zone.charge >= 1f ? "% charged" : zone.enabled ? "% charging" : "% idle").Append('\n');
             return sb.ToString();
         }
 

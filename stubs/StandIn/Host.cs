@@ -39,8 +39,8 @@ namespace StandIn
                     case "exit":
                         return false;
                     case "run":
-                        Need(words, 2, "run <survivor>");
-                        Game.StartRun(words[1]);
+                        Need(words, 2, "run <survivor> [arena]");
+                        Game.StartRun(words[1], words.Skip(2).Any(w => w.Equals("arena", StringComparison.OrdinalIgnoreCase)));
                         Engine.Step(0.1f);
                         break;
                     case "spawn":

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2's body neighbours: HoldoutZoneController, FogDamageController/IZone, MapZone, TeleportHelper, plus RoR2.Orbs (Orb, OrbManager) and RoR2.Navigation (flat NodeGraph).
+// Stand-in for Risk of Rain 2's body neighbours: HoldoutZoneController, FogDamageController/IZone/SphereZone, MapZone, TeleportHelper, plus RoR2.Orbs (Orb, OrbManager) and RoR2.Navigation (flat NodeGraph).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -15,32 +15,14 @@ namespace RoR2
 
     public class HoldoutZoneController : NetworkBehaviour
     {
-        public delegate void CalcRadiusDelegate(ref float radius);
         public delegate void CalcChargeRateDelegate(ref float rate);
-        public delegate void CalcAccumulatedChargeDelegate(ref float charge);
-        public delegate void CalcColorDelegate(ref Color color);
 
         public float baseRadius = 20f;
         public float baseChargeDuration = 90f;
-        public float minimumRadius = 1f;
-        public float dischargeRate;
         public TeamIndex chargingTeam = TeamIndex.Player;
-        public bool applyFocusConvergence;
-        public bool applyHealingNova;
-        public string inBoundsObjectiveToken = "";
-        public string outOfBoundsObjectiveToken = "";
-        public event CalcRadiusDelegate calcRadius;
         public event CalcChargeRateDelegate calcChargeRate;
-        public event CalcAccumulatedChargeDelegate calcAccumulatedCharge;
-        public event CalcColorDelegate calcColor;
-        public event Action<HoldoutZoneController> onCharged;
 
         public float charge { get; set; }
-        public float currentRadius { get; private set; }
-        public bool isAnyoneCharging { get; private set; }
-        public int displayChargePercent => Mathf.FloorToInt(charge * 100f);
-
-        protected virtual void Awake() { currentRadius = baseRadius; }
 
         protected virtual void OnEnable() => On.RoR2.HoldoutZoneController.RunOnEnable(s => s.OnEnableOwn(), this);
 
@@ -63,39 +45,23 @@ namespace RoR2
             return count;
         }
 
-        public bool IsBodyInChargingRadius(CharacterBody body)
-            => body && (body.corePosition - transform.position).sqrMagnitude <= currentRadius * currentRadius;
-
+        // Charges while a player stands in the radius, at the rate that the calcChargeRate hooks make of it; full is charged.
         protected virtual void FixedUpdate()
         {
-            if (!NetworkServer.active) return;
-            float radius = baseRadius;
-            calcRadius?.Invoke(ref radius);
-            currentRadius = Mathf.Max(minimumRadius, radius);
-            int inside = CountPlayersInRadius(transform.position, currentRadius * currentRadius, chargingTeam);
-            isAnyoneCharging = inside > 0;
-            float rate = isAnyoneCharging ? 1f / Mathf.Max(0.01f, baseChargeDuration) : -dischargeRate;
+            if (!NetworkServer.active || charge >= 1f) return;
+            float rate = CountPlayersInRadius(transform.position, baseRadius * baseRadius, chargingTeam) > 0 ? 1f / baseChargeDuration : 0f;
             calcChargeRate?.Invoke(ref rate);
-            if (charge >= 1f) return;
-            float next = Mathf.Clamp01(charge + rate * Time.fixedDeltaTime);
-            calcAccumulatedCharge?.Invoke(ref next);
-            charge = Mathf.Clamp01(next);
-            if (charge >= 1f) onCharged?.Invoke(this);
+            charge = Mathf.Clamp01(charge + rate * Time.fixedDeltaTime);
         }
     }
 
+    // Fog that hurts the bodies of its team outside every safe zone, a share of their health each tick.
     public class FogDamageController : NetworkBehaviour
     {
         public TeamFilter teamFilter;
-        public bool invertTeamFilter;
         public float tickPeriodSeconds = 1f;
-        public float healthFractionPerSecond = 0.025f;
-        public float healthFractionRampCoefficientPerSecond;
-        public BuffDef dangerBuffDef;
-        public float dangerBuffDuration = 0.6f;
-        public readonly List<IZone> safeZones = new List<IZone>();
-        private readonly List<IZone> initialZones = new List<IZone>();
-        private readonly Dictionary<CharacterBody, float> exposure = new Dictionary<CharacterBody, float>();
+        public float healthFractionPerSecond = 0.05f;
+        private readonly List<IZone> safeZones = new List<IZone>();
         private float tickTimer;
 
         protected virtual void Start() => On.RoR2.FogDamageController.RunStart(s => s.StartOwn(), this);
@@ -103,50 +69,29 @@ namespace RoR2
         private void StartOwn()
         {
             if (!teamFilter) teamFilter = GetComponent<TeamFilter>();
-            foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
-                if (behaviour is IZone zone && !safeZones.Contains(zone)) { safeZones.Add(zone); initialZones.Add(zone); }
         }
 
         public void AddSafeZone(IZone zone) { if (zone != null && !safeZones.Contains(zone)) safeZones.Add(zone); }
-        public void RemoveSafeZone(IZone zone) { safeZones.Remove(zone); }
 
-        public bool IsSafe(Vector3 position)
+        private bool IsSafe(Vector3 position)
         {
             foreach (IZone zone in safeZones) if (zone != null && zone.IsInBounds(position)) return true;
             return false;
         }
 
-        public IEnumerable<CharacterBody> GetAffectedBodies()
-        {
-            TeamIndex filterTeam = teamFilter ? teamFilter.teamIndex : TeamIndex.None;
-            for (TeamIndex team = 0; team < TeamIndex.Count; team++)
-            {
-                bool matches = team == filterTeam;
-                if (invertTeamFilter == matches) continue;
-                foreach (TeamComponent member in TeamComponent.GetTeamMembers(team))
-                    if (member && member.body) yield return member.body;
-            }
-        }
-
         protected virtual void FixedUpdate()
         {
-            if (!NetworkServer.active) return;
+            if (!NetworkServer.active || !teamFilter) return;
             tickTimer -= Time.fixedDeltaTime;
             if (tickTimer > 0f) return;
             tickTimer += tickPeriodSeconds;
-            List<CharacterBody> bodies = new List<CharacterBody>(GetAffectedBodies());
-            foreach (CharacterBody body in bodies)
+            foreach (TeamComponent member in new List<TeamComponent>(TeamComponent.GetTeamMembers(teamFilter.teamIndex)))
             {
-                if (!body || !body.healthComponent || !body.healthComponent.alive) continue;
-                if (IsSafe(body.corePosition)) { exposure.Remove(body); continue; }
-                exposure.TryGetValue(body, out float exposed);
-                exposed += tickPeriodSeconds;
-                exposure[body] = exposed;
-                float fraction = (healthFractionPerSecond + healthFractionRampCoefficientPerSecond * exposed) * tickPeriodSeconds;
-                if (dangerBuffDef) body.AddTimedBuff(dangerBuffDef, dangerBuffDuration);
+                CharacterBody body = member ? member.body : null;
+                if (!body || !body.healthComponent || !body.healthComponent.alive || IsSafe(body.corePosition)) continue;
                 body.healthComponent.TakeDamage(new DamageInfo
                 {
-                    damage = body.healthComponent.fullCombinedHealth * fraction,
+                    damage = body.healthComponent.fullCombinedHealth * healthFractionPerSecond * tickPeriodSeconds,
                     position = body.corePosition,
                     damageType = DamageType.BypassArmor | DamageType.BypassBlock | DamageType.DoT,
                     procCoefficient = 0f,
@@ -154,6 +99,13 @@ namespace RoR2
                 });
             }
         }
+    }
+
+    // A round safe zone, such as the active cell of the Void Fields.
+    public class SphereZone : MonoBehaviour, IZone
+    {
+        public float radius = 10f;
+        public bool IsInBounds(Vector3 position) => (position - transform.position).sqrMagnitude <= radius * radius;
     }
 
     public class MapZone : MonoBehaviour

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2's interactables: IInteractable/Interactor/InteractionDriver, EntityLocator, purchases and chests, pickups and droplets, the chest scanner pulse, InstanceTracker, Glyphs.
+// Stand-in for Risk of Rain 2's interactables: IInteractable/Interactor/InteractionDriver, EntityLocator, purchases and chests, the teleporter, pickups and droplets, the chest scanner pulse, InstanceTracker, Glyphs.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -135,6 +135,24 @@ namespace RoR2
         public void SetAvailable(bool newAvailable) => available = newAvailable;
         public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => false;
         public bool ShouldShowOnScanner() => available;
+        public bool ShouldProximityHighlight() => true;
+    }
+
+    // The stage's teleporter: the interact key starts its holdout zone.
+    public class TeleporterInteraction : NetworkBehaviour, IInteractable
+    {
+        public HoldoutZoneController holdoutZoneController;
+
+        public string GetContextString(Interactor activator) => "Activate Teleporter";
+        public Interactability GetInteractability(Interactor activator) => holdoutZoneController && !holdoutZoneController.enabled ? Interactability.Available : Interactability.Disabled;
+        public void OnInteractionBegin(Interactor activator)
+        {
+            holdoutZoneController.enabled = true;
+            CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
+            Chat.AddMessage((body ? body.GetDisplayName() : "Someone") + " activated the Teleporter.");
+        }
+        public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => false;
+        public bool ShouldShowOnScanner() => true;
         public bool ShouldProximityHighlight() => true;
     }
 
