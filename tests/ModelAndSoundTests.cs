@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JujutsuKaisenCore.Tests
 {
-    // Imported models and outfits (job 26) and sound (job 27), through the mod's own loaders reading the blank placeholders
+    // Imported models and outfits, and sound, through the mod's own loaders reading the blank placeholders
     // shipped in the plugin's assets/ folder beside GojoSatoruMod.dll.
     public sealed class ModelAndSoundTests : GameTest
     {
