@@ -11,7 +11,8 @@ namespace Example
             "  script.txt   commands, one per line (default: standard input)\n" +
             "  --game DIR   the game root; BepInEx/config is made under it (default: <this program's folder>/game)\n" +
             "  --clean      delete the game root first, so the config starts from its defaults\n" +
-            "commands: run <survivor> | spawn <Body> x y z | key <KeyCode> down|up|tap | mouse <0-2> down|up|tap |\n" +
+            "commands: run <survivor> [second player's survivor] | spawn <Body> x y z | give <Item> [count] |\n" +
+            "          key <KeyCode> down|up|tap | mouse <0-2> down|up|tap |\n" +
             "          scroll <amount> | aim x y z | wait <seconds> | console <line> | status | screen |\n" +
             "          menu | select <survivor> | logbook <BodyName> | login | options | sound | quit   (# starts a comment)";
 

@@ -54,46 +54,46 @@ namespace JujutsuKaisenCore.Tests
             Assert.Matches("Shortfall \\[Image off\\]", Game.Screen());
         }
 
-        // Job 12: kills, ammo packs and a fallen ally pay into the bar; kill pay is capped by its refilling ceiling.
+        // Cursed energy: a kill pays into the bar; with the Bandolier a kill may drop an ammo pack, and walking over it pays the pack's top-up.
         [Fact]
-        public void KillsAmmoPacksAndGriefPay()
+        public void KillsAndABandolierAmmoPackPay()
         {
             CharacterBody gojo = NewRun();
-            Play("aim 1 0 0", "key Z down", "wait 0.3", "key Z up", "wait 0.3", "key X down", "wait 0.3", "key X up", "wait 0.1", "key X tap");
-            Play("wait 3");
+            Play("give Bandolier 10", "aim 1 0 0", "key Z down", "wait 0.3", "key Z up", "wait 0.3", "key X down", "wait 0.3", "key X up", "wait 0.1", "key X tap", "wait 3");
             float energy = Mod.Energy(gojo);
-            Assert.InRange(energy, 1f, 50f);
-
-            CharacterBody beetle = Spawn("BeetleBody", 6f, 0f, 0f);
-            Mod.Hit(beetle, gojo, 10000f);
-            Assert.Equal(energy + 5f, Mod.Energy(gojo), 2);
-
-            energy = Mod.Energy(gojo);
-            gojo.skillLocator.ApplyAmmoPack();
-            Assert.Equal(energy + 20f, Mod.Energy(gojo), 2);
-
-            // The ceiling (30) is spent: a third payment gets only what is left of it.
-            energy = Mod.Energy(gojo);
-            gojo.skillLocator.ApplyAmmoPack();
-            Assert.Equal(energy + 5f, Mod.Energy(gojo), 2);
-
-            // A fallen player ally within 60 m: grief (+60 energy scaled, the damage buff for 12 s).
-            CharacterBody ally = Spawn("CommandoBody", 10f, 0f, 0f);
-            ally.GetComponent<TeamComponent>().teamIndex = TeamIndex.Player;
-            GameObject allyMaster = ally.master.gameObject;
-            allyMaster.AddComponent<PlayerCharacterMasterController>();
-            try
+            AmmoPickup pack = null;
+            for (int kills = 0; kills < 12 && !pack; kills++)
             {
-                energy = Mod.Energy(gojo);
-                float damage = gojo.damage;
-                Mod.Hit(ally, null, 100000f);
-                Assert.False(ally.healthComponent.alive);
-                Assert.Equal(Mathf.Min(energy + 60f, 100f), Mod.Energy(gojo), 2);
-                Assert.Contains("bdJujutsuGrief", Game.Status());
-                gojo.RecalculateStats();
-                Assert.Equal(damage * 1.3f, gojo.damage, 2);
+                Mod.Hit(Spawn("BeetleBody", 0f, 0f, -6f), gojo, 10000f);
+                if (kills == 0) Assert.Equal(energy + 5f, Mod.Energy(gojo), 2);
+                pack = UnityEngine.Object.FindObjectOfType<AmmoPickup>();
             }
-            finally { UnityEngine.Object.DestroyImmediate(allyMaster); }
+            Assert.NotNull(pack);
+
+            // The kill pay's ceiling (30) fills again in 3 s; the pack then pays its 20 (scaled with the pool as kills level Gojo up) as he walks over it.
+            Play("wait 3");
+            energy = Mod.Energy(gojo);
+            float pays = 20f * Mod.Read<float>(Mod.Part(gojo.gameObject, "CursedEnergyController"), "KillIncomeScale");
+            Play("aim 0 0 -1", "key W down", "wait 1.2", "key W up");
+            Assert.False(pack, "the pack is taken");
+            Assert.InRange(Mod.Energy(gojo) - energy, pays, pays + 4f);
+        }
+
+        // Cursed energy: the second player falling within 60 m of Gojo leaves him grieving (+60 energy, +30 % damage for 12 s).
+        [Fact]
+        public void TheSecondPlayersDeathNearGojoIsGrieved()
+        {
+            Play("run Gojo Commando", "aim 1 0 0", "key Z down", "wait 0.3", "key Z up", "wait 0.5");
+            CharacterBody gojo = Game.PlayerBody, ally = Game.SecondPlayerMaster.GetBody();
+            float energy = Mod.Energy(gojo), damage = gojo.damage;
+            Assert.True(energy < 90f);
+            Mod.Hit(ally, Spawn("BeetleBody", -12f, 0f, 0f), 100000f);
+            Assert.False(ally.healthComponent.alive);
+            Assert.Equal(Mathf.Min(energy + 60f, 100f), Mod.Energy(gojo), 2);
+            Assert.Contains("bdJujutsuGrief", Game.Status());
+            Assert.Contains("grief: fallen=CommandoBody(Clone) grieving=1 paid=1", Printed);
+            gojo.RecalculateStats();
+            Assert.Equal(damage * 1.3f, gojo.damage, 2);
         }
 
         // Job 12: a client reports its own bar to the server, and the report replaces the server's view (clamped to the bar).

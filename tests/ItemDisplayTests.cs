@@ -1,4 +1,4 @@
-using RoR2;
+using StandIn;
 using Xunit;
 
 namespace JujutsuKaisenCore.Tests
@@ -7,24 +7,22 @@ namespace JujutsuKaisenCore.Tests
     {
         public ItemDisplayTests(GameFixture fixture) : base(fixture) { }
 
+        // Item displays: two items given show their displays on Gojo's model; the setting off takes them away, on brings them back.
         [Fact]
         public void TheItemDisplaySettingHidesAndRestoresGojosItemDisplays()
         {
             var setting = StandIn.Host.Plugin.Config.Bind("08 - Models", "Item displays", true, "");
-            CharacterBody body = NewRun();
-            CharacterModel model = body.modelLocator.modelTransform.GetComponent<CharacterModel>();
+            NewRun();
             try
             {
-                Play("wait 0.1");
-                string donor = model.itemDisplayRuleSet ? model.itemDisplayRuleSet.name : null;
-                Assert.NotNull(donor);
-                Assert.NotEqual("idrsNoJujutsuSurvivorItemDisplays", donor);
+                Play("give Bandolier", "give SecondarySkillMagazine", "wait 0.1");
+                Assert.Contains("displays=[DisplayBandolier,DisplaySecondarySkillMagazine]", Game.Status());
                 setting.Value = false;
                 Play("wait 0.1");
-                Assert.Equal("idrsNoJujutsuSurvivorItemDisplays", model.itemDisplayRuleSet.name);
+                Assert.DoesNotContain("displays=", Game.Status());
                 setting.Value = true;
                 Play("wait 0.1");
-                Assert.Equal(donor, model.itemDisplayRuleSet ? model.itemDisplayRuleSet.name : null);
+                Assert.Contains("displays=[DisplayBandolier,DisplaySecondarySkillMagazine]", Game.Status());
             }
             finally
             {

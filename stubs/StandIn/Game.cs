@@ -24,6 +24,7 @@ namespace StandIn
         public static LocalUser LocalUser { get; private set; }
         public static NetworkUser LocalNetworkUser { get; private set; }
         public static CharacterMaster PlayerMaster { get; private set; }
+        public static CharacterMaster SecondPlayerMaster { get; private set; }
         public static CharacterBody PlayerBody => PlayerMaster ? PlayerMaster.GetBody() : null;
         public static CameraRigController Rig { get; private set; }
         public static HUD Hud { get; private set; }
@@ -58,6 +59,7 @@ namespace StandIn
             BuffCatalog.SetBuffDefs(all.buffDefs);
             ItemCatalog.SetItemDefs(all.itemDefs);
             EquipmentCatalog.SetEquipmentDefs(all.equipmentDefs);
+            foreach (GameObject prefab in all.bodyPrefabs) prefab.GetComponentInChildren<CharacterModel>(true)?.itemDisplayRuleSet?.GenerateRuntimeValues();
             PickupCatalog.Build();
             UnlockableCatalog.SetUnlockableDefs(all.unlockableDefs);
             ExpansionCatalog.SetExpansionDefs(all.expansionDefs);
@@ -256,10 +258,45 @@ namespace StandIn
             if (Hud) Object.DestroyImmediate(Hud.gameObject);
             if (Rig) Object.DestroyImmediate(Rig.gameObject);
             if (PlayerMaster) { PlayerMaster.DestroyBody(); Object.DestroyImmediate(PlayerMaster.gameObject); }
+            if (SecondPlayerMaster) { SecondPlayerMaster.DestroyBody(); Object.DestroyImmediate(SecondPlayerMaster.playerCharacterMasterController.networkUserObject); Object.DestroyImmediate(SecondPlayerMaster.gameObject); }
             if (LocalNetworkUser) LocalNetworkUser.masterObject = null;
             if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject);
             Hud = null; Rig = null; PlayerMaster = null;
             if (LocalUser != null) LocalUser.cameraRigController = null;
+        }
+
+        // A second, remote player as the host sees it: its own network user (no local user), a master with a player
+        // controller and no AI, and a body that stands where it spawns (no input reaches it from this host).
+        public static CharacterBody AddSecondPlayer(string survivorName, Vector3 position)
+        {
+            SurvivorDef survivor = FindSurvivor(survivorName) ?? throw new ArgumentException("No survivor named '" + survivorName + "'.");
+            var userObject = new GameObject("NetworkUser", typeof(NetworkIdentity));
+            NetworkUser user = userObject.AddComponent<NetworkUser>();
+            user.userName = "Player 2";
+            user.SetSurvivorPreferenceClient(survivor);
+            NetworkServer.Spawn(userObject);
+            var masterObject = new GameObject("PlayerMaster(Clone)");
+            masterObject.SetActive(false);
+            masterObject.AddComponent<NetworkIdentity>();
+            masterObject.AddComponent<Inventory>();
+            SecondPlayerMaster = masterObject.AddComponent<CharacterMaster>();
+            PlayerCharacterMasterController pcmc = masterObject.AddComponent<PlayerCharacterMasterController>();
+            SecondPlayerMaster.bodyPrefab = survivor.bodyPrefab;
+            SecondPlayerMaster.teamIndex = TeamIndex.Player;
+            masterObject.SetActive(true);
+            pcmc.LinkToNetworkUserServer(user);
+            NetworkServer.Spawn(masterObject);
+            return SecondPlayerMaster.SpawnBody(position, Quaternion.identity);
+        }
+
+        // The host's give: items into the local player's inventory.
+        public static string Give(string itemName, int count)
+        {
+            ItemDef item = ItemCatalog.allItemDefs.FirstOrDefault(d => string.Equals(d.name, itemName, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ArgumentException("No item named '" + itemName + "'. Known: " + string.Join(", ", ItemCatalog.allItemDefs.Select(d => d.name)));
+            if (!PlayerMaster) throw new ArgumentException("give needs a run: run <survivor>");
+            PlayerMaster.inventory.GiveItem(item, count);
+            return "gave " + item.name + " x" + count + " to " + (PlayerBody ? PlayerBody.name : PlayerMaster.name);
         }
 
         // The local player's NetworkUser, as the lobby makes it; it lives on across runs.
@@ -393,6 +430,7 @@ namespace StandIn
                 HealthComponent hc = body.healthComponent;
                 sb.Append(body.name).Append(" [").Append(body.teamComponent ? body.teamComponent.teamIndex.ToString() : "?").Append(']');
                 if (body == PlayerBody) sb.Append(" (player)");
+                else if (body.isPlayerControlled) sb.Append(" (remote player)");
                 sb.Append(" pos=").Append(F(body.transform.position.x)).Append(',').Append(F(body.transform.position.y)).Append(',').Append(F(body.transform.position.z));
                 if (hc)
                 {
@@ -422,6 +460,9 @@ namespace StandIn
                     if (eq) items.Add("equipment:" + eq.name);
                     if (items.Count > 0) sb.Append(" items=[").Append(string.Join(",", items)).Append(']');
                 }
+                CharacterModel model = body.modelLocator && body.modelLocator.modelTransform ? body.modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
+                if (model && model.parentedPrefabDisplays.Count > 0)
+                    sb.Append(" displays=[").Append(string.Join(",", model.parentedPrefabDisplays.Where(d => d.instance).Select(d => d.instance.name.Replace("(Clone)", "")))).Append(']');
                 foreach (EntityStateMachine esm in body.GetComponents<EntityStateMachine>())
                     sb.Append(' ').Append(esm.customName).Append('=').Append(esm.state != null ? esm.state.GetType().Name : "none");
                 SkillLocator skills = body.skillLocator;

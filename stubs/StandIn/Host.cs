@@ -1,4 +1,4 @@
-// Stand-in for the game host's own loop: boots the plugin and the game, then plays typed commands (run, spawn, key, mouse, aim, wait, console, status, screen, menu, sound, quit...).
+// Stand-in for the game host's own loop: boots the plugin and the game, then plays typed commands (run, spawn, give, key, mouse, aim, wait, console, status, screen, menu, sound, quit...).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -39,8 +39,9 @@ namespace StandIn
                     case "exit":
                         return false;
                     case "run":
-                        Need(words, 2, "run <survivor>");
+                        Need(words, 2, "run <survivor> [second player's survivor]");
                         Game.StartRun(words[1]);
+                        if (words.Length > 2) Game.AddSecondPlayer(words[2], new Vector3(-10f, 0f, 0f));
                         Engine.Step(0.1f);
                         break;
                     case "spawn":
@@ -48,6 +49,10 @@ namespace StandIn
                         var spawned = Game.Spawn(words[1], new Vector3(Number(words[2]), Number(words[3]), Number(words[4])),
                             words.Length > 5 ? Parse<RoR2.TeamIndex>(words[5]) : RoR2.TeamIndex.Monster);
                         Console.Out.WriteLine(spawned ? "spawned " + spawned.name + " at " + spawned.transform.position : "spawn of " + words[1] + " made no body");
+                        break;
+                    case "give":
+                        Need(words, 2, "give <Item> [count]");
+                        Console.Out.WriteLine(Game.Give(words[1], words.Length > 2 ? (int)Number(words[2]) : 1));
                         break;
                     case "key":
                         Need(words, 3, "key <KeyCode> down|up|tap");
@@ -107,7 +112,7 @@ namespace StandIn
                         Console.Out.WriteLine(SoundDevice.Now);
                         break;
                     default:
-                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, key, mouse, scroll, aim, wait, console, status, screen, menu, select, logbook, login, options, sound, quit");
+                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, give, key, mouse, scroll, aim, wait, console, status, screen, menu, select, logbook, login, options, sound, quit");
                         break;
                 }
             }

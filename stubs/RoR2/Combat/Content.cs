@@ -62,8 +62,9 @@ namespace RoR2
         {
             public static ItemDef SecondarySkillMagazine = ContentDefs.Item("SecondarySkillMagazine", ItemTier.Tier1);
             public static ItemDef UtilitySkillMagazine = ContentDefs.Item("UtilitySkillMagazine", ItemTier.Tier3);
+            public static ItemDef Bandolier = ContentDefs.Item("Bandolier", ItemTier.Tier2);
 
-            public static ItemDef[] all => new[] { SecondarySkillMagazine, UtilitySkillMagazine };
+            public static ItemDef[] all => new[] { SecondarySkillMagazine, UtilitySkillMagazine, Bandolier };
         }
 
         public static class Equipment

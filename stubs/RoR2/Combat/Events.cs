@@ -81,6 +81,15 @@ namespace RoR2
 
         public void OnCharacterDeath(DamageReport damageReport)
         {
+            // The Bandolier: a kill by its holder drops an ammo pack for the killer's team, with chance 1 - 1/(1 + count)^0.33.
+            CharacterMaster killer = damageReport.attackerMaster;
+            int bandoliers = killer && killer.inventory ? killer.inventory.GetItemCount(RoR2Content.Items.Bandolier) : 0;
+            if (bandoliers > 0 && damageReport.victimBody && Util.CheckRoll((1f - 1f / Mathf.Pow(bandoliers + 1, 0.33f)) * 100f, killer))
+            {
+                GameObject pack = Instantiate(StandInContent.Find("AmmoPack"), damageReport.victimBody.footPosition, Quaternion.identity);
+                pack.GetComponent<TeamFilter>().teamIndex = damageReport.attackerTeamIndex;
+                NetworkServer.Spawn(pack);
+            }
             onCharacterDeathGlobal?.Invoke(damageReport);
         }
 

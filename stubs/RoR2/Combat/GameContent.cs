@@ -79,6 +79,18 @@ namespace RoR2
                 children = new[] { "Head", "Chest", "Pelvis", "MuzzleLeft", "MuzzleRight", "HandL", "HandR", "FootL", "FootR", "Gun" },
                 hitBoxes = new string[0],
             });
+            // Commando's item displays: a small display object on the chest for each item of the game's content.
+            commando.GetComponentInChildren<CharacterModel>(true).itemDisplayRuleSet.keyAssetRuleGroups = ItemDefs.Select(item => new ItemDisplayRuleSet.KeyAssetRuleGroup
+            {
+                keyAsset = item,
+                displayRuleGroup = new DisplayRuleGroup { rules = new[] { new ItemDisplayRule { ruleType = ItemDisplayRuleType.ParentedPrefab, followerPrefab = Prefab("Display" + item.name), childName = "Chest", localScale = Vector3.one * 0.2f } } },
+            }).ToArray();
+            // The ammo pack that the Bandolier drops.
+            GameObject ammoPack = Prefab("AmmoPack");
+            ammoPack.AddComponent<NetworkIdentity>();
+            ammoPack.AddComponent<TeamFilter>();
+            ammoPack.AddComponent<AmmoPickup>();
+            networked.Add(ammoPack);
             GameObject merc = BodyPrefab(new BodySpec
             {
                 name = "MercBody", token = "MERC_BODY", color = new Color(0.42f, 0.82f, 0.93f), player = true,

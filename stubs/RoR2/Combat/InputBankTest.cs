@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2's InputBankTest: button states and aim; a player-controlled body reads the driver's keys and mouse each tick.
+// Stand-in for Risk of Rain 2's InputBankTest: button states and aim; the local player's body reads the driver's keys and mouse each tick.
 using UnityEngine;
 
 namespace RoR2
@@ -54,7 +54,9 @@ namespace RoR2
         protected virtual void FixedUpdate()
         {
             if (!body) body = GetComponent<CharacterBody>();
-            if (!readDriverInput || !body || !body.isPlayerControlled) return;
+            // Only the local player's body reads this host's keys; a remote player's input does not come from here.
+            PlayerCharacterMasterController player = body && body.master ? body.master.playerCharacterMasterController : null;
+            if (!readDriverInput || !player || !player.networkUser || player.networkUser.localUser == null) return;
             aimDirection = playerAimDirection;
             skill1.PushState(Input.GetMouseButton(0));
             skill2.PushState(Input.GetMouseButton(1));

@@ -209,6 +209,7 @@ namespace RoR2
         private float fade = 1f;
         private readonly HashSet<ItemIndex> enabledItems = new HashSet<ItemIndex>();
         private Inventory trackedInventory;
+        private bool inventoryChanged;
 
         public HashSet<ItemIndex> enabledItemDisplays => enabledItems;
         public bool IsItemDisplayEnabled(ItemIndex itemIndex) => enabledItems.Contains(itemIndex);
@@ -227,6 +228,7 @@ namespace RoR2
                 foreach (ModelLocator locator in locators)
                     if (locator.modelTransform == transform) { body = locator.GetComponent<CharacterBody>(); break; }
             }
+            if (body) body.onInventoryChanged += () => inventoryChanged = true;
             UpdateMaterials();
         }
 
@@ -237,9 +239,10 @@ namespace RoR2
             if (invisibilityCount > 0) wanted = VisibilityLevel.Invisible;
             if (wanted != visibility) { visibility = wanted; materialsDirty = true; }
             fade = visibility == VisibilityLevel.Invisible ? 0f : 1f;
-            if (body.inventory != trackedInventory)
+            if (body.inventory != trackedInventory || inventoryChanged)
             {
                 trackedInventory = body.inventory;
+                inventoryChanged = false;
                 if (trackedInventory) UpdateItemDisplay(trackedInventory);
             }
             UpdateOverlays();

@@ -179,7 +179,7 @@ namespace RoR2
         // The ping button (middle mouse): pings the enemy body nearest the aim ray, or the ground point it meets.
         private void Update()
         {
-            if (!Input.GetMouseButtonDown(2) || !pingerController) return;
+            if (!Input.GetMouseButtonDown(2) || !pingerController || !networkUser || networkUser.localUser == null) return;
             CharacterBody me = body;
             if (!me) return;
             Ray aim = me.inputBank ? me.inputBank.GetAimRay() : new Ray(me.corePosition, me.transform.forward);
