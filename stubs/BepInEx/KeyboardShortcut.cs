@@ -62,11 +62,7 @@ namespace BepInEx.Configuration
 
         public string Serialize() => string.Join(" + ", (allKeys ?? new[] { KeyCode.None }).Select(k => k.ToString()));
 
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-
         public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
         private bool ModifiersHeld()
         {

@@ -36,24 +36,9 @@ namespace HG
             if (count >= array.Length) Array.Resize(ref array, Math.Max(4, array.Length * 2));
             array[count++] = value;
         }
-        public static void ArrayInsert<T>(ref T[] array, int position, in T value)
-        {
-            var list = new List<T>(array ?? new T[0]);
-            list.Insert(position, value);
-            array = list.ToArray();
-        }
-        public static void ArrayRemoveAtAndResize<T>(ref T[] array, int position, int count = 1)
-        {
-            var list = new List<T>(array);
-            list.RemoveRange(position, count);
-            array = list.ToArray();
-        }
         public static T GetSafe<T>(T[] array, int index) => array != null && index >= 0 && index < array.Length ? array[index] : default;
         public static T GetSafe<T>(T[] array, int index, in T defaultValue) => array != null && index >= 0 && index < array.Length ? array[index] : defaultValue;
         public static bool IsInBounds<T>(T[] array, int index) => array != null && index >= 0 && index < array.Length;
-        public static void SetAll<T>(T[] array, in T value) { for (int i = 0; i < array.Length; i++) array[i] = value; }
         public static void Clear<T>(T[] array, ref int count) { Array.Clear(array, 0, count); count = 0; }
-        public static T FirstElementOrDefault<T>(T[] array) => array != null && array.Length > 0 ? array[0] : default;
-        public static T LastElement<T>(T[] array) => array[array.Length - 1];
     }
 }

@@ -10,14 +10,8 @@ namespace KinematicCharacterController
         public Vector3 InitialTickPosition;
         public Quaternion TransientRotation = Quaternion.identity;
         public Vector3 BaseVelocity;
-        public float MaxStableSlopeAngle = 60f;
-        public LayerMask CollidableLayers = ~0;
-        public bool SafeMovement = true;
         public float ungroundTimer;
 
-        public Vector3 CharacterUp => transform.up;
-        public Vector3 CharacterForward => transform.forward;
-        public Vector3 InitialSimulationPosition => InitialTickPosition;
         public bool IsGrounded { get; set; }
 
         protected virtual void Awake()
@@ -48,8 +42,6 @@ namespace KinematicCharacterController
             SetPosition(position, bypassInterpolation);
             SetRotation(rotation, bypassInterpolation);
         }
-
-        public void MoveCharacter(Vector3 toPosition) { TransientPosition = toPosition; }
 
         public void ForceUnground(float time = 0.1f)
         {

@@ -46,7 +46,6 @@ namespace Rewired
         public Pole axisContribution;
         public bool enabled = true;
         public ControllerMap controllerMap;
-        public string actionDescriptiveName => ReInput.mapping.GetAction(actionId)?.descriptiveName;
     }
 
     public class ControllerMap
@@ -60,8 +59,6 @@ namespace Rewired
         public readonly List<ActionElementMap> elementMaps = new List<ActionElementMap>();
         public IEnumerable<ActionElementMap> AllMaps => elementMaps;
         public IList<ActionElementMap> ButtonMaps => elementMaps.FindAll(m => m.elementType == ControllerElementType.Button);
-        public bool ContainsAction(int actionId) => elementMaps.Exists(m => m.actionId == actionId);
-        public ActionElementMap GetFirstElementMapWithAction(int actionId) => elementMaps.Find(m => m.actionId == actionId);
     }
 
     public abstract class Controller
@@ -76,7 +73,6 @@ namespace Rewired
         public IList<ControllerElementIdentifier> ButtonElementIdentifiers => elementIdentifiers.FindAll(e => e.elementType == ControllerElementType.Button);
         public readonly HashSet<int> buttonsDown = new HashSet<int>();
         public bool GetButtonById(int elementIdentifierId) => buttonsDown.Contains(elementIdentifierId);
-        public bool GetAnyButton() => buttonsDown.Count > 0;
     }
 
     public class Keyboard : Controller { public override ControllerType type => ControllerType.Keyboard; }
@@ -102,10 +98,7 @@ namespace Rewired
             public int joystickCount => joysticks.Count;
             public Keyboard Keyboard => ReInput.controllers.Keyboard;
             public Mouse Mouse => ReInput.controllers.Mouse;
-            public bool hasKeyboard = true;
-            public bool hasMouse = true;
             public readonly MapHelper maps;
-            public Controller GetLastActiveController() => Keyboard;
             public IEnumerable<Controller> Controllers { get { yield return Keyboard; yield return Mouse; foreach (Joystick j in joysticks) yield return j; } }
 
             public class MapHelper
@@ -114,8 +107,6 @@ namespace Rewired
                 public IEnumerable<ControllerMap> GetAllMaps() => allMaps;
                 public IEnumerable<ControllerMap> GetAllMaps(ControllerType controllerType) => allMaps.FindAll(m => m.controllerType == controllerType);
                 public IEnumerable<ControllerMap> GetMaps(ControllerType controllerType, int controllerId) => allMaps.FindAll(m => m.controllerType == controllerType && m.controllerId == controllerId);
-                public ControllerMap GetMap(ControllerType controllerType, int controllerId, int categoryId, int layoutId)
-                    => allMaps.Find(m => m.controllerType == controllerType && m.controllerId == controllerId && m.categoryId == categoryId && m.layoutId == layoutId);
                 public int GetElementMapsWithAction(ControllerType controllerType, int controllerId, int actionId, bool skipDisabledMaps, List<ActionElementMap> results)
                 {
                     int found = 0;
@@ -199,10 +190,8 @@ namespace Rewired
         public readonly List<Player> players = new List<Player>();
         public IList<Player> Players => players;
         public IList<Player> AllPlayers => players;
-        public int playerCount => players.Count;
         public Player GetPlayer(int playerId) => players.Find(p => p.id == playerId);
         public Player GetPlayer(string name) => players.Find(p => p.name == name);
-        public Player GetSystemPlayer() => players.Count > 0 ? players[0] : null;
     }
 
     public static class ReInput

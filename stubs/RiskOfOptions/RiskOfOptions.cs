@@ -110,7 +110,6 @@ namespace RiskOfOptions.OptionConfigs
         public string category = "";
         public bool restartRequired;
         public bool hidden;
-        public IsDisabledDelegate checkIfDisabled;
     }
 
     public class CheckBoxConfig : BaseOptionConfig { }
@@ -123,7 +122,6 @@ namespace RiskOfOptions.OptionConfigs
     {
         public float min = 0f;
         public float max = 100f;
-        public string formatString = "{0:0.00}";
     }
 
     public class StepSliderConfig : SliderConfig
@@ -151,8 +149,6 @@ namespace RiskOfOptions.Options
         public string Name { get; private set; }
         public string Description { get; private set; }
         public string Identifier { get; private set; }
-
-        public BaseOptionConfig GetConfig() => Config;
 
         // The control's value, read from and written to the config entry (so the entry's SettingChanged fires).
         public object Value

@@ -50,21 +50,17 @@ namespace TMPro
     {
         public int hashCode;
         public Material material;
-        public int materialHashCode;
     }
 
     public class TMP_FontAsset : TMP_Asset
     {
         private Dictionary<uint, TMP_Character> m_Lookup;
-        public FaceInfo faceInfo = new FaceInfo { pointSize = 90f, scale = 1f, lineHeight = 108f, ascentLine = 85f, capLine = 64f, meanLine = 46f, baseline = 0f, descentLine = -22f };
         public AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Static;
         public Font sourceFontFile;
         public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
         public Texture2D atlasTexture;
         public Texture2D[] atlasTextures = new Texture2D[0];
-        public bool isMultiAtlasTexturesEnabled;
         public float normalStyle, normalSpacingOffset, boldStyle = 0.75f, boldSpacing = 7f, italicStyle = 35;
-        public byte tabSize = 10;
 
         // Characters a new asset has: printable ASCII and Latin-1; add more with AddCharacters, or make it dynamic.
         public Dictionary<uint, TMP_Character> characterLookupTable
@@ -82,19 +78,6 @@ namespace TMPro
         }
         public List<TMP_Character> characterTable => characterLookupTable.Values.ToList();
 
-        public static TMP_FontAsset CreateFontAsset(Font font)
-        {
-            if (font == null) return null;
-            var asset = CreateInstance<TMP_FontAsset>();
-            asset.name = font.name + " SDF";
-            asset.sourceFontFile = font;
-            asset.atlasPopulationMode = AtlasPopulationMode.Dynamic;
-            asset.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = asset.name + " Material" };
-            asset.atlasTexture = new Texture2D(1024, 1024, TextureFormat.Alpha8, false) { name = asset.name + " Atlas" };
-            asset.atlasTextures = new[] { asset.atlasTexture };
-            return asset;
-        }
-
         public bool AddCharacters(string characters) => AddCharacters(characters, out string _);
         public bool AddCharacters(string characters, out string missingCharacters)
         {
@@ -108,7 +91,6 @@ namespace TMPro
             return missingCharacters.Length == 0;
         }
         public void AddCharacters(IEnumerable<uint> unicodes) { foreach (var u in unicodes) characterLookupTable[u] = new TMP_Character(u, u); }
-        public void ClearFontAssetData(bool setAtlasSizeToZero = false) { m_Lookup = null; }
 
         private bool Has(uint unicode, bool searchFallbacks, bool tryAddCharacter, HashSet<TMP_FontAsset> visited)
         {
@@ -138,12 +120,10 @@ namespace TMPro
                 if (!char.IsControl(c) && !Has(c, searchFallbacks, tryAddCharacter, new HashSet<TMP_FontAsset>())) missingCharacters.Add(c);
             return missingCharacters.Count == 0;
         }
-        public static string GetCharacters(TMP_FontAsset fontAsset) => fontAsset ? new string(fontAsset.characterLookupTable.Keys.Where(k => k <= 0xFFFF).Select(k => (char)k).ToArray()) : "";
     }
 
     public class TMP_SpriteAsset : TMP_Asset
     {
-        public Texture spriteSheet;
         public List<TMP_SpriteAsset> fallbackSpriteAssets = new List<TMP_SpriteAsset>();
     }
 
@@ -153,13 +133,8 @@ namespace TMPro
     {
         public static TMP_FontAsset defaultFontAsset { get; set; }
         public static List<TMP_FontAsset> fallbackFontAssets { get; set; } = new List<TMP_FontAsset>();
-        public static TMP_SpriteAsset defaultSpriteAsset { get; set; }
-        public static float defaultFontSize { get; set; } = 36f;
         public static bool enableWordWrapping { get; set; } = true;
         public static bool enableKerning { get; set; } = true;
-        public static bool matchMaterialPreset => true;
-        public static string leadingCharacters => "([｛〔〈《「『【〘〖〝‘“｟«";
-        public static string followingCharacters => ")]｝〕〉》」』】〙〗〟’”｠»ヽヾーァィゥェォッャュョヮヵヶぁぃぅぇぉっゃゅょゎゕゖㇰㇱㇲㇳㇴㇵㇶㇷㇸㇹㇺㇻㇼㇽㇾㇿ々〻‐゠–〜?!‼⁇⁈⁉・、%,.:;。！？］）：；＝}¢°\"†‡℃〆％，．";
     }
 
     public struct TMP_CharacterInfo
@@ -170,7 +145,6 @@ namespace TMPro
         public bool isVisible;
         public int lineNumber;
         public int pageNumber;
-        public int wordNumber;
         public float pointSize;
         public float origin, xAdvance, ascender, descender, baseLine, scale;
         public Vector3 bottomLeft, topLeft, topRight, bottomRight;
@@ -191,7 +165,6 @@ namespace TMPro
     {
         public int firstCharacterIndex, lastCharacterIndex, characterCount;
         public TMP_Text textComponent;
-        public string GetWord() => textComponent ? textComponent.GetParsedText().Substring(firstCharacterIndex, characterCount) : "";
     }
 
     public struct TMP_LinkInfo
@@ -199,8 +172,6 @@ namespace TMPro
         public TMP_Text textComponent;
         public int hashCode, linkIdFirstCharacterIndex, linkIdLength, linkTextfirstCharacterIndex, linkTextLength;
         internal string id, linkText;
-        public string GetLinkID() => id ?? "";
-        public string GetLinkText() => linkText ?? "";
     }
 
     public class TMP_TextInfo
@@ -208,8 +179,6 @@ namespace TMPro
         public TMP_Text textComponent;
         public int characterCount, spriteCount, spaceCount, wordCount, linkCount, lineCount, pageCount = 1, materialCount = 1;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
-        public TMP_WordInfo[] wordInfo = new TMP_WordInfo[4];
-        public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
         public TMP_LineInfo[] lineInfo = new TMP_LineInfo[2];
         public TMP_TextInfo() { }
         public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
@@ -328,33 +297,12 @@ namespace TMPro
 
         public float characterSpacing, wordSpacing, lineSpacing, paragraphSpacing, lineSpacingAdjustment, characterWidthAdjustment;
         public bool richText = true;
-        public bool isRightToLeftText;
         public bool enableKerning = true;
-        public bool extraPadding;
-        public bool parseCtrlCharacters = true;
-        public bool isOrthographic = true;
-        public bool enableVertexGradient;
-        public bool overrideColorTags;
-        public bool autoSizeTextContainer;
         public bool havePropertiesChanged;
-        public bool ignoreVisibility;
         public int maxVisibleCharacters = 99999;
-        public int maxVisibleWords = 99999;
-        public int maxVisibleLines = 99999;
-        public int firstVisibleCharacter;
-        public int pageToDisplay = 1;
         public float outlineWidth;
-        public Color32 outlineColor = new Color32(0, 0, 0, 255);
         public Color32 faceColor = new Color32(255, 255, 255, 255);
-        public FontWeight fontWeight = FontWeight.Regular;
-        public TMP_SpriteAsset spriteAsset;
-        public TMP_StyleSheet styleSheet;
         public Material fontSharedMaterial;
-        public Material[] fontSharedMaterials = new Material[0];
-        public TextWrappingModes textWrappingMode { get => m_enableWordWrapping ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; set => enableWordWrapping = value == TextWrappingModes.Normal || value == TextWrappingModes.PreserveWhitespace; }
-        public VertexSortingOrder geometrySortingOrder;
-        public bool isUsingBold => (m_fontStyle & FontStyles.Bold) != 0;
-        public bool isTextTruncated => isTextOverflowing && (m_overflowMode == TextOverflowModes.Truncate || m_overflowMode == TextOverflowModes.Ellipsis);
 
         private void Dirty() { m_layoutDirty = true; havePropertiesChanged = true; SetVerticesDirty(); SetLayoutDirty(); }
 
@@ -367,16 +315,6 @@ namespace TMPro
         public bool enableAutoSizing { get => m_enableAutoSizing; set { m_enableAutoSizing = value; Dirty(); } }
         public FontStyles fontStyle { get => m_fontStyle; set { m_fontStyle = value; Dirty(); } }
         public TextAlignmentOptions alignment { get => m_textAlignment; set { m_textAlignment = value; SetVerticesDirty(); } }
-        public HorizontalAlignmentOptions horizontalAlignment
-        {
-            get => (HorizontalAlignmentOptions)((int)m_textAlignment & 0xFF);
-            set => m_textAlignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF00) | (int)value);
-        }
-        public VerticalAlignmentOptions verticalAlignment
-        {
-            get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00);
-            set => m_textAlignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF) | (int)value);
-        }
         public TextOverflowModes overflowMode { get => m_overflowMode; set { m_overflowMode = value; Dirty(); } }
         public bool enableWordWrapping { get => m_enableWordWrapping; set { m_enableWordWrapping = value; Dirty(); } }
         public Vector4 margin { get => m_margin; set { m_margin = value; Dirty(); } }
@@ -426,7 +364,6 @@ namespace TMPro
                 return renderedHeight > r.height - m_margin.y - m_margin.w + 0.01f || (!m_enableWordWrapping && preferredWidth > r.width + 0.01f);
             }
         }
-        public int firstOverflowCharacterIndex => isTextOverflowing ? Math.Max(0, textInfo.characterCount - 1) : -1;
 
         public TMP_TextInfo textInfo
         {
@@ -518,7 +455,6 @@ namespace TMPro
             BuildTextInfo();
             UpdateGeometry();
         }
-        public TMP_TextInfo GetTextInfo(string text) { var saved = m_text; m_text = text ?? ""; m_layoutDirty = true; BuildTextInfo(); var info = m_textInfo; m_textInfo = null; m_text = saved; m_layoutDirty = true; return info; }
 
         public void SetText(string sourceText) => text = sourceText;
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
@@ -592,7 +528,6 @@ namespace TMPro
     public class TextMeshPro : TMP_Text
     {
         private Renderer m_Renderer;
-        public bool isOverlay;
         public new Renderer renderer
         {
             get
@@ -627,15 +562,11 @@ namespace TMPro
         [SerializeField] private string m_Text = "";
         public TMP_Text textComponent;
         public Graphic placeholder;
-        public RectTransform textViewport;
         public int characterLimit;
         public ContentType contentType;
         public LineType lineType;
         public bool readOnly;
         public bool richText = true;
-        public bool resetOnDeActivation = true;
-        public bool restoreOriginalTextOnEscape = true;
-        public bool onFocusSelectAll = true;
         public float pointSize = 14f;
         public TMP_FontAsset fontAsset;
         public int caretPosition;
@@ -664,8 +595,6 @@ namespace TMPro
         public void SetTextWithoutNotify(string input) { m_Text = input ?? ""; if (textComponent) textComponent.text = m_Text; }
         public void ActivateInputField() { isFocused = true; onSelect.Invoke(m_Text); }
         public void DeactivateInputField(bool clearSelection = false) { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(m_Text); onDeselect.Invoke(m_Text); }
-        public void MoveTextEnd(bool shift) { caretPosition = stringPosition = m_Text.Length; }
-        public void MoveTextStart(bool shift) { caretPosition = stringPosition = 0; }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
         public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) onSubmit.Invoke(m_Text); }

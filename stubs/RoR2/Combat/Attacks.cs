@@ -10,32 +10,21 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
-        public LayerMask collisionMask => ~0;
 
         private LayerIndex(int value) { intVal = value; }
 
-        public static readonly LayerIndex invalidLayer = new LayerIndex(-1);
         public static readonly LayerIndex defaultLayer = new LayerIndex(0);
-        public static readonly LayerIndex transparentFX = new LayerIndex(1);
-        public static readonly LayerIndex ignoreRaycast = new LayerIndex(2);
-        public static readonly LayerIndex water = new LayerIndex(4);
         public static readonly LayerIndex ui = new LayerIndex(5);
         public static readonly LayerIndex ragdoll = new LayerIndex(8);
-        public static readonly LayerIndex fakeActor = new LayerIndex(9);
-        public static readonly LayerIndex noDraw = new LayerIndex(10);
         public static readonly LayerIndex world = new LayerIndex(11);
-        public static readonly LayerIndex noCollision = new LayerIndex(12);
         public static readonly LayerIndex debris = new LayerIndex(13);
         public static readonly LayerIndex projectile = new LayerIndex(14);
         public static readonly LayerIndex manualRender = new LayerIndex(15);
         public static readonly LayerIndex background = new LayerIndex(16);
-        public static readonly LayerIndex triggerZone = new LayerIndex(17);
-        public static readonly LayerIndex collideWithCharacterHullOnly = new LayerIndex(18);
         public static readonly LayerIndex pickups = new LayerIndex(19);
         public static readonly LayerIndex playerBody = new LayerIndex(20);
         public static readonly LayerIndex enemyBody = new LayerIndex(21);
         public static readonly LayerIndex entityPrecise = new LayerIndex(22);
-        public static readonly LayerIndex projectileWorldOnly = new LayerIndex(23);
 
         static LayerIndex()
         {
@@ -56,7 +45,6 @@ namespace RoR2
         {
             public static LayerMask bullet => world.mask | entityPrecise.mask;
             public static LayerMask characterBodiesOrDefault => defaultLayer.mask | playerBody.mask | enemyBody.mask;
-            public static LayerMask laser => world.mask;
             public static LayerMask interactable => defaultLayer.mask | world.mask | pickups.mask;
         }
     }
@@ -71,8 +59,6 @@ namespace RoR2
             TeamIndex victimTeam = victim.body && victim.body.teamComponent ? victim.body.teamComponent.teamIndex : TeamIndex.None;
             return victimTeam != attackerTeamIndex || attackerTeamIndex == TeamIndex.None;
         }
-
-        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => ShouldDirectHitProceed(victim, attackerTeamIndex);
     }
 
     internal static class AttackHelper
@@ -147,8 +133,6 @@ namespace RoR2
         }
 
         protected virtual void OnDestroy() => OnDisable();
-
-        public static HurtBox FindEntityObject(Collider collider) => collider ? collider.GetComponentInParent<HurtBox>() : null;
     }
 
     public class HurtBoxGroup : MonoBehaviour
@@ -178,15 +162,6 @@ namespace RoR2
 
     public class HitBox : MonoBehaviour
     {
-        public bool ContainsPoint(Vector3 point, float margin)
-        {
-            Vector3 local = transform.InverseTransformPoint(point);
-            Vector3 scale = transform.lossyScale;
-            float mx = margin / Mathf.Max(0.0001f, Mathf.Abs(scale.x));
-            float my = margin / Mathf.Max(0.0001f, Mathf.Abs(scale.y));
-            float mz = margin / Mathf.Max(0.0001f, Mathf.Abs(scale.z));
-            return Mathf.Abs(local.x) <= 0.5f + mx && Mathf.Abs(local.y) <= 0.5f + my && Mathf.Abs(local.z) <= 0.5f + mz;
-        }
     }
 
     public class HitBoxGroup : MonoBehaviour
@@ -338,11 +313,8 @@ namespace RoR2
         public LayerMask stopperMask = LayerIndex.CommonMasks.bullet;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-        public bool smartCollision;
-        public bool sniper;
         public ProcChainMask procChainMask;
         public QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal;
-        public bool allowTrajectoryAimAssist = true;
         public HitCallback hitCallback;
         public FilterCallback filterCallback;
 
@@ -491,11 +463,9 @@ namespace RoR2
         public float procCoefficient = 1f;
         public HitBoxGroup hitBoxGroup;
         public GameObject hitEffectPrefab;
-        public NetworkSoundEventIndex impactSound = NetworkSoundEventIndex.Invalid;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
         public int maximumOverlapTargets = 100;
-        public float retriggerTimeout = float.PositiveInfinity;
         public ModifyOverlapInfoCallback modifyOutgoingOverlapInfoCallback;
         public readonly List<HealthComponent> ignoredHealthComponentList = new List<HealthComponent>();
 
@@ -553,8 +523,6 @@ namespace RoR2
             }
             return true;
         }
-
-        public void ResetIgnoredHealthComponents() { alreadyHit.Clear(); }
 
         private bool HurtBoxPassesFilter(HurtBox hurtBox) => On.RoR2.OverlapAttack.RunHurtBoxPassesFilter((s, h) => s.HurtBoxPassesFilterOwn(h), this, hurtBox);
 

@@ -12,7 +12,6 @@ namespace RoR2
         public bool canBeFrozen = true;
         public bool canBeHitStunned = true;
         public float hitThreshold = 0.1f;
-        public EntityStates.SerializableEntityStateType hurtState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.StunState));
         private CharacterBody body;
 
         protected virtual void Awake()
@@ -62,23 +61,9 @@ namespace RoR2
         public string sprintFootstepOverrideString = "";
         public string baseFootliftString = "";
         public string sprintFootliftOverrideString = "";
-        public bool enableFootstepDust;
-        public GameObject footstepDustPrefab;
         private CharacterBody body;
 
         protected virtual void Start() { body = GetComponentInParent<CharacterBody>(); }
-
-        public void Footstep(string childName)
-        {
-            string sound = body && body.isSprinting && !string.IsNullOrEmpty(sprintFootstepOverrideString) ? sprintFootstepOverrideString : baseFootstepString;
-            if (!string.IsNullOrEmpty(sound)) Util.PlaySound(sound, body ? body.gameObject : gameObject);
-        }
-
-        public void Footlift(string childName)
-        {
-            string sound = body && body.isSprinting && !string.IsNullOrEmpty(sprintFootliftOverrideString) ? sprintFootliftOverrideString : baseFootliftString;
-            if (!string.IsNullOrEmpty(sound)) Util.PlaySound(sound, body ? body.gameObject : gameObject);
-        }
     }
 
     public class TemporaryVisualEffect : MonoBehaviour
@@ -90,8 +75,6 @@ namespace RoR2
         public Transform visualTransform;
         public HealthComponent healthComponent;
         public VisualState visualState;
-        public MonoBehaviour[] enterComponents = new MonoBehaviour[0];
-        public MonoBehaviour[] exitComponents = new MonoBehaviour[0];
 
         protected virtual void Update()
         {

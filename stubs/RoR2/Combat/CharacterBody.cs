@@ -77,18 +77,11 @@ namespace RoR2
         public Texture portraitIcon;
         public Color bodyColor = Color.white;
         public BodyFlags bodyFlags;
-        public bool hideCrosshair;
-        public GameObject defaultCrosshairPrefab;
         public GameObject preferredPodPrefab;
-        public EntityStates.SerializableEntityStateType preferredInitialStateType;
         public Transform aimOriginTransform;
         public HullClassification hullClassification;
         public bool isChampion;
-        public bool autoCalculateLevelStats = true;
-        public string customKillTotalStatName;
-        public float spreadBloomDecayTime = 0.45f;
         public float bestFitRadius = 1f;
-        public float bestFitActualRadius = 1f;
         public string baseFootstepString = "";
         public string sprintFootstepOverrideString = "";
         public Rigidbody rigidbody;
@@ -126,7 +119,6 @@ namespace RoR2
         public BodyIndex bodyIndex = BodyIndex.None;
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
-        public float cursePenalty { get; set; } = 1f;
         public float regen { get; set; }
         public float maxShield { get; set; }
         public float maxBarrier { get; set; }
@@ -149,7 +141,6 @@ namespace RoR2
         public float radius { get; set; } = 1f;
         public bool outOfCombat => outOfCombatStopwatch >= 5f;
         public bool outOfDanger => outOfDangerStopwatch >= 7f;
-        public float outOfCombatStopwatchValue => outOfCombatStopwatch;
         public bool shouldAim => aimTimer > 0f;
 
         public HealthComponent healthComponent { get; private set; }
@@ -180,7 +171,6 @@ namespace RoR2
         public bool isLocalPlayer => isPlayerControlled;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public bool isFlying => !characterMotor || characterMotor.isFlying;
-        public bool isRemoteOp => false;
 
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition
@@ -194,8 +184,6 @@ namespace RoR2
             }
         }
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
-        public Transform coreTransform => transform;
-        public int activeBuffsListCount => buffCounts.Count;
 
         protected virtual void Awake()
         {
@@ -438,7 +426,6 @@ namespace RoR2
         }
 
         public void AddTimedBuff(BuffIndex buffIndex, float duration) => AddTimedBuff(BuffDef.Find(buffIndex), duration);
-        public void AddTimedBuffAuthority(BuffIndex buffIndex, float duration) => AddTimedBuff(buffIndex, duration);
 
         public void ClearTimedBuffs(BuffDef buffDef)
         {
@@ -462,8 +449,6 @@ namespace RoR2
         }
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetUserName() => _master && _master.playerCharacterMasterController ? GetDisplayName() : GetDisplayName();
-        public string GetSubtitle() => Language.GetString(subtitleNameToken);
 
         public void OnDeathStart() { }
 

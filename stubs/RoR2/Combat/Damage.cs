@@ -81,8 +81,6 @@ namespace RoR2
         public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
 
-        public bool IsDamageSourceSkillBased => (damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0;
-
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static implicit operator DamageTypeCombo(DamageTypeExtended type) => new DamageTypeCombo(DamageType.Generic, type, DamageSource.NoneSpecified);
         public static implicit operator DamageTypeCombo(DamageSource source) => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, source);
@@ -122,9 +120,7 @@ namespace RoR2
         public ulong mask;
 
         public void AddProc(ProcType procType) { mask |= 1ul << ((int)procType & 63); }
-        public void RemoveProc(ProcType procType) { mask &= ~(1ul << ((int)procType & 63)); }
         public bool HasProc(ProcType procType) => (mask & (1ul << ((int)procType & 63))) != 0;
-        public bool HasAnyProc() => mask != 0;
         public void Clear() { mask = 0; }
         public bool Equals(ProcChainMask other) => mask == other.mask;
         public override bool Equals(object obj) => obj is ProcChainMask other && Equals(other);
@@ -150,7 +146,6 @@ namespace RoR2
         public bool canRejectForce = true;
         public bool delayedDamageSecondHalf;
         public bool firstHitOfDelayedDamageSecondHalf;
-        public bool physForceFlags;
 
         public DamageInfo() { }
 
@@ -182,9 +177,6 @@ namespace RoR2
         public float damageDealt;
         public float combinedHealthBeforeDamage;
         public bool wasFatal;
-
-        public bool isFallDamage => damageInfo != null && (damageInfo.damageType.damageType & DamageType.FallDamage) != 0;
-        public bool isFriendlyFire => attackerTeamIndex == victimTeamIndex && attackerTeamIndex != TeamIndex.None;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {

@@ -103,8 +103,6 @@ namespace RoR2
         }
 
         public bool HasPendingState() => nextState != null;
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
-        public bool IsInInitialState() => state != null && state.GetType() == initialStateType.stateType;
 
         public void SetState(EntityState newState)
         {

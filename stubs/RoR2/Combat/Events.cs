@@ -107,9 +107,6 @@ namespace RoR2
         {
             onHitAllGlobal?.Invoke(damageInfo, hitObject);
         }
-
-        public static void OnCharacterLevelUp(CharacterBody body) { onCharacterLevelUp?.Invoke(body, body ? (int)body.level : 0); }
-        public static void OnTeamLevelUp(TeamIndex teamIndex) { onTeamLevelUp?.Invoke(teamIndex); }
     }
 
     public class DamageDealtMessage
@@ -174,7 +171,6 @@ namespace RoR2
             public float interval;
             public float damageCoefficient;
             public DamageColorIndex damageColorIndex;
-            public BuffDef associatedBuff;
         }
 
         public class DotStack
@@ -218,12 +214,6 @@ namespace RoR2
         {
             if (!victimObject) return null;
             return controllers.TryGetValue(victimObject, out DotController controller) && controller ? controller : null;
-        }
-
-        public static bool HasDotActive(GameObject victimObject, DotIndex dotIndex)
-        {
-            DotController controller = FindDotController(victimObject);
-            return controller && controller.dotStackList.Exists(s => s.dotIndex == dotIndex);
         }
 
         public static void RemoveAllDots(GameObject victimObject)

@@ -19,9 +19,6 @@ namespace RoR2
         public float shield;
         public float barrier;
         public bool godMode;
-        public bool dontShowHealthbar;
-        public float globalDeathEventChanceCoefficient = 1f;
-        public float ospTimer;
         private bool wasAlive = true;
         private float regenAccumulator;
         private float shieldRechargeDelay;
@@ -35,22 +32,11 @@ namespace RoR2
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? Mathf.Clamp01((health + shield) / fullCombinedHealth) : 0f;
-        public float missingCombinedHealth => fullCombinedHealth - (health + shield);
-        public bool isHealthLow => fullHealth > 0f && health / fullHealth <= 0.25f;
-        public bool isInFrozenState { get; set; }
         public bool isRepairing { get; set; }
-        public bool isDefaultGodMode { get; set; }
         public float lastHitTime { get; private set; } = float.NegativeInfinity;
         public float lastHealTime { get; private set; } = float.NegativeInfinity;
         public GameObject lastHitAttacker { get; private set; }
-        public float timeSinceLastHit => Time.fixedTime - lastHitTime;
         public bool killingDamageType { get; private set; }
-        public HealthBarValues GetHealthBarValues() => new HealthBarValues
-        {
-            healthFraction = fullCombinedHealth > 0f ? health / fullCombinedHealth : 0f,
-            shieldFraction = fullCombinedHealth > 0f ? shield / fullCombinedHealth : 0f,
-            barrierFraction = fullCombinedHealth > 0f ? barrier / fullCombinedHealth : 0f,
-        };
 
         public struct HealthBarValues
         {
@@ -261,16 +247,6 @@ namespace RoR2
             barrier = Mathf.Clamp(barrier + value, 0f, fullBarrier > 0f ? fullBarrier : fullCombinedHealth);
         }
 
-        public void AddBarrierAuthority(float value) => AddBarrier(value);
-
-        public void RechargeShieldFull() { shield = fullShield; }
         public void RechargeShield(float value) { shield = Mathf.Min(fullShield, shield + value); }
-        public void ForceShieldRegen() { shieldRechargeDelay = 0f; }
-
-        public void UpdateLastHitTime(float damageValue, Vector3 damagePosition, bool damageIsSilent, GameObject attacker)
-        {
-            lastHitTime = Time.fixedTime;
-            lastHitAttacker = attacker;
-        }
     }
 }

@@ -9,13 +9,11 @@ namespace RoR2
     public class CombatSquad : NetworkBehaviour
     {
         private readonly List<CharacterMaster> members = new List<CharacterMaster>();
-        public bool grantBonusHealthInMultiplayer = true;
         public event Action<CharacterMaster> onMemberAddedServer;
         public event Action<CharacterMaster, DamageReport> onMemberDeathServer;
         public event Action onDefeatedServer;
 
         public IReadOnlyList<CharacterMaster> readOnlyMembersList => members;
-        public int memberCount => members.Count;
         public bool defeatedServer { get; private set; }
 
         public void AddMember(CharacterMaster memberMaster)
@@ -50,28 +48,11 @@ namespace RoR2
         public ScriptableObject dropTable;
         public bool shouldDisplayHealthBarOnHud = true;
         public bool shouldCreateObjectiveEntry = true;
-        public string bestObservedName = "";
-        public string bestObservedSubtitle = "";
         public CombatSquad combatSquad { get; private set; }
         public static event Action<BossGroup> onBossGroupStartServer;
 
         protected virtual void Awake() { combatSquad = GetComponent<CombatSquad>(); }
         protected virtual void Start() { onBossGroupStartServer?.Invoke(this); }
-
-        public float totalObservedHealth
-        {
-            get
-            {
-                float total = 0f;
-                if (combatSquad)
-                    foreach (CharacterMaster master in combatSquad.readOnlyMembersList)
-                    {
-                        CharacterBody body = master ? master.GetBody() : null;
-                        if (body && body.healthComponent) total += body.healthComponent.combinedHealth;
-                    }
-                return total;
-            }
-        }
     }
 
     public class AIOwnership : MonoBehaviour
@@ -130,7 +111,6 @@ namespace RoR2
         public float duration = 1f;
         public float radius = 10f;
         public bool amplitudeTimeDecay = true;
-        public bool scaleShakeRadiusWithLocalScale;
         private float age;
 
         public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool amplitudeTimeDecay)
@@ -145,8 +125,6 @@ namespace RoR2
             return emitter;
         }
 
-        public float CurrentAmplitude => amplitudeTimeDecay ? wave.amplitude * (1f - Mathf.Clamp01(age / Mathf.Max(0.0001f, duration))) : wave.amplitude;
-
         protected virtual void OnEnable() { instances.Add(this); }
         protected virtual void OnDisable() { instances.Remove(this); }
 
@@ -159,11 +137,7 @@ namespace RoR2
 
     public class SurfaceDef : ScriptableObject
     {
-        public Color approximateColor = Color.gray;
         public GameObject impactEffectPrefab;
-        public GameObject footstepEffectPrefab;
-        public string impactSoundString = "";
-        public bool isSlippery;
     }
 
     public class SurfaceDefProvider : MonoBehaviour
@@ -216,7 +190,6 @@ public static class AkSoundEngine
     }
 
     public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID) => PostEvent("event" + in_eventID, in_gameObjectID);
-    public static void StopPlayingID(uint in_playingID) { }
     public static void StopAll(GameObject in_gameObjectID) { }
     public static int SetRTPCValue(string in_pszRtpcName, float in_value) => 1;
     public static int SetRTPCValue(string in_pszRtpcName, float in_value, GameObject in_gameObjectID) => 1;

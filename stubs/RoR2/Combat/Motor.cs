@@ -38,7 +38,6 @@ namespace RoR2
         public float mass = 100f;
         public float airControl = 0.25f;
         public bool disableAirControlUntilCollision;
-        public bool generateParametersOnAwake = true;
         public bool alwaysUseGravity;
         public float gravityScale = 1f;
         public Vector3 velocity;
@@ -61,12 +60,9 @@ namespace RoR2
         public bool isFlying => flightCount > 0;
         public bool useGravity { get => gravityOn; set => gravityOn = value; }
         public bool isAirControlForced { get; set; }
-        public Vector3 estimatedGroundNormal => Vector3.up;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         Vector3 IPhysMotor.velocity { get => velocity; set => velocity = value; }
         float IPhysMotor.mass => mass;
-
-        public class FlightParameters { public int channeledFlightGranterCount; }
 
         protected virtual void Awake()
         {
@@ -83,8 +79,6 @@ namespace RoR2
             onMotorStart?.Invoke();
         }
 
-        public void AddFlight() { flightCount++; }
-        public void RemoveFlight() { flightCount = Mathf.Max(0, flightCount - 1); }
         public void Jump(float horizontalMultiplier, float verticalMultiplier, bool vault = false)
         {
             float power = body ? body.jumpPower : 15f;
@@ -210,7 +204,6 @@ namespace RoR2
         public Rigidbody rigid;
         public Vector3 moveVector;
         public Vector3 rootMotion;
-        public float canTakeImpactDamage;
         public CharacterBody characterBody { get; private set; }
         public Vector3 velocity { get => rigid ? rigid.velocity : Vector3.zero; set { if (rigid) rigid.velocity = value; } }
         public float mass => rigid ? rigid.mass : 1f;
@@ -268,8 +261,6 @@ namespace RoR2
                 if (value.sqrMagnitude > 0.0001f) yaw = Mathf.Atan2(value.x, value.z) * Mathf.Rad2Deg;
             }
         }
-
-        public Vector3 animatorForward => forward;
 
         protected virtual void Start()
         {

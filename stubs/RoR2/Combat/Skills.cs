@@ -118,12 +118,6 @@ namespace RoR2
             onSkillChanged?.Invoke(this);
         }
 
-        public void SetBaseSkill(SkillDef newBaseSkill)
-        {
-            _baseSkill = newBaseSkill;
-            AssignSkill(CurrentTarget(), true);
-        }
-
         public void SetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
         {
             foreach (SkillOverride o in overrides)
@@ -139,8 +133,6 @@ namespace RoR2
             SkillDef target = CurrentTarget();
             if (target != _skillDef) AssignSkill(target, false);
         }
-
-        public bool HasSkillOverrideOfPriority(SkillOverridePriority priority) => overrides.Exists(o => o.priority == priority);
 
         public void RecalculateMaxStock()
         {
@@ -178,8 +170,6 @@ namespace RoR2
         }
 
         public void AddOneStock() { stock = Mathf.Min(_maxStock, _stock + 1); }
-        public void RemoveAllStocks() { stock = 0; rechargeStopwatch = 0f; }
-        public void DeductStock(int count) { stock = Mathf.Max(0, _stock - count); }
         public void Reset() { rechargeStopwatch = 0f; stock = _maxStock; }
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
         public bool IsReady() => skillDef && skillDef.IsReady(this);
@@ -221,32 +211,9 @@ namespace RoR2
         public PassiveSkill passiveSkill;
         public GenericSkill[] allSkills = Array.Empty<GenericSkill>();
 
-        public int skillSlotCount => allSkills != null ? allSkills.Length : 0;
-
         protected virtual void Awake()
         {
             allSkills = GetComponents<GenericSkill>();
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (GenericSkill skill in Skills())
-                if (skill && skill.skillName == skillName) return skill;
-            return null;
-        }
-
-        public GenericSkill FindSkillByFamilyName(string skillFamilyName)
-        {
-            foreach (GenericSkill skill in Skills())
-                if (skill && skill.skillFamily && skill.skillFamily.name == skillFamilyName) return skill;
-            return null;
-        }
-
-        public GenericSkill FindSkillByDef(SkillDef skillDef)
-        {
-            foreach (GenericSkill skill in Skills())
-                if (skill && skill.skillDef == skillDef) return skill;
-            return null;
         }
 
         private GenericSkill[] Skills()
@@ -275,14 +242,6 @@ namespace RoR2
                 case SkillSlot.Special: return special;
                 default: return null;
             }
-        }
-
-        public int GetSkillSlotIndex(GenericSkill skillSlot) => Array.IndexOf(Skills(), skillSlot);
-        public GenericSkill GetSkillAtIndex(int index) { GenericSkill[] all = Skills(); return index >= 0 && index < all.Length ? all[index] : null; }
-
-        public void ResetSkills()
-        {
-            foreach (GenericSkill skill in Skills()) if (skill) skill.Reset();
         }
 
         public void ApplyAmmoPack() => On.RoR2.SkillLocator.RunApplyAmmoPack(s => s.ApplyAmmoPackOwn(), this);
@@ -317,27 +276,19 @@ namespace RoR2.Skills
         public int rechargeStock = 1;
         public int requiredStock = 1;
         public int stockToConsume = 1;
-        public bool attackSpeedBuffsRestockSpeed;
-        public float attackSpeedBuffsRestockSpeed_Multiplier = 1f;
         public bool resetCooldownTimerOnUse;
         public bool fullRestockOnAssign = true;
         public bool dontAllowPastMaxStocks;
         public bool beginSkillCooldownOnSkillEnd;
-        public bool isCooldownBlockedUntilManuallyReset;
         public bool cancelSprintingOnActivation = true;
         public bool forceSprintDuringState;
         public bool canceledFromSprinting;
         public bool isCombatSkill = true;
         public bool mustKeyPress;
-        public bool autoHandleLuminousShot = true;
-        public bool hideStockCount;
-        public int skillIndex { get; set; } = -1;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
         public virtual void OnUnassigned(GenericSkill skillSlot) { }
         public virtual Sprite GetCurrentIcon(GenericSkill skillSlot) => icon;
-        public virtual string GetCurrentNameToken(GenericSkill skillSlot) => skillNameToken;
-        public virtual string GetCurrentDescriptionToken(GenericSkill skillSlot) => skillDescriptionToken;
         public virtual int GetMaxStock(GenericSkill skillSlot) => baseMaxStock;
         public virtual float GetRechargeInterval(GenericSkill skillSlot) => baseRechargeInterval;
         public virtual int GetRechargeStock(GenericSkill skillSlot) => rechargeStock;
@@ -397,20 +348,12 @@ namespace RoR2.Skills
         {
             public SkillDef skillDef;
             public UnlockableDef unlockableDef;
-            public string unlockableName;
             public ViewablesCatalog.Node viewableNode;
         }
 
         public Variant[] variants = Array.Empty<Variant>();
         public uint defaultVariantIndex;
-        public int catalogIndex { get; set; } = -1;
 
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
-        public int GetVariantIndex(string skillName)
-        {
-            for (int i = 0; i < variants.Length; i++)
-                if (variants[i].skillDef && variants[i].skillDef.skillName == skillName) return i;
-            return -1;
-        }
     }
 }

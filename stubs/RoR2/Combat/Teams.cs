@@ -25,7 +25,6 @@ namespace RoR2
         public static TeamMask allButNeutral { get { TeamMask m = all; m.RemoveTeam(TeamIndex.Neutral); return m; } }
 
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
-        public void AddTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= (byte)(1 << (int)teamIndex); }
         public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex); }
 
         public static TeamMask GetEnemyTeams(TeamIndex teamIndex)
@@ -35,8 +34,6 @@ namespace RoR2
             if (teamIndex != TeamIndex.Neutral) m.RemoveTeam(TeamIndex.Neutral);
             return m;
         }
-
-        public static TeamMask AllExcept(TeamIndex teamIndex) { TeamMask m = all; m.RemoveTeam(teamIndex); return m; }
     }
 
     public class TeamComponent : MonoBehaviour
@@ -48,7 +45,6 @@ namespace RoR2
         [SerializeField] private TeamIndex _teamIndex = TeamIndex.None;
         private TeamIndex registeredIndex = TeamIndex.None;
         private bool registered;
-        public bool hideAllyCardDisplay;
 
         public CharacterBody body { get; private set; }
 

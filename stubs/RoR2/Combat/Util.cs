@@ -24,7 +24,6 @@ namespace RoR2
         }
 
         public static uint PlaySound(string soundString, GameObject gameObject, string RTPCstring, float RTPCvalue) => PlaySound(soundString, gameObject);
-        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject);
 
         public static bool HasEffectiveAuthority(GameObject gameObject)
         {
@@ -76,53 +75,11 @@ namespace RoR2
             return body ? body.corePosition : gameObject.transform.position;
         }
 
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.GetDisplayName() : "???";
-        }
-
-        public static string GetBestMasterName(CharacterMaster master)
-        {
-            if (!master) return "???";
-            CharacterBody body = master.GetBody();
-            return body ? body.GetDisplayName() : master.name;
-        }
-
-        public static float ConvertAmplificationPercentageIntoReductionPercentage(float amplificationPercentage)
-            => (1f - 100f / (100f + amplificationPercentage)) * 100f;
-
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
             => forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
 
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
             => forward.sqrMagnitude > Mathf.Epsilon && upwards.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
-
-        public static bool CharacterRaycast(GameObject bodyObject, Ray ray, out RaycastHit hitInfo, float maxDistance, LayerMask layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            RaycastHit[] hits = Physics.RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
-            float bestDistance = float.PositiveInfinity;
-            hitInfo = default;
-            bool any = false;
-            foreach (RaycastHit hit in hits)
-            {
-                if (bodyObject && hit.collider && hit.collider.transform.IsChildOf(bodyObject.transform)) continue;
-                if (hit.distance >= bestDistance) continue;
-                bestDistance = hit.distance;
-                hitInfo = hit;
-                any = true;
-            }
-            return any;
-        }
-
-        public static Vector3 ApplySpread(Vector3 aimDirection, float minSpread, float maxSpread, float spreadYawScale, float spreadPitchScale, float bonusYaw = 0f, float bonusPitch = 0f)
-        {
-            float spread = UnityEngine.Random.Range(minSpread, maxSpread);
-            float roll = UnityEngine.Random.Range(0f, 360f);
-            Vector3 up = Mathf.Abs(aimDirection.y) < 0.99f ? Vector3.up : Vector3.right;
-            Vector3 axis = Vector3.Cross(aimDirection, up).normalized;
-            return Quaternion.AngleAxis(roll, aimDirection) * (Quaternion.AngleAxis(spread, axis) * aimDirection);
-        }
     }
 
     public class EffectData
@@ -132,17 +89,11 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
         public Color32 color = new Color32(255, 255, 255, 255);
-        public float genericFloat;
-        public uint genericUInt;
-        public bool genericBool;
         public GameObject rootObject;
         public int modelChildIndex = -1;
         public HurtBox.DamageModifier damageModifier;
         public EffectIndex effectIndex = EffectIndex.Invalid;
 
-        public void SetNetworkedObjectReference(GameObject networkedObject) { rootObject = networkedObject; }
-        public void SetHurtBoxReference(HurtBox hurtBox) { rootObject = hurtBox ? hurtBox.gameObject : null; }
-        public void SetChildLocatorTransformReference(GameObject networkedObject, int childIndex) { rootObject = networkedObject; modelChildIndex = childIndex; }
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
 
@@ -190,20 +141,11 @@ namespace RoR2
 
         public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, Color color, bool transmit)
             => SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal.sqrMagnitude > 0f ? Quaternion.LookRotation(normal) : Quaternion.identity, color = color }, transmit);
-
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (!obj) return;
-            SpawnEffect(effectPrefab, new EffectData { origin = obj.transform.position }, transmit);
-        }
     }
 
     public class EffectComponent : MonoBehaviour
     {
         public EffectData effectData;
-        public bool positionAtReferencedTransform;
-        public bool parentToReferencedTransform;
-        public bool applyScale;
         public string soundName;
         public float lifetime = 2f;
 
@@ -247,11 +189,6 @@ namespace RoR2
             if (gameObject) excluded.Add(gameObject);
             candidates.RemoveAll(c => c.hurtBox && c.hurtBox.healthComponent && excluded.Contains(c.hurtBox.healthComponent.gameObject));
         }
-
-        public void FilterCandidatesByHealthFraction(float minHealthFraction = 0f, float maxHealthFraction = 1f)
-            => candidates.RemoveAll(c => !c.hurtBox || !c.hurtBox.healthComponent
-                || c.hurtBox.healthComponent.combinedHealthFraction < minHealthFraction
-                || c.hurtBox.healthComponent.combinedHealthFraction > maxHealthFraction);
 
         public void RefreshCandidates()
         {

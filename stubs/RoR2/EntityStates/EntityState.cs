@@ -114,11 +114,6 @@ namespace EntityStates
             Transform model = GetModelTransform();
             return model ? model.GetComponent<ChildLocator>() : null;
         }
-        protected Transform FindModelChild(string childName)
-        {
-            ChildLocator locator = GetModelChildLocator();
-            return locator ? locator.FindChild(childName) : null;
-        }
 
         public static readonly System.Collections.Generic.List<string> playedAnimations = new System.Collections.Generic.List<string>();
 
@@ -126,7 +121,6 @@ namespace EntityStates
         protected void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f) => PlayOn(GetModelAnimator(), layerName, animationStateName, playbackRateParam, duration);
         protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) => PlayOn(GetModelAnimator(), layerName, animationStateName, null, 0f);
         protected void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration) => PlayOn(GetModelAnimator(), layerName, animationStateName, playbackRateParam, duration);
-        protected static void PlayAnimationOnAnimator(Animator modelAnimator, string layerName, string animationStateName) => PlayOn(modelAnimator, layerName, animationStateName, null, 0f);
 
         private static void PlayOn(Animator animator, string layerName, string animationStateName, string playbackRateParam, float duration)
         {
@@ -185,12 +179,6 @@ namespace EntityStates
             StartAimMode(duration, snap);
         }
         protected void AddRecoil(float verticalMin, float verticalMax, float horizontalMin, float horizontalMax) { }
-        protected void SmallHop(CharacterMotor motor, float verticalVelocity)
-        {
-            if (!motor) return;
-            motor.ForceUnground();
-            motor.velocity = new Vector3(motor.velocity.x, Mathf.Max(motor.velocity.y, verticalVelocity), motor.velocity.z);
-        }
         protected bool HasBuff(BuffDef buffDef) => characterBody && characterBody.HasBuff(buffDef);
         protected int GetBuffCount(BuffDef buffDef) => characterBody ? characterBody.GetBuffCount(buffDef) : 0;
     }
@@ -198,19 +186,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState, ISkillState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-
-        public bool IsKeyDownAuthority()
-        {
-            if (!inputBank || !skillLocator || !activatorSkillSlot) return false;
-            switch (skillLocator.FindSkillSlot(activatorSkillSlot))
-            {
-                case SkillSlot.Primary: return inputBank.skill1.down;
-                case SkillSlot.Secondary: return inputBank.skill2.down;
-                case SkillSlot.Utility: return inputBank.skill3.down;
-                case SkillSlot.Special: return inputBank.skill4.down;
-                default: return false;
-            }
-        }
     }
 
     public class Uninitialized : EntityState { }
@@ -263,8 +238,6 @@ namespace EntityStates
 
     public class BaseCharacterMain : BaseState
     {
-        protected bool hasCharacterMotor => characterMotor;
-        protected bool hasCharacterDirection => characterDirection;
     }
 
     public class GenericCharacterDeath : BaseState

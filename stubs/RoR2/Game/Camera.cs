@@ -47,7 +47,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = new ReadOnlyCollection<CameraRigController>(instancesList);
 
         public Camera sceneCam;
-        public Camera uiCam;
         public RoR2.UI.HUD hud;
         public LocalUser localUserViewer;
         public NetworkUser viewer;
@@ -55,7 +54,6 @@ namespace RoR2
         public float baseFov = 60f;
         public float fadeStartDistance = 1f;
         public float fadeEndDistance = 4f;
-        public bool isCutscene;
         public bool enableFading = true;
         public CameraState currentCameraState;
         public Vector3 crosshairWorldPosition;
@@ -83,8 +81,6 @@ namespace RoR2
             overrideCam = newOverrideCam;
             overrideLerpDuration = lerpDuration;
         }
-
-        public bool IsOverrideCam(ICameraStateProvider provider) => ReferenceEquals(overrideCam, provider);
 
         private void Update() => EarlyUpdate();
 
@@ -132,7 +128,6 @@ namespace RoR2.CameraModes
 
         public abstract object CreateInstanceData(CameraRigController cameraRigController);
         public abstract void CollectCameraState(CameraRigController rig, object instanceData, ref CameraState state);
-        public virtual bool IsSpectating(CameraRigController cameraRigController) => false;
     }
 
     public class CameraModePlayerBasic : CameraModeBase

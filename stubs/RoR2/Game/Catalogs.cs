@@ -15,7 +15,6 @@ namespace RoR2
         public static IEnumerable<GameObject> allBodyPrefabs => prefabs;
         public static IEnumerable<CharacterBody> allBodyPrefabBodyBodyComponents => components;
         public static GameObject[] bodyPrefabs => prefabs.ToArray();
-        public static bool availability => prefabs.Count > 0;
 
         public static void SetBodyPrefabs(IEnumerable<GameObject> newPrefabs)
         {
@@ -52,7 +51,6 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(CharacterBody body) => body ? FindBodyIndex(body.gameObject) : BodyIndex.None;
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
         public static GameObject FindBodyPrefab(CharacterBody body) => GetBodyPrefab(FindBodyIndex(body));
-        public static string GetBodyNameToken(BodyIndex index) { CharacterBody b = GetBodyPrefabBodyComponent(index); return b ? b.baseNameToken : null; }
     }
 
     public static class MasterCatalog
@@ -119,22 +117,11 @@ namespace RoR2
         }
         public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => (int)index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
         public static SurvivorDef FindSurvivorDef(string name) => defs.FirstOrDefault(d => d.cachedName == name || d.name == name);
-        public static SurvivorIndex FindSurvivorIndex(string name) { SurvivorDef d = FindSurvivorDef(name); return d ? d.survivorIndex : SurvivorIndex.None; }
         public static SurvivorDef FindSurvivorDefFromBody(GameObject body)
         {
             if (!body) return null;
             string n = body.name.Replace("(Clone)", "");
             return defs.FirstOrDefault(d => d.bodyPrefab && (d.bodyPrefab == body || d.bodyPrefab.name == n));
-        }
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex body)
-        {
-            SurvivorDef d = FindSurvivorDefFromBody(BodyCatalog.GetBodyPrefab(body));
-            return d ? d.survivorIndex : SurvivorIndex.None;
-        }
-        public static BodyIndex GetBodyIndexFromSurvivorIndex(SurvivorIndex index)
-        {
-            SurvivorDef d = GetSurvivorDef(index);
-            return d && d.bodyPrefab ? BodyCatalog.FindBodyIndex(d.bodyPrefab) : BodyIndex.None;
         }
     }
 
@@ -148,8 +135,6 @@ namespace RoR2
         public static void SetSkillDefs(IEnumerable<SkillDef> defs) { skills.Clear(); skills.AddRange(defs.Where(d => d)); }
         public static void SetSkillFamilies(IEnumerable<SkillFamily> fams) { families.Clear(); families.AddRange(fams.Where(f => f)); }
         public static SkillDef GetSkillDef(int index) => index >= 0 && index < skills.Count ? skills[index] : null;
-        public static int FindSkillIndexByName(string name) => skills.FindIndex(s => s.skillName == name || s.name == name);
-        public static string GetSkillName(int index) { SkillDef d = GetSkillDef(index); return d ? d.skillName : null; }
     }
 
     public static class BuffCatalog
@@ -239,7 +224,6 @@ namespace RoR2
             foreach (Type t in newTypes) if (t != null && !types.Contains(t)) types.Add(t);
         }
         public static EntityStateIndex GetStateIndex(Type type) { int i = types.IndexOf(type); return i < 0 ? EntityStateIndex.Invalid : (EntityStateIndex)i; }
-        public static Type GetStateType(EntityStateIndex index) => (int)index >= 0 && (int)index < types.Count ? types[(int)index] : null;
     }
 
     public static class EffectCatalog
@@ -256,12 +240,6 @@ namespace RoR2
             }
         }
         public static EffectDef GetEffectDef(EffectIndex index) => (int)index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
-        public static EffectIndex FindEffectIndexFromPrefab(GameObject prefab)
-        {
-            if (!prefab) return EffectIndex.Invalid;
-            EffectDef d = defs.FirstOrDefault(e => e.prefab == prefab || e.prefabName == prefab.name);
-            return d != null ? d.index : EffectIndex.Invalid;
-        }
     }
 
     public struct PickupIndex : IEquatable<PickupIndex>
@@ -291,7 +269,6 @@ namespace RoR2
         public ItemTier itemTier = ItemTier.NoTier;
         public Sprite iconSprite;
         public GameObject displayPrefab;
-        public Color baseColor = Color.white;
     }
 
     public static class PickupCatalog
@@ -336,7 +313,5 @@ namespace RoR2
             public string fullName => parent == null ? "/" + name : parent.fullName + name + (isFolder ? "/" : "");
         }
         private static readonly Dictionary<string, Node> nodes = new Dictionary<string, Node>();
-        public static void AddNodeToRoot(Node node) { if (node != null) nodes[node.fullName] = node; }
-        public static Node FindNode(string fullName) => fullName != null && nodes.TryGetValue(fullName, out Node n) ? n : null;
     }
 }

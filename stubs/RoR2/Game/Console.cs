@@ -33,8 +33,6 @@ namespace RoR2
 
         public string this[int i] => userArgs[i];
         public int Count => userArgs != null ? userArgs.Count : 0;
-        public GameObject senderMasterObject => sender ? sender.masterObject : null;
-        public CharacterMaster senderMaster => sender ? sender.master : null;
         public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
 
         public void CheckArgumentCount(int count)
@@ -42,17 +40,8 @@ namespace RoR2
             if (Count < count) throw new ConCommandException(string.Format("{0} requires {1} argument(s). Only received {2}.", commandName, count, Count));
         }
         public string TryGetArgString(int index) => index < Count ? userArgs[index] : null;
-        public string GetArgString(int index)
-        {
-            string s = TryGetArgString(index);
-            if (s == null) throw new ConCommandException("Argument " + index + " must be a string.");
-            return s;
-        }
         public int? TryGetArgInt(int index) => index < Count && int.TryParse(userArgs[index], NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : (int?)null;
-        public int GetArgInt(int index) => TryGetArgInt(index) ?? throw new ConCommandException("Argument " + index + " must be an integer.");
-        public ulong GetArgULong(int index) => index < Count && ulong.TryParse(userArgs[index], out ulong v) ? v : throw new ConCommandException("Argument " + index + " must be an unsigned integer.");
         public float? TryGetArgFloat(int index) => index < Count && float.TryParse(userArgs[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : (float?)null;
-        public float GetArgFloat(int index) => TryGetArgFloat(index) ?? throw new ConCommandException("Argument " + index + " must be a number.");
         public bool? TryGetArgBool(int index)
         {
             if (index >= Count) return null;
@@ -62,7 +51,6 @@ namespace RoR2
             if (int.TryParse(s, out int n)) return n != 0;
             return null;
         }
-        public bool GetArgBool(int index) => TryGetArgBool(index) ?? throw new ConCommandException("Argument " + index + " must be a boolean.");
         public void CheckArgumentCount(int min, int max)
         {
             if (Count < min || Count > max) throw new ConCommandException(string.Format("{0} takes {1} to {2} argument(s). Received {3}.", commandName, min, max, Count));

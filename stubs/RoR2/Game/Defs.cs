@@ -33,9 +33,6 @@ namespace RoR2
     {
         public ItemTier tier;
         public bool isDroppable = true;
-        public bool canScrap = true;
-        public bool canRestack = true;
-        public Color32 colorIndexColor = new Color32(255, 255, 255, 255);
         public ItemTierIndex index = ItemTierIndex.None;
     }
 
@@ -74,11 +71,8 @@ namespace RoR2
         public GameObject pickupModelPrefab;
         public UnlockableDef unlockableDef;
         public ExpansionDef requiredExpansion;
-        public bool canRemove = true;
         public bool hidden;
-        public bool isConsumed;
         public bool ContainsTag(ItemTag tag) => tags != null && Array.IndexOf(tags, tag) >= 0;
-        public bool DoesNotContainTag(ItemTag tag) => !ContainsTag(tag);
     }
 
     public class EquipmentDef : ScriptableObject
@@ -90,7 +84,6 @@ namespace RoR2
         public GameObject pickupModelPrefab;
         public UnlockableDef unlockableDef;
         public ExpansionDef requiredExpansion;
-        public BuffDef passiveBuffDef;
         public bool canDrop = true, isLunar, isBoss, appearsInSinglePlayer = true, appearsInMultiPlayer = true, enigmaCompatible = true;
         public Color32 colorIndex = new Color32(255, 128, 0, 255);
     }
@@ -112,7 +105,6 @@ namespace RoR2
             ExpansionRequirementComponent req = bodyPrefab ? bodyPrefab.GetComponent<ExpansionRequirementComponent>() : null;
             return req ? req.requiredExpansion : null;
         }
-        public bool CheckRequiredExpansionEnabled() { ExpansionDef e = GetRequiredExpansion(); return !e || !Run.instance || Run.instance.IsExpansionEnabled(e); }
     }
 
     public class UnlockableDef : ScriptableObject
@@ -121,10 +113,8 @@ namespace RoR2
         public string cachedName;
         public string nameToken;
         public bool hidden;
-        public Sprite achievementIcon;
         public Func<string> getHowToUnlockString = () => "";
         public Func<string> getUnlockedString = () => "";
-        public int sortScore;
     }
 
     public class EffectDef
@@ -158,23 +148,18 @@ namespace RoR2.ExpansionManagement
         public ExpansionIndex expansionIndex { get; set; } = ExpansionIndex.None;
         public string nameToken, descriptionToken;
         public Sprite iconSprite, disabledIconSprite;
-        public GameObject runBehaviorPrefab;
-        public UnlockableDef requiredEntitlement;
         public RuleChoiceDef enabledChoice;
     }
 
     public class ExpansionRequirementComponent : MonoBehaviour
     {
         public ExpansionDef requiredExpansion;
-        public bool requireEntitlementIfPlayerControlled;
-        public bool PlayerCanUseBody() => !requiredExpansion || !Run.instance || Run.instance.IsExpansionEnabled(requiredExpansion);
     }
 
     public static class ExpansionCatalog
     {
         public static readonly List<ExpansionDef> expansionDefsList = new List<ExpansionDef>();
         public static IReadOnlyList<ExpansionDef> expansionDefs => expansionDefsList;
-        public static ExpansionDef GetExpansionDef(ExpansionIndex index) => (int)index >= 0 && (int)index < expansionDefsList.Count ? expansionDefsList[(int)index] : null;
         public static void SetExpansionDefs(IEnumerable<ExpansionDef> defs)
         {
             expansionDefsList.Clear();
@@ -195,8 +180,6 @@ namespace RoR2
     {
         public string globalName;
         public string tooltipNameToken;
-        public string tooltipBodyToken;
         public object extraData;
-        public bool excludeByDefault;
     }
 }

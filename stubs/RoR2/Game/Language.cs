@@ -44,7 +44,6 @@ namespace RoR2
 
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
         public static string GetString(string token, string language) => Get(language).GetLocalizedStringByToken(token);
-        public static string GetStringFormatted(string token, params object[] args) => currentLanguage.GetLocalizedFormattedStringByToken(token, args);
         public static bool IsTokenInvalid(string token) => !currentLanguage.TokenIsRegistered(token);
     }
 }

@@ -17,7 +17,6 @@ namespace RoR2.UI
 
         public GameObject mainContainer;
         public GameObject mainUIPanel;
-        public GameObject cinematicPanel;
         public GameObject gameModeUiRoot;
         public GameObject gameModeUiInstance;
         public Canvas canvas;
@@ -115,9 +114,7 @@ namespace RoR2.UI
         public Image iconImage;
         public TextMeshProUGUI cooldownText;
         public TextMeshProUGUI stockText;
-        public GameObject cooldownRemapPanel;
         public GameObject isReadyPanelObject;
-        public GameObject flashPanelObject;
         public TooltipProvider tooltipProvider;
         public bool wasReady;
 
@@ -149,7 +146,6 @@ namespace RoR2.UI
         public RawImage iconImage;
         public TextMeshProUGUI cooldownText;
         public TextMeshProUGUI stockText;
-        public bool displayAlternateEquipment;
         public bool hasEquipment => targetInventory && targetInventory.currentEquipmentIndex != EquipmentIndex.None;
 
         private void Update()
@@ -284,11 +280,6 @@ namespace RoR2.UI
         public bool disableTitleRichText, disableBodyRichText;
         public string titleText => string.IsNullOrEmpty(overrideTitleText) ? Language.GetString(titleToken) : overrideTitleText;
         public string bodyText => string.IsNullOrEmpty(overrideBodyText) ? Language.GetString(bodyToken) : overrideBodyText;
-        public void SetContent(TooltipContent content)
-        {
-            titleToken = content.titleToken; bodyToken = content.bodyToken; titleColor = content.titleColor; bodyColor = content.bodyColor;
-            overrideTitleText = content.overrideTitleText; overrideBodyText = content.overrideBodyText;
-        }
     }
 
     public struct TooltipContent
@@ -300,7 +291,6 @@ namespace RoR2.UI
     public class HGTextMeshProUGUI : TextMeshProUGUI
     {
         public static TMP_FontAsset defaultLanguageFont { get; set; }
-        public bool useLanguageDefaultFont = true;
     }
 
     public class LanguageTextMeshController : MonoBehaviour
@@ -316,18 +306,10 @@ namespace RoR2.UI
 
     public class MPButton : Button
     {
-        public bool allowAllEventSystems = true;
-        public bool disableGamepadClick;
-        public bool disablePointerClick;
     }
 
     public class HGButton : MPButton
     {
-        public TextMeshProUGUI hoverLanguageTextMeshController;
-        public string hoverToken;
-        public bool updateTextOnHover;
-        public Image imageOnHover;
-        public bool showImageOnHover;
     }
 
     public class MPEventSystem : UnityEngine.EventSystems.EventSystem
@@ -341,7 +323,6 @@ namespace RoR2.UI
         public LocalUser localUser;
         public InputSource currentInputSource = InputSource.MouseAndKeyboard;
         public bool isCursorVisible => cursorOpenerCount > 0;
-        public bool isHovering;
         protected override void OnEnable() { base.OnEnable(); if (!instancesList.Contains(this)) instancesList.Add(this); }
         protected override void OnDisable() { instancesList.Remove(this); base.OnDisable(); }
     }
@@ -364,14 +345,12 @@ namespace RoR2.UI
         public static event Action onBindingsChanged;
         public string actionName;
         public Rewired.AxisRange axisRange;
-        public static void MarkBindingsChanged() => onBindingsChanged?.Invoke();
     }
 
     public class ChatBox : MonoBehaviour
     {
         public TMP_InputField inputField;
         public TextMeshProUGUI messagesText;
-        public bool showInput;
         private void Update()
         {
             if (messagesText)
@@ -388,7 +367,6 @@ namespace RoR2.UI
     {
         public static ConsoleWindow instance { get; private set; }
         public TMP_InputField inputField;
-        public TextMeshProUGUI outputField;
         private void Awake() { instance = this; }
         private void OnDestroy() { if (instance == this) instance = null; }
         public void Submit()
@@ -419,7 +397,6 @@ namespace RoR2.UI
         public RenderTexture renderTexture;
         public float fov = 60f;
         public Color camBackgroundColor = Color.clear;
-        public bool disablePostProcessLayer = true;
 
         // Shows a copy of the prefab in front of its own camera, framed by the model's ModelPanelParameters when it has them.
         public GameObject modelPrefab

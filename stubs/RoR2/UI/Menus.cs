@@ -131,13 +131,10 @@ namespace RoR2.UI.LogBook
         public string nameToken;
         public string categoryTypeName;
         public Color color = Color.white;
-        public Texture iconTexture;
-        public Texture bgTexture;
         public object extraData;
         public GameObject modelPrefab;
         public UnityEngine.AddressableAssets.AssetReferenceGameObject modelPrefabAddress;
         public Func<UserProfile, Entry, EntryStatus> getStatusImplementation = (p, e) => EntryStatus.Available;
-        public EntryStatus GetStatus(UserProfile profile) => getStatusImplementation(profile, this);
         public string GetDisplayName(UserProfile profile) => Language.GetString(nameToken);
     }
 
@@ -187,7 +184,6 @@ namespace RoR2.UI.MainMenu
 {
     public class BaseMainMenuScreen : MonoBehaviour
     {
-        public Transform desiredCameraTransform;
     }
 
     public class MainMenuController : MonoBehaviour
@@ -195,7 +191,6 @@ namespace RoR2.UI.MainMenu
         public static MainMenuController instance { get; private set; }
         public BaseMainMenuScreen titleMenuScreen;
         public BaseMainMenuScreen currentMenuScreen;
-        public CameraRigController cameraTransform;
 
         private void Awake() { instance = this; }
         public void Start() => On.RoR2.UI.MainMenu.MainMenuController.RunStart(s => s.StartOwn(), this);
@@ -239,7 +234,6 @@ namespace RoR2.HudOverlay
     public class OverlayCreationParams
     {
         public GameObject prefab;
-        public string childLocatorEntry;
     }
 
     public class OverlayController
@@ -249,30 +243,6 @@ namespace RoR2.HudOverlay
         public event Action<OverlayController, GameObject> onInstanceAdded;
         public event Action<OverlayController, GameObject> onInstanceRemove;
         internal void Added(GameObject go) { instancesList.Add(go); onInstanceAdded?.Invoke(this, go); }
-    }
-
-    public static class HudOverlayManager
-    {
-        private static readonly Dictionary<GameObject, List<OverlayController>> byTarget = new Dictionary<GameObject, List<OverlayController>>();
-        public static OverlayController AddOverlay(GameObject target, OverlayCreationParams creationParams)
-        {
-            var controller = new OverlayController { creationParams = creationParams };
-            if (!byTarget.TryGetValue(target, out var list)) byTarget[target] = list = new List<OverlayController>();
-            list.Add(controller);
-            foreach (RoR2.UI.HUD hud in RoR2.UI.HUD.readOnlyInstanceList)
-            {
-                if (!hud || hud.targetBodyObject != target || !creationParams.prefab || !hud.mainContainer) continue;
-                GameObject go = UnityEngine.Object.Instantiate(creationParams.prefab, hud.mainContainer.transform);
-                controller.Added(go);
-            }
-            return controller;
-        }
-        public static void RemoveOverlay(OverlayController controller)
-        {
-            foreach (var list in byTarget.Values) list.Remove(controller);
-            foreach (GameObject go in controller.instancesList) if (go) UnityEngine.Object.Destroy(go);
-            controller.instancesList.Clear();
-        }
     }
 }
 

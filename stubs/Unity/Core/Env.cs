@@ -11,28 +11,18 @@ namespace UnityEngine
         internal static float timeV, deltaV, unscaledTimeV, unscaledDeltaV, fixedTimeV, realtimeStart = 0f, levelLoadTime;
         internal static bool inFixed;
         internal static int frameCountV;
-        internal static double realOffset;
         public static float time => inFixed ? fixedTimeV : timeV;
-        public static double timeAsDouble => time;
         public static float deltaTime => inFixed ? fixedDeltaTime : deltaV;
-        public static float smoothDeltaTime => deltaTime;
         public static float unscaledTime => unscaledTimeV;
-        public static double unscaledTimeAsDouble => unscaledTimeV;
         public static float unscaledDeltaTime => inFixed ? fixedUnscaledDeltaTime : unscaledDeltaV;
         public static float fixedTime => fixedTimeV;
-        public static double fixedTimeAsDouble => fixedTimeV;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => timeScale > 0f ? fixedDeltaTime / timeScale : fixedDeltaTime;
-        public static float fixedUnscaledTime => fixedTimeV;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => frameCountV;
-        public static int renderedFrameCount => frameCountV;
         public static float realtimeSinceStartup => unscaledTimeV;
-        public static double realtimeSinceStartupAsDouble => unscaledTimeV;
         public static float timeSinceLevelLoad => timeV - levelLoadTime;
         public static bool inFixedTimeStep => inFixed;
-        public static int captureFramerate { get; set; }
     }
 
     public static class Input
@@ -90,10 +80,8 @@ namespace UnityEngine
         public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
         public static bool GetButton(string name) => ButtonKeys(name).Any(GetKey);
         public static bool GetButtonDown(string name) => ButtonKeys(name).Any(GetKeyDown);
-        public static bool GetButtonUp(string name) => ButtonKeys(name).Any(GetKeyUp);
         static KeyCode[] ButtonKeys(string name)
         {
             switch (name)
@@ -120,22 +108,9 @@ namespace UnityEngine
             }
         }
         public static float GetAxis(string axis) => GetAxisRaw(axis);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
-        public static string inputString => typed;
         public static Vector3 mousePosition { get; set; } = new Vector3(960f, 540f, 0f);
         public static Vector2 mouseScrollDelta => scroll;
-        public static bool mousePresent => true;
-        public static bool touchSupported => false;
-        public static int touchCount => 0;
-        public static string compositionString => "";
-        public static bool imeIsSelected => false;
-        public static IMECompositionMode imeCompositionMode { get; set; }
-        public static Vector2 compositionCursorPos { get; set; }
-        public static void ResetInputAxes() { held.Clear(); down.Clear(); up.Clear(); }
-        public static string[] GetJoystickNames() => new string[0];
     }
-    public enum IMECompositionMode { Auto, On, Off }
 
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
     public enum SystemLanguage { English = 10, Unknown = 43 }
@@ -196,9 +171,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
-        public static ILogger unityLogger { get; } = new ConsoleLogger();
-        public static bool developerConsoleVisible { get; set; }
         public static Action<LogType, string> Sink;
         internal static void Write(LogType t, string msg)
         {
@@ -213,13 +185,10 @@ namespace UnityEngine
         public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, S(message));
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, S(message));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, S(message));
         public static void LogError(object message, Object context) => Write(LogType.Error, S(message));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) { StandIn.Engine.RecordException(exception); Write(LogType.Exception, exception?.ToString()); }
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogAssertion(object message) => Write(LogType.Assert, S(message));
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, S(message)); }
         public static void DrawLine(Vector3 start, Vector3 end) { }
@@ -238,25 +207,16 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static Rect safeArea => new Rect(0, 0, width, height);
-        public static int sleepTimeout { get; set; }
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
-    public enum CursorMode { Auto, ForceSoftware }
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 
     public static class PlayerPrefs
@@ -268,32 +228,10 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => store.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => store.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") => store.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static bool HasKey(string key) => store.ContainsKey(key);
-        public static void DeleteKey(string key) => store.Remove(key);
-        public static void DeleteAll() => store.Clear();
         public static void Save() { }
     }
 
-    public enum DeviceType { Unknown, Handheld, Console, Desktop }
-    public enum OperatingSystemFamily { Other, MacOSX, Windows, Linux }
     public static class SystemInfo
     {
-        public static string deviceName => Environment.MachineName;
-        public static string deviceModel => "StandIn";
-        public static string deviceUniqueIdentifier => "standin-device";
-        public static DeviceType deviceType => DeviceType.Desktop;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static OperatingSystemFamily operatingSystemFamily => OperatingSystemFamily.Linux;
-        public static int processorCount => Environment.ProcessorCount;
-        public static string processorType => "StandIn CPU";
-        public static int systemMemorySize => 16384;
-        public static int graphicsMemorySize => 4096;
-        public static string graphicsDeviceName => "StandIn GPU";
-        public static string graphicsDeviceVendor => "StandIn";
-        public static string graphicsDeviceVersion => "StandIn 1.0";
-        public static int graphicsShaderLevel => 50;
-        public static bool supportsComputeShaders => false;
-        public static bool supportsInstancing => true;
-        public static int maxTextureSize => 16384;
     }
 }

@@ -17,16 +17,7 @@ namespace UnityEngine
         public Rigidbody connectedBody { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
         public Vector3 anchor { get; set; }
-        public Vector3 connectedAnchor { get; set; }
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
         public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
-        public Vector3 currentForce => Vector3.zero;
-        public Vector3 currentTorque => Vector3.zero;
 
         internal static readonly List<Joint> all = new List<Joint>();
         public Joint() { all.Add(this); }
@@ -60,20 +51,12 @@ namespace UnityEngine
         public SoftJointLimit highTwistLimit { get; set; }
         public SoftJointLimit swing1Limit { get; set; }
         public SoftJointLimit swing2Limit { get; set; }
-        public SoftJointLimitSpring twistLimitSpring { get; set; }
-        public SoftJointLimitSpring swingLimitSpring { get; set; }
-        public bool enableProjection { get; set; }
-        public float projectionDistance { get; set; } = 0.1f;
-        public float projectionAngle { get; set; } = 180f;
     }
     public class FixedJoint : Joint { }
     public class HingeJoint : Joint
     {
-        public bool useLimits { get; set; }
         public JointLimits limits { get; set; }
-        public bool useSpring { get; set; }
         public JointSpring spring { get; set; }
-        public bool useMotor { get; set; }
         public JointMotor motor { get; set; }
         public float angle => 0f;
         public float velocity => 0f;
@@ -84,6 +67,5 @@ namespace UnityEngine
         public float damper { get; set; } = 0.2f;
         public float minDistance { get; set; }
         public float maxDistance { get; set; }
-        public float tolerance { get; set; } = 0.025f;
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
         [NonSerialized] internal int execOrder;
         [NonSerialized] internal List<Coroutine> coroutines = new List<Coroutine>();
         [NonSerialized] internal List<InvokeEntry> invokes = new List<InvokeEntry>();
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
 
         public MonoBehaviour() { }
 
@@ -101,7 +99,6 @@ namespace UnityEngine
             if (c != null) c.methodName = methodName;
             return c;
         }
-        public Coroutine StartCoroutine_Auto(IEnumerator routine) => StartCoroutine(routine);
         public void StopCoroutine(Coroutine routine) { if (routine == null) return; routine.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in coroutines.ToArray()) if (c.root == routine) c.Stop(); }
         public void StopCoroutine(string methodName) { foreach (var c in coroutines.ToArray()) if (c.methodName == methodName) c.Stop(); }
@@ -109,7 +106,6 @@ namespace UnityEngine
 
         // ---- Invoke ----
         public void Invoke(string methodName, float time) => invokes.Add(new InvokeEntry { method = methodName, time = Time.time + Math.Max(0f, time), rate = -1f });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add(new InvokeEntry { method = methodName, time = Time.time + Math.Max(0f, time), rate = repeatRate });
         public void CancelInvoke() => invokes.Clear();
         public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.method == methodName);
         public bool IsInvoking() => invokes.Count > 0;

@@ -78,7 +78,6 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
-        public static void DestroyObject(Object obj) => Destroy(obj);
 
         internal static void DestroyNow(Object obj)
         {
@@ -107,8 +106,6 @@ namespace UnityEngine
         public static Object FindObjectOfType(Type type, bool includeInactive) => FindObjectsOfType(type, includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
@@ -326,7 +323,6 @@ namespace UnityEngine
         }
         internal static IEnumerable<GameObject> Roots() => AllLive().OfType<GameObject>().Where(g => g.isSceneObject && g.transformValue != null && g.transformValue.parentValue == null).ToList();
         public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
         public static GameObject[] FindGameObjectsWithTag(string tag) => Roots().SelectMany(r => r.SelfAndDescendants(false)).Where(g => g.tagValue == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -453,18 +449,14 @@ namespace UnityEngine
             return null;
         }
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static T[] LoadAll<T>(string path) where T : Object => registered.Where(kv => kv.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Value).OfType<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.AllLive().Where(o => type.IsInstanceOfType(o)).ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllLive().OfType<T>().ToArray();
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true, progress = 1f };
     }
 
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; set; }
         public float progress { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed { add { if (isDone) value(this); else completedHandlers += value; } remove => completedHandlers -= value; }
         internal Action<AsyncOperation> completedHandlers;

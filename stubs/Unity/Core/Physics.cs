@@ -32,7 +32,6 @@ namespace UnityEngine
             for (int i = 0; i < 32; i++) if (names[i].Length > 0 && names[i] == layerName) return i;
             return -1;
         }
-        public static int GetMask(params string[] layerNames) { int r = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) r |= 1 << l; } return r; }
         public override string ToString() => m.ToString();
     }
 
@@ -50,15 +49,8 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex { get; set; }
-        public Vector2 textureCoord => Vector2.zero;
-        public Vector2 textureCoord2 => Vector2.zero;
-        public Vector2 lightmapCoord => Vector2.zero;
         public Collider collider => col;
-        public int colliderInstanceID => col ? col.GetInstanceID() : 0;
         public Rigidbody rigidbody => col ? col.attachedRigidbody : null;
-        public ArticulationBody articulationBody => null;
         public Transform transform { get { var rb = rigidbody; return rb ? rb.transform : col ? col.transform : null; } }
     }
     public class ArticulationBody : Behaviour { }
@@ -69,14 +61,11 @@ namespace UnityEngine
         [NonSerialized] internal bool isGround;
         public bool enabled { get => enabledValue; set => enabledValue = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
         public PhysicMaterial material { get; set; }
         public PhysicMaterial sharedMaterial { get => material; set => material = value; }
         public Rigidbody attachedRigidbody => gameObjectValue ? gameObjectValue.GetComponentInParent<Rigidbody>(true) : null;
         public Bounds bounds { get { var b = WorldBounds(); return b; } }
         public Vector3 ClosestPoint(Vector3 p) => Physics.ClosestPointOn(this, p);
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             if (Physics.Cast(this, ray.origin, ray.direction, 0f, maxDistance, out float t, out hitInfo)) { hitInfo.distance = t; return true; }
@@ -136,7 +125,6 @@ namespace UnityEngine
 
     public class MeshCollider : BoxCollider
     {
-        public bool convex { get; set; }
         public Mesh sharedMesh { get; set; }
         public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
         internal override Vector3 LocalCenter => sharedMesh ? sharedMesh.bounds.center : localBounds.center;
@@ -152,24 +140,16 @@ namespace UnityEngine
         public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
         public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e10f;
         public float sleepThreshold { get; set; } = 0.005f;
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
-        public int solverIterations { get; set; } = 6;
         [NonSerialized] bool sleeping;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion q) => transform.rotation = q;
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
         public void AddForce(Vector3 force, ForceMode mode)
@@ -185,28 +165,7 @@ namespace UnityEngine
             }
             sleeping = false;
         }
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float m = mass <= 0f ? 1f : mass;
-            angularVelocity += mode == ForceMode.Force ? torque / m * Time.fixedDeltaTime : mode == ForceMode.Acceleration ? torque * Time.fixedDeltaTime : mode == ForceMode.Impulse ? torque / m : torque;
-        }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            var d = transform.position - explosionPosition; float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float f = explosionRadius > 0f ? explosionForce * (1f - dist / explosionRadius) : explosionForce;
-            var dir = (dist > 1e-5f ? d / dist : Vector3.up) + Vector3.up * upwardsModifier;
-            AddForce(dir.normalized * f, mode);
-        }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
         public void Sleep() { sleeping = true; velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() => sleeping = false;
-        public bool IsSleeping() => sleeping;
-        public void ResetInertiaTensor() { }
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
 
         internal void Integrate(float dt)
         {
@@ -232,20 +191,12 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
         public static int groundLayer = 0;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSimulation { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
         public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static void SyncTransforms() { }
         public static void Simulate(float step) => StepBodies(step);
 
         static readonly List<Collider> colliders = new List<Collider>();
@@ -285,10 +236,7 @@ namespace UnityEngine
             var k = Key(a, b);
             if (ignore) ignoredPairs.Add(k); else ignoredPairs.Remove(k);
         }
-        public static bool GetIgnoreCollision(Collider a, Collider b) => a && b && ignoredPairs.Contains(Key(a, b));
         static (int, int) Key(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { ignoredLayers[a, b] = ignore; ignoredLayers[b, a] = ignore; }
-        public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers[a, b];
 
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
@@ -498,7 +446,6 @@ namespace UnityEngine
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CastFirst(ray.origin, ray.direction, Math.Max(radius, 1e-6f), maxDistance, layerMask, q, out hitInfo);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CastAll(origin, direction, Math.Max(radius, 1e-6f), maxDistance, layerMask, q).ToArray();
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, q);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(results, CastAll(origin, direction, Math.Max(radius, 1e-6f), maxDistance, layerMask, q));
         static List<RaycastHit> CapsuleCastAllList(Vector3 p1, Vector3 p2, float radius, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q)
         {
             var best = new Dictionary<Collider, RaycastHit>();
@@ -515,9 +462,6 @@ namespace UnityEngine
             hitInfo = l.FirstOrDefault();
             return l.Count > 0;
         }
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CapsuleCastAllList(point1, point2, radius, direction, maxDistance, layerMask, q).ToArray();
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(center, direction, Math.Max(1e-6f, Collider.MaxAbs(halfExtents)), maxDistance, layerMask, q, out hitInfo);
 
         // ---- overlaps ----
         static List<Collider> OverlapSeg(Vector3 a, Vector3 b, float r, int mask, QueryTriggerInteraction q)
@@ -528,9 +472,7 @@ namespace UnityEngine
         }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSeg(position, position, radius, layerMask, q).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(results, OverlapSeg(position, position, radius, layerMask, q));
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSeg(position, position, radius, layerMask, q).Count > 0;
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSeg(point0, point1, radius, layerMask, q).ToArray();
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(results, OverlapSeg(point0, point1, radius, layerMask, q));
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSeg(start, end, radius, layerMask, q).Count > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
@@ -547,15 +489,6 @@ namespace UnityEngine
             }
             return res.ToArray();
         }
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(results, OverlapBox(center, halfExtents, orientation, layerMask, q).ToList());
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapBox(center, halfExtents, orientation, layerMask, q).Length > 0;
         public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation) => ClosestPointOn(collider, point);
-        public static bool ComputePenetration(Collider a, Vector3 posA, Quaternion rotA, Collider b, Vector3 posB, Quaternion rotB, out Vector3 direction, out float distance)
-        {
-            var ca = a.bounds.center; var cb = ClosestPointOn(b, ca); var pa = ClosestPointOn(a, cb);
-            var d = pa - cb;
-            direction = d.sqrMagnitude > 1e-10f ? -d.normalized : Vector3.up; distance = Inside(b, pa) ? d.magnitude : 0f;
-            return distance > 0f;
-        }
     }
 }

@@ -16,9 +16,7 @@ namespace UnityEngine.SceneManagement
         public string name { get => nameV ?? ""; set => nameV = value; }
         public string path => nameV == null ? "" : "Assets/Scenes/" + nameV + ".unity";
         public int buildIndex => handleV - 1;
-        public bool isLoaded => handleV != 0;
         public bool IsValid() => handleV != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() { var h = handleV; return GameObject.Roots().Where(g => g.sceneValue.handleV == h).ToArray(); }
         public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) => a.handleV == b.handleV;
@@ -38,14 +36,8 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, Scene> activeSceneChanged;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static int sceneCount => loaded.Count;
-        public static int sceneCountInBuildSettings => 64;
         public static Scene GetActiveScene() => active;
-        public static Scene GetSceneAt(int index) => loaded[index];
         public static Scene GetSceneByName(string name) => loaded.FirstOrDefault(s => s.name == name);
-        public static bool SetActiveScene(Scene scene) { if (!scene.IsValid()) return false; var old = active; active = scene; if (old != scene) activeSceneChanged?.Invoke(old, scene); return true; }
-        public static Scene CreateScene(string sceneName) { var s = new Scene { handleV = nextHandle++, nameV = sceneName }; loaded.Add(s); return s; }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go) go.transform.root.gameObject.sceneValue = scene; }
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(int buildIndex) => LoadScene("scene" + buildIndex, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
@@ -62,7 +54,6 @@ namespace UnityEngine.SceneManagement
             else loaded.Add(s);
             sceneLoaded?.Invoke(s, mode);
         }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(sceneName, mode); var op = new AsyncOperation(); op.Complete(); return op; }
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             foreach (var r in scene.GetRootGameObjects()) Object.DestroyNow(r);
@@ -82,18 +73,11 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
     public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
-    public enum PersistentListenerMode { EventDefined, Void, Object, Int, Float, String, Bool }
     public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
 
     public abstract class UnityEventBase
     {
         protected readonly List<Delegate> listeners = new List<Delegate>();
-        public int GetPersistentEventCount() => 0;
-        public string GetPersistentMethodName(int index) => "";
-        public Object GetPersistentTarget(int index) => null;
-        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
-        public void RemoveAllListeners() => listeners.Clear();
-        internal int ListenerCount => listeners.Count;
         protected void Fire(params object[] args)
         {
             foreach (var d in listeners.ToArray())

@@ -27,9 +27,6 @@ namespace UnityEngine
     {
         public string name = "";
         public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
-        public float defaultFloat;
-        public int defaultInt;
-        public bool defaultBool;
         public int nameHash => Animator.StringToHash(name);
     }
 
@@ -38,12 +35,8 @@ namespace UnityEngine
         internal int m_Name, m_Path, m_Tag;
         internal float m_Length, m_Time, m_Speed;
         internal bool m_Loop;
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_Name || h == m_Path; }
         public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
-        public int fullPathHash => m_Path;
-        public int shortNameHash => m_Name;
         public int nameHash => m_Path;
-        public int tagHash => m_Tag;
         public float normalizedTime => m_Length > 0f ? m_Time / m_Length : 0f;
         public float length => m_Length;
         public float speed => m_Speed;
@@ -60,11 +53,6 @@ namespace UnityEngine
     public class AnimationEvent
     {
         public float time;
-        public string functionName = "";
-        public string stringParameter = "";
-        public float floatParameter;
-        public int intParameter;
-        public Object objectReferenceParameter;
     }
 
     public sealed class AnimationClip : Motion
@@ -72,49 +60,17 @@ namespace UnityEngine
         private readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
         private readonly Dictionary<string, AnimationCurve> curves = new Dictionary<string, AnimationCurve>();
         private float m_Length = 1f;
-        public float frameRate = 60f;
         public WrapMode wrapMode;
         public bool legacy;
         public Bounds localBounds;
         public AnimationClip() { name = ""; }
         public float length { get => curves.Count > 0 ? curves.Values.Max(c => c.length > 0 ? c[c.length - 1].time : 0f) : m_Length; set => m_Length = value; }
-        public bool isLooping => wrapMode == WrapMode.Loop;
-        public bool humanMotion { get; set; }
         public bool empty => curves.Count == 0;
         public AnimationEvent[] events { get => m_Events.ToArray(); set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); } }
-        public void AddEvent(AnimationEvent evt) { m_Events.Add(evt); }
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
-        {
-            string key = relativePath + "|" + type?.Name + "|" + propertyName;
-            if (curve == null) curves.Remove(key); else curves[key] = curve;
-        }
-        public void ClearCurves() => curves.Clear();
-        public void SampleAnimation(GameObject go, float time)
-        {
-            foreach (var pair in curves)
-            {
-                var parts = pair.Key.Split('|');
-                var target = string.IsNullOrEmpty(parts[0]) ? go.transform : go.transform.Find(parts[0]);
-                if (!target || parts[1] != nameof(Transform)) continue;
-                float v = pair.Value.Evaluate(time);
-                var p = target.localPosition; var s = target.localScale;
-                switch (parts[2])
-                {
-                    case "localPosition.x": case "m_LocalPosition.x": p.x = v; target.localPosition = p; break;
-                    case "localPosition.y": case "m_LocalPosition.y": p.y = v; target.localPosition = p; break;
-                    case "localPosition.z": case "m_LocalPosition.z": p.z = v; target.localPosition = p; break;
-                    case "localScale.x": case "m_LocalScale.x": s.x = v; target.localScale = s; break;
-                    case "localScale.y": case "m_LocalScale.y": s.y = v; target.localScale = s; break;
-                    case "localScale.z": case "m_LocalScale.z": s.z = v; target.localScale = s; break;
-                }
-            }
-        }
     }
 
     public class Motion : Object
     {
-        public float averageDuration => 0f;
-        public bool isHumanMotion => false;
     }
 
     public class RuntimeAnimatorController : Object
@@ -150,30 +106,14 @@ namespace UnityEngine
         public float speed = 1f;
         public RuntimeAnimatorController runtimeAnimatorController;
         public Avatar avatar;
-        public bool applyRootMotion;
         public AnimatorCullingMode cullingMode;
-        public AnimatorUpdateMode updateMode;
-        public bool keepAnimatorControllerStateOnDisable;
-        public bool logWarnings = true;
-        public bool fireEvents = true;
-        public bool stabilizeFeet;
-        public float feetPivotActive;
         public Vector3 rootPosition, bodyPosition;
         public Quaternion rootRotation = Quaternion.identity, bodyRotation = Quaternion.identity;
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
         public Vector3 velocity => Vector3.zero;
         public Vector3 angularVelocity => Vector3.zero;
-        public float humanScale => 1f;
-        public bool hasRootMotion => false;
-        public bool hasTransformHierarchy => true;
-        public bool isInitialized => runtimeAnimatorController;
-        public bool isOptimizable => false;
-        public float playbackTime { get; set; }
 
         public bool isHuman => avatar && avatar.isHuman;
         public int layerCount => runtimeAnimatorController ? runtimeAnimatorController.layerNames.Length : 0;
-        public int parameterCount => parameters.Length;
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController ? runtimeAnimatorController.parameters : new AnimatorControllerParameter[0];
 
         public static int StringToHash(string name)
@@ -188,8 +128,6 @@ namespace UnityEngine
 
         public string GetLayerName(int layerIndex) => runtimeAnimatorController && layerIndex >= 0 && layerIndex < layerCount ? runtimeAnimatorController.layerNames[layerIndex] : "";
         public int GetLayerIndex(string layerName) => runtimeAnimatorController ? Array.IndexOf(runtimeAnimatorController.layerNames, layerName) : -1;
-        public float GetLayerWeight(int layerIndex) => layerWeights.TryGetValue(layerIndex, out var w) ? w : (layerIndex == 0 ? 1f : 0f);
-        public void SetLayerWeight(int layerIndex, float weight) { layerWeights[layerIndex] = weight; }
 
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
@@ -249,26 +187,12 @@ namespace UnityEngine
             return clip ? clip.length : 1f;
         }
 
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        {
-            layerStates.TryGetValue(layerIndex, out var state);
-            string n = state.state ?? "";
-            float len = ClipLength(n);
-            return new AnimatorStateInfo
-            {
-                m_Name = StringToHash(n), m_Path = StringToHash(GetLayerName(layerIndex) + "." + n), m_Length = len, m_Time = state.time, m_Speed = speed,
-            };
-        }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
-        public bool IsInTransition(int layerIndex) => false;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
         {
             layerStates.TryGetValue(layerIndex, out var state);
             var clip = runtimeAnimatorController ? runtimeAnimatorController.animationClips.FirstOrDefault(c => c && c.name == state.state) : null;
             return clip ? new[] { new AnimatorClipInfo { clip = clip, weight = 1f } } : new AnimatorClipInfo[0];
         }
-        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => GetCurrentAnimatorClipInfo(layerIndex).Length;
-        public bool HasState(int layerIndex, int stateID) => runtimeAnimatorController && runtimeAnimatorController.stateNames.Any(s => StringToHash(s) == stateID);
 
         public void Update(float deltaTime)
         {

@@ -19,10 +19,6 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool ambisonic => false;
 
         private AudioClip() { }
 
@@ -38,13 +34,6 @@ namespace UnityEngine
             return clip;
         }
 
-        public bool SetData(float[] source, int offsetSamples)
-        {
-            if (source == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            long start = (long)offsetSamples * channels;
-            for (long i = 0; i < source.Length; i++) data[(start + i) % data.Length] = source[i];
-            return true;
-        }
         public bool GetData(float[] dest, int offsetSamples)
         {
             if (dest == null || offsetSamples < 0 || offsetSamples >= samples) return false;
@@ -52,8 +41,6 @@ namespace UnityEngine
             for (long i = 0; i < dest.Length; i++) dest[i] = data[(start + i) % data.Length];
             return true;
         }
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
     }
 
     public sealed class AudioListener : Behaviour
@@ -76,17 +63,11 @@ namespace UnityEngine
         public bool loop;
         public bool mute;
         public bool playOnAwake = true;
-        public float spatialBlend;
-        public float panStereo;
         public float spread;
-        public float dopplerLevel = 1f;
-        public float reverbZoneMix = 1f;
         public int priority = 128;
         public float minDistance = 1f;
         public float maxDistance = 500f;
-        public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
         public bool bypassEffects, bypassListenerEffects, bypassReverbZones, ignoreListenerVolume, ignoreListenerPause, spatialize;
-        public Object outputAudioMixerGroup;
 
         private double Now => Time.realtimeSinceStartup;
         private double Elapsed => ((paused ? pausedAt : Now) - startTime) * Mathf.Abs(pitch);
@@ -119,12 +100,10 @@ namespace UnityEngine
         }
         public void Play(ulong delay) => PlayDelayed(delay / 44100f);
         public void PlayDelayed(float delay) { Play(); startTime = Now + delay; }
-        public void PlayScheduled(double time) => Play();
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) played.Add(clip.name); }
         public void Stop() { playing = false; paused = false; }
         public void Pause() { if (playing && !paused) { paused = true; pausedAt = Now; } }
-        public void UnPause() { if (paused) { startTime += Now - pausedAt; paused = false; } }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { if (clip != null) played.Add(clip.name); }
         public void GetOutputData(float[] samples, int channel)

@@ -30,37 +30,25 @@ namespace UnityEngine
         public float orthographicSize = 5f;
         public float depth;
         public int cullingMask = -1;
-        public int eventMask = -1;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture;
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
         public bool allowHDR = true;
-        public bool allowMSAA = true;
-        public bool allowDynamicResolution;
-        public bool useOcclusionCulling = true;
-        public bool forceIntoRenderTexture;
         public RenderingPath renderingPath = RenderingPath.UsePlayerSettings;
-        public DepthTextureMode depthTextureMode;
         public int targetDisplay;
-        public float stereoSeparation = 0.022f;
-        public bool layerCullSpherical;
-        public float[] layerCullDistances = new float[32];
 
         public Camera() { cameras.Add(this); }
 
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.DeferredShading : renderingPath;
         public int pixelWidth => Mathf.Max(1, Mathf.RoundToInt((targetTexture ? targetTexture.width : Screen.width) * rect.width));
         public int pixelHeight => Mathf.Max(1, Mathf.RoundToInt((targetTexture ? targetTexture.height : Screen.height) * rect.height));
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         public Rect pixelRect
         {
             get => new Rect(rect.x * (targetTexture ? targetTexture.width : Screen.width), rect.y * (targetTexture ? targetTexture.height : Screen.height), pixelWidth, pixelHeight);
             set { float w = targetTexture ? targetTexture.width : Screen.width, h = targetTexture ? targetTexture.height : Screen.height; rect = new Rect(value.x / w, value.y / h, value.width / w, value.height / h); }
         }
         public float aspect { get => m_Aspect ?? (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
-        public void ResetAspect() { m_Aspect = null; }
 
         private static bool Usable(Camera c) => c && c.enabled && c.gameObject.activeInHierarchy;
         public static Camera main
@@ -72,20 +60,10 @@ namespace UnityEngine
             }
         }
         public static Camera[] allCameras { get { cameras.RemoveAll(c => !c); return cameras.Where(Usable).ToArray(); } }
-        public static int allCamerasCount => allCameras.Length;
-        public static int GetAllCameras(Camera[] array) { var all = allCameras; int n = Math.Min(array.Length, all.Length); Array.Copy(all, array, n); return n; }
 
         public Matrix4x4 worldToCameraMatrix
         {
             get => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            set { }
-        }
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 projectionMatrix
-        {
-            get => orthographic
-                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
-                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
             set { }
         }
 
@@ -107,7 +85,6 @@ namespace UnityEngine
             float half = HalfHeightAt(position.z);
             return FromCameraSpace(new Vector3((position.x - 0.5f) * 2f * half * aspect, (position.y - 0.5f) * 2f * half, position.z));
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Vector3 ScreenToViewportPoint(Vector3 position) { var r = pixelRect; return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z); }
         public Vector3 ViewportToScreenPoint(Vector3 position) { var r = pixelRect; return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z); }
         public Ray ViewportPointToRay(Vector3 position)
@@ -127,7 +104,6 @@ namespace UnityEngine
             if (targetTexture) targetTexture.Fill(backgroundColor);
             current = null;
         }
-        public void RenderWithShader(Shader shader, string replacementTag) => Render();
         public void CopyFrom(Camera other)
         {
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic;
@@ -142,20 +118,10 @@ namespace UnityEngine
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
-        public float innerSpotAngle = 21.8f;
         public LightShadows shadows = LightShadows.None;
-        public float shadowStrength = 1f;
         public float shadowBias = 0.05f;
-        public float shadowNormalBias = 0.4f;
-        public float shadowNearPlane = 0.2f;
         public LightRenderMode renderMode = LightRenderMode.Auto;
         public int cullingMask = -1;
-        public float bounceIntensity = 1f;
-        public float colorTemperature = 6570f;
-        public bool useColorTemperature;
-        public Texture cookie;
-        public float cookieSize = 10f;
         public Flare flare;
         public int renderingLayerMask = -1;
     }
@@ -165,18 +131,7 @@ namespace UnityEngine
     public static class RenderSettings
     {
         public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
-        public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
-        public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
-        public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
         public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = Color.gray;
-        public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
-        public static Material skybox { get; set; }
-        public static Light sun { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
     }
 
     public sealed class Font : Object
@@ -188,12 +143,9 @@ namespace UnityEngine
         public int lineHeight;
         public Font() : this("Font") { }
         public Font(string name) { this.name = name; faces = new[] { name }; fontSize = 16; lineHeight = 19; }
-        public string[] fontNames { get => (string[])faces.Clone(); set { } }
         public bool HasCharacter(char c) => !char.IsControl(c);
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Arial") { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial", "Liberation Sans", "DejaVu Sans" };
-        public static string[] GetPathsToOSFonts() => new string[0];
     }
 
     public static class Graphics
@@ -210,11 +162,5 @@ namespace UnityEngine
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { drawCalls++; }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { drawCalls++; }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { drawCalls++; }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { drawCalls++; }
-        public static void DrawTexture(Rect screenRect, Texture texture) { drawCalls++; }
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            if (src is Texture2D a && dst is Texture2D b && a.width == b.width && a.height == b.height) b.SetPixels32(a.GetPixels32());
-        }
     }
 }

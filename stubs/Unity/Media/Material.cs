@@ -28,8 +28,6 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum CullMode { Off, Front, Back }
     public enum IndexFormat { UInt16, UInt32 }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
@@ -60,7 +58,6 @@ namespace UnityEngine
         private static readonly string[] UrpProperties = { "_BaseMap", "_BaseColor", "_BaseColorMap", "_Color", "_MainTex", "_Cutoff", "_EmissionColor", "_EmissionMap" };
 
         private HashSet<string> properties = new HashSet<string>();
-        public int maximumLOD = 600;
         public int renderQueue = 2000;
         public bool isSupported => true;
         public int passCount => 1;
@@ -123,19 +120,12 @@ namespace UnityEngine
         }
         internal static string NameOf(int id) => id >= 0 && id < namesById.Count ? namesById[id] : "#" + id;
 
-        public int FindPropertyIndex(string propertyName) => properties.ToList().IndexOf(propertyName);
-        public int GetPropertyCount() => properties.Count;
-        public string GetPropertyName(int index) => properties.ElementAt(index);
-
         public static void SetGlobalFloat(string name, float value) { globalFloats[name] = value; }
         public static void SetGlobalFloat(int id, float value) { globalFloats[NameOf(id)] = value; }
-        public static float GetGlobalFloat(string name) => globalFloats.TryGetValue(name, out var v) ? v : 0f;
         public static void SetGlobalColor(string name, Color value) { globalColors[name] = value; }
         public static void SetGlobalColor(int id, Color value) { globalColors[NameOf(id)] = value; }
-        public static Color GetGlobalColor(string name) => globalColors.TryGetValue(name, out var v) ? v : new Color(0f, 0f, 0f, 0f);
         public static void SetGlobalVector(string name, Vector4 value) { globalVectors[name] = value; }
         public static void SetGlobalVector(int id, Vector4 value) { globalVectors[NameOf(id)] = value; }
-        public static Vector4 GetGlobalVector(string name) => globalVectors.TryGetValue(name, out var v) ? v : new Vector4(0f, 0f, 0f, 0f);
     }
 
     // Property bag shared by Material and MaterialPropertyBlock.
@@ -237,19 +227,14 @@ namespace UnityEngine
         public Shader shader { get => m_Shader; set => m_Shader = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : (m_Shader ? m_Shader.renderQueue : 2000); set => m_RenderQueue = value; }
-        public int rawRenderQueue => m_RenderQueue;
         public int passCount => 1;
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) keywords.AddRange(value.Distinct()); } }
 
         public bool HasProperty(string name) => bag.Holds(name) || (m_Shader && m_Shader.Declares(name));
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id));
         public bool HasFloat(string name) => HasProperty(name);
         public bool HasFloat(int id) => HasProperty(id);
         public bool HasInt(string name) => HasProperty(name);
-        public bool HasInteger(string name) => HasProperty(name);
         public bool HasColor(string name) => HasProperty(name);
         public bool HasColor(int id) => HasProperty(id);
         public bool HasVector(string name) => HasProperty(name);
@@ -292,10 +277,8 @@ namespace UnityEngine
         public Matrix4x4 GetMatrix(string name) => bag.matrices.TryGetValue(name, out var v) ? v : Matrix4x4.identity;
         public void SetFloatArray(string name, float[] values) { bag.floatArrays[name] = (float[])values.Clone(); }
         public void SetFloatArray(string name, List<float> values) { bag.floatArrays[name] = values.ToArray(); }
-        public float[] GetFloatArray(string name) => bag.floatArrays.TryGetValue(name, out var v) ? (float[])v.Clone() : null;
         public void SetVectorArray(string name, Vector4[] values) { bag.vectorArrays[name] = (Vector4[])values.Clone(); }
         public void SetVectorArray(string name, List<Vector4> values) { bag.vectorArrays[name] = values.ToArray(); }
-        public Vector4[] GetVectorArray(string name) => bag.vectorArrays.TryGetValue(name, out var v) ? (Vector4[])v.Clone() : null;
 
         public string[] GetTexturePropertyNames()
         {
@@ -304,18 +287,12 @@ namespace UnityEngine
             return names.ToArray();
         }
         public void GetTexturePropertyNames(List<string> outNames) { outNames.Clear(); outNames.AddRange(GetTexturePropertyNames()); }
-        public int[] GetTexturePropertyNameIDs() => GetTexturePropertyNames().Select(Shader.PropertyToID).ToArray();
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void SetKeyword(string keyword, bool value) { if (value) EnableKeyword(keyword); else DisableKeyword(keyword); }
 
-        public void SetOverrideTag(string tag, string value) { tags[tag] = value; }
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        public bool SetPass(int pass) => true;
-        public void CopyPropertiesFromMaterial(Material source) { if (source != null) { var keep = m_Shader; CopyAll(source); m_Shader = keep ?? source.m_Shader; } }
         public void Lerp(Material start, Material end, float t)
         {
             foreach (var p in end.bag.floats) SetFloat(p.Key, Mathf.Lerp(start.GetFloat(p.Key), p.Value, t));
@@ -367,7 +344,6 @@ namespace UnityEngine
         public bool HasTexture(int id) => HasTexture(Shader.NameOf(id));
         public bool HasVector(string name) => bag.vectors.ContainsKey(name);
         public bool HasVector(int id) => HasVector(Shader.NameOf(id));
-        public bool HasMatrix(string name) => bag.matrices.ContainsKey(name);
         internal void CopyFrom(MaterialPropertyBlock other) { bag.ClearAll(); bag.CopyFrom(other.bag); }
     }
 }

@@ -64,17 +64,8 @@ namespace UnityEngine
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
         public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
         public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
         public BoneWeight[] boneWeights { get => Copy(m_BoneWeights); set => m_BoneWeights = Copy(value); }
         public Matrix4x4[] bindposes { get => Copy(m_Bindposes); set => m_Bindposes = Copy(value); }
-        public int blendShapeCount => m_BlendShapes.Count;
-        public string GetBlendShapeName(int index) => m_BlendShapes[index];
-        public int GetBlendShapeIndex(string shapeName) => m_BlendShapes.IndexOf(shapeName);
-        public void ClearBlendShapes() => m_BlendShapes.Clear();
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            if (!m_BlendShapes.Contains(shapeName)) m_BlendShapes.Add(shapeName);
-        }
 
         public int subMeshCount
         {
@@ -141,22 +132,17 @@ namespace UnityEngine
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
         public int[] GetIndices(int submesh) => Copy(m_SubMeshes[submesh]);
         public MeshTopology GetTopology(int submesh) => m_Topologies[submesh];
-        public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].Length;
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> outVertices) { outVertices.Clear(); outVertices.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> outNormals) { outNormals.Clear(); outNormals.AddRange(m_Normals); }
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
         public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
-        public void GetTangents(List<Vector4> outTangents) { outTangents.Clear(); outTangents.AddRange(m_Tangents); }
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
         public void SetColors(Color32[] inColors) => colors32 = inColors;
-        public void GetColors(List<Color> outColors) { outColors.Clear(); outColors.AddRange(m_Colors); }
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV2(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector2[] uvs) => SetUV2(channel, uvs);
         public void SetUVs(int channel, List<Vector3> uvs) => m_UVs[channel] = uvs == null ? new Vector4[0] : uvs.Select(v => new Vector4(v.x, v.y, v.z, 0f)).ToArray();
@@ -164,9 +150,6 @@ namespace UnityEngine
         public void SetUVs(int channel, Vector4[] uvs) => m_UVs[channel] = Copy(uvs);
         public void GetUVs(int channel, List<Vector2> outUVs) { outUVs.Clear(); outUVs.AddRange(GetUV2(channel)); }
         public void GetUVs(int channel, List<Vector4> outUVs) { outUVs.Clear(); outUVs.AddRange(m_UVs[channel]); }
-        public void SetBoneWeights(BoneWeight[] weights) => boneWeights = weights;
-        public BoneWeight[] GetBoneWeights() => boneWeights;
-        public void GetBindposes(List<Matrix4x4> outBindposes) { outBindposes.Clear(); outBindposes.AddRange(m_Bindposes); }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -207,21 +190,7 @@ namespace UnityEngine
             m_Normals = sums;
         }
 
-        public void RecalculateTangents()
-        {
-            if (m_Normals.Length != m_Vertices.Length) RecalculateNormals();
-            var result = new Vector4[m_Vertices.Length];
-            for (int i = 0; i < result.Length; i++)
-            {
-                Vector3 n = m_Normals[i];
-                Vector3 t = Vector3.Cross(n, Mathf.Abs(n.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-                result[i] = new Vector4(t.x, t.y, t.z, 1f);
-            }
-            m_Tangents = result;
-        }
-
         public void MarkDynamic() { isDynamic = true; }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);

@@ -106,8 +106,6 @@ namespace UnityEngine
             public float startSize, startLifetime, rotation, angularVelocity;
             public Color32 startColor;
             public uint randomSeed;
-            public bool applyShapeToPosition;
-            internal bool lifetimeSet;
         }
 
         [Serializable]
@@ -116,34 +114,21 @@ namespace UnityEngine
             internal MainModule() { }
             public float duration = 5f;
             public bool loop = true;
-            public bool prewarm;
             public MinMaxCurve startDelay = 0f;
             public MinMaxCurve startLifetime = 5f;
             public MinMaxCurve startSpeed = 5f;
             public bool startSize3D;
             public MinMaxCurve startSize = 1f, startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;
-            public bool startRotation3D;
             public MinMaxCurve startRotation = 0f, startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
-            public float flipRotation;
             public MinMaxGradient startColor = Color.white;
             public MinMaxCurve gravityModifier = 0f;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
-            public Transform customSimulationSpace;
             public float simulationSpeed = 1f;
             public bool useUnscaledTime;
-            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public bool playOnAwake = true;
             public int maxParticles = 1000;
-            public ParticleSystemEmitterVelocityMode emitterVelocityMode;
             public ParticleSystemStopAction stopAction;
             public ParticleSystemCullingMode cullingMode;
-            public ParticleSystemRingBufferMode ringBufferMode;
-            public float startLifetimeMultiplier { get => startLifetime.constantMax; set => startLifetime = new MinMaxCurve(value); }
-            public float startSpeedMultiplier { get => startSpeed.constantMax; set => startSpeed = new MinMaxCurve(value); }
-            public float startSizeMultiplier { get => startSize.constantMax; set => startSize = new MinMaxCurve(value); }
-            public float startDelayMultiplier { get => startDelay.constantMax; set => startDelay = new MinMaxCurve(value); }
-            public float startRotationMultiplier { get => startRotation.constantMax; set => startRotation = new MinMaxCurve(value); }
-            public float gravityModifierMultiplier { get => gravityModifier.constantMax; set => gravityModifier = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -154,14 +139,8 @@ namespace UnityEngine
             public bool enabled = true;
             public MinMaxCurve rateOverTime = 10f;
             public MinMaxCurve rateOverDistance = 0f;
-            public float rateOverTimeMultiplier { get => rateOverTime.constantMax; set => rateOverTime = new MinMaxCurve(value); }
-            public float rateOverDistanceMultiplier { get => rateOverDistance.constantMax; set => rateOverDistance = new MinMaxCurve(value); }
-            public int burstCount { get => bursts.Length; set => Array.Resize(ref bursts, Math.Max(0, value)); }
             public void SetBursts(Burst[] value) => bursts = value == null ? new Burst[0] : (Burst[])value.Clone();
             public void SetBursts(Burst[] value, int size) => bursts = value == null ? new Burst[0] : value.Take(size).ToArray();
-            public int GetBursts(Burst[] dest) { int n = Math.Min(dest.Length, bursts.Length); Array.Copy(bursts, dest, n); return n; }
-            public void SetBurst(int index, Burst burst) => bursts[index] = burst;
-            public Burst GetBurst(int index) => bursts[index];
         }
 
         [Serializable]
@@ -172,14 +151,11 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f, length = 5f, donutRadius = 0.2f;
             public float randomDirectionAmount, sphericalDirectionAmount, randomPositionAmount;
-            public bool alignToDirection;
             public Vector3 position, rotation, scale = Vector3.one, boxThickness;
             public Mesh mesh;
             public MeshRenderer meshRenderer;
-            public SkinnedMeshRenderer skinnedMeshRenderer;
             public Texture2D texture;
             public ParticleSystemShapeMultiModeValue arcMode, radiusMode;
-            public float normalOffset;
         }
 
         [Serializable]
@@ -189,9 +165,6 @@ namespace UnityEngine
             public bool enabled;
             public bool separateAxes;
             public MinMaxCurve x = 0f, y = 0f, z = 0f;
-            public float xMultiplier { get => x.constantMax; set => x = new MinMaxCurve(value); }
-            public float yMultiplier { get => y.constantMax; set => y = new MinMaxCurve(value); }
-            public float zMultiplier { get => z.constantMax; set => z = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -201,8 +174,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace space = ParticleSystemSimulationSpace.Local;
             public MinMaxCurve orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, orbitalOffsetX = 0f, orbitalOffsetY = 0f, orbitalOffsetZ = 0f;
             public MinMaxCurve radial = 0f, speedModifier = 1f;
-            public float radialMultiplier { get => radial.constantMax; set => radial = new MinMaxCurve(value); }
-            public float speedModifierMultiplier { get => speedModifier.constantMax; set => speedModifier = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -216,8 +187,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace space;
             public bool multiplyDragByParticleSize = true;
             public bool multiplyDragByParticleVelocity = true;
-            public float limitMultiplier { get => limit.constantMax; set => limit = new MinMaxCurve(value); }
-            public float dragMultiplier { get => drag.constantMax; set => drag = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -233,7 +202,6 @@ namespace UnityEngine
         {
             internal SizeOverLifetimeModule() { }
             public MinMaxCurve size = 1f;
-            public float sizeMultiplier { get => size.constantMax; set => size = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -334,8 +302,6 @@ namespace UnityEngine
         }
 
         public bool isPlaying { get { Advance(); return playing && !paused; } }
-        public bool isEmitting { get { Advance(); return playing && emitting && !paused; } }
-        public bool isStopped { get { Advance(); return !playing && !paused; } }
         public bool isPaused => paused;
         public int particleCount { get { Advance(); return deaths.Count; } }
         public float time
@@ -343,7 +309,6 @@ namespace UnityEngine
             get { Advance(); return playing ? (Now - playStart) % Mathf.Max(0.0001f, main.duration) : 0f; }
             set { playStart = Now - value; }
         }
-        public float totalTime => playing ? Now - playStart : 0f;
         public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren) => Family(withChildren).Any(s => s.isPlaying || s.particleCount > 0);
 
@@ -410,23 +375,13 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
         public ParticleSystemRenderSpace alignment = ParticleSystemRenderSpace.View;
         public ParticleSystemSortMode sortMode = ParticleSystemSortMode.None;
-        public float sortingFudge;
         public float minParticleSize;
         public float maxParticleSize = 0.5f;
-        public float lengthScale = 2f;
-        public float velocityScale;
-        public float cameraVelocityScale;
-        public float normalDirection = 1f;
         public float shadowBias;
         public Vector3 pivot;
         public Vector3 flip;
-        public bool allowRoll = true;
-        public bool enableGPUInstancing = true;
-        public Material trailMaterial;
         public Mesh mesh { get => meshes.Count > 0 ? meshes[0] : null; set { meshes.Clear(); if (value) meshes.Add(value); } }
         public int meshCount => meshes.Count;
-        public void SetMeshes(Mesh[] m) { meshes.Clear(); if (m != null) meshes.AddRange(m); }
-        public int GetMeshes(Mesh[] m) { int n = Math.Min(m.Length, meshes.Count); meshes.CopyTo(0, m, 0, n); return n; }
         protected override bool GeometryInWorldSpace => true;
         protected override Bounds LocalGeometryBounds()
         {

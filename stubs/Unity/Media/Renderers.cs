@@ -18,23 +18,17 @@ namespace UnityEngine
         private bool m_Enabled = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public bool allowOcclusionWhenDynamic = true;
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
-        public Transform probeAnchor;
         public int sortingOrder;
         public int sortingLayerID;
         public string sortingLayerName = "Default";
         public uint renderingLayerMask = 1;
-        public int rendererPriority;
         public bool forceRenderingOff;
-        public int lightmapIndex = -1;
-        public Vector4 lightmapScaleOffset = new Vector4(1f, 1f, 0f, 0f);
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isVisible => m_Enabled && gameObject.activeInHierarchy && !forceRenderingOff;
-        public bool isPartOfStaticBatch => false;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
@@ -77,12 +71,7 @@ namespace UnityEngine
             get { for (int i = 0; i < m_Shared.Length; i++) Instance(i); return (Material[])m_Shared.Clone(); }
             set => sharedMaterials = value;
         }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> m) => sharedMaterials = m?.ToArray();
-        public void SetMaterials(List<Material> m) => sharedMaterials = m?.ToArray();
 
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { m_Block = null; return; }
@@ -153,8 +142,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams;
-        public int subMeshStartIndex => 0;
         protected override Bounds LocalGeometryBounds()
         {
             var filter = GetComponent<MeshFilter>();
@@ -170,12 +157,8 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public Transform rootBone;
         public bool updateWhenOffscreen;
-        public bool skinnedMotionVectors = true;
         public SkinQuality quality = SkinQuality.Auto;
-        public bool forceMatrixRecalculationPerRender;
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = value == null ? new Transform[0] : (Transform[])value.Clone(); }
-        public float GetBlendShapeWeight(int index) => blendShapeWeights.TryGetValue(index, out var w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) { blendShapeWeights[index] = value; }
 
         public override Bounds localBounds
         {
@@ -267,7 +250,6 @@ namespace UnityEngine
         }
         public void SetColors(Color start, Color end) => SetColours(start, end);
         public void SetWidth(float start, float end) => SetWidths(start, end);
-        public void SetVertexCount(int count) => positionCount = count;
         public void SetPosition(int index, Vector3 position)
         {
             if (index < 0 || index >= m_Positions.Length) throw new IndexOutOfRangeException($"LineRenderer.SetPosition index {index} out of bounds (count {m_Positions.Length})");
@@ -348,8 +330,6 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) { m_Points[index] = position; }
         public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Points.Count); m_Points.CopyTo(0, positions, 0, n); return n; }
         public void SetPositions(Vector3[] positions) { m_Points.Clear(); if (positions != null) m_Points.AddRange(positions); }
-        public void AddPosition(Vector3 position) { m_Points.Add(position); }
-        public void AddPositions(Vector3[] positions) { if (positions != null) m_Points.AddRange(positions); }
         public void Clear() { m_Points.Clear(); }
         protected override bool GeometryInWorldSpace => true;
         protected override Bounds LocalGeometryBounds()

@@ -24,7 +24,6 @@ namespace UnityEngine
         private TextureWrapMode wrapU, wrapV, wrapW;
         public FilterMode filterMode = FilterMode.Bilinear;
         public int anisoLevel = 1;
-        public float mipMapBias;
         public virtual int width { get => m_Width; set => m_Width = value; }
         public virtual int height { get => m_Height; set => m_Height = value; }
         public virtual int mipmapCount => 1;
@@ -32,12 +31,8 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get => wrapU; set { wrapU = value; wrapV = value; wrapW = value; } }
         public TextureWrapMode wrapModeU { get => wrapU; set => wrapU = value; }
         public TextureWrapMode wrapModeV { get => wrapV; set => wrapV = value; }
-        public TextureWrapMode wrapModeW { get => wrapW; set => wrapW = value; }
-        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
         public uint updateCount { get; protected set; }
         public void IncrementUpdateCount() { updateCount++; }
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
-        public static int masterTextureLimit;
     }
 
     public sealed class Texture2D : Texture
@@ -46,7 +41,6 @@ namespace UnityEngine
         private TextureFormat m_Format;
         private int m_MipCount;
         private bool m_Readable = true;
-        public bool alphaIsTransparency;
 
         private Texture2D() { }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
@@ -106,10 +100,6 @@ namespace UnityEngine
             return cache;
         }
         public static Texture2D whiteTexture => Solid(ref white, "UnityWhite", new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => Solid(ref black, "UnityBlack", new Color32(0, 0, 0, 255));
-        public static Texture2D grayTexture => Solid(ref gray, "UnityGrey", new Color32(128, 128, 128, 255));
-        public static Texture2D redTexture => Solid(ref red, "UnityRed", new Color32(255, 0, 0, 255));
-        public static Texture2D normalTexture => Solid(ref normal, "UnityNormalMap", new Color32(128, 128, 255, 255));
 
         private void CheckReadable()
         {
@@ -234,13 +224,6 @@ namespace UnityEngine
                 }
         }
 
-        public byte[] GetRawTextureData()
-        {
-            var p = Pixels;
-            var bytes = new byte[p.Length * 4];
-            for (int i = 0; i < p.Length; i++) { bytes[i * 4] = p[i].r; bytes[i * 4 + 1] = p[i].g; bytes[i * 4 + 2] = p[i].b; bytes[i * 4 + 3] = p[i].a; }
-            return bytes;
-        }
         public void LoadRawTextureData(byte[] data)
         {
             var p = Pixels;
@@ -517,10 +500,6 @@ namespace UnityEngine
         private bool created;
         public RenderTextureFormat format;
         public int depth;
-        public int antiAliasing = 1;
-        public bool useMipMap;
-        public bool autoGenerateMips = true;
-        public bool enableRandomWrite;
         public bool sRGB = true;
         public static RenderTexture active { get; set; }
 
@@ -537,7 +516,6 @@ namespace UnityEngine
         public bool Create() { created = true; contents = new Color[Math.Max(0, m_Width * m_Height)]; return true; }
         public bool IsCreated() => created;
         public void Release() { created = false; contents = null; }
-        public void DiscardContents() { if (contents != null) Array.Clear(contents, 0, contents.Length); }
         internal Color Sample(int x, int y)
         {
             if (contents == null || x < 0 || y < 0 || x >= m_Width || y >= m_Height) return new Color(0f, 0f, 0f, 0f);
@@ -555,15 +533,12 @@ namespace UnityEngine
             return texture;
         }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format);
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) { temp.Release(); temporaries.Remove(temp); } }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }

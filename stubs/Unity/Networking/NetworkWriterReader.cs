@@ -16,7 +16,6 @@ namespace UnityEngine.Networking
         public int Length => position;
 
         public byte[] ToArray() { var copy = new byte[position]; Array.Copy(buffer, copy, position); return copy; }
-        public byte[] AsArray() => buffer;
         public void SeekZero() { position = 0; }
 
         private void Reserve(int count)
@@ -63,18 +62,6 @@ namespace UnityEngine.Networking
             Array.Copy(bytes, offset, buffer, position, count);
             position += count;
         }
-        public void WriteBytesAndSize(byte[] bytes, int count)
-        {
-            if (bytes == null || count <= 0) { Write((ushort)0); return; }
-            Write((ushort)count);
-            Write(bytes, count);
-        }
-        public void WriteBytesFull(byte[] bytes)
-        {
-            if (bytes == null) { Write((ushort)0); return; }
-            Write((ushort)bytes.Length);
-            Write(bytes, bytes.Length);
-        }
 
         public void WritePackedUInt32(uint value) => WritePackedUInt64(value);
         public void WritePackedUInt64(ulong value)
@@ -112,14 +99,6 @@ namespace UnityEngine.Networking
             NetworkIdentity identity = value ? value.GetComponent<NetworkIdentity>() : null;
             WritePackedUInt32(identity ? identity.netId.Value : 0u);
         }
-
-        public void StartMessage(short msgType) { SeekZero(); Write((ushort)0); Write(msgType); }
-        public void FinishMessage()
-        {
-            int length = position - 4;
-            buffer[0] = (byte)length;
-            buffer[1] = (byte)(length >> 8);
-        }
     }
 
     public class NetworkReader
@@ -151,18 +130,11 @@ namespace UnityEngine.Networking
         }
 
         public byte ReadByte() { Need(1); return buffer[position++]; }
-        public sbyte ReadSByte() => (sbyte)ReadByte();
         public bool ReadBoolean() => ReadByte() != 0;
-        public char ReadChar() => (char)Raw(2);
         public short ReadInt16() => (short)Raw(2);
         public ushort ReadUInt16() => (ushort)Raw(2);
         public int ReadInt32() => (int)(uint)Raw(4);
-        public uint ReadUInt32() => (uint)Raw(4);
-        public long ReadInt64() => (long)Raw(8);
-        public ulong ReadUInt64() => Raw(8);
         public float ReadSingle() => BitConverter.Int32BitsToSingle((int)(uint)Raw(4));
-        public double ReadDouble() => BitConverter.Int64BitsToDouble((long)Raw(8));
-        public decimal ReadDecimal() => new decimal(new[] { ReadInt32(), ReadInt32(), ReadInt32(), ReadInt32() });
 
         public string ReadString()
         {
@@ -183,11 +155,6 @@ namespace UnityEngine.Networking
             position += count;
             return bytes;
         }
-        public byte[] ReadBytesAndSize()
-        {
-            int count = ReadUInt16();
-            return count == 0 ? new byte[0] : ReadBytes(count);
-        }
 
         public uint ReadPackedUInt32() => (uint)ReadPackedUInt64();
         public ulong ReadPackedUInt64()
@@ -203,28 +170,10 @@ namespace UnityEngine.Networking
             }
         }
 
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new Color32(ReadByte(), ReadByte(), ReadByte(), ReadByte());
-        public Rect ReadRect() => new Rect(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Ray ReadRay() => new Ray(ReadVector3(), ReadVector3());
-        public Matrix4x4 ReadMatrix4x4()
-        {
-            var m = new Matrix4x4();
-            m.m00 = ReadSingle(); m.m01 = ReadSingle(); m.m02 = ReadSingle(); m.m03 = ReadSingle();
-            m.m10 = ReadSingle(); m.m11 = ReadSingle(); m.m12 = ReadSingle(); m.m13 = ReadSingle();
-            m.m20 = ReadSingle(); m.m21 = ReadSingle(); m.m22 = ReadSingle(); m.m23 = ReadSingle();
-            m.m30 = ReadSingle(); m.m31 = ReadSingle(); m.m32 = ReadSingle(); m.m33 = ReadSingle();
-            return m;
-        }
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public NetworkHash128 ReadNetworkHash128() => NetworkHash128.FromBytes(ReadBytes(16));
         public GameObject ReadGameObject() => NetworkServer.FindLocalObject(ReadNetworkId());
-        public Transform ReadTransform() { var go = ReadGameObject(); return go ? go.transform : null; }
-        public NetworkIdentity ReadNetworkIdentity() { var go = ReadGameObject(); return go ? go.GetComponent<NetworkIdentity>() : null; }
 
         public override string ToString() => $"NetworkReader pos={position} len={length}";
     }

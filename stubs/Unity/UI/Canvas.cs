@@ -18,17 +18,12 @@ namespace UnityEngine
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera;
         public float planeDistance = 100f;
-        public bool pixelPerfect;
-        public bool overridePixelPerfect;
         public bool overrideSorting;
         public int sortingOrder;
         public int sortingLayerID;
         public string sortingLayerName = "Default";
         public int targetDisplay;
         public float referencePixelsPerUnit = 100f;
-        public float normalizedSortingGridSize = 0.1f;
-        public bool vertexColorAlwaysGammaSpace;
-        public AdditionalCanvasShaderChannels additionalShaderChannels;
         private float m_ScaleFactor = 1f;
 
         public bool isRootCanvas
@@ -66,11 +61,7 @@ namespace UnityEngine
             }
             set => m_ScaleFactor = Mathf.Max(0.0001f, value);
         }
-        public int renderOrder => sortingOrder;
-        public int sortingGridNormalizedSize { get; set; } = 1;
         public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
-        public int cachedSortingLayerValue => sortingLayerID;
-        public Camera renderingCamera => renderMode == RenderMode.ScreenSpaceOverlay ? null : worldCamera;
 
         internal Vector2 ScreenSize()
         {
@@ -94,7 +85,6 @@ namespace UnityEngine
         }
 
         public static Material GetDefaultCanvasMaterial() => defaultMaterial ?? (defaultMaterial = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" });
-        public static Material GetETC1SupportedCanvasMaterial() => GetDefaultCanvasMaterial();
         private static Material defaultMaterial;
 
         public static void ForceUpdateCanvases()
@@ -131,11 +121,7 @@ namespace UnityEngine
         private readonly List<Material> materials = new List<Material>();
         private Texture m_Texture;
         public bool cull;
-        public bool cullTransparentMesh;
-        public bool hasPopInstruction;
-        public int popMaterialCount;
         public int absoluteDepth { get; internal set; }
-        public bool hasMoved => false;
         public bool hasRectClipping { get; private set; }
         public Rect clipRect { get; private set; }
         public Mesh mesh { get; private set; }
@@ -143,7 +129,6 @@ namespace UnityEngine
 
         public Color GetColor() => m_Color;
         public void SetColor(Color color) { m_Color = color; }
-        public float GetAlpha() => m_Alpha;
         public void SetAlpha(float alpha) { m_Alpha = alpha; }
         public float GetInheritedAlpha()
         {
@@ -196,10 +181,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight;
-        public Unit physicalUnit = Unit.Points;
-        public float fallbackScreenDPI = 96f;
-        public float defaultSpriteDPI = 96f;
-        public float dynamicPixelsPerUnit = 1f;
 
         internal float ComputeScale()
         {
@@ -227,9 +208,6 @@ namespace UnityEngine.UI
     public class GraphicRaycaster : BaseRaycaster
     {
         public enum BlockingObjects { None, TwoD, ThreeD, All }
-        public bool ignoreReversedGraphics = true;
-        public BlockingObjects blockingObjects = BlockingObjects.None;
-        public LayerMask blockingMask = -1;
         private Canvas Canvas => GetComponent<Canvas>();
         public override Camera eventCamera
         {

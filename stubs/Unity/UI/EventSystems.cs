@@ -37,11 +37,7 @@ namespace UnityEngine.EventSystems
         protected virtual void OnValidate() { }
         protected virtual void Reset() { }
         protected virtual void OnRectTransformDimensionsChange() { }
-        protected virtual void OnBeforeTransformParentChanged() { }
         protected virtual void OnTransformParentChanged() { }
-        protected virtual void OnDidApplyAnimationProperties() { }
-        protected virtual void OnCanvasGroupChanged() { }
-        protected virtual void OnCanvasHierarchyChanged() { }
         public bool IsDestroyed() => !this;
     }
 
@@ -58,18 +54,12 @@ namespace UnityEngine.EventSystems
         private readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
         public BaseInputModule currentInputModule => m_EventSystem ? m_EventSystem.currentInputModule : null;
-        public GameObject selectedObject
-        {
-            get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
     }
 
     public class AxisEventData : BaseEventData
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 moveVector { get; set; }
-        public MoveDirection moveDir { get; set; } = MoveDirection.None;
     }
 
     public struct RaycastResult
@@ -79,12 +69,9 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
-        public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
         public bool isValid => module != null && gameObject != null;
         public void Clear() { this = default; }
         public override string ToString() => gameObject ? "Name: " + gameObject.name : "Name: (none)";
@@ -93,38 +80,18 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left, Right, Middle }
-        public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public GameObject pointerEnter { get; set; }
         public GameObject lastPress { get; private set; }
-        public GameObject rawPointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public GameObject pointerClick { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
         public List<GameObject> hovered = new List<GameObject>();
-        public bool eligibleForClick { get; set; }
         public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public float clickTime { get; set; }
-        public int clickCount { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public bool useDragThreshold { get; set; } = true;
-        public bool dragging { get; set; }
         public InputButton button { get; set; }
         private GameObject m_PointerPress;
-        public GameObject pointerPress
-        {
-            get => m_PointerPress;
-            set { if (m_PointerPress != value) { lastPress = m_PointerPress; m_PointerPress = value; } }
-        }
-        public Camera enterEventCamera => pointerCurrentRaycast.module ? pointerCurrentRaycast.module.eventCamera : null;
-        public Camera pressEventCamera => pointerPressRaycast.module ? pointerPressRaycast.module.eventCamera : null;
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -132,8 +99,6 @@ namespace UnityEngine.EventSystems
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
         public abstract Camera eventCamera { get; }
         public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
-        public BaseRaycaster rootRaycaster => this;
         protected override void OnEnable() { base.OnEnable(); EventSystem.raycasters.Add(this); }
         protected override void OnDisable() { EventSystem.raycasters.Remove(this); base.OnDisable(); }
     }
@@ -141,13 +106,7 @@ namespace UnityEngine.EventSystems
     public abstract class BaseInputModule : UIBehaviour
     {
         protected EventSystem eventSystem => GetComponent<EventSystem>();
-        public virtual bool IsModuleSupported() => true;
-        public virtual bool ShouldActivateModule() => enabled && gameObject.activeInHierarchy;
-        public virtual void ActivateModule() { }
-        public virtual void DeactivateModule() { }
-        public virtual void UpdateModule() { }
         public virtual bool IsPointerOverGameObject(int pointerId) => false;
-        public abstract void Process();
     }
 
     public class EventSystem : UIBehaviour
@@ -157,15 +116,12 @@ namespace UnityEngine.EventSystems
         private GameObject m_Selected;
         private bool m_Selecting;
         public GameObject m_FirstSelected;
-        public bool sendNavigationEvents = true;
-        public int pixelDragThreshold = 10;
 
         public static EventSystem current
         {
             get { systems.RemoveAll(s => !s); return systems.FirstOrDefault(); }
             set { if (value) { systems.Remove(value); systems.Insert(0, value); } }
         }
-        public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
         public GameObject currentSelectedGameObject => m_Selected;
         public GameObject lastSelectedGameObject { get; private set; }
         public bool alreadySelecting => m_Selecting;
@@ -235,17 +191,6 @@ namespace UnityEngine.EventSystems
             foreach (var h in handlers) functor(h, eventData);
             return handlers.Count > 0;
         }
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            for (var t = root ? root.transform : null; t; t = t.parent)
-                if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
-            return null;
-        }
         public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => go && go.GetComponents<T>().Length > 0;
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (var t = root ? root.transform : null; t; t = t.parent) if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
-            return null;
-        }
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine.UI
         public Vector4 tangent;
         public Color32 color;
         public Vector4 uv0, uv1, uv2, uv3;
-        public static UIVertex simpleVert = new UIVertex { position = Vector3.zero, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f), color = new Color32(255, 255, 255, 255) };
     }
 
     public class VertexHelper : IDisposable
@@ -36,11 +35,8 @@ namespace UnityEngine.UI
             indices.AddRange(m.triangles);
         }
         public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { verts.Clear(); indices.Clear(); }
         public void Dispose() => Clear();
-        public void PopulateUIVertex(ref UIVertex vertex, int i) { vertex = verts[i]; }
-        public void SetUIVertex(UIVertex vertex, int i) { verts[i] = vertex; }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent)
             => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, uv1 = uv1, normal = normal, tangent = tangent });
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector4 uv2, Vector4 uv3, Vector3 normal, Vector4 tangent)
@@ -54,14 +50,6 @@ namespace UnityEngine.UI
                 if (i < 0 || i >= verts.Count) throw new ArgumentOutOfRangeException(nameof(idx0), $"VertexHelper.AddTriangle: index {i} with {verts.Count} vertices");
             indices.Add(idx0); indices.Add(idx1); indices.Add(idx2);
         }
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices) { int b = currentVertCount; this.verts.AddRange(verts); if (indices != null) this.indices.AddRange(indices.Select(i => i + b)); }
         public void AddUIVertexTriangleStream(List<UIVertex> verts) { int b = currentVertCount; this.verts.AddRange(verts); for (int i = 0; i < verts.Count; i++) indices.Add(b + i); }
         public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (int i in indices) stream.Add(verts[i]); }
         public void FillMesh(Mesh mesh)
@@ -88,8 +76,6 @@ namespace UnityEngine.UI
         private CanvasRenderer m_CanvasRenderer;
         [NonSerialized] private Mesh m_Mesh;
         [NonSerialized] protected bool m_VertsDirty = true, m_MaterialDirty = true;
-        public Vector4 raycastPadding;
-        public bool useLegacyMeshGeneration;
         public int rebuildCount { get; private set; }
 
         public virtual Color color { get => m_Color; set { if (m_Color != value) { m_Color = value; SetVerticesDirty(); } } }
@@ -125,7 +111,6 @@ namespace UnityEngine.UI
                 return rt ? rt : gameObject.AddComponent<RectTransform>();
             }
         }
-        public static Mesh workerMesh { get; } = new Mesh { name = "Shared UI Mesh" };
 
         protected override void Awake() { base.Awake(); _ = rectTransform; _ = canvasRenderer; }
         protected override void OnEnable() { base.OnEnable(); SetAllDirty(); }
@@ -216,8 +201,6 @@ namespace UnityEngine.UI
             var current = canvasRenderer.GetColor();
             canvasRenderer.SetColor(new Color(useRGB ? targetColor.r : current.r, useRGB ? targetColor.g : current.g, useRGB ? targetColor.b : current.b, useAlpha ? targetColor.a : current.a));
         }
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
-        public virtual void OnCullingChanged() { }
     }
 
     public abstract class MaskableGraphic : Graphic, IClippable, IMaskable, IMaterialModifier
@@ -225,8 +208,6 @@ namespace UnityEngine.UI
         [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
         [SerializeField] private bool m_Maskable = true;
         public CullStateChangedEvent onCullStateChanged = new CullStateChangedEvent();
-        public bool maskable { get => m_Maskable; set { m_Maskable = value; SetMaterialDirty(); } }
-        public bool isMaskingGraphic { get; set; }
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
         public virtual void Cull(Rect clipRect, bool validRect)
         {
@@ -256,9 +237,6 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
         public enum Origin360 { Bottom, Right, Top, Left }
 
         [SerializeField] private Sprite m_Sprite;
@@ -267,19 +245,14 @@ namespace UnityEngine.UI
         [SerializeField] private float m_FillAmount = 1f;
         [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         public bool preserveAspect;
-        public bool fillCenter = true;
         public bool fillClockwise = true;
         public int fillOrigin;
-        public bool useSpriteMesh;
-        public float alphaHitTestMinimumThreshold;
-        public float pixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite { get => m_Sprite; set { if (m_Sprite != value) { m_Sprite = value; SetAllDirty(); } } }
         public Sprite overrideSprite { get => m_OverrideSprite ? m_OverrideSprite : m_Sprite; set { m_OverrideSprite = value; SetAllDirty(); } }
         public Type type { get => m_Type; set { if (m_Type != value) { m_Type = value; SetVerticesDirty(); } } }
         public FillMethod fillMethod { get => m_FillMethod; set { if (m_FillMethod != value) { m_FillMethod = value; fillOrigin = 0; SetVerticesDirty(); } } }
         public float fillAmount { get => m_FillAmount; set { float v = Mathf.Clamp01(value); if (m_FillAmount != v) { m_FillAmount = v; SetVerticesDirty(); } } }
-        public bool hasBorder { get { var s = overrideSprite; return s && s.border.sqrMagnitude > 0f; } }
         public float pixelsPerUnit
         {
             get
@@ -384,7 +357,6 @@ namespace UnityEngine.UI
         public bool showMaskGraphic = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Graphic graphic => GetComponent<Graphic>();
-        public virtual bool MaskEnabled() => IsActive() && graphic;
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
@@ -393,7 +365,6 @@ namespace UnityEngine.UI
     {
         private readonly HashSet<IClippable> clippables = new HashSet<IClippable>();
         public Vector4 padding;
-        public Vector2Int softness;
         public RectTransform rectTransform => transform as RectTransform;
         public Rect canvasRect
         {
@@ -407,9 +378,6 @@ namespace UnityEngine.UI
                 return Rect.MinMaxRect(Mathf.Min(a.x, b.x) + padding.x, Mathf.Min(a.y, b.y) + padding.y, Mathf.Max(a.x, b.x) - padding.z, Mathf.Max(a.y, b.y) - padding.w);
             }
         }
-        public void AddClippable(IClippable clippable) { if (clippable != null) clippables.Add(clippable); }
-        public void RemoveClippable(IClippable clippable) { clippables.Remove(clippable); }
-        public void PerformClipping() { var r = canvasRect; foreach (var c in clippables) c.SetClipRect(r, true); }
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
     }
 

@@ -102,7 +102,6 @@ namespace UnityEngine.UI
         protected override void OnEnable() { base.OnEnable(); SetDirty(); }
         protected override void OnDisable() { SetDirty(); base.OnDisable(); }
         protected override void OnRectTransformDimensionsChange() { SetDirty(); }
-        protected virtual void OnTransformChildrenChanged() { SetDirty(); }
 
         protected float GetStartOffset(int axis, float requiredSpaceWithoutPadding)
         {
@@ -145,13 +144,6 @@ namespace UnityEngine.UI
         [SerializeField] protected bool m_ChildScaleWidth, m_ChildScaleHeight;
         [SerializeField] protected bool m_ReverseArrangement;
         public float spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
-        public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set { m_ChildForceExpandWidth = value; SetDirty(); } }
-        public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set { m_ChildForceExpandHeight = value; SetDirty(); } }
-        public bool childControlWidth { get => m_ChildControlWidth; set { m_ChildControlWidth = value; SetDirty(); } }
-        public bool childControlHeight { get => m_ChildControlHeight; set { m_ChildControlHeight = value; SetDirty(); } }
-        public bool childScaleWidth { get => m_ChildScaleWidth; set { m_ChildScaleWidth = value; SetDirty(); } }
-        public bool childScaleHeight { get => m_ChildScaleHeight; set { m_ChildScaleHeight = value; SetDirty(); } }
-        public bool reverseArrangement { get => m_ReverseArrangement; set { m_ReverseArrangement = value; SetDirty(); } }
         protected abstract bool IsVertical { get; }
 
         private void ChildSizes(RectTransform child, int axis, bool control, bool expand, out float min, out float preferred, out float flexible)
@@ -184,8 +176,6 @@ namespace UnityEngine.UI
             }
             return new Vector3(totalMin, Mathf.Max(totalMin, totalPref), totalFlex);
         }
-
-        protected void CalcAlongAxis(int axis, bool isVertical) { }
 
         protected void SetChildrenAlongAxis(int axis, bool isVertical)
         {
@@ -256,12 +246,8 @@ namespace UnityEngine.UI
         [SerializeField] private Axis m_StartAxis;
         [SerializeField] private Constraint m_Constraint;
         [SerializeField] private int m_ConstraintCount = 2;
-        public Vector2 cellSize { get => m_CellSize; set { m_CellSize = value; SetDirty(); } }
         public Vector2 spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
-        public Corner startCorner { get => m_StartCorner; set { m_StartCorner = value; SetDirty(); } }
-        public Axis startAxis { get => m_StartAxis; set { m_StartAxis = value; SetDirty(); } }
         public Constraint constraint { get => m_Constraint; set { m_Constraint = value; SetDirty(); } }
-        public int constraintCount { get => m_ConstraintCount; set { m_ConstraintCount = Mathf.Max(1, value); SetDirty(); } }
 
         private void Counts(int n, out int columns, out int rows)
         {
@@ -320,7 +306,6 @@ namespace UnityEngine.UI
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         [SerializeField] private FitMode m_HorizontalFit = FitMode.Unconstrained;
         [SerializeField] private FitMode m_VerticalFit = FitMode.Unconstrained;
-        public FitMode horizontalFit { get => m_HorizontalFit; set { m_HorizontalFit = value; SetDirty(); } }
         public FitMode verticalFit { get => m_VerticalFit; set { m_VerticalFit = value; SetDirty(); } }
         private RectTransform rectTransform => transform as RectTransform;
         protected void SetDirty() { if (rectTransform) LayoutRebuilder.MarkLayoutForRebuild(rectTransform); }

@@ -127,11 +127,6 @@ namespace UnityEngine
             get { Sync(); return m_Anchored; }
             set { Sync(); m_Anchored = value; Changed(false); }
         }
-        public Vector3 anchoredPosition3D
-        {
-            get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); var lp = localPosition; localPosition = new Vector3(lp.x, lp.y, value.z); m_Written = new Vector2(localPosition.x, localPosition.y); }
-        }
 
         public Rect rect
         {
@@ -173,8 +168,6 @@ namespace UnityEngine
             }
         }
 
-        public Object drivenByObject { get; set; }
-
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             var pr = ParentRectValue;
@@ -183,19 +176,6 @@ namespace UnityEngine
             if (i == 0) sd.x = size - pr.width * (m_AnchorMax.x - m_AnchorMin.x);
             else sd.y = size - pr.height * (m_AnchorMax.y - m_AnchorMin.y);
             sizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchorValue = end ? 1f : 0f;
-            Sync();
-            var min = m_AnchorMin; var max = m_AnchorMax; var sd = m_SizeDelta; var ap = m_Anchored;
-            if (axis == 0) { min.x = max.x = anchorValue; sd.x = size; ap.x = end ? -inset - size * (1f - m_Pivot.x) : inset + size * m_Pivot.x; }
-            else { min.y = max.y = anchorValue; sd.y = size; ap.y = end ? -inset - size * (1f - m_Pivot.y) : inset + size * m_Pivot.y; }
-            m_AnchorMin = min; m_AnchorMax = max; m_SizeDelta = sd; m_Anchored = ap;
-            Changed(true);
         }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)
@@ -288,7 +268,6 @@ namespace UnityEngine
         }
         public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
 
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform ? rectTransform.rect : new Rect();
         public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
 
         public static void FlipLayoutOnAxis(RectTransform rect, int axis, bool keepPositioning, bool recursive)

@@ -36,7 +36,6 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode;
-        public bool wrapAround;
         public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
@@ -51,13 +50,10 @@ namespace UnityEngine.UI
         public Navigation navigation = Navigation.defaultNavigation;
         public Transition transition = Transition.ColorTint;
         public ColorBlock colors = ColorBlock.defaultColorBlock;
-        public SpriteState spriteState;
-        public AnimationTriggers animationTriggers = new AnimationTriggers();
         public Graphic targetGraphic;
         private bool isPointerInside, isPointerDown, hasSelection;
 
         public static Selectable[] allSelectablesArray { get { all.RemoveAll(s => !s); return all.ToArray(); } }
-        public static int allSelectableCount => allSelectablesArray.Length;
         public bool interactable { get => m_Interactable; set { m_Interactable = value; DoStateTransition(currentSelectionState, false); } }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public Animator animator => GetComponent<Animator>();
@@ -90,7 +86,6 @@ namespace UnityEngine.UI
                 }
             return true;
         }
-        protected bool IsHighlighted() => isPointerInside && IsInteractable();
         protected bool IsPressed() => isPointerDown && IsInteractable();
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
@@ -113,10 +108,6 @@ namespace UnityEngine.UI
             var es = EventSystem.current;
             if (es && !es.alreadySelecting) es.SetSelectedGameObject(gameObject);
         }
-        public virtual Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
-        public virtual Selectable FindSelectableOnRight() => navigation.selectOnRight;
-        public virtual Selectable FindSelectableOnUp() => navigation.selectOnUp;
-        public virtual Selectable FindSelectableOnDown() => navigation.selectOnDown;
         public virtual void OnMove(AxisEventData eventData) { }
         public virtual void OnPointerDown(PointerEventData eventData) { if (eventData.button != PointerEventData.InputButton.Left) return; if (IsInteractable()) Select(); isPointerDown = true; DoStateTransition(currentSelectionState, false); }
         public virtual void OnPointerUp(PointerEventData eventData) { if (eventData.button != PointerEventData.InputButton.Left) return; isPointerDown = false; DoStateTransition(currentSelectionState, false); }
@@ -130,7 +121,6 @@ namespace UnityEngine.UI
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         [SerializeField] private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
         private void Press()
         {
             if (!IsActive() || !IsInteractable()) return;
@@ -151,9 +141,7 @@ namespace UnityEngine.UI
         public ScrollEvent onValueChanged = new ScrollEvent();
         public float value { get => m_NumberOfSteps > 1 ? Mathf.Round(m_Value * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1) : m_Value; set => Set(value, true); }
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value, true); } }
         public void SetValueWithoutNotify(float input) => Set(input, false);
-        public void SetDirection(Direction direction, bool includeRectLayouts) { this.direction = direction; UpdateVisuals(); }
         private void Set(float input, bool send)
         {
             float v = Mathf.Clamp01(input);
@@ -187,9 +175,6 @@ namespace UnityEngine.UI
         public bool horizontal = true;
         public bool vertical = true;
         public MovementType movementType = MovementType.Elastic;
-        public float elasticity = 0.1f;
-        public bool inertia = true;
-        public float decelerationRate = 0.135f;
         public float scrollSensitivity = 1f;
         public ScrollbarVisibility horizontalScrollbarVisibility, verticalScrollbarVisibility;
         public float horizontalScrollbarSpacing, verticalScrollbarSpacing;
@@ -199,11 +184,6 @@ namespace UnityEngine.UI
         public RectTransform content { get => m_Content; set => m_Content = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
         protected RectTransform viewRect => m_Viewport ? m_Viewport : transform as RectTransform;
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set { if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalFromBar); m_HorizontalScrollbar = value; if (value) value.onValueChanged.AddListener(SetHorizontalFromBar); }
-        }
         public Scrollbar verticalScrollbar
         {
             get => m_VerticalScrollbar;
@@ -254,7 +234,6 @@ namespace UnityEngine.UI
             set { SetNormalized(value.x, 0, true); SetNormalized(value.y, 1, true); }
         }
 
-        public virtual void StopMovement() { velocity = Vector2.zero; }
         public virtual void OnScroll(PointerEventData data)
         {
             if (!IsActive() || !m_Content) return;
