@@ -27,7 +27,6 @@ namespace R2API
         private static readonly List<GameObject> networkPrefabs = new List<GameObject>();
 
         // The prefabs given a NetworkIdentity for the network (registerNetwork true), in the order made.
-        public static IReadOnlyList<GameObject> NetworkPrefabs => networkPrefabs;
 
         // The engine's inactive prefab holder: copies under it stay out of play (no Awake, Update...) until instantiated themselves.
         private static Transform Holder => StandIn.Engine.PrefabRoot.transform;

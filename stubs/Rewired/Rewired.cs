@@ -52,13 +52,11 @@ namespace Rewired
     {
         public int id;
         public int categoryId;
-        public int layoutId;
         public int controllerId;
         public ControllerType controllerType;
         public bool enabled = true;
         public readonly List<ActionElementMap> elementMaps = new List<ActionElementMap>();
         public IEnumerable<ActionElementMap> AllMaps => elementMaps;
-        public IList<ActionElementMap> ButtonMaps => elementMaps.FindAll(m => m.elementType == ControllerElementType.Button);
     }
 
     public abstract class Controller
@@ -95,18 +93,15 @@ namespace Rewired
             public readonly List<Joystick> joysticks = new List<Joystick>();
             public ControllerHelper(Player owner) { this.owner = owner; maps = new MapHelper(); }
             public IList<Joystick> Joysticks => joysticks;
-            public int joystickCount => joysticks.Count;
             public Keyboard Keyboard => ReInput.controllers.Keyboard;
             public Mouse Mouse => ReInput.controllers.Mouse;
             public readonly MapHelper maps;
-            public IEnumerable<Controller> Controllers { get { yield return Keyboard; yield return Mouse; foreach (Joystick j in joysticks) yield return j; } }
 
             public class MapHelper
             {
                 public readonly List<ControllerMap> allMaps = new List<ControllerMap>();
                 public IEnumerable<ControllerMap> GetAllMaps() => allMaps;
                 public IEnumerable<ControllerMap> GetAllMaps(ControllerType controllerType) => allMaps.FindAll(m => m.controllerType == controllerType);
-                public IEnumerable<ControllerMap> GetMaps(ControllerType controllerType, int controllerId) => allMaps.FindAll(m => m.controllerType == controllerType && m.controllerId == controllerId);
                 public int GetElementMapsWithAction(ControllerType controllerType, int controllerId, int actionId, bool skipDisabledMaps, List<ActionElementMap> results)
                 {
                     int found = 0;
@@ -117,50 +112,7 @@ namespace Rewired
                     }
                     return found;
                 }
-                public IEnumerable<ActionElementMap> ElementMapsWithAction(int actionId, bool skipDisabledMaps)
-                {
-                    foreach (ControllerMap map in allMaps)
-                        if (!skipDisabledMaps || map.enabled)
-                            foreach (ActionElementMap e in map.elementMaps) if (e.actionId == actionId) yield return e;
-                }
             }
-        }
-
-        // Reads the game's actions from the stand-in keyboard and mouse through the default maps.
-        public bool GetButton(string actionName) { InputAction a = ReInput.mapping.GetAction(actionName); return a != null && GetButton(a.id); }
-        public bool GetButton(int actionId)
-        {
-            foreach (ControllerMap map in controllers.maps.allMaps)
-                foreach (ActionElementMap e in map.elementMaps)
-                {
-                    if (e.actionId != actionId) continue;
-                    if (map.controllerType == ControllerType.Keyboard && e.keyboardKeyCode != KeyCode.None && Input.GetKey(e.keyboardKeyCode)) return true;
-                    if (map.controllerType == ControllerType.Mouse && e.elementIdentifierId >= 3 && e.elementIdentifierId <= 5 && Input.GetMouseButton(e.elementIdentifierId - 3)) return true;
-                }
-            return false;
-        }
-        public bool GetButtonDown(string actionName)
-        {
-            InputAction a = ReInput.mapping.GetAction(actionName);
-            if (a == null) return false;
-            foreach (ControllerMap map in controllers.maps.allMaps)
-                foreach (ActionElementMap e in map.elementMaps)
-                {
-                    if (e.actionId != a.id) continue;
-                    if (map.controllerType == ControllerType.Keyboard && e.keyboardKeyCode != KeyCode.None && Input.GetKeyDown(e.keyboardKeyCode)) return true;
-                    if (map.controllerType == ControllerType.Mouse && e.elementIdentifierId >= 3 && e.elementIdentifierId <= 5 && Input.GetMouseButtonDown(e.elementIdentifierId - 3)) return true;
-                }
-            return false;
-        }
-        public float GetAxis(string actionName)
-        {
-            InputAction a = ReInput.mapping.GetAction(actionName);
-            if (a == null) return 0f;
-            float v = 0f;
-            foreach (ControllerMap map in controllers.maps.GetAllMaps(ControllerType.Keyboard))
-                foreach (ActionElementMap e in map.elementMaps)
-                    if (e.actionId == a.id && Input.GetKey(e.keyboardKeyCode)) v += e.axisContribution == Pole.Positive ? 1f : -1f;
-            return Mathf.Clamp(v, -1f, 1f);
         }
     }
 
@@ -170,15 +122,12 @@ namespace Rewired
         public Mouse Mouse = new Mouse { id = 0, name = "Mouse", hardwareName = "Mouse" };
         public readonly List<Joystick> joysticks = new List<Joystick>();
         public IList<Joystick> Joysticks => joysticks;
-        public int joystickCount => joysticks.Count;
     }
 
     public class MappingHelper
     {
         public readonly List<InputAction> actions = new List<InputAction>();
         public readonly List<InputMapCategory> mapCategories = new List<InputMapCategory>();
-        public IEnumerable<InputAction> Actions => actions;
-        public IEnumerable<InputMapCategory> MapCategories => mapCategories;
         public InputAction GetAction(int actionId) => actions.Find(a => a.id == actionId);
         public InputAction GetAction(string actionName) => actions.Find(a => a.name == actionName);
         public InputMapCategory GetMapCategory(int categoryId) => mapCategories.Find(c => c.id == categoryId);
@@ -189,9 +138,6 @@ namespace Rewired
     {
         public readonly List<Player> players = new List<Player>();
         public IList<Player> Players => players;
-        public IList<Player> AllPlayers => players;
-        public Player GetPlayer(int playerId) => players.Find(p => p.id == playerId);
-        public Player GetPlayer(string name) => players.Find(p => p.name == name);
     }
 
     public static class ReInput
@@ -200,8 +146,6 @@ namespace Rewired
         public static readonly MappingHelper mapping = new MappingHelper();
         public static readonly ControllerHelperGlobal controllers = new ControllerHelperGlobal();
         public static readonly PlayerHelper players = new PlayerHelper();
-        public static event Action<ControllerStatusChangedEventArgs> ControllerConnectedEvent;
-        public static event Action<ControllerStatusChangedEventArgs> ControllerDisconnectedEvent;
 
         static ReInput() { Setup(); }
 
@@ -278,12 +222,5 @@ namespace Rewired
             isReady = true;
             return player;
         }
-    }
-
-    public class ControllerStatusChangedEventArgs : EventArgs
-    {
-        public int controllerId;
-        public ControllerType controllerType;
-        public string name;
     }
 }

@@ -103,8 +103,6 @@ namespace RiskOfOptions.OptionConfigs
 {
     public class BaseOptionConfig
     {
-        public delegate bool IsDisabledDelegate();
-
         public string name = "";
         public string description = "";
         public string category = "";

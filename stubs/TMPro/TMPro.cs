@@ -20,13 +20,8 @@ namespace TMPro
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
         Converted = 65535,
     }
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
-    public enum VertexSortingOrder { Normal, Reverse }
     public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
     public enum TMP_TextElementType { Character, Sprite }
 
@@ -39,16 +34,8 @@ namespace TMPro
         public TMP_Character(uint unicode, uint glyphIndex) { this.unicode = unicode; this.glyphIndex = glyphIndex; }
     }
 
-    [Serializable]
-    public struct FaceInfo
-    {
-        public string familyName, styleName;
-        public float pointSize, scale, lineHeight, ascentLine, capLine, meanLine, baseline, descentLine, underlineOffset, underlineThickness;
-    }
-
     public class TMP_Asset : ScriptableObject
     {
-        public int hashCode;
         public Material material;
     }
 
@@ -59,8 +46,6 @@ namespace TMPro
         public Font sourceFontFile;
         public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
         public Texture2D atlasTexture;
-        public Texture2D[] atlasTextures = new Texture2D[0];
-        public float normalStyle, normalSpacingOffset, boldStyle = 0.75f, boldSpacing = 7f, italicStyle = 35;
 
         // Characters a new asset has: printable ASCII and Latin-1; add more with AddCharacters, or make it dynamic.
         public Dictionary<uint, TMP_Character> characterLookupTable
@@ -76,21 +61,6 @@ namespace TMPro
                 return m_Lookup;
             }
         }
-        public List<TMP_Character> characterTable => characterLookupTable.Values.ToList();
-
-        public bool AddCharacters(string characters) => AddCharacters(characters, out string _);
-        public bool AddCharacters(string characters, out string missingCharacters)
-        {
-            var missing = new StringBuilder();
-            foreach (char ch in characters ?? "")
-            {
-                if (atlasPopulationMode == AtlasPopulationMode.Static && sourceFontFile == null) { missing.Append(ch); continue; }
-                characterLookupTable[ch] = new TMP_Character(ch, ch);
-            }
-            missingCharacters = missing.ToString();
-            return missingCharacters.Length == 0;
-        }
-        public void AddCharacters(IEnumerable<uint> unicodes) { foreach (var u in unicodes) characterLookupTable[u] = new TMP_Character(u, u); }
 
         private bool Has(uint unicode, bool searchFallbacks, bool tryAddCharacter, HashSet<TMP_FontAsset> visited)
         {
@@ -122,19 +92,10 @@ namespace TMPro
         }
     }
 
-    public class TMP_SpriteAsset : TMP_Asset
-    {
-        public List<TMP_SpriteAsset> fallbackSpriteAssets = new List<TMP_SpriteAsset>();
-    }
-
-    public class TMP_StyleSheet : ScriptableObject { }
-
     public static class TMP_Settings
     {
         public static TMP_FontAsset defaultFontAsset { get; set; }
-        public static List<TMP_FontAsset> fallbackFontAssets { get; set; } = new List<TMP_FontAsset>();
         public static bool enableWordWrapping { get; set; } = true;
-        public static bool enableKerning { get; set; } = true;
     }
 
     public struct TMP_CharacterInfo
@@ -157,21 +118,8 @@ namespace TMPro
     {
         public int characterCount, visibleCharacterCount, spaceCount, wordCount;
         public int firstCharacterIndex, firstVisibleCharacterIndex, lastCharacterIndex, lastVisibleCharacterIndex;
-        public float length, lineHeight, ascender, baseline, descender, maxAdvance, width;
+        public float length, lineHeight, ascender, baseline, descender, width;
         public TextAlignmentOptions alignment;
-    }
-
-    public struct TMP_WordInfo
-    {
-        public int firstCharacterIndex, lastCharacterIndex, characterCount;
-        public TMP_Text textComponent;
-    }
-
-    public struct TMP_LinkInfo
-    {
-        public TMP_Text textComponent;
-        public int hashCode, linkIdFirstCharacterIndex, linkIdLength, linkTextfirstCharacterIndex, linkTextLength;
-        internal string id, linkText;
     }
 
     public class TMP_TextInfo
@@ -295,9 +243,8 @@ namespace TMPro
         [NonSerialized] private bool m_layoutDirty = true;
         [NonSerialized] private float m_autoSize = -1f;
 
-        public float characterSpacing, wordSpacing, lineSpacing, paragraphSpacing, lineSpacingAdjustment, characterWidthAdjustment;
+        public float characterSpacing, lineSpacing;
         public bool richText = true;
-        public bool enableKerning = true;
         public bool havePropertiesChanged;
         public int maxVisibleCharacters = 99999;
         public float outlineWidth;
@@ -356,14 +303,6 @@ namespace TMPro
         public float renderedHeight => textInfo.lineCount * LineHeight(fontSize);
         public Bounds textBounds => new Bounds(rectTransform.rect.center, new Vector3(renderedWidth, renderedHeight, 0f));
         public Bounds bounds => textBounds;
-        public bool isTextOverflowing
-        {
-            get
-            {
-                var r = rectTransform.rect;
-                return renderedHeight > r.height - m_margin.y - m_margin.w + 0.01f || (!m_enableWordWrapping && preferredWidth > r.width + 0.01f);
-            }
-        }
 
         public TMP_TextInfo textInfo
         {
@@ -456,15 +395,6 @@ namespace TMPro
             UpdateGeometry();
         }
 
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-        public void SetText(StringBuilder sourceText) => text = sourceText?.ToString();
-        public void SetText(char[] sourceText) => text = sourceText == null ? "" : new string(sourceText);
-        public void SetText(char[] sourceText, int start, int length) => text = sourceText == null ? "" : new string(sourceText, start, length);
-        public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
-        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
-
         // TMP's SetText format: {0} / {0:2} (decimals) placeholders.
         private static string Format(string source, params float[] args)
         {
@@ -513,7 +443,6 @@ namespace TMPro
         }
 
         public override void SetVerticesDirty() { m_layoutDirty = true; base.SetVerticesDirty(); }
-        protected override void OnRectTransformDimensionsChange() { m_layoutDirty = true; base.OnRectTransformDimensionsChange(); }
     }
 
     public class TextMeshProUGUI : TMP_Text
@@ -538,7 +467,6 @@ namespace TMPro
         }
         public MeshFilter meshFilter => GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
         public int sortingOrder { get => renderer.sortingOrder; set => renderer.sortingOrder = value; }
-        public int sortingLayerID { get => renderer.sortingLayerID; set => renderer.sortingLayerID = value; }
         public Mesh mesh => meshFilter.sharedMesh;
 
         protected override void Awake()
@@ -554,8 +482,6 @@ namespace TMPro
 
     public class TMP_InputField : Selectable, ISubmitHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
@@ -563,15 +489,11 @@ namespace TMPro
         public TMP_Text textComponent;
         public Graphic placeholder;
         public int characterLimit;
-        public ContentType contentType;
-        public LineType lineType;
-        public bool readOnly;
         public bool richText = true;
         public float pointSize = 14f;
         public TMP_FontAsset fontAsset;
         public int caretPosition;
         public int stringPosition;
-        public int selectionAnchorPosition, selectionFocusPosition;
         public SubmitEvent onEndEdit = new SubmitEvent();
         public SubmitEvent onSubmit = new SubmitEvent();
         public SelectionEvent onSelect = new SelectionEvent();
@@ -592,7 +514,6 @@ namespace TMPro
                 onValueChanged.Invoke(m_Text);
             }
         }
-        public void SetTextWithoutNotify(string input) { m_Text = input ?? ""; if (textComponent) textComponent.text = m_Text; }
         public void ActivateInputField() { isFocused = true; onSelect.Invoke(m_Text); }
         public void DeactivateInputField(bool clearSelection = false) { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(m_Text); onDeselect.Invoke(m_Text); }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }

@@ -93,7 +93,6 @@ namespace RoR2
         private static readonly List<HurtBox> bullseyes = new List<HurtBox>();
         private static readonly List<HurtBox> sniperTargets = new List<HurtBox>();
         public static readonly ReadOnlyCollection<HurtBox> readOnlyBullseyesList = bullseyes.AsReadOnly();
-        public static readonly ReadOnlyCollection<HurtBox> readOnlySniperTargetsList = sniperTargets.AsReadOnly();
 
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
@@ -299,8 +298,6 @@ namespace RoR2
         public uint bulletCount = 1;
         public float minSpread;
         public float maxSpread;
-        public float spreadPitchScale = 1f;
-        public float spreadYawScale = 1f;
         public float damage = 1f;
         public float procCoefficient = 1f;
         public float force;
@@ -532,6 +529,4 @@ namespace RoR2
             return AttackHelper.Passes(hurtBox.healthComponent, attacker, teamIndex, attackerFiltering);
         }
     }
-
-    public enum NetworkSoundEventIndex { Invalid = -1 }
 }

@@ -168,7 +168,6 @@ namespace RoR2
         }
 
         public bool isPlayerControlled => _master && _master.playerCharacterMasterController;
-        public bool isLocalPlayer => isPlayerControlled;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public bool isFlying => !characterMotor || characterMotor.isFlying;
 
@@ -434,8 +433,6 @@ namespace RoR2
         }
 
         public void ClearTimedBuffs(BuffIndex buffIndex) => ClearTimedBuffs(BuffDef.Find(buffIndex));
-
-        public IEnumerable<BuffDef> activeBuffs => buffCounts.Keys;
 
         // Combat bookkeeping.
         public bool RollCrit() => Util.CheckRoll(crit, _master);

@@ -29,8 +29,6 @@ namespace RoR2
         public static event Action<DamageDealtMessage> onClientDamageNotified;
         public static event Action<DamageInfo, GameObject> onHitEnemyGlobal;
         public static event Action<DamageInfo, GameObject> onHitAllGlobal;
-        public static event Action<CharacterBody, int> onCharacterLevelUp;
-        public static event Action<TeamIndex> onTeamLevelUp;
         public static readonly List<string> eventLog = new List<string>();
 
         public static GlobalEventManager EnsureInstance()

@@ -38,13 +38,6 @@ namespace RoR2
         public GameObject lastHitAttacker { get; private set; }
         public bool killingDamageType { get; private set; }
 
-        public struct HealthBarValues
-        {
-            public float healthFraction;
-            public float shieldFraction;
-            public float barrierFraction;
-        }
-
         protected virtual void Awake()
         {
             body = GetComponent<CharacterBody>();

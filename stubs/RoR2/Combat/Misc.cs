@@ -13,7 +13,6 @@ namespace RoR2
         public event Action<CharacterMaster, DamageReport> onMemberDeathServer;
         public event Action onDefeatedServer;
 
-        public IReadOnlyList<CharacterMaster> readOnlyMembersList => members;
         public bool defeatedServer { get; private set; }
 
         public void AddMember(CharacterMaster memberMaster)
@@ -191,6 +190,4 @@ public static class AkSoundEngine
 
     public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID) => PostEvent("event" + in_eventID, in_gameObjectID);
     public static void StopAll(GameObject in_gameObjectID) { }
-    public static int SetRTPCValue(string in_pszRtpcName, float in_value) => 1;
-    public static int SetRTPCValue(string in_pszRtpcName, float in_value, GameObject in_gameObjectID) => 1;
 }

@@ -66,20 +66,6 @@ namespace RoR2
 
         public static float Remap(float value, float inMin, float inMax, float outMin, float outMax)
             => outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
-
-        public static Vector3 GetCorePosition(CharacterBody characterBody) => characterBody ? characterBody.corePosition : Vector3.zero;
-        public static Vector3 GetCorePosition(GameObject gameObject)
-        {
-            if (!gameObject) return Vector3.zero;
-            CharacterBody body = gameObject.GetComponent<CharacterBody>();
-            return body ? body.corePosition : gameObject.transform.position;
-        }
-
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
-            => forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
-
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
-            => forward.sqrMagnitude > Mathf.Epsilon && upwards.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
     }
 
     public class EffectData
@@ -90,7 +76,6 @@ namespace RoR2
         public float scale = 1f;
         public Color32 color = new Color32(255, 255, 255, 255);
         public GameObject rootObject;
-        public int modelChildIndex = -1;
         public HurtBox.DamageModifier damageModifier;
         public EffectIndex effectIndex = EffectIndex.Invalid;
 

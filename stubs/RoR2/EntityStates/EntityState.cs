@@ -86,8 +86,6 @@ namespace EntityStates
         public TeamComponent teamComponent => outer ? outer.commonComponents.teamComponent : null;
         public SkillLocator skillLocator => outer ? outer.commonComponents.skillLocator : null;
         public bool isAuthority => outer && Util.HasEffectiveAuthority(outer.gameObject);
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -108,11 +106,6 @@ namespace EntityStates
         {
             Transform model = GetModelTransform();
             return model ? model.GetComponent<Animator>() : null;
-        }
-        protected ChildLocator GetModelChildLocator()
-        {
-            Transform model = GetModelTransform();
-            return model ? model.GetComponent<ChildLocator>() : null;
         }
 
         public static readonly System.Collections.Generic.List<string> playedAnimations = new System.Collections.Generic.List<string>();

@@ -13,7 +13,6 @@ namespace RoR2
         private static readonly List<CharacterBody> components = new List<CharacterBody>();
         public static int bodyCount => prefabs.Count;
         public static IEnumerable<GameObject> allBodyPrefabs => prefabs;
-        public static IEnumerable<CharacterBody> allBodyPrefabBodyBodyComponents => components;
         public static GameObject[] bodyPrefabs => prefabs.ToArray();
 
         public static void SetBodyPrefabs(IEnumerable<GameObject> newPrefabs)
@@ -28,7 +27,6 @@ namespace RoR2
         }
 
         public static GameObject GetBodyPrefab(BodyIndex index) => (int)index >= 0 && (int)index < prefabs.Count ? prefabs[(int)index] : null;
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex index) => (int)index >= 0 && (int)index < components.Count ? components[(int)index] : null;
         public static string GetBodyName(BodyIndex index) { GameObject p = GetBodyPrefab(index); return p ? p.name : null; }
         public static BodyIndex FindBodyIndex(string bodyName)
         {
@@ -72,8 +70,6 @@ namespace RoR2
         }
 
         private static readonly List<GameObject> prefabs = new List<GameObject>();
-        public static IEnumerable<GameObject> allMasters => prefabs;
-        public static IEnumerable<CharacterMaster> allAiMasters => prefabs.Select(p => p.GetComponent<CharacterMaster>()).Where(m => m);
         public static int masterCount => prefabs.Count;
         public static void SetEntries(IEnumerable<GameObject> newPrefabs)
         {
@@ -104,7 +100,6 @@ namespace RoR2
         private static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
         public static int survivorCount => defs.Count;
         public static IEnumerable<SurvivorDef> allSurvivorDefs => defs;
-        public static IEnumerable<SurvivorDef> orderedSurvivorDefs => defs.OrderBy(d => d.desiredSortPosition);
         public static void SetSurvivorDefs(IEnumerable<SurvivorDef> newDefs)
         {
             defs.Clear();
@@ -115,8 +110,6 @@ namespace RoR2
                 defs.Add(d);
             }
         }
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => (int)index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
-        public static SurvivorDef FindSurvivorDef(string name) => defs.FirstOrDefault(d => d.cachedName == name || d.name == name);
         public static SurvivorDef FindSurvivorDefFromBody(GameObject body)
         {
             if (!body) return null;
@@ -129,12 +122,9 @@ namespace RoR2
     {
         private static readonly List<SkillDef> skills = new List<SkillDef>();
         private static readonly List<SkillFamily> families = new List<SkillFamily>();
-        public static IEnumerable<SkillDef> allSkillDefs => skills;
-        public static IEnumerable<SkillFamily> allSkillFamilies => families;
         public static int skillCount => skills.Count;
         public static void SetSkillDefs(IEnumerable<SkillDef> defs) { skills.Clear(); skills.AddRange(defs.Where(d => d)); }
         public static void SetSkillFamilies(IEnumerable<SkillFamily> fams) { families.Clear(); families.AddRange(fams.Where(f => f)); }
-        public static SkillDef GetSkillDef(int index) => index >= 0 && index < skills.Count ? skills[index] : null;
     }
 
     public static class BuffCatalog
@@ -160,7 +150,6 @@ namespace RoR2
         private static readonly List<ItemDef> defs = new List<ItemDef>();
         public static int itemCount => defs.Count;
         public static ItemDef[] allItemDefs => defs.ToArray();
-        public static IEnumerable<ItemIndex> allItems => defs.Select(d => d.itemIndex);
         public static void SetItemDefs(IEnumerable<ItemDef> newDefs)
         {
             defs.Clear();
@@ -178,7 +167,6 @@ namespace RoR2
     {
         private static readonly List<EquipmentDef> defs = new List<EquipmentDef>();
         public static int equipmentCount => defs.Count;
-        public static IEnumerable<EquipmentIndex> allEquipment => defs.Select(d => d.equipmentIndex);
         public static EquipmentDef[] equipmentDefs => defs.ToArray();
         public static void SetEquipmentDefs(IEnumerable<EquipmentDef> newDefs)
         {
@@ -211,7 +199,6 @@ namespace RoR2
         }
         public static UnlockableDef GetUnlockableDef(string name) => name != null && byName.TryGetValue(name, out UnlockableDef d) ? d : null;
         public static UnlockableDef GetUnlockableDef(UnlockableIndex index) => (int)index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
-        public static IEnumerable<UnlockableDef> allUnlockableDefs => defs;
     }
 
     public static class EntityStateCatalog
@@ -275,7 +262,6 @@ namespace RoR2
     {
         private static readonly List<PickupDef> defs = new List<PickupDef>();
         public static int pickupCount => defs.Count;
-        public static IEnumerable<PickupDef> allPickups => defs;
         public static void Build()
         {
             defs.Clear();
@@ -304,13 +290,11 @@ namespace RoR2
             public readonly bool isFolder;
             public Node parent;
             public readonly List<Node> children = new List<Node>();
-            public Func<bool> shouldShowUnviewed;
             public Node(string name, bool isFolder, Node parent = null)
             {
                 this.name = name; this.isFolder = isFolder; this.parent = parent;
                 parent?.children.Add(this);
             }
-            public string fullName => parent == null ? "/" + name : parent.fullName + name + (isFolder ? "/" : "");
         }
         private static readonly Dictionary<string, Node> nodes = new Dictionary<string, Node>();
     }

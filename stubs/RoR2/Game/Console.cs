@@ -34,27 +34,6 @@ namespace RoR2
         public string this[int i] => userArgs[i];
         public int Count => userArgs != null ? userArgs.Count : 0;
         public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
-
-        public void CheckArgumentCount(int count)
-        {
-            if (Count < count) throw new ConCommandException(string.Format("{0} requires {1} argument(s). Only received {2}.", commandName, count, Count));
-        }
-        public string TryGetArgString(int index) => index < Count ? userArgs[index] : null;
-        public int? TryGetArgInt(int index) => index < Count && int.TryParse(userArgs[index], NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : (int?)null;
-        public float? TryGetArgFloat(int index) => index < Count && float.TryParse(userArgs[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : (float?)null;
-        public bool? TryGetArgBool(int index)
-        {
-            if (index >= Count) return null;
-            string s = userArgs[index].ToLowerInvariant();
-            if (s == "1" || s == "true" || s == "on" || s == "yes") return true;
-            if (s == "0" || s == "false" || s == "off" || s == "no") return false;
-            if (int.TryParse(s, out int n)) return n != 0;
-            return null;
-        }
-        public void CheckArgumentCount(int min, int max)
-        {
-            if (Count < min || Count > max) throw new ConCommandException(string.Format("{0} takes {1} to {2} argument(s). Received {3}.", commandName, min, max, Count));
-        }
     }
 
     public abstract class BaseConVar
@@ -255,13 +234,6 @@ namespace RoR2
                 }
                 return s;
             }
-        }
-
-        public class UserChatMessage : ChatMessageBase
-        {
-            public GameObject sender;
-            public string text;
-            public override string ConstructChatString() => (sender ? sender.name : "?") + ": " + text;
         }
 
         public static void AddMessage(string message)

@@ -72,7 +72,6 @@ namespace RoR2
         public UnlockableDef unlockableDef;
         public ExpansionDef requiredExpansion;
         public bool hidden;
-        public bool ContainsTag(ItemTag tag) => tags != null && Array.IndexOf(tags, tag) >= 0;
     }
 
     public class EquipmentDef : ScriptableObject
@@ -84,7 +83,7 @@ namespace RoR2
         public GameObject pickupModelPrefab;
         public UnlockableDef unlockableDef;
         public ExpansionDef requiredExpansion;
-        public bool canDrop = true, isLunar, isBoss, appearsInSinglePlayer = true, appearsInMultiPlayer = true, enigmaCompatible = true;
+        public bool isBoss;
         public Color32 colorIndex = new Color32(255, 128, 0, 255);
     }
 
@@ -100,11 +99,6 @@ namespace RoR2
         public float desiredSortPosition;
         public bool hidden;
         public string skinDefParamsAddress;
-        public ExpansionDef GetRequiredExpansion()
-        {
-            ExpansionRequirementComponent req = bodyPrefab ? bodyPrefab.GetComponent<ExpansionRequirementComponent>() : null;
-            return req ? req.requiredExpansion : null;
-        }
     }
 
     public class UnlockableDef : ScriptableObject

@@ -14,7 +14,6 @@ namespace RoR2
         public static string currentLanguageName { get; set; } = "en";
         public static Language currentLanguage => Get(currentLanguageName);
         public static Language english => Get("en");
-        public static IEnumerable<Language> GetAllLanguages() => languages.Values;
 
         public static Language Get(string languageName) => FindLanguageByName(languageName, true);
         public static Language FindLanguageByName(string languageName) => FindLanguageByName(languageName, false);
@@ -39,7 +38,6 @@ namespace RoR2
             if (name != "en" && english.tokens.TryGetValue(token, out s)) return s;
             return token;
         }
-        public string GetLocalizedFormattedStringByToken(string token, params object[] args) => string.Format(GetLocalizedStringByToken(token), args);
         public bool TokenIsRegistered(string token) => token != null && (tokens.ContainsKey(token) || english.tokens.ContainsKey(token));
 
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);

@@ -273,35 +273,16 @@ namespace RoR2.UI
     {
         public string titleToken = "";
         public string bodyToken = "";
-        public Color titleColor = Color.white;
         public Color bodyColor = Color.white;
         public string overrideTitleText;
         public string overrideBodyText;
-        public bool disableTitleRichText, disableBodyRichText;
         public string titleText => string.IsNullOrEmpty(overrideTitleText) ? Language.GetString(titleToken) : overrideTitleText;
         public string bodyText => string.IsNullOrEmpty(overrideBodyText) ? Language.GetString(bodyToken) : overrideBodyText;
-    }
-
-    public struct TooltipContent
-    {
-        public string titleToken, bodyToken, overrideTitleText, overrideBodyText;
-        public Color titleColor, bodyColor;
     }
 
     public class HGTextMeshProUGUI : TextMeshProUGUI
     {
         public static TMP_FontAsset defaultLanguageFont { get; set; }
-    }
-
-    public class LanguageTextMeshController : MonoBehaviour
-    {
-        private string _token;
-        public TMP_Text textMeshPro;
-        public string token
-        {
-            get => _token;
-            set { _token = value; if (!textMeshPro) textMeshPro = GetComponent<TMP_Text>(); if (textMeshPro) textMeshPro.text = Language.GetString(value); }
-        }
     }
 
     public class MPButton : Button
@@ -375,13 +356,6 @@ namespace RoR2.UI
             Console.instance?.SubmitCmd(LocalUserManager.GetFirstLocalUser()?.currentNetworkUser, inputField.text, true);
             inputField.text = "";
         }
-    }
-
-    public class CursorOpener : MonoBehaviour
-    {
-        private MPEventSystem opened;
-        private void OnEnable() { opened = MPEventSystem.instancesList.Count > 0 ? MPEventSystem.instancesList[0] : null; if (opened) opened.cursorOpenerCount++; }
-        private void OnDisable() { if (opened) opened.cursorOpenerCount--; opened = null; }
     }
 
     public class ModelPanel : MonoBehaviour

@@ -124,8 +124,6 @@ namespace RoR2.UI
 
 namespace RoR2.UI.LogBook
 {
-    public enum EntryStatus { None, Unimplemented, Locked, Unencountered, Available, New }
-
     public class Entry
     {
         public string nameToken;
@@ -134,7 +132,6 @@ namespace RoR2.UI.LogBook
         public object extraData;
         public GameObject modelPrefab;
         public UnityEngine.AddressableAssets.AssetReferenceGameObject modelPrefabAddress;
-        public Func<UserProfile, Entry, EntryStatus> getStatusImplementation = (p, e) => EntryStatus.Available;
         public string GetDisplayName(UserProfile profile) => Language.GetString(nameToken);
     }
 
@@ -231,19 +228,7 @@ namespace RoR2.SurvivorMannequins
 
 namespace RoR2.HudOverlay
 {
-    public class OverlayCreationParams
-    {
-        public GameObject prefab;
-    }
-
-    public class OverlayController
-    {
-        public OverlayCreationParams creationParams;
-        public readonly List<GameObject> instancesList = new List<GameObject>();
-        public event Action<OverlayController, GameObject> onInstanceAdded;
-        public event Action<OverlayController, GameObject> onInstanceRemove;
-        internal void Added(GameObject go) { instancesList.Add(go); onInstanceAdded?.Invoke(this, go); }
-    }
+    public class OverlayCreationParams { }
 }
 
 namespace UnityEngine.AddressableAssets

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Time, Input (state set by StandIn.Engine), Application, Debug, Screen, Cursor, PlayerPrefs (in memory), SystemInfo.
+// Stand-in for Unity's Time, Input (state set by StandIn.Engine), Application, Debug, Screen.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static float timeV, deltaV, unscaledTimeV, unscaledDeltaV, fixedTimeV, realtimeStart = 0f, levelLoadTime;
+        internal static float timeV, deltaV, unscaledTimeV, unscaledDeltaV, fixedTimeV, levelLoadTime;
         internal static bool inFixed;
         internal static int frameCountV;
         public static float time => inFixed ? fixedTimeV : timeV;
@@ -74,40 +74,10 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => up.Contains(k);
         public static bool GetKey(string name) => GetKey(Parse(name));
         public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetButton(string name) => ButtonKeys(name).Any(GetKey);
-        public static bool GetButtonDown(string name) => ButtonKeys(name).Any(GetKeyDown);
-        static KeyCode[] ButtonKeys(string name)
-        {
-            switch (name)
-            {
-                case "Fire1": return new[] { KeyCode.Mouse0, KeyCode.LeftControl };
-                case "Fire2": return new[] { KeyCode.Mouse1, KeyCode.LeftAlt };
-                case "Fire3": return new[] { KeyCode.Mouse2, KeyCode.LeftShift };
-                case "Jump": return new[] { KeyCode.Space };
-                case "Submit": return new[] { KeyCode.Return, KeyCode.KeypadEnter, KeyCode.Space };
-                case "Cancel": return new[] { KeyCode.Escape };
-                default: return new KeyCode[0];
-            }
-        }
-        public static float GetAxisRaw(string axis)
-        {
-            switch (axis)
-            {
-                case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
-                case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
-                case "Mouse X": return mouseDelta.x;
-                case "Mouse Y": return mouseDelta.y;
-                case "Mouse ScrollWheel": return scroll.y;
-                default: return 0f;
-            }
-        }
-        public static float GetAxis(string axis) => GetAxisRaw(axis);
         public static Vector3 mousePosition { get; set; } = new Vector3(960f, 540f, 0f);
         public static Vector2 mouseScrollDelta => scroll;
     }
@@ -159,16 +129,6 @@ namespace UnityEngine
         internal static void SetFocus(bool f) { isFocused = f; focusChanged?.Invoke(f); }
     }
 
-    public interface ILogHandler { void LogFormat(LogType logType, Object context, string format, params object[] args); void LogException(Exception exception, Object context); }
-    public interface ILogger : ILogHandler { bool logEnabled { get; set; } void Log(object message); }
-    internal sealed class ConsoleLogger : ILogger
-    {
-        public bool logEnabled { get; set; } = true;
-        public void Log(object message) => Debug.Log(message);
-        public void LogFormat(LogType t, Object ctx, string f, params object[] a) => Debug.Write(t, string.Format(f, a));
-        public void LogException(Exception e, Object ctx) => Debug.LogException(e, ctx);
-    }
-
     public static class Debug
     {
         public static Action<LogType, string> Sink;
@@ -181,8 +141,6 @@ namespace UnityEngine
         static string S(object o) => o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "Null";
         public static void Log(object message) => Write(LogType.Log, S(message));
         public static void Log(object message, Object context) => Write(LogType.Log, S(message));
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, S(message));
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, S(message));
         public static void LogError(object message) => Write(LogType.Error, S(message));
@@ -191,47 +149,15 @@ namespace UnityEngine
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, S(message)); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
         public static void Break() { }
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
     public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
-    [Serializable]
-    public struct Resolution { public int width, height; public int refreshRate; public override string ToString() => $"{width} x {height} @ {refreshRate}Hz"; }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
-        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
-    }
-
-    public static class Cursor
-    {
-        public static bool visible { get; set; } = true;
-    }
-
-    public static class PlayerPrefs
-    {
-        static readonly Dictionary<string, object> store = new Dictionary<string, object>();
-        public static void SetInt(string key, int value) => store[key] = value;
-        public static void SetFloat(string key, float value) => store[key] = value;
-        public static void SetString(string key, string value) => store[key] = value;
-        public static int GetInt(string key, int defaultValue = 0) => store.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => store.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static string GetString(string key, string defaultValue = "") => store.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static void Save() { }
-    }
-
-    public static class SystemInfo
-    {
     }
 }

@@ -12,8 +12,6 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
     public class Object
     {
         static int nextId = 1;
@@ -242,8 +240,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c; return null; }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(string type) { foreach (var c in components) if (!c.destroyed && c.GetType().Name == type) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && IsDead(o)); }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
@@ -298,17 +294,6 @@ namespace UnityEngine
             if (was != now) transformValue.OnHierarchyActiveChanged(now);
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.DontRequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (var c in components.ToArray()) if (c is MonoBehaviour mb) MonoBehaviour.CallMessage(mb, methodName, value);
-        }
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.DontRequireReceiver)
-        {
-            foreach (var g in SelfAndDescendants(false).ToArray()) g.SendMessage(methodName, value, options);
-        }
-
         public static GameObject Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
@@ -322,8 +307,6 @@ namespace UnityEngine
             return null;
         }
         internal static IEnumerable<GameObject> Roots() => AllLive().OfType<GameObject>().Where(g => g.isSceneObject && g.transformValue != null && g.transformValue.parentValue == null).ToList();
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Roots().SelectMany(r => r.SelfAndDescendants(false)).Where(g => g.tagValue == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -377,8 +360,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => gameObjectValue.GetComponent(type);
         public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
         public Component GetComponent(string type) => gameObjectValue.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObjectValue.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => gameObjectValue.TryGetComponent(type, out component);
         public Component[] GetComponents(Type type) => gameObjectValue.GetComponents(type);
         public T[] GetComponents<T>() => gameObjectValue.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => gameObjectValue.GetComponents(results);
@@ -398,8 +379,6 @@ namespace UnityEngine
         public Component[] GetComponentsInParent(Type t, bool includeInactive = false) => gameObjectValue.GetComponentsInParent(t, includeInactive);
         public T[] GetComponentsInParent<T>() => gameObjectValue.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => gameObjectValue.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.DontRequireReceiver) => gameObjectValue.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.DontRequireReceiver) => gameObjectValue.BroadcastMessage(methodName, value, options);
 
         internal void DestroyComponent()
         {
@@ -460,11 +439,5 @@ namespace UnityEngine
         public int priority { get; set; }
         public event Action<AsyncOperation> completed { add { if (isDone) value(this); else completedHandlers += value; } remove => completedHandlers -= value; }
         internal Action<AsyncOperation> completedHandlers;
-        public void Complete() { isDone = true; progress = 1f; completedHandlers?.Invoke(this); completedHandlers = null; }
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; set; }
     }
 }

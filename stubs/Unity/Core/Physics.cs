@@ -6,11 +6,9 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
-    public enum PhysicMaterialCombine { Average, Minimum, Multiply, Maximum }
 
     [Serializable]
     public struct LayerMask
@@ -27,18 +25,12 @@ namespace UnityEngine
         }
         public static void Define(int layer, string name) { if (layer >= 0 && layer < 32) names[layer] = name ?? ""; }
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] : "";
-        public static int NameToLayer(string layerName)
-        {
-            for (int i = 0; i < 32; i++) if (names[i].Length > 0 && names[i] == layerName) return i;
-            return -1;
-        }
         public override string ToString() => m.ToString();
     }
 
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-        public PhysicMaterialCombine frictionCombine, bounceCombine;
+        public float bounciness;
         public PhysicMaterial() { }
         public PhysicMaterial(string name) { this.name = name; }
     }
@@ -53,7 +45,6 @@ namespace UnityEngine
         public Rigidbody rigidbody => col ? col.attachedRigidbody : null;
         public Transform transform { get { var rb = rigidbody; return rb ? rb.transform : col ? col.transform : null; } }
     }
-    public class ArticulationBody : Behaviour { }
 
     public class Collider : Component
     {
@@ -144,27 +135,9 @@ namespace UnityEngine
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public float sleepThreshold { get; set; } = 0.005f;
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         [NonSerialized] bool sleeping;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            float m = mass <= 0f ? 1f : mass;
-            switch (mode)
-            {
-                case ForceMode.Force: velocity += force / m * Time.fixedDeltaTime; break;
-                case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: velocity += force / m; break;
-                default: velocity += force; break;
-            }
-            sleeping = false;
-        }
         public void Sleep() { sleeping = true; velocity = Vector3.zero; angularVelocity = Vector3.zero; }
 
         internal void Integrate(float dt)
@@ -196,8 +169,6 @@ namespace UnityEngine
         public static int groundLayer = 0;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static void Simulate(float step) => StepBodies(step);
 
         static readonly List<Collider> colliders = new List<Collider>();
         static readonly List<Rigidbody> bodies = new List<Rigidbody>();
@@ -229,13 +200,6 @@ namespace UnityEngine
         }
         public static bool groundEnabled = true;
 
-        public static void IgnoreCollision(Collider a, Collider b) => IgnoreCollision(a, b, true);
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore)
-        {
-            if (!a || !b) return;
-            var k = Key(a, b);
-            if (ignore) ignoredPairs.Add(k); else ignoredPairs.Remove(k);
-        }
         static (int, int) Key(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
 
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
@@ -428,8 +392,6 @@ namespace UnityEngine
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CastFirst(ray.origin, ray.direction, 0f, maxDistance, layerMask, q, out hitInfo);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CastAll(origin, direction, 0f, maxDistance, layerMask, q).ToArray();
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(results, CastAll(origin, direction, 0f, maxDistance, layerMask, q));
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, q);
         static int Fill<T>(T[] results, List<T> list) { int n = Math.Min(results.Length, list.Count); for (int i = 0; i < n; i++) results[i] = list[i]; return n; }
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Linecast(start, end, out _, layerMask, q);
@@ -446,22 +408,6 @@ namespace UnityEngine
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CastFirst(ray.origin, ray.direction, Math.Max(radius, 1e-6f), maxDistance, layerMask, q, out hitInfo);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CastAll(origin, direction, Math.Max(radius, 1e-6f), maxDistance, layerMask, q).ToArray();
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, q);
-        static List<RaycastHit> CapsuleCastAllList(Vector3 p1, Vector3 p2, float radius, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q)
-        {
-            var best = new Dictionary<Collider, RaycastHit>();
-            for (int i = 0; i <= 4; i++)
-                foreach (var h in CastAll(Vector3.Lerp(p1, p2, i / 4f), direction, Math.Max(radius, 1e-6f), maxDistance, mask, q))
-                    if (!best.TryGetValue(h.collider, out var b) || h.distance < b.distance) best[h.collider] = h;
-            return best.Values.OrderBy(h => h.distance).ToList();
-        }
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, q);
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var l = CapsuleCastAllList(point1, point2, radius, direction, maxDistance, layerMask, q);
-            l.RemoveAll(h => h.distance <= 0f && !h.collider.isGround);
-            hitInfo = l.FirstOrDefault();
-            return l.Count > 0;
-        }
 
         // ---- overlaps ----
         static List<Collider> OverlapSeg(Vector3 a, Vector3 b, float r, int mask, QueryTriggerInteraction q)

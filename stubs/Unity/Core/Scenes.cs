@@ -6,7 +6,6 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public struct LoadSceneParameters { public LoadSceneMode loadSceneMode; public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; } }
 
     [Serializable]
     public struct Scene : IEquatable<Scene>
@@ -17,8 +16,6 @@ namespace UnityEngine.SceneManagement
         public string path => nameV == null ? "" : "Assets/Scenes/" + nameV + ".unity";
         public int buildIndex => handleV - 1;
         public bool IsValid() => handleV != 0;
-        public GameObject[] GetRootGameObjects() { var h = handleV; return GameObject.Roots().Where(g => g.sceneValue.handleV == h).ToArray(); }
-        public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) => a.handleV == b.handleV;
         public static bool operator !=(Scene a, Scene b) => a.handleV != b.handleV;
         public bool Equals(Scene o) => handleV == o.handleV;
@@ -37,7 +34,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static Scene GetActiveScene() => active;
-        public static Scene GetSceneByName(string name) => loaded.FirstOrDefault(s => s.name == name);
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(int buildIndex) => LoadScene("scene" + buildIndex, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
@@ -54,13 +50,6 @@ namespace UnityEngine.SceneManagement
             else loaded.Add(s);
             sceneLoaded?.Invoke(s, mode);
         }
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            foreach (var r in scene.GetRootGameObjects()) Object.DestroyNow(r);
-            loaded.Remove(scene); sceneUnloaded?.Invoke(scene);
-            var op = new AsyncOperation(); op.Complete(); return op;
-        }
-        public static AsyncOperation UnloadSceneAsync(string name) => UnloadSceneAsync(GetSceneByName(name));
         internal static void ResetAll() { active = new Scene { handleV = 1, nameV = "title" }; loaded.Clear(); loaded.Add(active); nextHandle = 2; }
     }
 }
@@ -72,8 +61,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
     public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
-
-    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
 
     public abstract class UnityEventBase
     {

@@ -19,7 +19,6 @@ namespace UnityEngine
         UpperChest, LastBone,
     }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
 
@@ -27,27 +26,6 @@ namespace UnityEngine
     {
         public string name = "";
         public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
-        public int nameHash => Animator.StringToHash(name);
-    }
-
-    public struct AnimatorStateInfo
-    {
-        internal int m_Name, m_Path, m_Tag;
-        internal float m_Length, m_Time, m_Speed;
-        internal bool m_Loop;
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
-        public int nameHash => m_Path;
-        public float normalizedTime => m_Length > 0f ? m_Time / m_Length : 0f;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public float speedMultiplier => 1f;
-        public bool loop => m_Loop;
-    }
-
-    public struct AnimatorClipInfo
-    {
-        public AnimationClip clip { get; internal set; }
-        public float weight { get; internal set; }
     }
 
     public class AnimationEvent
@@ -55,22 +33,17 @@ namespace UnityEngine
         public float time;
     }
 
-    public sealed class AnimationClip : Motion
+    public sealed class AnimationClip : Object
     {
         private readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
         private readonly Dictionary<string, AnimationCurve> curves = new Dictionary<string, AnimationCurve>();
         private float m_Length = 1f;
         public WrapMode wrapMode;
-        public bool legacy;
         public Bounds localBounds;
         public AnimationClip() { name = ""; }
         public float length { get => curves.Count > 0 ? curves.Values.Max(c => c.length > 0 ? c[c.length - 1].time : 0f) : m_Length; set => m_Length = value; }
         public bool empty => curves.Count == 0;
         public AnimationEvent[] events { get => m_Events.ToArray(); set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); } }
-    }
-
-    public class Motion : Object
-    {
     }
 
     public class RuntimeAnimatorController : Object
@@ -96,9 +69,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
-        private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
         private readonly HashSet<int> triggers = new HashSet<int>();
-        private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
         private readonly Dictionary<int, (string state, float time)> layerStates = new Dictionary<int, (string, float)>();
         private readonly Dictionary<HumanBodyBones, Transform> boneCache = new Dictionary<HumanBodyBones, Transform>();
         private Avatar boneCacheFor;
@@ -107,13 +78,10 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController;
         public Avatar avatar;
         public AnimatorCullingMode cullingMode;
-        public Vector3 rootPosition, bodyPosition;
-        public Quaternion rootRotation = Quaternion.identity, bodyRotation = Quaternion.identity;
         public Vector3 velocity => Vector3.zero;
         public Vector3 angularVelocity => Vector3.zero;
 
         public bool isHuman => avatar && avatar.isHuman;
-        public int layerCount => runtimeAnimatorController ? runtimeAnimatorController.layerNames.Length : 0;
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController ? runtimeAnimatorController.parameters : new AnimatorControllerParameter[0];
 
         public static int StringToHash(string name)
@@ -126,7 +94,6 @@ namespace UnityEngine
             }
         }
 
-        public string GetLayerName(int layerIndex) => runtimeAnimatorController && layerIndex >= 0 && layerIndex < layerCount ? runtimeAnimatorController.layerNames[layerIndex] : "";
         public int GetLayerIndex(string layerName) => runtimeAnimatorController ? Array.IndexOf(runtimeAnimatorController.layerNames, layerName) : -1;
 
         public float GetFloat(string name) => GetFloat(StringToHash(name));
@@ -139,20 +106,6 @@ namespace UnityEngine
             float current = GetFloat(id);
             floats[id] = dampTime <= 0f ? value : Mathf.Lerp(current, value, Mathf.Clamp01(deltaTime / dampTime));
         }
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public void SetBool(int id, bool value) { bools[id] = value; }
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) { ints[id] = value; }
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void SetTrigger(int id) { triggers.Add(id); }
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) { triggers.Remove(id); }
-        public bool IsParameterControlledByCurve(string name) => false;
-        public bool IsParameterControlledByCurve(int id) => false;
 
         public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
         public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
@@ -163,16 +116,6 @@ namespace UnityEngine
             layerStates[index] = (stateName, float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * length);
         }
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StateName(stateNameHash), layer, normalizedTime);
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity)
-        {
-            layerStates[layer < 0 ? 0 : layer] = (stateName, float.IsNegativeInfinity(fixedTime) ? 0f : fixedTime);
-        }
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName, -1, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => Play(stateName, layer, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset) => Play(stateName, layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => PlayInFixedTime(stateName, -1, 0f);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) => PlayInFixedTime(stateName, layer, 0f);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset) => PlayInFixedTime(stateName, layer, fixedTimeOffset);
 
         private string StateName(int hash)
         {
@@ -185,13 +128,6 @@ namespace UnityEngine
             if (!runtimeAnimatorController) return 1f;
             var clip = runtimeAnimatorController.animationClips.FirstOrDefault(c => c && c.name == stateName);
             return clip ? clip.length : 1f;
-        }
-
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
-        {
-            layerStates.TryGetValue(layerIndex, out var state);
-            var clip = runtimeAnimatorController ? runtimeAnimatorController.animationClips.FirstOrDefault(c => c && c.name == state.state) : null;
-            return clip ? new[] { new AnimatorClipInfo { clip = clip, weight = 1f } } : new AnimatorClipInfo[0];
         }
 
         public void Update(float deltaTime)

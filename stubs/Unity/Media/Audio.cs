@@ -1,13 +1,9 @@
-// Stand-in for Unity's AudioSource, AudioClip and AudioListener: real sample buffers, playback state timed against the unscaled clock, no sound output.
+// Stand-in for Unity's AudioSource and AudioClip: real sample buffers, playback state timed against the unscaled clock, no sound output.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-
     public sealed class AudioClip : Object
     {
         public delegate void PCMReaderCallback(float[] data);
@@ -18,7 +14,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
 
         private AudioClip() { }
 
@@ -33,21 +28,6 @@ namespace UnityEngine
             if (pcmreadercallback != null) { pcmsetpositioncallback?.Invoke(0); pcmreadercallback(clip.data); }
             return clip;
         }
-
-        public bool GetData(float[] dest, int offsetSamples)
-        {
-            if (dest == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            long start = (long)offsetSamples * channels;
-            for (long i = 0; i < dest.Length; i++) dest[i] = data[(start + i) % data.Length];
-            return true;
-        }
-    }
-
-    public sealed class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-        public static void GetOutputData(float[] samples, int channel) { Array.Clear(samples, 0, samples.Length); }
     }
 
     public sealed class AudioSource : Behaviour
@@ -67,7 +47,6 @@ namespace UnityEngine
         public int priority = 128;
         public float minDistance = 1f;
         public float maxDistance = 500f;
-        public bool bypassEffects, bypassListenerEffects, bypassReverbZones, ignoreListenerVolume, ignoreListenerPause, spatialize;
 
         private double Now => Time.realtimeSinceStartup;
         private double Elapsed => ((paused ? pausedAt : Now) - startTime) * Mathf.Abs(pitch);
@@ -87,11 +66,6 @@ namespace UnityEngine
             get => clip == null || !playing ? 0f : (float)(loop && clip.length > 0f ? Elapsed % clip.length : Math.Min(Elapsed, clip.length));
             set => startTime = (paused ? pausedAt : Now) - value / Math.Max(0.0001f, Mathf.Abs(pitch));
         }
-        public int timeSamples
-        {
-            get => clip == null ? 0 : (int)(time * clip.frequency);
-            set { if (clip != null) time = (float)value / clip.frequency; }
-        }
 
         public void Play()
         {
@@ -100,19 +74,7 @@ namespace UnityEngine
         }
         public void Play(ulong delay) => PlayDelayed(delay / 44100f);
         public void PlayDelayed(float delay) { Play(); startTime = Now + delay; }
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) played.Add(clip.name); }
         public void Stop() { playing = false; paused = false; }
         public void Pause() { if (playing && !paused) { paused = true; pausedAt = Now; } }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { if (clip != null) played.Add(clip.name); }
-        public void GetOutputData(float[] samples, int channel)
-        {
-            Array.Clear(samples, 0, samples.Length);
-            if (clip == null || !isPlaying) return;
-            var buffer = new float[samples.Length * clip.channels];
-            clip.GetData(buffer, Math.Min(clip.samples - 1, timeSamples));
-            for (int i = 0; i < samples.Length; i++) samples[i] = buffer[i * clip.channels + Math.Min(channel, clip.channels - 1)] * volume;
-        }
     }
 }

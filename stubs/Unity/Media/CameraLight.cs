@@ -1,4 +1,4 @@
-// Stand-in for Unity's Camera, Light, RenderSettings, Font and Graphics: plain data, projection done with real pinhole maths.
+// Stand-in for Unity's Camera, Light, RenderSettings and Font: plain data, projection done with real pinhole maths.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None, Hard, Soft }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
@@ -36,7 +35,6 @@ namespace UnityEngine
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
         public bool allowHDR = true;
         public RenderingPath renderingPath = RenderingPath.UsePlayerSettings;
-        public int targetDisplay;
 
         public Camera() { cameras.Add(this); }
 
@@ -60,12 +58,6 @@ namespace UnityEngine
             }
         }
         public static Camera[] allCameras { get { cameras.RemoveAll(c => !c); return cameras.Where(Usable).ToArray(); } }
-
-        public Matrix4x4 worldToCameraMatrix
-        {
-            get => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            set { }
-        }
 
         private Vector3 ToCameraSpace(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
         private Vector3 FromCameraSpace(Vector3 local) => transform.position + transform.rotation * local;
@@ -119,11 +111,9 @@ namespace UnityEngine
         public float intensity = 1f;
         public float range = 10f;
         public LightShadows shadows = LightShadows.None;
-        public float shadowBias = 0.05f;
         public LightRenderMode renderMode = LightRenderMode.Auto;
         public int cullingMask = -1;
         public Flare flare;
-        public int renderingLayerMask = -1;
     }
 
     public sealed class Flare : Object { }
@@ -138,29 +128,10 @@ namespace UnityEngine
     {
         private readonly string[] faces;
         public int fontSize;
-        public bool dynamic = true;
         public Material material;
         public int lineHeight;
         public Font() : this("Font") { }
         public Font(string name) { this.name = name; faces = new[] { name }; fontSize = 16; lineHeight = 19; }
         public bool HasCharacter(char c) => !char.IsControl(c);
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Arial") { fontSize = size };
-    }
-
-    public static class Graphics
-    {
-        public static int drawCalls { get; private set; }
-        public static void Blit(Texture source, RenderTexture dest)
-        {
-            if (!dest) return;
-            if (source is Texture2D t2) dest.Fill(t2.GetPixelBilinear(0.5f, 0.5f));
-            else if (source is RenderTexture rt) dest.Fill(rt.Sample(rt.width / 2, rt.height / 2));
-        }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { drawCalls++; }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { drawCalls++; }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { drawCalls++; }
     }
 }

@@ -42,9 +42,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
         private static readonly Dictionary<string, int> idsByName = new Dictionary<string, int>();
         private static readonly List<string> namesById = new List<string>();
-        private static readonly Dictionary<string, float> globalFloats = new Dictionary<string, float>();
-        private static readonly Dictionary<string, Color> globalColors = new Dictionary<string, Color>();
-        private static readonly Dictionary<string, Vector4> globalVectors = new Dictionary<string, Vector4>();
 
         private static readonly string[] CommonProperties = { "_Color", "_MainTex" };
         private static readonly string[] StandardProperties = { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_Metallic", "_BumpMap", "_BumpScale",
@@ -88,7 +85,6 @@ namespace UnityEngine
         }
 
         internal bool Declares(string property) => properties.Contains(property);
-        internal IEnumerable<string> DeclaredProperties => properties;
 
         public static Shader Find(string name)
         {
@@ -119,13 +115,6 @@ namespace UnityEngine
             return id;
         }
         internal static string NameOf(int id) => id >= 0 && id < namesById.Count ? namesById[id] : "#" + id;
-
-        public static void SetGlobalFloat(string name, float value) { globalFloats[name] = value; }
-        public static void SetGlobalFloat(int id, float value) { globalFloats[NameOf(id)] = value; }
-        public static void SetGlobalColor(string name, Color value) { globalColors[name] = value; }
-        public static void SetGlobalColor(int id, Color value) { globalColors[NameOf(id)] = value; }
-        public static void SetGlobalVector(string name, Vector4 value) { globalVectors[name] = value; }
-        public static void SetGlobalVector(int id, Vector4 value) { globalVectors[NameOf(id)] = value; }
     }
 
     // Property bag shared by Material and MaterialPropertyBlock.
@@ -181,12 +170,6 @@ namespace UnityEngine
             if (vectors.TryGetValue(n, out var v)) return new Color(v.x, v.y, v.z, v.w);
             return fallback;
         }
-        internal Vector4 VectorOf(string n)
-        {
-            if (vectors.TryGetValue(n, out var v)) return v;
-            if (colors.TryGetValue(n, out var c)) return new Vector4(c.r, c.g, c.b, c.a);
-            return new Vector4(0f, 0f, 0f, 0f);
-        }
         internal Texture TextureOf(string n) => textures.TryGetValue(n, out var t) && t ? t : null;
     }
 
@@ -234,12 +217,6 @@ namespace UnityEngine
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id));
         public bool HasFloat(string name) => HasProperty(name);
         public bool HasFloat(int id) => HasProperty(id);
-        public bool HasInt(string name) => HasProperty(name);
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasColor(int id) => HasProperty(id);
-        public bool HasVector(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
-        public bool HasTexture(int id) => HasProperty(id);
 
         public void SetFloat(string name, float value) => bag.SetFloatValue(name, value);
         public void SetFloat(int id, float value) => SetFloat(Shader.NameOf(id), value);
@@ -247,52 +224,22 @@ namespace UnityEngine
         public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
         public void SetInt(string name, int value) => bag.SetIntValue(name, value);
         public void SetInt(int id, int value) => SetInt(Shader.NameOf(id), value);
-        public int GetInt(string name) => bag.Int(name);
-        public int GetInt(int id) => GetInt(Shader.NameOf(id));
-        public void SetInteger(string name, int value) => SetInt(name, value);
-        public void SetInteger(int id, int value) => SetInt(id, value);
-        public int GetInteger(string name) => GetInt(name);
-        public int GetInteger(int id) => GetInt(id);
         public void SetColor(string name, Color value) { bag.colors[name] = value; bag.vectors.Remove(name); }
         public void SetColor(int id, Color value) => SetColor(Shader.NameOf(id), value);
         public Color GetColor(string name) => bag.ColorOf(name, name == "_Color" || name == "_TintColor" || name == "_BaseColor" ? Color.white : new Color(0f, 0f, 0f, 0f));
         public Color GetColor(int id) => GetColor(Shader.NameOf(id));
-        public void SetVector(string name, Vector4 value) { bag.vectors[name] = value; bag.colors.Remove(name); }
-        public void SetVector(int id, Vector4 value) => SetVector(Shader.NameOf(id), value);
-        public Vector4 GetVector(string name) => bag.VectorOf(name);
-        public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
         public void SetTexture(string name, Texture value) { bag.textures[name] = value; }
         public void SetTexture(int id, Texture value) => SetTexture(Shader.NameOf(id), value);
         public Texture GetTexture(string name) => bag.TextureOf(name);
         public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
         public void SetTextureOffset(string name, Vector2 value) { bag.offsets[name] = value; }
         public void SetTextureOffset(int id, Vector2 value) => SetTextureOffset(Shader.NameOf(id), value);
-        public Vector2 GetTextureOffset(string name) => bag.offsets.TryGetValue(name, out var v) ? v : Vector2.zero;
-        public Vector2 GetTextureOffset(int id) => GetTextureOffset(Shader.NameOf(id));
         public void SetTextureScale(string name, Vector2 value) { bag.scales[name] = value; }
         public void SetTextureScale(int id, Vector2 value) => SetTextureScale(Shader.NameOf(id), value);
-        public Vector2 GetTextureScale(string name) => bag.scales.TryGetValue(name, out var v) ? v : Vector2.one;
-        public Vector2 GetTextureScale(int id) => GetTextureScale(Shader.NameOf(id));
-        public void SetMatrix(string name, Matrix4x4 value) { bag.matrices[name] = value; }
-        public Matrix4x4 GetMatrix(string name) => bag.matrices.TryGetValue(name, out var v) ? v : Matrix4x4.identity;
-        public void SetFloatArray(string name, float[] values) { bag.floatArrays[name] = (float[])values.Clone(); }
-        public void SetFloatArray(string name, List<float> values) { bag.floatArrays[name] = values.ToArray(); }
-        public void SetVectorArray(string name, Vector4[] values) { bag.vectorArrays[name] = (Vector4[])values.Clone(); }
-        public void SetVectorArray(string name, List<Vector4> values) { bag.vectorArrays[name] = values.ToArray(); }
-
-        public string[] GetTexturePropertyNames()
-        {
-            var names = new List<string>(bag.textures.Keys);
-            if (m_Shader) foreach (var p in m_Shader.DeclaredProperties) if ((p.EndsWith("Tex") || p.EndsWith("Map") || p.Contains("Tex")) && !names.Contains(p)) names.Add(p);
-            return names.ToArray();
-        }
-        public void GetTexturePropertyNames(List<string> outNames) { outNames.Clear(); outNames.AddRange(GetTexturePropertyNames()); }
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
 
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public void Lerp(Material start, Material end, float t)
         {
             foreach (var p in end.bag.floats) SetFloat(p.Key, Mathf.Lerp(start.GetFloat(p.Key), p.Value, t));
@@ -311,39 +258,18 @@ namespace UnityEngine
         public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
         public void SetInt(string name, int value) => bag.SetIntValue(name, value);
         public void SetInt(int id, int value) => SetInt(Shader.NameOf(id), value);
-        public int GetInt(string name) => bag.Int(name);
-        public int GetInt(int id) => GetInt(Shader.NameOf(id));
-        public void SetInteger(string name, int value) => SetInt(name, value);
-        public void SetInteger(int id, int value) => SetInt(id, value);
-        public int GetInteger(string name) => GetInt(name);
         public void SetColor(string name, Color value) { bag.colors[name] = value; bag.vectors.Remove(name); }
         public void SetColor(int id, Color value) => SetColor(Shader.NameOf(id), value);
         public Color GetColor(string name) => bag.ColorOf(name, new Color(0f, 0f, 0f, 0f));
         public Color GetColor(int id) => GetColor(Shader.NameOf(id));
-        public void SetVector(string name, Vector4 value) { bag.vectors[name] = value; bag.colors.Remove(name); }
-        public void SetVector(int id, Vector4 value) => SetVector(Shader.NameOf(id), value);
-        public Vector4 GetVector(string name) => bag.VectorOf(name);
-        public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
         public void SetTexture(string name, Texture value) { bag.textures[name] = value; }
         public void SetTexture(int id, Texture value) => SetTexture(Shader.NameOf(id), value);
         public Texture GetTexture(string name) => bag.TextureOf(name);
         public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
-        public void SetMatrix(string name, Matrix4x4 value) { bag.matrices[name] = value; }
-        public Matrix4x4 GetMatrix(string name) => bag.matrices.TryGetValue(name, out var v) ? v : Matrix4x4.identity;
-        public void SetFloatArray(string name, float[] values) { bag.floatArrays[name] = (float[])values.Clone(); }
-        public void SetVectorArray(string name, Vector4[] values) { bag.vectorArrays[name] = (Vector4[])values.Clone(); }
         public bool HasProperty(string name) => bag.Holds(name);
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id));
         public bool HasFloat(string name) => bag.floats.ContainsKey(name);
         public bool HasFloat(int id) => HasFloat(Shader.NameOf(id));
-        public bool HasInt(string name) => bag.ints.ContainsKey(name);
-        public bool HasInt(int id) => HasInt(Shader.NameOf(id));
-        public bool HasColor(string name) => bag.colors.ContainsKey(name);
-        public bool HasColor(int id) => HasColor(Shader.NameOf(id));
-        public bool HasTexture(string name) => bag.textures.ContainsKey(name);
-        public bool HasTexture(int id) => HasTexture(Shader.NameOf(id));
-        public bool HasVector(string name) => bag.vectors.ContainsKey(name);
-        public bool HasVector(int id) => HasVector(Shader.NameOf(id));
         internal void CopyFrom(MaterialPropertyBlock other) { bag.ClearAll(); bag.CopyFrom(other.bag); }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Mesh, BoneWeight and CombineInstance: real vertex/index arrays, bounds and normals computed from them.
+// Stand-in for Unity's Mesh and BoneWeight: real vertex/index arrays, bounds and normals computed from them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,13 +19,6 @@ namespace UnityEngine
         public override int GetHashCode() => boneIndex0 ^ (boneIndex1 << 8) ^ (boneIndex2 << 16) ^ (boneIndex3 << 24) ^ weight0.GetHashCode();
         public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
         public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh;
-        public int subMeshIndex;
-        public Matrix4x4 transform;
     }
 
     public sealed class Mesh : Object
@@ -52,7 +45,6 @@ namespace UnityEngine
         public int vertexCount => m_Vertices.Length;
         public Vector3[] vertices { get => Copy(m_Vertices); set => m_Vertices = Copy(value); }
         public Vector3[] normals { get => Copy(m_Normals); set => m_Normals = Copy(value); }
-        public Vector4[] tangents { get => Copy(m_Tangents); set => m_Tangents = Copy(value); }
         public Color[] colors { get => Copy(m_Colors); set => m_Colors = Copy(value); }
         public Color32[] colors32
         {
@@ -116,8 +108,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, baseVertex);
-        public int[] GetTriangles(int submesh) => m_Topologies[submesh] == MeshTopology.Triangles ? Copy(m_SubMeshes[submesh]) : new int[0];
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
@@ -137,8 +127,6 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
@@ -148,8 +136,6 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector3> uvs) => m_UVs[channel] = uvs == null ? new Vector4[0] : uvs.Select(v => new Vector4(v.x, v.y, v.z, 0f)).ToArray();
         public void SetUVs(int channel, List<Vector4> uvs) => m_UVs[channel] = uvs == null ? new Vector4[0] : uvs.ToArray();
         public void SetUVs(int channel, Vector4[] uvs) => m_UVs[channel] = Copy(uvs);
-        public void GetUVs(int channel, List<Vector2> outUVs) { outUVs.Clear(); outUVs.AddRange(GetUV2(channel)); }
-        public void GetUVs(int channel, List<Vector4> outUVs) { outUVs.Clear(); outUVs.AddRange(m_UVs[channel]); }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -191,37 +177,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { isDynamic = true; }
-
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
-        {
-            var verts = new List<Vector3>();
-            var norms = new List<Vector3>();
-            var uvs = new List<Vector2>();
-            var subs = new List<int[]>();
-            var merged = new List<int>();
-            foreach (var part in combine)
-            {
-                if (part.mesh == null) continue;
-                int baseIndex = verts.Count;
-                var m = useMatrices ? part.transform : Matrix4x4.identity;
-                verts.AddRange(part.mesh.m_Vertices.Select(v => m.MultiplyPoint3x4(v)));
-                var partNormals = part.mesh.m_Normals.Length == part.mesh.m_Vertices.Length ? part.mesh.m_Normals : new Vector3[part.mesh.m_Vertices.Length];
-                norms.AddRange(partNormals.Select(n => m.MultiplyVector(n).normalized));
-                var partUV = part.mesh.uv;
-                uvs.AddRange(partUV.Length == part.mesh.m_Vertices.Length ? partUV : new Vector2[part.mesh.m_Vertices.Length]);
-                var idx = part.mesh.GetIndices(Math.Min(part.subMeshIndex, part.mesh.subMeshCount - 1)).Select(i => i + baseIndex).ToArray();
-                if (mergeSubMeshes) merged.AddRange(idx); else subs.Add(idx);
-            }
-            Clear();
-            m_Vertices = verts.ToArray();
-            m_Normals = norms.ToArray();
-            uv = uvs.ToArray();
-            if (mergeSubMeshes) { subMeshCount = 1; m_SubMeshes[0] = merged.ToArray(); }
-            else { subMeshCount = Math.Max(1, subs.Count); for (int i = 0; i < subs.Count; i++) m_SubMeshes[i] = subs[i]; }
-            RecalculateBounds();
-        }
 
         internal Mesh CloneMesh()
         {

@@ -8,14 +8,10 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
     public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
-    public enum ParticleSystemRingBufferMode { Disabled, PauseUntilReplaced, LoopUntilReplaced }
-    public enum ParticleSystemEmitterVelocityMode { Transform, Rigidbody }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
-    public enum ParticleSystemShapeMultiModeValue { Random, Loop, PingPong, BurstSpread }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
     public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
@@ -102,7 +98,7 @@ namespace UnityEngine
 
         public struct EmitParams
         {
-            public Vector3 position, velocity, rotation3D, angularVelocity3D, startSize3D;
+            public Vector3 position, velocity, startSize3D;
             public float startSize, startLifetime, rotation, angularVelocity;
             public Color32 startColor;
             public uint randomSeed;
@@ -118,8 +114,8 @@ namespace UnityEngine
             public MinMaxCurve startLifetime = 5f;
             public MinMaxCurve startSpeed = 5f;
             public bool startSize3D;
-            public MinMaxCurve startSize = 1f, startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;
-            public MinMaxCurve startRotation = 0f, startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
+            public MinMaxCurve startSize = 1f;
+            public MinMaxCurve startRotation = 0f;
             public MinMaxGradient startColor = Color.white;
             public MinMaxCurve gravityModifier = 0f;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
@@ -138,7 +134,6 @@ namespace UnityEngine
             internal Burst[] bursts = new Burst[0];
             public bool enabled = true;
             public MinMaxCurve rateOverTime = 10f;
-            public MinMaxCurve rateOverDistance = 0f;
             public void SetBursts(Burst[] value) => bursts = value == null ? new Burst[0] : (Burst[])value.Clone();
             public void SetBursts(Burst[] value, int size) => bursts = value == null ? new Burst[0] : value.Take(size).ToArray();
         }
@@ -149,13 +144,12 @@ namespace UnityEngine
             internal ShapeModule() { }
             public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f, length = 5f, donutRadius = 0.2f;
-            public float randomDirectionAmount, sphericalDirectionAmount, randomPositionAmount;
-            public Vector3 position, rotation, scale = Vector3.one, boxThickness;
+            public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f, length = 5f;
+            public float randomDirectionAmount;
+            public Vector3 position, rotation, scale = Vector3.one;
             public Mesh mesh;
             public MeshRenderer meshRenderer;
             public Texture2D texture;
-            public ParticleSystemShapeMultiModeValue arcMode, radiusMode;
         }
 
         [Serializable]
@@ -163,7 +157,6 @@ namespace UnityEngine
         {
             internal OverLifetimeModule() { }
             public bool enabled;
-            public bool separateAxes;
             public MinMaxCurve x = 0f, y = 0f, z = 0f;
         }
 
@@ -172,8 +165,7 @@ namespace UnityEngine
         {
             internal VelocityOverLifetimeModule() { }
             public ParticleSystemSimulationSpace space = ParticleSystemSimulationSpace.Local;
-            public MinMaxCurve orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, orbitalOffsetX = 0f, orbitalOffsetY = 0f, orbitalOffsetZ = 0f;
-            public MinMaxCurve radial = 0f, speedModifier = 1f;
+            public MinMaxCurve radial = 0f;
         }
 
         [Serializable]
@@ -181,8 +173,7 @@ namespace UnityEngine
         {
             internal LimitVelocityOverLifetimeModule() { }
             public bool enabled;
-            public bool separateAxes;
-            public MinMaxCurve limit = 1f, limitX = 1f, limitY = 1f, limitZ = 1f, drag = 0f;
+            public MinMaxCurve limit = 1f, drag = 0f;
             public float dampen = 1f;
             public ParticleSystemSimulationSpace space;
             public bool multiplyDragByParticleSize = true;
@@ -303,14 +294,11 @@ namespace UnityEngine
 
         public bool isPlaying { get { Advance(); return playing && !paused; } }
         public bool isPaused => paused;
-        public int particleCount { get { Advance(); return deaths.Count; } }
         public float time
         {
             get { Advance(); return playing ? (Now - playStart) % Mathf.Max(0.0001f, main.duration) : 0f; }
             set { playStart = Now - value; }
         }
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren) => Family(withChildren).Any(s => s.isPlaying || s.particleCount > 0);
 
         public void Play() => Play(true);
         public void Play(bool withChildren)
@@ -353,20 +341,6 @@ namespace UnityEngine
             Advance();
             for (int i = 0; i < count; i++) Spawn(Now, emitParams.startLifetime > 0f ? emitParams.startLifetime : -1f);
         }
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
-        {
-            foreach (var s in Family(withChildren))
-            {
-                if (restart) { s.deaths.Clear(); s.playing = false; s.paused = false; }
-                s.PlayOwn();
-                s.playStart -= t; s.simulatedTo -= t;
-                s.Advance();
-                s.paused = true;
-            }
-        }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -377,9 +351,7 @@ namespace UnityEngine
         public ParticleSystemSortMode sortMode = ParticleSystemSortMode.None;
         public float minParticleSize;
         public float maxParticleSize = 0.5f;
-        public float shadowBias;
         public Vector3 pivot;
-        public Vector3 flip;
         public Mesh mesh { get => meshes.Count > 0 ? meshes[0] : null; set { meshes.Clear(); if (value) meshes.Add(value); } }
         public int meshCount => meshes.Count;
         protected override bool GeometryInWorldSpace => true;

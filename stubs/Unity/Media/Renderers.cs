@@ -22,9 +22,6 @@ namespace UnityEngine
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
         public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
-        public uint renderingLayerMask = 1;
         public bool forceRenderingOff;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
@@ -152,7 +149,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         private Transform[] m_Bones = new Transform[0];
-        private readonly Dictionary<int, float> blendShapeWeights = new Dictionary<int, float>();
         private Bounds? m_LocalBounds;
         public Mesh sharedMesh;
         public Transform rootBone;
@@ -229,8 +225,6 @@ namespace UnityEngine
         public LineAlignment alignment = LineAlignment.View;
         public int numCornerVertices;
         public int numCapVertices;
-        public bool generateLightingData;
-        public float shadowBias;
 
         public int positionCount
         {
@@ -255,17 +249,10 @@ namespace UnityEngine
             if (index < 0 || index >= m_Positions.Length) throw new IndexOutOfRangeException($"LineRenderer.SetPosition index {index} out of bounds (count {m_Positions.Length})");
             m_Positions[index] = position;
         }
-        public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] positions)
         {
             if (positions == null) return;
             Array.Copy(positions, m_Positions, Math.Min(positions.Length, m_Positions.Length));
-        }
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
         }
         public void BakeMesh(Mesh mesh, bool useTransform = false) => BakeMesh(mesh, null, useTransform);
         public void BakeMesh(Mesh mesh, Camera camera, bool useTransform = false)
@@ -312,8 +299,6 @@ namespace UnityEngine
         public LineAlignment alignment = LineAlignment.View;
         public int numCornerVertices;
         public int numCapVertices;
-        public bool generateLightingData;
-        public float shadowBias;
 
         public float startWidth { get => widthCurve.Evaluate(0f) * widthMultiplier; set { widthMultiplier = 1f; widthCurve = AnimationCurve.Linear(0f, value, 1f, endWidth); } }
         public float endWidth { get => widthCurve.Evaluate(1f) * widthMultiplier; set { var s = startWidth; widthMultiplier = 1f; widthCurve = AnimationCurve.Linear(0f, s, 1f, value); } }
@@ -326,9 +311,7 @@ namespace UnityEngine
             colorGradient = g;
         }
         public int positionCount => m_Points.Count;
-        public Vector3 GetPosition(int index) => m_Points[index];
         public void SetPosition(int index, Vector3 position) { m_Points[index] = position; }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Points.Count); m_Points.CopyTo(0, positions, 0, n); return n; }
         public void SetPositions(Vector3[] positions) { m_Points.Clear(); if (positions != null) m_Points.AddRange(positions); }
         public void Clear() { m_Points.Clear(); }
         protected override bool GeometryInWorldSpace => true;

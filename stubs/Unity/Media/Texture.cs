@@ -29,8 +29,6 @@ namespace UnityEngine
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => true;
         public TextureWrapMode wrapMode { get => wrapU; set { wrapU = value; wrapV = value; wrapW = value; } }
-        public TextureWrapMode wrapModeU { get => wrapU; set => wrapU = value; }
-        public TextureWrapMode wrapModeV { get => wrapV; set => wrapV = value; }
         public uint updateCount { get; protected set; }
         public void IncrementUpdateCount() { updateCount++; }
     }
@@ -113,43 +111,6 @@ namespace UnityEngine
             return v < 0 ? 0 : (v >= size ? size - 1 : v);
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            if (m_Width == 0 || m_Height == 0) return new Color(0f, 0f, 0f, 0f);
-            return Pixels[Wrap(y, m_Height, wrapModeV) * m_Width + Wrap(x, m_Width, wrapModeU)];
-        }
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f;
-            int x0 = Mathf.FloorToInt(fx), y0 = Mathf.FloorToInt(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(a, b, ty);
-        }
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            Pixels[y * m_Width + x] = color;
-        }
-        public void SetPixel(int x, int y, Color color, int mipLevel) { if (mipLevel == 0) SetPixel(x, y, color); }
-
-        public Color[] GetPixels() => GetPixels(0, 0, m_Width, m_Height);
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            CheckBlock(x, y, blockWidth, blockHeight);
-            var result = new Color[blockWidth * blockHeight];
-            var p = Pixels;
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    result[j * blockWidth + i] = p[(y + j) * m_Width + x + i];
-            return result;
-        }
         public Color32[] GetPixels32() { CheckReadable(); return (Color32[])Pixels.Clone(); }
         public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
@@ -211,35 +172,6 @@ namespace UnityEngine
         public bool Resize(int width, int height) => Reinitialize(width, height);
         public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
-        {
-            var from = RenderTexture.active;
-            int w = (int)source.width, h = (int)source.height;
-            for (int j = 0; j < h; j++)
-                for (int i = 0; i < w; i++)
-                {
-                    Color c = from != null ? from.Sample((int)source.x + i, (int)source.y + j) : new Color(0f, 0f, 0f, 1f);
-                    SetPixel(destX + i, destY + j, c);
-                }
-        }
-
-        public void LoadRawTextureData(byte[] data)
-        {
-            var p = Pixels;
-            int stride = m_Format == TextureFormat.RGB24 ? 3 : m_Format == TextureFormat.Alpha8 || m_Format == TextureFormat.R8 ? 1 : 4;
-            if (data == null || data.Length < p.Length * stride) throw new InvalidOperationException("LoadRawTextureData: not enough data provided (will result in overread).");
-            for (int i = 0; i < p.Length; i++)
-            {
-                int o = i * stride;
-                if (stride == 1) p[i] = m_Format == TextureFormat.Alpha8 ? new Color32(255, 255, 255, data[o]) : new Color32(data[o], data[o], data[o], 255);
-                else if (stride == 3) p[i] = new Color32(data[o], data[o + 1], data[o + 2], 255);
-                else if (m_Format == TextureFormat.ARGB32) p[i] = new Color32(data[o + 1], data[o + 2], data[o + 3], data[o]);
-                else if (m_Format == TextureFormat.BGRA32) p[i] = new Color32(data[o + 2], data[o + 1], data[o], data[o + 3]);
-                else p[i] = new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]);
-            }
-        }
-
         public bool LoadImage(byte[] data) => LoadImage(data, false);
         public bool LoadImage(byte[] data, bool markNonReadable)
         {
@@ -249,15 +181,12 @@ namespace UnityEngine
             m_Readable = !markNonReadable;
             return true;
         }
-
-        public byte[] EncodeToPNG() => ImageDecoder.EncodePng(m_Width, m_Height, Pixels);
     }
 
     public static class ImageConversion
     {
         public static bool LoadImage(this Texture2D tex, byte[] data) => tex.LoadImage(data, false);
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadImage(data, markNonReadable);
-        public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
     }
 
     // Reads PNG files (8-bit gray/RGB/palette/gray-alpha/RGBA and 16-bit, non-interlaced); other PNGs and JPEGs keep their size with grey pixels.
@@ -426,76 +355,10 @@ namespace UnityEngine
                 default: return new Color32(Sample(line, x * 4, bitDepth), Sample(line, x * 4 + 1, bitDepth), Sample(line, x * 4 + 2, bitDepth), Sample(line, x * 4 + 3, bitDepth));
             }
         }
-
-        internal static byte[] EncodePng(int width, int height, Color32[] pixels)
-        {
-            var raw = new MemoryStream();
-            for (int y = height - 1; y >= 0; y--)
-            {
-                raw.WriteByte(0);
-                for (int x = 0; x < width; x++) { var c = pixels[y * width + x]; raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a); }
-            }
-            byte[] rawBytes = raw.ToArray();
-            var z = new MemoryStream();
-            z.WriteByte(0x78); z.WriteByte(0x01);
-            using (var deflate = new DeflateStream(z, CompressionLevel.Fastest, true)) deflate.Write(rawBytes, 0, rawBytes.Length);
-            uint adler = Adler32(rawBytes);
-            z.WriteByte((byte)(adler >> 24)); z.WriteByte((byte)(adler >> 16)); z.WriteByte((byte)(adler >> 8)); z.WriteByte((byte)adler);
-            var png = new MemoryStream();
-            png.Write(PngSignature, 0, 8);
-            var ihdr = new byte[13];
-            WriteBE(ihdr, 0, width); WriteBE(ihdr, 4, height);
-            ihdr[8] = 8; ihdr[9] = 6;
-            Chunk(png, "IHDR", ihdr);
-            Chunk(png, "IDAT", z.ToArray());
-            Chunk(png, "IEND", new byte[0]);
-            return png.ToArray();
-        }
-
-        private static void WriteBE(byte[] b, int o, int v) { b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v; }
-        private static void Chunk(Stream s, string type, byte[] data)
-        {
-            var head = new byte[8];
-            WriteBE(head, 0, data.Length);
-            var typeBytes = System.Text.Encoding.ASCII.GetBytes(type);
-            Array.Copy(typeBytes, 0, head, 4, 4);
-            s.Write(head, 0, 8);
-            s.Write(data, 0, data.Length);
-            var crcInput = new byte[4 + data.Length];
-            Array.Copy(typeBytes, crcInput, 4);
-            Array.Copy(data, 0, crcInput, 4, data.Length);
-            var crc = new byte[4];
-            WriteBE(crc, 0, (int)Crc32(crcInput));
-            s.Write(crc, 0, 4);
-        }
-        private static uint Adler32(byte[] data)
-        {
-            uint a = 1, b = 0;
-            foreach (byte v in data) { a = (a + v) % 65521; b = (b + a) % 65521; }
-            return (b << 16) | a;
-        }
-        private static uint[] crcTable;
-        private static uint Crc32(byte[] data)
-        {
-            if (crcTable == null)
-            {
-                crcTable = new uint[256];
-                for (uint n = 0; n < 256; n++)
-                {
-                    uint c = n;
-                    for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                    crcTable[n] = c;
-                }
-            }
-            uint crc = 0xFFFFFFFFu;
-            foreach (byte v in data) crc = crcTable[(crc ^ v) & 0xFF] ^ (crc >> 8);
-            return crc ^ 0xFFFFFFFFu;
-        }
     }
 
     public class RenderTexture : Texture
     {
-        private static readonly List<RenderTexture> temporaries = new List<RenderTexture>();
         private Color[] contents;
         private bool created;
         public RenderTextureFormat format;
@@ -522,17 +385,6 @@ namespace UnityEngine
             return contents[y * m_Width + x];
         }
         internal void Fill(Color c) { if (contents == null) Create(); for (int i = 0; i < contents.Length; i++) contents[i] = c; }
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
-        {
-            var texture = new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
-            texture.Create();
-            temporaries.Add(texture);
-            return texture;
-        }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format);
     }
 
     public sealed class Sprite : Object

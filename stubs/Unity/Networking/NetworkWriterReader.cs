@@ -16,7 +16,6 @@ namespace UnityEngine.Networking
         public int Length => position;
 
         public byte[] ToArray() { var copy = new byte[position]; Array.Copy(buffer, copy, position); return copy; }
-        public void SeekZero() { position = 0; }
 
         private void Reserve(int count)
         {
@@ -113,7 +112,6 @@ namespace UnityEngine.Networking
 
         public uint Position => (uint)position;
         public int Length => length;
-        public void SeekZero() { position = 0; }
 
         private void Need(int count)
         {
@@ -173,7 +171,6 @@ namespace UnityEngine.Networking
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public GameObject ReadGameObject() => NetworkServer.FindLocalObject(ReadNetworkId());
 
         public override string ToString() => $"NetworkReader pos={position} len={length}";
     }

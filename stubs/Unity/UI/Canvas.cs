@@ -1,4 +1,4 @@
-// Stand-in for Unity's Canvas, CanvasGroup, CanvasRenderer, CanvasScaler and GraphicRaycaster: plain data, root canvas sized to the screen, rebuilds on request.
+// Stand-in for Unity's Canvas, CanvasGroup, CanvasRenderer and CanvasScaler: plain data, root canvas sized to the screen, rebuilds on request.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,9 +20,6 @@ namespace UnityEngine
         public float planeDistance = 100f;
         public bool overrideSorting;
         public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
-        public int targetDisplay;
         public float referencePixelsPerUnit = 100f;
         private float m_ScaleFactor = 1f;
 
@@ -111,7 +108,6 @@ namespace UnityEngine
         public bool interactable = true;
         public bool blocksRaycasts = true;
         public bool ignoreParentGroups;
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
     }
 
     public sealed class CanvasRenderer : Component
@@ -147,8 +143,6 @@ namespace UnityEngine
         public int materialCount { get => materials.Count; set { while (materials.Count < value) materials.Add(null); while (materials.Count > value) materials.RemoveAt(materials.Count - 1); } }
         public void SetMaterial(Material material, int index) { materialCount = Math.Max(materialCount, index + 1); materials[index] = material; }
         public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
-        public Material GetMaterial() => GetMaterial(0);
-        public Material GetMaterial(int index) => index >= 0 && index < materials.Count ? materials[index] : null;
         public void SetTexture(Texture texture) { m_Texture = texture; }
         public Texture GetTexture() => m_Texture;
         public void SetMesh(Mesh mesh) { this.mesh = mesh; }
@@ -173,7 +167,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
 
         public ScaleMode uiScaleMode = ScaleMode.ConstantPixelSize;
         public float referencePixelsPerUnit = 100f;
@@ -201,39 +194,6 @@ namespace UnityEngine.UI
                 }
                 case ScaleMode.ConstantPhysicalSize: return 1f;
                 default: return Mathf.Max(0.0001f, scaleFactor);
-            }
-        }
-    }
-
-    public class GraphicRaycaster : BaseRaycaster
-    {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
-        private Canvas Canvas => GetComponent<Canvas>();
-        public override Camera eventCamera
-        {
-            get
-            {
-                var c = Canvas;
-                return c && c.renderMode != RenderMode.ScreenSpaceOverlay ? (c.worldCamera ? c.worldCamera : Camera.main) : null;
-            }
-        }
-        public override int sortOrderPriority => Canvas ? Canvas.sortingOrder : base.sortOrderPriority;
-        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
-        {
-            var canvas = Canvas;
-            if (!canvas) return;
-            var cam = eventCamera;
-            int depth = 0;
-            foreach (var graphic in canvas.GetComponentsInChildren<Graphic>(false))
-            {
-                depth++;
-                if (!graphic.raycastTarget || !graphic.isActiveAndEnabled || graphic.canvasRenderer.cull) continue;
-                if (!graphic.Raycast(eventData.position, cam)) continue;
-                resultAppendList.Add(new RaycastResult
-                {
-                    gameObject = graphic.gameObject, module = this, distance = 0f, depth = depth, sortingOrder = canvas.sortingOrder,
-                    screenPosition = eventData.position, worldPosition = graphic.rectTransform.position,
-                });
             }
         }
     }

@@ -13,18 +13,14 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     public abstract class UIBehaviour : MonoBehaviour
     {
@@ -36,8 +32,6 @@ namespace UnityEngine.EventSystems
         public virtual bool IsActive() => isActiveAndEnabled;
         protected virtual void OnValidate() { }
         protected virtual void Reset() { }
-        protected virtual void OnRectTransformDimensionsChange() { }
-        protected virtual void OnTransformParentChanged() { }
         public bool IsDestroyed() => !this;
     }
 
@@ -53,7 +47,6 @@ namespace UnityEngine.EventSystems
     {
         private readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public BaseInputModule currentInputModule => m_EventSystem ? m_EventSystem.currentInputModule : null;
     }
 
     public class AxisEventData : BaseEventData
@@ -71,7 +64,6 @@ namespace UnityEngine.EventSystems
         public int depth;
         public int sortingOrder;
         public Vector3 worldPosition;
-        public Vector2 screenPosition;
         public bool isValid => module != null && gameObject != null;
         public void Clear() { this = default; }
         public override string ToString() => gameObject ? "Name: " + gameObject.name : "Name: (none)";
@@ -82,31 +74,18 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left, Right, Middle }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public GameObject lastPress { get; private set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
-        public List<GameObject> hovered = new List<GameObject>();
-        public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
         public InputButton button { get; set; }
-        private GameObject m_PointerPress;
     }
 
     public abstract class BaseRaycaster : UIBehaviour
     {
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
         public abstract Camera eventCamera { get; }
-        public virtual int sortOrderPriority => int.MinValue;
         protected override void OnEnable() { base.OnEnable(); EventSystem.raycasters.Add(this); }
         protected override void OnDisable() { EventSystem.raycasters.Remove(this); base.OnDisable(); }
-    }
-
-    public abstract class BaseInputModule : UIBehaviour
-    {
-        protected EventSystem eventSystem => GetComponent<EventSystem>();
-        public virtual bool IsPointerOverGameObject(int pointerId) => false;
     }
 
     public class EventSystem : UIBehaviour
@@ -115,7 +94,6 @@ namespace UnityEngine.EventSystems
         private static readonly List<EventSystem> systems = new List<EventSystem>();
         private GameObject m_Selected;
         private bool m_Selecting;
-        public GameObject m_FirstSelected;
 
         public static EventSystem current
         {
@@ -126,7 +104,6 @@ namespace UnityEngine.EventSystems
         public GameObject lastSelectedGameObject { get; private set; }
         public bool alreadySelecting => m_Selecting;
         public bool isFocused { get; set; } = true;
-        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
 
         protected override void OnEnable() { base.OnEnable(); if (!systems.Contains(this)) systems.Add(this); }
         protected override void OnDisable() { systems.Remove(this); base.OnDisable(); }
@@ -150,39 +127,14 @@ namespace UnityEngine.EventSystems
             foreach (var r in raycasters.ToList()) if (r.isActiveAndEnabled) r.Raycast(eventData, raycastResults);
             raycastResults.Sort((a, b) => b.depth.CompareTo(a.depth) != 0 ? b.depth.CompareTo(a.depth) : a.distance.CompareTo(b.distance));
         }
-
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            var data = new PointerEventData(this) { position = Input.mousePosition, pointerId = pointerId };
-            var results = new List<RaycastResult>();
-            RaycastAll(data, results);
-            return results.Count > 0;
-        }
     }
 
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
-        public static T ValidateEventData<T>(BaseEventData data) where T : class => data as T;
 
-        public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IInitializePotentialDragHandler> initializePotentialDrag = (h, d) => h.OnInitializePotentialDrag(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IDragHandler> dragHandler = (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IEndDragHandler> endDragHandler = (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IDropHandler> dropHandler = (h, d) => h.OnDrop(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IScrollHandler> scrollHandler = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IUpdateSelectedHandler> updateSelectedHandler = (h, d) => h.OnUpdateSelected(d);
         public static readonly EventFunction<ISelectHandler> selectHandler = (h, d) => h.OnSelect(d);
         public static readonly EventFunction<IDeselectHandler> deselectHandler = (h, d) => h.OnDeselect(d);
-        public static readonly EventFunction<IMoveHandler> moveHandler = (h, d) => h.OnMove(ValidateEventData<AxisEventData>(d));
-        public static readonly EventFunction<ISubmitHandler> submitHandler = (h, d) => h.OnSubmit(d);
-        public static readonly EventFunction<ICancelHandler> cancelHandler = (h, d) => h.OnCancel(d);
 
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
         {
@@ -191,6 +143,5 @@ namespace UnityEngine.EventSystems
             foreach (var h in handlers) functor(h, eventData);
             return handlers.Count > 0;
         }
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => go && go.GetComponents<T>().Length > 0;
     }
 }

@@ -115,8 +115,6 @@ namespace UnityEngine.UI
         protected override void Awake() { base.Awake(); _ = rectTransform; _ = canvasRenderer; }
         protected override void OnEnable() { base.OnEnable(); SetAllDirty(); }
         protected override void OnDisable() { dirty.Remove(this); canvasRenderer.Clear(); base.OnDisable(); }
-        protected override void OnRectTransformDimensionsChange() { SetVerticesDirty(); }
-        protected override void OnTransformParentChanged() { SetAllDirty(); }
 
         public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
         public virtual void SetLayoutDirty() { LayoutRebuilder.MarkLayoutForRebuild(rectTransform); }
@@ -193,8 +191,6 @@ namespace UnityEngine.UI
         }
 
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
-        public Vector2 PixelAdjustPoint(Vector2 point) => point;
-        public virtual void SetNativeSize() { }
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
         {
@@ -206,7 +202,6 @@ namespace UnityEngine.UI
     public abstract class MaskableGraphic : Graphic, IClippable, IMaskable, IMaterialModifier
     {
         [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
-        [SerializeField] private bool m_Maskable = true;
         public CullStateChangedEvent onCullStateChanged = new CullStateChangedEvent();
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
         public virtual void Cull(Rect clipRect, bool validRect)
@@ -273,16 +268,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public override void SetNativeSize()
-        {
-            var s = overrideSprite;
-            if (!s) return;
-            float ppu = pixelsPerUnit;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(s.rect.width / ppu, s.rect.height / ppu);
-            SetAllDirty();
-        }
-
         public override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
@@ -319,7 +304,6 @@ namespace UnityEngine.UI
         public virtual float preferredHeight => overrideSprite ? overrideSprite.rect.height / pixelsPerUnit : 0f;
         public virtual float flexibleHeight => -1f;
         public virtual int layoutPriority => 0;
-        public virtual bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera) => true;
     }
 
     public class RawImage : MaskableGraphic
@@ -329,13 +313,6 @@ namespace UnityEngine.UI
         public Texture texture { get => m_Texture; set { if (m_Texture != value) { m_Texture = value; SetAllDirty(); } } }
         public Rect uvRect { get => m_UVRect; set { m_UVRect = value; SetVerticesDirty(); } }
         public override Texture mainTexture => m_Texture ? m_Texture : (m_Material && m_Material.mainTexture ? m_Material.mainTexture : base.mainTexture);
-        public override void SetNativeSize()
-        {
-            var t = mainTexture;
-            if (!t) return;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(t.width * uvRect.width, t.height * uvRect.height);
-        }
         public override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
@@ -357,13 +334,11 @@ namespace UnityEngine.UI
         public bool showMaskGraphic = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Graphic graphic => GetComponent<Graphic>();
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
 
     public class RectMask2D : UIBehaviour
     {
-        private readonly HashSet<IClippable> clippables = new HashSet<IClippable>();
         public Vector4 padding;
         public RectTransform rectTransform => transform as RectTransform;
         public Rect canvasRect
@@ -378,7 +353,6 @@ namespace UnityEngine.UI
                 return Rect.MinMaxRect(Mathf.Min(a.x, b.x) + padding.x, Mathf.Min(a.y, b.y) + padding.y, Mathf.Max(a.x, b.x) - padding.z, Mathf.Max(a.y, b.y) - padding.w);
             }
         }
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
     }
 
     public abstract class BaseMeshEffect : UIBehaviour, IMeshModifier

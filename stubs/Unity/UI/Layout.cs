@@ -1,4 +1,4 @@
-// Stand-in for Unity UI's layout system (LayoutElement, Horizontal/Vertical/GridLayoutGroup, ContentSizeFitter, LayoutRebuilder, LayoutUtility): real sizes and positions from preferred sizes.
+// Stand-in for Unity UI's layout system (LayoutElement, Horizontal/VerticalLayoutGroup, ContentSizeFitter, LayoutRebuilder, LayoutUtility): real sizes and positions from preferred sizes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,7 +65,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] protected RectOffset m_Padding = new RectOffset();
         [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
-        protected Vector2 m_TotalMin, m_TotalPreferred, m_TotalFlexible;
 
         public RectOffset padding { get => m_Padding; set { m_Padding = value; SetDirty(); } }
         public TextAnchor childAlignment { get => m_ChildAlignment; set { m_ChildAlignment = value; SetDirty(); } }
@@ -101,7 +100,6 @@ namespace UnityEngine.UI
         protected void SetDirty() { if (rectTransform) LayoutRebuilder.MarkLayoutForRebuild(rectTransform); }
         protected override void OnEnable() { base.OnEnable(); SetDirty(); }
         protected override void OnDisable() { SetDirty(); base.OnDisable(); }
-        protected override void OnRectTransformDimensionsChange() { SetDirty(); }
 
         protected float GetStartOffset(int axis, float requiredSpaceWithoutPadding)
         {
@@ -141,7 +139,6 @@ namespace UnityEngine.UI
         [SerializeField] protected float m_Spacing;
         [SerializeField] protected bool m_ChildForceExpandWidth = true, m_ChildForceExpandHeight = true;
         [SerializeField] protected bool m_ChildControlWidth = true, m_ChildControlHeight = true;
-        [SerializeField] protected bool m_ChildScaleWidth, m_ChildScaleHeight;
         [SerializeField] protected bool m_ReverseArrangement;
         public float spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
         protected abstract bool IsVertical { get; }
@@ -233,72 +230,6 @@ namespace UnityEngine.UI
         public override void CalculateLayoutInputVertical() { }
         public override void SetLayoutHorizontal() => SetChildrenAlongAxis(0, true);
         public override void SetLayoutVertical() => SetChildrenAlongAxis(1, true);
-    }
-
-    public class GridLayoutGroup : LayoutGroup
-    {
-        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
-        public enum Axis { Horizontal, Vertical }
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
-        [SerializeField] private Vector2 m_CellSize = new Vector2(100f, 100f);
-        [SerializeField] private Vector2 m_Spacing;
-        [SerializeField] private Corner m_StartCorner;
-        [SerializeField] private Axis m_StartAxis;
-        [SerializeField] private Constraint m_Constraint;
-        [SerializeField] private int m_ConstraintCount = 2;
-        public Vector2 spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
-        public Constraint constraint { get => m_Constraint; set { m_Constraint = value; SetDirty(); } }
-
-        private void Counts(int n, out int columns, out int rows)
-        {
-            if (m_Constraint == Constraint.FixedColumnCount) { columns = m_ConstraintCount; rows = Mathf.CeilToInt(n / (float)columns); }
-            else if (m_Constraint == Constraint.FixedRowCount) { rows = m_ConstraintCount; columns = Mathf.CeilToInt(n / (float)rows); }
-            else
-            {
-                float width = rectTransform.rect.width - padding.horizontal + m_Spacing.x + 0.001f;
-                columns = Mathf.Max(1, Mathf.FloorToInt(width / (m_CellSize.x + m_Spacing.x)));
-                rows = Mathf.CeilToInt(n / (float)columns);
-            }
-            columns = Mathf.Max(1, Mathf.Min(columns, Mathf.Max(1, n)));
-            rows = Mathf.Max(1, rows);
-        }
-
-        internal override Vector3 GetTotal(int axis)
-        {
-            int n = rectChildren.Count;
-            int columns, rows;
-            if (axis == 0)
-            {
-                columns = m_Constraint == Constraint.FixedColumnCount ? m_ConstraintCount : m_Constraint == Constraint.FixedRowCount ? Mathf.CeilToInt(n / (float)m_ConstraintCount - 0.001f) : Mathf.CeilToInt(Mathf.Sqrt(n));
-                float w = padding.horizontal + (m_CellSize.x + m_Spacing.x) * columns - m_Spacing.x;
-                return new Vector3(w, w, 0f);
-            }
-            Counts(n, out columns, out rows);
-            float h = padding.vertical + (m_CellSize.y + m_Spacing.y) * rows - m_Spacing.y;
-            return new Vector3(h, h, 0f);
-        }
-        public override void CalculateLayoutInputVertical() { }
-        public override void SetLayoutHorizontal() => Arrange(0);
-        public override void SetLayoutVertical() => Arrange(1);
-        private void Arrange(int axis)
-        {
-            var children = rectChildren;
-            Counts(children.Count, out int columns, out int rows);
-            int cornerX = (int)m_StartCorner % 2, cornerY = (int)m_StartCorner / 2;
-            int cellsPerMain = m_StartAxis == Axis.Horizontal ? columns : rows;
-            var required = new Vector2(columns * m_CellSize.x + (columns - 1) * m_Spacing.x, rows * m_CellSize.y + (rows - 1) * m_Spacing.y);
-            var start = new Vector2(GetStartOffset(0, required.x), GetStartOffset(1, required.y));
-            for (int i = 0; i < children.Count; i++)
-            {
-                int x, y;
-                if (m_StartAxis == Axis.Horizontal) { x = i % cellsPerMain; y = i / cellsPerMain; }
-                else { x = i / cellsPerMain; y = i % cellsPerMain; }
-                if (cornerX == 1) x = columns - 1 - x;
-                if (cornerY == 1) y = rows - 1 - y;
-                if (axis == 0) SetChildAlongAxis(children[i], 0, start.x + (m_CellSize.x + m_Spacing.x) * x, m_CellSize.x);
-                else SetChildAlongAxis(children[i], 1, start.y + (m_CellSize.y + m_Spacing.y) * y, m_CellSize.y);
-            }
-        }
     }
 
     public class ContentSizeFitter : UIBehaviour, ILayoutSelfController

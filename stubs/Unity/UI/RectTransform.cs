@@ -5,7 +5,6 @@ namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     [Serializable]
     public class RectOffset
@@ -24,8 +23,6 @@ namespace UnityEngine
     {
         public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top, Bottom }
-        public delegate void ReapplyDrivenProperties(RectTransform driven);
-        public static event ReapplyDrivenProperties reapplyDrivenProperties;
 
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         private Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
@@ -202,13 +199,6 @@ namespace UnityEngine
             if (p) p.SyncChain();
             Sync();
         }
-
-        public void ForceUpdateRectTransforms()
-        {
-            SyncChain();
-            foreach (Transform child in this) if (child is RectTransform rc) rc.ForceUpdateRectTransforms();
-            reapplyDrivenProperties?.Invoke(this);
-        }
     }
 
     public static class RectTransformUtility
@@ -245,40 +235,6 @@ namespace UnityEngine
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
-        }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
-        {
-            var corners = new Vector3[4];
-            var rects = child.GetComponentsInChildren<RectTransform>(false);
-            if (rects.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
-            var toLocal = root.worldToLocalMatrix;
-            bool first = true;
-            var bounds = new Bounds();
-            foreach (var r in rects)
-            {
-                r.GetWorldCorners(corners);
-                foreach (var c in corners)
-                {
-                    var p = toLocal.MultiplyPoint3x4(c);
-                    if (first) { bounds = new Bounds(p, Vector3.zero); first = false; } else bounds.Encapsulate(p);
-                }
-            }
-            return bounds;
-        }
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
-
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
-
-        public static void FlipLayoutOnAxis(RectTransform rect, int axis, bool keepPositioning, bool recursive)
-        {
-            if (!rect) return;
-            var pivot = rect.pivot; pivot[axis] = 1f - pivot[axis]; rect.pivot = pivot;
-            var min = rect.anchorMin; var max = rect.anchorMax;
-            float tmp = min[axis]; min[axis] = 1f - max[axis]; max[axis] = 1f - tmp;
-            rect.anchorMin = min; rect.anchorMax = max;
-            if (!keepPositioning) { var ap = rect.anchoredPosition; ap[axis] = -ap[axis]; rect.anchoredPosition = ap; }
-            if (recursive) foreach (Transform child in rect) if (child is RectTransform rc) FlipLayoutOnAxis(rc, axis, keepPositioning, true);
         }
     }
 }

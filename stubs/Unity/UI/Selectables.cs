@@ -20,24 +20,10 @@ namespace UnityEngine.UI
     }
 
     [Serializable]
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
-    }
-
-    [Serializable]
-    public class AnimationTriggers
-    {
-        public string normalTrigger = "Normal", highlightedTrigger = "Highlighted", pressedTrigger = "Pressed", selectedTrigger = "Selected", disabledTrigger = "Disabled";
-    }
-
-    [Serializable]
     public struct Navigation
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode;
-        public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
@@ -47,13 +33,11 @@ namespace UnityEngine.UI
         private static readonly List<Selectable> all = new List<Selectable>();
 
         [SerializeField] private bool m_Interactable = true;
-        public Navigation navigation = Navigation.defaultNavigation;
         public Transition transition = Transition.ColorTint;
         public ColorBlock colors = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic;
         private bool isPointerInside, isPointerDown, hasSelection;
 
-        public static Selectable[] allSelectablesArray { get { all.RemoveAll(s => !s); return all.ToArray(); } }
         public bool interactable { get => m_Interactable; set { m_Interactable = value; DoStateTransition(currentSelectionState, false); } }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public Animator animator => GetComponent<Animator>();
@@ -176,8 +160,7 @@ namespace UnityEngine.UI
         public bool vertical = true;
         public MovementType movementType = MovementType.Elastic;
         public float scrollSensitivity = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility, verticalScrollbarVisibility;
-        public float horizontalScrollbarSpacing, verticalScrollbarSpacing;
+        public ScrollbarVisibility verticalScrollbarVisibility;
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
         public Vector2 velocity { get; set; }
 
@@ -189,7 +172,6 @@ namespace UnityEngine.UI
             get => m_VerticalScrollbar;
             set { if (m_VerticalScrollbar) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalFromBar); m_VerticalScrollbar = value; if (value) value.onValueChanged.AddListener(SetVerticalFromBar); }
         }
-        private void SetHorizontalFromBar(float v) => SetNormalized(v, 0, false);
         private void SetVerticalFromBar(float v) => SetNormalized(v, 1, false);
 
         // Content is measured in the viewport's space: normalized 0 shows the content's bottom/left edge, 1 its top/right edge.
@@ -260,15 +242,10 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [SerializeField] private string m_Text = "";
         public int characterLimit;
-        public ContentType contentType;
-        public LineType lineType;
-        public bool readOnly;
         public Graphic placeholder;
         public SubmitEvent onEndEdit = new SubmitEvent();
         public SubmitEvent onSubmit = new SubmitEvent();
@@ -286,7 +263,6 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(m_Text);
             }
         }
-        public void SetTextWithoutNotify(string input) { m_Text = input ?? ""; }
         public void ActivateInputField() { isFocused = true; }
         public void DeactivateInputField() { if (isFocused) { isFocused = false; onEndEdit.Invoke(m_Text); } }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
