@@ -33,7 +33,7 @@ namespace JujutsuKaisenCore.Tests
             return seen.Find(r => r.attackerBody == gojo && r.victimBody == beetle);
         }
 
-        // Job 23: a jab that rolls the Black Flash lands at 2.5 times its force as a crit, raises the caption and puts Gojo in the zone;
+        // Black Flash: a jab that rolls the Black Flash lands at 2.5 times its force as a crit, raises the caption and puts Gojo in the zone;
         // one that does not roll is a plain blow.
         [Fact]
         public void JabBlackFlashHitsHarderShowsCaptionAndOpensTheZone()
@@ -56,7 +56,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.DoesNotContain("bdJujutsuBlackFlashZone", Game.Status());
         }
 
-        // Job 23: jjk_beetle_flash 100 makes every beetle headbutt a Black Flash (x2.5, crit); off returns to the 1 % constant.
+        // Black Flash: jjk_beetle_flash 100 makes every beetle headbutt a Black Flash (x2.5, crit); off returns to the 1 % constant.
         [Fact]
         public void BeetleFlashConsoleForcesTheHeadbutt()
         {
@@ -83,7 +83,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.Contains("back to the constant, 1%", Printed);
         }
 
-        // Job 24: Gojo's kills pay 35 % of the experience while every player is a Jujutsu character, the full amount in a mixed lobby;
+        // Experience scaling and kill credit: Gojo's kills pay 35 % of the experience while every player is a Jujutsu character, the full amount in a mixed lobby;
         // a kill another player lands on a victim Gojo hit within 4 s pays him half its energy.
         [Fact]
         public void ExperienceIsScaledAndAssistsEarnEnergy()
@@ -91,34 +91,31 @@ namespace JujutsuKaisenCore.Tests
             CharacterBody gojo = NewRun();
             TeamManager teams = TeamManager.instance;
             ulong before = teams.GetTeamExperience(TeamIndex.Player);
-            Mod.Hit(Spawn("BeetleBody", 8f, 0f, 0f), gojo, 10000f);
+            Hit(Spawn("BeetleBody", 8f, 0f, 0f), gojo, 10000f);
             Assert.Equal(before + 7UL, teams.GetTeamExperience(TeamIndex.Player));
 
             Play("aim 1 0 0", "key Z down", "wait 0.3", "key Z up", "wait 0.2");
             CharacterBody ally = Spawn("CommandoBody", -8f, 0f, 0f, TeamIndex.Player);
             CharacterBody tagged = Spawn("BeetleBody", 0f, 0f, 8f);
             CharacterBody untouched = Spawn("BeetleBody", 0f, 0f, -8f);
-            Mod.Hit(tagged, gojo, 1f);
-            float energy = Mod.Energy(gojo);
-            Mod.Hit(untouched, ally, 10000f);
-            Assert.Equal(energy, Mod.Energy(gojo), 2);
-            Mod.Hit(tagged, ally, 10000f);
+            Hit(tagged, gojo, 1f);
+            float energy = Energy(gojo);
+            Hit(untouched, ally, 10000f);
+            Assert.Equal(energy, Energy(gojo), 2);
+            Hit(tagged, ally, 10000f);
             // Half of a plain kill's 5, at the level's pay scale (the ally's kill just levelled the team).
             float scale = Mod.Read<float>(Mod.Part(gojo.gameObject, "CursedEnergyController"), "KillIncomeScale");
-            Assert.Equal(energy + 2.5f * scale, Mod.Energy(gojo), 2);
+            Assert.Equal(energy + 2.5f * scale, Energy(gojo), 2);
 
             GameObject allyMaster = ally.master.gameObject;
             allyMaster.AddComponent<PlayerCharacterMasterController>();
             try
             {
                 before = teams.GetTeamExperience(TeamIndex.Player);
-                Mod.Hit(Spawn("BeetleBody", 8f, 0f, 0f), gojo, 10000f);
+                Hit(Spawn("BeetleBody", 8f, 0f, 0f), gojo, 10000f);
                 Assert.Equal(before + 20UL, teams.GetTeamExperience(TeamIndex.Player));
             }
             finally { UnityEngine.Object.DestroyImmediate(allyMaster); }
         }
-
-        private static CharacterBody Spawn(string body, float x, float y, float z, TeamIndex team = TeamIndex.Monster) =>
-            Game.Spawn(body, new Vector3(x, y, z), team);
     }
 }

@@ -60,8 +60,31 @@ namespace JujutsuKaisenCore.Tests
             return Game.PlayerBody;
         }
 
-        protected static CharacterBody Spawn(string body, float x, float y, float z) =>
-            Game.Spawn(body, new Vector3(x, y, z), TeamIndex.Monster);
+        protected static CharacterBody Spawn(string body, float x, float y, float z, TeamIndex team = TeamIndex.Monster) =>
+            Game.Spawn(body, new Vector3(x, y, z), team);
+
+        /// <summary>Mahoraga's body on the given side, if one stands.</summary>
+        protected static CharacterBody Mahoraga(TeamIndex team = TeamIndex.Player) =>
+            CharacterMaster.readOnlyInstancesList
+                .Select(m => m ? m.GetBody() : null)
+                .FirstOrDefault(b => b && b.name.StartsWith("MahoragaBody") && b.teamComponent.teamIndex == team);
+
+        protected static int Buffs(CharacterBody body, string buff) => body.GetBuffCount(BuffCatalog.FindBuffIndex(buff));
+
+        /// <summary>The cursed energy on a body (the mod's meter is internal to it).</summary>
+        protected static float Energy(CharacterBody body) => Mod.Read<float>(Mod.Part(body.gameObject, "CursedEnergyController"), "Current");
+
+        /// <summary>One plain hit from the attacker (null: the world); returns what it cost the victim.</summary>
+        protected static float Hit(CharacterBody victim, CharacterBody attacker, float damage, float procCoefficient = 1f)
+        {
+            float before = victim.healthComponent.combinedHealth;
+            victim.healthComponent.TakeDamage(new DamageInfo
+            {
+                attacker = attacker ? attacker.gameObject : null, inflictor = attacker ? attacker.gameObject : null,
+                damage = damage, position = victim.corePosition, procCoefficient = procCoefficient, damageColorIndex = DamageColorIndex.Default,
+            });
+            return before - victim.healthComponent.combinedHealth;
+        }
 
         protected static T On<T>(CharacterBody body) where T : Component => body ? body.GetComponent<T>() : null;
     }

@@ -30,12 +30,6 @@ namespace JujutsuKaisenCore.Tests
         internal static Component Meter(CharacterBody body) =>
             body.GetComponents<Component>().First(c => c.GetType().Name == "CursedEnergyController");
 
-        internal static float Energy(CharacterBody body)
-        {
-            Component meter = Meter(body);
-            return (float)meter.GetType().GetProperty("Current", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(meter);
-        }
-
         internal static void Drain(CharacterBody body, float amount)
         {
             Component meter = Meter(body);

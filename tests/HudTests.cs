@@ -16,7 +16,7 @@ namespace JujutsuKaisenCore.Tests
         private static string Slot(string screen, int index) =>
             Regex.Match(screen, "JujutsuSkillStrip\\n[\\s\\S]*?Slot" + index + "\\n([\\s\\S]*?)(?=\\n\\s*Slot\\d|\\n\\s*JujutsuStanceButton)").Groups[1].Value;
 
-        // Job 18: the HUD strip shows RED / BLUE / DOMAIN with their keys; spent Red stocks show the count and the cooldown,
+        // Skill strip: the HUD strip shows RED / BLUE / DOMAIN with their keys; spent Red stocks show the count and the cooldown,
         // and a standing domain shows its clock.
         [Fact]
         public void SkillStripShowsBindsStocksCooldownsAndTheDomainClock()
@@ -45,7 +45,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.Matches("Overlay \"[0-9.]+\"", red);
         }
 
-        // Job 18: character select lists Gojo's nine skills in a scrolling skills tab; the loadout rows shrink their buttons to fit a
+        // Skill strip: character select lists Gojo's nine skills in a scrolling skills tab; the loadout rows shrink their buttons to fit a
         // narrow panel and give the sizes back when it widens.
         [Fact]
         public void CharacterSelectScrollsTheSkillsAndLoadoutRowsFit()

@@ -11,29 +11,6 @@ namespace JujutsuKaisenCore.Tests
     {
         public MahoragaTests(GameFixture fixture) : base(fixture) { }
 
-        private static CharacterBody Mahoraga(TeamIndex team = TeamIndex.Player) =>
-            CharacterMaster.readOnlyInstancesList
-                .Select(m => m ? m.GetBody() : null)
-                .FirstOrDefault(b => b && b.name.StartsWith("MahoragaBody") && b.teamComponent.teamIndex == team);
-
-        private static int Buffs(CharacterBody body, string buff) => body.GetBuffCount(BuffCatalog.FindBuffIndex(buff));
-
-        // Takes one plain hit from the attacker and returns what it cost the victim.
-        private static float Hit(CharacterBody victim, CharacterBody attacker, float damage)
-        {
-            HealthComponent health = victim.healthComponent;
-            float before = health.combinedHealth;
-            health.TakeDamage(new DamageInfo
-            {
-                damage = damage,
-                attacker = attacker.gameObject,
-                position = victim.corePosition,
-                procCoefficient = 0f,
-                damageType = DamageType.Generic,
-            });
-            return before - health.combinedHealth;
-        }
-
         [Fact]
         public void SummonedMahoragaGuardsAdaptsShelterAndShowsOnHud()
         {

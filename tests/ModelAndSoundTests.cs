@@ -11,7 +11,7 @@ using Xunit;
 
 namespace JujutsuKaisenCore.Tests
 {
-    // Imported models and outfits (job 26) and sound (job 27), through the mod's own loaders. The real files are not in the
+    // Imported models and outfits, and sound, through the mod's own loaders. The real files are not in the
     // repository, so before the game boots (it boots once per test process) small generated files in the same formats are
     // written into the plugin's assets/ folder beside GojoSatoruMod.dll; the mod reads them at Awake as it would the real ones.
     public sealed class ModelAndSoundTests : GameTest

@@ -17,9 +17,9 @@ namespace JujutsuKaisenCore.Tests
         private static readonly Type[] Messages = typeof(GojoSatoruMod.Plugin).Assembly.GetTypes()
             .Where(t => typeof(INetMessage).IsAssignableFrom(t) && !t.IsAbstract).ToArray();
 
-        // Every message the mod sends reads back, field for field, what it wrote, and is registered so that Send delivers it.
+        // Every message the mod sends reads back, field for field, what it wrote, and Send delivers it to its handler without an error.
         [Fact]
-        public void EveryMessageRoundTripsThroughWriterAndReaderAndIsRegistered()
+        public void EveryMessageRoundTripsThroughWriterAndReaderToItsHandler()
         {
             Assert.True(Messages.Length >= 19);
             foreach (Type type in Messages)
@@ -34,12 +34,10 @@ namespace JujutsuKaisenCore.Tests
                 received.Deserialize(new NetworkReader(writer.ToArray()));
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                     Assert.True(Same(field.GetValue(sent), field.GetValue(received)), type.Name + "." + field.Name + " did not read back");
-                Assert.True(NetworkingAPIRegistered(type), type.Name + " is not registered");
+                sent.Send(NetworkDestination.Server | NetworkDestination.Clients);
             }
+            Assert.DoesNotContain(":R2API.Networking]", Printed);
         }
-
-        private static bool NetworkingAPIRegistered(Type type) =>
-            (bool)typeof(NetworkingAPI).GetMethod("IsRegistered", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { type });
 
         private static bool Same(object a, object b)
         {

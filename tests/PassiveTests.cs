@@ -30,27 +30,18 @@ namespace JujutsuKaisenCore.Tests
         public static Type Type(string name) => typeof(Mod).Assembly.GetReferencedAssemblies()
             .Select(Assembly.Load).SelectMany(a => a.GetTypes()).First(t => t.Name == name);
 
-        public static float Energy(CharacterBody body) => Read<float>(Part(body.gameObject, "CursedEnergyController"), "Current");
-
         /// <summary>The number the cursed energy bar on the HUD shows.</summary>
         public static int BarValue() => int.Parse(Regex.Match(Game.Screen(), "Caption \"CURSED ENERGY\"[\\s\\S]*?Value \"(\\d+)\"").Groups[1].Value);
 
         /// <summary>Every line printed, diagnostic detail included (the mod folds repeats otherwise).</summary>
         public static void Verbose(bool on) => StandIn.Host.Plugin.Config.Bind("13 - Diagnostics", "Diagnostic logging", false, "").Value = on;
-
-        public static void Hit(CharacterBody victim, CharacterBody attacker, float damage) =>
-            victim.healthComponent.TakeDamage(new DamageInfo
-            {
-                attacker = attacker ? attacker.gameObject : null, inflictor = attacker ? attacker.gameObject : null,
-                damage = damage, position = victim.corePosition, procCoefficient = 1f, damageColorIndex = DamageColorIndex.Default,
-            });
     }
 
     public sealed class PassiveTests : GameTest
     {
         public PassiveTests(GameFixture fixture) : base(fixture) { }
 
-        // Job 13: enemies inside the 16 m shell move slower the closer they stand; a hostile shot is stopped at 4.5 m and then destroyed.
+        // Infinity: enemies inside the 16 m shell move slower the closer they stand; a hostile shot is stopped at 4.5 m and then destroyed.
         [Fact]
         public void InfinitySlowsNearEnemiesAndStopsTheirShots()
         {
@@ -63,7 +54,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.InRange(distance, 1f, 15f);
             Assert.InRange(near.moveSpeed, 6f / (1f + 1.5f * (1f - distance / 16f)) - 0.3f, 6f / (1f + 1.5f * (1f - distance / 16f)) + 0.3f);
 
-            Mod.Hit(near, gojo, 10000f);
+            Hit(near, gojo, 10000f);
             GameObject prefab = Engine.NewPrefab("TestSpitProjectile", typeof(Rigidbody), typeof(SphereCollider), typeof(TeamFilter),
                 typeof(ProjectileController), typeof(ProjectileDamage), typeof(ProjectileSimple), typeof(ProjectileSingleTargetImpact));
             prefab.GetComponent<ProjectileSimple>().desiredForwardSpeed = 30f;
@@ -84,7 +75,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.Equal(6f, far.moveSpeed, 2);
         }
 
-        // Job 14: the Six Eyes mend 3 % of full health a second, missing health first and the rest as barrier, and read the stage
+        // Six Eyes: the Six Eyes mend 3 % of full health a second, missing health first and the rest as barrier, and read the stage
         // (chests within 80 m revealed) three seconds in.
         [Fact]
         public void SixEyesMendThenShieldAndRevealChests()
@@ -104,7 +95,7 @@ namespace JujutsuKaisenCore.Tests
                 HealthComponent health = gojo.healthComponent;
                 float tick = 0.03f * health.fullCombinedHealth;
 
-                Mod.Hit(gojo, null, 60f);
+                Hit(gojo, null, 60f);
                 Assert.Equal(0f, health.barrier);
                 float hurt = health.health;
                 Play("wait 1");
@@ -112,7 +103,7 @@ namespace JujutsuKaisenCore.Tests
 
                 // A wound smaller than one tick: the tick closes it and the rest becomes barrier.
                 Play("wait 20");
-                Mod.Hit(gojo, null, (health.barrier + 2f) * (1f + gojo.armor / 100f));
+                Hit(gojo, null, (health.barrier + 2f) * (1f + gojo.armor / 100f));
                 float missing = health.fullHealth - health.health;
                 Assert.InRange(missing, 0.5f, tick - 0.5f);
                 for (int i = 0; i < 60 && health.health < health.fullHealth; i++) Engine.Step(0.02f);
@@ -127,7 +118,7 @@ namespace JujutsuKaisenCore.Tests
             finally { ChestRevealer.onRevealed -= seen; }
         }
 
-        // Job 15: a jump pressed in the air starts flight (gravity off, altitude held, energy drained); two quick presses end it.
+        // Flight: a jump pressed in the air starts flight (gravity off, altitude held, energy drained); two quick presses end it.
         [Fact]
         public void JumpInTheAirFliesOnEnergyAndDoubleTapDrops()
         {
@@ -140,11 +131,11 @@ namespace JujutsuKaisenCore.Tests
             Play("key Space down", "wait 0.06", "key Space up", "wait 0.1");
             Assert.True(Mod.Read<bool>(flight, "IsFlightActive"));
             Assert.False(gojo.characterMotor.useGravity);
-            float height = gojo.transform.position.y, energy = Mod.Energy(gojo);
+            float height = gojo.transform.position.y, energy = Energy(gojo);
             Play("wait 2");
             Assert.Equal(height, gojo.transform.position.y, 1);
             // 4 a second drained against 2.25 a second of regeneration.
-            Assert.InRange(energy - Mod.Energy(gojo), 2.5f, 5f);
+            Assert.InRange(energy - Energy(gojo), 2.5f, 5f);
 
             Play("key Space down", "wait 0.06", "key Space up", "wait 0.1", "key Space down", "wait 0.06", "key Space up", "wait 0.05");
             Assert.False(Mod.Read<bool>(flight, "IsFlightActive"));
@@ -155,7 +146,7 @@ namespace JujutsuKaisenCore.Tests
 
         private static string StanceLabel() => Regex.Match(Game.Screen(), "JujutsuStanceButton[\\s\\S]*?Label \"(\\w+)\"").Groups[1].Value;
 
-        // Job 16: B flips the stance, the HUD button shows it, and the next body starts in the stance last chosen.
+        // Stance: B flips the stance, the HUD button shows it, and the next body starts in the stance last chosen.
         [Fact]
         public void StanceKeyTogglesAndIsRemembered()
         {
@@ -184,7 +175,7 @@ namespace JujutsuKaisenCore.Tests
 
         private static object WeaponState(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
 
-        // Job 17: Red held speaks its three lines as captions, each paid from the bar, and a sealed chant carries its full tier
+        // Chant: Red held speaks its three lines as captions, each paid from the bar, and a sealed chant carries its full tier
         // (the bonus) into the throw; let go after the vow binds but before it seals, the vow breaks and the chant is locked.
         [Fact]
         public void HeldRedChantsForABonusAndABrokenVowLocksTheChant()
@@ -195,12 +186,12 @@ namespace JujutsuKaisenCore.Tests
             {
                 Play("aim 1 0 0", "key Z down", "wait 1");
                 Assert.Equal("Phase", ChantLine());
-                float afterOne = Mod.Energy(gojo);
+                float afterOne = Energy(gojo);
                 Play("wait 0.5");
                 Assert.Equal("Paramita", ChantLine());
                 Play("wait 0.5");
                 Assert.Equal("Pillar of light", ChantLine());
-                Assert.InRange(afterOne - Mod.Energy(gojo), 2f * 9.72f - 2.25f - 0.3f, 2f * 9.72f + 0.1f);
+                Assert.InRange(afterOne - Energy(gojo), 2f * 9.72f - 2.25f - 0.3f, 2f * 9.72f + 0.1f);
                 Play("wait 1.1");
                 object thrown = WeaponState(gojo);
                 Assert.Equal("ReversalRedFlightState", thrown.GetType().Name);

@@ -9,13 +9,6 @@ namespace JujutsuKaisenCore.Tests
     {
         public ShrineAndRingTests(GameFixture fixture) : base(fixture) { }
 
-        private static CharacterBody Mahoraga(TeamIndex team) =>
-            CharacterMaster.readOnlyInstancesList
-                .Select(m => m ? m.GetBody() : null)
-                .FirstOrDefault(b => b && b.name.StartsWith("MahoragaBody") && b.teamComponent.teamIndex == team);
-
-        private static int Buffs(CharacterBody body, string buff) => body.GetBuffCount(BuffCatalog.FindBuffIndex(buff));
-
         private static int Rings(CharacterBody body) =>
             body.inventory.GetItemCount(ItemCatalog.allItemDefs.First(d => d.name == "JujutsuMahoragaRing"));
 
@@ -27,20 +20,6 @@ namespace JujutsuKaisenCore.Tests
                 position = victim.corePosition,
                 damageType = DamageType.BypassArmor,
             });
-
-        private static float Hit(CharacterBody victim, CharacterBody attacker, float damage)
-        {
-            float before = victim.healthComponent.combinedHealth;
-            victim.healthComponent.TakeDamage(new DamageInfo
-            {
-                damage = damage,
-                attacker = attacker.gameObject,
-                position = victim.corePosition,
-                procCoefficient = 0f,
-                damageType = DamageType.Generic,
-            });
-            return before - victim.healthComponent.combinedHealth;
-        }
 
         [Fact]
         public void ShrineWakesTheGuardianWhoseDeathDropsTheRingThatCallsHim()
