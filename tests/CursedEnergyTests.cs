@@ -14,7 +14,7 @@ namespace JujutsuKaisenCore.Tests
     {
         public CursedEnergyTests(GameFixture fixture) : base(fixture) { }
 
-        // Job 12: the bar on the HUD starts full, Red (Z) takes a third of it, the bar shows what is left, and it grows back on the clock.
+        // Cursed energy: the bar on the HUD starts full, Red (Z) takes a third of it, the bar shows what is left, and it grows back on the clock.
         [Fact]
         public void RedSpendsAThirdAndTheBarRegrows()
         {
@@ -23,22 +23,22 @@ namespace JujutsuKaisenCore.Tests
             Assert.Equal(100, Mod.BarValue());
 
             Play("aim 1 0 0", "key Z down", "wait 0.3", "key Z up", "wait 1");
-            float left = Mod.Energy(gojo);
+            float left = Energy(gojo);
             Assert.InRange(left, 100f - 33.34f, 100f - 33.33f + 1.5f * 2.25f);
             Assert.InRange(Mod.BarValue(), Mathf.Floor(left) - 1, Mathf.Ceil(left) + 1);
 
             Play("wait 2");
-            Assert.Equal(left + 2f * 2.25f, Mod.Energy(gojo), 1);
+            Assert.Equal(left + 2f * 2.25f, Energy(gojo), 1);
         }
 
-        // Job 12: a cast the bar cannot pay is refused (no energy, no stock taken) and the bar flags the shortfall.
+        // Cursed energy: a cast the bar cannot pay is refused (no energy, no stock taken) and the bar flags the shortfall.
         [Fact]
         public void ShortBarRefusesTheCast()
         {
             CharacterBody gojo = NewRun();
             // Red and Blue take two thirds; the Blue field then drains 15 a second.
             Play("aim 1 0 0", "key Z down", "wait 0.3", "key Z up", "wait 0.3", "key X down", "wait 0.3", "key X up", "wait 0.6");
-            float before = Mod.Energy(gojo);
+            float before = Energy(gojo);
             Assert.InRange(before, 10f, 30f);
             GenericSkill red = Array.Find(gojo.GetComponents<GenericSkill>(), s => s.skillDef && s.skillDef.skillName == "GojoRed");
             Assert.NotNull(red);
@@ -49,7 +49,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.Matches("Shortfall \\[Image #", Game.Screen());
             Play("key Z up", "wait 0.1");
             Assert.Equal(stock, red.stock);
-            Assert.True(Mod.Energy(gojo) <= before, "nothing was paid, the Blue field drains on");
+            Assert.True(Energy(gojo) <= before, "nothing was paid, the Blue field drains on");
             Play("wait 1");
             Assert.Matches("Shortfall \\[Image off\\]", Game.Screen());
         }
@@ -60,23 +60,23 @@ namespace JujutsuKaisenCore.Tests
         {
             CharacterBody gojo = NewRun();
             Play("give Bandolier 10", "aim 1 0 0", "key Z down", "wait 0.3", "key Z up", "wait 0.3", "key X down", "wait 0.3", "key X up", "wait 0.1", "key X tap", "wait 3");
-            float energy = Mod.Energy(gojo);
+            float energy = Energy(gojo);
             AmmoPickup pack = null;
             for (int kills = 0; kills < 12 && !pack; kills++)
             {
-                Mod.Hit(Spawn("BeetleBody", 0f, 0f, -6f), gojo, 10000f);
-                if (kills == 0) Assert.Equal(energy + 5f, Mod.Energy(gojo), 2);
+                Hit(Spawn("BeetleBody", 0f, 0f, -6f), gojo, 10000f);
+                if (kills == 0) Assert.Equal(energy + 5f, Energy(gojo), 2);
                 pack = UnityEngine.Object.FindObjectOfType<AmmoPickup>();
             }
             Assert.NotNull(pack);
 
             // The kill pay's ceiling (30) fills again in 3 s; the pack then pays its 20 (scaled with the pool as kills level Gojo up) as he walks over it.
             Play("wait 3");
-            energy = Mod.Energy(gojo);
+            energy = Energy(gojo);
             float pays = 20f * Mod.Read<float>(Mod.Part(gojo.gameObject, "CursedEnergyController"), "KillIncomeScale");
             Play("aim 0 0 -1", "key W down", "wait 1.2", "key W up");
             Assert.False(pack, "the pack is taken");
-            Assert.InRange(Mod.Energy(gojo) - energy, pays, pays + 4f);
+            Assert.InRange(Energy(gojo) - energy, pays, pays + 4f);
         }
 
         // Cursed energy: the second player falling within 60 m of Gojo leaves him grieving (+60 energy, +30 % damage for 12 s).
@@ -85,18 +85,18 @@ namespace JujutsuKaisenCore.Tests
         {
             Play("run Gojo Commando", "aim 1 0 0", "key Z down", "wait 0.3", "key Z up", "wait 0.5");
             CharacterBody gojo = Game.PlayerBody, ally = Game.SecondPlayerMaster.GetBody();
-            float energy = Mod.Energy(gojo), damage = gojo.damage;
+            float energy = Energy(gojo), damage = gojo.damage;
             Assert.True(energy < 90f);
-            Mod.Hit(ally, Spawn("BeetleBody", -12f, 0f, 0f), 100000f);
+            Hit(ally, Spawn("BeetleBody", -12f, 0f, 0f), 100000f);
             Assert.False(ally.healthComponent.alive);
-            Assert.Equal(Mathf.Min(energy + 60f, 100f), Mod.Energy(gojo), 2);
+            Assert.Equal(Mathf.Min(energy + 60f, 100f), Energy(gojo), 2);
             Assert.Contains("bdJujutsuGrief", Game.Status());
             Assert.Contains("grief: fallen=CommandoBody(Clone) grieving=1 paid=1", Printed);
             gojo.RecalculateStats();
             Assert.Equal(damage * 1.3f, gojo.damage, 2);
         }
 
-        // Job 12: a client reports its own bar to the server, and the report replaces the server's view (clamped to the bar).
+        // Cursed energy: a client reports its own bar to the server, and the report replaces the server's view (clamped to the bar).
         [Fact]
         public void ClientReportSetsTheServersBar()
         {
@@ -108,9 +108,9 @@ namespace JujutsuKaisenCore.Tests
             Assert.Contains("energy: first report netId=" + gojo.netId + " value=100.0", Printed);
 
             new CursedEnergyMessage(gojo.netId, 42f).Send(NetworkDestination.Server);
-            Assert.Equal(42f, Mod.Energy(gojo), 2);
+            Assert.Equal(42f, Energy(gojo), 2);
             new CursedEnergyMessage(gojo.netId, 500f).Send(NetworkDestination.Server);
-            Assert.Equal(100f, Mod.Energy(gojo), 2);
+            Assert.Equal(100f, Energy(gojo), 2);
         }
     }
 }

@@ -20,13 +20,8 @@ namespace TMPro
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
         Converted = 65535,
     }
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
-    public enum VertexSortingOrder { Normal, Reverse }
     public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
     public enum TMP_TextElementType { Character, Sprite }
 
@@ -39,32 +34,18 @@ namespace TMPro
         public TMP_Character(uint unicode, uint glyphIndex) { this.unicode = unicode; this.glyphIndex = glyphIndex; }
     }
 
-    [Serializable]
-    public struct FaceInfo
-    {
-        public string familyName, styleName;
-        public float pointSize, scale, lineHeight, ascentLine, capLine, meanLine, baseline, descentLine, underlineOffset, underlineThickness;
-    }
-
     public class TMP_Asset : ScriptableObject
     {
-        public int hashCode;
         public Material material;
-        public int materialHashCode;
     }
 
     public class TMP_FontAsset : TMP_Asset
     {
         private Dictionary<uint, TMP_Character> m_Lookup;
-        public FaceInfo faceInfo = new FaceInfo { pointSize = 90f, scale = 1f, lineHeight = 108f, ascentLine = 85f, capLine = 64f, meanLine = 46f, baseline = 0f, descentLine = -22f };
         public AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Static;
         public Font sourceFontFile;
         public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
         public Texture2D atlasTexture;
-        public Texture2D[] atlasTextures = new Texture2D[0];
-        public bool isMultiAtlasTexturesEnabled;
-        public float normalStyle, normalSpacingOffset, boldStyle = 0.75f, boldSpacing = 7f, italicStyle = 35;
-        public byte tabSize = 10;
 
         // Characters a new asset has: printable ASCII and Latin-1; add more with AddCharacters, or make it dynamic.
         public Dictionary<uint, TMP_Character> characterLookupTable
@@ -80,35 +61,6 @@ namespace TMPro
                 return m_Lookup;
             }
         }
-        public List<TMP_Character> characterTable => characterLookupTable.Values.ToList();
-
-        public static TMP_FontAsset CreateFontAsset(Font font)
-        {
-            if (font == null) return null;
-            var asset = CreateInstance<TMP_FontAsset>();
-            asset.name = font.name + " SDF";
-            asset.sourceFontFile = font;
-            asset.atlasPopulationMode = AtlasPopulationMode.Dynamic;
-            asset.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = asset.name + " Material" };
-            asset.atlasTexture = new Texture2D(1024, 1024, TextureFormat.Alpha8, false) { name = asset.name + " Atlas" };
-            asset.atlasTextures = new[] { asset.atlasTexture };
-            return asset;
-        }
-
-        public bool AddCharacters(string characters) => AddCharacters(characters, out string _);
-        public bool AddCharacters(string characters, out string missingCharacters)
-        {
-            var missing = new StringBuilder();
-            foreach (char ch in characters ?? "")
-            {
-                if (atlasPopulationMode == AtlasPopulationMode.Static && sourceFontFile == null) { missing.Append(ch); continue; }
-                characterLookupTable[ch] = new TMP_Character(ch, ch);
-            }
-            missingCharacters = missing.ToString();
-            return missingCharacters.Length == 0;
-        }
-        public void AddCharacters(IEnumerable<uint> unicodes) { foreach (var u in unicodes) characterLookupTable[u] = new TMP_Character(u, u); }
-        public void ClearFontAssetData(bool setAtlasSizeToZero = false) { m_Lookup = null; }
 
         private bool Has(uint unicode, bool searchFallbacks, bool tryAddCharacter, HashSet<TMP_FontAsset> visited)
         {
@@ -138,28 +90,12 @@ namespace TMPro
                 if (!char.IsControl(c) && !Has(c, searchFallbacks, tryAddCharacter, new HashSet<TMP_FontAsset>())) missingCharacters.Add(c);
             return missingCharacters.Count == 0;
         }
-        public static string GetCharacters(TMP_FontAsset fontAsset) => fontAsset ? new string(fontAsset.characterLookupTable.Keys.Where(k => k <= 0xFFFF).Select(k => (char)k).ToArray()) : "";
     }
-
-    public class TMP_SpriteAsset : TMP_Asset
-    {
-        public Texture spriteSheet;
-        public List<TMP_SpriteAsset> fallbackSpriteAssets = new List<TMP_SpriteAsset>();
-    }
-
-    public class TMP_StyleSheet : ScriptableObject { }
 
     public static class TMP_Settings
     {
         public static TMP_FontAsset defaultFontAsset { get; set; }
-        public static List<TMP_FontAsset> fallbackFontAssets { get; set; } = new List<TMP_FontAsset>();
-        public static TMP_SpriteAsset defaultSpriteAsset { get; set; }
-        public static float defaultFontSize { get; set; } = 36f;
         public static bool enableWordWrapping { get; set; } = true;
-        public static bool enableKerning { get; set; } = true;
-        public static bool matchMaterialPreset => true;
-        public static string leadingCharacters => "([｛〔〈《「『【〘〖〝‘“｟«";
-        public static string followingCharacters => ")]｝〕〉》」』】〙〗〟’”｠»ヽヾーァィゥェォッャュョヮヵヶぁぃぅぇぉっゃゅょゎゕゖㇰㇱㇲㇳㇴㇵㇶㇷㇸㇹㇺㇻㇼㇽㇾㇿ々〻‐゠–〜?!‼⁇⁈⁉・、%,.:;。！？］）：；＝}¢°\"†‡℃〆％，．";
     }
 
     public struct TMP_CharacterInfo
@@ -170,7 +106,6 @@ namespace TMPro
         public bool isVisible;
         public int lineNumber;
         public int pageNumber;
-        public int wordNumber;
         public float pointSize;
         public float origin, xAdvance, ascender, descender, baseLine, scale;
         public Vector3 bottomLeft, topLeft, topRight, bottomRight;
@@ -183,24 +118,8 @@ namespace TMPro
     {
         public int characterCount, visibleCharacterCount, spaceCount, wordCount;
         public int firstCharacterIndex, firstVisibleCharacterIndex, lastCharacterIndex, lastVisibleCharacterIndex;
-        public float length, lineHeight, ascender, baseline, descender, maxAdvance, width;
+        public float length, lineHeight, ascender, baseline, descender, width;
         public TextAlignmentOptions alignment;
-    }
-
-    public struct TMP_WordInfo
-    {
-        public int firstCharacterIndex, lastCharacterIndex, characterCount;
-        public TMP_Text textComponent;
-        public string GetWord() => textComponent ? textComponent.GetParsedText().Substring(firstCharacterIndex, characterCount) : "";
-    }
-
-    public struct TMP_LinkInfo
-    {
-        public TMP_Text textComponent;
-        public int hashCode, linkIdFirstCharacterIndex, linkIdLength, linkTextfirstCharacterIndex, linkTextLength;
-        internal string id, linkText;
-        public string GetLinkID() => id ?? "";
-        public string GetLinkText() => linkText ?? "";
     }
 
     public class TMP_TextInfo
@@ -208,8 +127,6 @@ namespace TMPro
         public TMP_Text textComponent;
         public int characterCount, spriteCount, spaceCount, wordCount, linkCount, lineCount, pageCount = 1, materialCount = 1;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
-        public TMP_WordInfo[] wordInfo = new TMP_WordInfo[4];
-        public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
         public TMP_LineInfo[] lineInfo = new TMP_LineInfo[2];
         public TMP_TextInfo() { }
         public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
@@ -326,35 +243,13 @@ namespace TMPro
         [NonSerialized] private bool m_layoutDirty = true;
         [NonSerialized] private float m_autoSize = -1f;
 
-        public float characterSpacing, wordSpacing, lineSpacing, paragraphSpacing, lineSpacingAdjustment, characterWidthAdjustment;
+        public float characterSpacing, lineSpacing;
         public bool richText = true;
-        public bool isRightToLeftText;
-        public bool enableKerning = true;
-        public bool extraPadding;
-        public bool parseCtrlCharacters = true;
-        public bool isOrthographic = true;
-        public bool enableVertexGradient;
-        public bool overrideColorTags;
-        public bool autoSizeTextContainer;
         public bool havePropertiesChanged;
-        public bool ignoreVisibility;
         public int maxVisibleCharacters = 99999;
-        public int maxVisibleWords = 99999;
-        public int maxVisibleLines = 99999;
-        public int firstVisibleCharacter;
-        public int pageToDisplay = 1;
         public float outlineWidth;
-        public Color32 outlineColor = new Color32(0, 0, 0, 255);
         public Color32 faceColor = new Color32(255, 255, 255, 255);
-        public FontWeight fontWeight = FontWeight.Regular;
-        public TMP_SpriteAsset spriteAsset;
-        public TMP_StyleSheet styleSheet;
         public Material fontSharedMaterial;
-        public Material[] fontSharedMaterials = new Material[0];
-        public TextWrappingModes textWrappingMode { get => m_enableWordWrapping ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; set => enableWordWrapping = value == TextWrappingModes.Normal || value == TextWrappingModes.PreserveWhitespace; }
-        public VertexSortingOrder geometrySortingOrder;
-        public bool isUsingBold => (m_fontStyle & FontStyles.Bold) != 0;
-        public bool isTextTruncated => isTextOverflowing && (m_overflowMode == TextOverflowModes.Truncate || m_overflowMode == TextOverflowModes.Ellipsis);
 
         private void Dirty() { m_layoutDirty = true; havePropertiesChanged = true; SetVerticesDirty(); SetLayoutDirty(); }
 
@@ -367,16 +262,6 @@ namespace TMPro
         public bool enableAutoSizing { get => m_enableAutoSizing; set { m_enableAutoSizing = value; Dirty(); } }
         public FontStyles fontStyle { get => m_fontStyle; set { m_fontStyle = value; Dirty(); } }
         public TextAlignmentOptions alignment { get => m_textAlignment; set { m_textAlignment = value; SetVerticesDirty(); } }
-        public HorizontalAlignmentOptions horizontalAlignment
-        {
-            get => (HorizontalAlignmentOptions)((int)m_textAlignment & 0xFF);
-            set => m_textAlignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF00) | (int)value);
-        }
-        public VerticalAlignmentOptions verticalAlignment
-        {
-            get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00);
-            set => m_textAlignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF) | (int)value);
-        }
         public TextOverflowModes overflowMode { get => m_overflowMode; set { m_overflowMode = value; Dirty(); } }
         public bool enableWordWrapping { get => m_enableWordWrapping; set { m_enableWordWrapping = value; Dirty(); } }
         public Vector4 margin { get => m_margin; set { m_margin = value; Dirty(); } }
@@ -418,15 +303,6 @@ namespace TMPro
         public float renderedHeight => textInfo.lineCount * LineHeight(fontSize);
         public Bounds textBounds => new Bounds(rectTransform.rect.center, new Vector3(renderedWidth, renderedHeight, 0f));
         public Bounds bounds => textBounds;
-        public bool isTextOverflowing
-        {
-            get
-            {
-                var r = rectTransform.rect;
-                return renderedHeight > r.height - m_margin.y - m_margin.w + 0.01f || (!m_enableWordWrapping && preferredWidth > r.width + 0.01f);
-            }
-        }
-        public int firstOverflowCharacterIndex => isTextOverflowing ? Math.Max(0, textInfo.characterCount - 1) : -1;
 
         public TMP_TextInfo textInfo
         {
@@ -518,16 +394,6 @@ namespace TMPro
             BuildTextInfo();
             UpdateGeometry();
         }
-        public TMP_TextInfo GetTextInfo(string text) { var saved = m_text; m_text = text ?? ""; m_layoutDirty = true; BuildTextInfo(); var info = m_textInfo; m_textInfo = null; m_text = saved; m_layoutDirty = true; return info; }
-
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-        public void SetText(StringBuilder sourceText) => text = sourceText?.ToString();
-        public void SetText(char[] sourceText) => text = sourceText == null ? "" : new string(sourceText);
-        public void SetText(char[] sourceText, int start, int length) => text = sourceText == null ? "" : new string(sourceText, start, length);
-        public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
-        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
 
         // TMP's SetText format: {0} / {0:2} (decimals) placeholders.
         private static string Format(string source, params float[] args)
@@ -577,7 +443,6 @@ namespace TMPro
         }
 
         public override void SetVerticesDirty() { m_layoutDirty = true; base.SetVerticesDirty(); }
-        protected override void OnRectTransformDimensionsChange() { m_layoutDirty = true; base.OnRectTransformDimensionsChange(); }
     }
 
     public class TextMeshProUGUI : TMP_Text
@@ -592,7 +457,6 @@ namespace TMPro
     public class TextMeshPro : TMP_Text
     {
         private Renderer m_Renderer;
-        public bool isOverlay;
         public new Renderer renderer
         {
             get
@@ -603,7 +467,6 @@ namespace TMPro
         }
         public MeshFilter meshFilter => GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
         public int sortingOrder { get => renderer.sortingOrder; set => renderer.sortingOrder = value; }
-        public int sortingLayerID { get => renderer.sortingLayerID; set => renderer.sortingLayerID = value; }
         public Mesh mesh => meshFilter.sharedMesh;
 
         protected override void Awake()
@@ -619,28 +482,18 @@ namespace TMPro
 
     public class TMP_InputField : Selectable, ISubmitHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
         [SerializeField] private string m_Text = "";
         public TMP_Text textComponent;
         public Graphic placeholder;
-        public RectTransform textViewport;
         public int characterLimit;
-        public ContentType contentType;
-        public LineType lineType;
-        public bool readOnly;
         public bool richText = true;
-        public bool resetOnDeActivation = true;
-        public bool restoreOriginalTextOnEscape = true;
-        public bool onFocusSelectAll = true;
         public float pointSize = 14f;
         public TMP_FontAsset fontAsset;
         public int caretPosition;
         public int stringPosition;
-        public int selectionAnchorPosition, selectionFocusPosition;
         public SubmitEvent onEndEdit = new SubmitEvent();
         public SubmitEvent onSubmit = new SubmitEvent();
         public SelectionEvent onSelect = new SelectionEvent();
@@ -661,11 +514,8 @@ namespace TMPro
                 onValueChanged.Invoke(m_Text);
             }
         }
-        public void SetTextWithoutNotify(string input) { m_Text = input ?? ""; if (textComponent) textComponent.text = m_Text; }
         public void ActivateInputField() { isFocused = true; onSelect.Invoke(m_Text); }
         public void DeactivateInputField(bool clearSelection = false) { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(m_Text); onDeselect.Invoke(m_Text); }
-        public void MoveTextEnd(bool shift) { caretPosition = stringPosition = m_Text.Length; }
-        public void MoveTextStart(bool shift) { caretPosition = stringPosition = 0; }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
         public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) onSubmit.Invoke(m_Text); }

@@ -77,18 +77,11 @@ namespace RoR2
         public Texture portraitIcon;
         public Color bodyColor = Color.white;
         public BodyFlags bodyFlags;
-        public bool hideCrosshair;
-        public GameObject defaultCrosshairPrefab;
         public GameObject preferredPodPrefab;
-        public EntityStates.SerializableEntityStateType preferredInitialStateType;
         public Transform aimOriginTransform;
         public HullClassification hullClassification;
         public bool isChampion;
-        public bool autoCalculateLevelStats = true;
-        public string customKillTotalStatName;
-        public float spreadBloomDecayTime = 0.45f;
         public float bestFitRadius = 1f;
-        public float bestFitActualRadius = 1f;
         public string baseFootstepString = "";
         public string sprintFootstepOverrideString = "";
         public Rigidbody rigidbody;
@@ -126,7 +119,6 @@ namespace RoR2
         public BodyIndex bodyIndex = BodyIndex.None;
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
-        public float cursePenalty { get; set; } = 1f;
         public float regen { get; set; }
         public float maxShield { get; set; }
         public float maxBarrier { get; set; }
@@ -149,7 +141,6 @@ namespace RoR2
         public float radius { get; set; } = 1f;
         public bool outOfCombat => outOfCombatStopwatch >= 5f;
         public bool outOfDanger => outOfDangerStopwatch >= 7f;
-        public float outOfCombatStopwatchValue => outOfCombatStopwatch;
         public bool shouldAim => aimTimer > 0f;
 
         public HealthComponent healthComponent { get; private set; }
@@ -177,10 +168,8 @@ namespace RoR2
         }
 
         public bool isPlayerControlled => _master && _master.playerCharacterMasterController;
-        public bool isLocalPlayer => isPlayerControlled;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public bool isFlying => !characterMotor || characterMotor.isFlying;
-        public bool isRemoteOp => false;
 
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition
@@ -194,8 +183,6 @@ namespace RoR2
             }
         }
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
-        public Transform coreTransform => transform;
-        public int activeBuffsListCount => buffCounts.Count;
 
         protected virtual void Awake()
         {
@@ -438,7 +425,6 @@ namespace RoR2
         }
 
         public void AddTimedBuff(BuffIndex buffIndex, float duration) => AddTimedBuff(BuffDef.Find(buffIndex), duration);
-        public void AddTimedBuffAuthority(BuffIndex buffIndex, float duration) => AddTimedBuff(buffIndex, duration);
 
         public void ClearTimedBuffs(BuffDef buffDef)
         {
@@ -447,8 +433,6 @@ namespace RoR2
         }
 
         public void ClearTimedBuffs(BuffIndex buffIndex) => ClearTimedBuffs(BuffDef.Find(buffIndex));
-
-        public IEnumerable<BuffDef> activeBuffs => buffCounts.Keys;
 
         // Combat bookkeeping.
         public bool RollCrit() => Util.CheckRoll(crit, _master);
@@ -462,8 +446,6 @@ namespace RoR2
         }
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetUserName() => _master && _master.playerCharacterMasterController ? GetDisplayName() : GetDisplayName();
-        public string GetSubtitle() => Language.GetString(subtitleNameToken);
 
         public void OnDeathStart() { }
 

@@ -29,8 +29,6 @@ namespace RoR2
         public static event Action<DamageDealtMessage> onClientDamageNotified;
         public static event Action<DamageInfo, GameObject> onHitEnemyGlobal;
         public static event Action<DamageInfo, GameObject> onHitAllGlobal;
-        public static event Action<CharacterBody, int> onCharacterLevelUp;
-        public static event Action<TeamIndex> onTeamLevelUp;
         public static readonly List<string> eventLog = new List<string>();
 
         public static GlobalEventManager EnsureInstance()
@@ -116,9 +114,6 @@ namespace RoR2
         {
             onHitAllGlobal?.Invoke(damageInfo, hitObject);
         }
-
-        public static void OnCharacterLevelUp(CharacterBody body) { onCharacterLevelUp?.Invoke(body, body ? (int)body.level : 0); }
-        public static void OnTeamLevelUp(TeamIndex teamIndex) { onTeamLevelUp?.Invoke(teamIndex); }
     }
 
     public class DamageDealtMessage
@@ -183,7 +178,6 @@ namespace RoR2
             public float interval;
             public float damageCoefficient;
             public DamageColorIndex damageColorIndex;
-            public BuffDef associatedBuff;
         }
 
         public class DotStack
@@ -227,12 +221,6 @@ namespace RoR2
         {
             if (!victimObject) return null;
             return controllers.TryGetValue(victimObject, out DotController controller) && controller ? controller : null;
-        }
-
-        public static bool HasDotActive(GameObject victimObject, DotIndex dotIndex)
-        {
-            DotController controller = FindDotController(victimObject);
-            return controller && controller.dotStackList.Exists(s => s.dotIndex == dotIndex);
         }
 
         public static void RemoveAllDots(GameObject victimObject)

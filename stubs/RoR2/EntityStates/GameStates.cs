@@ -410,7 +410,7 @@ namespace EntityStates
             Ray aimRay = GetAimRay();
             StartAimMode(aimRay, 2f);
             if (isAuthority)
-                ProjectileManager.instance.FireProjectile(projectilePrefab, aimRay.origin, Util.QuaternionSafeLookRotation(aimRay.direction), gameObject,
+                ProjectileManager.instance.FireProjectile(projectilePrefab, aimRay.origin, Quaternion.LookRotation(aimRay.direction), gameObject,
                     damageCoefficient * damageStat, force, RollCrit());
         }
 

@@ -12,8 +12,6 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
     public class Object
     {
         static int nextId = 1;
@@ -78,7 +76,6 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
-        public static void DestroyObject(Object obj) => Destroy(obj);
 
         internal static void DestroyNow(Object obj)
         {
@@ -107,8 +104,6 @@ namespace UnityEngine
         public static Object FindObjectOfType(Type type, bool includeInactive) => FindObjectsOfType(type, includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
@@ -245,8 +240,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c; return null; }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(string type) { foreach (var c in components) if (!c.destroyed && c.GetType().Name == type) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && IsDead(o)); }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
@@ -301,17 +294,6 @@ namespace UnityEngine
             if (was != now) transformValue.OnHierarchyActiveChanged(now);
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.DontRequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (var c in components.ToArray()) if (c is MonoBehaviour mb) MonoBehaviour.CallMessage(mb, methodName, value);
-        }
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.DontRequireReceiver)
-        {
-            foreach (var g in SelfAndDescendants(false).ToArray()) g.SendMessage(methodName, value, options);
-        }
-
         public static GameObject Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
@@ -325,9 +307,6 @@ namespace UnityEngine
             return null;
         }
         internal static IEnumerable<GameObject> Roots() => AllLive().OfType<GameObject>().Where(g => g.isSceneObject && g.transformValue != null && g.transformValue.parentValue == null).ToList();
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Roots().SelectMany(r => r.SelfAndDescendants(false)).Where(g => g.tagValue == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -381,8 +360,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => gameObjectValue.GetComponent(type);
         public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
         public Component GetComponent(string type) => gameObjectValue.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObjectValue.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => gameObjectValue.TryGetComponent(type, out component);
         public Component[] GetComponents(Type type) => gameObjectValue.GetComponents(type);
         public T[] GetComponents<T>() => gameObjectValue.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => gameObjectValue.GetComponents(results);
@@ -402,8 +379,6 @@ namespace UnityEngine
         public Component[] GetComponentsInParent(Type t, bool includeInactive = false) => gameObjectValue.GetComponentsInParent(t, includeInactive);
         public T[] GetComponentsInParent<T>() => gameObjectValue.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => gameObjectValue.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.DontRequireReceiver) => gameObjectValue.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.DontRequireReceiver) => gameObjectValue.BroadcastMessage(methodName, value, options);
 
         internal void DestroyComponent()
         {
@@ -453,26 +428,16 @@ namespace UnityEngine
             return null;
         }
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static T[] LoadAll<T>(string path) where T : Object => registered.Where(kv => kv.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Value).OfType<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.AllLive().Where(o => type.IsInstanceOfType(o)).ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllLive().OfType<T>().ToArray();
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true, progress = 1f };
     }
 
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; set; }
         public float progress { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed { add { if (isDone) value(this); else completedHandlers += value; } remove => completedHandlers -= value; }
         internal Action<AsyncOperation> completedHandlers;
-        public void Complete() { isDone = true; progress = 1f; completedHandlers?.Invoke(this); completedHandlers = null; }
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; set; }
     }
 }

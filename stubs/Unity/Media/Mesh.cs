@@ -1,4 +1,4 @@
-// Stand-in for Unity's Mesh, BoneWeight and CombineInstance: real vertex/index arrays, bounds and normals computed from them.
+// Stand-in for Unity's Mesh and BoneWeight: real vertex/index arrays, bounds and normals computed from them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,13 +19,6 @@ namespace UnityEngine
         public override int GetHashCode() => boneIndex0 ^ (boneIndex1 << 8) ^ (boneIndex2 << 16) ^ (boneIndex3 << 24) ^ weight0.GetHashCode();
         public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
         public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh;
-        public int subMeshIndex;
-        public Matrix4x4 transform;
     }
 
     public sealed class Mesh : Object
@@ -52,7 +45,6 @@ namespace UnityEngine
         public int vertexCount => m_Vertices.Length;
         public Vector3[] vertices { get => Copy(m_Vertices); set => m_Vertices = Copy(value); }
         public Vector3[] normals { get => Copy(m_Normals); set => m_Normals = Copy(value); }
-        public Vector4[] tangents { get => Copy(m_Tangents); set => m_Tangents = Copy(value); }
         public Color[] colors { get => Copy(m_Colors); set => m_Colors = Copy(value); }
         public Color32[] colors32
         {
@@ -64,17 +56,8 @@ namespace UnityEngine
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
         public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
         public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
         public BoneWeight[] boneWeights { get => Copy(m_BoneWeights); set => m_BoneWeights = Copy(value); }
         public Matrix4x4[] bindposes { get => Copy(m_Bindposes); set => m_Bindposes = Copy(value); }
-        public int blendShapeCount => m_BlendShapes.Count;
-        public string GetBlendShapeName(int index) => m_BlendShapes[index];
-        public int GetBlendShapeIndex(string shapeName) => m_BlendShapes.IndexOf(shapeName);
-        public void ClearBlendShapes() => m_BlendShapes.Clear();
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            if (!m_BlendShapes.Contains(shapeName)) m_BlendShapes.Add(shapeName);
-        }
 
         public int subMeshCount
         {
@@ -125,8 +108,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, baseVertex);
-        public int[] GetTriangles(int submesh) => m_Topologies[submesh] == MeshTopology.Triangles ? Copy(m_SubMeshes[submesh]) : new int[0];
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
@@ -141,32 +122,20 @@ namespace UnityEngine
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
         public int[] GetIndices(int submesh) => Copy(m_SubMeshes[submesh]);
         public MeshTopology GetTopology(int submesh) => m_Topologies[submesh];
-        public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].Length;
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> outVertices) { outVertices.Clear(); outVertices.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> outNormals) { outNormals.Clear(); outNormals.AddRange(m_Normals); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
-        public void GetTangents(List<Vector4> outTangents) { outTangents.Clear(); outTangents.AddRange(m_Tangents); }
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
         public void SetColors(Color32[] inColors) => colors32 = inColors;
-        public void GetColors(List<Color> outColors) { outColors.Clear(); outColors.AddRange(m_Colors); }
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV2(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector2[] uvs) => SetUV2(channel, uvs);
         public void SetUVs(int channel, List<Vector3> uvs) => m_UVs[channel] = uvs == null ? new Vector4[0] : uvs.Select(v => new Vector4(v.x, v.y, v.z, 0f)).ToArray();
         public void SetUVs(int channel, List<Vector4> uvs) => m_UVs[channel] = uvs == null ? new Vector4[0] : uvs.ToArray();
         public void SetUVs(int channel, Vector4[] uvs) => m_UVs[channel] = Copy(uvs);
-        public void GetUVs(int channel, List<Vector2> outUVs) { outUVs.Clear(); outUVs.AddRange(GetUV2(channel)); }
-        public void GetUVs(int channel, List<Vector4> outUVs) { outUVs.Clear(); outUVs.AddRange(m_UVs[channel]); }
-        public void SetBoneWeights(BoneWeight[] weights) => boneWeights = weights;
-        public BoneWeight[] GetBoneWeights() => boneWeights;
-        public void GetBindposes(List<Matrix4x4> outBindposes) { outBindposes.Clear(); outBindposes.AddRange(m_Bindposes); }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -207,52 +176,7 @@ namespace UnityEngine
             m_Normals = sums;
         }
 
-        public void RecalculateTangents()
-        {
-            if (m_Normals.Length != m_Vertices.Length) RecalculateNormals();
-            var result = new Vector4[m_Vertices.Length];
-            for (int i = 0; i < result.Length; i++)
-            {
-                Vector3 n = m_Normals[i];
-                Vector3 t = Vector3.Cross(n, Mathf.Abs(n.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-                result[i] = new Vector4(t.x, t.y, t.z, 1f);
-            }
-            m_Tangents = result;
-        }
-
         public void MarkDynamic() { isDynamic = true; }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
-
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
-        {
-            var verts = new List<Vector3>();
-            var norms = new List<Vector3>();
-            var uvs = new List<Vector2>();
-            var subs = new List<int[]>();
-            var merged = new List<int>();
-            foreach (var part in combine)
-            {
-                if (part.mesh == null) continue;
-                int baseIndex = verts.Count;
-                var m = useMatrices ? part.transform : Matrix4x4.identity;
-                verts.AddRange(part.mesh.m_Vertices.Select(v => m.MultiplyPoint3x4(v)));
-                var partNormals = part.mesh.m_Normals.Length == part.mesh.m_Vertices.Length ? part.mesh.m_Normals : new Vector3[part.mesh.m_Vertices.Length];
-                norms.AddRange(partNormals.Select(n => m.MultiplyVector(n).normalized));
-                var partUV = part.mesh.uv;
-                uvs.AddRange(partUV.Length == part.mesh.m_Vertices.Length ? partUV : new Vector2[part.mesh.m_Vertices.Length]);
-                var idx = part.mesh.GetIndices(Math.Min(part.subMeshIndex, part.mesh.subMeshCount - 1)).Select(i => i + baseIndex).ToArray();
-                if (mergeSubMeshes) merged.AddRange(idx); else subs.Add(idx);
-            }
-            Clear();
-            m_Vertices = verts.ToArray();
-            m_Normals = norms.ToArray();
-            uv = uvs.ToArray();
-            if (mergeSubMeshes) { subMeshCount = 1; m_SubMeshes[0] = merged.ToArray(); }
-            else { subMeshCount = Math.Max(1, subs.Count); for (int i = 0; i < subs.Count; i++) m_SubMeshes[i] = subs[i]; }
-            RecalculateBounds();
-        }
 
         internal Mesh CloneMesh()
         {

@@ -8,14 +8,10 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
     public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
-    public enum ParticleSystemRingBufferMode { Disabled, PauseUntilReplaced, LoopUntilReplaced }
-    public enum ParticleSystemEmitterVelocityMode { Transform, Rigidbody }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
-    public enum ParticleSystemShapeMultiModeValue { Random, Loop, PingPong, BurstSpread }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
     public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
@@ -102,12 +98,10 @@ namespace UnityEngine
 
         public struct EmitParams
         {
-            public Vector3 position, velocity, rotation3D, angularVelocity3D, startSize3D;
+            public Vector3 position, velocity, startSize3D;
             public float startSize, startLifetime, rotation, angularVelocity;
             public Color32 startColor;
             public uint randomSeed;
-            public bool applyShapeToPosition;
-            internal bool lifetimeSet;
         }
 
         [Serializable]
@@ -116,34 +110,21 @@ namespace UnityEngine
             internal MainModule() { }
             public float duration = 5f;
             public bool loop = true;
-            public bool prewarm;
             public MinMaxCurve startDelay = 0f;
             public MinMaxCurve startLifetime = 5f;
             public MinMaxCurve startSpeed = 5f;
             public bool startSize3D;
-            public MinMaxCurve startSize = 1f, startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;
-            public bool startRotation3D;
-            public MinMaxCurve startRotation = 0f, startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
-            public float flipRotation;
+            public MinMaxCurve startSize = 1f;
+            public MinMaxCurve startRotation = 0f;
             public MinMaxGradient startColor = Color.white;
             public MinMaxCurve gravityModifier = 0f;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
-            public Transform customSimulationSpace;
             public float simulationSpeed = 1f;
             public bool useUnscaledTime;
-            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public bool playOnAwake = true;
             public int maxParticles = 1000;
-            public ParticleSystemEmitterVelocityMode emitterVelocityMode;
             public ParticleSystemStopAction stopAction;
             public ParticleSystemCullingMode cullingMode;
-            public ParticleSystemRingBufferMode ringBufferMode;
-            public float startLifetimeMultiplier { get => startLifetime.constantMax; set => startLifetime = new MinMaxCurve(value); }
-            public float startSpeedMultiplier { get => startSpeed.constantMax; set => startSpeed = new MinMaxCurve(value); }
-            public float startSizeMultiplier { get => startSize.constantMax; set => startSize = new MinMaxCurve(value); }
-            public float startDelayMultiplier { get => startDelay.constantMax; set => startDelay = new MinMaxCurve(value); }
-            public float startRotationMultiplier { get => startRotation.constantMax; set => startRotation = new MinMaxCurve(value); }
-            public float gravityModifierMultiplier { get => gravityModifier.constantMax; set => gravityModifier = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -153,15 +134,8 @@ namespace UnityEngine
             internal Burst[] bursts = new Burst[0];
             public bool enabled = true;
             public MinMaxCurve rateOverTime = 10f;
-            public MinMaxCurve rateOverDistance = 0f;
-            public float rateOverTimeMultiplier { get => rateOverTime.constantMax; set => rateOverTime = new MinMaxCurve(value); }
-            public float rateOverDistanceMultiplier { get => rateOverDistance.constantMax; set => rateOverDistance = new MinMaxCurve(value); }
-            public int burstCount { get => bursts.Length; set => Array.Resize(ref bursts, Math.Max(0, value)); }
             public void SetBursts(Burst[] value) => bursts = value == null ? new Burst[0] : (Burst[])value.Clone();
             public void SetBursts(Burst[] value, int size) => bursts = value == null ? new Burst[0] : value.Take(size).ToArray();
-            public int GetBursts(Burst[] dest) { int n = Math.Min(dest.Length, bursts.Length); Array.Copy(bursts, dest, n); return n; }
-            public void SetBurst(int index, Burst burst) => bursts[index] = burst;
-            public Burst GetBurst(int index) => bursts[index];
         }
 
         [Serializable]
@@ -170,16 +144,12 @@ namespace UnityEngine
             internal ShapeModule() { }
             public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f, length = 5f, donutRadius = 0.2f;
-            public float randomDirectionAmount, sphericalDirectionAmount, randomPositionAmount;
-            public bool alignToDirection;
-            public Vector3 position, rotation, scale = Vector3.one, boxThickness;
+            public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f, length = 5f;
+            public float randomDirectionAmount;
+            public Vector3 position, rotation, scale = Vector3.one;
             public Mesh mesh;
             public MeshRenderer meshRenderer;
-            public SkinnedMeshRenderer skinnedMeshRenderer;
             public Texture2D texture;
-            public ParticleSystemShapeMultiModeValue arcMode, radiusMode;
-            public float normalOffset;
         }
 
         [Serializable]
@@ -187,11 +157,7 @@ namespace UnityEngine
         {
             internal OverLifetimeModule() { }
             public bool enabled;
-            public bool separateAxes;
             public MinMaxCurve x = 0f, y = 0f, z = 0f;
-            public float xMultiplier { get => x.constantMax; set => x = new MinMaxCurve(value); }
-            public float yMultiplier { get => y.constantMax; set => y = new MinMaxCurve(value); }
-            public float zMultiplier { get => z.constantMax; set => z = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -199,10 +165,7 @@ namespace UnityEngine
         {
             internal VelocityOverLifetimeModule() { }
             public ParticleSystemSimulationSpace space = ParticleSystemSimulationSpace.Local;
-            public MinMaxCurve orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, orbitalOffsetX = 0f, orbitalOffsetY = 0f, orbitalOffsetZ = 0f;
-            public MinMaxCurve radial = 0f, speedModifier = 1f;
-            public float radialMultiplier { get => radial.constantMax; set => radial = new MinMaxCurve(value); }
-            public float speedModifierMultiplier { get => speedModifier.constantMax; set => speedModifier = new MinMaxCurve(value); }
+            public MinMaxCurve radial = 0f;
         }
 
         [Serializable]
@@ -210,14 +173,11 @@ namespace UnityEngine
         {
             internal LimitVelocityOverLifetimeModule() { }
             public bool enabled;
-            public bool separateAxes;
-            public MinMaxCurve limit = 1f, limitX = 1f, limitY = 1f, limitZ = 1f, drag = 0f;
+            public MinMaxCurve limit = 1f, drag = 0f;
             public float dampen = 1f;
             public ParticleSystemSimulationSpace space;
             public bool multiplyDragByParticleSize = true;
             public bool multiplyDragByParticleVelocity = true;
-            public float limitMultiplier { get => limit.constantMax; set => limit = new MinMaxCurve(value); }
-            public float dragMultiplier { get => drag.constantMax; set => drag = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -233,7 +193,6 @@ namespace UnityEngine
         {
             internal SizeOverLifetimeModule() { }
             public MinMaxCurve size = 1f;
-            public float sizeMultiplier { get => size.constantMax; set => size = new MinMaxCurve(value); }
         }
 
         [Serializable]
@@ -334,18 +293,12 @@ namespace UnityEngine
         }
 
         public bool isPlaying { get { Advance(); return playing && !paused; } }
-        public bool isEmitting { get { Advance(); return playing && emitting && !paused; } }
-        public bool isStopped { get { Advance(); return !playing && !paused; } }
         public bool isPaused => paused;
-        public int particleCount { get { Advance(); return deaths.Count; } }
         public float time
         {
             get { Advance(); return playing ? (Now - playStart) % Mathf.Max(0.0001f, main.duration) : 0f; }
             set { playStart = Now - value; }
         }
-        public float totalTime => playing ? Now - playStart : 0f;
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren) => Family(withChildren).Any(s => s.isPlaying || s.particleCount > 0);
 
         public void Play() => Play(true);
         public void Play(bool withChildren)
@@ -388,20 +341,6 @@ namespace UnityEngine
             Advance();
             for (int i = 0; i < count; i++) Spawn(Now, emitParams.startLifetime > 0f ? emitParams.startLifetime : -1f);
         }
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
-        {
-            foreach (var s in Family(withChildren))
-            {
-                if (restart) { s.deaths.Clear(); s.playing = false; s.paused = false; }
-                s.PlayOwn();
-                s.playStart -= t; s.simulatedTo -= t;
-                s.Advance();
-                s.paused = true;
-            }
-        }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -410,23 +349,11 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
         public ParticleSystemRenderSpace alignment = ParticleSystemRenderSpace.View;
         public ParticleSystemSortMode sortMode = ParticleSystemSortMode.None;
-        public float sortingFudge;
         public float minParticleSize;
         public float maxParticleSize = 0.5f;
-        public float lengthScale = 2f;
-        public float velocityScale;
-        public float cameraVelocityScale;
-        public float normalDirection = 1f;
-        public float shadowBias;
         public Vector3 pivot;
-        public Vector3 flip;
-        public bool allowRoll = true;
-        public bool enableGPUInstancing = true;
-        public Material trailMaterial;
         public Mesh mesh { get => meshes.Count > 0 ? meshes[0] : null; set { meshes.Clear(); if (value) meshes.Add(value); } }
         public int meshCount => meshes.Count;
-        public void SetMeshes(Mesh[] m) { meshes.Clear(); if (m != null) meshes.AddRange(m); }
-        public int GetMeshes(Mesh[] m) { int n = Math.Min(m.Length, meshes.Count); meshes.CopyTo(0, m, 0, n); return n; }
         protected override bool GeometryInWorldSpace => true;
         protected override Bounds LocalGeometryBounds()
         {

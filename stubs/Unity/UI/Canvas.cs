@@ -1,4 +1,4 @@
-// Stand-in for Unity's Canvas, CanvasGroup, CanvasRenderer, CanvasScaler and GraphicRaycaster: plain data, root canvas sized to the screen, rebuilds on request.
+// Stand-in for Unity's Canvas, CanvasGroup, CanvasRenderer and CanvasScaler: plain data, root canvas sized to the screen, rebuilds on request.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,17 +18,9 @@ namespace UnityEngine
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera;
         public float planeDistance = 100f;
-        public bool pixelPerfect;
-        public bool overridePixelPerfect;
         public bool overrideSorting;
         public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
-        public int targetDisplay;
         public float referencePixelsPerUnit = 100f;
-        public float normalizedSortingGridSize = 0.1f;
-        public bool vertexColorAlwaysGammaSpace;
-        public AdditionalCanvasShaderChannels additionalShaderChannels;
         private float m_ScaleFactor = 1f;
 
         public bool isRootCanvas
@@ -66,11 +58,7 @@ namespace UnityEngine
             }
             set => m_ScaleFactor = Mathf.Max(0.0001f, value);
         }
-        public int renderOrder => sortingOrder;
-        public int sortingGridNormalizedSize { get; set; } = 1;
         public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
-        public int cachedSortingLayerValue => sortingLayerID;
-        public Camera renderingCamera => renderMode == RenderMode.ScreenSpaceOverlay ? null : worldCamera;
 
         internal Vector2 ScreenSize()
         {
@@ -94,7 +82,6 @@ namespace UnityEngine
         }
 
         public static Material GetDefaultCanvasMaterial() => defaultMaterial ?? (defaultMaterial = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" });
-        public static Material GetETC1SupportedCanvasMaterial() => GetDefaultCanvasMaterial();
         private static Material defaultMaterial;
 
         public static void ForceUpdateCanvases()
@@ -121,7 +108,6 @@ namespace UnityEngine
         public bool interactable = true;
         public bool blocksRaycasts = true;
         public bool ignoreParentGroups;
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
     }
 
     public sealed class CanvasRenderer : Component
@@ -131,11 +117,7 @@ namespace UnityEngine
         private readonly List<Material> materials = new List<Material>();
         private Texture m_Texture;
         public bool cull;
-        public bool cullTransparentMesh;
-        public bool hasPopInstruction;
-        public int popMaterialCount;
         public int absoluteDepth { get; internal set; }
-        public bool hasMoved => false;
         public bool hasRectClipping { get; private set; }
         public Rect clipRect { get; private set; }
         public Mesh mesh { get; private set; }
@@ -143,7 +125,6 @@ namespace UnityEngine
 
         public Color GetColor() => m_Color;
         public void SetColor(Color color) { m_Color = color; }
-        public float GetAlpha() => m_Alpha;
         public void SetAlpha(float alpha) { m_Alpha = alpha; }
         public float GetInheritedAlpha()
         {
@@ -162,8 +143,6 @@ namespace UnityEngine
         public int materialCount { get => materials.Count; set { while (materials.Count < value) materials.Add(null); while (materials.Count > value) materials.RemoveAt(materials.Count - 1); } }
         public void SetMaterial(Material material, int index) { materialCount = Math.Max(materialCount, index + 1); materials[index] = material; }
         public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
-        public Material GetMaterial() => GetMaterial(0);
-        public Material GetMaterial(int index) => index >= 0 && index < materials.Count ? materials[index] : null;
         public void SetTexture(Texture texture) { m_Texture = texture; }
         public Texture GetTexture() => m_Texture;
         public void SetMesh(Mesh mesh) { this.mesh = mesh; }
@@ -188,7 +167,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
 
         public ScaleMode uiScaleMode = ScaleMode.ConstantPixelSize;
         public float referencePixelsPerUnit = 100f;
@@ -196,10 +174,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight;
-        public Unit physicalUnit = Unit.Points;
-        public float fallbackScreenDPI = 96f;
-        public float defaultSpriteDPI = 96f;
-        public float dynamicPixelsPerUnit = 1f;
 
         internal float ComputeScale()
         {
@@ -220,42 +194,6 @@ namespace UnityEngine.UI
                 }
                 case ScaleMode.ConstantPhysicalSize: return 1f;
                 default: return Mathf.Max(0.0001f, scaleFactor);
-            }
-        }
-    }
-
-    public class GraphicRaycaster : BaseRaycaster
-    {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
-        public bool ignoreReversedGraphics = true;
-        public BlockingObjects blockingObjects = BlockingObjects.None;
-        public LayerMask blockingMask = -1;
-        private Canvas Canvas => GetComponent<Canvas>();
-        public override Camera eventCamera
-        {
-            get
-            {
-                var c = Canvas;
-                return c && c.renderMode != RenderMode.ScreenSpaceOverlay ? (c.worldCamera ? c.worldCamera : Camera.main) : null;
-            }
-        }
-        public override int sortOrderPriority => Canvas ? Canvas.sortingOrder : base.sortOrderPriority;
-        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
-        {
-            var canvas = Canvas;
-            if (!canvas) return;
-            var cam = eventCamera;
-            int depth = 0;
-            foreach (var graphic in canvas.GetComponentsInChildren<Graphic>(false))
-            {
-                depth++;
-                if (!graphic.raycastTarget || !graphic.isActiveAndEnabled || graphic.canvasRenderer.cull) continue;
-                if (!graphic.Raycast(eventData.position, cam)) continue;
-                resultAppendList.Add(new RaycastResult
-                {
-                    gameObject = graphic.gameObject, module = this, distance = 0f, depth = depth, sortingOrder = canvas.sortingOrder,
-                    screenPosition = eventData.position, worldPosition = graphic.rectTransform.position,
-                });
             }
         }
     }

@@ -5,7 +5,6 @@ namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     [Serializable]
     public class RectOffset
@@ -24,8 +23,6 @@ namespace UnityEngine
     {
         public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top, Bottom }
-        public delegate void ReapplyDrivenProperties(RectTransform driven);
-        public static event ReapplyDrivenProperties reapplyDrivenProperties;
 
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         private Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
@@ -127,11 +124,6 @@ namespace UnityEngine
             get { Sync(); return m_Anchored; }
             set { Sync(); m_Anchored = value; Changed(false); }
         }
-        public Vector3 anchoredPosition3D
-        {
-            get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); var lp = localPosition; localPosition = new Vector3(lp.x, lp.y, value.z); m_Written = new Vector2(localPosition.x, localPosition.y); }
-        }
 
         public Rect rect
         {
@@ -173,8 +165,6 @@ namespace UnityEngine
             }
         }
 
-        public Object drivenByObject { get; set; }
-
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             var pr = ParentRectValue;
@@ -183,19 +173,6 @@ namespace UnityEngine
             if (i == 0) sd.x = size - pr.width * (m_AnchorMax.x - m_AnchorMin.x);
             else sd.y = size - pr.height * (m_AnchorMax.y - m_AnchorMin.y);
             sizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchorValue = end ? 1f : 0f;
-            Sync();
-            var min = m_AnchorMin; var max = m_AnchorMax; var sd = m_SizeDelta; var ap = m_Anchored;
-            if (axis == 0) { min.x = max.x = anchorValue; sd.x = size; ap.x = end ? -inset - size * (1f - m_Pivot.x) : inset + size * m_Pivot.x; }
-            else { min.y = max.y = anchorValue; sd.y = size; ap.y = end ? -inset - size * (1f - m_Pivot.y) : inset + size * m_Pivot.y; }
-            m_AnchorMin = min; m_AnchorMax = max; m_SizeDelta = sd; m_Anchored = ap;
-            Changed(true);
         }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)
@@ -221,13 +198,6 @@ namespace UnityEngine
             var p = ParentRect;
             if (p) p.SyncChain();
             Sync();
-        }
-
-        public void ForceUpdateRectTransforms()
-        {
-            SyncChain();
-            foreach (Transform child in this) if (child is RectTransform rc) rc.ForceUpdateRectTransforms();
-            reapplyDrivenProperties?.Invoke(this);
         }
     }
 
@@ -265,41 +235,6 @@ namespace UnityEngine
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
-        }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
-        {
-            var corners = new Vector3[4];
-            var rects = child.GetComponentsInChildren<RectTransform>(false);
-            if (rects.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
-            var toLocal = root.worldToLocalMatrix;
-            bool first = true;
-            var bounds = new Bounds();
-            foreach (var r in rects)
-            {
-                r.GetWorldCorners(corners);
-                foreach (var c in corners)
-                {
-                    var p = toLocal.MultiplyPoint3x4(c);
-                    if (first) { bounds = new Bounds(p, Vector3.zero); first = false; } else bounds.Encapsulate(p);
-                }
-            }
-            return bounds;
-        }
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
-
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform ? rectTransform.rect : new Rect();
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
-
-        public static void FlipLayoutOnAxis(RectTransform rect, int axis, bool keepPositioning, bool recursive)
-        {
-            if (!rect) return;
-            var pivot = rect.pivot; pivot[axis] = 1f - pivot[axis]; rect.pivot = pivot;
-            var min = rect.anchorMin; var max = rect.anchorMax;
-            float tmp = min[axis]; min[axis] = 1f - max[axis]; max[axis] = 1f - tmp;
-            rect.anchorMin = min; rect.anchorMax = max;
-            if (!keepPositioning) { var ap = rect.anchoredPosition; ap[axis] = -ap[axis]; rect.anchoredPosition = ap; }
-            if (recursive) foreach (Transform child in rect) if (child is RectTransform rc) FlipLayoutOnAxis(rc, axis, keepPositioning, true);
         }
     }
 }

@@ -20,25 +20,10 @@ namespace UnityEngine.UI
     }
 
     [Serializable]
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
-    }
-
-    [Serializable]
-    public class AnimationTriggers
-    {
-        public string normalTrigger = "Normal", highlightedTrigger = "Highlighted", pressedTrigger = "Pressed", selectedTrigger = "Selected", disabledTrigger = "Disabled";
-    }
-
-    [Serializable]
     public struct Navigation
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode;
-        public bool wrapAround;
-        public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
@@ -48,16 +33,11 @@ namespace UnityEngine.UI
         private static readonly List<Selectable> all = new List<Selectable>();
 
         [SerializeField] private bool m_Interactable = true;
-        public Navigation navigation = Navigation.defaultNavigation;
         public Transition transition = Transition.ColorTint;
         public ColorBlock colors = ColorBlock.defaultColorBlock;
-        public SpriteState spriteState;
-        public AnimationTriggers animationTriggers = new AnimationTriggers();
         public Graphic targetGraphic;
         private bool isPointerInside, isPointerDown, hasSelection;
 
-        public static Selectable[] allSelectablesArray { get { all.RemoveAll(s => !s); return all.ToArray(); } }
-        public static int allSelectableCount => allSelectablesArray.Length;
         public bool interactable { get => m_Interactable; set { m_Interactable = value; DoStateTransition(currentSelectionState, false); } }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public Animator animator => GetComponent<Animator>();
@@ -90,7 +70,6 @@ namespace UnityEngine.UI
                 }
             return true;
         }
-        protected bool IsHighlighted() => isPointerInside && IsInteractable();
         protected bool IsPressed() => isPointerDown && IsInteractable();
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
@@ -113,10 +92,6 @@ namespace UnityEngine.UI
             var es = EventSystem.current;
             if (es && !es.alreadySelecting) es.SetSelectedGameObject(gameObject);
         }
-        public virtual Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
-        public virtual Selectable FindSelectableOnRight() => navigation.selectOnRight;
-        public virtual Selectable FindSelectableOnUp() => navigation.selectOnUp;
-        public virtual Selectable FindSelectableOnDown() => navigation.selectOnDown;
         public virtual void OnMove(AxisEventData eventData) { }
         public virtual void OnPointerDown(PointerEventData eventData) { if (eventData.button != PointerEventData.InputButton.Left) return; if (IsInteractable()) Select(); isPointerDown = true; DoStateTransition(currentSelectionState, false); }
         public virtual void OnPointerUp(PointerEventData eventData) { if (eventData.button != PointerEventData.InputButton.Left) return; isPointerDown = false; DoStateTransition(currentSelectionState, false); }
@@ -130,7 +105,6 @@ namespace UnityEngine.UI
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         [SerializeField] private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
         private void Press()
         {
             if (!IsActive() || !IsInteractable()) return;
@@ -151,9 +125,7 @@ namespace UnityEngine.UI
         public ScrollEvent onValueChanged = new ScrollEvent();
         public float value { get => m_NumberOfSteps > 1 ? Mathf.Round(m_Value * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1) : m_Value; set => Set(value, true); }
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value, true); } }
         public void SetValueWithoutNotify(float input) => Set(input, false);
-        public void SetDirection(Direction direction, bool includeRectLayouts) { this.direction = direction; UpdateVisuals(); }
         private void Set(float input, bool send)
         {
             float v = Mathf.Clamp01(input);
@@ -187,29 +159,19 @@ namespace UnityEngine.UI
         public bool horizontal = true;
         public bool vertical = true;
         public MovementType movementType = MovementType.Elastic;
-        public float elasticity = 0.1f;
-        public bool inertia = true;
-        public float decelerationRate = 0.135f;
         public float scrollSensitivity = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility, verticalScrollbarVisibility;
-        public float horizontalScrollbarSpacing, verticalScrollbarSpacing;
+        public ScrollbarVisibility verticalScrollbarVisibility;
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
         public Vector2 velocity { get; set; }
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
         protected RectTransform viewRect => m_Viewport ? m_Viewport : transform as RectTransform;
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set { if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalFromBar); m_HorizontalScrollbar = value; if (value) value.onValueChanged.AddListener(SetHorizontalFromBar); }
-        }
         public Scrollbar verticalScrollbar
         {
             get => m_VerticalScrollbar;
             set { if (m_VerticalScrollbar) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalFromBar); m_VerticalScrollbar = value; if (value) value.onValueChanged.AddListener(SetVerticalFromBar); }
         }
-        private void SetHorizontalFromBar(float v) => SetNormalized(v, 0, false);
         private void SetVerticalFromBar(float v) => SetNormalized(v, 1, false);
 
         // Content is measured in the viewport's space: normalized 0 shows the content's bottom/left edge, 1 its top/right edge.
@@ -254,7 +216,6 @@ namespace UnityEngine.UI
             set { SetNormalized(value.x, 0, true); SetNormalized(value.y, 1, true); }
         }
 
-        public virtual void StopMovement() { velocity = Vector2.zero; }
         public virtual void OnScroll(PointerEventData data)
         {
             if (!IsActive() || !m_Content) return;
@@ -281,15 +242,10 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [SerializeField] private string m_Text = "";
         public int characterLimit;
-        public ContentType contentType;
-        public LineType lineType;
-        public bool readOnly;
         public Graphic placeholder;
         public SubmitEvent onEndEdit = new SubmitEvent();
         public SubmitEvent onSubmit = new SubmitEvent();
@@ -307,7 +263,6 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(m_Text);
             }
         }
-        public void SetTextWithoutNotify(string input) { m_Text = input ?? ""; }
         public void ActivateInputField() { isFocused = true; }
         public void DeactivateInputField() { if (isFocused) { isFocused = false; onEndEdit.Invoke(m_Text); } }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
