@@ -114,6 +114,21 @@ namespace JujutsuKaisenCore.Tests
             Assert.True(gojo.skillLocator.secondary.cooldownRemaining > 0f);
         }
 
+        // A one-frame tap always reaches the body: twelve taps of M2, spaced past the cooldown, kick twelve times.
+        [Fact]
+        public void EveryTapOfTheKickKicks()
+        {
+            CharacterBody gojo = Start();
+            int kicks = 0;
+            for (int i = 0; i < 12; i++)
+            {
+                Play("mouse 1 tap", "wait 0.3");
+                if (State(gojo, "Weapon") == "GojoKickState") kicks++;
+                Play("wait 2.75");
+            }
+            Assert.Equal(12, kicks);
+        }
+
         [Fact]
         public void HollowPurpleChargesFliesThroughEnemiesAndBurstsAtTheEnd()
         {

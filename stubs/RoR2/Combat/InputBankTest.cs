@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2's InputBankTest: button states and aim; a player-controlled body reads the driver's keys and mouse each tick.
+// Stand-in for Risk of Rain 2's InputBankTest: button states and aim; a player-controlled body reads the driver's buttons each frame and its aim and movement keys each tick.
 using UnityEngine;
 
 namespace RoR2
@@ -51,20 +51,31 @@ namespace RoR2
 
         protected virtual void Awake() { body = GetComponent<CharacterBody>(); }
 
-        protected virtual void FixedUpdate()
+        // The driver's keys are read every frame; a press stays down until a fixed step has pushed it, so a one-frame tap is not lost.
+        private static readonly KeyCode[] keys = { KeyCode.Mouse0, KeyCode.Mouse1, KeyCode.LeftShift, KeyCode.R, KeyCode.Space, KeyCode.LeftControl, KeyCode.E, KeyCode.Q, KeyCode.Mouse2 };
+        private readonly bool[] latched = new bool[keys.Length];
+        private bool pushed;
+
+        private bool ReadsDriver()
         {
             if (!body) body = GetComponent<CharacterBody>();
-            if (!readDriverInput || !body || !body.isPlayerControlled) return;
+            return readDriverInput && body && body.isPlayerControlled;
+        }
+
+        protected virtual void FixedUpdate()
+        {
+            if (!ReadsDriver()) return;
             aimDirection = playerAimDirection;
-            skill1.PushState(Input.GetMouseButton(0));
-            skill2.PushState(Input.GetMouseButton(1));
-            skill3.PushState(Input.GetKey(KeyCode.LeftShift));
-            skill4.PushState(Input.GetKey(KeyCode.R));
-            jump.PushState(Input.GetKey(KeyCode.Space));
-            sprint.PushState(Input.GetKey(KeyCode.LeftControl));
-            interact.PushState(Input.GetKey(KeyCode.E));
-            activateEquipment.PushState(Input.GetKey(KeyCode.Q));
-            ping.PushState(Input.GetMouseButton(2));
+            skill1.PushState(latched[0]);
+            skill2.PushState(latched[1]);
+            skill3.PushState(latched[2]);
+            skill4.PushState(latched[3]);
+            jump.PushState(latched[4]);
+            sprint.PushState(latched[5]);
+            interact.PushState(latched[6]);
+            activateEquipment.PushState(latched[7]);
+            ping.PushState(latched[8]);
+            pushed = true;
 
             Vector3 forward = aimDirection; forward.y = 0f;
             if (forward.sqrMagnitude < 0.0001f) forward = transform.forward;
@@ -76,6 +87,13 @@ namespace RoR2
             if (Input.GetKey(KeyCode.D)) move += right;
             if (Input.GetKey(KeyCode.A)) move -= right;
             moveVector = move.sqrMagnitude > 1f ? move.normalized : move;
+        }
+
+        protected virtual void Update()
+        {
+            if (!ReadsDriver()) return;
+            for (int i = 0; i < keys.Length; i++) latched[i] = Input.GetKey(keys[i]) || (latched[i] && !pushed);
+            pushed = false;
         }
     }
 }
