@@ -64,6 +64,7 @@ namespace Example
                     if (!StandIn.Host.Play(line)) break;
                 }
             }
+            StandIn.Host.Quit();
             return 0;
         }
     }

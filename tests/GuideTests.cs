@@ -89,6 +89,19 @@ namespace JujutsuKaisenCore.Tests
             Play("console jujutsu_guide_reset all");
         }
 
+        // The host's quit is the game's: the mod saves the guide's memory at quit, so a tour closed just before it is remembered.
+        [Fact]
+        public void QuittingSavesTheGuideMemory()
+        {
+            Play("console jujutsu_guide_reset all");
+            NewRun();
+            Play("wait 2", "key F1 tap");
+            Assert.Contains("guide: close page=shared.welcome read=no touring=yes", Printed);
+            Assert.False(Host.Play("quit"));
+            Assert.Equal("Open", Remembered("Gojo", "Tour"));
+            Play("console jujutsu_guide_reset all");
+        }
+
         // An unfinished tour reminds of itself at the start of a stage three times, and no more.
         [Fact]
         public void AnUnfinishedTourNudgesThreeTimesAtMost()

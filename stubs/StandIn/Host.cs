@@ -24,6 +24,9 @@ namespace StandIn
             return Plugin;
         }
 
+        // The host stops: the game quits as Unity does (Application.quitting fires, once).
+        public static void Quit() => Application.Quit();
+
         // Plays one typed command; false on quit. A failing command prints its error and play goes on.
         public static bool Play(string line)
         {
@@ -37,6 +40,7 @@ namespace StandIn
                 {
                     case "quit":
                     case "exit":
+                        Quit();
                         return false;
                     case "run":
                         Need(words, 2, "run <survivor>");
