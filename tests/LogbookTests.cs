@@ -39,6 +39,15 @@ namespace JujutsuKaisenCore.Tests
             Object.Destroy(shown.transform.root.gameObject);
         }
 
+        // An unknown name opens no page: the host says there is no such entry.
+        [Fact]
+        public void AnUnknownNameOpensNoPage()
+        {
+            Play("logbook NoSuchBody", "wait 0.1");
+            Assert.Contains("no logbook entry \"NoSuchBody\"", Printed);
+            Assert.DoesNotContain("logbook probe: page", Printed);
+        }
+
         [Fact]
         public void ExpansionRowShowsInTheLobbyAndTurnedOffEmptiesTheRunOfHim()
         {

@@ -263,6 +263,10 @@ namespace StandIn
         public static RoR2.UI.LogBook.LogBookPage ShowLogbook(string bodyName)
         {
             LoadContent();
+            List<RoR2.UI.LogBook.Entry> entries = RoR2.UI.LogBook.LogBookController.BuildMonsterEntries();
+            GameObject prefab = BodyCatalog.FindBodyPrefab(bodyName) ?? BodyCatalog.FindBodyPrefab(bodyName + "Body");
+            RoR2.UI.LogBook.Entry entry = prefab ? entries.FirstOrDefault(e => e.extraData is BodyIndex b && BodyCatalog.GetBodyPrefab(b) == prefab) : null;
+            if (entry == null) throw new System.ArgumentException("no logbook entry \"" + bodyName + "\"");
             var root = new GameObject("LogbookUI", typeof(RectTransform));
             ((RectTransform)root.transform).sizeDelta = new Vector2(ScreenWidth, ScreenHeight);
             root.AddComponent<Canvas>();
@@ -274,9 +278,6 @@ namespace StandIn
             page.modelPanel = panelRect.gameObject.AddComponent<ModelPanel>();
             page.modelPanel.gameObject.AddComponent<RawImage>();
             page.nameText = Txt("NameText", pageRect, "", 40f);
-            List<RoR2.UI.LogBook.Entry> entries = RoR2.UI.LogBook.LogBookController.BuildMonsterEntries();
-            GameObject prefab = BodyCatalog.FindBodyPrefab(bodyName) ?? BodyCatalog.FindBodyPrefab(bodyName + "Body");
-            RoR2.UI.LogBook.Entry entry = entries.FirstOrDefault(e => e.extraData is BodyIndex b && BodyCatalog.GetBodyPrefab(b) == prefab) ?? entries.FirstOrDefault();
             page.SetEntry(Profile, entry);
             return page;
         }
