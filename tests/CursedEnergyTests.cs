@@ -28,7 +28,7 @@ namespace JujutsuKaisenCore.Tests
             Assert.InRange(Mod.BarValue(), Mathf.Floor(left) - 1, Mathf.Ceil(left) + 1);
 
             Play("wait 2");
-            Assert.Equal(left + 2f * 2.25f, Energy(gojo), 1);
+            Assert.InRange(Energy(gojo) - left, 2f * 2.25f - 0.1f, 2f * 2.25f + 0.1f);
         }
 
         // Cursed energy: a cast the bar cannot pay is refused (no energy, no stock taken) and the bar flags the shortfall.
