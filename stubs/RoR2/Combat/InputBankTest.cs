@@ -10,7 +10,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool hasPressBeenClaimed;
-            public bool justReleased => !down && wasDown;
             public bool justPressed => down && !wasDown;
 
             public void PushState(bool newState)
@@ -22,11 +21,9 @@ namespace RoR2
         }
 
         public static Vector3 playerAimDirection = Vector3.forward;
-        public static bool readDriverInput = true;
 
-        public ButtonState skill1, skill2, skill3, skill4, interact, jump, sprint, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, interact, jump, sprint, ping;
         public Vector3 moveVector;
-        public int emoteRequest = -1;
         private Vector3 _aimDirection = Vector3.forward;
         private CharacterBody body;
 
@@ -47,12 +44,10 @@ namespace RoR2
 
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
 
-        public bool CheckAnyButtonDown() => skill1.down || skill2.down || skill3.down || skill4.down || interact.down || jump.down || sprint.down || activateEquipment.down || ping.down;
-
         protected virtual void Awake() { body = GetComponent<CharacterBody>(); }
 
         // The driver's keys are read every frame; a press stays down until a fixed step has pushed it, so a one-frame tap is not lost.
-        private static readonly KeyCode[] keys = { KeyCode.Mouse0, KeyCode.Mouse1, KeyCode.LeftShift, KeyCode.R, KeyCode.Space, KeyCode.LeftControl, KeyCode.E, KeyCode.Q, KeyCode.Mouse2 };
+        private static readonly KeyCode[] keys = { KeyCode.Mouse0, KeyCode.Mouse1, KeyCode.LeftShift, KeyCode.R, KeyCode.Space, KeyCode.LeftControl, KeyCode.E, KeyCode.Mouse2 };
         private readonly bool[] latched = new bool[keys.Length];
         private bool pushed;
 
@@ -61,7 +56,7 @@ namespace RoR2
             if (!body) body = GetComponent<CharacterBody>();
             // Only the local player's body reads this host's keys; a remote player's input does not come from here.
             PlayerCharacterMasterController player = body && body.master ? body.master.playerCharacterMasterController : null;
-            return readDriverInput && player && player.networkUser && player.networkUser.localUser != null;
+            return player && player.networkUser && player.networkUser.localUser != null;
         }
 
         protected virtual void FixedUpdate()
@@ -75,8 +70,7 @@ namespace RoR2
             jump.PushState(latched[4]);
             sprint.PushState(latched[5]);
             interact.PushState(latched[6]);
-            activateEquipment.PushState(latched[7]);
-            ping.PushState(latched[8]);
+            ping.PushState(latched[7]);
             pushed = true;
 
             Vector3 forward = aimDirection; forward.y = 0f;

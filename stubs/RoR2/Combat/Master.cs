@@ -11,30 +11,20 @@ namespace RoR2
     {
         private static readonly List<CharacterMaster> instancesList = new List<CharacterMaster>();
         public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = instancesList.AsReadOnly();
-        public static event Action<CharacterMaster> onStartGlobal;
-        public static event Action<CharacterMaster> onCharacterMasterDiscovered;
-        public static event Action<CharacterMaster> onCharacterMasterLost;
 
         public GameObject bodyPrefab;
-        public bool spawnOnStart;
         public bool destroyOnBodyDeath = true;
-        public bool isBoss;
         public uint money;
         public TeamIndex _teamIndex = TeamIndex.None;
         public bool godMode;
         public bool hideAllyCard;
         public GameObject bodyInstanceObject;
-        public event Action<CharacterBody> onBodyStart;
-        public event Action<CharacterBody> onBodyDeath;
-        public event Action<CharacterBody> onBodyDestroyed;
 
         public Inventory inventory { get; private set; }
         public MinionOwnership minionOwnership { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public CharacterAI.BaseAI[] aiComponents => GetComponents<CharacterAI.BaseAI>();
         public bool hasBody => bodyInstanceObject;
-        public bool lostBodyToDeath { get; private set; }
-        public Vector3 deathFootPosition { get; private set; }
         public float luck { get; set; }
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
 
@@ -57,18 +47,11 @@ namespace RoR2
             if (!minionOwnership) minionOwnership = gameObject.AddComponent<MinionOwnership>();
         }
 
-        protected virtual void OnEnable() { if (!instancesList.Contains(this)) { instancesList.Add(this); onCharacterMasterDiscovered?.Invoke(this); } }
-        protected virtual void OnDisable() { if (instancesList.Remove(this)) onCharacterMasterLost?.Invoke(this); }
-        protected virtual void OnDestroy() { if (instancesList.Remove(this)) onCharacterMasterLost?.Invoke(this); }
-
-        protected virtual void Start()
-        {
-            onStartGlobal?.Invoke(this);
-            if (spawnOnStart && !hasBody) SpawnBody(transform.position, transform.rotation);
-        }
+        protected virtual void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
+        protected virtual void OnDisable() { instancesList.Remove(this); }
+        protected virtual void OnDestroy() { instancesList.Remove(this); }
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -79,7 +62,6 @@ namespace RoR2
             if (!bodyObject.activeSelf) bodyObject.SetActive(true);
             CharacterBody body = bodyObject.GetComponent<CharacterBody>();
             bodyInstanceObject = bodyObject;
-            lostBodyToDeath = false;
             if (body)
             {
                 body.master = this;
@@ -91,37 +73,18 @@ namespace RoR2
             }
             if (NetworkServer.active) NetworkServer.Spawn(bodyObject);
             foreach (CharacterAI.BaseAI ai in aiComponents) ai.OnBodyStart(body);
-            if (body) onBodyStart?.Invoke(body);
             return body;
-        }
-
-        public CharacterBody Respawn(Vector3 footPosition, Quaternion rotation, bool wasRevivedMidStage = false)
-        {
-            DestroyBody();
-            return SpawnBody(footPosition + Vector3.up, rotation);
         }
 
         public void DestroyBody()
         {
             if (!bodyInstanceObject) return;
-            CharacterBody body = GetBody();
             UnityEngine.Object.Destroy(bodyInstanceObject);
             bodyInstanceObject = null;
-            if (body) onBodyDestroyed?.Invoke(body);
-        }
-
-        public void TrueKill()
-        {
-            CharacterBody body = GetBody();
-            if (body && body.healthComponent) body.healthComponent.Suicide();
-            else Destroy(gameObject);
         }
 
         public void OnBodyDeath(CharacterBody body)
         {
-            lostBodyToDeath = true;
-            if (body) deathFootPosition = body.footPosition;
-            onBodyDeath?.Invoke(body);
             if (destroyOnBodyDeath && !playerCharacterMasterController) Destroy(gameObject, 1f);
         }
 
@@ -132,23 +95,13 @@ namespace RoR2
         }
 
         public void GiveMoney(uint amount) { money += amount; }
-        public void GiveExperience(ulong amount) { if (TeamManager.instance) TeamManager.instance.GiveTeamExperience(_teamIndex, amount); }
     }
 
     public class MinionOwnership : NetworkBehaviour
     {
         public CharacterMaster ownerMaster { get; private set; }
-        public NetworkInstanceId ownerMasterId { get; private set; }
-        public event Action<CharacterMaster> onOwnerChanged;
-        public static event Action<MinionOwnership> onMinionOwnerChangedGlobal;
 
-        public void SetOwner(CharacterMaster newOwnerMaster)
-        {
-            ownerMaster = newOwnerMaster;
-            if (newOwnerMaster) ownerMasterId = newOwnerMaster.netId;
-            onOwnerChanged?.Invoke(newOwnerMaster);
-            onMinionOwnerChangedGlobal?.Invoke(this);
-        }
+        public void SetOwner(CharacterMaster newOwnerMaster) { ownerMaster = newOwnerMaster; }
     }
 
     public class MasterSummon
@@ -162,7 +115,6 @@ namespace RoR2
         public bool useAmbientLevel;
         public Inventory inventoryToCopy;
         public Action<CharacterMaster> preSpawnSetupCallback;
-        public EquipmentIndex inventoryEquipmentToCopy = EquipmentIndex.None;
 
         public CharacterMaster Perform() => On.RoR2.MasterSummon.RunPerform(s => s.PerformOwn(), this);
 

@@ -19,7 +19,6 @@ namespace RoR2
         {
             if (!memberMaster || members.Contains(memberMaster)) return;
             members.Add(memberMaster);
-            memberMaster.isBoss = true;
             CharacterBody body = memberMaster.GetBody();
             if (body) body.isBoss = true;
             onMemberAddedServer?.Invoke(memberMaster);

@@ -12,26 +12,8 @@ namespace RoR2
 
     public class ModelLocator : MonoBehaviour
     {
-        [SerializeField] private Transform _modelTransform;
+        public Transform modelTransform { get; set; }
         public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
-        public bool noCorpse;
-        public bool dontReleaseModelOnDeath;
-        public bool preserveModel;
-        public bool normalizeToFloor;
-        public event Action<Transform> onModelChanged;
-
-        public Transform modelTransform
-        {
-            get => _modelTransform;
-            set
-            {
-                if (_modelTransform == value) return;
-                _modelTransform = value;
-                onModelChanged?.Invoke(value);
-            }
-        }
     }
 
     public class ChildLocator : MonoBehaviour
@@ -44,28 +26,12 @@ namespace RoR2
         }
 
         public NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
-        public int Count => transformPairs.Length;
 
-        public int FindChildIndex(string childName)
+        public Transform FindChild(string childName)
         {
-            for (int i = 0; i < transformPairs.Length; i++)
-                if (transformPairs[i].name == childName) return i;
-            return -1;
+            foreach (NameTransformPair pair in transformPairs) if (pair.name == childName) return pair.transform;
+            return null;
         }
-
-        public int FindChildIndex(Transform childTransform)
-        {
-            for (int i = 0; i < transformPairs.Length; i++)
-                if (transformPairs[i].transform == childTransform) return i;
-            return -1;
-        }
-
-        public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
-        public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
-        public GameObject FindChildGameObject(string childName) { Transform t = FindChild(childName); return t ? t.gameObject : null; }
-        public GameObject FindChildGameObject(int childIndex) { Transform t = FindChild(childIndex); return t ? t.gameObject : null; }
-        public string FindChildName(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].name : null;
-        public T FindChildComponent<T>(string childName) where T : Component { Transform t = FindChild(childName); return t ? t.GetComponent<T>() : null; }
     }
 
     [Serializable]
@@ -77,27 +43,15 @@ namespace RoR2
         public Vector3 localPos;
         public Vector3 localAngles;
         public Vector3 localScale;
-        public LimbFlags limbMask;
     }
 
-    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
-
-    [Flags]
-    public enum LimbFlags { None = 0, Head = 1, RightArm = 2, LeftArm = 4, RightCalf = 8, LeftCalf = 16, All = 31 }
+    public enum ItemDisplayRuleType { ParentedPrefab }
 
     [Serializable]
     public struct DisplayRuleGroup
     {
         public ItemDisplayRule[] rules;
         public static readonly DisplayRuleGroup empty = new DisplayRuleGroup { rules = null };
-        public bool isEmpty => rules == null || rules.Length == 0;
-        public void AddDisplayRule(ItemDisplayRule itemDisplayRule)
-        {
-            ItemDisplayRule[] next = new ItemDisplayRule[(rules?.Length ?? 0) + 1];
-            rules?.CopyTo(next, 0);
-            next[next.Length - 1] = itemDisplayRule;
-            rules = next;
-        }
     }
 
     public class ItemDisplayRuleSet : ScriptableObject
@@ -112,7 +66,6 @@ namespace RoR2
         public KeyAssetRuleGroup[] keyAssetRuleGroups = Array.Empty<KeyAssetRuleGroup>();
         public DisplayRuleGroup[] runtimeItemRuleGroups = Array.Empty<DisplayRuleGroup>();
         public DisplayRuleGroup[] runtimeEquipmentRuleGroups = Array.Empty<DisplayRuleGroup>();
-        public bool isEmpty => keyAssetRuleGroups == null || keyAssetRuleGroups.Length == 0;
 
         public DisplayRuleGroup GetItemDisplayRuleGroup(ItemIndex itemIndex)
             => runtimeItemRuleGroups != null && (int)itemIndex >= 0 && (int)itemIndex < runtimeItemRuleGroups.Length ? runtimeItemRuleGroups[(int)itemIndex] : DisplayRuleGroup.empty;
@@ -136,11 +89,7 @@ namespace RoR2
 
     public class TemporaryOverlayInstance
     {
-        public Material originalMaterial;
         public Material materialInstance;
-        public float duration = 1f;
-        public bool destroyComponentOnEnd;
-        public GameObject assignedCharacterModel;
     }
 
     public class CharacterModel : MonoBehaviour
@@ -152,16 +101,10 @@ namespace RoR2
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
             public bool ignoreOverlays;
-            public bool hideOnDeath;
-            public bool ignoresMaterialOverrides;
         }
 
         [Serializable]
-        public struct LightInfo
-        {
-            public Light light;
-            public Color defaultColor;
-        }
+        public struct LightInfo { }
 
         public class ParentedPrefabDisplay
         {
@@ -178,7 +121,6 @@ namespace RoR2
         public static readonly Material lunarGolemShieldMaterial = MakeMaterial("matLunarGolemShield");
         public static readonly Material eliteCollectiveMaterial = MakeMaterial("matEliteCollectiveOverlay");
         public static readonly Material eliteAurelioniteAffixOverlay = MakeMaterial("matEliteAurelioniteAffixOverlay");
-        public static readonly Material cloakedMaterial = MakeMaterial("matCloakedEffect");
         public static readonly Material immuneMaterial = MakeMaterial("matImmune");
         public static readonly Material energyShieldMaterial = MakeMaterial("matEnergyShield");
 
@@ -191,16 +133,12 @@ namespace RoR2
 
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
-        public bool autoPopulateLightInfos = true;
         public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>();
-        public LightInfo[] baseLightInfos = Array.Empty<LightInfo>();
         public SkinnedMeshRenderer mainSkinnedMeshRenderer;
         public Material[] currentOverlays = new Material[maxOverlays];
         public int activeOverlayCount;
         public List<TemporaryOverlayInstance> temporaryOverlays = new List<TemporaryOverlayInstance>();
         public VisibilityLevel visibility = VisibilityLevel.Visible;
-        public bool isGhost;
-        public bool isDoppelganger;
         public bool materialsDirty = true;
         public bool forceUpdate;
         public int invisibilityCount;
@@ -212,7 +150,6 @@ namespace RoR2
         private bool inventoryChanged;
 
         public HashSet<ItemIndex> enabledItemDisplays => enabledItems;
-        public bool IsItemDisplayEnabled(ItemIndex itemIndex) => enabledItems.Contains(itemIndex);
 
         protected virtual void Awake()
         {
@@ -257,7 +194,7 @@ namespace RoR2
             {
                 if (!info.renderer) continue;
                 info.renderer.enabled = visibility != VisibilityLevel.Invisible;
-                if (info.defaultMaterial && info.renderer.sharedMaterial != info.defaultMaterial && !info.ignoresMaterialOverrides)
+                if (info.defaultMaterial && info.renderer.sharedMaterial != info.defaultMaterial)
                     info.renderer.sharedMaterial = info.defaultMaterial;
             }
         }
@@ -342,7 +279,7 @@ namespace RoR2
 
         private void InstantiateDisplay(ItemDisplayRule rule, ItemIndex itemIndex, EquipmentIndex equipmentIndex)
         {
-            if (rule.ruleType != ItemDisplayRuleType.ParentedPrefab || !rule.followerPrefab) return;
+            if (!rule.followerPrefab) return;
             ChildLocator locator = GetComponent<ChildLocator>();
             Transform parent = locator ? locator.FindChild(rule.childName) : null;
             if (!parent) parent = transform;
@@ -370,8 +307,6 @@ namespace RoR2
         {
             public GameObject gameObject;
             public bool shouldActivate;
-            public bool spawnPrefabOnModelObject;
-            public GameObject prefab;
         }
 
         [Serializable]
@@ -381,19 +316,8 @@ namespace RoR2
             public Mesh mesh;
         }
 
-        [Serializable]
-        public struct ProjectileGhostReplacement
-        {
-            public GameObject projectilePrefab;
-            public GameObject projectileGhostReplacementPrefab;
-        }
-
-        [Serializable]
-        public struct MinionSkinReplacement
-        {
-            public GameObject minionBodyPrefab;
-            public SkinDef minionSkin;
-        }
+        [Serializable] public struct ProjectileGhostReplacement { }
+        [Serializable] public struct MinionSkinReplacement { }
 
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
         public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>();
@@ -421,7 +345,6 @@ namespace RoR2
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
         public SkinDefParams.GameObjectActivation[] gameObjectActivations = Array.Empty<SkinDefParams.GameObjectActivation>();
         public SkinDefParams.MeshReplacement[] meshReplacements = Array.Empty<SkinDefParams.MeshReplacement>();
-        public SkinIndex skinIndex { get; set; } = SkinIndex.None;
         private bool baked;
 
         public void Bake()
@@ -478,22 +401,13 @@ namespace RoR2
             Transform found = parts.Count == 0 ? modelObject.transform : modelObject.transform.Find(string.Join("/", parts));
             return found ? found.GetComponent<T>() : null;
         }
-
-        public IEnumerator ApplyAsync(GameObject modelObject, AsyncReferenceHandleUnloadType unloadType)
-        {
-            Apply(modelObject);
-            yield break;
-        }
     }
-
-    public enum SkinIndex { None = -1 }
 
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
         public CharacterModel characterModel;
         public int currentSkinIndex { get; private set; } = -1;
-        public static event Action<ModelSkinController, int> onSkinApplied;
 
         protected virtual void Awake()
         {
@@ -517,7 +431,6 @@ namespace RoR2
             if (skins == null || skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
             skins[skinIndex].Apply(gameObject);
             currentSkinIndex = skinIndex;
-            onSkinApplied?.Invoke(this, skinIndex);
         }
 
         public IEnumerator ApplySkinAsync(int skinIndex, AsyncReferenceHandleUnloadType unloadType = AsyncReferenceHandleUnloadType.AtWill)

@@ -10,14 +10,12 @@ namespace RoR2
     {
         [SerializeField] private TeamIndex _teamIndex = TeamIndex.None;
         public TeamIndex teamIndex { get => _teamIndex; set => _teamIndex = value; }
-        public TeamIndex teamIndexInternal { get => _teamIndex; set => _teamIndex = value; }
     }
 
     public class ItemStealController : NetworkBehaviour
     {
         public readonly List<Inventory> stolenFrom = new List<Inventory>();
         public Inventory lendeeInventory;
-        public float stealInterval = 0.2f;
 
         public void StartSteal(Func<CharacterMaster, bool> filter) => On.RoR2.ItemStealController.RunStartSteal((s, f) => s.StartStealOwn(f), this, filter);
 
@@ -40,7 +38,6 @@ namespace RoR2.Projectile
     {
         public Collider collider;
         public Vector3 estimatedPointOfImpact;
-        public Vector3 estimatedImpactNormal;
     }
 
     public interface IProjectileImpactBehavior
@@ -48,35 +45,11 @@ namespace RoR2.Projectile
         void OnProjectileImpact(ProjectileImpactInfo impactInfo);
     }
 
-    public struct FireProjectileInfo
-    {
-        public GameObject projectilePrefab;
-        public Vector3 position;
-        public Quaternion rotation;
-        public GameObject owner;
-        public GameObject target;
-        public bool useSpeedOverride;
-        public float _speedOverride;
-        public bool useFuseOverride;
-        public float _fuseOverride;
-        public float damage;
-        public float force;
-        public bool crit;
-        public DamageColorIndex damageColorIndex;
-        public ProcChainMask procChainMask;
-        public DamageTypeCombo? damageTypeOverride;
-        public float speedOverride { get => _speedOverride; set { useSpeedOverride = value >= 0f; _speedOverride = value; } }
-        public float fuseOverride { get => _fuseOverride; set { useFuseOverride = value >= 0f; _fuseOverride = value; } }
-    }
-
     public class ProjectileController : NetworkBehaviour
     {
         public GameObject ghostPrefab;
-        public Transform ghostTransformAnchor;
         public string startSound = "";
         public bool cannotBeDeleted;
-        public bool allowPrediction = true;
-        public bool shouldPlaySounds;
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public GameObject owner;
@@ -84,13 +57,11 @@ namespace RoR2.Projectile
         public Rigidbody rigidbody;
         public Collider myCollider;
         public ProjectileGhostController ghost;
-        public bool isPrediction { get; set; }
         public GameObject Networkowner { get => owner; set => owner = value; }
         public CharacterBody ownerBody => owner ? owner.GetComponent<CharacterBody>() : null;
         public float radius = 0.5f;
         private Vector3 lastPosition;
         private bool impacted;
-        private readonly HashSet<HealthComponent> ignored = new HashSet<HealthComponent>();
 
         protected virtual void Awake()
         {
@@ -117,8 +88,6 @@ namespace RoR2.Projectile
             }
         }
 
-        public void IgnoreCollisionsWith(HealthComponent health) { if (health) ignored.Add(health); }
-
         protected virtual void FixedUpdate()
         {
             Vector3 now = transform.position;
@@ -138,7 +107,7 @@ namespace RoR2.Projectile
                 HealthComponent health = hurtBox ? hurtBox.healthComponent : null;
                 if (hurtBox)
                 {
-                    if (!health || !health.alive || ignored.Contains(health)) continue;
+                    if (!health || !health.alive) continue;
                     if (owner && health.gameObject == owner) continue;
                     if (teamFilter && !FriendlyFireManager.ShouldDirectHitProceed(health, teamFilter.teamIndex)) continue;
                 }
@@ -148,7 +117,6 @@ namespace RoR2.Projectile
                 {
                     collider = collider,
                     estimatedPointOfImpact = hit.distance > 0f ? hit.point : now,
-                    estimatedImpactNormal = hit.normal,
                 };
                 DispatchImpact(info);
                 return;
@@ -173,8 +141,6 @@ namespace RoR2.Projectile
     public class ProjectileGhostController : MonoBehaviour
     {
         public Transform authorityTransform;
-        public Transform predictionTransform;
-        public bool inheritScaleFromProjectile;
 
         protected virtual void Update()
         {
@@ -191,17 +157,12 @@ namespace RoR2.Projectile
         public float force;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
-        public bool useDotMaxStacksFromAttacker;
-        public uint dotMaxStacksFromAttacker;
     }
 
     public class ProjectileSimple : MonoBehaviour
     {
         public float desiredForwardSpeed = 10f;
         public float lifetime = 5f;
-        public bool updateAfterFiring;
-        public bool enableVelocityOverLifetime;
-        public AnimationCurve velocityOverLifetime;
         public float stopwatch;
         private Rigidbody rb;
 
@@ -212,23 +173,11 @@ namespace RoR2.Projectile
             if (rb) { rb.useGravity = false; rb.velocity = transform.forward * desiredForwardSpeed; }
         }
 
-        public void SetForwardSpeed(float speed)
-        {
-            desiredForwardSpeed = speed;
-            if (rb) rb.velocity = transform.forward * speed;
-        }
-
         protected virtual void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
             stopwatch += dt;
-            float speed = desiredForwardSpeed;
-            if (enableVelocityOverLifetime && velocityOverLifetime != null) speed *= velocityOverLifetime.Evaluate(stopwatch / Mathf.Max(0.0001f, lifetime));
-            if (rb && !rb.isKinematic)
-            {
-                if (updateAfterFiring || enableVelocityOverLifetime) rb.velocity = transform.forward * speed;
-            }
-            else transform.position += transform.forward * speed * dt;
+            if (!rb || rb.isKinematic) transform.position += transform.forward * desiredForwardSpeed * dt;
             if (stopwatch > lifetime) Destroy(gameObject);
         }
     }
@@ -247,18 +196,12 @@ namespace RoR2.Projectile
         }
     }
 
-    public class ProjectileNetworkTransform : NetworkBehaviour
-    {
-        public float positionTransmitInterval = 0.033f;
-    }
+    public class ProjectileNetworkTransform : NetworkBehaviour { }
 
     public class ProjectileSingleTargetImpact : MonoBehaviour, IProjectileImpactBehavior
     {
-        public bool destroyWhenNotAlive = true;
         public bool destroyOnWorld;
         public GameObject impactEffect;
-        public string hitSoundString = "";
-        public string enemyHitSoundString = "";
         private bool alive = true;
 
         public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
@@ -287,14 +230,9 @@ namespace RoR2.Projectile
                     damageType = projectileDamage ? projectileDamage.damageType : default,
                 };
                 AttackHelper.Deal(damageInfo, hurtBox);
-                if (!string.IsNullOrEmpty(enemyHitSoundString)) Util.PlaySound(enemyHitSoundString, gameObject);
                 alive = false;
             }
-            else if (destroyOnWorld)
-            {
-                if (!string.IsNullOrEmpty(hitSoundString)) Util.PlaySound(hitSoundString, gameObject);
-                alive = false;
-            }
+            else if (destroyOnWorld) alive = false;
             if (!alive)
             {
                 if (impactEffect) EffectManager.SimpleImpactEffect(impactEffect, impactInfo.estimatedPointOfImpact, -transform.forward, true);
@@ -325,53 +263,30 @@ namespace RoR2.Projectile
 
         protected virtual void Awake() { _instance = this; }
 
-        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit,
-            DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f)
+        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit)
         {
-            FireProjectile(new FireProjectileInfo
-            {
-                projectilePrefab = prefab, position = position, rotation = rotation, owner = owner, damage = damage, force = force,
-                crit = crit, damageColorIndex = damageColorIndex, target = target, speedOverride = speedOverride, fuseOverride = -1f,
-            });
-        }
-
-        public void FireProjectile(FireProjectileInfo fireProjectileInfo) => FireProjectileServer(fireProjectileInfo);
-
-        public GameObject FireProjectileServer(FireProjectileInfo info)
-        {
-            if (!info.projectilePrefab) return null;
-            GameObject projectile = Instantiate(info.projectilePrefab, info.position, info.rotation);
+            if (!prefab) return;
+            GameObject projectile = Instantiate(prefab, position, rotation);
             if (!projectile.activeSelf) projectile.SetActive(true);
             ProjectileController controller = projectile.GetComponent<ProjectileController>();
             if (controller)
             {
-                controller.owner = info.owner;
-                controller.procChainMask = info.procChainMask;
-                if (controller.teamFilter) controller.teamFilter.teamIndex = TeamComponent.GetObjectTeam(info.owner);
+                controller.owner = owner;
+                if (controller.teamFilter) controller.teamFilter.teamIndex = TeamComponent.GetObjectTeam(owner);
             }
             ProjectileDamage projectileDamage = projectile.GetComponent<ProjectileDamage>();
             if (projectileDamage)
             {
-                projectileDamage.damage = info.damage;
-                projectileDamage.force = info.force;
-                projectileDamage.crit = info.crit;
-                projectileDamage.damageColorIndex = info.damageColorIndex;
-                if (info.damageTypeOverride.HasValue) projectileDamage.damageType = info.damageTypeOverride.Value;
-            }
-            if (info.useSpeedOverride)
-            {
-                ProjectileSimple simple = projectile.GetComponent<ProjectileSimple>();
-                if (simple) simple.desiredForwardSpeed = info._speedOverride;
-                ProjectileCharacterController characterController = projectile.GetComponent<ProjectileCharacterController>();
-                if (characterController) characterController.velocity = info._speedOverride;
+                projectileDamage.damage = damage;
+                projectileDamage.force = force;
+                projectileDamage.crit = crit;
             }
             if (NetworkServer.active) NetworkServer.Spawn(projectile);
             lock (firedLog)
             {
-                firedLog.Add(info.projectilePrefab.name + " from " + (info.owner ? info.owner.name : "?"));
+                firedLog.Add(prefab.name + " from " + (owner ? owner.name : "?"));
                 if (firedLog.Count > 256) firedLog.RemoveAt(0);
             }
-            return projectile;
         }
     }
 }
