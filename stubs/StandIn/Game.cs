@@ -139,7 +139,6 @@ namespace StandIn
             stage.stageOrder = 1;
             stage.nameToken = "MAP_GOLEMPLAINS_TITLE";
             Language.SetToken("MAP_GOLEMPLAINS_TITLE", "Titanic Plains");
-            Language.SetToken("CHEST1_NAME", "Chest");
             Language.SetToken("CHEST1_CONTEXT", "Open chest");
             pack.sceneDefs.Add(stage);
             var arena = ScriptableObject.CreateInstance<SceneDef>();

@@ -7,7 +7,7 @@ namespace RoR2.CharacterAI
 {
     public class AISkillDriver : MonoBehaviour
     {
-        public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
+        public enum TargetType { CurrentEnemy, CurrentLeader }
         public enum AimType { None, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
         public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget, FollowOwner }
         public enum ButtonPressType { Hold, TapContinuous, Abstain }
@@ -42,7 +42,6 @@ namespace RoR2.CharacterAI
         public float driverUpdateTimerOverride = -1f;
         public bool resetCurrentEnemyOnNextDriverSelection;
         public bool noRepeat;
-        public AISkillDriver nextHighPriorityOverride;
         public float aimVectorDampTimeOverride = -1f;
         public float aimVectorMaxSpeedOverride = -1f;
         public int timesSelected { get; set; }
@@ -135,7 +134,6 @@ namespace RoR2.CharacterAI
         public EntityStateMachine stateMachine;
         public Target currentEnemy;
         public Target leader;
-        public Target customTarget;
         public TimeStamp leaderTargetCopied = TimeStamp.negativeInfinity;
         public SkillDriverEvaluation skillDriverEvaluation;
         public AISkillDriver[] skillDrivers = Array.Empty<AISkillDriver>();
@@ -146,14 +144,12 @@ namespace RoR2.CharacterAI
         public CharacterMaster master { get; private set; }
         public CharacterBody body { get; private set; }
         public InputBankTest bodyInputBank => body ? body.inputBank : null;
-        public bool hasAimConfirmation => true;
 
         protected virtual void Awake()
         {
             master = GetComponent<CharacterMaster>();
             currentEnemy = new Target(this);
             leader = new Target(this);
-            customTarget = new Target(this);
             skillDrivers = GetComponents<AISkillDriver>();
             if (!stateMachine) stateMachine = GetComponent<EntityStateMachine>();
         }
@@ -212,15 +208,7 @@ namespace RoR2.CharacterAI
             }
         }
 
-        private Target TargetFor(AISkillDriver.TargetType type)
-        {
-            switch (type)
-            {
-                case AISkillDriver.TargetType.CurrentLeader: return leader;
-                case AISkillDriver.TargetType.Custom: return customTarget;
-                default: return currentEnemy;
-            }
-        }
+        private Target TargetFor(AISkillDriver.TargetType type) => type == AISkillDriver.TargetType.CurrentLeader ? leader : currentEnemy;
 
         private SkillDriverEvaluation Evaluate()
         {

@@ -79,7 +79,6 @@ namespace RoR2
         public BodyFlags bodyFlags;
         public GameObject preferredPodPrefab;
         public Transform aimOriginTransform;
-        public HullClassification hullClassification;
         public bool isChampion;
         public float bestFitRadius = 1f;
         public string baseFootstepString = "";
@@ -459,6 +458,4 @@ namespace RoR2
         }
         public void OnJumped() { onJump?.Invoke(this); }
     }
-
-    public enum HullClassification { Human, Golem, BeetleQueen, Count }
 }

@@ -294,7 +294,6 @@ namespace RoR2
             body.baseCrit = 1f;
             body.baseAttackSpeed = 1f;
             body.sprintingSpeedMultiplier = 1.45f;
-            body.hullClassification = HullClassification.Human;
             Texture2D portrait = new Texture2D(4, 4);
             portrait.name = "tex" + spec.name + "Icon";
             body.portraitIcon = portrait;

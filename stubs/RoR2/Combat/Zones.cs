@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2's body neighbours: HoldoutZoneController, FogDamageController/IZone/SphereZone, MapZone, TeleportHelper, plus RoR2.Orbs (Orb, OrbManager) and RoR2.Navigation (flat NodeGraph).
+// Stand-in for Risk of Rain 2's body neighbours: HoldoutZoneController, FogDamageController/IZone/SphereZone, MapZone, TeleportHelper, plus RoR2.Orbs (Orb) and RoR2.Navigation (flat NodeGraph).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -110,34 +110,14 @@ namespace RoR2
 
     public class MapZone : MonoBehaviour
     {
-        public enum TriggerType { TriggerExit, TriggerEnter }
-        public enum ZoneType { OutOfBounds, KickOutPlayers }
-
-        public TriggerType triggerType;
-        public ZoneType zoneType;
-        public Transform explicitDestination;
-
         public void TeleportBody(CharacterBody characterBody) => On.RoR2.MapZone.RunTeleportBody((s, b) => s.TeleportBodyOwn(b), this, characterBody);
 
         private void TeleportBodyOwn(CharacterBody characterBody)
         {
             if (!characterBody) return;
-            Vector3 destination = explicitDestination ? explicitDestination.position : new Vector3(characterBody.corePosition.x, 1f, characterBody.corePosition.z);
-            TeleportHelper.TeleportBody(characterBody, destination);
-            if (characterBody.healthComponent && zoneType == ZoneType.OutOfBounds && !characterBody.isPlayerControlled)
+            TeleportHelper.TeleportBody(characterBody, new Vector3(characterBody.corePosition.x, 1f, characterBody.corePosition.z));
+            if (characterBody.healthComponent && !characterBody.isPlayerControlled)
                 characterBody.healthComponent.Suicide(gameObject, gameObject, DamageType.OutOfBounds);
-        }
-
-        protected virtual void FixedUpdate()
-        {
-            if (triggerType != TriggerType.TriggerEnter) return;
-            Collider zone = GetComponent<Collider>();
-            if (!zone) return;
-            foreach (CharacterBody body in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
-            {
-                if (!body || !body.healthComponent || !body.healthComponent.alive) continue;
-                if ((zone.ClosestPoint(body.corePosition) - body.corePosition).sqrMagnitude < 1e-6f) TeleportBody(body);
-            }
         }
     }
 
@@ -146,24 +126,8 @@ namespace RoR2
         public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
         {
             if (!body) return;
-            Vector3 offset = body.transform.position - body.footPosition;
-            TeleportGameObject(body.gameObject, targetFootPosition + offset);
-        }
-
-        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition, bool forceOutOfVehicle) => TeleportBody(body, targetFootPosition);
-
-        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition)
-        {
-            if (!gameObject) return;
-            Vector3 delta = newPosition - gameObject.transform.position;
-            OnTeleport(gameObject, newPosition, delta, gameObject.transform.rotation, false);
-        }
-
-        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition, Quaternion newRotation, bool useRotation)
-        {
-            if (!gameObject) return;
-            Vector3 delta = newPosition - gameObject.transform.position;
-            OnTeleport(gameObject, newPosition, delta, newRotation, useRotation);
+            Vector3 newPosition = targetFootPosition + body.transform.position - body.footPosition;
+            OnTeleport(body.gameObject, newPosition, newPosition - body.transform.position, body.transform.rotation, false);
         }
 
         public static void OnTeleport(GameObject gameObject, Vector3 newPosition, Vector3 delta, Quaternion newRotation, bool useRotation)
@@ -192,86 +156,24 @@ namespace RoR2
 
 namespace RoR2.Orbs
 {
-    public abstract class Orb
-    {
-        public Vector3 origin;
-        public HurtBox target;
-        public float duration;
-        public float timeUntilArrival;
-        public float distanceToTarget => target ? Vector3.Distance(origin, target.transform.position) : 0f;
-
-        public virtual void Begin() { }
-        public virtual void OnArrival() { }
-    }
-
-    public class OrbManager : MonoBehaviour
-    {
-        private static OrbManager _instance;
-        public static OrbManager instance
-        {
-            get
-            {
-                if (!_instance)
-                {
-                    GameObject holder = new GameObject("OrbManager");
-                    DontDestroyOnLoad(holder);
-                    _instance = holder.AddComponent<OrbManager>();
-                }
-                return _instance;
-            }
-        }
-
-        private readonly List<Orb> travelling = new List<Orb>();
-
-        protected virtual void Awake() { _instance = this; }
-
-        public void AddOrb(Orb orb)
-        {
-            if (orb == null) return;
-            orb.Begin();
-            orb.timeUntilArrival = orb.duration;
-            if (orb.timeUntilArrival <= 0f) orb.OnArrival();
-            else travelling.Add(orb);
-        }
-
-        protected virtual void FixedUpdate()
-        {
-            for (int i = travelling.Count - 1; i >= 0; i--)
-            {
-                Orb orb = travelling[i];
-                orb.timeUntilArrival -= Time.fixedDeltaTime;
-                if (orb.timeUntilArrival > 0f) continue;
-                travelling.RemoveAt(i);
-                orb.OnArrival();
-            }
-        }
-    }
+    public abstract class Orb { }
 }
 
 namespace RoR2.Navigation
 {
-    [Flags]
-    public enum HullMask { None = 0, Human = 1, Golem = 2, BeetleQueen = 4 }
+    public enum HullMask { Human = 1 }
 
     public class NodeGraph : ScriptableObject
     {
-        public struct NodeIndex : IEquatable<NodeIndex>
+        public struct NodeIndex
         {
             public int nodeIndex;
-            public NodeIndex(int nodeIndex) { this.nodeIndex = nodeIndex; }
-            public static readonly NodeIndex invalid = new NodeIndex(-1);
-            public bool Equals(NodeIndex other) => nodeIndex == other.nodeIndex;
-            public override bool Equals(object obj) => obj is NodeIndex other && Equals(other);
-            public override int GetHashCode() => nodeIndex;
-            public static bool operator ==(NodeIndex a, NodeIndex b) => a.nodeIndex == b.nodeIndex;
-            public static bool operator !=(NodeIndex a, NodeIndex b) => a.nodeIndex != b.nodeIndex;
         }
 
         [Serializable]
         public struct Node
         {
             public Vector3 position;
-            public HullMask forbiddenHulls;
         }
 
         public Node[] nodes = Array.Empty<Node>();
@@ -289,8 +191,6 @@ namespace RoR2.Navigation
             return graph;
         }
 
-        public int GetNodeCount() => nodes.Length;
-
         public bool GetNodePosition(NodeIndex nodeIndex, out Vector3 position)
         {
             if (nodeIndex.nodeIndex >= 0 && nodeIndex.nodeIndex < nodes.Length) { position = nodes[nodeIndex.nodeIndex].position; return true; }
@@ -304,23 +204,10 @@ namespace RoR2.Navigation
             float minSqr = minRange * minRange, maxSqr = maxRange * maxRange;
             for (int i = 0; i < nodes.Length; i++)
             {
-                if ((nodes[i].forbiddenHulls & hullMask) != 0) continue;
                 float d = (nodes[i].position - position).sqrMagnitude;
-                if (d >= minSqr && d <= maxSqr) found.Add(new NodeIndex(i));
+                if (d >= minSqr && d <= maxSqr) found.Add(new NodeIndex { nodeIndex = i });
             }
             return found;
-        }
-
-        public NodeIndex FindClosestNode(Vector3 position, HullClassification hullClassification, float maxDistance = float.PositiveInfinity)
-        {
-            int best = -1;
-            float bestSqr = maxDistance * maxDistance;
-            for (int i = 0; i < nodes.Length; i++)
-            {
-                float d = (nodes[i].position - position).sqrMagnitude;
-                if (d <= bestSqr) { bestSqr = d; best = i; }
-            }
-            return new NodeIndex(best);
         }
     }
 }

@@ -12,7 +12,6 @@ namespace RoR2
     public enum EntityStateIndex { Invalid = -1 }
     public enum EffectIndex { Invalid = -1 }
     public enum ItemTierIndex { None = -1 }
-    public enum SceneIndex { Invalid = -1 }
     public enum ExpansionIndex { None = -1 }
 
     public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss, AssignedAtRuntime }

@@ -7,7 +7,6 @@ using UnityEngine.Networking;
 namespace RoR2
 {
     public enum Interactability { Disabled, ConditionsNotMet, Available }
-    public enum CostTypeIndex { None, Money, PercentHealth, LunarCoin, WhiteItem, GreenItem, RedItem, Equipment, VolatileBattery, LunarItemOrEquipment, BossItem, ArtifactShellKillerItem, TreasureCacheItem, Count }
 
     public interface IInteractable
     {
@@ -19,15 +18,12 @@ namespace RoR2
         bool ShouldProximityHighlight();
     }
 
-    public interface IDisplayNameProvider { string GetDisplayName(); }
-
     public static class InstanceTracker
     {
         private static class Store<T> { public static readonly List<T> list = new List<T>(); }
         public static void Add<T>(T instance) where T : MonoBehaviour { if (instance && !Store<T>.list.Contains(instance)) Store<T>.list.Add(instance); }
         public static void Remove<T>(T instance) where T : MonoBehaviour => Store<T>.list.Remove(instance);
         public static List<T> GetInstancesList<T>() where T : MonoBehaviour { Store<T>.list.RemoveAll(x => !x); return Store<T>.list; }
-        public static bool Any<T>() where T : MonoBehaviour => GetInstancesList<T>().Count > 0;
     }
 
     public class EntityLocator : MonoBehaviour
@@ -38,7 +34,6 @@ namespace RoR2
     public class Interactor : MonoBehaviour
     {
         public float maxInteractionDistance = 3f;
-        public static event Action<Interactor, IInteractable, GameObject> onInteractionGlobal;
 
         public static IInteractable InteractableOf(GameObject go)
         {
@@ -64,14 +59,11 @@ namespace RoR2
             return best;
         }
 
-        public void AttemptInteraction(GameObject interactableObject) => PerformInteraction(interactableObject);
-
         public void PerformInteraction(GameObject interactableObject)
         {
             IInteractable i = InteractableOf(interactableObject);
             if (i == null || i.GetInteractability(this) != Interactability.Available) return;
             i.OnInteractionBegin(this);
-            onInteractionGlobal?.Invoke(this, i, interactableObject);
         }
     }
 
@@ -86,36 +78,21 @@ namespace RoR2
         {
             if (!interactor || !inputBank || !inputBank.interact.justPressed) return;
             currentInteractable = interactor.FindBestInteractableObject(inputBank.GetAimRay(), 10f, transform.position, interactor.maxInteractionDistance);
-            if (currentInteractable) interactor.AttemptInteraction(currentInteractable);
+            if (currentInteractable) interactor.PerformInteraction(currentInteractable);
         }
     }
 
-    public class GenericDisplayNameProvider : MonoBehaviour, IDisplayNameProvider
+    public class PurchaseInteraction : NetworkBehaviour, IInteractable
     {
-        public string displayToken;
-        public string GetDisplayName() => Language.GetString(displayToken);
-    }
-
-    public class PurchaseInteraction : NetworkBehaviour, IInteractable, IDisplayNameProvider
-    {
-        public string displayNameToken = "";
         public string contextToken = "";
-        public CostTypeIndex costType = CostTypeIndex.Money;
         public bool available = true;
         public int cost;
-        public bool automaticallyScaleCostWithDifficulty = true;
-        public bool setUnavailableOnTeleporterActivated;
-        public bool isShrine;
-        public bool isGoldShrine;
-        public readonly List<Action<Interactor>> onPurchase = new List<Action<Interactor>>();
-        public event Action<Interactor> onPurchaseEvent;
 
-        public string GetDisplayName() => Language.GetString(displayNameToken);
         public string GetContextString(Interactor activator) => Language.GetString(contextToken) + (cost > 0 ? " ($" + cost + ")" : "");
         public Interactability GetInteractability(Interactor activator)
         {
             if (!available) return Interactability.Disabled;
-            if (costType == CostTypeIndex.Money && cost > 0)
+            if (cost > 0)
             {
                 CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
                 if (!body || !body.master || body.master.money < (uint)cost) return Interactability.ConditionsNotMet;
@@ -126,13 +103,10 @@ namespace RoR2
         {
             if (GetInteractability(activator) != Interactability.Available) return;
             CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
-            if (costType == CostTypeIndex.Money && cost > 0 && body && body.master) body.master.money -= (uint)cost;
-            foreach (Action<Interactor> a in onPurchase) a(activator);
-            onPurchaseEvent?.Invoke(activator);
+            if (cost > 0 && body && body.master) body.master.money -= (uint)cost;
             ChestBehavior chest = GetComponent<ChestBehavior>();
             if (chest) { available = false; chest.Open(); }
         }
-        public void SetAvailable(bool newAvailable) => available = newAvailable;
         public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => false;
         public bool ShouldShowOnScanner() => available;
         public bool ShouldProximityHighlight() => true;
@@ -158,17 +132,13 @@ namespace RoR2
 
     public class ChestBehavior : NetworkBehaviour
     {
-        public PickupIndex dropPickup = PickupIndex.none;
-        public float tier1Chance = 0.8f, tier2Chance = 0.2f, tier3Chance = 0.01f;
-        public Transform dropTransform;
         public bool opened;
         public void Open()
         {
             if (opened) return;
             opened = true;
-            PickupIndex pick = dropPickup;
-            if (!pick.isValid && PickupCatalog.pickupCount > 0) pick = new PickupIndex(UnityEngine.Random.Range(0, PickupCatalog.pickupCount));
-            if (pick.isValid) PickupDropletController.CreatePickupDroplet(pick, (dropTransform ? dropTransform : transform).position + Vector3.up * 1.5f, Vector3.up * 20f + transform.forward * 2f);
+            if (PickupCatalog.pickupCount > 0)
+                PickupDropletController.CreatePickupDroplet(new PickupIndex(UnityEngine.Random.Range(0, PickupCatalog.pickupCount)), transform.position + Vector3.up * 1.5f, Vector3.up * 20f + transform.forward * 2f);
         }
     }
 
@@ -176,7 +146,6 @@ namespace RoR2
     {
         public PickupIndex pickupIndex = PickupIndex.none;
         public bool consumed;
-        public static event Action<GenericPickupController, CharacterBody> onPickedUpGlobal;
         public float pickupRadius = 1.5f;
 
         public static GenericPickupController CreatePickup(PickupIndex pickup, Vector3 position)
@@ -218,7 +187,6 @@ namespace RoR2
             else if (def.equipmentIndex != EquipmentIndex.None) body.inventory.SetEquipmentIndex(def.equipmentIndex);
             foreach (NetworkUser u in NetworkUser.readOnlyInstancesList)
                 if (u && u.GetCurrentBody() == body) u.localUser?.userProfile?.DiscoverPickup(pickupIndex);
-            onPickedUpGlobal?.Invoke(this, body);
             Chat.AddMessage(body.GetDisplayName() + " picked up " + Language.GetString(def.nameToken));
             Destroy(gameObject);
         }
@@ -325,6 +293,5 @@ namespace RoR2
     {
         private static IEnumerable<string> list = new string[0];
         public static IEnumerable<string> networkModList { get => list; set => list = value ?? new string[0]; }
-        public static string networkModHash => string.Join(";", list).GetHashCode().ToString("X8");
     }
 }

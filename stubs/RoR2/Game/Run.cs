@@ -12,26 +12,18 @@ namespace RoR2
 
     public class SceneDef : ScriptableObject
     {
-        public SceneIndex sceneDefIndex { get; set; } = SceneIndex.Invalid;
         public string cachedName;
-        public string baseSceneNameOverride;
-        public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
         public SceneType sceneType = SceneType.Stage;
         public int stageOrder = 1;
         public string nameToken, subtitleNameToken, loreToken;
         public bool isOfflineScene;
-        public Color environmentColor = Color.white;
         public ExpansionDef requiredExpansion;
-        public Texture previewTexture;
     }
 
     public static class SceneCatalog
     {
         private static readonly List<SceneDef> defs = new List<SceneDef>();
         public static SceneDef mostRecentSceneDef { get; private set; }
-        public static IEnumerable<SceneDef> allSceneDefs => defs;
-        public static int sceneDefCount => defs.Count;
-        public static event Action<SceneDef> onMostRecentSceneDefChanged;
 
         public static void SetSceneDefs(IEnumerable<SceneDef> newDefs)
         {
@@ -40,16 +32,12 @@ namespace RoR2
             {
                 if (!d) continue;
                 if (string.IsNullOrEmpty(d.cachedName)) d.cachedName = d.name;
-                d.sceneDefIndex = (SceneIndex)defs.Count;
                 defs.Add(d);
             }
         }
-        public static void SetMostRecent(SceneDef def) { mostRecentSceneDef = def; onMostRecentSceneDefChanged?.Invoke(def); }
-        public static SceneDef GetSceneDef(SceneIndex index) => (int)index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
+        public static void SetMostRecent(SceneDef def) { mostRecentSceneDef = def; }
         public static SceneDef GetSceneDefForCurrentScene() => mostRecentSceneDef;
-        public static SceneDef GetSceneDefFromSceneName(string sceneName) => FindSceneDef(sceneName);
-        public static SceneDef FindSceneDef(string name) { foreach (SceneDef d in defs) if (d.cachedName == name || d.baseSceneName == name) return d; return null; }
-        public static SceneIndex FindSceneIndex(string name) { SceneDef d = FindSceneDef(name); return d ? d.sceneDefIndex : SceneIndex.Invalid; }
+        public static SceneDef FindSceneDef(string name) { foreach (SceneDef d in defs) if (d.cachedName == name) return d; return null; }
     }
 
     public class SceneInfo : MonoBehaviour
@@ -58,7 +46,6 @@ namespace RoR2
         public RoR2.Navigation.NodeGraph groundNodes;
         public RoR2.Navigation.NodeGraph airNodes;
         public SceneDef sceneDef;
-        public bool countsAsStage = true;
         private void Awake() { instance = this; }
         private void OnDestroy() { if (instance == this) instance = null; }
     }
@@ -68,10 +55,8 @@ namespace RoR2
         public static Stage instance { get; private set; }
         public static event Action<Stage> onStageStartGlobal;
         public static event Action<Stage> onServerStageBegin;
-        public static event Action<Stage> onServerStageComplete;
         public SceneDef sceneDef;
         public float entryTime;
-        public bool completed;
 
         private void Awake() { instance = this; }
         private void Start()
@@ -81,13 +66,6 @@ namespace RoR2
             if (NetworkServer.active) onServerStageBegin?.Invoke(this);
             onStageStartGlobal?.Invoke(this);
         }
-        public void CompleteStage()
-        {
-            if (completed) return;
-            completed = true;
-            if (Run.instance) Run.instance.stageClearCount++;
-            onServerStageComplete?.Invoke(this);
-        }
         private void OnDestroy() { if (instance == this) instance = null; }
     }
 
@@ -96,27 +74,19 @@ namespace RoR2
         public static Run instance { get; private set; }
         public static event Action<Run> onRunStartGlobal;
         public static event Action<Run> onRunDestroyGlobal;
-        public static event Action<Run, RunReport> onServerGameOver;
-        public static event Action<Run> onRunAmbientLevelUp;
 
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
         public int stageClearCount;
         public float fixedTime;
         public float time;
-        public bool isRunStopwatchPaused;
         public ulong seed;
         public float difficultyCoefficient = 1f;
         public float compensatedDifficultyCoefficient = 1f;
         public float ambientLevel = 1f;
         public int ambientLevelFloor = 1;
-        public int livingPlayerCount => PlayerCharacterMasterController.instances.Count;
         public int participatingPlayerCount => PlayerCharacterMasterController.instances.Count;
-        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>();
         public readonly HashSet<ExpansionDef> disabledExpansions = new HashSet<ExpansionDef>();
         public readonly List<string> unlockablesGranted = new List<string>();
-        public bool isGameOverServer;
-
-        public static float ambientLevelCap = 99f;
 
         private void Awake() { instance = this; }
         private void Start() { RecalculateDifficultyCoefficent(); onRunStartGlobal?.Invoke(this); }
@@ -129,12 +99,11 @@ namespace RoR2
         private void FixedUpdate()
         {
             fixedTime += Time.fixedDeltaTime;
-            if (!isRunStopwatchPaused) time += Time.fixedDeltaTime;
+            time += Time.fixedDeltaTime;
             RecalculateDifficultyCoefficent();
         }
 
         public float GetRunStopwatch() => time;
-        public void SetRunStopwatch(float t) => time = t;
 
         public float DifficultyScale
         {
@@ -159,9 +128,9 @@ namespace RoR2
             compensatedDifficultyCoefficient = (playerFactor + timeFactor * minutes) * stageFactor;
             difficultyCoefficient = compensatedDifficultyCoefficient;
             float before = ambientLevel;
-            ambientLevel = Mathf.Min((difficultyCoefficient - playerFactor) / 0.33f + 1f, ambientLevelCap);
+            ambientLevel = Mathf.Min((difficultyCoefficient - playerFactor) / 0.33f + 1f, 99f);
             int floor = Mathf.FloorToInt(ambientLevel);
-            if (floor > ambientLevelFloor) { ambientLevelFloor = floor; if (TeamManager.instance) TeamManager.instance.SetTeamLevel(TeamIndex.Monster, (uint)floor); onRunAmbientLevelUp?.Invoke(this); }
+            if (floor > ambientLevelFloor) { ambientLevelFloor = floor; if (TeamManager.instance) TeamManager.instance.SetTeamLevel(TeamIndex.Monster, (uint)floor); }
         }
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef)
@@ -194,17 +163,6 @@ namespace RoR2
         public bool IsUnlockableUnlocked(UnlockableDef def) => def && unlockablesGranted.Contains(def.cachedName);
     }
 
-    public class RunReport
-    {
-        public GameEndingDef gameEnding;
-    }
-
-    public class GameEndingDef : ScriptableObject
-    {
-        public string endingTextToken;
-        public bool isWin;
-    }
-
     public class InfiniteTowerSafeWardController : MonoBehaviour
     {
         public float radius = 30f;
@@ -212,13 +170,10 @@ namespace RoR2
 
     public class SceneDirector : MonoBehaviour
     {
-        public static event Action<SceneDirector> onPrePopulateSceneServer;
         public static event Action<SceneDirector> onPostPopulateSceneServer;
         public int interactableCredit = 50;
-        public int monsterCredit;
         public bool populated;
         public Vector3[] chestSpots = { new Vector3(20f, 0f, 20f), new Vector3(-20f, 0f, 20f) };
-        public readonly List<GameObject> spawnedInteractables = new List<GameObject>();
         private void Start() { PopulateScene(); }
 
         // Spends the interactable credit on small chests (25 credits each) at the stage's chest spots.
@@ -226,13 +181,12 @@ namespace RoR2
         {
             if (populated || !NetworkServer.active) return;
             populated = true;
-            onPrePopulateSceneServer?.Invoke(this);
             int credit = interactableCredit;
             foreach (Vector3 spot in chestSpots)
             {
                 if (credit < 25) break;
                 credit -= 25;
-                spawnedInteractables.Add(SpawnChest(spot));
+                SpawnChest(spot);
             }
             onPostPopulateSceneServer?.Invoke(this);
         }
@@ -242,11 +196,9 @@ namespace RoR2
             var go = new GameObject("Chest1");
             go.transform.position = position;
             PurchaseInteraction purchase = go.AddComponent<PurchaseInteraction>();
-            purchase.displayNameToken = "CHEST1_NAME";
             purchase.contextToken = "CHEST1_CONTEXT";
             purchase.cost = Run.instance ? Mathf.RoundToInt(25f * Mathf.Pow(Run.instance.difficultyCoefficient, 1.25f)) : 25;
             go.AddComponent<ChestBehavior>();
-            go.AddComponent<GenericDisplayNameProvider>().displayToken = "CHEST1_NAME";
             return go;
         }
     }

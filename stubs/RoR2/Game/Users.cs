@@ -13,17 +13,8 @@ namespace RoR2
         public static RoR2Application instance { get; private set; }
         public static bool loadFinished { get; private set; }
         public static event Action onLoad;
-        public static event Action onStart;
         public static event Action onUpdate;
         public static event Action onFixedUpdate;
-        public static event Action onLateUpdate;
-        public static bool isInSinglePlayer => !isInMultiPlayer;
-        public static bool isInMultiPlayer { get; set; }
-        public static bool isInLocalMultiPlayer => false;
-        public static bool isDedicatedServer => false;
-        public static bool cvCheatsEnabled;
-        public const string messageForModders = "stand-in";
-        public static string GetBuildId() => "1.3.9-standin";
 
         private void Awake()
         {
@@ -31,10 +22,8 @@ namespace RoR2
             instance = this;
             DontDestroyOnLoad(gameObject);
         }
-        private void Start() { onStart?.Invoke(); }
         private void Update() => onUpdate?.Invoke();
         private void FixedUpdate() => onFixedUpdate?.Invoke();
-        private void LateUpdate() => onLateUpdate?.Invoke();
 
         // The driver calls this once content is in: loadFinished turns true, then onLoad fires.
         public static void FinishLoad()
@@ -52,16 +41,12 @@ namespace RoR2
     public class UserProfile
     {
         public static event Action<UserProfile, UnlockableDef> onUnlockableGranted;
-        public static event Action<UserProfile> onLoadoutChangedGlobal;
         public string fileName;
         public string name;
         public bool loggedIn;
         public bool saveRequested;
         public readonly HashSet<string> unlockables = new HashSet<string>();
         public readonly HashSet<PickupIndex> discoveredPickups = new HashSet<PickupIndex>();
-        public readonly HashSet<string> achievements = new HashSet<string>();
-        public readonly Dictionary<string, ulong> stats = new Dictionary<string, ulong>();
-        public SurvivorDef survivorPreference;
 
         public UserProfile(string name, string fileName) { this.name = name; this.fileName = fileName; }
 
@@ -70,7 +55,6 @@ namespace RoR2
         public void OnLogout() { loggedIn = false; }
 
         public bool HasUnlockable(UnlockableDef def) => def && unlockables.Contains(def.cachedName);
-        public bool HasUnlockable(string name) => name != null && unlockables.Contains(name);
         public void GrantUnlockable(UnlockableDef def)
         {
             if (!def || unlockables.Contains(def.cachedName)) return;
@@ -81,8 +65,6 @@ namespace RoR2
         public void RevokeUnlockable(UnlockableDef def) { if (def) unlockables.Remove(def.cachedName); }
         public bool HasDiscoveredPickup(PickupIndex pickup) => discoveredPickups.Contains(pickup);
         public void DiscoverPickup(PickupIndex pickup) { if (pickup.isValid) discoveredPickups.Add(pickup); }
-        public bool HasAchievement(string name) => achievements.Contains(name);
-        public void AddAchievement(string name, bool isExternal) => achievements.Add(name);
         public void RequestEventualSave() => saveRequested = true;
     }
 
@@ -96,28 +78,21 @@ namespace RoR2
         public Rewired.Player inputPlayer;
         public bool isUIFocused => eventSystem && eventSystem.isCursorVisible;
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
-        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
         public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
-        public PlayerCharacterMasterController cachedMasterController => cachedMaster ? cachedMaster.playerCharacterMasterController : null;
     }
 
     public static class LocalUserManager
     {
         private static readonly List<LocalUser> users = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = new ReadOnlyCollection<LocalUser>(users);
-        public static event Action<LocalUser> onUserSignIn;
-        public static event Action<LocalUser> onUserSignOut;
-        public static bool isAnyUserSignedIn => users.Count > 0;
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
-        public static LocalUser FindLocalUser(int id) { foreach (LocalUser u in users) if (u.id == id) return u; return null; }
 
         public static LocalUser AddUser(UserProfile profile, Rewired.Player player)
         {
             var user = new LocalUser { id = users.Count + 1, userProfile = profile, inputPlayer = player };
             users.Add(user);
             profile.OnLogin();
-            onUserSignIn?.Invoke(user);
             return user;
         }
     }
@@ -125,41 +100,30 @@ namespace RoR2
     public class NetworkUser : NetworkBehaviour
     {
         private static readonly List<NetworkUser> instances = new List<NetworkUser>();
-        private static readonly List<NetworkUser> localPlayers = new List<NetworkUser>();
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = new ReadOnlyCollection<NetworkUser>(instances);
-        public static readonly ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList = new ReadOnlyCollection<NetworkUser>(localPlayers);
-        public static event Action<NetworkUser> onPostNetworkUserStart;
-        public static event Action<NetworkUser> onNetworkUserDiscovered;
 
         public LocalUser localUser;
         public string userName = "Player";
         public BodyIndex bodyIndexPreference = BodyIndex.None;
         public GameObject masterObject;
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
-        public PlayerCharacterMasterController masterController => master ? master.playerCharacterMasterController : null;
-        public bool isParticipating => masterObject;
 
-        private void OnEnable() { if (!instances.Contains(this)) instances.Add(this); if (localUser != null && !localPlayers.Contains(this)) localPlayers.Add(this); }
-        private void Start() { onNetworkUserDiscovered?.Invoke(this); onPostNetworkUserStart?.Invoke(this); }
-        private void OnDisable() { instances.Remove(this); localPlayers.Remove(this); }
+        private void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
+        private void OnDisable() { instances.Remove(this); }
 
         public void SetLocalUser(LocalUser user)
         {
             localUser = user;
-            if (user != null) { user.currentNetworkUser = this; if (user.userProfile != null) userName = user.userProfile.name; if (!localPlayers.Contains(this) && isActiveAndEnabled) localPlayers.Add(this); }
+            if (user != null) { user.currentNetworkUser = this; if (user.userProfile != null) userName = user.userProfile.name; }
         }
         public CharacterBody GetCurrentBody() { CharacterMaster m = master; return m ? m.GetBody() : null; }
-        public string GetNetworkPlayerName() => userName;
         public void SetSurvivorPreferenceClient(SurvivorDef def) { if (def && def.bodyPrefab) bodyIndexPreference = BodyCatalog.FindBodyIndex(def.bodyPrefab); }
-        public SurvivorDef GetSurvivorPreference() => SurvivorCatalog.FindSurvivorDefFromBody(BodyCatalog.GetBodyPrefab(bodyIndexPreference));
     }
 
     public class PlayerCharacterMasterController : NetworkBehaviour
     {
         private static readonly List<PlayerCharacterMasterController> list = new List<PlayerCharacterMasterController>();
         public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = new ReadOnlyCollection<PlayerCharacterMasterController>(list);
-        public static event Action<PlayerCharacterMasterController> onPlayerAdded;
-        public static event Action<PlayerCharacterMasterController> onPlayerRemoved;
 
         public GameObject networkUserObject;
         public NetworkUser networkUser => networkUserObject ? networkUserObject.GetComponent<NetworkUser>() : null;
@@ -173,8 +137,8 @@ namespace RoR2
             _master = GetComponent<CharacterMaster>();
             pingerController = GetComponent<PingerController>() ?? gameObject.AddComponent<PingerController>();
         }
-        private void OnEnable() { if (!list.Contains(this)) { list.Add(this); onPlayerAdded?.Invoke(this); } }
-        private void OnDisable() { if (list.Remove(this)) onPlayerRemoved?.Invoke(this); }
+        private void OnEnable() { if (!list.Contains(this)) list.Add(this); }
+        private void OnDisable() { list.Remove(this); }
 
         // The ping button (middle mouse): pings the enemy body nearest the aim ray, or the ground point it meets.
         private void Update()
@@ -216,38 +180,25 @@ namespace RoR2
             public bool active;
             public Vector3 origin;
             public Vector3 normal;
-            public NetworkInstanceId targetNetworkIdentity;
             public GameObject targetGameObject;
         }
 
         public PingInfo currentPing;
-        public float pingStock = 3f;
 
-        public void SetCurrentPing(PingInfo ping) => currentPing = ping;
         public void Ping(GameObject target, Vector3 point)
         {
             currentPing = new PingInfo { active = true, origin = point, normal = Vector3.up, targetGameObject = target };
         }
-        public void ClearPing() => currentPing = default;
     }
 
     public static class PauseManager
     {
         public static bool isPaused { get; set; }
-        public static event Action onPauseStartGlobal;
-        public static event Action onPauseEndGlobal;
-        public static void SetPaused(bool paused)
-        {
-            if (paused == isPaused) return;
-            isPaused = paused;
-            if (paused) onPauseStartGlobal?.Invoke(); else onPauseEndGlobal?.Invoke();
-        }
     }
 
     public class MusicController : MonoBehaviour
     {
         public static MusicController Instance { get; private set; }
-        public readonly List<string> postedEvents = new List<string>();
         private void Awake() { Instance = this; }
         private void OnDestroy() { if (Instance == this) Instance = null; }
     }
