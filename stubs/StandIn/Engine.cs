@@ -44,24 +44,11 @@ namespace StandIn
                 return prefabRoot;
             }
         }
-        public static GameObject MakePrefab(GameObject go) { if (go) go.transform.SetParent(PrefabRoot.transform, false); return go; }
-        public static GameObject NewPrefab(string name, params Type[] components)
-        {
-            var go = new GameObject(name, components.Where(t => typeof(Transform).IsAssignableFrom(t)).ToArray());
-            MakePrefab(go);
-            foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) go.AddComponent(t);
-            return go;
-        }
-        public static bool IsPrefab(GameObject go) => go && go.transform.IsChildOf(PrefabRoot.transform);
 
         // ---- input ----
         public static void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);
         public static void SetMouseButton(int button, bool down) => Input.SetKey(KeyCode.Mouse0 + button, down);
-        public static void SetScroll(float y) => Input.pendingScroll = new Vector2(0f, y);
-        public static void Scroll(float y) => SetScroll(y);
-        public static void SetMousePosition(Vector2 p) => Input.mousePosition = p;
-        public static void SetMouseDelta(Vector2 d) => Input.mouseDelta = d;
-        public static void Type(string text) => Input.pendingTyped += text;
+        public static void Scroll(float y) => Input.pendingScroll = new Vector2(0f, y);
 
         // ---- time ----
         public static void Step(float seconds)

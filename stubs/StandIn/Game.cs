@@ -28,7 +28,6 @@ namespace StandIn
         public static CharacterBody PlayerBody => PlayerMaster ? PlayerMaster.GetBody() : null;
         public static CameraRigController Rig { get; private set; }
         public static HUD Hud { get; private set; }
-        public static Run CurrentRun => Run.instance;
         public static Vector3 AimDirection { get; private set; } = Vector3.forward;
         public static SceneDef StageScene { get; private set; }
         public static ContentPack GameContentPack { get; private set; }
@@ -408,14 +407,6 @@ namespace StandIn
             CharacterBody body = PlayerBody;
             InputBankTest bank = body ? body.GetComponent<InputBankTest>() : null;
             if (bank) bank.aimDirection = AimDirection;
-        }
-
-        // Points the aim at a world position (from the player's aim origin).
-        public static void AimAt(Vector3 point)
-        {
-            CharacterBody body = PlayerBody;
-            Vector3 from = body ? body.aimOrigin : Vector3.zero;
-            Aim(point - from);
         }
 
         // ---- legacy resources ----

@@ -110,12 +110,6 @@ namespace RoR2
                 defs.Add(d);
             }
         }
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject body)
-        {
-            if (!body) return null;
-            string n = body.name.Replace("(Clone)", "");
-            return defs.FirstOrDefault(d => d.bodyPrefab && (d.bodyPrefab == body || d.bodyPrefab.name == n));
-        }
     }
 
     public static class SkillCatalog

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -27,9 +26,8 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>(), prev = new HashSet<KeyCode>();
-        internal static string typed = "", pendingTyped = "";
-        internal static Vector2 scroll, pendingScroll, mouseDelta;
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), prev = new HashSet<KeyCode>();
+        internal static Vector2 scroll, pendingScroll;
         static readonly Dictionary<string, KeyCode> names = BuildNames();
         static Dictionary<string, KeyCode> BuildNames()
         {
@@ -58,75 +56,41 @@ namespace UnityEngine
         }
         internal static void SetKey(KeyCode k, bool isDown)
         {
-            if (isDown) { held.Add(k); if (k >= KeyCode.Space && k <= KeyCode.Tilde) pendingTyped += (char)k; else if (k == KeyCode.Return) pendingTyped += "\n"; else if (k == KeyCode.Backspace) pendingTyped += "\b"; }
-            else held.Remove(k);
+            if (isDown) held.Add(k); else held.Remove(k);
         }
         internal static void BeginFrame()
         {
-            down.Clear(); up.Clear();
+            down.Clear();
             foreach (var k in held) if (!prev.Contains(k)) down.Add(k);
-            foreach (var k in prev) if (!held.Contains(k)) up.Add(k);
             prev.Clear(); prev.UnionWith(held);
             scroll = pendingScroll; pendingScroll = Vector2.zero;
-            typed = pendingTyped; pendingTyped = "";
         }
-        internal static void ResetAll() { held.Clear(); down.Clear(); up.Clear(); prev.Clear(); typed = pendingTyped = ""; scroll = pendingScroll = mouseDelta = Vector2.zero; mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); }
+        internal static void ResetAll() { held.Clear(); down.Clear(); prev.Clear(); scroll = pendingScroll = Vector2.zero; mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); }
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetKey(string name) => GetKey(Parse(name));
         public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static Vector3 mousePosition { get; set; } = new Vector3(960f, 540f, 0f);
         public static Vector2 mouseScrollDelta => scroll;
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
-    public enum SystemLanguage { English = 10, Unknown = 43 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Application
     {
         public static event Action onBeforeRender;
         public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
-        public static event Action<bool> focusChanged;
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
-        internal static void RaiseLog(string msg, string trace, LogType t) { logMessageReceived?.Invoke(msg, trace, t); logMessageReceivedThreaded?.Invoke(msg, trace, t); }
         internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isFocused { get; set; } = true;
-        public static bool isBatchMode => true;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = 60;
-        public static string productName { get; set; } = "Risk of Rain 2";
-        public static string companyName { get; set; } = "Hopoo Games";
-        public static string version { get; set; } = "1.3.9";
-        public static string unityVersion => "2021.3.33f1";
-        public static string identifier => "com.hopoogames.riskofrain2";
-        public static string dataPath { get; set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Risk of Rain 2_Data");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ror2-standin");
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
         public static bool isQuitting { get; private set; }
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode)
+        public static void Quit()
         {
             if (isQuitting) return;
-            if (wantsToQuit != null && wantsToQuit.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
             isQuitting = true; StandIn.Engine.Broadcast("OnApplicationQuit"); quitting?.Invoke();
         }
-        public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
         internal static void ResetQuit() => isQuitting = false;
-        internal static void SetFocus(bool f) { isFocused = f; focusChanged?.Invoke(f); }
     }
 
     public static class Debug
@@ -136,7 +100,6 @@ namespace UnityEngine
         {
             var prefix = t == LogType.Log ? "" : t == LogType.Warning ? "[Warning] " : t == LogType.Exception ? "[Exception] " : "[Error] ";
             if (Sink != null) Sink(t, msg); else Console.Out.WriteLine(prefix + msg);
-            Application.RaiseLog(msg, "", t);
         }
         static string S(object o) => o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "Null";
         public static void Log(object message) => Write(LogType.Log, S(message));

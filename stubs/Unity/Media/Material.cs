@@ -250,7 +250,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly ShaderPropertyBag bag = new ShaderPropertyBag();
-        public bool isEmpty => !(bag.floats.Count > 0 || bag.ints.Count > 0 || bag.colors.Count > 0 || bag.vectors.Count > 0 || bag.textures.Count > 0 || bag.matrices.Count > 0);
         public void Clear() => bag.ClearAll();
         public void SetFloat(string name, float value) => bag.SetFloatValue(name, value);
         public void SetFloat(int id, float value) => SetFloat(Shader.NameOf(id), value);
