@@ -217,20 +217,7 @@ namespace StandIn
             EnsureNetworkUser();
             LocalNetworkUser.SetSurvivorPreferenceClient(survivor);
 
-            var masterObject = new GameObject("PlayerMaster(Clone)");
-            masterObject.SetActive(false);
-            Object.DontDestroyOnLoad(masterObject);
-            masterObject.AddComponent<NetworkIdentity>();
-            masterObject.AddComponent<Inventory>();
-            CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
-            masterObject.AddComponent<PingerController>();
-            PlayerCharacterMasterController pcmc = masterObject.AddComponent<PlayerCharacterMasterController>();
-            master.bodyPrefab = survivor.bodyPrefab;
-            master.teamIndex = TeamIndex.Player;
-            masterObject.SetActive(true);
-            pcmc.LinkToNetworkUserServer(LocalNetworkUser);
-            NetworkServer.Spawn(masterObject);
-            PlayerMaster = master;
+            CharacterMaster master = PlayerMaster = NewPlayerMaster(survivor, LocalNetworkUser);
 
             CharacterBody body = master.SpawnBody(Vector3.zero, Quaternion.identity);
             if (body)
@@ -281,18 +268,27 @@ namespace StandIn
             user.userName = "Player 2";
             user.SetSurvivorPreferenceClient(survivor);
             NetworkServer.Spawn(userObject);
+            SecondPlayerMaster = NewPlayerMaster(survivor, user);
+            return SecondPlayerMaster.SpawnBody(position, Quaternion.identity);
+        }
+
+        // A player's master as the game makes it: inventory, pinger and a player controller linked to its network user.
+        private static CharacterMaster NewPlayerMaster(SurvivorDef survivor, NetworkUser user)
+        {
             var masterObject = new GameObject("PlayerMaster(Clone)");
             masterObject.SetActive(false);
+            Object.DontDestroyOnLoad(masterObject);
             masterObject.AddComponent<NetworkIdentity>();
             masterObject.AddComponent<Inventory>();
-            SecondPlayerMaster = masterObject.AddComponent<CharacterMaster>();
+            CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
+            masterObject.AddComponent<PingerController>();
             PlayerCharacterMasterController pcmc = masterObject.AddComponent<PlayerCharacterMasterController>();
-            SecondPlayerMaster.bodyPrefab = survivor.bodyPrefab;
-            SecondPlayerMaster.teamIndex = TeamIndex.Player;
+            master.bodyPrefab = survivor.bodyPrefab;
+            master.teamIndex = TeamIndex.Player;
             masterObject.SetActive(true);
             pcmc.LinkToNetworkUserServer(user);
             NetworkServer.Spawn(masterObject);
-            return SecondPlayerMaster.SpawnBody(position, Quaternion.identity);
+            return master;
         }
 
         // The host's give: items into the local player's inventory.
