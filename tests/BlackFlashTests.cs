@@ -107,15 +107,12 @@ namespace JujutsuKaisenCore.Tests
             float scale = Mod.Read<float>(Mod.Part(gojo.gameObject, "CursedEnergyController"), "KillIncomeScale");
             Assert.Equal(energy + 2.5f * scale, Energy(gojo), 2);
 
-            GameObject allyMaster = ally.master.gameObject;
-            allyMaster.AddComponent<PlayerCharacterMasterController>();
-            try
-            {
-                before = teams.GetTeamExperience(TeamIndex.Player);
-                Hit(Spawn("BeetleBody", 8f, 0f, 0f), gojo, 10000f);
-                Assert.Equal(before + 20UL, teams.GetTeamExperience(TeamIndex.Player));
-            }
-            finally { UnityEngine.Object.DestroyImmediate(allyMaster); }
+            // A second player on Commando makes the lobby mixed.
+            gojo = NewRun("Gojo Commando");
+            teams = TeamManager.instance;
+            before = teams.GetTeamExperience(TeamIndex.Player);
+            Hit(Spawn("BeetleBody", 8f, 0f, 0f), gojo, 10000f);
+            Assert.Equal(before + 20UL, teams.GetTeamExperience(TeamIndex.Player));
         }
     }
 }
