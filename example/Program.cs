@@ -65,7 +65,7 @@ namespace Example
                     if (!StandIn.Host.Play(line)) break;
                 }
             }
-            StandIn.Host.Quit();
+            UnityEngine.Application.Quit();   // the host stops: the game quits
             return 0;
         }
     }

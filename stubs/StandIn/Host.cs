@@ -24,9 +24,6 @@ namespace StandIn
             return Plugin;
         }
 
-        // The host stops: the game quits as Unity does (Application.quitting fires, once).
-        public static void Quit() => Application.Quit();
-
         // Plays one typed command; false on quit. A failing command prints its error and play goes on.
         public static bool Play(string line)
         {
@@ -40,7 +37,7 @@ namespace StandIn
                 {
                     case "quit":
                     case "exit":
-                        Quit();
+                        Application.Quit();   // the game quits as Unity does (Application.quitting fires, once)
                         return false;
                     case "run":
                         Need(words, 2, "run <survivor> [arena] [second player's survivor]");
