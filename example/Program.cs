@@ -14,7 +14,7 @@ namespace Example
             "commands: run <survivor> [arena] [second player's survivor] | spawn <Body> x y z | give <Item> [count] |\n" +
             "          key <KeyCode> down|up|tap | mouse <0-2> down|up|tap |\n" +
             "          scroll <amount> | aim x y z | wait <seconds> | console <line> | status | screen |\n" +
-            "          menu | select <survivor> | logbook <BodyName> | login | options | sound | quit   (# starts a comment)";
+            "          menu | select <survivor> | skin <number> | logbook <BodyName> | login | options | sound | quit   (# starts a comment)";
 
         public static int Main(string[] args)
         {

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using RoR2;
 using StandIn;
 using UnityEngine;
@@ -24,7 +25,7 @@ namespace JujutsuKaisenCore.Tests
             Play("wait 0.5");
             CharacterModel model = gojo.modelLocator.modelTransform.GetComponent<CharacterModel>();
 
-            // The .model's skeleton and its skinned mesh replace the game's renderers; it names no texture: no art drawn.
+            // The .model's skeleton and its skinned mesh replace the game's renderers.
             Assert.NotNull(Child(model, "GojoImportedModel"));
             Transform uniform = Child(model, "GojoOutfitUNIFORM"), suit = Child(model, "GojoOutfitSUIT");
             SkinnedMeshRenderer mesh = suit.GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name != "CommandoMesh");
@@ -32,7 +33,14 @@ namespace JujutsuKaisenCore.Tests
             Assert.Equal(66, mesh.sharedMesh.vertexCount);
             Assert.Contains(model.baseRendererInfos, info => info.renderer == mesh);
             Assert.DoesNotContain(model.GetComponentsInChildren<Renderer>(true), r => r.name == "CommandoMesh" && r.enabled);
-            Assert.Null(mesh.sharedMaterial.GetTexture("_MainTex"));
+
+            // Each model's material names a texture: the blank PNG shipped in its texture folder is loaded at its size.
+            Assert.Equal(4, mesh.sharedMaterial.GetTexture("_MainTex").width);
+            foreach (string texture in new[] { "Gojo_gojo-formal", "Mahoraga_mahoraga", "GojoSkin_gojo-uniform", "GojoSkin_gojo-hidden",
+                                               "GojoSkin_shinjuku", "GojoSkin_gojo-casual", "GojoSkin_gojo-shirt" })
+                Assert.Contains("texture: compressed name=tex" + texture + " size=4x4 format=RGB24->DXT1", Everything);
+            Assert.DoesNotContain("MISSING drawn=white", Everything);
+            Assert.DoesNotContain("texture: missing model=", Everything);
 
             // The animation driver links the rig to the .anim's bones and poses it from the clips it asks for.
             Assert.Contains("driver ready: body=GojoImportedModel file=gojo.anim links=22 clips=17 mode=native rig", Printed);
@@ -49,6 +57,32 @@ namespace JujutsuKaisenCore.Tests
             skins.ApplySkin(1);
             Play("wait 0.2");
             Assert.True(uniform.gameObject.activeSelf && !suit.gameObject.activeSelf);
+        }
+
+        // The lobby's Skin row offers Gojo's seven skins; `skin 3` dresses the next run's Gojo in the Shinjuku outfit, whose haori
+        // strips swing as he walks and stops. A skin past the row, kept by the profile, reaches the mod's guard.
+        [Fact]
+        public void SkinPickedInTheLobbyIsWornAndTheHaoriSwings()
+        {
+            Play("select Gojo");
+            string screen = Game.Screen();
+            Assert.Contains("SlotLabel \"Skin\"", screen);
+            Assert.Equal(7, Regex.Matches(screen, "sprite=texGojoSkin\\w+\\] \\[Button\\]\\s+Name \"").Count);
+            try
+            {
+                Play("skin 3");
+                Transform model = NewRun().modelLocator.modelTransform;
+                Play("key W down", "wait 2", "key W up", "wait 2.5");
+                Assert.Equal(new[] { "SHINJUKU" }, new[] { "SUIT", "UNIFORM", "HIDDEN", "SHINJUKU", "SHINJUKUBARE", "DAYOFF", "SHIRTSLEEVES" }
+                    .Where(outfit => model.Find("GojoOutfit" + outfit).gameObject.activeSelf));
+                Assert.Contains("cloth: attached label=Gojo/shinjuku.model joints=6 rows=2", Printed);
+                float swing = float.Parse(Regex.Match(Printed, "label=Gojo/shinjuku.model joints=6 peakSwingDeg=([0-9.]+)").Groups[1].Value);
+                Assert.True(swing > 2f, "peak swing " + swing);   // standing still, the hung strips settle within half a degree
+
+                Play("skin 12", "run Gojo", "wait 0.1");
+                Assert.Contains("skin: clamped requested=12 model=mdlCommando available=7 used=6", Printed);
+            }
+            finally { Play("skin 0"); }
         }
 
         [Fact]

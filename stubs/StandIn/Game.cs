@@ -272,7 +272,8 @@ namespace StandIn
             return SecondPlayerMaster.SpawnBody(position, Quaternion.identity);
         }
 
-        // A player's master as the game makes it: inventory, pinger and a player controller linked to its network user.
+        // A player's master as the game makes it: inventory, pinger and a player controller linked to its network user, whose
+        // profile's loadout it takes (the skin the body wears).
         private static CharacterMaster NewPlayerMaster(SurvivorDef survivor, NetworkUser user)
         {
             var masterObject = new GameObject("PlayerMaster(Clone)");
@@ -285,6 +286,7 @@ namespace StandIn
             PlayerCharacterMasterController pcmc = masterObject.AddComponent<PlayerCharacterMasterController>();
             master.bodyPrefab = survivor.bodyPrefab;
             master.teamIndex = TeamIndex.Player;
+            user.localUser?.userProfile.loadout.Copy(master.loadout);
             masterObject.SetActive(true);
             pcmc.LinkToNetworkUserServer(user);
             NetworkServer.Spawn(masterObject);

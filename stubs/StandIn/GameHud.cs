@@ -1,4 +1,4 @@
-// Stand-in driver part (StandIn.Game): builds the game's HUD for the local player (the containers the mod looks up) and prints the HUD and menu hierarchy as text.
+// Stand-in driver part (StandIn.Game): builds the game's HUD for the local player (the containers the mod looks up), the lobby's skin pick, and prints the HUD and menu hierarchy as text.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -332,6 +332,15 @@ namespace StandIn
             slot.SetSurvivor(def);
             panel.SetDisplayData(def && def.bodyPrefab ? BodyCatalog.FindBodyIndex(def.bodyPrefab) : BodyIndex.None);
             return controller;
+        }
+
+        // The local user's skin for the survivor shown at the character select, put in the profile's loadout as a click on the
+        // Skin row puts it; a number past the row is kept as a saved profile would keep it.
+        public static void PickSkin(uint skin)
+        {
+            BodyIndex body = EnsureNetworkUser().bodyIndexPreference;
+            if (body == BodyIndex.None) throw new System.ArgumentException("skin needs a survivor: select <survivor>");
+            Profile.loadout.bodyLoadoutManager.SetSkinIndex(body, skin);
         }
     }
 }

@@ -99,6 +99,11 @@ namespace StandIn
                         Game.ShowCharacterSelect(words[1]);
                         Engine.Frames(2);
                         break;
+                    case "skin":
+                        Need(words, 2, "skin <number>");
+                        Game.PickSkin(uint.Parse(words[1], CultureInfo.InvariantCulture));
+                        Engine.Frames(2);
+                        break;
                     case "logbook":
                         Need(words, 2, "logbook <BodyName>");
                         Game.ShowLogbook(words[1]);
@@ -115,7 +120,7 @@ namespace StandIn
                         Console.Out.WriteLine(SoundDevice.Now);
                         break;
                     default:
-                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, give, key, mouse, scroll, aim, wait, console, status, screen, menu, select, logbook, login, options, sound, quit");
+                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, give, key, mouse, scroll, aim, wait, console, status, screen, menu, select, skin, logbook, login, options, sound, quit");
                         break;
                 }
             }

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2's CharacterMaster (spawns and owns a body), MinionOwnership, MasterSummon, DeathRewards, ExperienceManager.
+// Stand-in for Risk of Rain 2's CharacterMaster (spawns and owns a body, in its loadout's skin), MinionOwnership, MasterSummon, DeathRewards, ExperienceManager.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -19,6 +19,7 @@ namespace RoR2
         public bool godMode;
         public bool hideAllyCard;
         public GameObject bodyInstanceObject;
+        public readonly Loadout loadout = new Loadout();
 
         public Inventory inventory { get; private set; }
         public MinionOwnership minionOwnership { get; private set; }
@@ -69,6 +70,7 @@ namespace RoR2
                 else if (body.teamComponent) _teamIndex = body.teamComponent.teamIndex;
                 if (body.healthComponent) body.healthComponent.godMode = godMode;
                 if (body.bodyIndex == BodyIndex.None) body.bodyIndex = BodyCatalog.FindBodyIndex(bodyPrefab.name);
+                body.skinIndex = loadout.bodyLoadoutManager.GetSkinIndex(body.bodyIndex);
                 body.MarkAllStatsDirty();
             }
             if (NetworkServer.active) NetworkServer.Spawn(bodyObject);

@@ -419,8 +419,7 @@ namespace RoR2
             if (currentSkinIndex < 0 && skins != null && skins.Length > 0)
             {
                 CharacterBody body = characterModel ? characterModel.body : null;
-                int index = body && body.skinIndex < (uint)skins.Length ? (int)body.skinIndex : 0;
-                ApplySkin(index);
+                ApplySkin(body ? (int)body.skinIndex : 0);
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2's application and players: RoR2Application, UserProfile, LocalUser(Manager), NetworkUser, PlayerCharacterMasterController, PingerController, PauseManager, MusicController.
+// Stand-in for Risk of Rain 2's application and players: RoR2Application, UserProfile and its Loadout (skins), LocalUser(Manager), NetworkUser, PlayerCharacterMasterController, PingerController, PauseManager, MusicController.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -47,6 +47,7 @@ namespace RoR2
         public bool saveRequested;
         public readonly HashSet<string> unlockables = new HashSet<string>();
         public readonly HashSet<PickupIndex> discoveredPickups = new HashSet<PickupIndex>();
+        public readonly Loadout loadout = new Loadout();
 
         public UserProfile(string name, string fileName) { this.name = name; this.fileName = fileName; }
 
@@ -66,6 +67,24 @@ namespace RoR2
         public bool HasDiscoveredPickup(PickupIndex pickup) => discoveredPickups.Contains(pickup);
         public void DiscoverPickup(PickupIndex pickup) { if (pickup.isValid) discoveredPickups.Add(pickup); }
         public void RequestEventualSave() => saveRequested = true;
+    }
+
+    // The skin chosen for each body, kept by index as the saved profile keeps it (unchecked against the body's skins).
+    public class Loadout
+    {
+        public readonly BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();
+
+        public void Copy(Loadout target)
+        {
+            foreach (KeyValuePair<BodyIndex, uint> skin in bodyLoadoutManager.skins) target.bodyLoadoutManager.skins[skin.Key] = skin.Value;
+        }
+
+        public class BodyLoadoutManager
+        {
+            internal readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
+            public uint GetSkinIndex(BodyIndex bodyIndex) => skins.TryGetValue(bodyIndex, out uint skin) ? skin : 0u;
+            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) => skins[bodyIndex] = skinIndex;
+        }
     }
 
     public class LocalUser

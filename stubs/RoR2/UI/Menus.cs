@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2's menus: character select (skill strips), loadout panel, logbook pages, main menu, survivor mannequins and the HUD overlay namespace.
+// Stand-in for Risk of Rain 2's menus: character select (skill strips), loadout panel (skill and skin rows), logbook pages, main menu, survivor mannequins and the HUD overlay namespace.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -69,31 +69,51 @@ namespace RoR2.UI
 
         public void Rebuild() => On.RoR2.UI.LoadoutPanelController.RunRebuild(s => s.RebuildOwn(), this);
 
-        // One row per skill slot, one HGButton per variant, laid out horizontally.
+        // One row per skill slot, one HGButton per variant, laid out horizontally; then the Skin row, one button per skin of
+        // the body (its icon and name), a click putting that skin in the local user's loadout.
         private void RebuildOwn()
         {
             foreach (RectTransform r in rows) if (r) DestroyImmediate(r.gameObject);
             rows.Clear();
             GameObject prefab = BodyCatalog.GetBodyPrefab(displayedBodyIndex);
             if (!prefab) return;
-            RectTransform rect = transform as RectTransform;
             foreach (GenericSkill skill in prefab.GetComponents<GenericSkill>())
             {
                 if (skill.skillFamily == null || skill.skillFamily.variants == null) continue;
-                RectTransform row = UiBuild.Rect("Row", rect, new Vector2(0f, 64f));
-                UiBuild.Text("SlotLabel", row, skill.skillName ?? skill.skillFamily.name, 18f);
-                RectTransform buttons = UiBuild.Rect("ButtonContainer", row, new Vector2(0f, 64f));
-                buttons.gameObject.AddComponent<HorizontalLayoutGroup>();
-                foreach (SkillFamily.Variant v in skill.skillFamily.variants)
-                {
-                    RectTransform b = UiBuild.Rect("LoadoutButton", buttons, new Vector2(64f, 64f));
-                    b.gameObject.AddComponent<Image>().sprite = v.skillDef ? v.skillDef.icon : null;
-                    b.gameObject.AddComponent<HGButton>();
-                    LayoutElement size = b.gameObject.AddComponent<LayoutElement>();
-                    size.minWidth = size.preferredWidth = size.minHeight = size.preferredHeight = 64f;
-                }
-                rows.Add(row);
+                RectTransform buttons = Row(skill.skillName ?? skill.skillFamily.name);
+                foreach (SkillFamily.Variant v in skill.skillFamily.variants) Button(buttons, v.skillDef ? v.skillDef.icon : null);
             }
+            ModelSkinController skins = prefab.GetComponentInChildren<ModelSkinController>(true);
+            if (!skins || skins.skins.Length == 0) return;
+            RectTransform skinButtons = Row("Skin");
+            for (int i = 0; i < skins.skins.Length; i++)
+            {
+                uint skin = (uint)i;
+                RectTransform b = Button(skinButtons, skins.skins[i].icon);
+                UiBuild.Text("Name", b, Language.GetString(skins.skins[i].nameToken), 14f);
+                b.GetComponent<HGButton>().onClick.AddListener(() =>
+                    LocalUserManager.GetFirstLocalUser().userProfile.loadout.bodyLoadoutManager.SetSkinIndex(displayedBodyIndex, skin));
+            }
+        }
+
+        private RectTransform Row(string label)
+        {
+            RectTransform row = UiBuild.Rect("Row", transform, new Vector2(0f, 64f));
+            UiBuild.Text("SlotLabel", row, label, 18f);
+            RectTransform buttons = UiBuild.Rect("ButtonContainer", row, new Vector2(0f, 64f));
+            buttons.gameObject.AddComponent<HorizontalLayoutGroup>();
+            rows.Add(row);
+            return buttons;
+        }
+
+        private static RectTransform Button(RectTransform row, Sprite icon)
+        {
+            RectTransform b = UiBuild.Rect("LoadoutButton", row, new Vector2(64f, 64f));
+            b.gameObject.AddComponent<Image>().sprite = icon;
+            b.gameObject.AddComponent<HGButton>();
+            LayoutElement size = b.gameObject.AddComponent<LayoutElement>();
+            size.minWidth = size.preferredWidth = size.minHeight = size.preferredHeight = 64f;
+            return b;
         }
     }
 
@@ -213,10 +233,26 @@ namespace RoR2.SurvivorMannequins
                 GameObject display = Instantiate(def.displayPrefab, transform.position, transform.rotation);
                 display.transform.SetParent(transform, true);
                 mannequinInstanceTransform = display.transform;
-                // The lobby dresses the mannequin in the user's chosen skin (the first one here).
-                ModelSkinController skins = display.GetComponentInChildren<ModelSkinController>();
-                if (skins) StartCoroutine(skins.ApplySkinAsync(0, RoR2.ContentManagement.AsyncReferenceHandleUnloadType.AtWill));
+                Dress();
             }
+        }
+
+        private uint dressedSkin;
+
+        // The lobby dresses the mannequin in the skin of its user's loadout, and again whenever the user picks another.
+        private uint ChosenSkin() => networkUser && networkUser.localUser != null && currentSurvivorDef
+            ? networkUser.localUser.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(BodyCatalog.FindBodyIndex(currentSurvivorDef.bodyPrefab)) : 0u;
+
+        private void Dress()
+        {
+            dressedSkin = ChosenSkin();
+            ModelSkinController skins = mannequinInstanceTransform ? mannequinInstanceTransform.GetComponentInChildren<ModelSkinController>() : null;
+            if (skins) StartCoroutine(skins.ApplySkinAsync((int)dressedSkin, RoR2.ContentManagement.AsyncReferenceHandleUnloadType.AtWill));
+        }
+
+        private void Update()
+        {
+            if (ChosenSkin() != dressedSkin) Dress();
         }
     }
 

@@ -60,7 +60,6 @@ namespace UnityEngine
         {
             if (w < 0 || h < 0) throw new ArgumentException("Texture2D: negative size");
             m_Width = w; m_Height = h; m_Format = f; m_MipCount = mips;
-            name = "";
             pixels = null;
         }
 
