@@ -45,6 +45,42 @@ namespace JujutsuKaisenCore.Tests
             Assert.Matches("Overlay \"[0-9.]+\"", red);
         }
 
+        // Gamepad: the mod's pad binds are read beside its keys and the strip names them while the pad is in use. A diagonal press
+        // (D-Pad Up with Left) is refused until let go; D-Pad Up alone casts the domain; a key press brings the keys back; a bind on
+        // the left stick press (the game's sprint) shows as -- and leaves the stance as it was.
+        [Fact]
+        public void PadBindsCastShowOnTheStripAndAButtonTheGameUsesIsUnbound()
+        {
+            NewRun();
+            Play("pad DPadUp down", "pad DPadLeft down", "wait 0.3", "pad DPadUp up", "pad DPadLeft up", "wait 0.1");
+            string screen = Game.Screen();
+            Assert.Contains("Bind \"DpL\"", Slot(screen, 0));
+            Assert.Contains("Stock \"2/2\"", Slot(screen, 0));
+            Assert.DoesNotContain("domain panel: announce", Printed);
+            Play("pad DPadUp tap", "wait 0.5");
+            Assert.Contains("domain panel: announce caster=GojoSatoruBody(Clone)", Printed);
+            Play("key W tap");
+            Assert.Contains("Bind \"T\"", Slot(Game.Screen(), 2));
+
+            string path = System.IO.Path.Combine(GameFixture.GameRoot, "BepInEx", "config", "dev.draralix.satorugojo.cfg");
+            string text = System.IO.File.ReadAllText(path);
+            try
+            {
+                System.IO.File.WriteAllText(path, text.Replace("Stance pad v2 = B", "Stance pad v2 = LeftStickPress"));
+                Host.Plugin.Config.Reload();
+                Play("pad LeftStickPress tap", "wait 0.2");
+                string stance = Regex.Match(Game.Screen(), "JujutsuStanceButton[\\s\\S]*?Label \"\\w+\"").Value;
+                Assert.Contains("Bind \"--\"", stance);
+                Assert.Contains("Label \"OUTWARD\"", stance);
+            }
+            finally
+            {
+                System.IO.File.WriteAllText(path, text);
+                Host.Plugin.Config.Reload();
+                Play("key W tap");
+            }
+        }
+
         // Skill strip: character select lists Gojo's nine skills in a scrolling skills tab; the loadout rows shrink their buttons to fit a
         // narrow panel and give the sizes back when it widens.
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for Rewired (the game's input library): actions, categories, players, controllers and maps as plain data, with the game's default keyboard and mouse maps and no pad attached.
+// Stand-in for Rewired (the game's input library): actions, categories, players, controllers and maps as plain data, with the game's default keyboard and mouse maps (the host plugs in the pad).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -160,6 +160,7 @@ namespace Rewired
             new[] { "18", "Sprint", "Sprint", "1" }, new[] { "19", "Info", "Show Info", "1" }, new[] { "25", "Pause", "Pause", "1" },
             new[] { "28", "Ping", "Ping", "1" }, new[] { "29", "UISubmit", "UI Submit", "1" }, new[] { "30", "UICancel", "UI Cancel", "1" },
             new[] { "31", "UIHorizontal", "UI Horizontal", "0" }, new[] { "32", "UIVertical", "UI Vertical", "0" },
+            new[] { "150", "UseKeyItem", "Use Key Item", "1" }, new[] { "151", "KeyItemChangeElement", "Key Item Change Element", "1" },
         };
 
         public static void Setup()

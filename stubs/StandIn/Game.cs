@@ -176,6 +176,43 @@ namespace StandIn
             LocalUser = LocalUserManager.AddUser(Profile, input);
             LocalUser.eventSystem = system;
             system.localUser = LocalUser;
+            PlugPad(input);
+        }
+
+        // The one Xbox-style pad plugged into the local user's player: each button as `pad` names it (the mod's PadButton names)
+        // and as the pad reports it, with the game's joystick map for the buttons the game uses that the mod's texts name.
+        private static readonly (string Button, string Element)[] PadButtons =
+        {
+            ("A", "A"), ("B", "B"), ("X", "X"), ("Y", "Y"), ("LB", "Left Shoulder"), ("RB", "Right Shoulder"), ("Back", "Back"),
+            ("Start", "Start"), ("LeftStickPress", "Left Stick Button"), ("RightStickPress", "Right Stick Button"),
+            ("DPadUp", "D-Pad Up"), ("DPadDown", "D-Pad Down"), ("DPadLeft", "D-Pad Left"), ("DPadRight", "D-Pad Right"),
+        };
+        private static readonly Rewired.Joystick Pad = new Rewired.Joystick { id = 0, name = "Xbox One Controller", hardwareName = "Xbox One Controller" };
+
+        private static void PlugPad(Rewired.Player input)
+        {
+            if (Pad.elementIdentifiers.Count == 0)
+                for (int i = 0; i < PadButtons.Length; i++)
+                    Pad.elementIdentifiers.Add(new Rewired.ControllerElementIdentifier { id = i, name = PadButtons[i].Element, elementType = Rewired.ControllerElementType.Button });
+            Rewired.ReInput.controllers.joysticks.Add(Pad);
+            input.controllers.joysticks.Add(Pad);
+            var map = new Rewired.ControllerMap { id = 4, categoryId = 0, controllerType = Rewired.ControllerType.Joystick, controllerId = Pad.id };
+            foreach (var (action, button) in new[] { ("Info", "Back"), ("Sprint", "LeftStickPress"), ("UseKeyItem", "DPadRight"),
+                                                      ("KeyItemChangeElement", "DPadUp"), ("KeyItemChangeElement", "DPadDown") })
+            {
+                int element = Array.FindIndex(PadButtons, b => b.Button == button);
+                map.elementMaps.Add(new Rewired.ActionElementMap { id = map.elementMaps.Count, actionId = Rewired.ReInput.mapping.GetAction(action).id, elementType = Rewired.ControllerElementType.Button,
+                    elementIdentifierId = element, elementIdentifierName = PadButtons[element].Element, controllerMap = map });
+            }
+            input.controllers.maps.allMaps.Add(map);
+        }
+
+        // A press or release of one of the pad's buttons (seen from the next frame on).
+        public static void SetPadButton(string button, bool down)
+        {
+            int element = Array.FindIndex(PadButtons, b => b.Button.Equals(button, StringComparison.OrdinalIgnoreCase));
+            if (element < 0) throw new ArgumentException("\"" + button + "\" is not a pad button; buttons: " + string.Join(", ", PadButtons.Select(b => b.Button)));
+            if (down) Pad.buttonsDown.Add(element); else Pad.buttonsDown.Remove(element);
         }
 
         // ---- run ----

@@ -1,4 +1,4 @@
-// Stand-in for the game host's own loop: boots the plugin and the game, then plays typed commands (run, spawn, give, key, mouse, aim, wait, console, status, screen, menu, sound, quit...).
+// Stand-in for the game host's own loop: boots the plugin and the game, then plays typed commands (run, spawn, give, key, mouse, pad, aim, wait, console, status, screen, menu, sound, quit...).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -66,6 +66,10 @@ namespace StandIn
                         int button = (int)Number(words[1]);
                         Press(words[2], down => Engine.SetMouseButton(button, down));
                         break;
+                    case "pad":
+                        Need(words, 3, "pad <button> down|up|tap");
+                        Press(words[2], down => Game.SetPadButton(words[1], down));
+                        break;
                     case "scroll":
                         Need(words, 2, "scroll <amount>");
                         Engine.Scroll(Number(words[1]));
@@ -115,7 +119,7 @@ namespace StandIn
                         Console.Out.WriteLine(SoundDevice.Now);
                         break;
                     default:
-                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, give, key, mouse, scroll, aim, wait, console, status, screen, menu, select, logbook, login, options, sound, quit");
+                        Console.Out.WriteLine("unknown command \"" + words[0] + "\"; commands: run, spawn, give, key, mouse, pad, scroll, aim, wait, console, status, screen, menu, select, logbook, login, options, sound, quit");
                         break;
                 }
             }

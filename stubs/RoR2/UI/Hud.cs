@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using RoR2.Skills;
 using TMPro;
 using UnityEngine;
@@ -306,6 +307,15 @@ namespace RoR2.UI
         public bool isCursorVisible => cursorOpenerCount > 0;
         protected override void OnEnable() { base.OnEnable(); if (!instancesList.Contains(this)) instancesList.Add(this); }
         protected override void OnDisable() { instancesList.Remove(this); base.OnDisable(); }
+        // The last device pressed is the input source: a pad button going down makes it Gamepad, a key or mouse button MouseAndKeyboard.
+        private int padButtonsDown;
+        private void Update()
+        {
+            int down = player == null ? 0 : player.controllers.Joysticks.Sum(j => j.buttonsDown.Count);
+            if (down > padButtonsDown) currentInputSource = InputSource.Gamepad;
+            else if (Input.anyKeyDown) currentInputSource = InputSource.MouseAndKeyboard;
+            padButtonsDown = down;
+        }
     }
 
     public class MPEventSystemLocator : MonoBehaviour

@@ -68,6 +68,7 @@ namespace UnityEngine
         internal static void ResetAll() { held.Clear(); down.Clear(); prev.Clear(); scroll = pendingScroll = Vector2.zero; mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); }
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
+        public static bool anyKeyDown => down.Count > 0;
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetKey(string name) => GetKey(Parse(name));
         public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
