@@ -191,9 +191,8 @@ namespace StandIn
 
         private static void PlugPad(Rewired.Player input)
         {
-            if (Pad.elementIdentifiers.Count == 0)
-                for (int i = 0; i < PadButtons.Length; i++)
-                    Pad.elementIdentifiers.Add(new Rewired.ControllerElementIdentifier { id = i, name = PadButtons[i].Element, elementType = Rewired.ControllerElementType.Button });
+            for (int i = 0; i < PadButtons.Length; i++)
+                Pad.elementIdentifiers.Add(new Rewired.ControllerElementIdentifier { id = i, name = PadButtons[i].Element, elementType = Rewired.ControllerElementType.Button });
             Rewired.ReInput.controllers.joysticks.Add(Pad);
             input.controllers.joysticks.Add(Pad);
             var map = new Rewired.ControllerMap { id = 4, categoryId = 0, controllerType = Rewired.ControllerType.Joystick, controllerId = Pad.id };
