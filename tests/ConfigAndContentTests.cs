@@ -14,8 +14,6 @@ namespace JujutsuKaisenCore.Tests
     {
         public ConfigAndContentTests(GameFixture fixture) : base(fixture) { }
 
-        private static string ConfigPath => Path.Combine(GameFixture.GameRoot, "BepInEx", "config", "dev.draralix.satorugojo.cfg");
-
         [Fact]
         public void ConfigIsWrittenWithEverySectionAndAChangedKeyIsReadBack()
         {
@@ -23,19 +21,12 @@ namespace JujutsuKaisenCore.Tests
             foreach (string section in new[] { "[00 - Controls]", "[01 - Gojo]", "[05 - Domain Expansion]", "[12 - Cursed energy]", "[13 - Diagnostics]" })
                 Assert.Contains(section, text);
             Assert.Contains("Side skill 1 v3 = Z", text);
-            try
+            WithConfigLine("Side skill 1 v3 = Z", "Side skill 1 v3 = V", () =>
             {
-                File.WriteAllText(ConfigPath, text.Replace("Side skill 1 v3 = Z", "Side skill 1 v3 = V"));
-                Host.Plugin.Config.Reload();
                 NewRun();
                 Play("wait 0.2");
                 Assert.Contains("Bind \"V\"", Game.Screen());
-            }
-            finally
-            {
-                File.WriteAllText(ConfigPath, text);
-                Host.Plugin.Config.Reload();
-            }
+            });
         }
 
         [Fact]

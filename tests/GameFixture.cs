@@ -87,5 +87,24 @@ namespace JujutsuKaisenCore.Tests
         }
 
         protected static T On<T>(CharacterBody body) where T : Component => body ? body.GetComponent<T>() : null;
+
+        protected static string ConfigPath => Path.Combine(GameFixture.GameRoot, "BepInEx", "config", "dev.draralix.satorugojo.cfg");
+
+        /// <summary>Plays with one line of the plugin's .cfg changed, as a player edits it and the config reloads; then puts it back.</summary>
+        protected static void WithConfigLine(string line, string changed, Action play)
+        {
+            string text = File.ReadAllText(ConfigPath);
+            try
+            {
+                File.WriteAllText(ConfigPath, text.Replace(line, changed));
+                Host.Plugin.Config.Reload();
+                play();
+            }
+            finally
+            {
+                File.WriteAllText(ConfigPath, text);
+                Host.Plugin.Config.Reload();
+            }
+        }
     }
 }

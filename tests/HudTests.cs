@@ -62,23 +62,17 @@ namespace JujutsuKaisenCore.Tests
             Play("key W tap");
             Assert.Contains("Bind \"T\"", Slot(Game.Screen(), 2));
 
-            string path = System.IO.Path.Combine(GameFixture.GameRoot, "BepInEx", "config", "dev.draralix.satorugojo.cfg");
-            string text = System.IO.File.ReadAllText(path);
             try
             {
-                System.IO.File.WriteAllText(path, text.Replace("Stance pad v2 = B", "Stance pad v2 = LeftStickPress"));
-                Host.Plugin.Config.Reload();
-                Play("pad LeftStickPress tap", "wait 0.2");
-                string stance = Regex.Match(Game.Screen(), "JujutsuStanceButton[\\s\\S]*?Label \"\\w+\"").Value;
-                Assert.Contains("Bind \"--\"", stance);
-                Assert.Contains("Label \"OUTWARD\"", stance);
+                WithConfigLine("Stance pad v2 = B", "Stance pad v2 = LeftStickPress", () =>
+                {
+                    Play("pad LeftStickPress tap", "wait 0.2");
+                    string stance = Regex.Match(Game.Screen(), "JujutsuStanceButton[\\s\\S]*?Label \"\\w+\"").Value;
+                    Assert.Contains("Bind \"--\"", stance);
+                    Assert.Contains("Label \"OUTWARD\"", stance);
+                });
             }
-            finally
-            {
-                System.IO.File.WriteAllText(path, text);
-                Host.Plugin.Config.Reload();
-                Play("key W tap");
-            }
+            finally { Play("key W tap"); }
         }
 
         // Skill strip: character select lists Gojo's nine skills in a scrolling skills tab; the loadout rows shrink their buttons to fit a

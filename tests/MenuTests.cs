@@ -10,8 +10,7 @@ namespace JujutsuKaisenCore.Tests
     {
         public MenuTests(GameFixture fixture) : base(fixture) { }
 
-        private static string Config =>
-            File.ReadAllText(Path.Combine(GameFixture.GameRoot, "BepInEx", "config", "dev.draralix.satorugojo.cfg"));
+        private static string Config => File.ReadAllText(ConfigPath);
 
         private static Transform Standing() =>
             GameObject.Find("JujutsuMainMenuDisplays")?.transform.Cast<Transform>().SingleOrDefault(t => t.name == "GojoSatoruDisplayMainMenu");
