@@ -534,7 +534,6 @@ namespace GojoSatoruMod.Components
                 return;
             }
             victims.Clear();
-            caught.Clear();
             int count = GojoDamageUtility.OverlapEnemiesNonAlloc(fieldPosition, fieldRadius, out Collider[] hits);
             TeamIndex team = body.teamComponent ? body.teamComponent.teamIndex : TeamIndex.None;
             // The per-tick rate scales with the owner's damage stat and the field's charge.
@@ -546,7 +545,10 @@ namespace GojoSatoruMod.Components
                 {
                     continue;
                 }
-                caught.Add(health.body);
+                if (!caught.Contains(health.body))
+                {
+                    caught.Add(health.body);
+                }
                 Vector3 pull = fieldPosition - health.body.corePosition;
                 bool critical = body.RollCrit();
                 // Log the first tick's crit roll once.
