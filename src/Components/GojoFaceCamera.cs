@@ -31,6 +31,7 @@ namespace GojoSatoruMod.Components
         private bool aimsAboveFeet;
         private float aimAboveFeet;
         private float fieldOfViewScale;
+        private CameraRigController ownerRig;
 
         private static GojoFaceCamera Create(CharacterBody owner, Vector3 frontDirection, float riseAboveHead)
         {
@@ -97,6 +98,7 @@ namespace GojoSatoruMod.Components
             }
 
             GojoFaceCamera camera = Create(body, front, riseAboveHead);
+            camera.ownerRig = rig;
             camera.restoreFadeStart = rig.fadeStartDistance;
             camera.restoreFadeEnd = rig.fadeEndDistance;
             camera.fadeOverridden = true;
@@ -115,7 +117,7 @@ namespace GojoSatoruMod.Components
 
         internal void Release()
         {
-            CameraRigController rig = FindRig(body);
+            CameraRigController rig = FindRig(body) ?? ownerRig;
             if (rig)
             {
                 if (fadeOverridden)
