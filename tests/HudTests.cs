@@ -94,6 +94,8 @@ namespace JujutsuKaisenCore.Tests
                 var panel = (RectTransform)root.GetComponentInChildren<LoadoutPanelController>().transform;
                 LayoutElement button = panel.GetComponentsInChildren<LayoutElement>().First(e => e.GetComponent<HGButton>());
                 Assert.Equal(64f, button.preferredWidth);
+                // A row container grown as wide as its buttons doesn't widen the room.
+                ((RectTransform)button.transform.parent).sizeDelta = new Vector2(300f, 64f);
                 panel.sizeDelta = new Vector2(40f, panel.sizeDelta.y);
                 Play("wait 0.1");
                 Assert.Equal(40f, button.preferredWidth);

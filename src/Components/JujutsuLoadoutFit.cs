@@ -120,8 +120,10 @@ internal sealed class JujutsuLoadoutFit : MonoBehaviour
         float stripRoom = strip.rect.width - gaps;
         float bandRoom = band ? band.rect.width - gaps : 0f;
 
-        // The widest of the row, its parent and the panel is taken as the room.
-        float room = Mathf.Max(stripRoom, Mathf.Max(bandRoom, fromPanel - gaps));
+        // The narrowest of the panel and of the row and its parent, where those have been laid out, is taken as the room.
+        float room = fromPanel - gaps;
+        if (stripRoom > 1f) room = Mathf.Min(room, stripRoom);
+        if (band && bandRoom > 1f) room = Mathf.Min(room, bandRoom);
         if (room <= 1f) return false;
 
         slots.Clear();
