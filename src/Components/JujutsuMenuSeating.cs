@@ -48,7 +48,7 @@ namespace GojoSatoruMod.Components
             if (spread <= 0f) spread = 0.21f;
 
             float safeLeft = -SafeLeft / spread;
-            float safeRight = 0.45f / spread;
+            float safeRight = SafeRight / spread;
 
             float margin = 0.28f;
 
