@@ -206,7 +206,7 @@ namespace GojoSatoruMod.Components
         bool Reachable(CharacterBody body, CharacterBody candidate)
         {
             if (!candidate || !candidate.healthComponent || !candidate.healthComponent.alive) return false;
-            if (candidate.GetVisibilityLevel(body) == VisibilityLevel.Revealed) return false;
+            if (candidate.GetVisibilityLevel(body) < VisibilityLevel.Revealed) return false;
             if (candidate.isFlying)
             {
                 if (ai.ignoreFliers || candidate.corePosition.y - body.corePosition.y > FlierCeiling) return false;
