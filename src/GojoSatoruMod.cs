@@ -78,7 +78,7 @@ namespace GojoSatoruMod.Components
                 ? self.GetComponent<NoItemDisplaysController>()
                 : null;
             if (!controller || controller.keepOverlays ||
-                self.activeOverlayCount <= 0)
+                !controller.Suppressing || self.activeOverlayCount <= 0)
             {
                 return;
             }
