@@ -423,7 +423,7 @@ namespace TMPro
             return sb.ToString();
         }
 
-        public override void OnPopulateMesh(VertexHelper vh)
+        protected override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
             var info = textInfo;

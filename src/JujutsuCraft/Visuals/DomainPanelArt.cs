@@ -572,7 +572,7 @@ namespace GojoSatoruMod.Visuals
             SetVerticesDirty();
         }
 
-        public override void OnPopulateMesh(UnityEngine.UI.VertexHelper vh)
+        protected override void OnPopulateMesh(UnityEngine.UI.VertexHelper vh)
         {
             vh.Clear();
             Rect rect = GetPixelAdjustedRect();

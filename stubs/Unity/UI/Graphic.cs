@@ -161,7 +161,7 @@ namespace UnityEngine.UI
             canvasRenderer.SetTexture(mainTexture);
         }
 
-        public virtual void OnPopulateMesh(VertexHelper vh)
+        protected virtual void OnPopulateMesh(VertexHelper vh)
         {
             var r = GetPixelAdjustedRect();
             Color32 c = color;
@@ -268,7 +268,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public override void OnPopulateMesh(VertexHelper vh)
+        protected override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
             var r = GetPixelAdjustedRect();
@@ -313,7 +313,7 @@ namespace UnityEngine.UI
         public Texture texture { get => m_Texture; set { if (m_Texture != value) { m_Texture = value; SetAllDirty(); } } }
         public Rect uvRect { get => m_UVRect; set { m_UVRect = value; SetVerticesDirty(); } }
         public override Texture mainTexture => m_Texture ? m_Texture : (m_Material && m_Material.mainTexture ? m_Material.mainTexture : base.mainTexture);
-        public override void OnPopulateMesh(VertexHelper vh)
+        protected override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
             var r = GetPixelAdjustedRect();
