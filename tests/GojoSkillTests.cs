@@ -167,6 +167,14 @@ namespace JujutsuKaisenCore.Tests
             GenericSkill special = gojo.skillLocator.special;
             Assert.True(special.cooldownRemaining < special.finalRechargeInterval * 0.34f, "owed " + special.cooldownRemaining + " of " + special.finalRechargeInterval);
             Assert.True(special.cooldownRemaining > special.finalRechargeInterval * 0.25f, "owed " + special.cooldownRemaining + " of " + special.finalRechargeInterval);
+            // A jab once the throw is over cuts the flight short, and the orb bursts where it is.
+            Play("wait 1");
+            object flight = EntityStateMachine.FindByCustomName(gojo.gameObject, "Weapon").state;
+            Vector3 orb = (Vector3)flight.GetType().GetField("OrbPosition", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(flight);
+            CharacterBody beside = Dummy(orb.x + 2f, orb.z + 5f);
+            Play("mouse 0 tap", "wait 0.2");
+            Assert.Equal("GojoJabState", State(gojo, "Weapon"));
+            Assert.True(Lost(beside) > 0f, "the burst reaches beside the orb's last place");
         }
 
         [Fact]

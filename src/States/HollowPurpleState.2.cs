@@ -385,6 +385,9 @@ public sealed class HollowPurpleProjectileState : BaseState, IPurpleCastPose
     public override void OnExit()
     {
         RootedArmorController.Find(characterBody)?.Pop();
+        // A technique that cuts the flight short bursts the orb where it is, as Red does.
+        if (!finished && characterBody && characterBody.healthComponent && characterBody.healthComponent.alive)
+            FinishProjectile();
         if (orbVisual)
         {
             Destroy(orbVisual.gameObject);
