@@ -187,7 +187,8 @@ namespace GojoSatoruMod.Visuals
                 };
                 for (var i = 0; i < groups.Length; i++)
                 {
-                    skins.Add(BuildSkin(SkinNames[i], i, i + FirstOutfitSkin, root.gameObject, groups, own));
+                    var shipped = File.Exists(JujutsuAssetPaths.Find("assets", WardrobeModelForSkin(i + FirstOutfitSkin)));
+                    skins.Add(BuildSkin(SkinNames[i], shipped ? i : -1, i + FirstOutfitSkin, root.gameObject, groups, own));
                 }
 
                 controller.skins = skins.ToArray();
@@ -850,7 +851,16 @@ namespace GojoSatoruMod.Visuals
                 var path = JujutsuAssetPaths.Find("assets", wardrobe.Model);
                 if (File.Exists(path))
                 {
-                    ReadSource(path, wardrobe, offset);
+                    try
+                    {
+                        ReadSource(path, wardrobe, offset);
+                    }
+                    catch (Exception ex)
+                    {
+                        sources.RemoveAll(source => source.Wardrobe == wardrobe);
+                        parts.RemoveAll(part => part.From.Wardrobe == wardrobe);
+                        Plugin.Log.LogError($"extra skins: unreadable model={wardrobe.Model} ex={ex}");
+                    }
                 }
                 else
                 {
