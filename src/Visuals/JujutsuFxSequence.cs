@@ -23,7 +23,7 @@ namespace GojoSatoruMod.Visuals
         {
             GameObject work = new GameObject("JujutsuFxSequence");
             JujutsuFxSequenceRunner runner = work.AddComponent<JujutsuFxSequenceRunner>();
-            runner.Begin(duration, follow, follow != null);
+            runner.Begin(duration, follow, (object)follow != null);
             return runner;
         }
     }
