@@ -99,6 +99,7 @@ namespace GojoSatoruMod.Visuals
             var shortened = 0f;
             if (excess > 0f)
             {
+                head.localPosition = shipped;
                 shortened = Mathf.Min(BoneLengthFor(excess), shipped.magnitude * MostThatMayGo);
                 head.localPosition = shipped.normalized * (shipped.magnitude - shortened);
             }
