@@ -41,6 +41,10 @@ namespace GojoSatoruMod.Visuals
         internal bool Apply(GameObject prefab)
         {
             GameObject importedRoot = null;
+            CharacterModel restoreModel = null;
+            CharacterModel.RendererInfo[] vanillaInfos = null;
+            SkinnedMeshRenderer vanillaMain = null;
+            List<Renderer> disabledRenderers = new List<Renderer>();
 
             try
             {
@@ -107,10 +111,18 @@ namespace GojoSatoruMod.Visuals
                     return false;
                 }
 
+                restoreModel = characterModel;
+                vanillaInfos = characterModel.baseRendererInfos;
+                vanillaMain = characterModel.mainSkinnedMeshRenderer;
                 foreach (CharacterModel.RendererInfo inherited in characterModel.baseRendererInfos)
                 {
                     if (inherited.renderer)
                     {
+                        if (inherited.renderer.enabled)
+                        {
+                            disabledRenderers.Add(inherited.renderer);
+                        }
+
                         inherited.renderer.enabled = false;
                     }
                 }
@@ -160,6 +172,20 @@ namespace GojoSatoruMod.Visuals
             }
             catch (Exception exception)
             {
+                if (restoreModel && vanillaInfos != null)
+                {
+                    restoreModel.baseRendererInfos = vanillaInfos;
+                    restoreModel.mainSkinnedMeshRenderer = vanillaMain;
+                    restoreModel.materialsDirty = true;
+                    foreach (Renderer disabled in disabledRenderers)
+                    {
+                        if (disabled)
+                        {
+                            disabled.enabled = true;
+                        }
+                    }
+                }
+
                 if (importedRoot)
                 {
                     UnityEngine.Object.DestroyImmediate(importedRoot);
