@@ -336,7 +336,7 @@ namespace GojoSatoruMod.Visuals
                     {
                         bool constrained = style is GojoTechniqueStyle.Red or GojoTechniqueStyle.Slash or GojoTechniqueStyle.Impact or GojoTechniqueStyle.Swap;
                         float phase = constrained ? JujutsuEase.OutExpo(normalized) : Mathf.Repeat(normalized * 1.35f + p * 0.037f, 1f);
-                        float target = radius * (style == GojoTechniqueStyle.Red ? 1.16f : style == GojoTechniqueStyle.Slash ? 1.45f : style == GojoTechniqueStyle.Impact ? 0.82f : style == GojoTechniqueStyle.Swap ? 1.1f : 1.16f);
+                        float target = style == GojoTechniqueStyle.Red ? 1.16f : style == GojoTechniqueStyle.Slash ? 1.45f : style == GojoTechniqueStyle.Impact ? 0.82f : style == GojoTechniqueStyle.Swap ? 1.1f : 1.16f;
                         float distance = radius * (constrained ? Mathf.Lerp(0.08f, target, phase) * amount
                                                                : Mathf.Lerp(0.12f, 1.05f, amount));
                         float wave = Mathf.Sin(amount * Mathf.PI * 8f + angle * 3f + age * 15f)
