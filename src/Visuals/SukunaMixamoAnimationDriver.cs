@@ -687,7 +687,7 @@ namespace GojoSatoruMod.Visuals
                 return false;
             }
 
-            sampleTime = phase * PhaseRewind;
+            sampleTime = phase * clip.Duration;
             return true;
         }
 
