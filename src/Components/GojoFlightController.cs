@@ -220,9 +220,9 @@ namespace GojoSatoruMod.Components
             {
                 flightMoveInput.Normalize();
             }
-            bool versicalOverride = inputStrength > 0.05f;
-            bool hoverWithoutMovementInput = jumpDown && !versicalOverride;
-            bool powerUpOverride = jumpDown && versicalOverride;
+            bool verticalOverride = inputStrength > 0.05f;
+            bool hoverWithoutMovementInput = jumpDown && !verticalOverride;
+            bool powerUpOverride = jumpDown && verticalOverride;
 
             Vector3 targetVelocity = hoverWithoutMovementInput
                 ? Vector3.zero
@@ -243,7 +243,7 @@ namespace GojoSatoruMod.Components
                     Mathf.Max(targetVelocity.y, flightSpeed * 1.7f),
                     acceleration * 0.8f * Time.fixedDeltaTime);
             }
-            else if (versicalOverride)
+            else if (verticalOverride)
             {
                 currentVelocity.y = Mathf.MoveTowards(
                     currentVelocity.y,
