@@ -72,8 +72,8 @@ namespace GojoSatoruMod.Components
             if (!flash.Landed) return;
             OverlapAttack attack = attackField.GetValue(self) as OverlapAttack;
             if (attack == null) return;
-            float foot = attack.damage;
-            attack.damage = foot * flash.Multiplier;
+            float baseDamage = attack.damage;
+            attack.damage = baseDamage * flash.Multiplier;
             attack.isCrit = true;
             attack.procChainMask = flash.ProcMask;
             // The flash is shown once, at the first hit the overlap reports.
@@ -97,7 +97,7 @@ namespace GojoSatoruMod.Components
             {
                 loggedRoll = true;
                 Plugin.Log.LogInfo("beetle black flash: " + body.GetDisplayName() + " rolled one, damage " +
-                    foot.ToString("0.#") + " -> " + attack.damage.ToString("0.#") + ", crit, sure proc");
+                    baseDamage.ToString("0.#") + " -> " + attack.damage.ToString("0.#") + ", crit, sure proc");
             }
         }
     }

@@ -801,22 +801,22 @@ namespace GojoSatoruMod.Components
             lastTarget = target;
             slots = target.GetComponents<GenericSkill>();
             identity = target.GetComponent<NetworkIdentity>();
-            JujutsuCharacter plugin = JujutsuCharacters.ForBody(
+            JujutsuCharacter character = JujutsuCharacters.ForBody(
                 target.GetComponent<CharacterBody>());
 
             restAccent = DefaultAccent;
-            if (plugin != null && plugin.EnergyColour.a > 0f)
+            if (character != null && character.EnergyColour.a > 0f)
             {
-                restAccent = plugin.EnergyColour;
+                restAccent = character.EnergyColour;
             }
-            else if (plugin != null && plugin.Survivor)
+            else if (character != null && character.Survivor)
             {
-                restAccent = plugin.Survivor.primaryColor;
+                restAccent = character.Survivor.primaryColor;
             }
             restAccent.a = 1f;
-            blendsWithStrain = plugin != null && plugin.StrainedEnergyColour.a > 0f;
+            blendsWithStrain = character != null && character.StrainedEnergyColour.a > 0f;
             strainedAccent = blendsWithStrain
-                                 ? plugin.StrainedEnergyColour
+                                 ? character.StrainedEnergyColour
                                  : restAccent;
             strainedAccent.a = 1f;
             blendDrawn = -1;
@@ -1134,12 +1134,12 @@ namespace GojoSatoruMod.Components
             JujutsuHudAnchor.Shown(valueLabel, !blind);
             if (!blind)
             {
-                int floor = Mathf.CeilToInt(current);
+                int whole = Mathf.CeilToInt(current);
 
-                if (floor != valueDrawn)
+                if (whole != valueDrawn)
                 {
-                    valueDrawn = floor;
-                    JujutsuHudAnchor.Set(valueLabel, floor.ToString(), ref valueShown);
+                    valueDrawn = whole;
+                    JujutsuHudAnchor.Set(valueLabel, whole.ToString(), ref valueShown);
                 }
             }
             bool showDebt = authority && now < episodeUntil && episodeSpent > 0.5f;

@@ -18,12 +18,12 @@ namespace GojoSatoruMod.Components {
 			}
 
 			var footsteps = 0;
-			foreach (var footsteps_ in prefab.GetComponentsInChildren<FootstepHandler>(true)) {
-				if (!footsteps_) continue;
-				footsteps_.baseFootstepString = string.Empty;
-				footsteps_.sprintFootstepOverrideString = string.Empty;
-				footsteps_.baseFootliftString = string.Empty;
-				footsteps_.sprintFootliftOverrideString = string.Empty;
+			foreach (var handler in prefab.GetComponentsInChildren<FootstepHandler>(true)) {
+				if (!handler) continue;
+				handler.baseFootstepString = string.Empty;
+				handler.sprintFootstepOverrideString = string.Empty;
+				handler.baseFootliftString = string.Empty;
+				handler.sprintFootliftOverrideString = string.Empty;
 				footsteps++;
 			}
 

@@ -384,11 +384,11 @@ namespace GojoSatoruMod.Components
 
             bool wasStopped = bulletStoppedShort;
             bulletStoppedShort = false;
-            bool lastRoundReachedFix = false;
+            bool roundReachedWall = false;
             try
             {
                 orig(self, args);
-                lastRoundReachedFix = clipped && !bulletStoppedShort;
+                roundReachedWall = clipped && !bulletStoppedShort;
             }
             finally
             {
@@ -396,7 +396,7 @@ namespace GojoSatoruMod.Components
                 if (clipped) self.maxDistance = reach;
             }
 
-            if (!lastRoundReachedFix) return;
+            if (!roundReachedWall) return;
             try
             {
                 DomainBarrier.Touch(room, stop);

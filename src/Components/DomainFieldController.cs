@@ -382,22 +382,22 @@ namespace GojoSatoruMod.Components
         // The caster's current damage, or the stat taken at activation when that is unavailable.
         private float LiveDamage()
         {
-            float authored = body ? body.damage : 0.0f;
-            return authored > 0.01f ? authored : damageStat;
+            float current = body ? body.damage : 0.0f;
+            return current > 0.01f ? current : damageStat;
         }
 
         // Whether this body's SetStateOnHurt on its root can be stunned.
         private static bool Reaches(CharacterBody victim)
         {
-            int body = (int)victim.bodyIndex;
-            if(stunReach.TryGetValue(body, out bool reaches))
+            int bodyIndex = (int)victim.bodyIndex;
+            if(stunReach.TryGetValue(bodyIndex, out bool reaches))
             {
                 return reaches;
             }
 
             SetStateOnHurt hurt = victim.gameObject.GetComponent<SetStateOnHurt>();
             reaches = hurt && hurt.canBeStunned;
-            stunReach[body] = reaches;
+            stunReach[bodyIndex] = reaches;
             ReportReach(victim, hurt, reaches);
             return reaches;
         }

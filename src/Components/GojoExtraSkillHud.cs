@@ -142,11 +142,11 @@ namespace GojoSatoruMod.Components
         {
             if (HasConfiguredSlots)
             {
-                Slot mastery = configured[index];
-                if (mastery == null) return default;
-                Variant eq = Equipped(mastery);
-                return Describe(mastery.Skill, (eq != null ? eq.Icon : null) ?? mastery.Icon, BindOf(mastery),
-                    (eq != null ? eq.ShortName : null) ?? mastery.ShortName, mastery.Accent, DomainClock(mastery.Skill));
+                Slot slot = configured[index];
+                if (slot == null) return default;
+                Variant equipped = Equipped(slot);
+                return Describe(slot.Skill, (equipped != null ? equipped.Icon : null) ?? slot.Icon, BindOf(slot),
+                    (equipped != null ? equipped.ShortName : null) ?? slot.ShortName, slot.Accent, DomainClock(slot.Skill));
             }
 
             switch (index)
