@@ -50,7 +50,7 @@ namespace GojoSatoruMod.Components
 
             IReadOnlyList<LocalUser> users = LocalUserManager.readOnlyLocalUsersList;
             CharacterBody body = users.Count > 0 && users[0] != null ? users[0].cachedBody : null;
-            if (row == null || !(bool)body)
+            if (row == null || !body)
             {
                 Debug.Log(CommandName + ": " + (row == null ? "no shot row named " + wanted + "." : "no body to rehearse with."));
                 return;

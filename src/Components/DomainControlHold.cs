@@ -17,7 +17,7 @@ namespace GojoSatoruMod.Components
         internal static DomainControlHold Push(CharacterBody body)
         {
             CameraRigController found = FindRig(body);
-            if (!(bool)found)
+            if (!found)
             {
                 Plugin.Log.LogInfo("domain panel: control hold skipped caster=" + DomainCutIn.Name(body) +
                     " reason=noRig");
@@ -45,7 +45,7 @@ namespace GojoSatoruMod.Components
 
         internal void Release(string cause)
         {
-            bool held = (bool)rig && ReferenceEquals(rig.overrideCam, this);
+            bool held = rig && ReferenceEquals(rig.overrideCam, this);
             if (held)
             {
                 rig.SetOverrideCam(null, Blend);
@@ -78,7 +78,7 @@ namespace GojoSatoruMod.Components
         // The local user's own rig first, then any rig targeting the body.
         private static CameraRigController FindRig(CharacterBody body)
         {
-            if (!(bool)body)
+            if (!body)
             {
                 return null;
             }
@@ -89,7 +89,7 @@ namespace GojoSatoruMod.Components
                 for (int i = 0; i < users.Count; i++)
                 {
                     LocalUser user = users[i];
-                    if (user != null && (bool)user.cameraRigController && user.cachedBody == body)
+                    if (user != null && user.cameraRigController && user.cachedBody == body)
                     {
                         return user.cameraRigController;
                     }
@@ -101,7 +101,7 @@ namespace GojoSatoruMod.Components
             {
                 for (int i = 0; i < rigs.Count; i++)
                 {
-                    if ((bool)rigs[i] && rigs[i].target == body.gameObject)
+                    if (rigs[i] && rigs[i].target == body.gameObject)
                     {
                         return rigs[i];
                     }

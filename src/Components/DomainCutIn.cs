@@ -100,7 +100,7 @@ namespace GojoSatoruMod.Components
         // cost the cast, the other views, or the reads, on any machine.
         private static void AttachGuarded(HUD hud)
         {
-            if (!(bool)hud)
+            if (!hud)
             {
                 return;
             }
@@ -157,7 +157,7 @@ namespace GojoSatoruMod.Components
             float sealAt,
             bool isAuthority)
         {
-            if (!(bool)body)
+            if (!body)
             {
                 Plugin.Log.LogWarning("domain panel: announce refused caster=none row=" +
                     (row != null ? row.Name : "none") + " authority=" + isAuthority);
@@ -257,7 +257,7 @@ namespace GojoSatoruMod.Components
         // a body in hand but not the record finds it.
         internal static DomainCast Find(CharacterBody body)
         {
-            if (!(bool)body)
+            if (!body)
             {
                 return null;
             }
@@ -421,7 +421,7 @@ namespace GojoSatoruMod.Components
 
                 try
                 {
-                    if (!(bool)cast.Body)
+                    if (!cast.Body)
                     {
                         cast.Release("bodyGone");
                         continue;
@@ -494,12 +494,12 @@ namespace GojoSatoruMod.Components
         // it, otherwise a body on the player team.
         private static bool IsPageable(CharacterBody body)
         {
-            if ((bool)body.master)
+            if (body.master)
             {
                 return body.isPlayerControlled;
             }
 
-            return (bool)body.teamComponent && body.teamComponent.teamIndex == TeamIndex.Player;
+            return body.teamComponent && body.teamComponent.teamIndex == TeamIndex.Player;
         }
 
         private static bool IsLocalViewer(CharacterBody body)
@@ -520,10 +520,10 @@ namespace GojoSatoruMod.Components
         // else its own transform, folded onto the ground.
         internal static Vector3 FlatFacing(CharacterBody body)
         {
-            if ((bool)body)
+            if (body)
             {
                 CharacterDirection direction = body.characterDirection;
-                if ((bool)direction)
+                if (direction)
                 {
                     Vector3 flat = direction.forward;
                     flat.y = 0f;
@@ -583,7 +583,7 @@ namespace GojoSatoruMod.Components
 
         internal static string Name(CharacterBody body)
         {
-            return (bool)body ? body.name : "gone";
+            return body ? body.name : "gone";
         }
 
         internal static string F(float value)

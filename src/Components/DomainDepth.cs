@@ -22,7 +22,7 @@ namespace GojoSatoruMod.Components
             get
             {
                 Run run = Run.instance;
-                if (!(bool)run)
+                if (!run)
                 {
                     return 0;
                 }
@@ -35,7 +35,7 @@ namespace GojoSatoruMod.Components
         internal static void ReportOnce(CharacterBody caster)
         {
             Run run = Run.instance;
-            if (!(bool)run)
+            if (!run)
             {
                 return;
             }
@@ -48,7 +48,7 @@ namespace GojoSatoruMod.Components
 
             reportedRunKind = kind;
             float parity = Parity(caster);
-            float casterLevel = (bool)caster ? caster.level : 0f;
+            float casterLevel = caster ? caster.level : 0f;
             Plugin.Log.LogInfo("domain depth: run=" + kind +
                 " stageClearCount=" + string.Format("{0} rank={1}/{2} ", run.stageClearCount, Rank, MaximumRank) +
                 string.Format("ambientLevel={0:0.0} casterLevel={1:0.0} ", run.ambientLevel, casterLevel) +
@@ -60,7 +60,7 @@ namespace GojoSatoruMod.Components
         internal static float Parity(CharacterBody body)
         {
             Run run = Run.instance;
-            if (!(bool)run || !(bool)body)
+            if (!run || !body)
             {
                 return 1f;
             }

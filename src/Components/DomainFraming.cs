@@ -84,7 +84,7 @@ namespace GojoSatoruMod.Components
         // World only: bodies between the eye and the lens do not count as occluding.
         internal static bool Occluded(Vector3 eye, Vector3 lens)
         {
-            return Physics.Linecast(eye, lens, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+            return Physics.Linecast(eye, lens, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
         }
     }
 }
