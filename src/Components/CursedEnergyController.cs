@@ -67,8 +67,8 @@ namespace GojoSatoruMod.Components {
 			IncomeSuspendedUntil = Mathf.Max(IncomeSuspendedUntil, Time.time + seconds);
 		}
 
-		internal float PassiveRegenerationPerSecond => (1.5f + GetLevelIndex() * 0.16f) * RegenScale;
-		internal float IdleRegenerationPerSecond => PassiveRegenerationPerSecond * 5f;
+		internal float PassiveRegenerationPerSecond => (CursedEnergyCosts.BasePassiveRegenerationPerSecond + GetLevelIndex() * CursedEnergyCosts.PassiveRegenerationPerLevel) * RegenScale;
+		internal float IdleRegenerationPerSecond => PassiveRegenerationPerSecond * CursedEnergyCosts.IdleRegenerationScale;
 
 		internal bool Idle => body && body.outOfCombat && body.outOfDanger && Time.time - spentAt >= IdleSpendGap;
 
@@ -93,7 +93,7 @@ namespace GojoSatoruMod.Components {
 			}
 		}
 
-		internal float PoolScale => CalculateMaximum() / 100f;
+		internal float PoolScale => CalculateMaximum() / CursedEnergyCosts.BaseMaximum;
 
 		private float IncomeParity {
 			get {
@@ -102,7 +102,7 @@ namespace GojoSatoruMod.Components {
 			}
 		}
 
-		internal float MeleeRestorationMultiplier => Mathf.Lerp(1f + GetLevelIndex() * 0.05f, PoolScale, IncomeParity);
+		internal float MeleeRestorationMultiplier => Mathf.Lerp(1f + GetLevelIndex() * CursedEnergyCosts.MeleeRestorationPerLevel, PoolScale, IncomeParity);
 
 		internal float KillIncomeScale => Mathf.Lerp(1f, PoolScale, IncomeParity);
 
@@ -290,15 +290,15 @@ namespace GojoSatoruMod.Components {
 		private float spentAt = -10f; // negative, or a fresh body is "in combat".
 
 		private static float KillWorth(CharacterBody victim) {
-			if (!victim) return 5f;
-			if (victim.isBoss) return 35f;
-			if (victim.isChampion) return 20f;
-			return victim.isElite ? 12f : 5f;
+			if (!victim) return CursedEnergyCosts.KillRestore;
+			if (victim.isBoss) return CursedEnergyCosts.BossKillRestore;
+			if (victim.isChampion) return CursedEnergyCosts.ChampionKillRestore;
+			return victim.isElite ? CursedEnergyCosts.EliteKillRestore : CursedEnergyCosts.KillRestore;
 		}
 
-		private float CalculateMaximum() => 100f + GetLevelIndex() * 11f;
+		private float CalculateMaximum() => CursedEnergyCosts.BaseMaximum + GetLevelIndex() * CursedEnergyCosts.MaximumPerLevel;
 
-		private float GetLevelIndex() => !body ? 0f : Mathf.Max(0f, body.level - 1f) * 1.15f;
+		private float GetLevelIndex() => !body ? 0f : Mathf.Max(0f, body.level - 1f) * CursedEnergyCosts.ProgressionPerCharacterLevel;
 
 		internal bool FreeCasts => body && RoR2Content.Buffs.NoCooldowns && body.HasBuff(RoR2Content.Buffs.NoCooldowns);
 

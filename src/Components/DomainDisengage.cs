@@ -140,7 +140,7 @@ namespace GojoSatoruMod.Components
             }
 
             // Nothing was recorded for this activation: fall back to 90% of the maximum.
-            return energy.Maximum * 0.9f;
+            return energy.Maximum * CursedEnergyCosts.DomainFraction;
         }
 
         internal static void PayRefund(CharacterBody body, float entryCost, float remaining,

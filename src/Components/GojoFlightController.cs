@@ -202,7 +202,7 @@ namespace GojoSatoruMod.Components
                 lastFlightJumpPress = now;
             }
 
-            if (!cursedEnergy || !cursedEnergy.DrainPriced(4f * Time.fixedDeltaTime))
+            if (!cursedEnergy || !cursedEnergy.DrainPriced(CursedEnergyCosts.FlightPerSecond * Time.fixedDeltaTime))
             {
                 StopFlight();
                 // Out of energy: drop any upward velocity, mirroring the cancel branch above.
