@@ -89,12 +89,12 @@ namespace GojoSatoruMod.Components
             float scale = Mathf.Max(0f, chanceScale);
             if (BlackFlashZone.In(roller))
             {
-                scale *= 3f;
+                scale *= BlackFlashZone.ChanceScale;
                 if (!loggedZoneRoll)
                 {
                     loggedZoneRoll = true;
                     Plugin.Log.LogInfo("Black Flash zone: " + roller.GetDisplayName() + " rolls at " +
-                        (Chance * scale).ToString("0.#") + "% (x" + 3f.ToString("0.#") + ")");
+                        (Chance * scale).ToString("0.#") + "% (x" + BlackFlashZone.ChanceScale.ToString("0.#") + ")");
                 }
             }
             float chance = Mathf.Clamp(Chance * scale, 0f, 100f);
@@ -149,7 +149,7 @@ namespace GojoSatoruMod.Components
             {
                 return;
             }
-            BlackFlashZone.Enter(body, 5f);
+            BlackFlashZone.Enter(body, BlackFlashZone.Seconds);
             if (!certain)
             {
                 BlackFlashZone.Spread(body);

@@ -562,7 +562,7 @@ namespace GojoSatoruMod.Components
                     gameObject,
                     health,
                     perTick,
-                    GojoFx.Axis(pull, Vector3.up) * 2f,
+                    GojoFx.Axis(pull, Vector3.up) * PullMark,
                     critical,
                     0.2f,
                     DamageTypeCombo.GenericSecondary,

@@ -56,7 +56,7 @@ namespace GojoSatoruMod.Components
 
         private const int TrackHeight = 16;
 
-        private const float TrackLean = 16f * Skew;
+        private const float TrackLean = TrackHeight * Skew;
 
         private const float TrackSpan = TrackWidth + TrackLean;
 

@@ -26,7 +26,7 @@ namespace GojoSatoruMod.Components
 
         // When this machine started the cast.
         internal float StartedAt { get; private set; }
-        internal float Deadline { get { return StartedAt + SealAt + 1.5f; } }
+        internal float Deadline { get { return StartedAt + SealAt + DomainCutIn.DeadlinePastSeal; } }
         internal float SealedAt { get; private set; } = -1f;
         internal float EndedAt { get; private set; } = -1f;
         internal bool IsAuthorityCopy { get; private set; }
@@ -184,7 +184,7 @@ namespace GojoSatoruMod.Components
             {
                 Outcome = DomainCastOutcome.Sealed;
             }
-            else if (Age >= SealAt - 0.25f)
+            else if (Age >= SealAt - DomainCutIn.OutranSlack)
             {
                 Outcome = DomainCastOutcome.Outran;
             }

@@ -75,7 +75,7 @@ namespace GojoSatoruMod.Components
             Silence();
 
             age += Time.fixedDeltaTime;
-            if (age < 1.6f) return;
+            if (age < InfinityProjectileHold.HoldSeconds) return;
 
             // A projectile that grants on kill when destroyed loses its owner first, so its
             // destruction credits nobody.

@@ -105,7 +105,7 @@ namespace GojoSatoruMod.Components
                 return;
             }
             float scale = primary.cooldownScale;
-            float flat = 1f + primary.flatCooldownReduction;
+            float flat = InheritedFlatReduction + primary.flatCooldownReduction;
             for (int i = 0; i < extras.Length; i++)
             {
                 GenericSkill extra = extras[i];
