@@ -370,12 +370,12 @@ namespace GojoSatoruMod.Components
             }
 
             RefreshUiCache();
-            if ((bool)cachedChatBox && (bool)cachedChatBox.inputField && cachedChatBox.inputField.isFocused)
+            if (cachedChatBox && cachedChatBox.inputField && cachedChatBox.inputField.isFocused)
             {
                 return true;
             }
 
-            if ((bool)cachedConsoleWindow && (bool)cachedConsoleWindow.inputField && cachedConsoleWindow.inputField.isFocused)
+            if (cachedConsoleWindow && cachedConsoleWindow.inputField && cachedConsoleWindow.inputField.isFocused)
             {
                 return true;
             }
@@ -385,7 +385,7 @@ namespace GojoSatoruMod.Components
 
         private static void RefreshUiCache()
         {
-            if ((bool)cachedChatBox && (bool)cachedConsoleWindow)
+            if (cachedChatBox && cachedConsoleWindow)
             {
                 return;
             }
