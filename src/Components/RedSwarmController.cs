@@ -221,7 +221,7 @@ namespace GojoSatoruMod.Components
         bool AlreadyChased(HealthComponent candidate)
         {
             for (int i = 0; i < spheres.Count; i++)
-                if (spheres[i].Flying && (UnityEngine.Object)spheres[i].Target == (UnityEngine.Object)candidate)
+                if (spheres[i].Flying && spheres[i].Target == candidate)
                     return true;
             return false;
         }
