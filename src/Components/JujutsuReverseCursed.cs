@@ -169,7 +169,7 @@ namespace GojoSatoruMod.Components
             def.cancelSprintingOnActivation = true;
             def.isCombatSkill = false;
             def.keywordTokens = Array.Empty<string>();
-            def.energyCost = 8f;
+            def.energyCost = EntryCost;
             JujutsuContentPack.SkillDefs.Add(def);
             SkillFamily family = skill.skillFamily;
             if (family != null)
@@ -338,7 +338,7 @@ namespace GojoSatoruMod.Components
             stopSent = false;
             nextCleanseAt = 0f;
             JujutsuReverseProfile current = Profile;
-            patient = chosen && current != null && current.Output && Keeps(chosen, OutputRange + 3f)
+            patient = chosen && current != null && current.Output && Keeps(chosen, OutputRange + OutputRangeSlack)
                 ? chosen : null;
             outputting = patient != null;
             if (chosen && !patient)
