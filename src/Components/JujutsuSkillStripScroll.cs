@@ -301,8 +301,7 @@ namespace GojoSatoruMod.Components
 
             // When the list is longer than the room and our own bar shows,
             // the bar takes its width from the strips.
-            float list = total;
-            if (!borrowed && list > room) right += BarWidth;
+            if (!borrowed && total > room) right += BarWidth;
 
             float top = padding.top;
             for (int i = 0; i < content.childCount; i++)
