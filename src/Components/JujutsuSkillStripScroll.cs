@@ -99,8 +99,8 @@ namespace GojoSatoruMod.Components
             // Kept out of the parent's sizing.
             window.AddComponent<LayoutElement>().ignoreLayout = true;
 
-            GameObject window2 = new GameObject("JujutsuStripContent", typeof(RectTransform));
-            RectTransform content = (RectTransform)window2.transform;
+            GameObject contentObject = new GameObject("JujutsuStripContent", typeof(RectTransform));
+            RectTransform content = (RectTransform)contentObject.transform;
             content.SetParent(rect, false);
             // Anchored along the top so the strips are placed from the top down.
             content.anchorMin = new Vector2(0f, 1f);
@@ -176,11 +176,11 @@ namespace GojoSatoruMod.Components
             handleRect.sizeDelta = Vector2.zero;
             handle.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.35f);
 
-            Scrollbar bar2 = bar.AddComponent<Scrollbar>();
-            bar2.direction = Scrollbar.Direction.BottomToTop;
-            bar2.handleRect = handleRect;
-            bar2.targetGraphic = handle.GetComponent<Image>();
-            return bar2;
+            Scrollbar scrollbar = bar.AddComponent<Scrollbar>();
+            scrollbar.direction = Scrollbar.Direction.BottomToTop;
+            scrollbar.handleRect = handleRect;
+            scrollbar.targetGraphic = handle.GetComponent<Image>();
+            return scrollbar;
         }
 
         // The game's scroll view whose content is the panel, if any.
@@ -630,22 +630,22 @@ namespace GojoSatoruMod.Components
         private float Fit(RectTransform strip, float baseHeight)
         {
             float wanted = baseHeight;
-            float name = 0f;
+            float titleHeight = 0f;
             TextMeshProUGUI text = Description(strip);
             TextMeshProUGUI heading = Title(strip);
             if (text)
             {
                 RectTransform box = text.rectTransform;
                 float width = MeasuringWidth(box);
-                name = TitleHeight(heading, width);
+                titleHeight = TitleHeight(heading, width);
                 if (width > 1f)
                 {
                     float need = Measure(text, width, false) + Slack;
-                    wanted = Mathf.Max(baseHeight, name + need + TextInset * 3f);
+                    wanted = Mathf.Max(baseHeight, titleHeight + need + TextInset * 3f);
                 }
                 measured = width;
             }
-            placed[strip.GetInstanceID()] = new Placement { Height = wanted, Title = name };
+            placed[strip.GetInstanceID()] = new Placement { Height = wanted, Title = titleHeight };
             return wanted;
         }
 
