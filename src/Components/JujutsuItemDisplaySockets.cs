@@ -223,25 +223,25 @@ namespace GojoSatoruMod.Components
             bool mirrored = oLateral * dLateral < 0;
 
             Vector3 oShoulders = (Bone(ours, Mix + "LeftArm").position + Bone(ours, Mix + "RightArm").position) * 0.5f;
-            Vector3 oCleared = (Bone(ours, Mix + "LeftFoot").position + Bone(ours, Mix + "RightFoot").position) * 0.5f;
+            Vector3 oFeet = (Bone(ours, Mix + "LeftFoot").position + Bone(ours, Mix + "RightFoot").position) * 0.5f;
             Vector3 oHips = (Bone(ours, Mix + "LeftUpLeg").position + Bone(ours, Mix + "RightUpLeg").position) * 0.5f;
             Vector3 dShoulders = (Bone(theirs, "upper_arm.l").position + Bone(theirs, "upper_arm.r").position) * 0.5f;
-            Vector3 dCleared = (Bone(theirs, "foot.l").position + Bone(theirs, "foot.r").position) * 0.5f;
+            Vector3 dFeet = (Bone(theirs, "foot.l").position + Bone(theirs, "foot.r").position) * 0.5f;
             Vector3 dHips = (Bone(theirs, "thigh.l").position + Bone(theirs, "thigh.r").position) * 0.5f;
-            float oArmSpread = Vector3.Dot(oShoulders - oCleared, oUp);
-            float dArmSpread = Vector3.Dot(dShoulders - dCleared, dUp);
-            float oLegSpread = Vector3.Dot(oShoulders - oHips, oUp);
-            float dLegSpread = Vector3.Dot(dShoulders - dHips, dUp);
-            if (dArmSpread <= 0 || dLegSpread <= 0 || oArmSpread <= 0)
+            float oStature = Vector3.Dot(oShoulders - oFeet, oUp);
+            float dStature = Vector3.Dot(dShoulders - dFeet, dUp);
+            float oTorso = Vector3.Dot(oShoulders - oHips, oUp);
+            float dTorso = Vector3.Dot(dShoulders - dHips, dUp);
+            if (dStature <= 0 || dTorso <= 0 || oStature <= 0)
             {
                 Say(name, $"sockets: skipped prefab={name} reason=zeroHeight");
                 return;
             }
 
-            float kBody = oArmSpread / dArmSpread;
-            float kTorso = oLegSpread / dLegSpread;
-            float torsoHeight = dArmSpread / donor.AnkleToShoulder;
-            float headSize = torsoHeight * donor.HeadToCrown;
+            float kBody = oStature / dStature;
+            float kTorso = oTorso / dTorso;
+            float donorScale = dStature / donor.AnkleToShoulder;
+            float headSize = donorScale * donor.HeadToCrown;
 
             // The crown is the highest vertex skinned mainly to our head bone.
             Transform oHead = Bone(ours, Mix + "Head");
@@ -252,39 +252,39 @@ namespace GojoSatoruMod.Components
             Vector3 oSkull = oHead ? oHead.position : Vector3.zero;
             Vector3 dSkull = Bone(theirs, "head").position;
 
-            float vHeadish;
+            float kHead;
 
             if (oHeight > 0 && headSize > 0)
             {
-                vHeadish = oHeight / headSize;
+                kHead = oHeight / headSize;
                 if (oHeight < HeadPlausibility * kBody * headSize)
                 {
                     // A head too short for the body is measured from the neck instead.
                     Transform oNeck = Bone(ours, Mix + "Neck");
                     Transform dNeck = Bone(theirs, "neck");
-                    float oNeckSize = torsoHeight * donor.NeckToCrown;
+                    float dNeckSize = donorScale * donor.NeckToCrown;
 
                     float oFromNeck = oNeck ? oCrown - Vector3.Dot(oNeck.position, oUp) : 0;
-                    if (oNeck && oFromNeck > oHeight && oNeckSize > 0)
+                    if (oNeck && oFromNeck > oHeight && dNeckSize > 0)
                     {
-                        headFix = $" headFix=neck kHeadWas={vHeadish:0.000}";
+                        headFix = $" headFix=neck kHeadWas={kHead:0.000}";
                         oHeight = oFromNeck;
-                        headSize = oNeckSize;
-                        vHeadish = oFromNeck / oNeckSize;
+                        headSize = dNeckSize;
+                        kHead = oFromNeck / dNeckSize;
                         oSkull = Slide(oSkull, oNeck.position, oUp);
                         if (dNeck)
                             dSkull = Slide(dSkull, dNeck.position, dUp);
                     }
                     else
                     {
-                        headFix = $" headFix=stature reason=noNeck kHeadWas={vHeadish:0.000}";
-                        vHeadish = kBody;
+                        headFix = $" headFix=stature reason=noNeck kHeadWas={kHead:0.000}";
+                        kHead = kBody;
                     }
                 }
             }
             else
             {
-                vHeadish = kBody;
+                kHead = kBody;
                 headFix = $" headFix=stature reason=noHeadVertices";
             }
 
@@ -346,8 +346,8 @@ namespace GojoSatoruMod.Components
                     if (body.HeadRegion)
                     {
                         Vector3 fromSkull = aboutItsOwn * (donorBone.position - dSkull);
-                        place = oSkull + oFrame * (fromSkull * vHeadish);
-                        item = vHeadish * srcScale;
+                        place = oSkull + oFrame * (fromSkull * kHead);
+                        item = kHead * srcScale;
                         how = "head";
                     }
                     else
@@ -387,11 +387,11 @@ namespace GojoSatoruMod.Components
                         continue;
                     }
 
-                    string[] baseNames = LimbTips[end.RoleBase];
-                    Transform theirTip = Bone(ours, Mix + drawn + baseNames[0]);
-                    Transform theirBase = Bone(theirs, string.Format(baseNames[1], end.Letter));
-                    Vector3 oPrimary = theirTip ? theirTip.position - to.position : to.up;
-                    Vector3 dPrimary = theirBase ? theirBase.position - limb.position : limb.up;
+                    string[] tipNames = LimbTips[end.RoleBase];
+                    Transform oTip = Bone(ours, Mix + drawn + tipNames[0]);
+                    Transform dTip = Bone(theirs, string.Format(tipNames[1], end.Letter));
+                    Vector3 oPrimary = oTip ? oTip.position - to.position : to.up;
+                    Vector3 dPrimary = dTip ? dTip.position - limb.position : limb.up;
 
                     RollAxis(ours, theirs, end, drawn, dPrimary, oUp, oFwd, dUp, dFwd, out Vector3 oSecond, out Vector3 dSecond, out string secondUsed);
 
@@ -418,9 +418,9 @@ namespace GojoSatoruMod.Components
 
                 // A non-uniform scale here would stamp off-axis shear into the socket.
                 Vector3 parentScale = to.lossyScale;
-                float parentAspect = Mathf.Max(Mathf.Abs(parentScale.x), Mathf.Max(Mathf.Abs(parentScale.y), Mathf.Abs(parentScale.z)));
+                float parentMax = Mathf.Max(Mathf.Abs(parentScale.x), Mathf.Max(Mathf.Abs(parentScale.y), Mathf.Abs(parentScale.z)));
                 float parentMin = Mathf.Min(Mathf.Abs(parentScale.x), Mathf.Min(Mathf.Abs(parentScale.y), Mathf.Abs(parentScale.z)));
-                if (parentMin <= 0 || parentAspect / parentMin - 1 > UniformTolerance)
+                if (parentMin <= 0 || parentMax / parentMin - 1 > UniformTolerance)
                 {
                     noBone.Add(roleName + " (" + to.name + " is scaled non-uniformly, " + parentScale + ")");
                     continue;
@@ -460,9 +460,9 @@ namespace GojoSatoruMod.Components
                 + $"noRule={noRule.Count} [{string.Join(" ", noRule)}] "
                 + $"noBone={noBone.Count} [{string.Join(", ", noBone)}] "
                 + $"donor={donor.Tag} scale={Mathf.Abs(container.localScale.y):0.000} s={kBody:0.000} "
-                + $"stature={oArmSpread:0.000}/{dArmSpread:0.000} donorStature={donor.AnkleToShoulder:0.000} "
-                + $"kTorso={kTorso:0.000} torso={oLegSpread:0.000}/{dLegSpread:0.000} donorTorso={donor.HipJointToShoulder:0.000} "
-                + $"kHead={vHeadish:0.000} head={oHeight:0.000}/{headSize:0.000}{headFix} sides={(mirrored ? "SWAPPED" : "kept")} "
+                + $"stature={oStature:0.000}/{dStature:0.000} donorStature={donor.AnkleToShoulder:0.000} "
+                + $"kTorso={kTorso:0.000} torso={oTorso:0.000}/{dTorso:0.000} donorTorso={donor.HipJointToShoulder:0.000} "
+                + $"kHead={kHead:0.000} head={oHeight:0.000}/{headSize:0.000}{headFix} sides={(mirrored ? "SWAPPED" : "kept")} "
                 + $"hipL={Vector3.Dot(Bone(ours, Mix + "LeftUpLeg").position - oMid, oRight):+0.000;-0.000} "
                 + $"donorHipL={Vector3.Dot(Bone(theirs, "thigh.l").position - dMid, dRight):+0.000;-0.000}{report}");
         }
