@@ -48,14 +48,14 @@ namespace GojoSatoruMod.Components
         internal static void Stage(GameObject instance, string fileName, string label)
         {
             if (!instance) return;
-            JujutsuMenuFace v = instance.GetComponent<JujutsuMenuFace>();
+            JujutsuMenuFace current = instance.GetComponent<JujutsuMenuFace>();
             if (string.IsNullOrEmpty(fileName))
             {
-                if (v) { v.TakeOff(); Destroy(v); }
+                if (current) { current.TakeOff(); Destroy(current); }
                 return;
             }
-            if (v && v.file == fileName) return;
-            if (v) { v.TakeOff(); Destroy(v); }
+            if (current && current.file == fileName) return;
+            if (current) { current.TakeOff(); Destroy(current); }
 
             Part[] reshape = Load(fileName);
             if (reshape == null) return;
