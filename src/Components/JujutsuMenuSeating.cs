@@ -100,15 +100,15 @@ namespace GojoSatoruMod.Components
                 {
                     for (int r = 1; r < RowDepth.Length && slot == null; r++)
                     {
-                        WidestGap(all, r, safeLeft, safeRight, out float poorStart, out float poorWidth);
-                        if (poorWidth < RowNeed[r] * Step) continue;
+                        WidestGap(all, r, safeLeft, safeRight, out float gapStart, out float gapWidth);
+                        if (gapWidth < RowNeed[r] * Step) continue;
 
                         slot = new Occupant
                         {
                             Key = key,
-                            Across = poorStart + poorWidth * 0.5f,
+                            Across = gapStart + gapWidth * 0.5f,
                             Row = r,
-                            Note = $"row {r}, at the centre of a gap {Number(poorWidth / Step)} " +
+                            Note = $"row {r}, at the centre of a gap {Number(gapWidth / Step)} " +
                                    $"steps wide ({Number(RowNeed[r])} needed)"
                         };
                     }
