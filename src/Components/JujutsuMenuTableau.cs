@@ -88,13 +88,13 @@ namespace GojoSatoruMod.Components {
             private Vector3 FaceAxis(Vector3 facing) {
                 Vector3[] local = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
                 Vector3 face = Vector3.forward;
-                float facing_ = float.NegativeInfinity;
+                float bestScore = float.NegativeInfinity;
                 for (int a = 0; a < local.Length; a++) {
                     Vector3 aimed = head.TransformPoint(local[a]) - head.position;
                     aimed.y = 0f;
                     if (aimed.sqrMagnitude < 0.000001f) { continue; }
                     float score = Vector3.Dot(aimed.normalized, facing);
-                    if (score > facing_) { facing_ = score; face = local[a]; }
+                    if (score > bestScore) { bestScore = score; face = local[a]; }
                 }
                 return face;
             }
