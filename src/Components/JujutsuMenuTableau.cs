@@ -159,12 +159,12 @@ namespace GojoSatoruMod.Components {
                 float gap = ranked[a].Across - ranked[a - 1].Across;
                 packed[a] = packed[a - 1] + Mathf.Min(gap, WidestGap);
             }
-            float meaning = 0f;
-            int meanings = 0;
+            float markedAt = 0f;
+            int markedCount = 0;
             for (int a = 0; a < Marks.Length; a++) {
                 if (Marks[a].Tucked) { continue; }
-                meaning += Marks[a].Across;
-                meanings++;
+                markedAt += Marks[a].Across;
+                markedCount++;
             }
             float placedAt = 0f;
             int placedCount = 0;
@@ -173,18 +173,18 @@ namespace GojoSatoruMod.Components {
                 placedAt += packed[a];
                 placedCount++;
             }
-            if (meanings == 0 || placedCount == 0) {
-                meaning = 0f;
-                meanings = 1;
+            if (markedCount == 0 || placedCount == 0) {
+                markedAt = 0f;
+                markedCount = 1;
                 placedAt = 0f;
                 placedCount = packed.Length;
                 for (int a = 0; a < packed.Length; a++) { placedAt += packed[a]; }
             }
-            meaning /= meanings;
+            markedAt /= markedCount;
             placedAt /= placedCount;
             List<JujutsuMenuSeating.Occupant> stood = new List<JujutsuMenuSeating.Occupant>(roster.Count);
             for (int a = 0; a < ranked.Count; a++) {
-                float line = packed[a] + (meaning - placedAt);
+                float line = packed[a] + (markedAt - placedAt);
                 placed[ranked[a].Key] = new Placement { Mark = ranked[a], Across = line, Seated = false, Note = null };
                 stood.Add(new JujutsuMenuSeating.Occupant { Key = ranked[a].Key, Across = line, Deeper = ranked[a].Deeper, Size = ranked[a].Size, Row = JujutsuMenuSeating.RowOf(ranked[a].Deeper), Seated = false });
             }
