@@ -315,7 +315,7 @@ namespace GojoSatoruMod.Components
             }
 
             // Whatever reduction has been earned is already in force for this hit.
-            float durability = 1f - Mathf.Pow(1f - ReductionPerTurn, remembered.Turns);
+            float reduction = 1f - Mathf.Pow(1f - ReductionPerTurn, remembered.Turns);
             float age = Time.fixedTime - remembered.LastSeen;
             remembered.LastSeen = Time.fixedTime;
 
@@ -325,7 +325,7 @@ namespace GojoSatoruMod.Components
                 : health.fullCombinedHealth;
             if (chassis <= 0f || remembered.Turns >= MaximumTurnsPerSource)
             {
-                return durability;
+                return reduction;
             }
 
             remembered.Pressure += weight * (damageInfo.damage / chassis
@@ -334,7 +334,7 @@ namespace GojoSatoruMod.Components
             float needed = PressureForTurn(remembered.Turns);
             if (Time.fixedTime < remembered.NextTurn || remembered.Pressure < needed)
             {
-                return durability;
+                return reduction;
             }
 
             remembered.Turns++;
@@ -342,7 +342,7 @@ namespace GojoSatoruMod.Components
             // Extra pressure carries forward but cannot bank a whole turn while waiting.
             remembered.Pressure = Mathf.Min(remembered.Pressure - needed, 0.5f * PressureForTurn(remembered.Turns));
             Adapt(remembered.Turns == 1, damageInfo.damageColorIndex, damageInfo.dotIndex);
-            return durability;
+            return reduction;
         }
 
         private bool Summoned()
@@ -410,12 +410,12 @@ namespace GojoSatoruMod.Components
             }
 
             int stalest = 0;
-            float age = float.MaxValue;
+            float oldestSeen = float.MaxValue;
             foreach (KeyValuePair<int, Source> held in sources)
             {
-                if (held.Value.LastSeen < age)
+                if (held.Value.LastSeen < oldestSeen)
                 {
-                    age = held.Value.LastSeen;
+                    oldestSeen = held.Value.LastSeen;
                     stalest = held.Key;
                 }
             }

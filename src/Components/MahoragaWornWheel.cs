@@ -382,7 +382,7 @@ namespace GojoSatoruMod.Components
             }
 
             // Whatever reduction has been earned is already in force for this hit.
-            float durability = 1f - Mathf.Pow(1f - ReductionPerTurn, remembered.Turns);
+            float reduction = 1f - Mathf.Pow(1f - ReductionPerTurn, remembered.Turns);
             float age = Time.fixedTime - remembered.LastSeen;
             remembered.LastSeen = Time.fixedTime;
 
@@ -391,20 +391,20 @@ namespace GojoSatoruMod.Components
                 : 0f;
             if (full <= 0f || remembered.Turns >= MaximumTurnsPerSource)
             {
-                return durability;
+                return reduction;
             }
 
             remembered.Pressure += damageInfo.damage / full
                 + Mathf.Min(age, FamiliarityWindow) * FamiliarityPerSecond;
             if (Time.fixedTime < remembered.NextTurn)
             {
-                return durability;
+                return reduction;
             }
 
             float needed = PressureForTurn(remembered.Turns, rings);
             if (remembered.Pressure < needed)
             {
-                return durability;
+                return reduction;
             }
 
             remembered.Turns++;
@@ -412,7 +412,7 @@ namespace GojoSatoruMod.Components
             // Extra pressure carries forward but cannot bank a whole turn while waiting.
             remembered.Pressure = Mathf.Min(remembered.Pressure - needed, 0.5f * PressureForTurn(remembered.Turns, rings));
             Adapt();
-            return durability;
+            return reduction;
         }
 
         private void Adapt()
@@ -456,12 +456,12 @@ namespace GojoSatoruMod.Components
             }
 
             int stalest = 0;
-            float age = float.MaxValue;
+            float oldestSeen = float.MaxValue;
             foreach (KeyValuePair<int, Source> held in sources)
             {
-                if (held.Value.LastSeen < age)
+                if (held.Value.LastSeen < oldestSeen)
                 {
-                    age = held.Value.LastSeen;
+                    oldestSeen = held.Value.LastSeen;
                     stalest = held.Key;
                 }
             }
