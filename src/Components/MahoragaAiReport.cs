@@ -238,13 +238,13 @@ namespace GojoSatoruMod.Components
 
             string offAxis = "off=n/a";
             BaseAI.Target target = ai.currentEnemy;
-            if (move.sqrMagnitude > 0.0001f && target != null && target.gameObject && target.GetBullseyePosition(out Vector3 tB))
+            if (move.sqrMagnitude > 0.0001f && target != null && target.gameObject && target.GetBullseyePosition(out Vector3 bullseye))
             {
-                Vector3 toT = tB - body.corePosition;
-                toT.y = 0f;
-                if (toT.sqrMagnitude > 0.0001f)
+                Vector3 toTarget = bullseye - body.corePosition;
+                toTarget.y = 0f;
+                if (toTarget.sqrMagnitude > 0.0001f)
                 {
-                    offAxis = $"off={Vector3.Angle(move, toT):0}deg";
+                    offAxis = $"off={Vector3.Angle(move, toTarget):0}deg";
                 }
             }
 
