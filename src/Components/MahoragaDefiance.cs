@@ -47,13 +47,13 @@ namespace GojoSatoruMod.Components
 
             int turns = MahoragaAdaptation.TurnsOf(body);
             bool defiant = turns >= 6;
-            bool disobedient = obedient && !defiant;
-            if (ai.copyLeaderTarget == disobedient)
+            bool copyLeader = obedient && !defiant;
+            if (ai.copyLeaderTarget == copyLeader)
             {
                 return;
             }
 
-            ai.copyLeaderTarget = disobedient;
+            ai.copyLeaderTarget = copyLeader;
             if (defiant && !announced)
             {
                 announced = true;
