@@ -115,7 +115,7 @@ namespace GojoSatoruMod.Components
             if (!Reachable(body, hit)) hit = null;
             BaseAI.Target target = ai.currentEnemy;
             CharacterBody copied = target != null && target.gameObject ? target.characterBody : null;
-            bool overTime = copied && copied.healthComponent && copied.healthComponent.alive;
+            bool copiedAlive = copied && copied.healthComponent && copied.healthComponent.alive;
             bool fighting = ai.leaderTargetCopied.timeSince < LeaderFollowSeconds;
             CharacterBody chosen;
             CharacterBody order = Ordered(body);
@@ -135,7 +135,7 @@ namespace GojoSatoruMod.Components
                 if (Take(order)) Announce(order, summoner, "sent-at");
                 Slash(body, order, summoner);
             }
-            else if (overTime && !Vetoed(summoner, copied, fighting))
+            else if (copiedAlive && !Vetoed(summoner, copied, fighting))
             {
                 chosen = copied;
                 lastPick = copied;
@@ -144,7 +144,7 @@ namespace GojoSatoruMod.Components
             }
             else
             {
-                if (overTime) LetGo(summoner, copied);
+                if (copiedAlive) LetGo(summoner, copied);
                 CharacterBody near = NearestTo(body, summoner);
                 if (near)
                 {
