@@ -799,10 +799,10 @@ namespace GojoSatoruMod.Components
                 spin = wheel.AddComponent<MahoragaWheelModel.Spin>();
 
                 // Once per body name rather than once per spawn.
-                string report = body.GetDisplayName();
-                if (reportedLift.Add(report))
+                string bodyName = body.GetDisplayName();
+                if (reportedLift.Add(bodyName))
                 {
-                    Plugin.Log.LogInfo("worn wheel: halo who=" + report
+                    Plugin.Log.LogInfo("worn wheel: halo who=" + bodyName
                         + " diameter=" + Diameter.ToString("0.00") + "m "
                         + (ridesHead
                             ? "mode=head gap=" + gap.ToString("0.00") + "m"
