@@ -67,8 +67,8 @@ namespace GojoSatoruMod.Components
             // A relaunch re-reads the chase field rather than coasting on the
             // last read.
             candidatesAt = -999f;
-            float num = ownerDamageStat * JujutsuConfig.RedDamage.Value * Mathf.Lerp(1f, 3f, charge);
-            float perSphere = num * SwarmTotalShare / SwarmSize;
+            float blastDamage = ownerDamageStat * JujutsuConfig.RedDamage.Value * Mathf.Lerp(1f, 3f, charge);
+            float perSphere = blastDamage * SwarmTotalShare / SwarmSize;
             Vector3 axis = GojoFx.Axis(aim, Vector3.forward);
             Vector3 side = Vector3.Cross(axis, GojoFx.Steady(axis)).normalized;
             float bloom = Mathf.Tan(FanDegrees * Mathf.Deg2Rad);
@@ -126,12 +126,12 @@ namespace GojoSatoruMod.Components
                 && (sphere.Age >= SeekDelay || Vector3.Distance(sphere.Position, sphere.Target.body.corePosition) < CloseSeekRange))
             {
                 Vector3 to = sphere.Target.body.corePosition - sphere.Position;
-                float to_distance = to.magnitude;
-                if (to_distance > 0.1f)
+                float distance = to.magnitude;
+                if (distance > 0.1f)
                 {
-                    float closeness = 1f - Mathf.Clamp01(to_distance / CloseTurnRange);
+                    float closeness = 1f - Mathf.Clamp01(distance / CloseTurnRange);
                     float turn = TurnDegreesPerSecond * Mathf.Lerp(1f, CloseTurnScale, closeness);
-                    sphere.Heading = Vector3.RotateTowards(sphere.Heading, to / to_distance,
+                    sphere.Heading = Vector3.RotateTowards(sphere.Heading, to / distance,
                         turn * Mathf.Deg2Rad * step, 0f).normalized;
                 }
             }
