@@ -43,9 +43,9 @@ namespace GojoSatoruMod.Components
         internal static bool GetKey(ConfigEntry<KeyboardShortcut> key)
         {
             if (key == null) return false;
-            bool raw = IsBlocked;
+            bool blockedNow = IsBlocked;
             bool held = IsHeld(key.Value) || (PadOf(key) is var pb && pb != PadButton.None && JujutsuPad.Held(pb));
-            if (!held || raw) return false;
+            if (!held || blockedNow) return false;
             return !swallowed.Contains(key);
         }
 
