@@ -424,7 +424,7 @@ namespace GojoSatoruMod.Components
 
         static void SpawnPair(Camera camera)
         {
-            GameObject instance = new GameObject(MarkerName);
+            GameObject marker = new GameObject(MarkerName);
 
             float spacing = JujutsuConfig.MainMenuSpacing.Value;
             List<JujutsuCharacter> roster = JujutsuCharacters.Roster();
@@ -459,7 +459,7 @@ namespace GojoSatoruMod.Components
                     || mark.Looks == "the lens" || tableau.ContainsKey(mark.Looks);
                 GameObject warmed;
                 warming.TryGetValue(roster[index].Key, out warmed);
-                GameObject model = Place(instance.transform, camera,
+                GameObject model = Place(marker.transform, camera,
                     roster[index].Survivor, 0.5f + spacing * screenX, mark, partnered,
                     roster[index].Key, roster[index].MenuSkin, warmed);
                 if (model) { standing.Add(model); placed[roster[index].Key] = model; }
