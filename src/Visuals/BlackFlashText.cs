@@ -121,7 +121,7 @@ namespace GojoSatoruMod.Visuals
                 JujutsuFxScreen.Flash(new Color(1f, 0.93f, 0.94f, 0.6f * near), 0.14f);
             }
             CharacterBody away = GojoEffectVisual.NearestBody(at, 3.5f);
-            if ((bool)(UnityEngine.Object)away) JujutsuFxHitStop.Hold(away, ShakeSeconds, false);
+            if (away) JujutsuFxHitStop.Hold(away, ShakeSeconds, false);
             JujutsuFxLights.Borrow(at, new Color(1f, 0.3f, 0.35f, 1f), 15f, 12f, 0.12f);
             BlackFlashShock.Play(at, ShockRadius, ShockSeconds);
         }
@@ -133,7 +133,7 @@ namespace GojoSatoruMod.Visuals
             layerObject.transform.localPosition = offset;
             layerObject.transform.localScale = Vector3.one * scale;
             TextMeshPro layer = layerObject.AddComponent<TextMeshPro>();
-            if ((bool)(UnityEngine.Object)font)
+            if (font)
             {
                 layer.font = font;
             }
@@ -150,14 +150,14 @@ namespace GojoSatoruMod.Visuals
 
         private static TMP_FontAsset FindFont()
         {
-            if ((bool)(UnityEngine.Object)cachedFont)
+            if (cachedFont)
             {
                 return cachedFont;
             }
             TMP_FontAsset[] fonts = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();
             for (int i = 0; i < fonts.Length; i++)
             {
-                if ((bool)(UnityEngine.Object)fonts[i])
+                if (fonts[i])
                 {
                     cachedFont = fonts[i];
                     break;
@@ -179,7 +179,7 @@ namespace GojoSatoruMod.Visuals
             origin += Vector3.up * (RiseSpeed * Time.deltaTime);
             transform.position = origin + Thrown();
             Camera camera = Camera.main;
-            if ((bool)(UnityEngine.Object)camera)
+            if (camera)
             {
                 transform.rotation = Quaternion.LookRotation(transform.position - camera.transform.position, Vector3.up);
             }
@@ -206,7 +206,7 @@ namespace GojoSatoruMod.Visuals
 
         private static void SetAlpha(TextMeshPro text, float alpha)
         {
-            if (!(bool)(UnityEngine.Object)text)
+            if (!text)
             {
                 return;
             }
@@ -293,8 +293,8 @@ namespace GojoSatoruMod.Visuals
 
         private void OnDestroy()
         {
-            if ((bool)(UnityEngine.Object)darkMesh) Destroy(darkMesh);
-            if ((bool)(UnityEngine.Object)rimMesh) Destroy(rimMesh);
+            if (darkMesh) Destroy(darkMesh);
+            if (rimMesh) Destroy(rimMesh);
         }
     }
 

@@ -219,7 +219,7 @@ namespace GojoSatoruMod.Visuals
                     + clearance + 0.5f;
                 reach = Mathf.Clamp(reach, 1.0f, 60.0f);
                 if (!Physics.Raycast(transform.position, Vector3.down, out RaycastHit hit,
-                    reach, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                    reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     return;
                 }

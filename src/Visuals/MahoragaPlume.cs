@@ -91,7 +91,7 @@ namespace GojoSatoruMod.Visuals
 
             Transform root = transform;
             ModelLocator locator = GetComponent<ModelLocator>();
-            if (locator && (bool)locator.modelTransform)
+            if (locator && locator.modelTransform)
             {
                 root = locator.modelTransform;
             }

@@ -65,19 +65,19 @@ namespace GojoSatoruMod.Visuals
             }
 
             CharacterModel model = GetComponentInParent<CharacterModel>(true);
-            body = (bool)model && model.body ? model.body : GetComponentInParent<CharacterBody>();
+            body = model && model.body ? model.body : GetComponentInParent<CharacterBody>();
         }
 
         private bool Locate()
         {
             if (searched)
             {
-                return (bool)wheel;
+                return wheel;
             }
 
             Transform root = transform;
             ModelLocator locator = GetComponent<ModelLocator>();
-            if (locator && (bool)locator.modelTransform)
+            if (locator && locator.modelTransform)
             {
                 root = locator.modelTransform;
             }
@@ -119,12 +119,12 @@ namespace GojoSatoruMod.Visuals
             }
 
             ResolveBody();
-            int turns = (bool)body && (bool)MahoragaBuffs.Adaptation ? body.GetBuffCount(MahoragaBuffs.Adaptation) : 0;
+            int turns = body && MahoragaBuffs.Adaptation ? body.GetBuffCount(MahoragaBuffs.Adaptation) : 0;
 
             bool living = !body || !body.healthComponent || body.healthComponent.alive;
             if (turns > seenTurns && (seenTurns < 0 || living))
             {
-                if (seenTurns >= 0 && (bool)body)
+                if (seenTurns >= 0 && body)
                 {
                     var voice = GojoAssets.PickVoice(new GojoAssets.DecodedAttackSound[] { MahoragaAssets.AdaptSound, MahoragaAssets.Adapt2Sound });
                     if (voice != null)
@@ -182,7 +182,7 @@ namespace GojoSatoruMod.Visuals
 
         private void WatchFor(BuffDef mark, ref bool seen, int revolutions, float seconds)
         {
-            bool has = (bool)mark && (bool)body && body.HasBuff(mark);
+            bool has = mark && body && body.HasBuff(mark);
             if (has && !seen)
             {
                 Turn(revolutions, seconds);
