@@ -1581,8 +1581,7 @@ namespace GojoSatoruMod.Visuals
             {
                 return;
             }
-            bool hasOverride = rig.hasOverride;
-            if (hasOverride)
+            if (rig.hasOverride)
             {
                 Plugin.Log.LogInfo($"domain panel: page fading role={RoleName(role)} rig={rig.name} saved=False");
                 return;

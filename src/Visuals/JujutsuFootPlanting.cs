@@ -463,8 +463,7 @@ namespace GojoSatoruMod.Visuals
 
             // This object's own hierarchy is searched first; the root only when that
             // finds no legs.
-            var scope = transform;
-            if (!TrySearch(scope) && transform.root != transform)
+            if (!TrySearch(transform) && transform.root != transform)
                 TrySearch(transform.root);
 
             if (!hips || !left.Valid || !right.Valid)

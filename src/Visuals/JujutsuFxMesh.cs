@@ -17,8 +17,7 @@ namespace GojoSatoruMod.Visuals
 
         internal static Mesh Create(string name)
         {
-            Mesh mesh = new Mesh { name = name, hideFlags = HideFlags.DontSave };
-            return mesh;
+            return new Mesh { name = name, hideFlags = HideFlags.DontSave };
         }
 
         internal static GameObject Object(string name, out Mesh mesh, out MeshRenderer renderer)

@@ -318,8 +318,7 @@ namespace GojoSatoruMod.Visuals
                     right = Vector3.right;
                 }
                 right.Normalize();
-                Vector3 perpendicular = Vector3.Cross(right, axis);
-                Vector3 up = perpendicular.normalized;
+                Vector3 up = Vector3.Cross(right, axis).normalized;
 
                 for (int s = 0; s < PathSegments; s++)
                 {
