@@ -87,12 +87,12 @@ namespace GojoSatoruMod.Visuals
             inks = inkMaterial ? new LineRenderer[Strands] : null;
             veins = new LineRenderer[Strands];
             AnimationCurve taper = AnimationCurve.EaseInOut(0f, 1f, 1f, 0.2f);
-            for (int ragged = 0; ragged < Strands; ragged++)
+            for (int strand = 0; strand < Strands; strand++)
             {
-                float body = ragged < Bolts ? Width : Width * 0.6f;
-                halos[ragged] = Line("FlashHalo_" + ragged, haloSkin?.Material, body * 2.6f, taper);
-                if (inks != null) inks[ragged] = Line("FlashInk_" + ragged, inkMaterial, body, taper);
-                veins[ragged] = Line("FlashVein_" + ragged, veinSkin?.Material, body * 0.55f, taper);
+                float body = strand < Bolts ? Width : Width * 0.6f;
+                halos[strand] = Line("FlashHalo_" + strand, haloSkin?.Material, body * 2.6f, taper);
+                if (inks != null) inks[strand] = Line("FlashInk_" + strand, inkMaterial, body, taper);
+                veins[strand] = Line("FlashVein_" + strand, veinSkin?.Material, body * 0.55f, taper);
             }
         }
 

@@ -77,7 +77,7 @@ namespace GojoSatoruMod.Visuals
             outward = (outward + Vector3.up * 0.3f).normalized;
             float size = Mathf.Clamp(radius * Mathf.Lerp(0.05f, 0.15f, Fraction(seed, 3)),
                 0.08f, 1.3f);
-            float along_edge = size * Mathf.Lerp(0.16f, 0.44f, Fraction(seed, 4));
+            float width = size * Mathf.Lerp(0.16f, 0.44f, Fraction(seed, 4));
             // The rim is the colour at full strength and the face paler.
             Color rim = colour;
             rim.a = 1.0f;
@@ -87,7 +87,7 @@ namespace GojoSatoruMod.Visuals
             Mesh mesh;
             MeshRenderer renderer;
             GameObject host = JujutsuFxMesh.Object("JujutsuFxDebris", out mesh, out renderer);
-            JujutsuFxMesh.Shard(mesh, size, along_edge, face, rim, seed);
+            JujutsuFxMesh.Shard(mesh, size, width, face, rim, seed);
             Material material = JujutsuFxMaterials.CreateLineMaterial("matJujutsuFxDebris",
                 colour, 1.6f, JujutsuFxTextures.Streak);
             renderer.sharedMaterial = material;

@@ -152,10 +152,10 @@ namespace GojoSatoruMod.Visuals
                         return;
                     }
                     float grow = JujutsuEase.OutQuint(Mathf.Clamp01(t * 6f));
-                    float firework = JujutsuEase.Snap(t, 0.16f);
+                    float fade = JujutsuEase.Snap(t, 0.16f);
                     shape.localScale = Vector3.one * Mathf.Max(1e-4f,
-                        peak * Mathf.Lerp(0.42f, 1f, grow) * Mathf.Lerp(0.5f, 1f, firework));
-                    JujutsuFxMaterials.SetEnvelope(material, hot, firework, 4.4f);
+                        peak * Mathf.Lerp(0.42f, 1f, grow) * Mathf.Lerp(0.5f, 1f, fade));
+                    JujutsuFxMaterials.SetEnvelope(material, hot, fade, 4.4f);
                 });
             }
             catch (System.Exception ex)
@@ -319,8 +319,8 @@ namespace GojoSatoruMod.Visuals
                 }
                 else
                 {
-                    Color bodyTulip = Layer(colour, JujutsuFxLayer.Body, out float bodyTulipGlow);
-                    Add(parent, into, "BeamBody", Jet, bodyTulip, bodyTulipGlow, 1f, 1f, 0f, 1f,
+                    Color bodyTint = Layer(colour, JujutsuFxLayer.Body, out float bodyGlow);
+                    Add(parent, into, "BeamBody", Jet, bodyTint, bodyGlow, 1f, 1f, 0f, 1f,
                         SukunaCutFade.Body, blended: false);
                 }
                 return;
@@ -351,24 +351,24 @@ namespace GojoSatoruMod.Visuals
         private static void DressBright(Transform parent, List<SukunaCutStrand> into, Color colour, int allowed,
             bool canDarken)
         {
-            Color bodyTulip = Layer(colour, JujutsuFxLayer.Body, out float bodyTulipGlow);
-            Add(parent, into, "CutBody", Stroke, bodyTulip, bodyTulipGlow, 1, 0.55f, 0f, 1f, SukunaCutFade.Body,
+            Color bodyTint = Layer(colour, JujutsuFxLayer.Body, out float bodyGlow);
+            Add(parent, into, "CutBody", Stroke, bodyTint, bodyGlow, 1, 0.55f, 0f, 1f, SukunaCutFade.Body,
                 blended: false);
             if (into.Count >= allowed)
             {
                 return;
             }
 
-            Color coreTulip = Layer(colour, JujutsuFxLayer.Core, out float coreTulipGlow);
-            Add(parent, into, "CutCore", Stroke, coreTulip, coreTulipGlow, 0.26f,
+            Color coreTint = Layer(colour, JujutsuFxLayer.Core, out float coreGlow);
+            Add(parent, into, "CutCore", Stroke, coreTint, coreGlow, 0.26f,
                 ThinWidth, 0f, 0.99f, SukunaCutFade.Edge, blended: false);
             if (into.Count >= allowed)
             {
                 return;
             }
 
-            Color hazeTulip = Layer(colour, JujutsuFxLayer.Haze, out float hazeTulipGlow);
-            Add(parent, into, "CutHaze", Stroke, hazeTulip, hazeTulipGlow, 2.4f,
+            Color hazeTint = Layer(colour, JujutsuFxLayer.Haze, out float hazeGlow);
+            Add(parent, into, "CutHaze", Stroke, hazeTint, hazeGlow, 2.4f,
                 3.1f, 0f, 0.92f, SukunaCutFade.Body, blended: false);
             if (into.Count >= allowed)
             {
