@@ -117,8 +117,8 @@ namespace GojoSatoruMod.Visuals
             int version = reader.ReadInt32();
             if (version != 2) throw new InvalidDataException($"Bad version {version}.");
 
-            int lights = reader.ReadInt32();
-            for (int i = 0; i < lights; i++)
+            int bones = reader.ReadInt32();
+            for (int i = 0; i < bones; i++)
             {
                 reader.ReadString();
                 reader.ReadInt32();

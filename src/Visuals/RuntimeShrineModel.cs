@@ -130,8 +130,8 @@ namespace GojoSatoruMod.Visuals
                 int version = reader.ReadInt32();
                 if (version != 2) throw new InvalidDataException("Bad version " + version + ".");
 
-                int clipCount = reader.ReadInt32();
-                for (int c = 0; c < clipCount; c++)
+                int boneCount = reader.ReadInt32();
+                for (int b = 0; b < boneCount; b++)
                 {
                     reader.ReadString();                                  // unused
                     reader.ReadInt32();                                   // unused
