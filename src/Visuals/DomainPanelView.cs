@@ -611,14 +611,14 @@ namespace GojoSatoruMod.Visuals
             int candidates = DomainCutIn.PageStrips(pageScratch);
             DropInterrupted(pageScratch);
             // A strip on the viewer's own body keeps the bystander page shut.
-            bool aloneInSet = HoldsBody(pageScratch, viewer);
+            bool viewerInSet = HoldsBody(pageScratch, viewer);
             DropUnseen(pageScratch);
             float now = Time.time;
             if (shownSince < 0f)
             {
                 // Opens only with two or more strips, none on the viewer, none forced
                 // down, and not all of them frozen already.
-                if (pageScratch.Count < 2 || aloneInSet ||
+                if (pageScratch.Count < 2 || viewerInSet ||
                     HoldsSerial(pageScratch, forcedSerial) || AllFrozen(pageScratch))
                 {
                     Metrics(false, false, viewer);
@@ -640,7 +640,7 @@ namespace GojoSatoruMod.Visuals
             {
                 // Until the seal, the set follows the current records while they still
                 // share a serial with it; otherwise interrupted strips drop out.
-                if (!aloneInSet && SharesSerial(pageScratch, strips))
+                if (!viewerInSet && SharesSerial(pageScratch, strips))
                 {
                     strips.Clear();
                     for (int idx = 0; idx < pageScratch.Count; idx++)
@@ -1416,10 +1416,10 @@ namespace GojoSatoruMod.Visuals
                 }
                 else
                 {
-                    bool isHeld = !ReferenceEquals(cast, held) && cast.Frozen;
+                    bool frozenOther = !ReferenceEquals(cast, held) && cast.Frozen;
                     JujutsuHudAnchor.Tint(panel.StripInk, Ink, FrozenInk);
                     Show(panel.StripPaper, false);
-                    Show(panel.StripInk, isHeld);
+                    Show(panel.StripInk, frozenOther);
                     Show(panel.Speed, false);
                 }
                 SetGroupAlpha(panel.Group, 1f - hide);

@@ -355,7 +355,7 @@ namespace GojoSatoruMod.Visuals
             // virtual skeleton's parent space.  Current RoR animation and locator
             // parent rotations therefore drive the effect instead of copying the
             // previous frame's animated global position.
-            Matrix4x4 meshLocalToWorld = meshFilter.transform.worldToLocalMatrix;
+            Matrix4x4 worldToMeshLocal = meshFilter.transform.worldToLocalMatrix;
             float clock = Time.time;
             for (int i = 0; i < animatedGlobalMatrices.Length; i++)
             {
@@ -366,7 +366,7 @@ namespace GojoSatoruMod.Visuals
                     continue;
                 }
 
-                Matrix4x4 global = meshLocalToWorld * bone.localToWorldMatrix;
+                Matrix4x4 global = worldToMeshLocal * bone.localToWorldMatrix;
                 string boneName = skeletonNames[i];
                 bool virtualLimbSpring =
                     (boneName.StartsWith("Bone", StringComparison.Ordinal) &&

@@ -254,8 +254,8 @@ namespace GojoSatoruMod.Visuals
                 {
                     return;
                 }
-                float weak = 1.0f - JujutsuEase.OutCubic(JujutsuEase.Window(t, Hold, 1.0f));
-                JujutsuFxMaterials.SetEnvelope(material, colour, weak, 1.6f);
+                float alpha = 1.0f - JujutsuEase.OutCubic(JujutsuEase.Window(t, Hold, 1.0f));
+                JujutsuFxMaterials.SetEnvelope(material, colour, alpha, 1.6f);
             }
 
             private void OnDestroy()

@@ -149,9 +149,9 @@ namespace GojoSatoruMod.Visuals
                 }
                 age += Time.deltaTime;
                 float t = age / duration;
-                float weak = peak * JujutsuEase.Spike(t, PeakAt);
-                pointLight.intensity = weak;
-                if (t > PeakAt && weak <= release)
+                float intensity = peak * JujutsuEase.Spike(t, PeakAt);
+                pointLight.intensity = intensity;
+                if (t > PeakAt && intensity <= release)
                 {
                     Finish();
                 }

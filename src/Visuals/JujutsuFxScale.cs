@@ -111,8 +111,8 @@ namespace GojoSatoruMod.Visuals
                 return 0f;
             }
 
-            var floor = Mathf.Log(DetonationCoefficient);
-            return Mathf.Clamp01(Mathf.Log(damageCoefficient / JabCoefficient) / floor);
+            var ceiling = Mathf.Log(DetonationCoefficient);
+            return Mathf.Clamp01(Mathf.Log(damageCoefficient / JabCoefficient) / ceiling);
         }
 
         // Drop once, then answer every later call with the unmeasured size so
