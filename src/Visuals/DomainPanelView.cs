@@ -1724,11 +1724,11 @@ namespace GojoSatoruMod.Visuals
             }
         }
 
-        private static void SetGroupAlpha(CanvasGroup panel, float alpha)
+        private static void SetGroupAlpha(CanvasGroup canvasGroup, float alpha)
         {
-            if (panel && !Mathf.Approximately(panel.alpha, alpha))
+            if (canvasGroup && !Mathf.Approximately(canvasGroup.alpha, alpha))
             {
-                panel.alpha = alpha;
+                canvasGroup.alpha = alpha;
             }
         }
 

@@ -331,12 +331,12 @@ namespace GojoSatoruMod.Visuals
             Ball ball = BallFor(style);
             if (ball.HeartGlow <= 0f || (star && style != GojoTechniqueStyle.Purple)) return null;
 
-            Color colourless = ball.HeartWhiten >= 0f
+            Color heartColour = ball.HeartWhiten >= 0f
                 ? Color.Lerp(colour, Color.white, ball.HeartWhiten)
                 : Deepen(colour, -ball.HeartWhiten);
-            colourless.a = 1f;
+            heartColour.a = 1f;
             Material heartMaterial = JujutsuFxMaterials.CreateLineMaterial("mat" + heartName,
-                colourless, ball.HeartGlow,
+                heartColour, ball.HeartGlow,
                 star ? JujutsuFxTextures.Spark
                     : ball.HeartFills ? JujutsuFxTextures.Fill : JujutsuFxTextures.Radial);
             if (!heartMaterial) return null;
@@ -357,7 +357,7 @@ namespace GojoSatoruMod.Visuals
                 heartRenderer.sharedMaterial = heartMaterial;
             }
 
-            skin = new Skin(heartMaterial, colourless, ball.HeartGlow);
+            skin = new Skin(heartMaterial, heartColour, ball.HeartGlow);
             return heartObject.transform;
         }
 
@@ -365,8 +365,8 @@ namespace GojoSatoruMod.Visuals
         internal static Transform BuildHalo(Transform parent, string haloName, Color colour,
             out Skin skin)
         {
-            Color colourless = Deepen(colour, OrbPurity[0]);
-            colourless.a = 1f;
+            Color haloColour = Deepen(colour, OrbPurity[0]);
+            haloColour.a = 1f;
 
             GameObject haloObject = JujutsuPrimitives.Quad(haloName, Vector3.zero, false);
             haloObject.transform.SetParent(parent, false);
@@ -374,8 +374,8 @@ namespace GojoSatoruMod.Visuals
             haloObject.AddComponent<JujutsuBillboard>();
 
             Material haloMaterial = JujutsuFxMaterials.CreateLineMaterial("mat" + haloName,
-                colourless, HaloGlow, JujutsuFxTextures.Radial);
-            skin = new Skin(haloMaterial, colourless, HaloGlow);
+                haloColour, HaloGlow, JujutsuFxTextures.Radial);
+            skin = new Skin(haloMaterial, haloColour, HaloGlow);
             if (!haloMaterial)
             {
                 Destroy(haloObject);

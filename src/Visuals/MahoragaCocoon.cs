@@ -91,7 +91,7 @@ namespace GojoSatoruMod.Visuals
         private Transform[] segments;
         private float[] segmentY;
         private Transform[] crown;
-        private Vector3[] crownY;
+        private Vector3[] crownRest;
         private Transform[] pivots;
         private Quaternion[] pivotRest;
         private Transform[] blades;
@@ -269,13 +269,13 @@ namespace GojoSatoruMod.Visuals
         private void BuildCrown()
         {
             crown = new Transform[CrownCount];
-            crownY = new Vector3[CrownCount];
+            crownRest = new Vector3[CrownCount];
             for (int i = 0; i < CrownCount; i++)
             {
                 float angle = i / (float)CrownCount * Mathf.PI * 2f + 0.4f;
                 GameObject plate = Piece(PrimitiveType.Cube, "Crown_" + i, shell, shellMaterial, ShellColour, true);
-                crownY[i] = new Vector3(Mathf.Cos(angle) * 0.42f, ColumnHeight + 0.22f + (i % 2) * 0.34f, Mathf.Sin(angle) * 0.42f);
-                plate.transform.localPosition = crownY[i];
+                crownRest[i] = new Vector3(Mathf.Cos(angle) * 0.42f, ColumnHeight + 0.22f + (i % 2) * 0.34f, Mathf.Sin(angle) * 0.42f);
+                plate.transform.localPosition = crownRest[i];
                 plate.transform.localRotation = Quaternion.Euler(Mathf.Sin(angle) * 17f, angle * Mathf.Rad2Deg, Mathf.Cos(angle) * 17f);
                 plate.transform.localScale = new Vector3(1.3f, 0.86f + (i % 3) * 0.3f, 1.3f);
                 crown[i] = plate.transform;
@@ -488,7 +488,7 @@ namespace GojoSatoruMod.Visuals
 
             for (int i = 0; i < crown.Length; i++)
             {
-                crown[i].localPosition = crownY[i] + Vector3.up * (0.62f * open);
+                crown[i].localPosition = crownRest[i] + Vector3.up * (0.62f * open);
             }
         }
 

@@ -105,11 +105,11 @@ namespace GojoSatoruMod.Visuals
 
             for (int layer = 0; layer < Spreads.Length; layer++)
             {
-                Color stack = color;
-                stack.a = 1f;
+                Color tint = color;
+                tint.a = 1f;
                 JujutsuFxLayer fxLayer = layer == 0 ? JujutsuFxLayer.Core : layer == 1 ? JujutsuFxLayer.Body : JujutsuFxLayer.Haze;
                 float spinDegrees = layer % 2 == 0 ? 26f + layer * 11f : -37f - layer * 9f;
-                flares[layer] = GojoEffectVisual.BuildFlare(transform, "OrbFlare" + layer, stack, fxLayer, spinDegrees, out skins[layer], look);
+                flares[layer] = GojoEffectVisual.BuildFlare(transform, "OrbFlare" + layer, tint, fxLayer, spinDegrees, out skins[layer], look);
                 if (flares[layer])
                     flares[layer].localScale = Vector3.one * Spreads[layer];
                 JujutsuFxMaterials.Claim(gameObject, skins[layer].Material);
@@ -124,10 +124,10 @@ namespace GojoSatoruMod.Visuals
         /// </summary>
         private void BuildSolid()
         {
-            Color bone = color;
-            bone.a = 1f;
+            Color tint = color;
+            tint.a = 1f;
 
-            solidSkin = GojoEffectVisual.BuildSolidSkin("matGojoOrbSolid", bone, style);
+            solidSkin = GojoEffectVisual.BuildSolidSkin("matGojoOrbSolid", tint, style);
             if (solidSkin == null)
                 return;
 
@@ -142,18 +142,18 @@ namespace GojoSatoruMod.Visuals
             }
             JujutsuFxMaterials.Claim(gameObject, solidSkin.Material);
 
-            Transform halo = GojoEffectVisual.BuildHalo(transform, "OrbHalo", bone, out haloSkin);
+            Transform halo = GojoEffectVisual.BuildHalo(transform, "OrbHalo", tint, out haloSkin);
             if (halo)
             {
                 halo.localScale = Vector3.one * HaloSpread;
                 JujutsuFxMaterials.Claim(gameObject, haloSkin.Material);
             }
-            if (GojoEffectVisual.BuildHeart(transform, "OrbHeart", bone, style, out heartSkin, false))
+            if (GojoEffectVisual.BuildHeart(transform, "OrbHeart", tint, style, out heartSkin, false))
                 JujutsuFxMaterials.Claim(gameObject, heartSkin.Material);
-            if (GojoEffectVisual.BuildHeart(transform, "OrbHeartStar", bone, style, out starSkin, true))
+            if (GojoEffectVisual.BuildHeart(transform, "OrbHeartStar", tint, style, out starSkin, true))
                 JujutsuFxMaterials.Claim(gameObject, starSkin.Material);
 
-            rimSkin = GojoEffectVisual.BuildRimSkin("matGojoOrbRim", bone, style);
+            rimSkin = GojoEffectVisual.BuildRimSkin("matGojoOrbRim", tint, style);
             if (rimSkin == null)
                 return;
 
