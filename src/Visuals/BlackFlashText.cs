@@ -120,8 +120,8 @@ namespace GojoSatoruMod.Visuals
             {
                 JujutsuFxScreen.Flash(new Color(1f, 0.93f, 0.94f, 0.6f * near), 0.14f);
             }
-            CharacterBody away = GojoEffectVisual.NearestBody(at, 3.5f);
-            if (away) JujutsuFxHitStop.Hold(away, ShakeSeconds, false);
+            CharacterBody struck = GojoEffectVisual.NearestBody(at, 3.5f);
+            if (struck) JujutsuFxHitStop.Hold(struck, ShakeSeconds, false);
             JujutsuFxLights.Borrow(at, new Color(1f, 0.3f, 0.35f, 1f), 15f, 12f, 0.12f);
             BlackFlashShock.Play(at, ShockRadius, ShockSeconds);
         }

@@ -155,11 +155,11 @@ namespace GojoSatoruMod.Visuals
         internal static TMP_FontAsset Lettering(string text, out bool glyphs)
         {
             string letters = string.IsNullOrEmpty(text) ? string.Empty : text.Replace("\n", string.Empty);
-            TMP_FontAsset isolated = Bombard();
-            if (isolated && Has(isolated, letters))
+            TMP_FontAsset bombardier = Bombard();
+            if (bombardier && Has(bombardier, letters))
             {
                 glyphs = true;
-                return isolated;
+                return bombardier;
             }
             TMP_FontAsset body = HGTextMeshProUGUI.defaultLanguageFont;
             if (body && Has(body, letters))
@@ -174,7 +174,7 @@ namespace GojoSatoruMod.Visuals
                 return jujutsu;
             }
             glyphs = false;
-            return isolated ? isolated : jujutsu;
+            return bombardier ? bombardier : jujutsu;
         }
 
         internal static string FaceName(TMP_FontAsset face)

@@ -407,9 +407,9 @@ namespace GojoSatoruMod.Visuals
                 float snap = JujutsuEase.Snap(Mathf.Clamp01(lived), 0.25f);
 
                 // Blue's forks fade toward their start, the others toward their end.
-                bool runner = style == GojoTechniqueStyle.Blue;
-                fork.startColor = new Color(1f, 1f, 1f, runner ? snap * 0.2f : snap);
-                fork.endColor = new Color(1f, 1f, 1f, runner ? snap : snap * 0.2f);
+                bool inward = style == GojoTechniqueStyle.Blue;
+                fork.startColor = new Color(1f, 1f, 1f, inward ? snap * 0.2f : snap);
+                fork.endColor = new Color(1f, 1f, 1f, inward ? snap : snap * 0.2f);
             }
 
             for (int i = 0; i < streakSkins.Length; i++) streakSkins[i].Envelope(leaving);

@@ -274,14 +274,14 @@ namespace GojoSatoruMod.Visuals
                 }
                 for (int i = start; i < end; i++)
                 {
-                    Vector3 fed = Aim(i);
-                    tips[i] = heads[i] + fed * lengths[i];
+                    Vector3 aimed = Aim(i);
+                    tips[i] = heads[i] + aimed * lengths[i];
                     if (started) velocities[i] = (tips[i] - before[i]) / dt;
-                    worst = Mathf.Max(worst, Vector3.Angle(rigidDirections[i], fed));
+                    worst = Mathf.Max(worst, Vector3.Angle(rigidDirections[i], aimed));
                     // Child joints read this joint's swing as their own: their
                     // heads travel with this world rotation.
                     bones[i].rotation = Quaternion.FromToRotation(rigidDirections[i],
-                        fed) * rigidRotations[i];
+                        aimed) * rigidRotations[i];
                 }
             }
             started = true;

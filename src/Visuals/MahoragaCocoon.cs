@@ -295,7 +295,7 @@ namespace GojoSatoruMod.Visuals
                 float angle = i * GoldenAngle;
                 float along = Frac(i * 0.618f);
                 float length = ColumnHeight * (0.42f + 0.5f * along);
-                float burden = 2.1f + (1.8f * Frac(i * 0.381f));
+                float bladeLength = 2.1f + (1.8f * Frac(i * 0.381f));
                 Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
 
                 GameObject pivot = new GameObject("ShardPivot_" + i);
@@ -317,8 +317,8 @@ namespace GojoSatoruMod.Visuals
                     float from = s / (float)ShardSegments;
                     float to = (s + 1) / (float)ShardSegments;
                     GameObject cut = Piece(PrimitiveType.Cube, "Blade_" + i + "_" + s, holder.transform, shardMaterial, ShardColour, false);
-                    cut.transform.localPosition = Vector3.up * (burden * (from + to) * 0.5f);
-                    cut.transform.localScale = new Vector3(Mathf.Lerp(0.62f, 0.09f, to), burden / ShardSegments * 1.04f, Mathf.Lerp(0.115f, 0.02f, to));
+                    cut.transform.localPosition = Vector3.up * (bladeLength * (from + to) * 0.5f);
+                    cut.transform.localScale = new Vector3(Mathf.Lerp(0.62f, 0.09f, to), bladeLength / ShardSegments * 1.04f, Mathf.Lerp(0.115f, 0.02f, to));
                 }
             }
         }
@@ -326,14 +326,14 @@ namespace GojoSatoruMod.Visuals
         private void BuildSeal()
         {
             float up = 2.15f;
-            float supports = Radius(up / ColumnHeight);
+            float columnRadius = Radius(up / ColumnHeight);
             GameObject boss = Piece(PrimitiveType.Cylinder, "Band", transform, brassMaterial, MahoragaAssets.Brass, true);
             boss.transform.localPosition = Vector3.up * up;
-            boss.transform.localScale = new Vector3((supports + 0.13f) * 2f, 0.085f, (supports + 0.13f) * 2f);
+            boss.transform.localScale = new Vector3((columnRadius + 0.13f) * 2f, 0.085f, (columnRadius + 0.13f) * 2f);
 
             GameObject pivot = new GameObject("Seal");
             pivot.transform.SetParent(transform, false);
-            pivot.transform.localPosition = new Vector3(0f, up, supports + 0.3f);
+            pivot.transform.localPosition = new Vector3(0f, up, columnRadius + 0.3f);
             wheel = MahoragaWheelModel.Draw(pivot.transform, 1.4f)?.transform;
             if (wheel)
             {
