@@ -91,7 +91,7 @@ namespace GojoSatoruMod.Visuals
         private Transform[] segments;
         private float[] segmentY;
         private Transform[] crown;
-        private Vector3[] crownY;
+        private Vector3[] crownRest;
         private Transform[] pivots;
         private Quaternion[] pivotRest;
         private Transform[] blades;
@@ -269,13 +269,13 @@ namespace GojoSatoruMod.Visuals
         private void BuildCrown()
         {
             crown = new Transform[CrownCount];
-            crownY = new Vector3[CrownCount];
+            crownRest = new Vector3[CrownCount];
             for (int i = 0; i < CrownCount; i++)
             {
                 float angle = i / (float)CrownCount * Mathf.PI * 2f + 0.4f;
                 GameObject plate = Piece(PrimitiveType.Cube, "Crown_" + i, shell, shellMaterial, ShellColour, true);
-                crownY[i] = new Vector3(Mathf.Cos(angle) * 0.42f, ColumnHeight + 0.22f + (i % 2) * 0.34f, Mathf.Sin(angle) * 0.42f);
-                plate.transform.localPosition = crownY[i];
+                crownRest[i] = new Vector3(Mathf.Cos(angle) * 0.42f, ColumnHeight + 0.22f + (i % 2) * 0.34f, Mathf.Sin(angle) * 0.42f);
+                plate.transform.localPosition = crownRest[i];
                 plate.transform.localRotation = Quaternion.Euler(Mathf.Sin(angle) * 17f, angle * Mathf.Rad2Deg, Mathf.Cos(angle) * 17f);
                 plate.transform.localScale = new Vector3(1.3f, 0.86f + (i % 3) * 0.3f, 1.3f);
                 crown[i] = plate.transform;
@@ -295,7 +295,7 @@ namespace GojoSatoruMod.Visuals
                 float angle = i * GoldenAngle;
                 float along = Frac(i * 0.618f);
                 float length = ColumnHeight * (0.42f + 0.5f * along);
-                float burden = 2.1f + (1.8f * Frac(i * 0.381f));
+                float bladeLength = 2.1f + (1.8f * Frac(i * 0.381f));
                 Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
 
                 GameObject pivot = new GameObject("ShardPivot_" + i);
@@ -317,8 +317,8 @@ namespace GojoSatoruMod.Visuals
                     float from = s / (float)ShardSegments;
                     float to = (s + 1) / (float)ShardSegments;
                     GameObject cut = Piece(PrimitiveType.Cube, "Blade_" + i + "_" + s, holder.transform, shardMaterial, ShardColour, false);
-                    cut.transform.localPosition = Vector3.up * (burden * (from + to) * 0.5f);
-                    cut.transform.localScale = new Vector3(Mathf.Lerp(0.62f, 0.09f, to), burden / ShardSegments * 1.04f, Mathf.Lerp(0.115f, 0.02f, to));
+                    cut.transform.localPosition = Vector3.up * (bladeLength * (from + to) * 0.5f);
+                    cut.transform.localScale = new Vector3(Mathf.Lerp(0.62f, 0.09f, to), bladeLength / ShardSegments * 1.04f, Mathf.Lerp(0.115f, 0.02f, to));
                 }
             }
         }
@@ -326,14 +326,14 @@ namespace GojoSatoruMod.Visuals
         private void BuildSeal()
         {
             float up = 2.15f;
-            float supports = Radius(up / ColumnHeight);
+            float columnRadius = Radius(up / ColumnHeight);
             GameObject boss = Piece(PrimitiveType.Cylinder, "Band", transform, brassMaterial, MahoragaAssets.Brass, true);
             boss.transform.localPosition = Vector3.up * up;
-            boss.transform.localScale = new Vector3((supports + 0.13f) * 2f, 0.085f, (supports + 0.13f) * 2f);
+            boss.transform.localScale = new Vector3((columnRadius + 0.13f) * 2f, 0.085f, (columnRadius + 0.13f) * 2f);
 
             GameObject pivot = new GameObject("Seal");
             pivot.transform.SetParent(transform, false);
-            pivot.transform.localPosition = new Vector3(0f, up, supports + 0.3f);
+            pivot.transform.localPosition = new Vector3(0f, up, columnRadius + 0.3f);
             wheel = MahoragaWheelModel.Draw(pivot.transform, 1.4f)?.transform;
             if (wheel)
             {
@@ -488,7 +488,7 @@ namespace GojoSatoruMod.Visuals
 
             for (int i = 0; i < crown.Length; i++)
             {
-                crown[i].localPosition = crownY[i] + Vector3.up * (0.62f * open);
+                crown[i].localPosition = crownRest[i] + Vector3.up * (0.62f * open);
             }
         }
 
