@@ -80,7 +80,7 @@ namespace GojoSatoruMod.Content
         private static void Pad(ConfigEntry<PadButton> entry)
         {
             if (entry == null) return;
-            ModSettingsManager.AddOption(new ChoiceOption((ConfigEntryBase)entry));
+            ModSettingsManager.AddOption(new ChoiceOption(entry));
         }
 
         private static void Bind(ConfigEntry<KeyboardShortcut> entry)

@@ -67,7 +67,7 @@ namespace GojoSatoruMod.Guide
         */
         internal static string Label(RoR2.UI.HUD hud, GuideKey key)
         {
-            bool gone = (bool)(UnityEngine.Object)hud == false;
+            bool gone = !hud;
             switch (key)
             {
                 case GuideKey.Primary: return Game(hud, "PrimarySkill", Rewired.AxisRange.Full, "M1");
@@ -146,7 +146,7 @@ namespace GojoSatoruMod.Guide
         internal static bool ArrowKeysTaken(RoR2.UI.HUD hud)
         {
             RoR2.UI.MPEventSystem system = EventSystemOf(hud);
-            if (!(bool)(UnityEngine.Object)system) return false;
+            if (!system) return false;
             // One Rewired map walk per second at most.
             const float lifetime = 1f;
             float now = UnityEngine.Time.unscaledTime;
@@ -167,7 +167,7 @@ namespace GojoSatoruMod.Guide
             if (JujutsuConfig.GuideWheel == null || !JujutsuConfig.GuideWheel.Value) return false;
             RoR2.UI.MPEventSystem system = EventSystemOf(hud);
             // No player to ask: the wheel keeps its page job.
-            if (!(bool)(UnityEngine.Object)system) return true;
+            if (!system) return true;
             // Once a second, like the arrow scan.
             const float lifetime = 1f;
             float now = UnityEngine.Time.unscaledTime;
@@ -257,18 +257,18 @@ namespace GojoSatoruMod.Guide
         // The event system of the local user the HUD shows.
         private static RoR2.UI.MPEventSystem EventSystemOf(RoR2.UI.HUD hud)
         {
-            if (!(bool)(UnityEngine.Object)hud) return null;
+            if (!hud) return null;
             LocalUser viewer = hud.localUserViewer;
             RoR2.UI.MPEventSystem sys = viewer == null ? null : viewer.eventSystem;
             // Mid-teardown a system can outlive its player.
-            if (!(bool)(UnityEngine.Object)sys || sys.player == null) return null;
+            if (!sys || sys.player == null) return null;
             return sys;
         }
 
         private static string Game(RoR2.UI.HUD hud, string action, Rewired.AxisRange range, string usual)
         {
             RoR2.UI.MPEventSystem system = EventSystemOf(hud);
-            if (!(bool)(UnityEngine.Object)system) return usual;
+            if (!system) return usual;
             string glyph;
             try { glyph = RoR2.Glyphs.GetGlyphString(system, action, range, RoR2.UI.MPEventSystem.InputSource.Keyboard, false); }
             catch (Exception error)
@@ -314,7 +314,7 @@ namespace GojoSatoruMod.Guide
         // Whether the entry's main key is the left or right arrow while a game action holds the arrows.
         private static bool ArrowIgnored(RoR2.UI.HUD hud, BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut> entry)
         {
-            if (!(bool)(UnityEngine.Object)hud || entry == null) return false;
+            if (!hud || entry == null) return false;
             try
             {
                 UnityEngine.KeyCode key = entry.Value.MainKey;

@@ -36,7 +36,7 @@ namespace GojoSatoruMod.States
 
         private GojoFlightController flight;
 
-        private bool Flying => (bool)flight && flight.IsFlightActive;
+        private bool Flying => flight && flight.IsFlightActive;
 
         private const int LastStep = 2;
 

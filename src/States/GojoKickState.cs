@@ -56,7 +56,7 @@ namespace GojoSatoruMod.States
             GojoStateUtils.SlowMovementDuringAttack(characterMotor, isAuthority, retainedFraction: 0.5f);
             GojoStateUtils.GlideIntoBlow(
                 characterMotor, isAuthority, aimDirection, TurnDistance,
-                fixedAge, duration, HitFrame, (bool)flight && flight.IsFlightActive);
+                fixedAge, duration, HitFrame, flight && flight.IsFlightActive);
 
             if (!attacked && fixedAge >= duration * HitFrame)
             {

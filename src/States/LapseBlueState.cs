@@ -200,8 +200,8 @@ public sealed class LapseBlueState : BaseSkillState
         holdTicks++;
 
         var reach = Mathf.Lerp(BaseHoldEffectRadius, MaximumHoldEffectRadius, OverchargeFraction);
-        const float dustEvery = 3; // only every 0.9s
-        if (holdTicks % (int)dustEvery == 0)
+        const int dustEvery = 3; // only every 0.9s
+        if (holdTicks % dustEvery == 0)
         {
             var goal = orbPosition + GojoFx.Axis(aimDirection, Vector3.forward) * (reach * 0.75f);
             JujutsuMotes.Burst(goal, (orbPosition - goal).normalized, GojoAssets.Blue, reach * 0.4f, JujutsuMoteKind.Dust);

@@ -23,7 +23,7 @@ namespace GojoSatoruMod.States
             last = UnityEngine.Mathf.Clamp(points, 3, 48);
             for (int i = 0; i <= last; i++)
             {
-                stage = (float)i / (float)last;
+                stage = (float)i / last;
                 lay = UnityEngine.Mathf.Lerp(-1f, 1f, stage);
                 from.Add(centre + across * (lay * halfLength) + back * (bow * (1f - lay * lay)));
             }
@@ -42,13 +42,13 @@ namespace GojoSatoruMod.States
 
             internal readonly float[] Sizes = new float[3];
 
-            internal bool Alive => (bool)Items[1];
+            internal bool Alive => Items[1];
 
             internal void Envelope(float alpha)
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    if ((bool)Materials[i])
+                    if (Materials[i])
                     {
                         JujutsuFxMaterials.SetEnvelope(Materials[i], Tints[i], alpha, JujutsuFxMaterials.GlowFor(SukunaFxKit.Layers[i]));
                     }
@@ -59,7 +59,7 @@ namespace GojoSatoruMod.States
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    if ((bool)Items[i])
+                    if (Items[i])
                     {
                         Items[i].transform.SetPositionAndRotation(position, rotation);
                     }
@@ -69,7 +69,7 @@ namespace GojoSatoruMod.States
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    if ((bool)Items[i])
+                    if (Items[i])
                     {
                         Items[i].transform.position = position;
                     }
@@ -79,7 +79,7 @@ namespace GojoSatoruMod.States
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    if ((bool)Items[i])
+                    if (Items[i])
                     {
                         Items[i].transform.localScale = UnityEngine.Vector3.one * UnityEngine.Mathf.Max(0.0001f, size * Sizes[i]);
                     }
@@ -89,7 +89,7 @@ namespace GojoSatoruMod.States
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    if ((bool)Items[i])
+                    if (Items[i])
                     {
                         UnityEngine.Object.Destroy(Items[i]);
                     }
@@ -101,7 +101,7 @@ namespace GojoSatoruMod.States
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    if ((bool)Items[i])
+                    if (Items[i])
                     {
                         Items[i].transform.localScale = scale * Sizes[i];
                     }
@@ -191,7 +191,7 @@ namespace GojoSatoruMod.States
         internal static UnityEngine.Vector3 TowardCamera(UnityEngine.Vector3 at)
         {
             UnityEngine.Camera camera = UnityEngine.Camera.main;
-            if (!(bool)camera || !camera.transform)
+            if (!camera || !camera.transform)
             {
                 return UnityEngine.Vector3.up;
             }
@@ -268,7 +268,7 @@ namespace GojoSatoruMod.States
                 UnityEngine.MeshRenderer view = go.GetComponent<UnityEngine.MeshRenderer>();
                 JujutsuFxMaterials.PrepareRenderer(view);
                 UnityEngine.Material material = JujutsuFxMaterials.CreateLayerMaterial("mat" + name + GojoSatoruMod.States.SukunaFxKit.Layers[index], colour, GojoSatoruMod.States.SukunaFxKit.Layers[index], GojoSatoruMod.Visuals.JujutsuFxTextures.Radial);
-                if ((bool)view)
+                if (view)
                 {
                     view.sharedMaterial = material;
                 }
@@ -320,7 +320,7 @@ namespace GojoSatoruMod.States
             float radius = Mathf.Max(0.005f, (outer - inner) * 0.5f);
             for (int index = 0; index < 3; index++)
             {
-                if ((bool)shape.Meshes[index])
+                if (shape.Meshes[index])
                 {
                     float half = radius * GojoSatoruMod.States.SukunaFxKit.Spread[index];
                     GojoSatoruMod.Visuals.JujutsuFxMesh.Ring(shape.Meshes[index], Mathf.Max(0.01f, center - half), Mathf.Max(0.02f, center + half), GojoSatoruMod.States.SukunaFxKit.RingInner, GojoSatoruMod.States.SukunaFxKit.RingMiddle, GojoSatoruMod.States.SukunaFxKit.RingOuter, segments, tear, seed + index * 17, lift);
@@ -350,7 +350,7 @@ namespace GojoSatoruMod.States
             }
             for (int index = 0; index < 3; index++)
             {
-                if ((bool)shape.Meshes[index])
+                if (shape.Meshes[index])
                 {
                     GojoSatoruMod.Visuals.JujutsuFxMesh.Cone(shape.Meshes[index], radius * Mathf.Lerp(1f, GojoSatoruMod.States.SukunaFxKit.Spread[index], 0.65f), length * Mathf.Lerp(0.86f, 1.1f, index * 0.5f), GojoSatoruMod.States.SukunaFxKit.ConeCore, GojoSatoruMod.States.SukunaFxKit.ConeRim, segments, 0.28f, seed + index * 11);
                 }
@@ -366,7 +366,7 @@ namespace GojoSatoruMod.States
             GojoSatoruMod.States.SukunaFxKit.ribbonHead = Mathf.Clamp01(head);
             for (int index = 0; index < 3; index++)
             {
-                if ((bool)shape.Meshes[index])
+                if (shape.Meshes[index])
                 {
                     GojoSatoruMod.States.SukunaFxKit.ribbonWidth = Mathf.Max(0.001f, width * GojoSatoruMod.States.SukunaFxKit.Spread[index]);
                     GojoSatoruMod.Visuals.JujutsuFxMesh.Ribbon(shape.Meshes[index], along, up, pointed ? GojoSatoruMod.States.SukunaFxKit.BladeWidthOf : GojoSatoruMod.States.SukunaFxKit.TailWidthOf, GojoSatoruMod.States.SukunaFxKit.EdgeOf, pointed ? GojoSatoruMod.States.SukunaFxKit.BladeSpineOf : GojoSatoruMod.States.SukunaFxKit.TailSpineOf);
@@ -397,7 +397,7 @@ namespace GojoSatoruMod.States
             GojoSatoruMod.States.SukunaFxKit.ribbonHead = Mathf.Clamp01(head);
             for (int index = 0; index < 3; index++)
             {
-                if ((bool)shape.Meshes[index])
+                if (shape.Meshes[index])
                 {
                     float share = GojoSatoruMod.States.SukunaFxKit.FinShare[index];
                     GojoSatoruMod.States.SukunaFxKit.ribbonNear = Mathf.Max(0.02f, nearHeight * share);
@@ -405,7 +405,7 @@ namespace GojoSatoruMod.States
                     System.Collections.Generic.List<UnityEngine.Vector3> spine = GojoSatoruMod.States.SukunaFxKit.Path();
                     for (int point = 0; point <= last; point++)
                     {
-                        float stage = (float)point / (float)last;
+                        float stage = (float)point / last;
                         float width = Mathf.Lerp(GojoSatoruMod.States.SukunaFxKit.ribbonNear, GojoSatoruMod.States.SukunaFxKit.ribbonFar, stage) * 0.5f;
                         float reach = length * 0.012f * Mathf.Sin(stage * Mathf.PI) * (1f + index * 0.4f);
                         spine.Add(from + along * (length * stage) + UnityEngine.Vector3.up * width + across * reach);
