@@ -68,12 +68,11 @@ namespace GojoSatoruMod.Content
         private static void Slider(ConfigEntry<float> entry, float minimum, float maximum, float increment)
         {
             if (entry == null) return;
-            ConfigEntry<float> setting = entry;
             StepSliderConfig config = new StepSliderConfig();
             config.min = minimum;
             config.max = maximum;
             config.increment = increment;
-            ModSettingsManager.AddOption(new StepSliderOption(setting, config));
+            ModSettingsManager.AddOption(new StepSliderOption(entry, config));
         }
 
         // A controller button is chosen from a list: a ChoiceOption over the enum is its bind control.

@@ -175,10 +175,8 @@ namespace GojoSatoruMod.Guide
             RectTransform root = (RectTransform)layerObject.transform;
             root.SetParent(mainPanel.transform, false);
 
-            Vector2 at = new Vector2(LayerAnchorMin, LayerAnchorMin);
-            Vector2 width = new Vector2(LayerAnchorMax, LayerAnchorMax);
-            root.anchorMin = at;
-            root.anchorMax = width;
+            root.anchorMin = new Vector2(LayerAnchorMin, LayerAnchorMin);
+            root.anchorMax = new Vector2(LayerAnchorMax, LayerAnchorMax);
             root.pivot = new Vector2(0.5f, 0.5f);
             root.offsetMin = Vector2.zero;
             root.offsetMax = Vector2.zero;
