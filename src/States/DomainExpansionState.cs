@@ -94,13 +94,13 @@ namespace GojoSatoruMod.States
             if (!characterBody)
                 return;
 
-            float radius = 4f;
+            float life = 4f;
             castSeed = GojoFx.Seed(characterBody.corePosition);
 
             castFlare = GojoFx.Flare("GojoDomainCastFlare", characterBody.corePosition,
-                GojoAssets.DomainStar, radius, 35f, GojoFxLook.Soft, false);
+                GojoAssets.DomainStar, life, 35f, GojoFxLook.Soft, false);
             castRing = GojoFx.Shape("GojoDomainCastRing", characterBody.footPosition,
-                Quaternion.identity, GojoAssets.DomainGlow, JujutsuFxLayer.Body, radius);
+                Quaternion.identity, GojoAssets.DomainGlow, JujutsuFxLayer.Body, life);
             castMotes = JujutsuMotes.Attach(characterBody.transform, GojoAssets.DomainStar,
                 JujutsuFxScale.Of(characterBody, 2.4f), JujutsuMoteKind.Ember);
 

@@ -413,23 +413,23 @@ namespace GojoSatoruMod.States
                 return;
             }
 
-            Single footprint = 6.8f;
+            Single life = 6.8f;
             gatherSeed = GojoFx.Seed(body.corePosition);
 
-            redSource = GojoFx.Flare("GojoPurpleRedSource", body.corePosition, GojoAssets.Red, footprint, 120f, GojoFxLook.Orb, false);
-            blueSource = GojoFx.Flare("GojoPurpleBlueSource", body.corePosition, GojoAssets.Blue, footprint, -120f, GojoFxLook.OrbPale, false);
-            purpleCore = GojoFx.Flare("GojoPurpleCore", body.corePosition, GojoAssets.Purple, footprint, 65f, GojoFxLook.Orb, false);
+            redSource = GojoFx.Flare("GojoPurpleRedSource", body.corePosition, GojoAssets.Red, life, 120f, GojoFxLook.Orb, false);
+            blueSource = GojoFx.Flare("GojoPurpleBlueSource", body.corePosition, GojoAssets.Blue, life, -120f, GojoFxLook.OrbPale, false);
+            purpleCore = GojoFx.Flare("GojoPurpleCore", body.corePosition, GojoAssets.Purple, life, 65f, GojoFxLook.Orb, false);
             purpleCore?.Set(0.0001f, 0f);
 
             redThread = GojoFx.Shape("GojoPurpleRedThread", body.corePosition,
-                Quaternion.identity, GojoAssets.Red, JujutsuFxLayer.Core, footprint,
+                Quaternion.identity, GojoAssets.Red, JujutsuFxLayer.Core, life,
                 JujutsuFxTextures.Streak);
             blueThread = GojoFx.Shape("GojoPurpleBlueThread", body.corePosition,
-                Quaternion.identity, GojoAssets.Blue, JujutsuFxLayer.Core, footprint,
+                Quaternion.identity, GojoAssets.Blue, JujutsuFxLayer.Core, life,
                 JujutsuFxTextures.Streak);
 
             voidCore = GojoFx.Dark("GojoPurpleVoid", body.corePosition, Quaternion.identity,
-                new Color(0.03f, 0.01f, 0.06f, 1f), footprint, JujutsuFxTextures.Radial);
+                new Color(0.03f, 0.01f, 0.06f, 1f), life, JujutsuFxTextures.Radial);
             if (voidCore != null)
             {
                 GojoFx.Disc(voidCore, gatherSeed + 5);

@@ -158,12 +158,12 @@ namespace GojoSatoruMod.States
         {
             var body = characterBody;
             if (!body) return;
-            float radius = 16f;
+            float life = 16f;
             seed = GojoFx.Seed(body.corePosition);
             aura = GojoFx.Flare("JujutsuReverseAura", body.corePosition, JujutsuReverseCursed.Reversed,
-                radius, -30f, GojoFxLook.Soft, false);
+                life, -30f, GojoFxLook.Soft, false);
             ring = GojoFx.Shape("JujutsuReverseRing", body.footPosition, Quaternion.identity,
-                JujutsuReverseCursed.Reversed, JujutsuFxLayer.Body, radius);
+                JujutsuReverseCursed.Reversed, JujutsuFxLayer.Body, life);
             motes = JujutsuMotes.Attach(body.transform, JujutsuReverseCursed.Reversed, JujutsuFxScale.Of(body, 1.4f), JujutsuMoteKind.Ember);
             DriveAura(0f, 1f);
         }

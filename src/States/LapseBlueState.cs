@@ -216,12 +216,12 @@ public sealed class LapseBlueState : BaseSkillState
 
     private void BuildOrbVisuals()
     {
-        var maximumCharge = 6.25f;
+        var life = 6.25f;
         orbSeed = GojoFx.Seed(orbPosition);
-        orbFlare = GojoFx.Flare("GojoBlueOrbFlare", orbPosition, GojoAssets.Blue, maximumCharge, -85f, GojoFxLook.OrbPale, false);
-        orbWell = GojoFx.Dark("GojoBlueOrbWell", orbPosition, Quaternion.identity, new Color(0.01f, 0.03f, 0.1f, 1f), maximumCharge, JujutsuFxTextures.Radial);
+        orbFlare = GojoFx.Flare("GojoBlueOrbFlare", orbPosition, GojoAssets.Blue, life, -85f, GojoFxLook.OrbPale, false);
+        orbWell = GojoFx.Dark("GojoBlueOrbWell", orbPosition, Quaternion.identity, new Color(0.01f, 0.03f, 0.1f, 1f), life, JujutsuFxTextures.Radial);
         GojoFx.Disc(orbWell, orbSeed + 3);
-        orbThread = GojoFx.Shape("GojoBlueOrbThread", orbPosition, Quaternion.identity, GojoAssets.Blue, JujutsuFxLayer.Body, maximumCharge, JujutsuFxTextures.Streak);
+        orbThread = GojoFx.Shape("GojoBlueOrbThread", orbPosition, Quaternion.identity, GojoAssets.Blue, JujutsuFxLayer.Body, life, JujutsuFxTextures.Streak);
         DriveOrbVisuals(0f);
     }
 

@@ -222,17 +222,17 @@ namespace GojoSatoruMod.States
 
         private void BuildOrbVisuals()
         {
-            float standOff = 5f;
-            orbFlare = GojoFx.Flare("GojoRedOrbFlare", orbPosition, GojoAssets.Red, standOff, 95f, GojoFxLook.Orb, solid: false);
+            float life = 5f;
+            orbFlare = GojoFx.Flare("GojoRedOrbFlare", orbPosition, GojoAssets.Red, life, 95f, GojoFxLook.Orb, solid: false);
             DriveOrbVisuals(0f);
         }
 
         private void DriveOrbVisuals(float charge)
         {
-            float standOff = Mathf.Lerp(WallStandOff, 3.25f, charge);
+            float radius = Mathf.Lerp(WallStandOff, 3.25f, charge);
             float tier = ChantTier;
             orbFlare?.Place(orbPosition);
-            orbFlare?.Set(standOff * Mathf.Lerp(2.6f, 3.25f, tier), JujutsuEase.FlickerScaled(Time.time, 0.8f, 12f));
+            orbFlare?.Set(radius * Mathf.Lerp(2.6f, 3.25f, tier), JujutsuEase.FlickerScaled(Time.time, 0.8f, 12f));
         }
 
         private void DropOrbVisuals()
@@ -312,9 +312,9 @@ namespace GojoSatoruMod.States
         {
             int count = 6;
             swarmFlares = new GojoFlare[count];
-            float standOff = 5f;
+            float life = 5f;
             for (int i = 0; i < count; i++)
-                swarmFlares[i] = GojoFx.Flare("GojoRedSwarmHold" + i, orbPosition, GojoAssets.Red, standOff, 110f, GojoFxLook.Orb, solid: true);
+                swarmFlares[i] = GojoFx.Flare("GojoRedSwarmHold" + i, orbPosition, GojoAssets.Red, life, 110f, GojoFxLook.Orb, solid: true);
             DriveSwarmVisuals(0f);
         }
 
