@@ -182,8 +182,8 @@ namespace GojoSatoruMod.Content
             {
                 float at = Mathf.Pow(Next(ref state), 1.4f) * 0.62f;
                 float hertz = Mathf.Lerp(LowestHertz, HighestHertz, Next(ref state));
-                float visibility = Mathf.InverseLerp(LowestHertz, HighestHertz, hertz);
-                float decay = Mathf.Lerp(0.050f, 0.014f, visibility);
+                float height = Mathf.InverseLerp(LowestHertz, HighestHertz, hertz);
+                float decay = Mathf.Lerp(0.050f, 0.014f, height);
                 float level = (0.16f + Next(ref state) * 0.20f) * Mathf.Lerp(1f, 0.30f, at / 0.62f);
                 Resonate(samples, ref state, Mathf.RoundToInt(at * Rate), hertz, decay, level);
             }

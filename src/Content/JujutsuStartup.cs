@@ -49,10 +49,10 @@ namespace GojoSatoruMod.Content
             {
                 action();
             }
-            catch (Exception network)
+            catch (Exception ex)
             {
                 failures.Add(name);
-                Plugin.Log.LogError("step: failed name=" + name + " skipped=true" + String.Format(" ex={0}", network));
+                Plugin.Log.LogError("step: failed name=" + name + " skipped=true" + String.Format(" ex={0}", ex));
             }
         }
 
@@ -78,7 +78,7 @@ namespace GojoSatoruMod.Content
             {
                 action();
             }
-            catch (Exception network)
+            catch (Exception ex)
             {
                 failures.Add(name);
                 // Everything appended to the content pack since the mark is
@@ -86,7 +86,7 @@ namespace GojoSatoruMod.Content
                 var rolledBack = JujutsuContentPack.RollBackTo(mark);
                 Plugin.Log.LogError("survivor: build failed name=" + name + " others=ok"
                     + (rolledBack == null ? " rolled_back=none" : " rolled_back=" + rolledBack)
-                    + String.Format(" ex={0}", network));
+                    + String.Format(" ex={0}", ex));
                 // the rest of this startup continues. The report shows the
                 // survivor as missing and the line above names why.
             }

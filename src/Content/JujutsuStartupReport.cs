@@ -150,11 +150,11 @@ namespace GojoSatoruMod.Content
             {
                 // Reports the loaded NLayer's file version and location.
                 var assembly = typeof(NLayer.MpegFile).Assembly;
-                var version = assembly.Location;
-                var fileVersion = string.IsNullOrEmpty(version)
+                var location = assembly.Location;
+                var fileVersion = string.IsNullOrEmpty(location)
                     ? assembly.GetName().Version?.ToString()
-                    : System.Diagnostics.FileVersionInfo.GetVersionInfo(version).FileVersion;
-                return "NLayer " + fileVersion + ": " + (string.IsNullOrEmpty(version) ? "<in memory>" : version);
+                    : System.Diagnostics.FileVersionInfo.GetVersionInfo(location).FileVersion;
+                return "NLayer " + fileVersion + ": " + (string.IsNullOrEmpty(location) ? "<in memory>" : location);
             }
             catch (System.Exception e)
             {

@@ -338,9 +338,9 @@ namespace GojoSatoruMod.Content
                 visual.transform.SetParent(transform, false);
                 cocoon = visual.AddComponent<MahoragaCocoon>();
 
-                SphereCollider radius = gameObject.AddComponent<SphereCollider>();
-                radius.radius = MahoragaCocoon.Reach;
-                radius.isTrigger = true;
+                SphereCollider trigger = gameObject.AddComponent<SphereCollider>();
+                trigger.radius = MahoragaCocoon.Reach;
+                trigger.isTrigger = true;
                 gameObject.layer = LayerIndex.defaultLayer.intVal;
 
                 gameObject.AddComponent<EntityLocator>().entity = gameObject;

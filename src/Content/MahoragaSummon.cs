@@ -389,16 +389,16 @@ namespace GojoSatoruMod.Content
         private static void MatchHurtBoxesToWhatIsDrawn()
         {
             var model = BodyPrefab.GetComponentInChildren<CharacterModel>(true);
-            var arm = model ? model.transform.Find(ImportedModelName) : null;
-            if (!model || !arm)
+            var imported = model ? model.transform.Find(ImportedModelName) : null;
+            if (!model || !imported)
             {
                 Plugin.Log.LogWarning("hurtboxes: imported model missing under CharacterModel size=commando");
                 return;
             }
 
             var hurtBoxes = BodyPrefab.GetComponentsInChildren<HurtBox>(true);
-            var rigHeight = Spread(model.transform, arm, model.transform);
-            var drawnHeight = Spread(arm, null, model.transform);
+            var rigHeight = Spread(model.transform, imported, model.transform);
+            var drawnHeight = Spread(imported, null, model.transform);
             if (rigHeight < 0.01f || drawnHeight < 0.01f)
             {
                 Plugin.Log.LogWarning(
@@ -412,8 +412,8 @@ namespace GojoSatoruMod.Content
             // scale together.
             var factor = drawnHeight / rigHeight;
             model.transform.localScale *= factor;
-            arm.localScale /= factor;
-            arm.localPosition /= factor;
+            imported.localScale /= factor;
+            imported.localPosition /= factor;
             Plugin.Log.LogInfo(
                 "hurtboxes: rig scaled count=" + hurtBoxes.Length + " " +
                 "rigHeight=" + rigHeight.ToString("0.00") + " drawnHeight=" + drawnHeight.ToString("0.00") + " " +

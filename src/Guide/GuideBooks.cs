@@ -1081,13 +1081,13 @@ namespace GojoSatoruMod.Guide
 
             int lines = 0;
 
-            void ow(string text)
+            void write(string text)
             {
                 sink.LogInfo(text);
                 lines++;
             }
 
-            ow(
+            write(
                 "guide: dump survivor=" + character.Key + " " +
                 "pages=" + book.Pages.Count + " " +
                 "moments=" + book.Moments.Count);
@@ -1100,13 +1100,13 @@ namespace GojoSatoruMod.Guide
                     continue;
                 }
 
-                ow("  page " + (i + 1) + " id=" + page.Id + " " +
+                write("  page " + (i + 1) + " id=" + page.Id + " " +
                    "title=\"" + GuideText.Resolve(null, page.Title) + "\"" +
                    (page.When != null ? " when=conditional" : string.Empty));
                 GuideCard[] cards = page.Cards ?? new GuideCard[0];
                 for (int j = 0; j < cards.Length; j++)
                 {
-                    DumpCard(cards[j], "    card " + (j + 1), ow);
+                    DumpCard(cards[j], "    card " + (j + 1), write);
                 }
             }
 
@@ -1117,7 +1117,7 @@ namespace GojoSatoruMod.Guide
                     DumpCard(
                         moment.Card,
                         "  moment id=" + moment.Id + " page=" + moment.PageId,
-                        ow);
+                        write);
                 }
             }
 

@@ -441,7 +441,7 @@ namespace GojoSatoruMod.Guide
         // the corner's right edge); the others join column A.
         private static void ChooseDrop()
         {
-            int chosen = -1, fromNetwork = -1;
+            int chosen = -1, atEdge = -1;
             for (int i = 0; i < cardCount; i++)
             {
                 if (role[i] != RoleStrip) continue;
@@ -449,10 +449,10 @@ namespace GojoSatoruMod.Guide
                 if (t.X1 > columnB.X0 + 16f * s && t.X0 < columnB.X1 - 16f * s && DropClear(t))
                     if (chosen < 0 || t.CentreX > target[chosen].CentreX) chosen = i;
                 if (t.X1 >= corner.X1 - 2f * s)
-                    if (fromNetwork < 0 || t.CentreX > target[fromNetwork].CentreX)
-                        fromNetwork = i;
+                    if (atEdge < 0 || t.CentreX > target[atEdge].CentreX)
+                        atEdge = i;
             }
-            if (chosen < 0) chosen = fromNetwork;
+            if (chosen < 0) chosen = atEdge;
             for (int i = 0; i < cardCount; i++)
                 if (role[i] == RoleStrip) role[i] = i == chosen ? RoleDrop : RoleCornerA;
         }
@@ -1261,8 +1261,8 @@ namespace GojoSatoruMod.Guide
                 if (Abs(dx) + Abs(dy) < (k == legs ? MinLastLeg : MinLeg) * s) return ReasonShort;
             }
             float bracket = Clearance * s;
-            Box slow = target[i];
-            bool ahead = Overlaps(slow, keepOut, 0f);
+            Box own = target[i];
+            bool ahead = Overlaps(own, keepOut, 0f);
             bool panes = !header.Empty;
             for (int k = 0; k <= legs; k++)
             {
@@ -1280,7 +1280,7 @@ namespace GojoSatoruMod.Guide
                 if (panes && Hits(x0, y0, x1, y1, header, bracket)) return ReasonHeader;
                 if (panelValid)
                 {
-                    if (!close || !Overlaps(panel, slow, 0.01f))
+                    if (!close || !Overlaps(panel, own, 0.01f))
                         if (Hits(x0, y0, x1, y1, panel, bracket)) return ReasonPanel;
                 }
                 for (int o = 0; o < cardCount; o++)
@@ -1289,18 +1289,18 @@ namespace GojoSatoruMod.Guide
                     if (o == i)
                     {
                         // Only the last leg may reach the card's own target.
-                        if (!close && Hits(x0, y0, x1, y1, slow, bracket)) return ReasonOwnTarget;
+                        if (!close && Hits(x0, y0, x1, y1, own, bracket)) return ReasonOwnTarget;
                     }
                     else
                     {
-                        if (close && Overlaps(target[o], slow, 0.01f)) continue;
+                        if (close && Overlaps(target[o], own, 0.01f)) continue;
                         if (Hits(x0, y0, x1, y1, target[o], 6f * s)) return ReasonTarget + o;
                     }
                 }
                 for (int o = 0; o < obstacles.Length; o++)
                 {
                     Box b = obstacles[o];
-                    if (!Sane(b) || (close && Overlaps(b, slow, 0.01f))) continue;
+                    if (!Sane(b) || (close && Overlaps(b, own, 0.01f))) continue;
                     if (Hits(x0, y0, x1, y1, b, bracket)) return ReasonObstacle + o;
                 }
             }

@@ -529,22 +529,22 @@ namespace GojoSatoruMod.Guide
             bool inCursorMode = events &&
                 (events.cursorOpenerCount > 0 || events.cursorOpenerForGamepadCount > 0);
 
-            bool intelligible = Gate(ownAndAlive, now);
+            bool settled = Gate(ownAndAlive, now);
 
-            bool chantingAlive = ownAndAlive && !inCursorMode && intelligible;
-            if (!chantingAlive && (guideOpen || ((next || back) && session.Mode != GuideMode.Closed)))
+            bool ready = ownAndAlive && !inCursorMode && settled;
+            if (!ready && (guideOpen || ((next || back) && session.Mode != GuideMode.Closed)))
             {
                 Plugin.Log.LogInfo("guide: key=" + (guideOpen ? "guide" : next ? "next" : "back") +
                     " ignored alive=" + ownAndAlive + " cursor=" + inCursorMode +
-                    " settled=" + intelligible + " mode=" + session.Mode);
+                    " settled=" + settled + " mode=" + session.Mode);
             }
 
             int crossing = Wheel(
-                chantingAlive && keyboard &&
+                ready && keyboard &&
                 !JujutsuInput.IsBlocked && (session.Mode == GuideMode.Tour || session.Mode == GuideMode.Guide) &&
                 GuideText.WheelTurnsPages(hud) && !JujutsuInput.WheelClaimed, now);
 
-            if (chantingAlive)
+            if (ready)
             {
                 if (guideOpen)
                 {
@@ -571,7 +571,7 @@ namespace GojoSatoruMod.Guide
                 Tries();
             }
 
-            drawing = chantingAlive && session.Mode != GuideMode.Closed;
+            drawing = ready && session.Mode != GuideMode.Closed;
             Draw(drawing);
         }
 

@@ -306,20 +306,20 @@ namespace GojoSatoruMod.Guide
         private static GuideTimeline KeyTimeline(bool rent)
         {
             const float hold = 0.5f;
-            float shortened = hold * 2f;
+            float length = hold * 2f;
 
             if (rent)
                 return new GuideTimeline
                 {
-                    Key = GuideKey.Domain, Length = shortened,
+                    Key = GuideKey.Domain, Length = length,
                     Marks = new[] { new GuideMark(0f, "tap: keep"), new GuideMark(hold, GuideText.Seconds(hold) + ": close") },
-                    Zones = new[] { new GuideZone(0f, hold, "let go: it stays", false), new GuideZone(hold, shortened, "closed early", true) },
+                    Zones = new[] { new GuideZone(0f, hold, "let go: it stays", false), new GuideZone(hold, length, "closed early", true) },
                 };
             return new GuideTimeline
             {
-                Key = GuideKey.Domain, Length = shortened,
+                Key = GuideKey.Domain, Length = length,
                 Marks = new[] { new GuideMark(hold, GuideText.Seconds(hold) + ": close") },
-                Zones = new[] { new GuideZone(hold, shortened, "closed early", true) },
+                Zones = new[] { new GuideZone(hold, length, "closed early", true) },
             };
         }
 

@@ -444,16 +444,16 @@ namespace GojoSatoruMod.Guide
             try
             {
                 HudParts parts = PartsFor(hud);
-                RectTransform scaler = parts.Cluster;
-                if (!scaler)
+                RectTransform cluster = parts.Cluster;
+                if (!cluster)
                     return 1f;
 
                 float layerScale = Mathf.Abs(layer.lossyScale.x);
-                float scalerScale = Mathf.Abs(scaler.lossyScale.x);
-                if (layerScale <= 0f || scalerScale <= 0f)
+                float clusterScale = Mathf.Abs(cluster.lossyScale.x);
+                if (layerScale <= 0f || clusterScale <= 0f)
                     return 1f;
 
-                float scale = scalerScale / layerScale;
+                float scale = clusterScale / layerScale;
                 return float.IsNaN(scale) || float.IsInfinity(scale) ? 1f : scale;
             }
             catch (Exception ex)
@@ -712,16 +712,16 @@ namespace GojoSatoruMod.Guide
         // The BuffIcon of each row child, cached and looked up again only when the child at that index changes.
         private static BuffIcon IconAt(HudParts parts, Transform row, int index)
         {
-            Transform body = row.GetChild(index);
+            Transform child = row.GetChild(index);
             while (parts.BuffChildren.Count <= index)
             {
                 parts.BuffChildren.Add(null);
                 parts.BuffIcons.Add(null);
             }
-            if (parts.BuffChildren[index] != body)
+            if (parts.BuffChildren[index] != child)
             {
-                parts.BuffChildren[index] = body;
-                parts.BuffIcons[index] = body ? body.GetComponent<BuffIcon>() : null;
+                parts.BuffChildren[index] = child;
+                parts.BuffIcons[index] = child ? child.GetComponent<BuffIcon>() : null;
             }
 
             return parts.BuffIcons[index];

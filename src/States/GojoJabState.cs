@@ -307,7 +307,7 @@ namespace GojoSatoruMod.States
             GojoFx.Disc(well, seed + 13);
 
             bool drawsPull = pull;
-            System.Action<float> front2 = t =>
+            System.Action<float> frame = t =>
             {
                 float unfold = JujutsuEase.OutExpo(t);
                 // Pull caves in instead of pushing out.
@@ -342,7 +342,7 @@ namespace GojoSatoruMod.States
                     span * Mathf.Lerp(0.35f, 0.6f, JujutsuEase.OutQuint(Mathf.Clamp01(t * 4f))),
                     JujutsuEase.Snap(t, 0.16f));
             };
-            front2(0f);
+            frame(0f);
 
             JujutsuFxShake.Directional(point, facing, weight);
             JujutsuFxLights.Borrow(point,
@@ -351,7 +351,7 @@ namespace GojoSatoruMod.States
                 Mathf.Clamp(span * 2.4f, 3f, 24f),
                 Mathf.Lerp(0.06f, 0.12f, weight));
 
-            JujutsuFxSequence.Run(life).While(front2)
+            JujutsuFxSequence.Run(life).While(frame)
                 .At(0.1f, () => JujutsuMotes.Burst(
                     point, drawsPull ? -facing : facing, colour, span * 0.5f,
                     JujutsuMoteKind.Spark, Mathf.RoundToInt(Mathf.Lerp(7f, 20f, weight))))

@@ -267,12 +267,12 @@ namespace GojoSatoruMod.States
         // merge point; after it the single orb grows with the charge.
         private void UpdateChargeVisuals(Single charge)
         {
-            Single powerTier01 = GojoChant.PurpleSizeScale(ChantTier);
+            Single sizeScale = GojoChant.PurpleSizeScale(ChantTier);
 
             Single targetOrbRadius = charge < MergeChargeFraction
                 ? 0.75f
                 : Mathf.Lerp(0.75f, 10.2f, Mathf.InverseLerp(MergeChargeFraction, 1f, charge))
-                    * powerTier01;
+                    * sizeScale;
 
             CalculateChargeAnchors(targetOrbRadius, out Vector3 redHand, out Vector3 blueHand,
                 out Vector3 mergePoint, out Vector3 effectUp);

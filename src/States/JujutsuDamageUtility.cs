@@ -416,7 +416,7 @@ namespace GojoSatoruMod.States
             Vector3 toward = toCentre / distance;
             float riding = Mathf.Lerp(ApproachSpeed, ChargedApproachSpeed, charge) * bite;
             float tracking = Mathf.Clamp((distance - settle) * ArrivalRate, -riding, riding);
-            Vector3 riden = centreVelocity + toward * tracking + Vector3.Cross(Vector3.up, toward) * (swirl * bite);
+            Vector3 ridden = centreVelocity + toward * tracking + Vector3.Cross(Vector3.up, toward) * (swirl * bite);
             if (motor)
             {
                 if (motor.Motor && motor.isGrounded)
@@ -427,22 +427,22 @@ namespace GojoSatoruMod.States
             }
             else
             {
-                rigidMotor.moveVector = riden;
+                rigidMotor.moveVector = ridden;
             }
             float pulled = Mathf.Clamp(ReferenceMass / Mathf.Max(1f, motor ? motor.mass : rigid.mass), SlowestGrip, 1f);
             float grip = Mathf.Lerp(Grip, ChargedGrip, charge) * bite * pulled;
             if (!motor)
             {
                 // A rigid mover fights back with its own acceleration and drag.
-                grip += victim.acceleration + rigid.drag * riden.magnitude;
+                grip += victim.acceleration + rigid.drag * ridden.magnitude;
             }
             if (motor)
             {
-                motor.velocity = Vector3.MoveTowards(motor.velocity, riden, grip * deltaTime);
+                motor.velocity = Vector3.MoveTowards(motor.velocity, ridden, grip * deltaTime);
             }
             else
             {
-                rigid.velocity = Vector3.MoveTowards(rigid.velocity, riden, grip * deltaTime);
+                rigid.velocity = Vector3.MoveTowards(rigid.velocity, ridden, grip * deltaTime);
             }
             return true;
         }

@@ -23,9 +23,9 @@ namespace GojoSatoruMod.States
         {
             get
             {
-                float size = 0f;
-                for (int i = 0; i < Chain.Length; i++) size += Chain[i].Damage;
-                return size;
+                float total = 0f;
+                for (int i = 0; i < Chain.Length; i++) total += Chain[i].Damage;
+                return total;
             }
         }
 

@@ -183,8 +183,8 @@ namespace GojoSatoruMod.States
         {
             if (refusalsLeft <= 0 || !victim || !victim.body)
                 return;
-            var taken = victim.alive && victim.combinedHealth >= before - 0.01f;
-            if (!taken)
+            var refused = victim.alive && victim.combinedHealth >= before - 0.01f;
+            if (!refused)
                 return;
 
             refusalsLeft--;
@@ -249,10 +249,10 @@ namespace GojoSatoruMod.States
                     var over = JujutsuEase.OutCubic(JujutsuEase.Window(t, flightEnd, overEnd));
                     var front = Mathf.Max(Width, Length * arrived + OverrunMetres * over);
                     var tail = Mathf.Max(0f, front - window);
-                    var across2 = JujutsuEase.Window(t, 0f, life / rest);
-                    var fade = JujutsuEase.Snap(across2, 0.24f);
+                    var lived = JujutsuEase.Window(t, 0f, life / rest);
+                    var fade = JujutsuEase.Snap(lived, 0.24f);
                     // the wound thins as it overruns and again as it fades
-                    var thin = Mathf.Lerp(1f, EdgeThinning, over) * Mathf.Lerp(1f, 0.18f, JujutsuEase.OutCubic(across2));
+                    var thin = Mathf.Lerp(1f, EdgeThinning, over) * Mathf.Lerp(1f, 0.18f, JujutsuEase.OutCubic(lived));
 
                     var nearEnd = near + forward * tail;
                     var farEnd = near + forward * front;
