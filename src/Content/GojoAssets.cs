@@ -138,7 +138,7 @@ namespace GojoSatoruMod.Content
             PurpleChant = LoadChant("purple-chant", 4);
             yield return null;
             DomainSound = LoadSound("domain.mp3", 0.2f);
-            DomainTheme = LoadSound("gojo-domain-theme.mp3", 1f, "Gojo", 90f);
+            DomainTheme = LoadSound("gojo-domain-theme.mp3", 1f, "Gojo", DomainMusic.ThemeDecodeSeconds);
             yield return null;
             SpawnVoice = LoadSound("gojo-voice1.mp3", 0.7f);
             string[] voiceFiles =

@@ -48,7 +48,7 @@ namespace GojoSatoruMod.Content
             }
             if (installed == 0) sb.Append("\n    none found (impossible: this line comes from one)");
 
-            sb.Append(String.Format("\n  Core contract: {0}", 1));
+            sb.Append(String.Format("\n  Core contract: {0}", Plugin.CoreContract));
             var checks = JujutsuCoreContract.Checked;
             if (checks.Count == 0)
             {

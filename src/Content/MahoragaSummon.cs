@@ -319,16 +319,16 @@ namespace GojoSatoruMod.Content
             Driver("charge", SkillSlot.Utility, ChargeOpensAt, MahoragaChargeState.MaximumDistance, AISkillDriver.MovementType.ChaseMoveTarget,
                 requiresLoS: true, target: AISkillDriver.TargetType.CurrentEnemy);
             Driver("claw", SkillSlot.Primary, 0f, ClawBand, AISkillDriver.MovementType.Stop, requiresLoS: false, target: AISkillDriver.TargetType.CurrentEnemy);
-            Driver("brace", unchecked((SkillSlot)(-1)), 0f, ClawBand, AISkillDriver.MovementType.Stop, target: AISkillDriver.TargetType.CurrentEnemy);
-            Driver("closeIn", unchecked((SkillSlot)(-1)), 0f, CloseInBand, AISkillDriver.MovementType.ChaseMoveTarget,
+            Driver("brace", SkillSlot.None, 0f, ClawBand, AISkillDriver.MovementType.Stop, target: AISkillDriver.TargetType.CurrentEnemy);
+            Driver("closeIn", SkillSlot.None, 0f, CloseInBand, AISkillDriver.MovementType.ChaseMoveTarget,
                 selectionLoS: true, dwell: MoveDwell, ignoreNodeGraph: true);
-            Driver("pursue", unchecked((SkillSlot)(-1)), 0f, PursuitBand, AISkillDriver.MovementType.ChaseMoveTarget, sprint: true, dwell: MoveDwell);
-            Driver("forget", unchecked((SkillSlot)(-1)), 0f, float.PositiveInfinity, AISkillDriver.MovementType.Stop, dwell: ForgetDwell, forgetTarget: true);
-            Driver("holdNearSummoner", unchecked((SkillSlot)(-1)), 0f, SummonerBand, AISkillDriver.MovementType.FollowOwner, selectionLoS: true, ignoreNodeGraph: true, dwell: MoveDwell, target: AISkillDriver.TargetType.CurrentLeader,
+            Driver("pursue", SkillSlot.None, 0f, PursuitBand, AISkillDriver.MovementType.ChaseMoveTarget, sprint: true, dwell: MoveDwell);
+            Driver("forget", SkillSlot.None, 0f, float.PositiveInfinity, AISkillDriver.MovementType.Stop, dwell: ForgetDwell, forgetTarget: true);
+            Driver("holdNearSummoner", SkillSlot.None, 0f, SummonerBand, AISkillDriver.MovementType.FollowOwner, selectionLoS: true, ignoreNodeGraph: true, dwell: MoveDwell, target: AISkillDriver.TargetType.CurrentLeader,
                 aim: AISkillDriver.AimType.AtMoveTarget);
-            Driver("regroupNear", unchecked((SkillSlot)(-1)), 0f, RegroupWalkBand, AISkillDriver.MovementType.FollowOwner, target: AISkillDriver.TargetType.CurrentLeader,
+            Driver("regroupNear", SkillSlot.None, 0f, RegroupWalkBand, AISkillDriver.MovementType.FollowOwner, target: AISkillDriver.TargetType.CurrentLeader,
                 aim: AISkillDriver.AimType.AtMoveTarget, dwell: MoveDwell);
-            Driver("regroup", unchecked((SkillSlot)(-1)), 0f, float.PositiveInfinity, AISkillDriver.MovementType.FollowOwner, sprint: true, dwell: MoveDwell, target: AISkillDriver.TargetType.CurrentLeader,
+            Driver("regroup", SkillSlot.None, 0f, float.PositiveInfinity, AISkillDriver.MovementType.FollowOwner, sprint: true, dwell: MoveDwell, target: AISkillDriver.TargetType.CurrentLeader,
                 aim: AISkillDriver.AimType.AtMoveTarget);
 
             Plugin.Log.LogInfo(

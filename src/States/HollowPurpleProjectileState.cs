@@ -350,7 +350,7 @@ public sealed class HollowPurpleProjectileState : BaseState, IPurpleCastPose
         float damage = damageStat
             * JujutsuConfig.PurpleDamage.Value
             * GetChargeDamageMultiplier()
-            * GojoChant.OutputScale(ChantTier, .5f)
+            * GojoChant.OutputScale(ChantTier, GojoChant.PurpleOutputBonus)
             * damageMultiplier;
 
         int reached = 0;

@@ -97,7 +97,7 @@ namespace GojoSatoruMod.States
         {
             get
             {
-                return chanting ? 3.7f : MaximumChargeDuration;
+                return chanting ? GojoChant.PurpleHoldCeiling : MaximumChargeDuration;
             }
         }
 
@@ -173,7 +173,7 @@ namespace GojoSatoruMod.States
                 chantAge += Time.fixedDeltaTime;
             }
 
-            if (chanting && chant == null && chantAge >= 0.3f)
+            if (chanting && chant == null && chantAge >= GojoChant.PurpleFirstLine)
             {
                 chant = GojoChant.Purple();
             }

@@ -347,7 +347,7 @@ public sealed class LapseBlueState : BaseSkillState
         base.characterBody?.GetComponent<GojoOrbSync>()?.ReportResolved("Lapse Blue", controlDistance, base.isAuthority);
         JujutsuSfxAssets.PlayHeavyWhoosh(orbPosition, 0.68f);
         var fieldController = base.characterBody.GetComponent<BlueFieldController>();
-        var strength = damageStat * GojoChant.OutputScale(PaidChantTier, 0.5f);
+        var strength = damageStat * GojoChant.OutputScale(PaidChantTier, GojoChant.MaximumOutputBonus);
         if (fieldController)
         {
             fieldController.Activate(orbPosition, strength, RollCrit(), OverchargeFraction, orbit, PaidChantTier);

@@ -238,7 +238,7 @@ namespace GojoSatoruMod.States
             var lean = across * (Width * 0.6f);
             var rise = Vector3.up * (Width * 0.55f);
             var flightEnd = Mathf.Clamp01(FlightSeconds / rest);
-            var overEnd = Mathf.Clamp01((FlightSeconds + 0.30f) / rest);
+            var overEnd = Mathf.Clamp01((FlightSeconds + OverrunSeconds) / rest);
             // how far the tail trails the front
             var window = Length * WindowShare;
             JujutsuFxSequence.Run(rest)

@@ -82,7 +82,7 @@ namespace GojoSatoruMod.States
                 // If Blue catches the flying Red orb, Blue turns into Hollow Purple and the orb dies too.
                 BlueFieldController field = characterBody ? characterBody.GetComponent<BlueFieldController>() : null;
                 if (field != null && field.Catches(OrbPosition) &&
-                    field.TryHollowPurple(Mathf.Lerp(1f, 3f, Charge) * GojoChant.OutputScale(ChantTier, 0.5f)))
+                    field.TryHollowPurple(Mathf.Lerp(1f, 3f, Charge) * GojoChant.OutputScale(ChantTier, GojoChant.MaximumOutputBonus)))
                 {
                     detonated = true;
                     if (orbVisual)
@@ -234,7 +234,7 @@ namespace GojoSatoruMod.States
             float radius = ReversalRedState.ExplosionRadius(charge, chantTier);
             if (NetworkServer.active)
                 GojoDamageUtility.RedSphere(attacker, team, at, aim, radius,
-                    bodyDamage * JujutsuConfig.RedDamage.Value * Mathf.Lerp(1f, 3f, charge) * GojoChant.OutputScale(chantTier, 0.5f),
+                    bodyDamage * JujutsuConfig.RedDamage.Value * Mathf.Lerp(1f, 3f, charge) * GojoChant.OutputScale(chantTier, GojoChant.MaximumOutputBonus),
                     isCritical, 1f, Mathf.Lerp(1f, FlightContactRadius, charge), "Reversal Red", null);
             ShowBurst(body, at, radius, charge);
         }

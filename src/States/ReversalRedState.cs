@@ -345,7 +345,7 @@ namespace GojoSatoruMod.States
             DropSwarmVisuals();
             RedSwarmController swarm = characterBody.GetComponent<RedSwarmController>();
             if (swarm)
-                swarm.Launch(characterBody.corePosition, GetAimRay().direction, damageStat * GojoChant.OutputScale(PaidChantTier, 0.5f), RollCrit(), OverchargeFraction);
+                swarm.Launch(characterBody.corePosition, GetAimRay().direction, damageStat * GojoChant.OutputScale(PaidChantTier, GojoChant.MaximumOutputBonus), RollCrit(), OverchargeFraction);
             if (GojoStateUtils.HasAnimatorLayer(GetModelAnimator(), "Gesture, Additive")) PlayAnimation("Gesture, Additive", "FirePistol, Left");
         }
 
