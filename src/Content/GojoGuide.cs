@@ -33,8 +33,8 @@ namespace GojoSatoruMod.Content {
 
             GuideBook book = new GuideBook();
             book.Add(GuideShared.Welcome()).Add(Keys()).Add(GuideShared.Energy(bill).As("energy@2")).Add(RedPage()).Add(BluePage()).Add(ChantPage()).Add(PurplePage()).Add(Moving()).Add(StancePage()).Add(VoidPage()).Add(GuideShared.Domain(domain)).Add(GuideShared.Rct(null));
-            book.Add(GuideMoment.Of("gojo.chant.first", "gojo.chant", ChantShowing, GuideCard.Of("You are chanting").Say("Each line costs energy; each one finished makes the blow bigger. Let go in the last line and the chant locks " + GuideText.Seconds(10f) + ".").At(GuideTarget.ChantCaption).Anchored(typeof(GojoChant), typeof(GojoChantCaption))));
-            book.Add(GuideMoment.Of("gojo.chant.locked", "gojo.chant", VowLocked, GuideCard.Of("Chant locked").Say("A chant was cut in its last line: that technique won't chant for " + GuideText.Seconds(10f) + ". It still casts, unchanted.").Anchored(typeof(GojoChantVow))));
+            book.Add(GuideMoment.Of("gojo.chant.first", "gojo.chant", ChantShowing, GuideCard.Of("You are chanting").Say("Each line costs energy; each one finished makes the blow bigger. Let go in the last line and the chant locks " + GuideText.Seconds(GojoChant.VowLockDuration) + ".").At(GuideTarget.ChantCaption).Anchored(typeof(GojoChant), typeof(GojoChantCaption))));
+            book.Add(GuideMoment.Of("gojo.chant.locked", "gojo.chant", VowLocked, GuideCard.Of("Chant locked").Say("A chant was cut in its last line: that technique won't chant for " + GuideText.Seconds(GojoChant.VowLockDuration) + ". It still casts, unchanted.").Anchored(typeof(GojoChantVow))));
             return book;
         }
 
@@ -60,15 +60,15 @@ namespace GojoSatoruMod.Content {
         }
 
         private static GuidePage ChantPage() {
-            GuideCard start = GuideCard.Of("Hold on: you chant").Over(Chanted(GuideKey.Side1, GojoChant.RedLineTimes, 1.92f, 3f, "thrown", 0f, "let go: thrown")).Say("Hold {Side1}, {Side2} or {Special} past a tap and you chant. Each line costs energy; each one finished makes the blow bigger.").At(GuideTarget.ChantCaption).Teaches(Red, Blue, Purple);
+            GuideCard start = GuideCard.Of("Hold on: you chant").Over(Chanted(GuideKey.Side1, GojoChant.RedLineTimes, GojoChant.RedVowStart, GojoChant.RedVowDuration, "thrown", 0f, "let go: thrown")).Say("Hold {Side1}, {Side2} or {Special} past a tap and you chant. Each line costs energy; each one finished makes the blow bigger.").At(GuideTarget.ChantCaption).Teaches(Red, Blue, Purple);
             GuideCard full = GuideCard.Of("Ride it to the end").Say("Hold through the last line and it goes by itself, every line counted: the biggest blow.").At(GuideTarget.ChantCaption).Anchored(typeof(GojoChant), typeof(GojoChantCaption));
-            GuideCard vow = GuideCard.Of("Don't cut the last line").Say("Let go once the last line is under way and that technique won't chant for " + GuideText.Seconds(10f) + ". It still casts, unchanted.").Anchored(typeof(GojoChantVow));
+            GuideCard vow = GuideCard.Of("Don't cut the last line").Say("Let go once the last line is under way and that technique won't chant for " + GuideText.Seconds(GojoChant.VowLockDuration) + ". It still casts, unchanted.").Anchored(typeof(GojoChantVow));
             return GuideShared.Page("gojo.chant", "Chants", start, full, vow);
         }
 
         private static GuidePage PurplePage() {
             GuideCard hold = GuideCard.Of("Hold {Special}, then let go").Keys(GuideCap.Hold(GuideKey.Special), GuideCap.Release(GuideKey.Special).Then, GuideCap.Words("sphere").Then).Say("Hold {Special}: a violet sphere gathers. Let go and it flies along your aim, piercing all in its path, then bursts.").At(GuideTarget.Skill(SkillSlot.Special)).Do("Throw one", PurpleFlying).Teaches(Purple);
-            GuideCard chant = GuideCard.Of("When to let go").Over(Chanted(GuideKey.Special, GojoChant.PurpleLineTimes, 2.56f, 3.56f, "flies", 1.6f, "let go: flies")).Say("It never leaves before " + GuideText.Seconds(1.6f) + ". Let go before " + GuideText.Seconds(2.5f) + ": smaller and faster, and part of the cooldown comes back.").At(GuideTarget.Skill(SkillSlot.Special)).Teaches(Purple);
+            GuideCard chant = GuideCard.Of("When to let go").Over(Chanted(GuideKey.Special, GojoChant.PurpleLineTimes, GojoChant.PurpleVowStart, GojoChant.PurpleVowDuration, "flies", HollowPurpleState.MinimumChargeDuration, "let go: flies")).Say("It never leaves before " + GuideText.Seconds(HollowPurpleState.MinimumChargeDuration) + ". Let go before " + GuideText.Seconds(HollowPurpleState.MaximumChargeDuration) + ": smaller and faster, and part of the cooldown comes back.").At(GuideTarget.Skill(SkillSlot.Special)).Teaches(Purple);
             return GuideShared.Page("gojo.purple", "{Special}: the violet sphere", hold, chant);
         }
 
@@ -88,7 +88,7 @@ namespace GojoSatoruMod.Content {
 
         private static GuidePage VoidPage() {
             GuideCard open = GuideCard.Of("{Domain}: the void").Keys(GuideCap.Tap(GuideKey.Domain), GuideCap.Words("void").Then).Say("{Domain} opens a void round where you stand. Enemies inside are hurt throughout, stunned again and again if they can be.").At(GuideTarget.Strip(GuideKey.Domain)).Teaches(Domain);
-            GuideCard hold = GuideCard.Of("The cast holds you still").Say("It opens after " + GuideText.Seconds(3f) + ". The cast holds you still " + GuideText.Seconds(3.4f) + ", even in mid-air.").Teaches(Domain);
+            GuideCard hold = GuideCard.Of("The cast holds you still").Say("It opens after " + GuideText.Seconds(DomainExpansionState.ActivateAt) + ". The cast holds you still " + GuideText.Seconds(3.4f) + ", even in mid-air.").Teaches(Domain);
             return GuideShared.Page("gojo.void", "{Domain}: the void", open, hold);
         }
 
@@ -100,7 +100,7 @@ namespace GojoSatoruMod.Content {
             System.Collections.Generic.List<GuideZone> keeps = new System.Collections.Generic.List<GuideZone>(3);
             if (floor > 0f) keeps.Add(new GuideZone(0f, floor, "goes at " + GuideText.Seconds(floor), false));
             keeps.Add(new GuideZone(floor, vowStart, safe, false));
-            keeps.Add(new GuideZone(vowStart, sealedAt, GuideText.Seconds(10f) + " lock", true));
+            keeps.Add(new GuideZone(vowStart, sealedAt, GuideText.Seconds(GojoChant.VowLockDuration) + " lock", true));
             return new GuideTimeline { Key = key, Length = sealedAt, Marks = tells.ToArray(), Zones = keeps.ToArray() };
         }
 

@@ -45,15 +45,15 @@ internal static class GojoLanguage
         // Abilities, in hand-slot order.
         R2API.LanguageAPI.Add(Prefix + "JAB_NAME", "Hand-to-Hand Combat");
         R2API.LanguageAPI.Add(Prefix + "JAB_DESCRIPTION",
-            "Three-hit combo: " + StatText.Damage(StatText.Percent(2.8f)) + " / " +
-            StatText.Damage(StatText.Percent(3.2f)) + " / " +
-            StatText.Damage(StatText.Percent(6.4f)) +
+            "Three-hit combo: " + StatText.Damage(StatText.Percent(States.GojoJabState.PullDamage)) + " / " +
+            StatText.Damage(StatText.Percent(States.GojoJabState.MiddleDamage)) + " / " +
+            StatText.Damage(StatText.Percent(States.GojoJabState.FinisherDamage)) +
             ". Pulls, then knocks back. Hits restore energy.");
 
         R2API.LanguageAPI.Add(Prefix + "KICK_NAME", "Spinning Kick");
         R2API.LanguageAPI.Add(Prefix + "KICK_DESCRIPTION",
-            "Spin for " + StatText.Damage(StatText.Percent(5f)) + " damage within " +
-            StatText.Metres(6f) + ", knocking enemies away. Hits restore energy.");
+            "Spin for " + StatText.Damage(StatText.Percent(States.GojoKickState.Damage)) + " damage within " +
+            StatText.Metres(States.GojoKickState.Radius) + ", knocking enemies away. Hits restore energy.");
 
         R2API.LanguageAPI.Add(Prefix + "RED_NAME", "Cursed Technique Reversal: Red");
         R2API.LanguageAPI.Add(Prefix + "RED_DESCRIPTION",
@@ -71,8 +71,8 @@ internal static class GojoLanguage
 
         R2API.LanguageAPI.Add(Prefix + "DASH_NAME", "Instant Transmission");
         R2API.LanguageAPI.Add(Prefix + "DASH_DESCRIPTION",
-            "Teleport behind a targeted enemy and blast for " + StatText.Damage(StatText.Percent(12.7f)) +
-            ". Execute below " + StatText.Fraction(0.25f) +
+            "Teleport behind a targeted enemy and blast for " + StatText.Damage(StatText.Percent(States.GojoDashState.BlastDamage)) +
+            ". Execute below " + StatText.Fraction(States.GojoDashState.ExecuteHealthFraction) +
             " health. Without a target, dash in your movement direction.");
 
         R2API.LanguageAPI.Add(Prefix + "PURPLE_NAME", "Imaginary Technique: Hollow Purple");
@@ -94,19 +94,19 @@ internal static class GojoLanguage
         Plugin.Log.LogInfo(
             "skill text: resolved char=Gojo");
         Plugin.Log.LogInfo(
-            $"  passive: armour={StatText.Number(25f)} crit={StatText.Number(1f)}% infinity={StatText.Metres(16f)} " +
+            $"  passive: armour={StatText.Number(GojoSurvivor.BaseArmor)} crit={StatText.Number(GojoSurvivor.BaseCrit)}% infinity={StatText.Metres(16f)} " +
             $"contactSpeed={StatText.Fraction(Components.InfinityFieldController.ContactSpeedFraction)} projectileHold={StatText.Metres(4.5f)}/{StatText.Number(1.6f)}s " +
             $"barrierCap={StatText.Fraction(JujutsuConfig.BarrierCap.Value)} melee=+{StatText.Number(9f)} finisher=+{StatText.Number(14f)} " +
             $"kill=+{StatText.Number(5f)}-{StatText.Number(35f)} flight={StatText.Number(4f)}/s");
         Plugin.Log.LogInfo(
-            $"  jab: damage={StatText.Percent(2.8f)}/{StatText.Percent(3.2f)}/{StatText.Percent(6.4f)} " +
-            $"pullReach={StatText.Metres(11.1f)}");
+            $"  jab: damage={StatText.Percent(States.GojoJabState.PullDamage)}/{StatText.Percent(States.GojoJabState.MiddleDamage)}/{StatText.Percent(States.GojoJabState.FinisherDamage)} " +
+            $"pullReach={StatText.Metres(States.GojoJabState.PullReach)}");
         Plugin.Log.LogInfo(
-            $"  kick: damage={StatText.Percent(5f)} radius={StatText.Metres(6f)} " +
+            $"  kick: damage={StatText.Percent(States.GojoKickState.Damage)} radius={StatText.Metres(States.GojoKickState.Radius)} " +
             $"restore={StatText.Number(12f)}");
         Plugin.Log.LogInfo(
-            $"  red: damage={StatText.Percent(JujutsuConfig.RedDamage.Value)}->{StatText.Percent(JujutsuConfig.RedDamage.Value * 3f)} " +
-            $"radius={StatText.Metres(7f)}->{StatText.Metres(14f)} " +
+            $"  red: damage={StatText.Percent(JujutsuConfig.RedDamage.Value)}->{StatText.Percent(JujutsuConfig.RedDamage.Value * States.ReversalRedState.MaximumChargeDamageMultiplier)} " +
+            $"radius={StatText.Metres(States.ReversalRedState.BaseExplosionRadius)}->{StatText.Metres(States.ReversalRedState.MaximumExplosionRadius)} " +
             $"cost={StatText.Fraction(1f / 3f)}+{StatText.Fraction(States.GojoChant.LineFraction(0.625f, States.GojoChant.OrbLines))}/line " +
             $"cooldown={StatText.Seconds(JujutsuConfig.RedCooldown.Value)}s");
         Plugin.Log.LogInfo(
@@ -118,24 +118,24 @@ internal static class GojoLanguage
             $"  blue: collapse={StatText.Number(8f)}s " +
             $"cost={StatText.Fraction(1f / 3f)}+{StatText.Fraction(States.GojoChant.LineFraction(0.625f, States.GojoChant.OrbLines))}/line field={StatText.Number(15f)}/s cooldown={StatText.Seconds(JujutsuConfig.BlueCooldown.Value)}s overchargeFreeAbove={StatText.Seconds(1f)}s");
         Plugin.Log.LogInfo(
-            $"  dash: damage={StatText.Percent(12.7f)} radius={StatText.Metres(7.5f)} range={StatText.Metres(34f)} " +
-            $"executeBelow={StatText.Fraction(0.25f)} " +
+            $"  dash: damage={StatText.Percent(States.GojoDashState.BlastDamage)} radius={StatText.Metres(States.GojoDashState.BlastRadius)} range={StatText.Metres(States.GojoDashState.SearchRange)} " +
+            $"executeBelow={StatText.Fraction(States.GojoDashState.ExecuteHealthFraction)} " +
             $"cost={StatText.Number(6f)} cooldown={StatText.Seconds(JujutsuConfig.DashCooldown.Value)}s");
         Plugin.Log.LogInfo(
             $"  purple: damage={StatText.Percent(JujutsuConfig.PurpleDamage.Value)}->{StatText.Percent(JujutsuConfig.PurpleDamage.Value * JujutsuConfig.PurpleChargedDamageMultiplier.Value)} " +
-            $"travel={StatText.Metres(5.5f)} burst={StatText.Metres(24f)} " +
+            $"travel={StatText.Metres(States.HollowPurpleProjectileState.FullChargeDamageRadius)} burst={StatText.Metres(States.HollowPurpleProjectileState.FullChargeFinalRadius)} " +
             $"cost={StatText.Fraction(1f / 3f)}+{StatText.Fraction(States.GojoChant.LineFraction(0.8f, States.GojoChant.PurpleLines))}/line cooldown={StatText.Seconds(JujutsuConfig.PurpleCooldown.Value)}s");
         Plugin.Log.LogInfo(
-            $"  chant: orbDamage=+{StatText.Fraction(0.5f)} orbReach=+{StatText.Fraction(0.3f)} " +
+            $"  chant: orbDamage=+{StatText.Fraction(States.GojoChant.MaximumOutputBonus)} orbReach=+{StatText.Fraction(States.GojoChant.OrbSizeBonus)} " +
             $"orbCost={StatText.Fraction(0.625f)} silentCost={StatText.Fraction(1f / 3f)} " +
-            $"purpleDamage=+{StatText.Fraction(0.5f)} " +
-            $"purpleSize=+{StatText.Fraction(0.3f)} purpleSpeed=+{StatText.Fraction(0.4f)} " +
-            $"vowLock={StatText.Seconds(10f)}s");
+            $"purpleDamage=+{StatText.Fraction(States.GojoChant.PurpleOutputBonus)} " +
+            $"purpleSize=+{StatText.Fraction(States.GojoChant.PurpleSizeBonus)} purpleSpeed=+{StatText.Fraction(States.GojoChant.PurpleSpeedBonus)} " +
+            $"vowLock={StatText.Seconds(States.GojoChant.VowLockDuration)}s");
         Plugin.Log.LogInfo(
             $"  domain: radius={StatText.Metres(32f)} duration={StatText.Number(13f)}s stun=0.65s every=0.4s" +
             " crippleRank=2" +
             " slowRank=4" +
-            $" poolCost={StatText.Fraction(0.9f)} cooldown={StatText.Seconds(55f)}s");
+            $" poolCost={StatText.Fraction(0.9f)} cooldown={StatText.Seconds(GojoSurvivor.DomainCooldown)}s");
         Plugin.Log.LogInfo(
             $"  domain2: refundOfUnused={StatText.Fraction(0.5f)} " +
             $"minStand={StatText.Seconds(0.4f)}s " +

@@ -65,13 +65,13 @@ namespace GojoSatoruMod.Content
                 + ": anything that keeps hurting him ends up doing " + StatText.Utility("up to " + StatText.Fraction(MahoragaAdaptation.GreatestReduction) + " less")
                 + ". He " + StatText.Utility("carries the items you carry") + ", picked up as you pick them up. Stand within "
                 + StatText.Metres(20f) + " and he lends you " + StatText.Utility("up to " + StatText.Fraction(0.4f))
-                + " of it. He " + StatText.Utility("refuses one killing blow") + " each stage, and returns " + StatText.Utility(StatText.Seconds(15f) + "s")
+                + " of it. He " + StatText.Utility("refuses one killing blow") + " each stage, and returns " + StatText.Utility(StatText.Seconds(MahoragaItem.RespawnDelay) + "s")
                 + " after a real death. " + StatText.Utility("Ping") + " an enemy to send him after it for " + StatText.Utility(StatText.Seconds(8f) + "s")
                 + "; he stops listening once his wheel has turned " + StatText.Number(6f) + " times, which he reaches early each stage. "
                 + "Or send him away and " + StatText.Utility("wear his wheel yourself") + ": " + StatText.Utility("up to " + StatText.Fraction(MahoragaWornWheel.GreatestReduction))
                 + " off anything that keeps hurting <style=cIsUtility>you</style>, at any range; each ring past the first makes it learn " + StatText.Utility("faster")
                 + " and heal for one more turn (up to " + StatText.Number(10f) + "). Stacking makes him " + StatText.Healing("stronger")
-                + " (<style=cStack>+" + StatText.Fraction(0.5f) + " health</style>, <style=cStack>+" + StatText.Fraction(0.35f)
+                + " (<style=cStack>+" + StatText.Fraction(MahoragaItem.HealthPerStack) + " health</style>, <style=cStack>+" + StatText.Fraction(MahoragaItem.DamagePerStack)
                 + " damage</style>), never more numerous.");
 
             // Lines for when the wheel changes hands.
