@@ -204,7 +204,7 @@ namespace GojoSatoruMod.Guide
                 bool hasCaption = false;
                 for (int i = 0; i < count; i++)
                     hasCaption |= !string.IsNullOrEmpty(keys[i].Caption);
-                capSize = hasCaption ? 38f : 28f;
+                capSize = hasCaption ? GuideCapView.CaptionedRowHeight : GuideCapView.RowHeight;
 
                 float total = 0f;
                 for (int i = 0; i < MostCaps; i++)

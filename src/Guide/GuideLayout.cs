@@ -1226,7 +1226,7 @@ namespace GojoSatoruMod.Guide
             // different failure comes later.
             if (reason != 0)
             {
-                if (firstReason[i] == 0 || (firstReason[i] == 3 && reason != 3)) firstReason[i] = reason;
+                if (firstReason[i] == 0 || (firstReason[i] == ReasonShort && reason != ReasonShort)) firstReason[i] = reason;
                 return;
             }
             int at = i * MaxCandidates + candidateCount[i];
@@ -1457,7 +1457,7 @@ namespace GojoSatoruMod.Guide
                     CardOut cardOut = result.Cards[i];
                     float cardHeight = card != null && Finite(card.Height) && card.Height > 0f
                         ? card.Height : 24f * k;
-                    if (placed && (y + cardHeight > above - h || i >= 3))
+                    if (placed && (y + cardHeight > above - h || i >= MaxCards))
                     {
                         cardOut.Deferred = true;
                         continue;

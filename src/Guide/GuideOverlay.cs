@@ -809,7 +809,7 @@ namespace GojoSatoruMod.Guide
             }
 
             int nudges = GuideMemory.Nudges(survivor);
-            if (tour != GuideMemory.Tour.Open || nudges >= 3)
+            if (tour != GuideMemory.Tour.Open || nudges >= GuideMemory.MaximumNudges)
             {
                 return;
             }
@@ -1604,16 +1604,16 @@ namespace GojoSatoruMod.Guide
                 }
 
                 // The number leads the line, then the key, then the page's title.
-                sb.Append("<mark=").Append("#FFFF75").Append("E6><color=")
-                    .Append("#0D0A10").Append("><b> ").Append(Numbers[slot.Number]).Append(" </b></color></mark>  ");
+                sb.Append("<mark=").Append(GuideUi.YellowHex).Append("E6><color=")
+                    .Append(GuideUi.BadgeInkHex).Append("><b> ").Append(Numbers[slot.Number]).Append(" </b></color></mark>  ");
                 GuideKey key = KeyOf(slot.Target);
                 if (key != GuideKey.None)
                 {
-                    sb.Append("<b><color=").Append("#FFFF75").Append('>')
+                    sb.Append("<b><color=").Append(GuideUi.YellowHex).Append('>')
                         .Append(GuideUi.KeyLabel(hud, key)).Append("</color></b>  ");
                 }
                 sb.Append(GuideUi.Resolved(hud, pages[slot.Page].Title)).Append("  <color=")
-                    .Append("#A39EB8").Append(">p.").Append(Count(slot.Page + 1)).Append("</color>");
+                    .Append(GuideUi.DimHex).Append(">p.").Append(Count(slot.Page + 1)).Append("</color>");
             }
 
             if (slotCount > 0)
@@ -1621,7 +1621,7 @@ namespace GojoSatoruMod.Guide
                 sb.Append("\n\n");
             }
             sb.Append("<size=92%><color=")
-                .Append("#A39EB8").Append('>').Append(MapFooter())
+                .Append(GuideUi.DimHex).Append('>').Append(MapFooter())
                 .Append("</color></size>");
 
             legend.Fill(sb.ToString());
@@ -1965,8 +1965,8 @@ namespace GojoSatoruMod.Guide
             {
                 Screen = new GuideLayout.Box(0f, 0f, area.width, area.height),
                 Scale = scale,
-                CardWidth = 380f * scale,
-                HeaderHeight = withHeader ? 38f * scale : 0f,
+                CardWidth = GuideCardView.Width * scale,
+                HeaderHeight = withHeader ? GuideHeaderView.Height * scale : 0f,
                 Corner = ToBox(JujutsuGuideTargets.Corner(hud, layer)),
                 LeftCorner = ToBox(JujutsuGuideTargets.LeftCorner(hud, layer)),
                 Ceiling = laidCeiling - origin.y - RoofMargin * scale,
@@ -2206,8 +2206,8 @@ namespace GojoSatoruMod.Guide
             if (view == View.Page || view == View.Map)
             {
                 GuideLayout.Box at = result == null ? default : result.Header;
-                float cardWidth = 380f * scale;
-                float height = 38f * scale;
+                float cardWidth = GuideCardView.Width * scale;
+                float height = GuideHeaderView.Height * scale;
                 Rect head;
                 if (!at.Empty)
                 {
@@ -2249,7 +2249,7 @@ namespace GojoSatoruMod.Guide
                 slot.Framed = slot.Rect;
                 brackets[i].Frame(slot.Rect, scale, slot.State == GuideTargetState.Ghost);
 
-                float badgeSize = 16f * scale;
+                float badgeSize = GuideBadgeView.Size * scale;
                 Vector2 badge = GuideBadgeView.Spot(brackets[i].Outer, slot.Rect, badgeSize,
                     blocked, panel);
                 badges[i].Show(badge, scale, Numbers[slot.Number]);
