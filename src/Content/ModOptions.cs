@@ -68,19 +68,18 @@ namespace GojoSatoruMod.Content
         private static void Slider(ConfigEntry<float> entry, float minimum, float maximum, float increment)
         {
             if (entry == null) return;
-            ConfigEntry<float> setting = entry;
             StepSliderConfig config = new StepSliderConfig();
             config.min = minimum;
             config.max = maximum;
             config.increment = increment;
-            ModSettingsManager.AddOption(new StepSliderOption(setting, config));
+            ModSettingsManager.AddOption(new StepSliderOption(entry, config));
         }
 
         // A controller button is chosen from a list: a ChoiceOption over the enum is its bind control.
         private static void Pad(ConfigEntry<PadButton> entry)
         {
             if (entry == null) return;
-            ModSettingsManager.AddOption(new ChoiceOption((ConfigEntryBase)entry));
+            ModSettingsManager.AddOption(new ChoiceOption(entry));
         }
 
         private static void Bind(ConfigEntry<KeyboardShortcut> entry)

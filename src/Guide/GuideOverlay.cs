@@ -175,10 +175,8 @@ namespace GojoSatoruMod.Guide
             RectTransform root = (RectTransform)layerObject.transform;
             root.SetParent(mainPanel.transform, false);
 
-            Vector2 at = new Vector2(LayerAnchorMin, LayerAnchorMin);
-            Vector2 width = new Vector2(LayerAnchorMax, LayerAnchorMax);
-            root.anchorMin = at;
-            root.anchorMax = width;
+            root.anchorMin = new Vector2(LayerAnchorMin, LayerAnchorMin);
+            root.anchorMax = new Vector2(LayerAnchorMax, LayerAnchorMax);
             root.pivot = new Vector2(0.5f, 0.5f);
             root.offsetMin = Vector2.zero;
             root.offsetMax = Vector2.zero;
@@ -531,22 +529,22 @@ namespace GojoSatoruMod.Guide
             bool inCursorMode = events &&
                 (events.cursorOpenerCount > 0 || events.cursorOpenerForGamepadCount > 0);
 
-            bool intelligible = Gate(ownAndAlive, now);
+            bool settled = Gate(ownAndAlive, now);
 
-            bool chantingAlive = ownAndAlive && !inCursorMode && intelligible;
-            if (!chantingAlive && (guideOpen || ((next || back) && session.Mode != GuideMode.Closed)))
+            bool ready = ownAndAlive && !inCursorMode && settled;
+            if (!ready && (guideOpen || ((next || back) && session.Mode != GuideMode.Closed)))
             {
                 Plugin.Log.LogInfo("guide: key=" + (guideOpen ? "guide" : next ? "next" : "back") +
                     " ignored alive=" + ownAndAlive + " cursor=" + inCursorMode +
-                    " settled=" + intelligible + " mode=" + session.Mode);
+                    " settled=" + settled + " mode=" + session.Mode);
             }
 
             int crossing = Wheel(
-                chantingAlive && keyboard &&
+                ready && keyboard &&
                 !JujutsuInput.IsBlocked && (session.Mode == GuideMode.Tour || session.Mode == GuideMode.Guide) &&
                 GuideText.WheelTurnsPages(hud) && !JujutsuInput.WheelClaimed, now);
 
-            if (chantingAlive)
+            if (ready)
             {
                 if (guideOpen)
                 {
@@ -573,7 +571,7 @@ namespace GojoSatoruMod.Guide
                 Tries();
             }
 
-            drawing = chantingAlive && session.Mode != GuideMode.Closed;
+            drawing = ready && session.Mode != GuideMode.Closed;
             Draw(drawing);
         }
 
@@ -811,7 +809,7 @@ namespace GojoSatoruMod.Guide
             }
 
             int nudges = GuideMemory.Nudges(survivor);
-            if (tour != GuideMemory.Tour.Open || nudges >= 3)
+            if (tour != GuideMemory.Tour.Open || nudges >= GuideMemory.MaximumNudges)
             {
                 return;
             }
@@ -1606,16 +1604,16 @@ namespace GojoSatoruMod.Guide
                 }
 
                 // The number leads the line, then the key, then the page's title.
-                sb.Append("<mark=").Append("#FFFF75").Append("E6><color=")
-                    .Append("#0D0A10").Append("><b> ").Append(Numbers[slot.Number]).Append(" </b></color></mark>  ");
+                sb.Append("<mark=").Append(GuideUi.YellowHex).Append("E6><color=")
+                    .Append(GuideUi.BadgeInkHex).Append("><b> ").Append(Numbers[slot.Number]).Append(" </b></color></mark>  ");
                 GuideKey key = KeyOf(slot.Target);
                 if (key != GuideKey.None)
                 {
-                    sb.Append("<b><color=").Append("#FFFF75").Append('>')
+                    sb.Append("<b><color=").Append(GuideUi.YellowHex).Append('>')
                         .Append(GuideUi.KeyLabel(hud, key)).Append("</color></b>  ");
                 }
                 sb.Append(GuideUi.Resolved(hud, pages[slot.Page].Title)).Append("  <color=")
-                    .Append("#A39EB8").Append(">p.").Append(Count(slot.Page + 1)).Append("</color>");
+                    .Append(GuideUi.DimHex).Append(">p.").Append(Count(slot.Page + 1)).Append("</color>");
             }
 
             if (slotCount > 0)
@@ -1623,7 +1621,7 @@ namespace GojoSatoruMod.Guide
                 sb.Append("\n\n");
             }
             sb.Append("<size=92%><color=")
-                .Append("#A39EB8").Append('>').Append(MapFooter())
+                .Append(GuideUi.DimHex).Append('>').Append(MapFooter())
                 .Append("</color></size>");
 
             legend.Fill(sb.ToString());
@@ -1967,8 +1965,8 @@ namespace GojoSatoruMod.Guide
             {
                 Screen = new GuideLayout.Box(0f, 0f, area.width, area.height),
                 Scale = scale,
-                CardWidth = 380f * scale,
-                HeaderHeight = withHeader ? 38f * scale : 0f,
+                CardWidth = GuideCardView.Width * scale,
+                HeaderHeight = withHeader ? GuideHeaderView.Height * scale : 0f,
                 Corner = ToBox(JujutsuGuideTargets.Corner(hud, layer)),
                 LeftCorner = ToBox(JujutsuGuideTargets.LeftCorner(hud, layer)),
                 Ceiling = laidCeiling - origin.y - RoofMargin * scale,
@@ -2208,8 +2206,8 @@ namespace GojoSatoruMod.Guide
             if (view == View.Page || view == View.Map)
             {
                 GuideLayout.Box at = result == null ? default : result.Header;
-                float cardWidth = 380f * scale;
-                float height = 38f * scale;
+                float cardWidth = GuideCardView.Width * scale;
+                float height = GuideHeaderView.Height * scale;
                 Rect head;
                 if (!at.Empty)
                 {
@@ -2251,7 +2249,7 @@ namespace GojoSatoruMod.Guide
                 slot.Framed = slot.Rect;
                 brackets[i].Frame(slot.Rect, scale, slot.State == GuideTargetState.Ghost);
 
-                float badgeSize = 16f * scale;
+                float badgeSize = GuideBadgeView.Size * scale;
                 Vector2 badge = GuideBadgeView.Spot(brackets[i].Outer, slot.Rect, badgeSize,
                     blocked, panel);
                 badges[i].Show(badge, scale, Numbers[slot.Number]);

@@ -97,7 +97,7 @@ namespace GojoSatoruMod.States
         {
             get
             {
-                return chanting ? 3.7f : MaximumChargeDuration;
+                return chanting ? GojoChant.PurpleHoldCeiling : MaximumChargeDuration;
             }
         }
 
@@ -173,7 +173,7 @@ namespace GojoSatoruMod.States
                 chantAge += Time.fixedDeltaTime;
             }
 
-            if (chanting && chant == null && chantAge >= 0.3f)
+            if (chanting && chant == null && chantAge >= GojoChant.PurpleFirstLine)
             {
                 chant = GojoChant.Purple();
             }
@@ -267,12 +267,12 @@ namespace GojoSatoruMod.States
         // merge point; after it the single orb grows with the charge.
         private void UpdateChargeVisuals(Single charge)
         {
-            Single powerTier01 = GojoChant.PurpleSizeScale(ChantTier);
+            Single sizeScale = GojoChant.PurpleSizeScale(ChantTier);
 
             Single targetOrbRadius = charge < MergeChargeFraction
                 ? 0.75f
                 : Mathf.Lerp(0.75f, 10.2f, Mathf.InverseLerp(MergeChargeFraction, 1f, charge))
-                    * powerTier01;
+                    * sizeScale;
 
             CalculateChargeAnchors(targetOrbRadius, out Vector3 redHand, out Vector3 blueHand,
                 out Vector3 mergePoint, out Vector3 effectUp);
@@ -413,23 +413,23 @@ namespace GojoSatoruMod.States
                 return;
             }
 
-            Single footprint = 6.8f;
+            Single life = 6.8f;
             gatherSeed = GojoFx.Seed(body.corePosition);
 
-            redSource = GojoFx.Flare("GojoPurpleRedSource", body.corePosition, GojoAssets.Red, footprint, 120f, GojoFxLook.Orb, false);
-            blueSource = GojoFx.Flare("GojoPurpleBlueSource", body.corePosition, GojoAssets.Blue, footprint, -120f, GojoFxLook.OrbPale, false);
-            purpleCore = GojoFx.Flare("GojoPurpleCore", body.corePosition, GojoAssets.Purple, footprint, 65f, GojoFxLook.Orb, false);
+            redSource = GojoFx.Flare("GojoPurpleRedSource", body.corePosition, GojoAssets.Red, life, 120f, GojoFxLook.Orb, false);
+            blueSource = GojoFx.Flare("GojoPurpleBlueSource", body.corePosition, GojoAssets.Blue, life, -120f, GojoFxLook.OrbPale, false);
+            purpleCore = GojoFx.Flare("GojoPurpleCore", body.corePosition, GojoAssets.Purple, life, 65f, GojoFxLook.Orb, false);
             purpleCore?.Set(0.0001f, 0f);
 
             redThread = GojoFx.Shape("GojoPurpleRedThread", body.corePosition,
-                Quaternion.identity, GojoAssets.Red, JujutsuFxLayer.Core, footprint,
+                Quaternion.identity, GojoAssets.Red, JujutsuFxLayer.Core, life,
                 JujutsuFxTextures.Streak);
             blueThread = GojoFx.Shape("GojoPurpleBlueThread", body.corePosition,
-                Quaternion.identity, GojoAssets.Blue, JujutsuFxLayer.Core, footprint,
+                Quaternion.identity, GojoAssets.Blue, JujutsuFxLayer.Core, life,
                 JujutsuFxTextures.Streak);
 
             voidCore = GojoFx.Dark("GojoPurpleVoid", body.corePosition, Quaternion.identity,
-                new Color(0.03f, 0.01f, 0.06f, 1f), footprint, JujutsuFxTextures.Radial);
+                new Color(0.03f, 0.01f, 0.06f, 1f), life, JujutsuFxTextures.Radial);
             if (voidCore != null)
             {
                 GojoFx.Disc(voidCore, gatherSeed + 5);

@@ -200,8 +200,8 @@ public sealed class LapseBlueState : BaseSkillState
         holdTicks++;
 
         var reach = Mathf.Lerp(BaseHoldEffectRadius, MaximumHoldEffectRadius, OverchargeFraction);
-        const float dustEvery = 3; // only every 0.9s
-        if (holdTicks % (int)dustEvery == 0)
+        const int dustEvery = 3; // only every 0.9s
+        if (holdTicks % dustEvery == 0)
         {
             var goal = orbPosition + GojoFx.Axis(aimDirection, Vector3.forward) * (reach * 0.75f);
             JujutsuMotes.Burst(goal, (orbPosition - goal).normalized, GojoAssets.Blue, reach * 0.4f, JujutsuMoteKind.Dust);
@@ -216,12 +216,12 @@ public sealed class LapseBlueState : BaseSkillState
 
     private void BuildOrbVisuals()
     {
-        var maximumCharge = 6.25f;
+        var life = 6.25f;
         orbSeed = GojoFx.Seed(orbPosition);
-        orbFlare = GojoFx.Flare("GojoBlueOrbFlare", orbPosition, GojoAssets.Blue, maximumCharge, -85f, GojoFxLook.OrbPale, false);
-        orbWell = GojoFx.Dark("GojoBlueOrbWell", orbPosition, Quaternion.identity, new Color(0.01f, 0.03f, 0.1f, 1f), maximumCharge, JujutsuFxTextures.Radial);
+        orbFlare = GojoFx.Flare("GojoBlueOrbFlare", orbPosition, GojoAssets.Blue, life, -85f, GojoFxLook.OrbPale, false);
+        orbWell = GojoFx.Dark("GojoBlueOrbWell", orbPosition, Quaternion.identity, new Color(0.01f, 0.03f, 0.1f, 1f), life, JujutsuFxTextures.Radial);
         GojoFx.Disc(orbWell, orbSeed + 3);
-        orbThread = GojoFx.Shape("GojoBlueOrbThread", orbPosition, Quaternion.identity, GojoAssets.Blue, JujutsuFxLayer.Body, maximumCharge, JujutsuFxTextures.Streak);
+        orbThread = GojoFx.Shape("GojoBlueOrbThread", orbPosition, Quaternion.identity, GojoAssets.Blue, JujutsuFxLayer.Body, life, JujutsuFxTextures.Streak);
         DriveOrbVisuals(0f);
     }
 
@@ -347,7 +347,7 @@ public sealed class LapseBlueState : BaseSkillState
         base.characterBody?.GetComponent<GojoOrbSync>()?.ReportResolved("Lapse Blue", controlDistance, base.isAuthority);
         JujutsuSfxAssets.PlayHeavyWhoosh(orbPosition, 0.68f);
         var fieldController = base.characterBody.GetComponent<BlueFieldController>();
-        var strength = damageStat * GojoChant.OutputScale(PaidChantTier, 0.5f);
+        var strength = damageStat * GojoChant.OutputScale(PaidChantTier, GojoChant.MaximumOutputBonus);
         if (fieldController)
         {
             fieldController.Activate(orbPosition, strength, RollCrit(), OverchargeFraction, orbit, PaidChantTier);
