@@ -43,7 +43,7 @@ namespace GojoSatoruMod.Components
             if (hooked)
                 return;
             hooked = true;
-            On.RoR2.CharacterModel.HighlightEquipentDisplay += HighlightEquipentDisplay;
+            On.RoR2.CharacterModel.HighlightEquipmentDisplay += HighlightEquipmentDisplay;
             On.RoR2.CharacterModel.UpdateOverlays += UpdateOverlays;
         }
 
@@ -171,8 +171,8 @@ namespace GojoSatoruMod.Components
             return false;
         }
 
-        private static void HighlightEquipentDisplay(
-            On.RoR2.CharacterModel.orig_HighlightEquipentDisplay original,
+        private static void HighlightEquipmentDisplay(
+            On.RoR2.CharacterModel.orig_HighlightEquipmentDisplay original,
             CharacterModel self,
             EquipmentIndex equipmentIndex)
         {

@@ -12,13 +12,13 @@ namespace On.RoR2
             orig_UpdateOverlays chain = updateOverlays.Chain(original, (hook, next) => (global::RoR2.CharacterModel a0) => hook(next, a0));
             chain(self);
         }
-        public delegate void orig_HighlightEquipentDisplay(global::RoR2.CharacterModel self, global::RoR2.EquipmentIndex equipmentIndex);
-        public delegate void hook_HighlightEquipentDisplay(orig_HighlightEquipentDisplay orig, global::RoR2.CharacterModel self, global::RoR2.EquipmentIndex equipmentIndex);
-        internal static readonly global::On.HookList<hook_HighlightEquipentDisplay, orig_HighlightEquipentDisplay> highlightEquipentDisplay = new global::On.HookList<hook_HighlightEquipentDisplay, orig_HighlightEquipentDisplay>();
-        public static event hook_HighlightEquipentDisplay HighlightEquipentDisplay { add => highlightEquipentDisplay.Add(value); remove => highlightEquipentDisplay.Remove(value); }
-        internal static void RunHighlightEquipentDisplay(orig_HighlightEquipentDisplay original, global::RoR2.CharacterModel self, global::RoR2.EquipmentIndex equipmentIndex)
+        public delegate void orig_HighlightEquipmentDisplay(global::RoR2.CharacterModel self, global::RoR2.EquipmentIndex equipmentIndex);
+        public delegate void hook_HighlightEquipmentDisplay(orig_HighlightEquipmentDisplay orig, global::RoR2.CharacterModel self, global::RoR2.EquipmentIndex equipmentIndex);
+        internal static readonly global::On.HookList<hook_HighlightEquipmentDisplay, orig_HighlightEquipmentDisplay> highlightEquipmentDisplay = new global::On.HookList<hook_HighlightEquipmentDisplay, orig_HighlightEquipmentDisplay>();
+        public static event hook_HighlightEquipmentDisplay HighlightEquipmentDisplay { add => highlightEquipmentDisplay.Add(value); remove => highlightEquipmentDisplay.Remove(value); }
+        internal static void RunHighlightEquipmentDisplay(orig_HighlightEquipmentDisplay original, global::RoR2.CharacterModel self, global::RoR2.EquipmentIndex equipmentIndex)
         {
-            orig_HighlightEquipentDisplay chain = highlightEquipentDisplay.Chain(original, (hook, next) => (global::RoR2.CharacterModel a0, global::RoR2.EquipmentIndex a1) => hook(next, a0, a1));
+            orig_HighlightEquipmentDisplay chain = highlightEquipmentDisplay.Chain(original, (hook, next) => (global::RoR2.CharacterModel a0, global::RoR2.EquipmentIndex a1) => hook(next, a0, a1));
             chain(self, equipmentIndex);
         }
     }

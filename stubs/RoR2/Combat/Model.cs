@@ -274,7 +274,7 @@ namespace RoR2
                 if (group.rules != null)
                     foreach (ItemDisplayRule rule in group.rules) InstantiateDisplay(rule, ItemIndex.None, newEquipmentIndex);
             }
-            HighlightEquipentDisplay(newEquipmentIndex);
+            HighlightEquipmentDisplay(newEquipmentIndex);
         }
 
         private void InstantiateDisplay(ItemDisplayRule rule, ItemIndex itemIndex, EquipmentIndex equipmentIndex)
@@ -290,10 +290,10 @@ namespace RoR2
             parentedPrefabDisplays.Add(new ParentedPrefabDisplay { itemIndex = itemIndex, equipmentIndex = equipmentIndex, instance = instance, itemDisplayRule = rule });
         }
 
-        public void HighlightEquipentDisplay(EquipmentIndex equipmentIndex)
-            => On.RoR2.CharacterModel.RunHighlightEquipentDisplay((s, e) => s.HighlightEquipentDisplayOwn(e), this, equipmentIndex);
+        public void HighlightEquipmentDisplay(EquipmentIndex equipmentIndex)
+            => On.RoR2.CharacterModel.RunHighlightEquipmentDisplay((s, e) => s.HighlightEquipmentDisplayOwn(e), this, equipmentIndex);
 
-        private void HighlightEquipentDisplayOwn(EquipmentIndex equipmentIndex)
+        private void HighlightEquipmentDisplayOwn(EquipmentIndex equipmentIndex)
         {
             foreach (ParentedPrefabDisplay display in parentedPrefabDisplays)
                 if (display.instance && display.equipmentIndex == equipmentIndex) display.instance.SetActive(true);
