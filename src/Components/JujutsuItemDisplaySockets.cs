@@ -540,7 +540,7 @@ namespace GojoSatoruMod.Components
         {
             up = (torsoTop - hips).normalized;
             forward = Vector3.ProjectOnPlane(rootForward, up);
-            if (up.sqrMagnitude < HeadPlausibility || forward.sqrMagnitude < 1e-8f)
+            if (up.sqrMagnitude < 0.5f || forward.sqrMagnitude < 1e-8f)
             {
                 forward = Vector3.forward;
                 right = Vector3.right;
