@@ -771,7 +771,7 @@ namespace GojoSatoruMod.Components
                 float top = headBone ? headBone.position.y - body.footPosition.y : 0f;
 
                 // A head within a tenth of a metre of the feet is not a usable head.
-                if (top <= ReductionPerTurn)
+                if (top <= 0.10f)
                 {
                     headBone = null;
                     top = 0f;
@@ -779,7 +779,7 @@ namespace GojoSatoruMod.Components
 
                 ridesHead = headBone;
                 gap = top * (CrownOverHead - 1f) + Clearance;
-                lift = core > ReductionPerTurn
+                lift = core > 0.10f
                     ? core * CoreToCrown + Clearance
                     : FallbackLift;
 
