@@ -149,7 +149,7 @@ namespace GojoSatoruMod.Components
                 }
             }
             Debug.Log(
-                "  24 destinations tried: " + (MostTeleportsReported - refused) + " taken as asked, " +
+                "  24 destinations tried: " + (24 - refused) + " taken as asked, " +
                 refused + " refused, " + overRefused + " of those with nowhere to go. " +
                 "On open ground almost all should be taken; if most are refused standing in a field, the solver is broken again.");
             Debug.Log("jujutsu_selftest: network traffic so far");
