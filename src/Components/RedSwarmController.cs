@@ -344,7 +344,7 @@ namespace GojoSatoruMod.Components
             GojoShape front = GojoFx.Shape("GojoRedSwarmBurst", at, Quaternion.identity, crimson, JujutsuFxLayer.Core, 0.34f);
             if (front == null)
                 return;
-            const float baseRim = BurstWeight;
+            const float baseRim = 0.24f;
             JujutsuFxSequence.Run(0.34f)
                 .While(t =>
                 {
