@@ -45,7 +45,7 @@ namespace GojoSatoruMod.Visuals
             for (int i = 0; i < Cracks; i++)
             {
                 float angle = (float)i / Cracks * Mathf.PI + UnityEngine.Random.value * 0.4f;
-                crackDirections[i] = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle) * CoreWhiten, 0f).normalized;
+                crackDirections[i] = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle) * 0.35f, 0f).normalized;
                 JujutsuFxLayer layer = Layers[i % Layers.Length];
                 crackSkins[i] = MakeSkin(
                     "matGojoStrikeCrack" + i,
@@ -95,8 +95,8 @@ namespace GojoSatoruMod.Visuals
                 if (!cracks[i] || !crackMeshes[i])
                     continue;
 
-                float across = size * Mathf.Lerp(CoreWhiten, 1.6f, open);
-                halfWidth = size * 0.2f * Mathf.Lerp(1f, CoreWhiten, JujutsuEase.OutCubic(t));
+                float across = size * Mathf.Lerp(0.35f, 1.6f, open);
+                halfWidth = size * 0.2f * Mathf.Lerp(1f, 0.35f, JujutsuEase.OutCubic(t));
 
                 Vector3 axis = crackDirections[i];
                 Vector3 normal = new Vector3(-axis.y, axis.x, 0f).normalized;
