@@ -67,7 +67,7 @@ namespace GojoSatoruMod.Visuals
             Build();
             Lay();
             nextLayAt = Relay;
-            JujutsuFxLights.Flash(gameObject, Crimson, 7f, Mathf.Clamp(span * 2.2f, 6f, 26f), CoreWhiten);
+            JujutsuFxLights.Flash(gameObject, Crimson, 7f, Mathf.Clamp(span * 2.2f, 6f, 26f), 0.35f);
         }
 
         private void Build()
