@@ -184,7 +184,7 @@ namespace GojoSatoruMod.Visuals
             float half = radius * Mathf.Lerp(0.22f, 0.05f, hold);
             JujutsuFxMesh.Ring(skirtMesh,
                 Mathf.Max(0.02f, skirtRadius - half),
-                Mathf.Max(0.04f, skirtRadius + half * CoreWhiten),
+                Mathf.Max(0.04f, skirtRadius + half * 0.35f),
                 new Color(1f, 1f, 1f, 0f), new Color(1f, 1f, 1f, 1f), new Color(1f, 1f, 1f, 0.08f),
                 SkirtSegments, 0.42f, GetInstanceID(), skirtLift);
             skirtSkin.Envelope(Mathf.Min(JujutsuEase.OutQuint(Mathf.Clamp01(t * 9f)),
@@ -204,7 +204,7 @@ namespace GojoSatoruMod.Visuals
                     float scale = 1f + i * 0.85f;
                     float span = radius * Mathf.Lerp(0.55f, 0.09f, swell) * scale;
                     flares[i].localScale = Vector3.one * Mathf.Max(0.001f, span * flicker);
-                    flareSkins[i].Envelope(Mathf.Lerp(CoreWhiten, 1f, swell) * fade);
+                    flareSkins[i].Envelope(Mathf.Lerp(0.35f, 1f, swell) * fade);
                 }
         }
     }
