@@ -166,7 +166,7 @@ namespace GojoSatoruMod.Visuals
             age += Time.deltaTime;
 
             float t = Phase;
-            float open = JujutsuEase.OutBack(t, seal ? 0.18f : CoreWhiten);
+            float open = JujutsuEase.OutBack(t, seal ? 0.18f : 0.35f);
             ringRadius = Mathf.LerpUnclamped(fromRadius, toRadius, open);
 
             float fade = seal ? JujutsuEase.Snap(t, 0.20f) : 1f - JujutsuEase.InQuad(t);
