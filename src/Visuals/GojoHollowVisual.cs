@@ -123,7 +123,7 @@ namespace GojoSatoruMod.Visuals
                 {
                     float along = p / (float)(ArcPoints - 1);
                     Vector3 direction = Vector3.Slerp(start, end, along).normalized;
-                    float jitter = p == 0 || p == ArcPoints - 1 ? 0f : Random.Range(-0.16f, -(-GatherShare));
+                    float jitter = p == 0 || p == ArcPoints - 1 ? 0f : Random.Range(-0.16f, 0.22f);
                     arc.SetPosition(p, direction * (0.72f + jitter));
                 }
             }
@@ -233,7 +233,7 @@ namespace GojoSatoruMod.Visuals
 
                 float lit = JujutsuEase.Snap(Mathf.Clamp01((age - arcBirths[i]) / ArcInterval), 0.3f);
                 float opacity = lit * held;
-                arc.startColor = new Color(1f, 1f, 1f, opacity * CoreWhiten);
+                arc.startColor = new Color(1f, 1f, 1f, opacity * 0.35f);
                 arc.endColor = new Color(1f, 1f, 1f, opacity);
                 arc.widthMultiplier = size * Mathf.Lerp(0.03f, 0.075f, (i % Layers.Length) / 2f);
 
