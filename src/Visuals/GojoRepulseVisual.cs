@@ -92,7 +92,7 @@ namespace GojoSatoruMod.Visuals
         void BuildCone()
         {
             Color coneTint = colour;
-            coneTint.a = ShowstopperWeight;
+            coneTint.a = 0.85f;
             coneSkin = MakeSkin("matGojoRepulseCone", coneTint, JujutsuFxLayer.Core, null);
             cone = MakeMeshChild("RepulseCone", coneSkin.Material, upright: false, out coneMesh);
             JujutsuFxMesh.Cone(coneMesh, 1f, 1f, new Color(1f, 1f, 1f, 0.95f), new Color(1f, 1f, 1f, 0f),
@@ -133,7 +133,7 @@ namespace GojoSatoruMod.Visuals
                     JujutsuMoteKind.Spark, Mathf.RoundToInt(Mathf.Lerp(8f, 34f, level))))
                 .AtSeconds(0.18f, () =>
                 {
-                    if (level < CoreWhiten)
+                    if (level < 0.35f)
                         return;
                     JujutsuFxDebris.Throw(floor, Vector3.up, tint, span * 0.6f,
                         Mathf.RoundToInt(Mathf.Lerp(5f, 26f, level)), 0f, 0.95f);
@@ -146,7 +146,7 @@ namespace GojoSatoruMod.Visuals
                         JujutsuMotes.Burst(floor, Vector3.up, tint, span * 0.8f,
                             JujutsuMoteKind.Smoke, 0);
                     if (level >= 0.72f)
-                        JujutsuFxScorch.Mark(floor, tint, span * ShowstopperWeight,
+                        JujutsuFxScorch.Mark(floor, tint, span * 0.85f,
                             Mathf.Lerp(8f, 22f, level), dark: true);
                 });
         }
@@ -157,7 +157,7 @@ namespace GojoSatoruMod.Visuals
             if (visibility > 0.05f)
             {
                 Color flash = Color.Lerp(tint, Color.white, 0.72f);
-                flash.a = Mathf.Lerp(CoreWhiten, 0.95f, level) * visibility;
+                flash.a = Mathf.Lerp(0.35f, 0.95f, level) * visibility;
                 JujutsuFxScreen.Flash(flash, 0.26f);
             }
 
@@ -251,7 +251,7 @@ namespace GojoSatoruMod.Visuals
                     continue;
                 float stretch = 1f + i * 0.9f;
                 flares[i].localScale = Vector3.one * Mathf.Max(0.001f, radius * stretch *
-                    Mathf.Lerp(CoreWhiten, 1.15f, bloom) * Mathf.Lerp(0.55f, 1f, outfade));
+                    Mathf.Lerp(0.35f, 1.15f, bloom) * Mathf.Lerp(0.55f, 1f, outfade));
                 flareSkins[i].Envelope(outfade);
             }
         }
