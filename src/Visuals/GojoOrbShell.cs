@@ -163,13 +163,13 @@ namespace GojoSatoruMod.Visuals
                 switch (style)
                 {
                     case GojoTechniqueStyle.Blue:
-                        tongueDrift[i] = -sign * Random.Range(CoreWhiten, 0.6f);
+                        tongueDrift[i] = -sign * Random.Range(0.35f, 0.6f);
                         break;
                     case GojoTechniqueStyle.Purple:
                         tongueDrift[i] = (i % 2 == 0 ? 1f : -1f) * Random.Range(0.3f, 0.5f);
                         break;
                     default:
-                        tongueDrift[i] = sign * Random.Range(CoreWhiten, 0.6f);
+                        tongueDrift[i] = sign * Random.Range(0.35f, 0.6f);
                         break;
                 }
             }
@@ -212,7 +212,7 @@ namespace GojoSatoruMod.Visuals
             boltBirths[index] = age;
 
             Vector3 root = Random.onUnitSphere;
-            Vector3 tip = Vector3.Slerp(root, Random.onUnitSphere, Random.Range(CoreWhiten, 0.7f));
+            Vector3 tip = Vector3.Slerp(root, Random.onUnitSphere, Random.Range(0.35f, 0.7f));
             float reach = Random.Range(1.3f, 2.6f);
 
             for (int i = 0; i < BoltPoints; i++)
@@ -361,7 +361,7 @@ namespace GojoSatoruMod.Visuals
                         break;
                 }
 
-                fork.widthMultiplier = lossyScale * Random.Range(FlickerInterval, 0.11f);
+                fork.widthMultiplier = lossyScale * Random.Range(0.045f, 0.11f);
             }
         }
 
