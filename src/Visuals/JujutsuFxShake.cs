@@ -45,7 +45,7 @@ namespace GojoSatoruMod.Visuals
 
         internal static void Detonation(Vector3 position, float radius)
         {
-            Play(position, 3.4f, FailureRest, 0.42f, Mathf.Max(FailureRest, radius * 1.4f), true, StrikePhase);
+            Play(position, 3.4f, 20f, 0.42f, Mathf.Max(20f, radius * 1.4f), true, StrikePhase);
         }
 
         internal static void Domain(Vector3 position, float radius)
