@@ -216,9 +216,9 @@ namespace GojoSatoruMod.Visuals
                 additiveFallbackLogged = true;
                 Plugin.Log?.LogInfo("scorch: no alpha-blended shader burns=additive-stain look=faint-glow");
             }
-            baseColour = Color.Lerp(colour, Color.black, RimBand);
+            baseColour = Color.Lerp(colour, Color.black, 0.55f);
             baseColour.a = colour.a * 0.35f;
-            glow = RimBand;
+            glow = 0.55f;
             return JujutsuFxMaterials.CreateLineMaterial(
                 "matJujutsuScorchStain", baseColour, glow, JujutsuFxTextures.Scorch);
         }
