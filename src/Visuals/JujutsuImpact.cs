@@ -67,7 +67,7 @@ namespace GojoSatoruMod.Visuals
                 Vector3 aim = Axis(direction, Vector3.up);
                 Color tint = Opaque(colour);
                 Color bright = Whitened(tint, weight);
-                float span = Mathf.Lerp(ConeWeight, SmokeWeight, weight);
+                float span = Mathf.Lerp(0.20f, 0.55f, weight);
                 float peak = radius * Mathf.Lerp(0.9f, 1.7f, weight);
                 int salt = Seed(position);
                 int segments = RingSegments(radius);
@@ -223,11 +223,11 @@ namespace GojoSatoruMod.Visuals
                         JujutsuMotes.Burst(position + aim * (length * 0.3f), aim, tint, width * 4f,
                             JujutsuMoteKind.Spark, Sparks(weight, 5f, 26f));
                         JujutsuFxDebris.Throw(position + aim * (length * 0.25f), aim, tint, width * 3f,
-                            Pieces(weight, 3f, 12f), 0f, DebrisWeight);
+                            Pieces(weight, 3f, 12f), 0f, 0.35f);
                     })
                     .At(AftermathShare, () =>
                     {
-                        Scar(position + aim * (length * FlareShare), tint, length * 0.25f, weight);
+                        Scar(position + aim * (length * 0.40f), tint, length * 0.25f, weight);
                     });
             }
             catch (Exception exception)
@@ -262,7 +262,7 @@ namespace GojoSatoruMod.Visuals
                 }
 
                 Vector3 axis = Axis(normal, Vector3.up);
-                float reach = Mathf.Clamp(radius * 0.5f, FlareShare, SurfaceAlwaysRadius);
+                float reach = Mathf.Clamp(radius * 0.5f, 0.40f, SurfaceAlwaysRadius);
 
                 if (!Probe(position, axis, reach, out RaycastHit hit))
                 {
@@ -286,7 +286,7 @@ namespace GojoSatoruMod.Visuals
 
                 Stamp(prefab, hit.point, hit.normal, transmit);
 
-                int extra = Mathf.Clamp(Mathf.RoundToInt(radius * DebrisWeight) - 1, 0, MaximumStamps - 1);
+                int extra = Mathf.Clamp(Mathf.RoundToInt(radius * 0.35f) - 1, 0, MaximumStamps - 1);
                 if (extra <= 0)
                 {
                     return;
@@ -340,8 +340,8 @@ namespace GojoSatoruMod.Visuals
                 return;
             }
 
-            JujutsuFxLights.Borrow(position, Color.Lerp(colour, Color.white, DebrisWeight),
-                Mathf.Lerp(3f, 13f, weight), Mathf.Clamp(radius * 2.6f, 3f, 45f), Mathf.Lerp(0.06f, MinimumRadius, weight));
+            JujutsuFxLights.Borrow(position, Color.Lerp(colour, Color.white, 0.35f),
+                Mathf.Lerp(3f, 13f, weight), Mathf.Clamp(radius * 2.6f, 3f, 45f), Mathf.Lerp(0.06f, 0.15f, weight));
         }
 
         private static Shape MakeFlare(Vector3 position, Color colour, float peak, float weight, float life)
@@ -352,7 +352,7 @@ namespace GojoSatoruMod.Visuals
             }
 
             GameObject item = JujutsuPrimitives.Flare("JujutsuImpactFlare", position, colour,
-                Mathf.Max(SurfaceInterval, peak), Mathf.Lerp(40f, 140f, weight));
+                Mathf.Max(0.05f, peak), Mathf.Lerp(40f, 140f, weight));
             if (!item)
             {
                 return null;
@@ -390,10 +390,10 @@ namespace GojoSatoruMod.Visuals
 
             float span = JujutsuEase.Window(time, ReleaseShare, 1f);
             float reach = radius * JujutsuEase.OutExpo(span);
-            float width = radius * Mathf.Lerp(AftermathShare, 0.08f, JujutsuEase.OutCubic(span));
+            float width = radius * Mathf.Lerp(0.34f, 0.08f, JujutsuEase.OutCubic(span));
 
-            JujutsuFxMesh.Ring(wave.Mesh, Mathf.Max(0.01f, reach - width), Mathf.Max(0.02f, reach + width * FlareShare),
-                RingInner, RingMiddle, RingOuter, segments, FlareShare, salt);
+            JujutsuFxMesh.Ring(wave.Mesh, Mathf.Max(0.01f, reach - width), Mathf.Max(0.02f, reach + width * 0.40f),
+                RingInner, RingMiddle, RingOuter, segments, 0.40f, salt);
 
             wave.Envelope(JujutsuEase.Snap(span, 0.1f));
         }
@@ -405,7 +405,7 @@ namespace GojoSatoruMod.Visuals
                 return;
             }
 
-            JujutsuFxMesh.Cone(front.Mesh, 1f, 1f, ConeCore, ConeRim, ConeSegments(radius), CutOpenShare, salt + 7);
+            JujutsuFxMesh.Cone(front.Mesh, 1f, 1f, ConeCore, ConeRim, ConeSegments(radius), 0.28f, salt + 7);
         }
 
         private static void GrowCone(Shape front, float radius, float time)
@@ -431,7 +431,7 @@ namespace GojoSatoruMod.Visuals
             }
 
             float reach = Mathf.Max(0.06f, JujutsuEase.OutExpo(JujutsuEase.Window(time, 0f, CutOpenShare)));
-            float span = Mathf.Max(SurfaceInterval, length * reach);
+            float span = Mathf.Max(0.05f, length * reach);
 
             cutWidth = width * Mathf.Lerp(1f, 0.3f, JujutsuEase.OutCubic(time));
             cutPath.Clear();
@@ -439,7 +439,7 @@ namespace GojoSatoruMod.Visuals
             for (int index = 0; index <= points; index++)
             {
                 float along = index / (float)points;
-                float side = Mathf.Sin(along * Mathf.PI) * span * SurfaceInterval;
+                float side = Mathf.Sin(along * Mathf.PI) * span * 0.05f;
                 cutPath.Add(aim * (along * span) + across * side);
             }
 
@@ -455,7 +455,7 @@ namespace GojoSatoruMod.Visuals
                 return;
             }
 
-            JujutsuFxScorch.Mark(position, colour, radius, Mathf.Lerp(7f, FailureRest, weight), true);
+            JujutsuFxScorch.Mark(position, colour, radius, Mathf.Lerp(7f, 20f, weight), true);
         }
 
         private static Shape Build(string name, Vector3 position, Quaternion rotation, Color tint, float glow, float life,
@@ -615,14 +615,14 @@ namespace GojoSatoruMod.Visuals
 
         private static Color Whitened(Color colour)
         {
-            Color bright = Color.Lerp(colour, Color.white, MarkWeight);
+            Color bright = Color.Lerp(colour, Color.white, 0.72f);
             bright.a = 1f;
             return bright;
         }
 
         private static Color Whitened(Color colour, float weight)
         {
-            Color bright = Color.Lerp(colour, Color.white, Mathf.Lerp(0.3f, MarkWeight, weight));
+            Color bright = Color.Lerp(colour, Color.white, Mathf.Lerp(0.3f, 0.72f, weight));
             bright.a = 1f;
             return bright;
         }
