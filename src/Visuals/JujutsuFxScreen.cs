@@ -455,7 +455,7 @@ namespace GojoSatoruMod.Visuals
                     var v = (y + 0.5f) / size - 0.5f;
                     var p = Mathf.Sqrt(u * u + v * v) * 2f;
                     // A slight angular warp so the boundary is not a perfect ring.
-                    var warp = HoldSeconds * Mathf.Sin(Mathf.Atan2(v, u) * 3f + MaximumFlashPeak);
+                    var warp = 0.05f * Mathf.Sin(Mathf.Atan2(v, u) * 3f + 0.6f);
                     var a = JujutsuEase.InQuad(JujutsuEase.Window(p + warp, 0.55f, 1.3f));
                     // White texels; the darkening is carried in the alpha.
                     var v8 = (byte)Mathf.RoundToInt(Mathf.Clamp01(a) * 255f);
