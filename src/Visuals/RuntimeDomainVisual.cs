@@ -135,7 +135,7 @@ namespace GojoSatoruMod.Visuals
                 Vector2 disc = UnityEngine.Random.insideUnitCircle * (radius * 0.92f);
                 fallAxes[i] = new Vector3(disc.x, 0f, disc.y);
                 fallOffsets[i] = UnityEngine.Random.value;
-                fallSpeeds[i] = UnityEngine.Random.Range(SealSeconds, 1.5f);
+                fallSpeeds[i] = UnityEngine.Random.Range(0.7f, 1.5f);
                 falls[i] = MakeLine("DomainFall_" + i, fallSkins[i % fallSkins.Length].Material, 2);
                 falls[i].widthMultiplier = radius * 0.012f;
             }
@@ -247,7 +247,7 @@ namespace GojoSatoruMod.Visuals
             UpdateRim(alpha, sealIn, close);
             UpdateFalls(alpha, close);
             for (int i = 0; i < fallSkins.Length; i++) fallSkins[i].Envelope(alpha);
-            starSkin.Envelope(alpha * JujutsuEase.FlickerScaled(age, SealSeconds, 2.4f));
+            starSkin.Envelope(alpha * JujutsuEase.FlickerScaled(age, 0.7f, 2.4f));
             if (domainLight != null) domainLight.intensity = (lightIntensity + JujutsuEase.Flicker(age, 6f) * 0.9f) * alpha;
             if (age >= duration) Destroy(gameObject);
         }
@@ -274,7 +274,7 @@ namespace GojoSatoruMod.Visuals
                     (7f - i * 3f) * Time.deltaTime, 0f, Space.Self);
                 float depth = 1f + i * 0.35f;
                 float seal = Mathf.LerpUnclamped(2.4f + i * 0.5f, 1f, Mathf.Clamp01(closing * depth));
-                float opening = 1f + open * (OpenSeconds + i * 0.4f);
+                float opening = 1f + open * (1.6f + i * 0.4f);
                 float nominal = radius * (1.98f - i * 0.22f);
                 shells[i].localScale = Vector3.one * Mathf.Max(0.1f, nominal * seal * opening);
                 shellSkins[i].Envelope(alpha);
@@ -304,14 +304,14 @@ namespace GojoSatoruMod.Visuals
                 if (fall == null) continue;
                 float life = Mathf.Repeat(fallOffsets[i] + age * fallSpeeds[i] / FallSeconds, 1f);
                 float head = Mathf.Lerp(from, to, JujutsuEase.InQuad(life));
-                float tail = head + radius * FallLength * Mathf.Lerp(0.5f, OpenSeconds, life);
+                float tail = head + radius * FallLength * Mathf.Lerp(0.5f, 1.6f, life);
                 Vector3 axis = fallAxes[i];
                 fall.SetPosition(0, new Vector3(axis.x, tail, axis.z));
                 fall.SetPosition(1, new Vector3(axis.x, head, axis.z));
                 float visible = Mathf.Clamp01(Mathf.Min(new[] { life / 0.12f, (1f - life) / 0.12f, 1f }));
                 fall.startColor = new Color(1f, 1f, 1f, visible * 0.1f);
                 fall.endColor = new Color(1f, 1f, 1f, visible);
-                fall.widthMultiplier = radius * 0.012f * alpha * visible * (1f - open * SealSeconds);
+                fall.widthMultiplier = radius * 0.012f * alpha * visible * (1f - open * 0.7f);
             }
         }
 
