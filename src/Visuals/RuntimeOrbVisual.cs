@@ -259,7 +259,7 @@ namespace GojoSatoruMod.Visuals
 
             if (grew)
             {
-                JujutsuFxLights.Borrow(at, Color.Lerp(color, Color.white, 0.45f), Mathf.Clamp(magnitude * HaloSpread, 4f, CorridorSpacing), Mathf.Clamp(magnitude * 3f, 4f, 40f), Mathf.Clamp(duration, 0.06f, 0.16f));
+                JujutsuFxLights.Borrow(at, Color.Lerp(color, Color.white, 0.45f), Mathf.Clamp(magnitude * 2.2f, 4f, 14f), Mathf.Clamp(magnitude * 3f, 4f, 40f), Mathf.Clamp(duration, 0.06f, 0.16f));
                 JujutsuMotes.Burst(at, Vector3.up, color, magnitude, JujutsuMoteKind.Spark, Mathf.Clamp(Mathf.RoundToInt(magnitude * 9f), 8, 34));
                 JujutsuMotes.Burst(at, Vector3.up, color, magnitude, JujutsuMoteKind.Ember);
             }
@@ -374,7 +374,7 @@ namespace GojoSatoruMod.Visuals
                 return;
 
             marks++;
-            JujutsuFxScorch.Mark(hit.point, color, Mathf.Clamp(radius * 1.6f, 2f, 12f), CorridorSpacing, true);
+            JujutsuFxScorch.Mark(hit.point, color, Mathf.Clamp(radius * 1.6f, 2f, 12f), 14f, true);
             JujutsuImpact.Surface(hit.point, hit.normal, radius, false);
             JujutsuMotes.Burst(hit.point, Vector3.up, color, radius, JujutsuMoteKind.Dust);
         }
