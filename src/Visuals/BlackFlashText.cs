@@ -102,7 +102,7 @@ namespace GojoSatoruMod.Visuals
         {
             origin = transform.position;
             TMP_FontAsset font = FindFont();
-            halo = CreateLayer(font, new Color(1f, 0.42f, 0.5f, 0.55f), new Vector3(ShakeSeconds, -0.07f, 0.02f), 1.14f);
+            halo = CreateLayer(font, new Color(1f, 0.42f, 0.5f, 0.55f), new Vector3(0.09f, -0.07f, 0.02f), 1.14f);
             edge = CreateLayer(font, new Color(0.86f, 0.05f, 0.12f, 1f), new Vector3(0.05f, -0.04f, 0.01f), 1.06f);
             front = CreateLayer(font, new Color(0.03f, 0f, 0.04f, 1f), Vector3.zero, 1f);
             Land();
