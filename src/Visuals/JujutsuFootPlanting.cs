@@ -145,7 +145,7 @@ namespace GojoSatoruMod.Visuals
             // The drop is half the gap, bounded by the fixed cap and a quarter of the
             // longer leg.
             var drop = -Mathf.Min(gap * 0.5f,
-                Mathf.Min(MaxPelvisDrop, legLength * KneeSideShare * MaxReachShare)) * Applied;
+                Mathf.Min(MaxPelvisDrop, legLength * 0.5f * MaxReachShare)) * Applied;
 
             LiftDrop();
             undroppedLocal = hips.localPosition;
