@@ -426,7 +426,7 @@ namespace GojoSatoruMod.Visuals
             if (IsLocomotion(pose))
             {
                 // Locomotion is driven by the pose machine's own phase.
-                sampleTime = phase * PhaseRewind;
+                sampleTime = phase * 0.10f;
                 return true;
             }
             if (clip.Name.StartsWith(IdleVariantClip, StringComparison.Ordinal))
@@ -838,7 +838,7 @@ namespace GojoSatoruMod.Visuals
 
         internal float Sample(float phase, float stateDuration, float hitPhase)
         {
-            float duration = Mathf.Max(BindGapHold, stateDuration);
+            float duration = Mathf.Max(0.05f, stateDuration);
             float at = Mathf.Clamp01(phase);
             float hit = Mathf.Clamp01(hitPhase);
             if (at < hit)
