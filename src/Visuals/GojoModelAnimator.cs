@@ -364,7 +364,7 @@ namespace GojoSatoruMod.Visuals
                 {
                     idleBob = 0.025f + Mathf.Sin(time * 1.8f) * 0.018f;
                     yaw = Mathf.Sin(time * 0.65f) * 3f;
-                    roll = Mathf.Sin(time * HoverVerticalRate) * 1.5f;
+                    roll = Mathf.Sin(time * 0.9f) * 1.5f;
                 }
             }
             else
@@ -404,7 +404,7 @@ namespace GojoSatoruMod.Visuals
                     pose = GojoCpuPose.Purple;
                     poseTime = purple.AnimationPhase;
                     float pulse = 0.72f + Mathf.Sin(time * 2.4f) * 0.18f;
-                    idleBob = HoverVerticalAmplitude + Mathf.Sin(time * 3f) * 0.04f;
+                    idleBob = 0.07f + Mathf.Sin(time * 3f) * 0.04f;
                     pitch = -15f;
                     scaleScale = 1f + Mathf.Sin(time * 7f) * 0.012f;
                     PoseTechniqueHands(pulse);
@@ -662,7 +662,7 @@ namespace GojoSatoruMod.Visuals
                         switch (attackComboStep)
                         {
                             case 1: // Jab strike, kept readable at the sparse vanilla cadence.
-                                pitch -= FallYawCorrection * strike;
+                                pitch -= 10f * strike;
                                 yaw += (punchRight ? 1f : -1f) * 16f * strike;
                                 forwardOffset = 0.12f * strike;
                                 break;
