@@ -361,7 +361,7 @@ namespace GojoSatoruMod.Visuals
 
             Color coreTint = Layer(colour, JujutsuFxLayer.Core, out float coreGlow);
             Add(parent, into, "CutCore", Stroke, coreTint, coreGlow, 0.26f,
-                ThinWidth, 0f, 0.99f, SukunaCutFade.Edge, blended: false);
+                0.1f, 0f, 0.99f, SukunaCutFade.Edge, blended: false);
             if (into.Count >= allowed)
             {
                 return;
