@@ -315,7 +315,7 @@ namespace GojoSatoruMod.States
                 GojoFx.Ring(shell, width, thick, segments, seed);
                 shell?.Envelope(Visuals.JujutsuEase.Snap(t, 0.1f));
 
-                flash?.Set(span * Mathf.Lerp(LaunchLift, 0.8f, Visuals.JujutsuEase.OutQuint(Mathf.Clamp01(t * 6f))),
+                flash?.Set(span * Mathf.Lerp(0.4f, 0.8f, Visuals.JujutsuEase.OutQuint(Mathf.Clamp01(t * 6f))),
                     Visuals.JujutsuEase.Snap(t, 0.12f));
             };
             held(0f);
@@ -359,7 +359,7 @@ namespace GojoSatoruMod.States
                 {
                     // Stretched over the stretch of path he just covered.
                     GojoFx.Ribbon(streak, from, now, width * Mathf.Lerp(1f, 0.15f, Visuals.JujutsuEase.OutCubic(t)), 0f, 6);
-                    streak.Envelope(Visuals.JujutsuEase.Snap(t, Recovery));
+                    streak.Envelope(Visuals.JujutsuEase.Snap(t, 0.18f));
                 })
                 .Then(() => streak.Dismiss());
         }
@@ -400,7 +400,7 @@ namespace GojoSatoruMod.States
             float unit       = Visuals.JujutsuFxScale.Weight(BlastImpact);
             float span       = Mathf.Max(BlastRadius, Visuals.JujutsuFxScale.Of(caster, 3f));
 
-            float intensity  = Mathf.Lerp(LaunchLift, 0.75f, unit);
+            float intensity  = Mathf.Lerp(0.4f, 0.75f, unit);
 
             int seed         = GojoFx.Seed(centre);
             int segments     = GojoFx.Segments(span);
@@ -522,7 +522,7 @@ namespace GojoSatoruMod.States
             }
 
             Vector3 at  = body.corePosition;
-            float full  = Visuals.JujutsuFxScale.Of(body, BackGap);
+            float full  = Visuals.JujutsuFxScale.Of(body, 2.6f);
 
             // Enough damage to kill outright, ignoring armor and block.
             GojoDamageUtility.ApplyDamage(attackerObject, health, health.combinedHealth + 1f, Vector3.zero, false,
