@@ -85,7 +85,7 @@ namespace GojoSatoruMod.States
                 case 1:
                     duration = 0.58f;
                     damageCoefficient = MiddleDamage;
-                    hitRadius = MiddleDamage;
+                    hitRadius = 3.2f;
                     hitForce = 700f;
                     verticalForce = 0f;
                     stepDistance = 0.6f;
