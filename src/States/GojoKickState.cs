@@ -189,7 +189,7 @@ namespace GojoSatoruMod.States
             JujutsuFxLights.Borrow(centre + Vector3.up * 0.6f,
                 Color.Lerp(colour, Color.white, 0.4f),
                 Mathf.Lerp(5f, 12f, weight),
-                Mathf.Clamp(span * TurnDistance, 4f, 30f),
+                Mathf.Clamp(span * 2.6f, 4f, 30f),
                 0.11f);
             JujutsuFxHitStop.Hold(body, 0.05f);
 
