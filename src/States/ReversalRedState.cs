@@ -177,7 +177,7 @@ namespace GojoSatoruMod.States
                 if (sealShown == false && VowSealed)
                 {
                     sealShown = true;
-                    GojoChant.ShowVowSealed(orbPosition, GojoAssets.Red, Mathf.Lerp(WallStandOff, 3.25f, OverchargeFraction));
+                    GojoChant.ShowVowSealed(orbPosition, GojoAssets.Red, Mathf.Lerp(1.15f, 3.25f, OverchargeFraction));
                 }
 
                 UpdateControlledOrb();
@@ -229,7 +229,7 @@ namespace GojoSatoruMod.States
 
         private void DriveOrbVisuals(float charge)
         {
-            float radius = Mathf.Lerp(WallStandOff, 3.25f, charge);
+            float radius = Mathf.Lerp(1.15f, 3.25f, charge);
             float tier = ChantTier;
             orbFlare?.Place(orbPosition);
             orbFlare?.Set(radius * Mathf.Lerp(2.6f, 3.25f, tier), JujutsuEase.FlickerScaled(Time.time, 0.8f, 12f));
@@ -251,7 +251,7 @@ namespace GojoSatoruMod.States
             // A spark chain climbing the beam a few times a second, fainter than the throw's own shower.
             holdTicks++;
             if (holdTicks % 3 == 0)
-                JujutsuMotes.Burst(orbPosition, GojoFx.Axis(aimDirection, Vector3.up), GojoAssets.Red, Mathf.Lerp(WallStandOff, 3.25f, OverchargeFraction), JujutsuMoteKind.Spark, 8);
+                JujutsuMotes.Burst(orbPosition, GojoFx.Axis(aimDirection, Vector3.up), GojoAssets.Red, Mathf.Lerp(1.15f, 3.25f, OverchargeFraction), JujutsuMoteKind.Spark, 8);
 
             if (NetworkServer.active == false) return;
             // The shown radius is the one that lands – the two were once scored off different charges,
@@ -297,7 +297,7 @@ namespace GojoSatoruMod.States
             if (orbVisual)
             {
                 orbVisual.SetPosition(orbPosition);
-                orbVisual.SetRadius(Mathf.Lerp(WallStandOff, 3.25f, OverchargeFraction));
+                orbVisual.SetRadius(Mathf.Lerp(1.15f, 3.25f, OverchargeFraction));
             }
             DriveOrbVisuals(OverchargeFraction);
         }
