@@ -43,7 +43,7 @@ namespace GojoSatoruMod.States
         public override void OnEnter()
         {
             base.OnEnter();
-            characterBody?.SetAimTimer(WallStandOff);
+            characterBody?.SetAimTimer(0.3f);
             sync = characterBody ? characterBody.GetComponent<GojoOrbSync>() : null;
             Vector3 aim = FlightDirection;
             if (aim.sqrMagnitude < 0.0001f) aim = GetAimRay().direction;
@@ -153,7 +153,7 @@ namespace GojoSatoruMod.States
         void BuildOrbVisuals()
         {
             orbFlare = GojoFx.Flare("GojoRedOrbFlare", OrbPosition, GojoAssets.Red, 7f,
-                FlightTurnDegreesPerSecond, GojoFxLook.Orb, false);
+                95f, GojoFxLook.Orb, false);
             DriveOrbVisuals();
         }
 
@@ -218,7 +218,7 @@ namespace GojoSatoruMod.States
             Burst(characterBody, gameObject, GetTeam(), OrbPosition, FlightDirection, Charge, ChantTier, IsCritical, damageStat, isAuthority);
             if (orbVisual)
             {
-                orbVisual.BurstAndDestroy(ReversalRedState.ExplosionRadius(Charge, ChantTier) * 1.35f, Mathf.Lerp(WallStandOff, 0.48f, Charge));
+                orbVisual.BurstAndDestroy(ReversalRedState.ExplosionRadius(Charge, ChantTier) * 1.35f, Mathf.Lerp(0.3f, 0.48f, Charge));
                 orbVisual = null;
             }
             DropOrbVisuals();
@@ -235,7 +235,7 @@ namespace GojoSatoruMod.States
             if (NetworkServer.active)
                 GojoDamageUtility.RedSphere(attacker, team, at, aim, radius,
                     bodyDamage * JujutsuConfig.RedDamage.Value * Mathf.Lerp(1f, 3f, charge) * GojoChant.OutputScale(chantTier, GojoChant.MaximumOutputBonus),
-                    isCritical, 1f, Mathf.Lerp(1f, FlightContactRadius, charge), "Reversal Red", null);
+                    isCritical, 1f, Mathf.Lerp(1f, 2.5f, charge), "Reversal Red", null);
             ShowBurst(body, at, radius, charge);
         }
 
@@ -274,7 +274,7 @@ namespace GojoSatoruMod.States
                 float roar = JujutsuEase.OutQuint(JujutsuEase.Window(t, 0.1f, 1f));
                 GojoFx.FaceCamera(trailing, orbPosition);
                 GojoFx.Ring(trailing, span * 1.15f * roar,
-                    span * Mathf.Lerp(WallStandOff, 0.08f, roar), segments, seed + 23, null, 0f);
+                    span * Mathf.Lerp(0.3f, 0.08f, roar), segments, seed + 23, null, 0f);
                 trailing?.Envelope(JujutsuEase.Snap(t, 0.1f) * 0.85f);
 
                 if (skirt != null && skirt.Alive)
@@ -288,7 +288,7 @@ namespace GojoSatoruMod.States
 
             // Dust rises from the floor, smoke only for strong charges, embers up in the air.
             JujutsuFxSequence.Run(trail).While(animate)
-                .At(WallStandOff, () =>
+                .At(0.3f, () =>
                 {
                     JujutsuMotes.Burst(floor, Vector3.up, colour, span * 0.7f, JujutsuMoteKind.Dust, 0);
                     if (charge > 0.6f)
