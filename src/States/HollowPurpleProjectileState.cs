@@ -174,7 +174,7 @@ public sealed class HollowPurpleProjectileState : BaseState, IPurpleCastPose
 
         // A wake streak is drawn only once the orb has moved far enough
         // from where the last one ended.
-        float minimumDisplacement = Mathf.Max(LaunchRecoilLift, VisualRadius * 1.4f, TravelSpeed * Time.fixedDeltaTime * 3f);
+        float minimumDisplacement = Mathf.Max(1.5f, VisualRadius * 1.4f, TravelSpeed * Time.fixedDeltaTime * 3f);
         if ((OrbPosition - wakeFrom).sqrMagnitude < minimumDisplacement * minimumDisplacement)
             return;
 
@@ -223,7 +223,7 @@ public sealed class HollowPurpleProjectileState : BaseState, IPurpleCastPose
             .Then(() => corridor?.Dismiss());
         JujutsuFxShake.Directional(origin, axis.normalized, JujutsuFxScale.Weight(JujutsuConfig.PurpleDamage.Value));
         JujutsuFxHitStop.Hold(body, .05f, false);
-        JujutsuMotes.Burst(OrbPosition, axis.normalized, colour, VisualRadius * LaunchRecoilLift, JujutsuMoteKind.Spark, 20);
+        JujutsuMotes.Burst(OrbPosition, axis.normalized, colour, VisualRadius * 1.5f, JujutsuMoteKind.Spark, 20);
     }
 
     void FinishProjectile()
@@ -287,14 +287,14 @@ public sealed class HollowPurpleProjectileState : BaseState, IPurpleCastPose
         {
             if (wall != null && wall.Alive)
             {
-                wall.Size(span * Mathf.Lerp(WallStandOff, 1.05f, JujutsuEase.OutQuint(t)),
+                wall.Size(span * Mathf.Lerp(0.3f, 1.05f, JujutsuEase.OutQuint(t)),
                     span * Mathf.Lerp(.4f, 2.2f, JujutsuEase.OutExpo(t)));
                 wall.Envelope(JujutsuEase.Snap(t, .14f));
             }
             if (skirt != null && skirt.Alive)
             {
                 GojoFx.Ring(skirt, span * 1.2f * JujutsuEase.OutExpo(t),
-                    span * Mathf.Lerp(WallStandOff, .05f, JujutsuEase.OutCubic(t)), segments, seed + 9, ground, floor.y);
+                    span * Mathf.Lerp(0.3f, .05f, JujutsuEase.OutCubic(t)), segments, seed + 9, ground, floor.y);
                 skirt.Envelope(JujutsuEase.Snap(t, .1f));
             }
             if (hole != null && hole.Alive)
@@ -327,7 +327,7 @@ public sealed class HollowPurpleProjectileState : BaseState, IPurpleCastPose
         float nearness = JujutsuFxScreen.Nearness(OrbPosition, span * 2f);
         if (nearness > .02f)
             JujutsuFxScreen.Flash(new Color(.82f, .68f, 1f, Mathf.Lerp(0f, .5f, charge)
-                * Mathf.Lerp(.75f, 1f, finalTier) * nearness), WallStandOff);
+                * Mathf.Lerp(.75f, 1f, finalTier) * nearness), 0.3f);
     }
 
     void DamageLaunchCorridorServer()
