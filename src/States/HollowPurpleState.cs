@@ -363,7 +363,7 @@ namespace GojoSatoruMod.States
 
             // The threads bow to opposite sides and straighten as the sources
             // converge.
-            Single tautness = sourceRadius * Mathf.Lerp(MinimumChargeDuration, 0.2f, convergence);
+            Single tautness = sourceRadius * Mathf.Lerp(1.6f, 0.2f, convergence);
             GojoFx.Ribbon(redThread, redAt, mergePoint, threadWidth, tautness, 12);
             redThread?.Envelope(convergence * 0.9f);
 
