@@ -331,7 +331,7 @@ namespace GojoSatoruMod.States
             return Visuals.JujutsuFxScale.Weight(baseDamage > 0.01f ? damage / baseDamage : 1f);
         }
 
-        private static Color Tint(Color? contactTint) => contactTint ?? new Color(1f, 0.93f, BlastImportantWeight, 1f);
+        private static Color Tint(Color? contactTint) => contactTint ?? new Color(1f, 0.93f, 0.8f, 1f);
 
         private static HealthComponent FindEnemyHealth(Collider collider, TeamIndex ownerTeam, System.Collections.Generic.HashSet<HealthComponent> victims)
         {
