@@ -106,7 +106,7 @@ public sealed class LapseBlueState : BaseSkillState
             cameraController = base.characterBody.GetComponent<GojoOrbCameraController>();
             cameraController?.BeginControl();
         }
-        orbVisual = RuntimeVisuals.CreateOrb(orbPosition, GojoAssets.Blue, 1.2f, HeldPullBite, GojoTechniqueStyle.Blue, GojoEffectVisual.HeldLook(GojoTechniqueStyle.Blue));
+        orbVisual = RuntimeVisuals.CreateOrb(orbPosition, GojoAssets.Blue, 1.2f, 0.55f, GojoTechniqueStyle.Blue, GojoEffectVisual.HeldLook(GojoTechniqueStyle.Blue));
         BuildOrbVisuals();
         // Not every model's animator has this layer.
         if (GojoStateUtils.HasAnimatorLayer(GetModelAnimator(), "Gesture, Additive"))
@@ -237,7 +237,7 @@ public sealed class LapseBlueState : BaseSkillState
         {
             GojoFx.FaceCamera(orbWell, orbPosition);
             orbWell.Size(radius * Mathf.Lerp(1.1f, 1.35f, tier));
-            orbWell.Envelope(Mathf.Lerp(HeldPullBite, 0.95f, charge) * Mathf.Lerp(1f, 1.1f, tier));
+            orbWell.Envelope(Mathf.Lerp(0.55f, 0.95f, charge) * Mathf.Lerp(1f, 1.1f, tier));
         }
 
         if (orbThread != null && orbThread.Alive)
@@ -249,7 +249,7 @@ public sealed class LapseBlueState : BaseSkillState
             var progress = JujutsuEase.OutCubic(Mathf.Repeat(now * 9f, 1f));
             var start = orbPosition + direction * (reach * 0.8f);
             var end = Vector3.Lerp(start, orbPosition, progress);
-            GojoFx.Ribbon(orbThread, start, end, radius * HoldTickInterval, 0f, 8);
+            GojoFx.Ribbon(orbThread, start, end, radius * 0.3f, 0f, 8);
             orbThread.Envelope((1f - progress) * 0.85f);
         }
     }
