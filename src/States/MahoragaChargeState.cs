@@ -85,7 +85,7 @@ namespace GojoSatoruMod.States
         // The longest the run may take: the full line at full speed, with some slack.
         public static float MaximumCharge
         {
-            get { return MaximumDistance / ChargeSpeed + StallFraction; }
+            get { return MaximumDistance / ChargeSpeed + 0.25f; }
         }
 
         public override void OnEnter()
