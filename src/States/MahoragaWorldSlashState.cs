@@ -100,9 +100,9 @@ namespace GojoSatoruMod.States
                     var k = JujutsuEase.InCubic(t);
                     MahoragaFx.Stroke(thread, near, near + along * Length,
                         Vector3.up, Width * Mathf.Lerp(0.06f, 0.5f, k), Mathf.Lerp(0.25f, 1f, k), 0.02f, 1.1f, 24);
-                    thread.Envelope(0.15f + EdgeThinning * k);
+                    thread.Envelope(0.15f + 0.55f * k);
                 })
-                .Every(Bow, i =>
+                .Every(0.16f, i =>
                 {
                     if (!characterBody)
                         return;
@@ -217,7 +217,7 @@ namespace GojoSatoruMod.States
             // the swing commits with the cut, so the first frame is the frame it lands
             JujutsuFxHitStop.Hold(characterBody, 0.09f);
             // the flash only plays when the cut is near the camera
-            if (MahoragaFx.NearCamera(mid, Length * LeadStandoff))
+            if (MahoragaFx.NearCamera(mid, Length * 1.6f))
                 JujutsuFxScreen.Flash(new Color(0.88f, 0.86f, 1f, 0.34f), 0.22f);
 
             var haze = MahoragaFx.Shape("MahoragaSlashHaze", near, Quaternion.identity,
@@ -269,7 +269,7 @@ namespace GojoSatoruMod.States
                     MahoragaFx.Stroke(lower, nearEnd - lean, farEnd - lean - rise,
                         Vector3.up, Width * 0.5f * thin, 1f, Bow, 0.8f, 28);
                     MahoragaFx.Stroke(edge, leadTail, leadMark,
-                        Vector3.up, Width * Bow * thin, 1f, Bow, 0.35f, 24);
+                        Vector3.up, Width * 0.16f * thin, 1f, Bow, 0.35f, 24);
 
                     if (haze != null) haze.Envelope(fade * 0.9f);
                     if (core != null) core.Envelope(fade);
@@ -283,7 +283,7 @@ namespace GojoSatoruMod.States
                         MahoragaFx.Stroke(scar, near, far, Vector3.up,
                             Width * 0.22f * Mathf.Lerp(1f, 0.35f, JujutsuEase.OutCubic(t)),
                             Mathf.Clamp01(front / Length), 0.02f, 1.4f, 30);
-                        scar.Envelope(EdgeThinning * (1f - JujutsuEase.InQuad(t)));
+                        scar.Envelope(0.55f * (1f - JujutsuEase.InQuad(t)));
                     }
                 })
                 .At(0.02f, () =>
@@ -341,7 +341,7 @@ namespace GojoSatoruMod.States
         static void Along(Vector3 near, Vector3 forward, JujutsuMoteKind kind)
         {
             for (var i = 0; i < 3; i++)
-                JujutsuMotes.Burst(near + forward * (Length * (0.2f + OverrunSeconds * i)),
+                JujutsuMotes.Burst(near + forward * (Length * (0.2f + 0.3f * i)),
                     kind == JujutsuMoteKind.Spark ? Vector3.up + forward * 0.4f : Vector3.up,
                     MahoragaFx.Cut, Width * 2f, kind, 0);
         }
@@ -355,7 +355,7 @@ namespace GojoSatoruMod.States
             // three scorches along the cut, each placed on its own spot of floor
             for (var i = 0; i < 3; i++)
             {
-                var where = near + forward * (Length * (0.18f + WindowShare * i));
+                var where = near + forward * (Length * (0.18f + 0.32f * i));
                 JujutsuFxScorch.Mark(where, MahoragaFx.Cut, Width * 2.2f, 14f, dark: true);
                 Scuff(where, Vector3.up, Width * 2f);
             }
