@@ -490,7 +490,7 @@ namespace GojoSatoruMod.States
                 JujutsuFxSequence.Run(life).While(delegate (float t)
                 {
                     float open = Mathf.Max(0.08f, JujutsuEase.OutExpo(JujutsuEase.Window(t, 0f, SwingOpenShare)));
-                    GojoSatoruMod.States.SukunaFxKit.Ribbon(arc, GojoSatoruMod.States.SukunaFxKit.Crescent(UnityEngine.Vector3.zero, sweep, -forward, reach * open, reach * SukunaFxKit.SwingOpenShare * open, 14), plane, width, true, 1f);
+                    GojoSatoruMod.States.SukunaFxKit.Ribbon(arc, GojoSatoruMod.States.SukunaFxKit.Crescent(UnityEngine.Vector3.zero, sweep, -forward, reach * open, reach * 0.3f * open, 14), plane, width, true, 1f);
                     arc.Envelope(JujutsuEase.Snap(t, 0.28f));
                 });
             }
@@ -571,7 +571,7 @@ namespace GojoSatoruMod.States
                 System.Action<float> draw = delegate (float t)
                 {
                     float edge = radius * JujutsuEase.OutExpo(t);
-                    float depth = radius * Mathf.Lerp(SukunaFxKit.SwingOpenShare, 0.06f, JujutsuEase.OutCubic(t));
+                    float depth = radius * Mathf.Lerp(0.3f, 0.06f, JujutsuEase.OutCubic(t));
                     if (field != null)
                     {
                         SukunaFxKit.GroundRing(wave, field, centre.y, Mathf.Max(0.01f, edge - depth), Mathf.Max(0.02f, edge + depth * 0.4f), segments, seed);
