@@ -225,7 +225,7 @@ namespace GojoSatoruMod.Content
             float omega = 2f * Mathf.PI * hertz / Rate;
             float cosine = 2f * response * Mathf.Cos(omega);
             float square = -response * response;
-            float gain = (1f - response) * Seconds;
+            float gain = (1f - response) * 0.9f;
 
             float nMinusOne = 0f;
             float nMinusTwo = 0f;
