@@ -95,14 +95,14 @@ namespace GojoSatoruMod.Content
             var body = BodyPrefab.GetComponent<CharacterBody>();
             body.baseNameToken = "CODEX_MAHORAGA_NAME";
             body.subtitleNameToken = "CODEX_MAHORAGA_SUBTITLE";
-            body.bodyColor = new Color(0.35f, 0.33f, MoveDwell);
+            body.bodyColor = new Color(0.35f, 0.33f, 0.3f);
             body.baseMaxHealth = 800f;
             body.levelMaxHealth = 240f;
             body.baseRegen = 4f;
             body.levelRegen = 0.8f;
-            body.baseDamage = RegroupWalkBand;
+            body.baseDamage = 20f;
             body.levelDamage = 4f;
-            body.baseArmor = RegroupWalkBand;
+            body.baseArmor = 20f;
             body.baseMoveSpeed = 11f;
             body.baseAcceleration = 45f;
             body.baseJumpCount = 1;
@@ -452,7 +452,7 @@ namespace GojoSatoruMod.Content
 
             var aim = owner.characterDirection ? owner.characterDirection.forward : owner.transform.forward;
             var spot = owner.footPosition + aim * 4f;
-            if (Physics.Raycast(spot + Vector3.up * 6f, Vector3.down, out var landing, RegroupWalkBand, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(spot + Vector3.up * 6f, Vector3.down, out var landing, 20f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 spot = landing.point;
             }
