@@ -408,7 +408,7 @@ namespace GojoSatoruMod.Content
             {
                 if (acted < phase && cocoon)
                 {
-                    if (phase == Phase.Opening && shownProgress < RewardPerCredit) Calling();
+                    if (phase == Phase.Opening && shownProgress < 0.2f) Calling();
                     if (phase >= Phase.Fighting) cocoon.Burst();
                     if (phase == Phase.Spent) cocoon.Spend();
                     acted = phase;
