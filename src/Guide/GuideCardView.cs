@@ -190,7 +190,7 @@ namespace GojoSatoruMod.Guide
                     keySize = caps[0].Fill(GuideCap.Tap(scored),
                                            GuideUi.IsPressed(scored) ? GuideUi.KeyLabel(hud, scored) : string.Empty, true);
                     GuideUi.At(caps[0].Root, 0f, 0f);
-                    GuideUi.Sized(caps[0].Root, keySize, TitleLeft);
+                    GuideUi.Sized(caps[0].Root, keySize, GuideTimelineView.RowHeight);
                     chartLeft = keySize + 6f;
                 }
                 for (int i = hasKey ? 1 : 0; i < MostCaps; i++) caps[i].Hide();
