@@ -153,7 +153,7 @@ namespace GojoSatoruMod.Components
         {
             float t = Time.time;
             // The field fades out over its last moments rather than snapping off.
-            float swell = Mathf.Clamp01((FieldDuration - age) / Mathf.Max(0.5f, 1.2f));
+            float swell = Mathf.Clamp01((FieldDuration - age) / 1.2f);
             fieldFlare?.Place(fieldPosition);
             fieldFlare?.Set(visualRadius * 3.2f, JujutsuEase.FlickerScaled(t, 0.75f, FieldDuration)
                 * swell);
